@@ -1,0 +1,735 @@
+using CW.Common;
+using JalnoNor.DeviceTablet;
+using JalnoNor.Environments;
+using JalnoNor.Export;
+using JalnoNor.Fabric;
+using JalnoNor.FileOps;
+using JalnoNor.FurFactory;
+using JalnoNor.Gltf;
+using JalnoNor.LabFactory;
+using JalnoNor.ModularPbrFactory;
+using JalnoNor.PBR;
+using JalnoNor.PatternMaker;
+using JalnoNor.Project;
+using JalnoNor.ScaleFactory;
+using JalnoNor.SkySphere;
+using JalnoNor.SpaceMetal;
+using JalnoNor.SpherePainter;
+using JalnoNor.TextureFactory;
+using JalnoNor.Tutor;
+using TriLibCore;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+/// <summary>
+/// Scene bootstrap for the app (entry script despite the name).
+///
+/// Logic objects live under a backend root and the UI under its own root.
+/// </summary>
+public partial class TestSceneSetup : MonoBehaviour
+{
+    /// <summary>
+    /// Public fields are serialized by Unity, so the values saved in the scene override these
+    /// initializers. A changed default here only reaches components added after the change.
+    /// </summary>
+    public bool spreadComponentsToOwnObjects = true;
+    public bool runMaterialOverlapSelfTestOnPlay = true;
+    public bool autoLoadModelOnPlay = true;
+    public bool createFastObjCollider = true;
+    public bool lwoFlipV = true;
+    public bool lwoFlipWinding = false;
+    public bool lwoDumpChunkTree = false;
+    /// <summary>
+    /// An unassigned shader stays null. Anything that reads it has to cope with null.
+    /// </summary>
+    public Shader decalAlphaOverShader;
+    public Shader patternProjectShader;
+    /// <summary>
+    /// This is a plain float with no Range attribute, so the Inspector accepts any value, including
+    /// zero and negatives.
+    /// </summary>
+    public float defaultKeyLightIntensity = 1.0f;
+    /// <summary>
+    /// This is a scene or prefab reference set in the Inspector. It is null when nothing is
+    /// assigned.
+    /// </summary>
+    public GameObject lightSourceModel;
+
+    /// <summary>
+    /// This is serialized along with gizmoMaterial. Both are Inspector assignments and either can
+    /// be left null.
+    /// </summary>
+    public Mesh gizmoMesh;
+
+    public Material gizmoMaterial;
+
+    [Header("UI Toolkit (assign in Inspector)")]
+    public VisualTreeAsset uiToolkitUxml;        // JalnoNor.uxml
+    /// <summary>
+    /// The Header attribute is placed before uiToolkitUxml, so the Inspector draws this group label
+    /// above the three UI Toolkit fields. The trailing comments name the assets expected in each
+    /// slot.
+    /// </summary>
+    public StyleSheet uiToolkitStyleSheet;       // JalnoNor.uss
+    /// <summary>
+    /// Sharing one PanelSettings asset means every UIDocument pointing at it renders into the same
+    /// panel, and they are sorted against each other there.
+    /// </summary>
+    public PanelSettings uiToolkitPanelSettings; // shared PanelSettings asset
+
+    /// <summary>
+    /// Fields without SerializeField are private and not serialized. They are null when play starts
+    /// and are only filled at runtime, inside this partial class.
+    /// </summary>
+    AppManager appManager;
+    OrbitCamera orbitCam;
+    /// <summary>
+    /// appObj and uiObj pair with backendRoot and uiRoot below. Logic objects sit under the backend
+    /// root and UI objects under the UI root, as the class summary says.
+    /// </summary>
+    GameObject appObj;
+    GameObject uiObj;
+    Transform backendRoot;
+    Transform uiRoot;
+
+    DecalManager decalManager;
+    DecalSettings decalSettings;
+    DecalBrushController decalBrush;
+    SprayCanController sprayTool;
+    SpraySettings spraySettings;
+    SpraySettingsPanel spraySettingsPanel;
+    AirbrushController airbrushTool;
+    AirbrushSettings airbrushSettings;
+    AirbrushSettingsPanel airbrushSettingsPanel;
+    WearToolController wearTool;
+    WearSettingsPanel wearSettingsPanel;
+    BumpToolController bumpTool;
+    BumpSettingsPanel bumpSettingsPanel;
+    EdgeNormalToolController edgeNormalTool;
+    EdgeNormalSettingsPanel edgeNormalSettingsPanel;
+    EdgeNormalField edgeNormalField;
+    BrushBuilderCanvas brushBuilderCanvas;
+    BrushBuilderPanel brushBuilderPanel;
+    BrushBuilderWindowController brushBuilderWindow;
+    PaintMask paintMask;
+    TransparencyMask transparencyMask;
+    TransparencyMaskHistory transparencyHistory;
+    PaintMaskOverlay maskOverlay;
+    MultiverseBrushController multiverseBrush;
+    MultiverseHoverOverlay multiverseHover;
+    MultiverseOccluderDepth multiverseOccluder;
+    ReferenceMeshLoader referenceMeshLoader;
+    ReferenceMeshSource referenceMeshSource;
+    ReferenceMeshRenderer referenceMeshRenderer;
+    MultiverseCorrBaker multiverseCorrBaker;
+    MultiverseCorrCache multiverseCorrCache;
+    ReferenceMeshPanel referenceMeshPanel;
+    ReferenceFit referenceFit;
+    ReferenceViewCapture referenceViewCapture;
+    ReferenceGizmoController referenceGizmo;
+    ReferenceGizmoOverlay referenceGizmoOverlay;
+    ReferenceGizmoOptionBar referenceGizmoBar;
+    MaskPanel maskPanel;
+    TapeToolbarController tapeToolbar;
+    GradientManager gradientManager;
+    GradientPanel gradientPanel;
+    SymmetrySettings symmetry;
+    SymmetrySettingsPanel symmetryPanel;
+    SymmetryToolbarToggle symmetryToggle;
+    SymmetryPlaneOverlay symmetryPlaneOverlay;
+    StampVAlignToggle stampVAlign;
+    StampMirrorAxisToggle stampMirrorAxis;
+    TextDecalToolController textDecalTool;
+    TextDecalWindowController textDecalWindow;
+    GhostOutlineButton ghostOutlineButton;
+    StampAxisLockButton stampAxisLockButton;
+    GhostToolController ghostTool;
+    GhostCursor ghostCursor;
+    GhostMarkOverlay ghostMarkOverlay;
+    GhostPaintStore ghostStore;
+    GhostSaveController ghostSaveDialog;
+    SeamFixSettingsPanel seamFixPanel;
+    BrushAngleCutoff brushAngleCutoff;
+    BrushAngleSettingsPanel brushAnglePanel;
+    SteepToggleButton steepToggleButton;
+    BrushOrientationToolbarButton brushOrientToolbarButton;
+    SidebarResizeController sidebarResize;
+    BlurBrushController blurBrush;
+    SmudgeBrushController smudgeBrush;
+    PaintGate paintGate;
+    StreakBrushController streakBrush;
+    GrimeSettingsPanel grimeSettingsPanel;
+    SharpenBrushController sharpenBrush;
+    ThinBrushController thinBrush;
+    BlurGroupSettingsPanel blurSmudgeSharpenSettingsPanel;
+    DirtBaker dirtBaker;
+    DirtToolController dirtTool;
+    SandingConvexityMap sandingConvexityMap;
+    SandingToolController sandTool;
+    SurfaceIslandMask surfaceIslandShared;
+    MeshAdjacencyCache meshAdjacencyShared;
+    PolygonFillController polygonFill;
+    MeshComponentResolver meshComponents;
+    PaintBucketController bucketTool;
+    TilingAutoOn tilingAutoOn;
+    MaterialBucketFill materialBucketFill;
+    PlainFillChannels plainFillChannels;
+    PbrPaintMode pbrPaintMode;
+    PbrModeButton pbrModeButton;
+    RegionFillController regionFillTool;
+    ViewportGuideSettingsPanel viewportGuideSettingsPanel;
+    SeedFillController seedFillTool;
+    ConnectedSelectController connectedSelectTool;
+    MeshPanelController meshPanel;
+    NewProjectWindowController newProjectWindow;
+    StarterCameraFramer starterCameraFramer;
+    ResolutionChoiceDialogController resolutionChoiceDialog;
+    Flat2DDocument flat2DDocument;
+    Flat2DNewDocumentDialog flat2DDialog;
+    MeshFileSectionController meshFileSection;
+    FileInfoWindowController fileInfoWindow;
+    NormalSmoothPanelController normalSmoothPanel;
+    FbxSceneExporter fbxSceneExporter;
+    FbxExportPanel fbxExportPanel;
+    SceneRigCollector sceneRigCollector;
+    SceneRigGraft sceneRigGraft;
+    GlbSceneExporter glbSceneExporter;
+    GlbPbrSceneExporter glbPbrSceneExporter;
+    GlbExportRunner glbExportRunner;
+    ToolbarDockScroller toolbarDockScroller;
+    ToolbarDockRightDrag toolbarDockRightDrag;
+    MeshOrientationController meshOrientationController;
+    MeshOrientationPanel meshOrientationPanel;
+    SaveDialogController saveDialog;
+    RobloxExportDialogController robloxExportDialog;
+    RobloxR15ExportDialogController r15ExportDialog;
+    PbrExporter pbrExporter;
+    PhotoDepthModel photoDepthModel;
+    PhotoDepthDownloader photoDepthDownloader;
+    PhotoMaterialController photoMaterial;
+    PhotoMaterialWindowController photoMaterialWindow;
+    PhotoParamSidebarController photoParamSidebar;
+    PbrSettingsPanel pbrSettingsPanel;
+    PbrChannelsPanel pbrChannelsPanel;
+    NewObjectDefaults newObjectDefaults;
+    ChannelEraseTarget channelEraseTarget;
+    BumpEraseFlatten bumpEraseFlatten;
+    DetailNormalExtractor detailNormalExtractor;
+    DetailNormalPanel detailNormalPanel;
+    HeightNormalPanel heightNormalPanel;
+    NormalGreenFlipper normalGreenFlipper;
+    NormalFlipPanel normalFlipPanel;
+    MoistureDarkener moistureDarkener;
+    MoisturePanel moisturePanel;
+    ChannelLayerManager channelLayerManager;
+    PbrChannelComposite pbrChannelComposite;
+    CanvasResizer canvasResizer;
+    CanvasResizeConfirmDialog canvasResizeConfirm;
+    CanvasResolutionPanel canvasResolutionPanel;
+    RoundTripSuite roundTripSuite;
+    RoundTripTestPanel roundTripTestPanel;
+    CanvasResolutionWindow canvasResolutionWindow;
+    ChannelLayerMigration channelLayerMigration;
+    ChannelLayersPanel channelLayersPanel;
+    PbrChannelExpansion pbrChannelExpansion;
+    ChannelMapFileLoader channelMapFileLoader;
+    ChannelMapSetLoader channelMapSetLoader;
+    DefaultEnvironmentLoader defaultEnvironment;
+    ChannelRestoreClaims channelRestoreClaims;
+    ChannelLayerProjectIO channelLayerProjectIO;
+    LayerGroups layerGroups;
+    ChannelGroupTargeting channelGroupTargeting;
+    PhotoMeshBuilder photoMeshBuilder;
+    PhotoMeshWindowController photoMeshWindow;
+    PhotoMeshDropZone photoMeshDropZone;
+    PhotoMeshSolidifier photoMeshSolidifier;
+    PhotoMeshFaceSaver photoMeshFaceSaver;
+    PhotoMeshSettingsPanel photoMeshSettingsPanel;
+    PhotoMeshSidebarPanel photoMeshSidebarPanel;
+    PhotoMeshFolderNavigator photoMeshFolderNavigator;
+    PhotoMeshCameraHold photoMeshCameraHold;
+    PhotoMeshAutoPbr photoMeshAutoPbr;
+    GrayscaleHeightmapBuilder grayscaleHeightmapBuilder;
+    GrayscaleHeightmapPanel grayscaleHeightmapPanel;
+    TerrainBuilderTool terrainBuilderTool;
+    TrimSheetTool trimSheetTool;
+    ToolReturnBar toolReturnBar;
+    ExportWindowController exportWindow;
+    ExportPlanRunner exportPlanRunner;
+    ExportPlanLink exportPlanLink;
+    ExportWindow exportPlanWindow;
+    ImportRouter importRouter;
+    ImportWindow importWindow;
+    ExportTargetSettings exportTargetSettings;
+    ExportSettingsPanel exportSettingsPanel;
+    TopToolbarIcons topToolbarIcons;
+    GrassController grassController;
+    GrassExporter grassExporter;
+    GrassCardSetExporter grassSetExporter;
+    GrassExportDialogController grassExportDialog;
+    GrassWind grassWind;
+    GrassSettingsPanel grassSettingsPanel;
+    IconBuilderController iconBuilder;
+    FabricController fabricController;
+    IconExporter iconExporter;
+    IconOptionBar iconOptionBar;
+    IconSizeMenu iconSizeMenu;
+    IconPreviewWindow iconPreviewWindow;
+    SkyboxController skyboxController;
+    SphericalPainterController sphericalPainter;
+    PanoramaFitDialog panoramaFitDialog;
+    PanoramaToolsPanel panoramaToolsPanel;
+    GuidesStore guidesStore;
+    HairBrushLinesStore hairLinesStore;
+    GuidesOverlay guidesOverlay;
+    GuidesController guidesController;
+    GuidesOptionBar guidesOptionBar;
+    GuidesFab guidesFab;
+    ViewOptionsMenu viewOptionsMenu;
+    SkyboxViewportGuide skyboxViewportGuide;
+    ViewportStateBorder viewportStateBorder;
+    SkyboxControlsPanel skyboxControlsPanel;
+    SkyboxPlatformDialog skyboxPlatformDialog;
+    SkyboxExporter skyboxExporter;
+    SkyHorizonPainter skyHorizonPainter;
+    BakeQualityDialogController bakeQualityDialog;
+    BakeProgressDialogController bakeProgressDialog;
+    WireframeConfirmDialogController wireframeConfirmDialog;
+    ColliderBakeDialogController colliderBakeDialog;
+    BevelNormalBaker bevelNormalBaker;
+    BevelNormalBakerController bevelBakerController;
+    UVTransferBaker uvTransferBaker;
+    UVTransferController uvTransferController;
+    ModelFileWatcher modelFileWatcher;
+    ModelSurfaceSnapshot modelSurfaceSnapshot;
+    ModelReloadTransferBaker modelReloadBaker;
+    ModelReloadController modelReloadController;
+    UVUnwrapBaker uvUnwrapBaker;
+    MeshSkinRemapper meshSkinRemapper;
+    SkinnedUVRebuildApplier skinnedUVRebuildApplier;
+    StaticUVRebuildApplier staticUVRebuildApplier;
+    UVSizeAdvisor uvSizeAdvisor;
+    GlbSkinnedSceneExporter glbSkinnedExporter;
+    SkinnedRebuildGlbSaver skinnedRebuildGlbSaver;
+    UVUnwrapController uvUnwrapController;
+    UVCombineBaker uvCombineBaker;
+    UVCombineController uvCombineController;
+    MeshGroupAssignment meshGroupAssignment;
+    MeshGroupUVOverlapCheck meshGroupUVOverlap;
+    MeshGroupExportBaker meshGroupExportBaker;
+    MeshGroupKeepUVBaker meshGroupKeepUVBaker;
+    SharedTextureMerger sharedTextureMerger;
+    ExportShareGroups exportShareGroups;
+    MeshGroupExporter meshGroupExporter;
+    MeshGroupExportWindow meshGroupExportWindow;
+    LayerColorAdjuster layerColorAdjuster;
+    HueSatAdjustWindow hueSatAdjustWindow;
+    LayerEffectsRegistry layerEffectsRegistry;
+    LayerEffectRenderer layerEffectRenderer;
+    LayerEffectsWindow layerEffectsWindow;
+    LayerChannelBake layerChannelBake;
+    LayerChannelBakeWindow layerChannelBakeWindow;
+    ExportFormatsWindow exportFormatsWindow;
+    MeshGroupViewportPicker meshGroupPicker;
+    MeshGroupViewportHighlight meshGroupHighlight;
+    LayeredTextureExporter layeredExporter;
+    TextureExportLink textureExportLink;
+    MeshToolsWindowController meshToolsWindow;
+    MeshDiagnostics meshDiagnostics;
+    MeshDiagnosisWindowController meshDiagnosisWindow;
+    ScreenshotCapture screenshotCapture;
+    GradientBackdropController gradientBackdrop;
+    RegionReferenceCapture regionReferenceCapture;
+    ScreenshotFrameGuide screenshotFrameGuide;
+    ScreenshotWindowController screenshotWindow;
+    HeadPhotoPrep headJarPrep;
+    HeadJarCylinder headJarPreview;
+    HeadJarSheetBuilder headJarSheet;
+    HeadJarExporter headJarExporter;
+    HeadJarController headJarController;
+    HeadJarWindowController headJarWindow;
+    SpaceMetalController spaceMetalController;
+    SpaceLightingPreview spaceLightingPreview;
+    SpaceMetalWindowController spaceMetalWindow;
+    MeshRebuildWindowController meshRebuildWindow;
+    WebcamFeed webcamFeed;
+    WebcamWindowController webcamWindow;
+    ConsoleLogBuffer consoleLog;
+    RenderPathReport renderPathReport;
+    NormalChannelProbe normalChannelProbe;
+    PbrStudioEnvironment pbrStudioEnvForCheck;
+    PbrDisplayTonemap pbrTonemapForCheck;
+    StudioCubemapBuilder studioCubemapBuilderForCheck;
+    PbrOneConformanceChecker pbrOneChecker;
+    ConsoleWindowController consoleWindow;
+    MultiverseOccluderDebugView occluderDebug;
+    StampsWindowController stampsWindow;
+    TextureLibraryManager textureLibrary;
+    UVTestMapBuilder uvTestMap;
+    TexturesPanel texturesPanel;
+    TexturesWindowController texturesWindow;
+    ReferenceImageController referenceImages;
+    PatternMakerController patternMaker;
+    TextureFactoryController textureFactory;
+    FurFactoryController furFactory;
+    ScaleFactoryController scaleFactory;
+    /// <summary>
+    /// rustFactory and featherFactory share the LabFactoryController type. They are two separate
+    /// references, so code that finds a component by type alone cannot tell them apart.
+    /// </summary>
+    LabFactoryController rustFactory;
+    LabFactoryController featherFactory;
+    ModularPbrFactoryController mpbrFactory;
+    RefsLibraryPanel refsLibraryPanel;
+    ReferenceProjectionPainter referenceProjectionPainter;
+    ReferenceDecalStamp referenceDecalStamp;
+    ReferenceModelOutline referenceModelOutline;
+    LiveRegionsStore liveRegionsStore;
+    SelectionTool selectionTool;
+    SelectionStore selectionStore;
+    SelectionPickOverlay selectionPickOverlay;
+    SelectionOutline selectionOutline;
+    SelectionLibrary selectionLibrary;
+    SelectionSaveController selectionSaveDialog;
+    SelectionSettingsPanel selectionSettingsPanel;
+    NotesStore notesStore;
+    NotesController notesController;
+    NotesPointerLayer notesPointerLayer;
+    NotesMarkerLayer notesMarkerLayer;
+    NotesOptionBar notesOptionBar;
+    NotesListWindow notesListWindow;
+    LiveRegionsPanel liveRegionsPanel;
+    ProjectionController projectionController;
+    ViewportRotationController viewportRotation;
+    FaceToolController faceTool;
+    UICursorManager uiCursorManager;
+    RuntimeTooltipManager runtimeTooltipManager;
+    DockLabelOverlay dockLabelOverlay;
+    DockLabelSettingsPanel dockLabelSettingsPanel;
+    PasteButtonController pasteButton;
+    PanelHeaderController panelHeader;
+    ToolHeaderController toolHeader;
+    HelpLegendController helpLegend;
+    BugReportController bugReport;
+    MemoryWatch memoryWatch;
+    MemoryHudController memoryHud;
+    CrashReportController crashReports;
+    CrashUploadJob crashUploader;
+    CrashTestHarness crashTestHarness;
+    FeatureRegistry featureRegistry;
+    FeatureRegistrySeeder featureSeeder;
+    FeatureRegistryExtrasSeeder featureExtrasSeeder;
+    FeatureRevealHighlighter featureReveal;
+    HiddenLayerReveal hiddenLayerReveal;
+    HiddenLayerPaintGate hiddenLayerPaintGate;
+    HiddenLayerCursor hiddenLayerCursor;
+    BrushCornerBadge brushCornerBadge;
+    GhostedMeshToolCursor ghostedMeshToolCursor;
+    EmptyAreaWatcher emptyAreaWatcher;
+    FeatureSearchWindow featureSearch;
+    ProjectManager projectManager;
+    SourceGeometryGuard sourceGeometryGuard;
+    ViewportFabRowAligner fabRowAligner;
+    SavedViewFabRow savedViewFabRow;
+    ProjectsPanelController projectsPanel;
+    ProjectSaveButton projectSaveButton;
+    ProjectSaveMenu projectSaveMenu;
+    OpenFileRouter openFileRouter;
+    QuitCommand quitCommand;
+    FileCommands fileCommands;
+    OSFileOpenReceiver osFileOpenReceiver;
+    WindowsFileAssociations windowsFileAssociations;
+    HierarchicalPopupMenu appMenuPopup;
+    AppMenuButton appMenuButton;
+    ExportDirtyTracker exportDirtyTracker;
+    ExportButtonTint exportButtonTint;
+    RegistrationManager registrationManager;
+    RegistrationPanelController registrationPanel;
+    LicenseSettingsPanel licenseSettingsPanel;
+    UpdateChecker updateChecker;
+    AutosaveSettingsPanel autosaveSettingsPanel;
+    UpdateSettingsPanel updateSettingsPanel;
+    ResetPreferencesPanel resetPreferencesPanel;
+    EyedropperController eyedropper;
+    EyedropperCursorOverlay eyedropperCursorOverlay;
+    EyedropperModeBar eyedropperModeBar;
+    EraserOptionBar eraserOptionBar;
+    EraserLassoController eraserLasso;
+    CrosshairOverlay crosshairOverlay;
+    StampCursorOverlay stampCursorOverlay;
+    BrushCursorOverlay brushCursorOverlay;
+    SmoothFollowBrush smoothFollowBrush;
+    ShiftStrokeModifier shiftStrokeModifier;
+    StrokeDepthLock strokeDepthLock;
+    DepthPaintSettingsPanel depthPaintPanel;
+    StreakSettingsPanel streakSettingsPanel;
+    ImportedPbrChannelSeeder importedPbrChannelSeeder;
+    ImportPbrSettingsPanel importPbrPanel;
+    ImportedPbrViewActivator importedPbrViewActivator;
+    SmoothFollowOverlay smoothFollowOverlay;
+    ReferenceOverlayCursorOverlay referenceOverlayCursorOverlay;
+    EraseCursorOverlay eraseCursorOverlay;
+    MirrorCursorOverlay mirrorCursorOverlay;
+    MultiverseCursorOverlay multiverseCursorOverlay;
+    QuickTextureController quickTexture;
+    QuickTextureCursorOverlay quickTextureCursorOverlay;
+    NanoBananaBrushController nanoBrush;
+    NanoBananaCursorOverlay nanoCursorOverlay;
+    NanoBananaProjector nanoProjector;
+    NanoBananaClient nanoClient;
+    ComfyUiClient comfyUiClient;
+    ComfyUiSettingsBlock comfyUiSettingsBlock;
+    // AI tutor
+    TutorCorpus tutorCorpus;
+    TutorLocalAnswer tutorLocal;
+    TutorReveals tutorReveals;
+    TutorHistory tutorHistory;
+    TutorAppState tutorState;
+    TutorClient tutorClient;
+    TutorRegistryExport tutorRegistryExport;
+    TutorWindowController tutorWindow;
+    NanoBananaSessionWindow nanoSessionWindow;
+    AiToolsGate aiToolsGate;
+    AiIterationArchive aiIterationArchive;
+    AiToolsSettingsPanel aiToolsSettingsPanel;
+    BlurCursorOverlay blurCursorOverlay;
+    GlowCursorOverlay glowCursorOverlay;
+    DodgeBurnCursorOverlay dodgeBurnCursorOverlay;
+    SmudgeCursorOverlay smudgeCursorOverlay;
+    StreakCursorOverlay streakCursorOverlay;
+    SharpenCursorOverlay sharpenCursorOverlay;
+    DirtCursorOverlay dirtCursorOverlay;
+    SandCursorOverlay sandCursorOverlay;
+    FaceViewCursorOverlay faceViewCursorOverlay;
+    SmartDeleteCursorOverlay smartDeleteCursorOverlay;
+    SmartDeleteController smartDeleteTool;
+    SmartDeleteOptionBar smartDeleteOptionBar;
+    SprayCursorOverlay sprayCursorOverlay;
+    AirbrushCursorOverlay airbrushCursorOverlay;
+    LineCursorOverlay lineCursorOverlay;
+    WireframeOverlay wireframeOverlay;
+    UVSeamOverlay uvSeamOverlay;
+    NormalLinesOverlay normalLinesOverlay;
+    OverlayResetOnLoad overlayResetOnLoad;
+    Renderer originGridRenderer;
+    GridRealScale gridRealScale;
+    ViewportOverlayToggles viewportToggles;
+    ScrollSettingsPanel scrollPanel;
+    UnitDisplay unitDisplay;
+    UnitsSettingsPanel unitsPanel;
+    ImportSilhouetteSettingsPanel importSilhouettePanel;
+    AutoScaleSettingsPanel autoScalePanel;
+    TextureExportFormatPanel textureExportFormatPanel;
+    RotationStyleSettingsPanel rotationStylePanel;
+    SubPatchSettingsPanel subPatchSettingsPanel;
+    BrushSlidersSidePanel brushSlidersSidePanel;
+    BrushCursorSettingsPanel brushCursorSettingsPanel;
+    WireframeColorPanel wireframeColorPanel;
+    AmbientOcclusionPanel aoPanel;
+    BakeRegionWindow bakeRegionWindow;
+    BakeEdgeWearRegionWindow edgeWearRegionWindow;
+    SmartWearRegionWindow smartWearRegionWindow;
+    GrimeRegionWindow grimeRegionWindow;
+    EdgeWearPanel edgeWearPanel;
+    EdgeAnglePanel edgeAnglePanel;
+    SmartWearPanel smartWearPanel;
+    GeneratorWindow generatorWindow;
+    HighPolyBakeSource highPolyBakeSource;
+    NormalMapBaker normalMapBaker;
+    MeshBakeManager meshBakeManager;
+    NormalBakePanel normalBakePanel;
+    HeavyBakeConfirmDialogController heavyBakeConfirmDialog;
+    InterruptedSaveDialog interruptedSaveDialog;
+    CloudSyncWarningDialog cloudSyncWarningDialog;
+    CrashReportPrompt crashReportPrompt;
+    CrashReportUploader crashReportUploader;
+    StartupRecoveryCheck startupRecoveryCheck;
+    ProjectAutosave projectAutosave;
+    GrimeMaskBaker grimeMaskBaker;
+    NormalDebugBaker normalDebugBaker;
+    /// <summary>
+    /// Unlike its neighbours, memoryProbe is public. It is therefore serialized and shown in the
+    /// Inspector, and a value saved in the scene can be present before any runtime assignment.
+    /// </summary>
+    public DeviceMemoryProbe memoryProbe;
+    AmbientOcclusionBaker aoBaker;
+    LightingBaker lightingBaker;
+    EdgeWearBaker edgeWearBaker;
+    EdgeAngleBaker edgeAngleBaker;
+    BakeRayBatch bakeRayBatch;
+    PositionMapBaker positionMapBaker;
+    WorldSpaceNormalBaker worldSpaceNormalBaker;
+    IdMapBaker idMapBaker;
+    ThicknessBaker thicknessBaker;
+    BentNormalBaker bentNormalBaker;
+    HeightMapBaker heightMapBaker;
+    SandpaperBaker sandpaperBaker;
+    BakeBreakupNoise breakupNoise;
+    CurvatureBaker curvatureBaker;
+    WearMaskBaker wearMaskBaker;
+    RobloxAvatarController robloxAvatar;
+    RobloxR15AvatarController r15Avatar;
+    PolytoriaAvatarController polytoriaAvatar;
+    RobloxDynamicHeadController dynamicHead;
+    PolytoriaClothingExporter polytoriaExporter;
+    RobloxR15Exporter r15Exporter;
+
+    /// <summary>
+    /// Like the fields above, this is an unserialized private reference that stays null until
+    /// runtime code sets it.
+    /// </summary>
+    MultiverseOptionBar multiverseBar;
+
+    BakeBreakupPanel breakupPanel;
+
+    PressureCalibrationWindowController pressureCalibWindow;
+
+    PenInputSettingsPanel penInputPanel;
+    StylusModeTracker stylusModeTracker;
+    TouchPointerTracker touchPointerTracker;
+    TouchPointerSelfTest touchPointerSelfTest;
+    JoystickInputGate joystickGate;
+
+    DefaultFoldersPanel defaultFoldersPanel;
+    UIScaleSettingsPanel uiScalePanel;
+    MemorySettingsPanel memorySettingsPanel;
+    UndoSettingsPanel undoSettingsPanel;
+
+    WelcomeWindowController welcomeWindow;
+    TutorialController tutorial;
+    ImportErrorDialogController importErrorDialog;
+    ExportProgressDialog exportProgressDialog;
+    TaskProgressWindow taskProgressWindow;
+    FbxExportExtrasSwap fbxExtrasSwap;
+    ExportResultDialog exportResultDialog;
+    AnimationFileLoader animationFileLoader;
+    ClipboardStarterController clipboardStarter;
+    ModelOpacityController modelOpacityController;
+    SubmeshVisibilityController submeshVisibilityController;
+    SubmeshSelectionController submeshSelection;
+    OnlineMaterialCatalog onlineCatalog;
+    OnlineMaterialDownloader onlineDownloader;
+    OnlineMaterialApplier onlineApplier;
+    MaterialTriplanarBaker materialTriplanarBaker;
+    HeightStrengthEstimator heightStrengthEstimator;
+    OnlineMaterialCredits onlineCredits;
+    OnlineMaterialWindowController onlineWindow;
+    OnlineMaterialPanel onlinePanel;
+
+    /// <summary>
+    /// The CS2 fields form one group: catalog, downloader, windows and panels for weapons and
+    /// finishes.
+    /// </summary>
+    CS2WeaponCatalog cs2Catalog;
+    CS2WeaponDownloader cs2Downloader;
+    CS2WeaponWindowController cs2Window;
+    CS2WeaponPanel cs2Panel;
+    CS2FinishWindowController cs2FinishWindow;
+    CS2FinishPanel cs2FinishPanel;
+
+    MaterialBrushController materialBrush;
+    MaterialBrushIndicator materialBrushIndicator;
+    MaterialBrushRelease materialBrushRelease;
+    MaterialSwatchActions materialSwatchActions;
+    PlainStrokeChannels plainStrokeChannels;
+    ChannelWriteMask channelWriteMask;
+    ChannelMaskRow channelMaskRow;
+    GlassPresetPanel glassPanel;
+    GlassPresetWindowController glassWindow;
+    SampleLabCatalog sampleLabCatalog;
+    SampleLabPanel sampleLabPanel;
+    SampleLabWindowController sampleLabWindow;
+    SubmeshOpacityHistory submeshOpacityHistory;
+    AutoTransparentPaint autoTransparentPaint;
+    AutoTransparentSettingsPanel autoTransparentSettingsPanel;
+    OnlineMaterialSettingsPanel onlineSettingsPanel;
+    MegascansSuffixMap megascansSuffixMap;
+    MaterialFolderImporter materialFolderImporter;
+
+    /// <summary>
+    /// These palette, paint and personal library references are grouped together. Each stays null
+    /// until assigned at runtime.
+    /// </summary>
+    PaletteLabWindowController paletteLabWindow;
+    PaletteLabPanel paletteLabPanel;
+    PaintDatabase paintDatabase;
+    PaintPickerWindowController paintPickerWindow;
+    PaintPickerPanel paintPickerPanel;
+    PaintUseLog paintUseLog;
+    PaintListPanel paintListPanel;
+    PaintListWindowController paintListWindow;
+    PersonalLibrary personalLibrary;
+    LibraryApplier libraryApplier;
+    PersonalLibraryPanel libraryPanel;
+    PersonalLibraryWindowController libraryWindow;
+
+    /// <summary>
+    /// This group gathers the PBR view, verification, diagnosis and mesh tool references. It runs
+    /// to the end of the class, and none of it is serialized.
+    /// </summary>
+    PbrViewCascade pbrViewCascade;
+    SubmeshBaseMaterialController submeshBaseMaterial;
+    BaseMaterialPanel baseMaterialPanel;
+    PbrVerifyChart pbrVerifyChart;
+    PbrChannelTracer pbrChannelTracer;
+    PbrVerifyPanel pbrVerifyPanel;
+    SelectedSubmeshHighlight selectedSubmeshHighlight;
+    AutoSelectSettingsPanel autoSelectPanel;
+    PresentationSettingsPanel presentationSettingsPanel;
+    PresentationKeyOverlay presentationKeyOverlay;
+    HoverInfoProbe hoverInfoProbe;
+    MeshPointUseScan meshPointUseScan;
+    HoverInfoOverlay hoverInfoOverlay;
+    HoverInfoSettingsPanel hoverInfoSettingsPanel;
+    VisualDetailsSettingsPanel visualDetailsPanel;
+    DiagnosticToolController diagnosticTool;
+    ModelPaintAudit modelPaintAudit;
+    PaintIssueScanner paintIssueScanner;
+    PaintHiddenScanner paintHiddenScanner;
+    PaintUnlitScanner paintUnlitScanner;
+    PaintUnpaintedScanner paintUnpaintedScanner;
+    PaintTexelDensityScanner paintTexelDensityScanner;
+    IdealTexelScanner idealTexelScanner;
+    IdealTexelsPainter idealTexelsPainter;
+    IdealTexelRulerOverlay idealTexelRuler;
+    IdealTexelHeightRulerOverlay idealTexelHeightRuler;
+    PaintDiagnosisController paintDiagnosisController;
+    NormalMapDiagnosisBaker normalMapDiagnosisBaker;
+    NormalNoiseDiagnosisBaker normalNoiseDiagnosisBaker;
+    DiagnosisMeshOverlay diagnosisMeshOverlay;
+    DiagnosisKeyWindow diagnosisKeyWindow;
+    ArtCriticCapture artCriticCapture;
+    ArtCriticController artCriticController;
+    ArtCriticOverlay artCriticOverlay;
+    ArtCriticWindow artCriticWindow;
+    MeshesPanelController meshesPanel;
+    SubmeshPriorityController submeshPriority;
+    FocusMeshToolController focusMeshTool;
+    PickBottomToolController pickBottomTool;
+    FocusPlaneToolController focusPlaneTool;
+    AuspexMeasurement auspexMeasurement;
+    AuspexScaledExporter auspexExporter;
+    AuspexModelPickController auspexPick;
+    AuspexImageWindow auspexWindow;
+    MeasureState measureState;
+    MeasureRulerOverlay measureRuler;
+    FocusToolbarController focusToolbar;
+    GrooveFlowController grooveFlowTool;
+    GrooveFlowOptionBar grooveFlowOptionBar;
+    GrooveFlowPreviewOverlay grooveFlowPreview;
+    GemToolController gemTool;
+    GemOptionBar gemOptionBar;
+    RetopoToolController retopoTool;
+    RetopoMeshBuilder retopoBuilder;
+    RetopoHistory retopoHistory;
+    RetopoOverlay retopoOverlay;
+    RetopoOptionBar retopoOptionBar;
+    RetopoExporter retopoExporter;
+    RetopoBaker retopoBaker;
+    RetopoSceneSaver retopoSceneSaver;
+    RetopoCursorRing retopoCursorRing;
+    GlowBrushController glowBrush;
+    GlowOptionBar glowOptionBar;
+    DodgeBurnBrushController dodgeBurnBrush;
+    DodgeBurnOptionBar dodgeBurnOptionBar;
+}

@@ -1,0 +1,327 @@
+using UnityEngine;
+using UnityEngine.UIElements;
+using XDPaint.Core;
+
+public partial class ToolsPanel : MonoBehaviour
+{
+    /// <summary>
+    /// Selecting a tool first turns every other tool off, then syncs the tool bar. Bump and edge
+    /// normal both paint through the engine's Brush tool with decals in brush mode, and they differ
+    /// only in the synced value.
+    /// </summary>
+    public void SelectBump()
+    {
+        // The eyedropper is cleared first so that a tool switch never leaves a pick pending.
+        eyedropperActive = false;
+        ExitLightingIfActive();
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (ghostTool != null) ghostTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        // Decals are put into brush mode here. The ghosting, lighting, focus and diagnostic tools
+        // turn brush mode off instead.
+        if (decalManager != null) decalManager.SetBrushMode(true);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+        if (paintEngine != null) paintEngine.SetTool(PaintTool.Brush);
+        if (seedFillTool != null) seedFillTool.SetActive(false);
+        if (gemTool != null) gemTool.SetActive(false);
+        if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+        SyncSegmented(ToolBump);
+    }
+
+    public void SelectEdgeNormal()
+    {
+        eyedropperActive = false;
+        ExitLightingIfActive();
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (ghostTool != null) ghostTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        if (decalManager != null) decalManager.SetBrushMode(true);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+        if (paintEngine != null) paintEngine.SetTool(PaintTool.Brush);
+        if (seedFillTool != null) seedFillTool.SetActive(false);
+        if (gemTool != null) gemTool.SetActive(false);
+        if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+        SyncSegmented(ToolEdgeNormal);
+    }
+
+    /// <summary>
+    /// Ghosting turns off every other tool before it turns on ghostTool. It does not set a paint
+    /// engine tool.
+    /// </summary>
+    public void SelectGhosting()
+    {
+        eyedropperActive = false;
+        ExitLightingIfActive();
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        if (decalManager != null) decalManager.SetBrushMode(false);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+        // ghostTool is the only tool that is turned on in this method.
+        if (ghostTool != null) ghostTool.SetActive(true);
+        if (seedFillTool != null) seedFillTool.SetActive(false);
+        if (gemTool != null) gemTool.SetActive(false);
+        if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+        SyncSegmented(ToolGhost);
+    }
+
+    /// <summary>
+    /// Lighting is entered only when the mode controller allows it. Otherwise the call falls
+    /// through to SelectBrush, and ToolLight is never synced. This method does not call
+    /// ExitLightingIfActive, since lighting is the mode being entered.
+    /// </summary>
+    public void SelectLight()
+    {
+        eyedropperActive = false;
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (ghostTool != null) ghostTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        if (decalManager != null) decalManager.SetBrushMode(false);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+
+        // The seed fill, gem and connected-select tools are turned off here only on the success
+        // path. On the fallback path, SelectBrush decides their state.
+        if (modeController != null && modeController.CanActivateLighting())
+        {
+            modeController.ActivateLightingControls();
+            if (seedFillTool != null) seedFillTool.SetActive(false);
+            if (gemTool != null) gemTool.SetActive(false);
+            if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+            SyncSegmented(ToolLight);
+            return;
+        }
+
+        // This fallback also applies when modeController is null.
+        SelectBrush();
+    }
+
+    /// <summary>
+    /// Focus turns every tool off and sets no paint engine tool, so after this only the segmented
+    /// value changes.
+    /// </summary>
+    public void SelectFocus()
+    {
+        eyedropperActive = false;
+        ExitLightingIfActive();
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (ghostTool != null) ghostTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        if (decalManager != null) decalManager.SetBrushMode(false);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+        if (seedFillTool != null) seedFillTool.SetActive(false);
+        if (gemTool != null) gemTool.SetActive(false);
+        if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+        SyncSegmented(ToolFocus);
+    }
+
+    /// <summary>
+    /// Diagnostic turns off the same tools as focus and syncs ToolDiagnostic. ToggleDiagnostic
+    /// depends on CurrentTool reflecting this value.
+    /// </summary>
+    public void SelectDiagnostic()
+    {
+        eyedropperActive = false;
+        ExitLightingIfActive();
+        if (lineTool != null) lineTool.SetActive(false);
+        if (polygonFill != null) polygonFill.SetActive(false);
+        if (stampTool != null) stampTool.SetActive(false);
+        if (mirrorBrush != null) mirrorBrush.SetActive(false);
+        if (multiverseBrush != null) multiverseBrush.SetActive(false);
+        if (blurBrush != null) blurBrush.SetActive(false);
+        if (dodgeBurnBrush != null) dodgeBurnBrush.SetActive(false);
+        if (glowBrush != null) glowBrush.SetActive(false);
+        if (smudgeBrush != null) smudgeBrush.SetActive(false);
+        if (streakBrush != null) streakBrush.SetActive(false);
+        if (sharpenBrush != null) sharpenBrush.SetActive(false);
+        if (thinBrush != null) thinBrush.SetActive(false);
+        if (dirtTool != null) dirtTool.SetActive(false);
+        if (ghostTool != null) ghostTool.SetActive(false);
+        if (textDecalTool != null) textDecalTool.SetActive(false);
+        if (decalManager != null) decalManager.SetBrushMode(false);
+        if (bucketTool != null) bucketTool.SetActive(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
+        if (seedFillTool != null) seedFillTool.SetActive(false);
+        if (gemTool != null) gemTool.SetActive(false);
+        if (connectedSelectTool != null) connectedSelectTool.SetActive(false);
+
+        SyncSegmented(ToolDiagnostic);
+    }
+
+    /// <summary>
+    /// When diagnostic is already active, toggling returns to the brush rather than to the tool
+    /// that was in use before.
+    /// </summary>
+    public void ToggleDiagnostic()
+    {
+        if (CurrentTool == ToolDiagnostic)
+            SelectBrush();
+        else
+            SelectDiagnostic();
+    }
+
+    /// <summary>
+    /// Undo goes to the first layer that has something to take back. A mask, ghost or orientation
+    /// step that returns true ends the call, so one undo never also rewinds paint.
+    /// </summary>
+    public void OnUndo()
+    {
+        if (paintMask != null && paintMask.TryUndo())
+            return;
+        if (ghostTool != null && ghostTool.TryUndo())
+            return;
+        if (meshOrientation != null && meshOrientation.TryUndo())
+            return;
+        // Transparency and opacity history step back before the paint engine undoes. OnRedo runs
+        // these in the reverse order, paint first, so the two stay mirror images.
+        if (transparencyHistory != null) transparencyHistory.StepUndoWithPaint();
+        if (opacityHistory != null) opacityHistory.StepUndoWithPaint();
+        if (paintEngine != null) paintEngine.Undo();
+    }
+
+    /// <summary>
+    /// Redo checks the same layers in the same order as OnUndo, so a layer that took the last undo
+    /// gets the matching redo before paint does.
+    /// </summary>
+    public void OnRedo()
+    {
+        if (paintMask != null && paintMask.TryRedo())
+            return;
+        if (ghostTool != null && ghostTool.TryRedo())
+            return;
+        if (meshOrientation != null && meshOrientation.TryRedo())
+            return;
+        // The paint engine redoes first and the history steps follow. This reverses the undo
+        // order, where the histories step before paint.
+        if (paintEngine != null) paintEngine.Redo();
+        if (transparencyHistory != null) transparencyHistory.StepRedoWithPaint();
+        if (opacityHistory != null) opacityHistory.StepRedoWithPaint();
+    }
+
+    void HandleBrushColorChanged(Color color)
+    {
+    }
+
+    /// <summary>
+    /// This and the three getters below return null until toolSeg exists, so callers must handle
+    /// null.
+    /// </summary>
+    public VisualElement GetToolIcon(string toolValue)
+    {
+        return toolSeg == null ? null : toolSeg.GetOptionIcon(toolValue);
+    }
+
+    public VisualElement GetToolButton(string toolValue)
+    {
+        return toolSeg == null ? null : toolSeg.GetOptionButton(toolValue);
+    }
+
+    public VisualElement GetToolDockContainer()
+    {
+        return toolSeg == null ? null : toolSeg.Root;
+    }
+
+    public Texture2D GetToolIconTexture(string toolValue)
+    {
+        return toolSeg == null ? null : toolSeg.GetOptionTexture(toolValue);
+    }
+
+    /// <summary>
+    /// Smudge, sharpen, thin and streak share the blur dock slot, so each of them maps to ToolBlur.
+    /// Every other value maps to itself.
+    /// </summary>
+    public static string DockValueFor(string toolValue)
+    {
+        if (toolValue == ToolSmudge || toolValue == ToolSharpen ||
+            toolValue == ToolThin || toolValue == ToolStreak)
+            return ToolBlur;
+        return toolValue;
+    }
+
+    /// <summary>
+    /// This is true while a segmented-control sync is in progress. Handlers can check it to tell a
+    /// programmatic switch apart from a user's choice.
+    /// </summary>
+    public bool SwitchingTools { get { return switchDepth > 0; } }
+
+    /// <summary>
+    /// switchDepth counts nested syncs, so SwitchingTools stays true until the outermost sync
+    /// finishes. The finally block makes sure an exception in the body cannot leave the counter
+    /// raised.
+    /// </summary>
+    void SyncSegmented(string value)
+    {
+        switchDepth++;
+        try
+        {
+            SyncSegmentedBody(value);
+        }
+        finally
+        {
+            switchDepth--;
+        }
+    }
+}
