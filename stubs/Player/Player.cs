@@ -1,0 +1,11 @@
+// Stand-in for the Unity player executable (JalnoNor.exe): the host's part of a built player.
+using System;
+
+static class Player
+{
+    static int Main(string[] args)
+    {
+        Console.WriteLine("JalnoNor player: " + string.Join(" ", args));
+        return 0;
+    }
+}
