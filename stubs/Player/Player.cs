@@ -5,7 +5,7 @@ static class Player
 {
     static int Main(string[] args)
     {
-        Console.WriteLine("JalnoNor player: " + string.Join(" ", args));
+        foreach (string a in args) Console.WriteLine("arg: [" + a + "]");
         return 0;
     }
 }
