@@ -1,0 +1,11 @@
+// Stand-in for TriLibCore.General.AlphaMaterialMode (TriLib, not available here).
+namespace TriLibCore.General
+{
+    public enum AlphaMaterialMode
+    {
+        None,
+        Cutout,
+        Transparent,
+        CutoutAndTransparent
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for TriLibCore.Interfaces.IAnimation (TriLib, not available here).
+namespace TriLibCore.Interfaces
+{
+    public interface IAnimation : IObject
+    {
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for TriLibCore.Mappers.TextureMapper (TriLib, not available here).
+using UnityEngine;
+
+namespace TriLibCore.Mappers
+{
+    /// <summary>Finds the data of a texture the model names; the loader asks each mapper in turn.</summary>
+    public class TextureMapper : ScriptableObject
+    {
+        public virtual void Map(TextureLoadingContext textureLoadingContext)
+        {
+        }
+    }
+}
