@@ -22,6 +22,7 @@ namespace TriLibCore
             var uvs = new List<Vector2>();
             var normals = new List<Vector3>();
             var roughMaterials = new HashSet<string>();
+            var textureReferences = new Dictionary<string, List<KeyValuePair<string, string>>>();
             var materials = new Dictionary<string, ModelMaterial>();
             var unityMaterials = new Dictionary<IMaterial, Material>();
             var groupName = Path.GetFileNameWithoutExtension(path);
@@ -66,7 +67,7 @@ namespace TriLibCore
                         groupName = parts.Length > 1 ? line.Substring(parts[0].Length).Trim() : groupName;
                         break;
                     case "mtllib":
-                        ReadLibrary(Path.Combine(Path.GetDirectoryName(path) ?? "", line.Substring(6).Trim()), roughMaterials);
+                        ReadLibrary(Path.Combine(Path.GetDirectoryName(path) ?? "", line.Substring(6).Trim()), roughMaterials, textureReferences);
                         break;
                     case "usemtl":
                         var name = line.Substring(6).Trim();
@@ -101,6 +102,24 @@ namespace TriLibCore
                 }
             }
             flush();
+            var textures = new Dictionary<string, ModelTexture>();
+            foreach (var material in materials.Values)
+            {
+                if (!textureReferences.TryGetValue(material.Name, out var references))
+                {
+                    continue;
+                }
+                unityMaterials.TryGetValue(material, out var unityMaterial);
+                foreach (var reference in references)
+                {
+                    if (!textures.TryGetValue(reference.Value, out var texture))
+                    {
+                        texture = new ModelTexture { Name = Path.GetFileNameWithoutExtension(reference.Value), Filename = reference.Value };
+                        textures.Add(reference.Value, texture);
+                    }
+                    TextureLoader.Apply(context, material, unityMaterial, texture, TextureLoader.TypeOf(reference.Key));
+                }
+            }
             return root;
         }
 
@@ -120,7 +139,13 @@ namespace TriLibCore
             return value >= 0 && value < count ? value : -1;
         }
 
-        private static void ReadLibrary(string path, HashSet<string> roughMaterials)
+        private static readonly HashSet<string> TextureStatements = new HashSet<string>
+        {
+            "map_kd", "map_ka", "map_ks", "map_ke", "map_ns", "map_d", "map_bump", "bump", "norm", "disp", "map_pr", "map_pm"
+        };
+
+        /// <summary>Notes materials with a roughness (Pr) setup and each material's texture statements.</summary>
+        private static void ReadLibrary(string path, HashSet<string> roughMaterials, Dictionary<string, List<KeyValuePair<string, string>>> textureReferences)
         {
             if (!File.Exists(path))
             {
@@ -134,9 +159,27 @@ namespace TriLibCore
                 {
                     current = line.Substring(6).Trim();
                 }
-                else if (current != null && (line.StartsWith("Pr ", StringComparison.Ordinal) || line.StartsWith("map_Pr", StringComparison.Ordinal)))
+                else if (current != null)
                 {
-                    roughMaterials.Add(current);
+                    var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length < 2)
+                    {
+                        continue;
+                    }
+                    var statement = parts[0].ToLowerInvariant();
+                    if (statement == "pr" || statement == "map_pr")
+                    {
+                        roughMaterials.Add(current);
+                    }
+                    if (TextureStatements.Contains(statement))
+                    {
+                        if (!textureReferences.TryGetValue(current, out var references))
+                        {
+                            references = new List<KeyValuePair<string, string>>();
+                            textureReferences.Add(current, references);
+                        }
+                        references.Add(new KeyValuePair<string, string>(statement, parts[parts.Length - 1]));
+                    }
                 }
             }
         }

@@ -77,6 +77,10 @@ namespace TriLibCore.Fbx
                 }
             }
             var unityMaterials = new Dictionary<IMaterial, Material>();
+            if (context.Options != null && !context.Options.ImportMaterials)
+            {
+                modelMaterials.Clear();
+            }
             if (context.Options == null || context.Options.ImportMeshes)
             {
                 foreach (var pair in modelGeometries)
@@ -99,7 +103,64 @@ namespace TriLibCore.Fbx
                     }
                 }
             }
+            var textures = new Dictionary<long, ModelTexture>();
+            foreach (var connection in document.Connections)
+            {
+                if (string.IsNullOrEmpty(connection.Property) || !materials.TryGetValue(connection.Destination, out var material)
+                    || !document.ObjectNodes.TryGetValue(connection.Source, out var textureNode) || (textureNode.Name != "Texture" && textureNode.Name != "LayeredTexture"))
+                {
+                    continue;
+                }
+                if (!textures.TryGetValue(connection.Source, out var texture))
+                {
+                    texture = ReadTexture(document, connection.Source, textureNode);
+                    textures.Add(connection.Source, texture);
+                    document.AllTextures.Add(texture);
+                }
+                unityMaterials.TryGetValue(material, out var unityMaterial);
+                TextureLoader.Apply(context, material, unityMaterial, texture, TextureLoader.TypeOf(connection.Property));
+            }
             return root;
+        }
+
+        /// <summary>A Texture object: its file name, and the embedded bytes of a Video connected to it.</summary>
+        private static ModelTexture ReadTexture(FBXDocument document, long id, FBXNode node)
+        {
+            var texture = new ModelTexture { Name = document.ObjectNames[id] };
+            var filename = Text(node, "FileName");
+            if (string.IsNullOrEmpty(filename))
+            {
+                filename = Text(node, "Filename");
+            }
+            if (string.IsNullOrEmpty(filename))
+            {
+                filename = Text(node, "RelativeFilename");
+            }
+            texture.Filename = filename;
+            foreach (var connection in document.Connections)
+            {
+                if (connection.Destination != id || !document.ObjectNodes.TryGetValue(connection.Source, out var video) || video.Name != "Video")
+                {
+                    continue;
+                }
+                var content = video.GetNodeByName("Content");
+                if (content == null)
+                {
+                    continue;
+                }
+                foreach (var value in FBXRawValueReader.Read(content, "Content", 1, null))
+                {
+                    if (value is FBXRawBlob blob && blob.Data != null && blob.Data.Length > 0)
+                    {
+                        texture.DataStream = new System.IO.MemoryStream(blob.Data, false);
+                    }
+                }
+                if (string.IsNullOrEmpty(texture.Filename))
+                {
+                    texture.Filename = Text(video, "RelativeFilename");
+                }
+            }
+            return texture;
         }
 
         private static void Add<T>(Dictionary<long, List<T>> lists, long key, T value)
