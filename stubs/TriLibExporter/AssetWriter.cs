@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using TriLibCore;
-using TriLibCore.Interfaces;
 using TriLibExporter.Fbx.Writer;
 using TriLibExporter.Mappers;
 using TriLibExporter.Objects;
@@ -34,7 +32,7 @@ namespace TriLibExporter
                 {
                     throw new NotSupportedException("No writer for " + extension + " files is available.");
                 }
-                context.RootModel = ReadModel(context, gameObject, null);
+                context.RootModel = ReadModel(context, new Dictionary<Mesh, GeometryGroup>(), gameObject, null);
                 ReadSkins(context);
                 new FBXWriter().SaveToStream(context);
                 onSuccess?.Invoke(context);
@@ -50,7 +48,7 @@ namespace TriLibExporter
             return context;
         }
 
-        private static Model ReadModel(AssetWriterContext context, GameObject gameObject, Model parent)
+        private static Model ReadModel(AssetWriterContext context, Dictionary<Mesh, GeometryGroup> meshes, GameObject gameObject, Model parent)
         {
             var model = new Model(context, gameObject) { Parent = parent, Children = new List<Model>() };
             context.ModelMapping.Add(gameObject, model);
@@ -70,10 +68,11 @@ namespace TriLibExporter
             }
             if (mesh != null && mesh.vertexCount > 0)
             {
-                if (!context.GeometryGroups.TryGetValue(mesh, out var geometryGroup))
+                if (!meshes.TryGetValue(mesh, out var geometryGroup))
                 {
                     geometryGroup = new GeometryGroup(context, mesh);
-                    context.GeometryGroups.Add(mesh, geometryGroup);
+                    meshes.Add(mesh, geometryGroup);
+                    context.GeometryGroups.Add(geometryGroup);
                     context.BlendShapeCount += geometryGroup.BlendShapes.Length;
                     foreach (var blendShape in geometryGroup.BlendShapes)
                     {
@@ -96,13 +95,17 @@ namespace TriLibExporter
             }
             if (options.ExportCameras)
             {
-                model.Camera = gameObject.GetComponent<Camera>();
+                var camera = gameObject.GetComponent<UnityEngine.Camera>();
+                if (camera != null)
+                {
+                    model.Camera = new Objects.Camera(context, camera);
+                }
             }
             foreach (Transform child in gameObject.transform)
             {
                 if (options.ExportInactiveGameObjects || child.gameObject.activeSelf)
                 {
-                    model.Children.Add(ReadModel(context, child.gameObject, model));
+                    model.Children.Add(ReadModel(context, meshes, child.gameObject, model));
                 }
             }
             return model;

@@ -18,7 +18,7 @@ namespace TriLibExporter
         public Model RootModel;
         public Dictionary<string, ObjectBase> ObjectsByName = new Dictionary<string, ObjectBase>();
         public Dictionary<GameObject, Model> ModelMapping = new Dictionary<GameObject, Model>();
-        public Dictionary<Mesh, GeometryGroup> GeometryGroups = new Dictionary<Mesh, GeometryGroup>();
+        public List<GeometryGroup> GeometryGroups = new List<GeometryGroup>();
         public Dictionary<UnityEngine.Material, Objects.Material> MaterialMapping = new Dictionary<UnityEngine.Material, Objects.Material>();
         public Dictionary<UnityEngine.Texture, Objects.Texture> TextureMapping = new Dictionary<UnityEngine.Texture, Objects.Texture>();
         public Dictionary<AnimationClip, Objects.Animation> AnimationMapping = new Dictionary<AnimationClip, Objects.Animation>();

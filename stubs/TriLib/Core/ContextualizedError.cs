@@ -1,6 +1,5 @@
 // Stand-in for TriLibCore.ContextualizedError (TriLib, not available here).
 using System;
-using TriLibCore.Interfaces;
 
 namespace TriLibCore
 {

@@ -85,7 +85,8 @@ namespace TriLibExporter.Fbx.Writer
                     {
                         _writer.Write(',');
                     }
-                    _writer.Write(array.IsFloating ? Number(array.ElementType == typeof(float) ? (float)array.Doubles[i] : array.Doubles[i]) : array.Longs[i].ToString(CultureInfo.InvariantCulture));
+                    _writer.Write(array.BitPatterns.Contains(i) ? BitConverter.ToInt32(BitConverter.GetBytes((float)array.Doubles[i]), 0).ToString(CultureInfo.InvariantCulture)
+                        : array.IsFloating ? Number(array.ElementType == typeof(float) ? (float)array.Doubles[i] : array.Doubles[i]) : array.Longs[i].ToString(CultureInfo.InvariantCulture));
                 }
                 _writer.WriteLine();
             }

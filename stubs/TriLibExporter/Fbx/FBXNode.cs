@@ -98,6 +98,22 @@ namespace TriLibExporter.Fbx.Writer
             return Property("Color").Property("").Property("A").Property((double)color.r).Property((double)color.g).Property((double)color.b);
         }
 
+        public FBXNode VectorProperty(Color color)
+        {
+            return VectorProperty(new Vector3(color.r, color.g, color.b));
+        }
+
+        /// <summary>A float stored by its IEEE 754 bits: as the float in binary files, as the int of its bits in ASCII.</summary>
+        public FBXNode IEE754Property(float value)
+        {
+            if (_arrayOwner != null)
+            {
+                var array = (FBXArrayValue)_arrayOwner.Values[_arrayOwner.Values.Count - 1];
+                array.BitPatterns.Add(array.Count);
+            }
+            return Add(value);
+        }
+
         public FBXNode VectorProperty(Vector3 vector)
         {
             return Property("Vector3D").Property("Vector").Property("").Property((double)vector.x).Property((double)vector.y).Property((double)vector.z);
@@ -148,6 +164,8 @@ namespace TriLibExporter.Fbx.Writer
         public readonly Type ElementType;
         public readonly List<double> Doubles;
         public readonly List<long> Longs;
+        /// <summary>Positions of float elements given by their bits (IEE754Property).</summary>
+        public readonly HashSet<int> BitPatterns = new HashSet<int>();
 
         public FBXArrayValue(Type elementType, int capacity)
         {

@@ -1,7 +1,7 @@
-// Stand-in for TriLibCore.Interfaces.IContextualizedError (TriLib, not available here).
+// Stand-in for TriLibCore.IContextualizedError (TriLib, not available here).
 using System;
 
-namespace TriLibCore.Interfaces
+namespace TriLibCore
 {
     public interface IContextualizedError
     {
