@@ -16,6 +16,7 @@ namespace TriLibCore.Fbx
         public static GameObject Build(FBXDocument document, AssetLoaderContext context, string rootName)
         {
             var root = new GameObject(rootName);
+            var scale = UnitScale(document) * (context.Options != null ? context.Options.ScaleFactor : 1f);
             var models = new Dictionary<long, FBXModel>();
             var objects = new Dictionary<long, GameObject>();
             var materials = new Dictionary<long, ModelMaterial>();
@@ -25,7 +26,7 @@ namespace TriLibCore.Fbx
                 if (node.Name == "Model")
                 {
                     var model = new FBXModel(document, document.ObjectNames[pair.Key], pair.Key, ClassOf(node));
-                    ReadTransform(model, node);
+                    ReadTransform(model, node, scale);
                     models.Add(pair.Key, model);
                     document.AllModels.Add(model);
                     var gameObject = new GameObject(model.Name);
@@ -88,7 +89,7 @@ namespace TriLibCore.Fbx
                     modelMaterials.TryGetValue(pair.Key, out var slots);
                     foreach (var geometryId in pair.Value)
                     {
-                        var assembler = ReadMesh(document.ObjectNodes[geometryId]);
+                        var assembler = ReadMesh(document.ObjectNodes[geometryId], scale);
                         if (assembler.IsEmpty)
                         {
                             continue;
@@ -209,7 +210,25 @@ namespace TriLibCore.Fbx
             }
         }
 
-        private static void ReadTransform(FBXModel model, FBXNode node)
+        /// <summary>Metres per file unit: GlobalSettings' UnitScaleFactor counts centimetres (1 when absent).</summary>
+        private static float UnitScale(FBXDocument document)
+        {
+            var unit = 1.0;
+            var settings = document.RootNode.GetNodeByName("GlobalSettings");
+            if (settings != null)
+            {
+                ForEachProperty(settings, (name, properties, first) =>
+                {
+                    if (name == "UnitScaleFactor" && properties.Values.Count > first)
+                    {
+                        unit = properties.GetDoubleValue(first);
+                    }
+                });
+            }
+            return (float)(unit > 0 ? unit / 100.0 : 0.01);
+        }
+
+        private static void ReadTransform(FBXModel model, FBXNode node, float scale)
         {
             ForEachProperty(node, (name, properties, first) =>
             {
@@ -221,7 +240,7 @@ namespace TriLibCore.Fbx
                 switch (name)
                 {
                     case "Lcl Translation":
-                        model.LocalPosition = new Vector3(-value.x, value.y, value.z);
+                        model.LocalPosition = new Vector3(-value.x, value.y, value.z) * scale;
                         break;
                     case "Lcl Rotation":
                         var rotation = Quaternion.AngleAxis(value.z, Vector3.forward) * Quaternion.AngleAxis(value.y, Vector3.up) * Quaternion.AngleAxis(value.x, Vector3.right);
@@ -280,7 +299,7 @@ namespace TriLibCore.Fbx
             return index;
         }
 
-        private static MeshAssembler ReadMesh(FBXNode geometry)
+        private static MeshAssembler ReadMesh(FBXNode geometry, float scale)
         {
             var assembler = new MeshAssembler();
             var points = Doubles(geometry.GetNodeByName("Vertices"));
@@ -304,7 +323,7 @@ namespace TriLibCore.Fbx
                 {
                     continue;
                 }
-                var position = new Vector3(-(float)points[point * 3], (float)points[point * 3 + 1], (float)points[point * 3 + 2]);
+                var position = new Vector3(-(float)points[point * 3], (float)points[point * 3 + 1], (float)points[point * 3 + 2]) * scale;
                 Vector3? normal = null;
                 if (normals != null)
                 {
