@@ -148,7 +148,7 @@ namespace TriLibExporter
             }
         }
 
-        /// <summary>Links skinned models to their bone models and counts skeletons and bones.</summary>
+        /// <summary>Links skinned models to their bone models (when every bone is exported) and counts skeletons and bones.</summary>
         private static void ReadSkins(AssetWriterContext context)
         {
             if (!context.Options.ExportSkinning)
@@ -164,15 +164,23 @@ namespace TriLibExporter
                     continue;
                 }
                 var model = pair.Value;
-                model.Bones = new List<Model>();
+                var boneModels = new List<Model>();
                 foreach (var bone in skinned.bones)
                 {
                     if (bone != null && context.ModelMapping.TryGetValue(bone.gameObject, out var boneModel))
                     {
-                        boneModel.IsBone = true;
-                        model.Bones.Add(boneModel);
-                        bones.Add(boneModel);
+                        boneModels.Add(boneModel);
                     }
+                }
+                if (boneModels.Count != skinned.bones.Length || model.GeometryGroup.BindPoses == null || model.GeometryGroup.BindPoses.Length < boneModels.Count)
+                {
+                    continue;
+                }
+                model.Bones = boneModels;
+                foreach (var boneModel in boneModels)
+                {
+                    boneModel.IsBone = true;
+                    bones.Add(boneModel);
                 }
                 if (skinned.rootBone != null && context.ModelMapping.TryGetValue(skinned.rootBone.gameObject, out var rootBone))
                 {

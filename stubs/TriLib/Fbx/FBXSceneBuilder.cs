@@ -8,8 +8,9 @@ namespace TriLibCore.Fbx
 {
     /// <summary>
     /// Makes one GameObject per Model (placed by its Lcl Translation/Rotation/Scaling, parented as
-    /// the connections say) and a mesh for each Mesh geometry attached to it, with its normals,
-    /// first UV set and per-polygon material slots. FBX is right-handed: X is mirrored.
+    /// the connections say) and a mesh for each Mesh geometry attached to it (or held in the Model
+    /// itself, as version 6 files do), with its normals, first UV set and per-polygon material
+    /// slots. FBX is right-handed: X is mirrored.
     /// </summary>
     internal static class FBXSceneBuilder
     {
@@ -70,6 +71,10 @@ namespace TriLibCore.Fbx
             }
             foreach (var pair in models)
             {
+                if (!modelGeometries.ContainsKey(pair.Key) && document.ObjectNodes[pair.Key].GetNodeByName("Vertices") != null)
+                {
+                    Add(modelGeometries, pair.Key, pair.Key);
+                }
                 if (!parented.Contains(pair.Key))
                 {
                     objects[pair.Key].transform.SetParent(root.transform, false);
