@@ -1,14 +1,16 @@
 // Stand-in part of TriLibCore (TriLib, not available here): loads the textures of imported materials.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using TriLibCore.General;
 using TriLibCore.Interfaces;
+using TriLibCore.Mappers;
 using UnityEngine;
 
 namespace TriLibCore
 {
     /// <summary>
-    /// Hands each texture to the options' texture mappers, then reads what they left (decoded
+    /// Hands each texture to the options' texture mappers (by CheckingOrder), then reads what they left (decoded
     /// pixels, a stream, or else the file found beside the model or the embedded data) into a
     /// Texture2D, and puts it on the material slot of its type.
     /// </summary>
@@ -41,9 +43,12 @@ namespace TriLibCore
             var mappers = loading.Context.Options != null ? loading.Context.Options.TextureMappers : null;
             if (mappers != null)
             {
-                foreach (var mapper in mappers)
+                var ordered = new List<TextureMapper>(mappers);
+                ordered.RemoveAll(mapper => mapper == null);
+                ordered.Sort((a, b) => a.CheckingOrder.CompareTo(b.CheckingOrder));
+                foreach (var mapper in ordered)
                 {
-                    if (mapper != null && !loading.HasValidData)
+                    if (!loading.HasValidData)
                     {
                         mapper.Map(loading);
                     }
