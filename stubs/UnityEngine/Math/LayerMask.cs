@@ -1,0 +1,50 @@
+// Stand-in for UnityEngine.LayerMask (Unity engine, not available here).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct LayerMask
+    {
+        private static readonly string[] builtin = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+
+        private int m_Mask;
+
+        public int value
+        {
+            get => m_Mask;
+            set => m_Mask = value;
+        }
+
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+
+        public static string LayerToName(int layer)
+        {
+            return layer >= 0 && layer < builtin.Length ? builtin[layer] : "";
+        }
+
+        public static int NameToLayer(string layerName)
+        {
+            if (string.IsNullOrEmpty(layerName))
+            {
+                return -1;
+            }
+            return Array.IndexOf(builtin, layerName);
+        }
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = NameToLayer(name);
+                if (layer != -1)
+                {
+                    mask |= 1 << layer;
+                }
+            }
+            return mask;
+        }
+    }
+}

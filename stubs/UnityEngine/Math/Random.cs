@@ -1,0 +1,109 @@
+// Stand-in for UnityEngine.Random (Unity engine, not available here).
+using System;
+
+namespace UnityEngine
+{
+    public static class Random
+    {
+        [Serializable]
+        public struct State
+        {
+            internal uint s0;
+            internal uint s1;
+            internal uint s2;
+            internal uint s3;
+        }
+
+        private static State current = Seeded((int)DateTime.Now.Ticks);
+
+        public static State state
+        {
+            get => current;
+            set => current = value;
+        }
+
+        public static void InitState(int seed)
+        {
+            current = Seeded(seed);
+        }
+
+        private static State Seeded(int seed)
+        {
+            State s;
+            s.s0 = (uint)seed;
+            s.s1 = s.s0 * 1812433253u + 1u;
+            s.s2 = s.s1 * 1812433253u + 1u;
+            s.s3 = s.s2 * 1812433253u + 1u;
+            return s;
+        }
+
+        private static uint NextUInt()
+        {
+            uint t = current.s0 ^ (current.s0 << 11);
+            current.s0 = current.s1;
+            current.s1 = current.s2;
+            current.s2 = current.s3;
+            current.s3 = current.s3 ^ (current.s3 >> 19) ^ t ^ (t >> 8);
+            return current.s3;
+        }
+
+        public static float value => (NextUInt() & 0x7FFFFF) / 8388607f;
+
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (minInclusive == maxExclusive)
+            {
+                return minInclusive;
+            }
+            if (minInclusive > maxExclusive)
+            {
+                return maxExclusive + 1 + (int)(NextUInt() % (uint)(minInclusive - maxExclusive));
+            }
+            return minInclusive + (int)(NextUInt() % (uint)(maxExclusive - minInclusive));
+        }
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = Range(-1f, 1f);
+                float angle = Range(0f, 2f * Mathf.PI);
+                float r = (float)Math.Sqrt(1f - z * z);
+                return new Vector3(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle), z);
+            }
+        }
+
+        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                float angle = Range(0f, 2f * Mathf.PI);
+                float r = (float)Math.Sqrt(value);
+                return new Vector2(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle));
+            }
+        }
+
+        public static Quaternion rotation
+        {
+            get
+            {
+                float u1 = value, u2 = value * 2f * Mathf.PI, u3 = value * 2f * Mathf.PI;
+                float a = (float)Math.Sqrt(1f - u1), b = (float)Math.Sqrt(u1);
+                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
+            }
+        }
+
+        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
+
+        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
+        {
+            Color c = Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax), true);
+            c.a = Range(alphaMin, alphaMax);
+            return c;
+        }
+    }
+}
