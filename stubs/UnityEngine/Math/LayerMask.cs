@@ -23,28 +23,5 @@ namespace UnityEngine
         {
             return layer >= 0 && layer < builtin.Length ? builtin[layer] : "";
         }
-
-        public static int NameToLayer(string layerName)
-        {
-            if (string.IsNullOrEmpty(layerName))
-            {
-                return -1;
-            }
-            return Array.IndexOf(builtin, layerName);
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
-        }
     }
 }

@@ -33,8 +33,6 @@ namespace UnityEngine
             this = source;
         }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public float x
         {
             get => m_XMin;
@@ -198,20 +196,6 @@ namespace UnityEngine
                 r.yMax = t;
             }
             return r;
-        }
-
-        public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates)
-        {
-            return new Vector2(
-                Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x),
-                Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
-        }
-
-        public static Vector2 PointToNormalized(Rect rectangle, Vector2 point)
-        {
-            return new Vector2(
-                Mathf.InverseLerp(rectangle.x, rectangle.xMax, point.x),
-                Mathf.InverseLerp(rectangle.y, rectangle.yMax, point.y));
         }
 
         public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);

@@ -133,16 +133,6 @@ namespace UnityEngine
             max = maxPosition;
         }
 
-        public void ClampToBounds(RectInt bounds)
-        {
-            position = new Vector2Int(
-                Math.Max(Math.Min(bounds.xMax, position.x), bounds.xMin),
-                Math.Max(Math.Min(bounds.yMax, position.y), bounds.yMin));
-            size = new Vector2Int(
-                Math.Min(bounds.xMax - position.x, size.x),
-                Math.Min(bounds.yMax - position.y, size.y));
-        }
-
         public bool Contains(Vector2Int position)
         {
             return position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;

@@ -60,8 +60,6 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -92,8 +90,6 @@ namespace UnityEngine
             return mag > kEpsilon ? value / mag : zero;
         }
 
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b)
@@ -149,41 +145,6 @@ namespace UnityEngine
             return dir * (ma + (mb - ma) * t);
         }
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float dist = d.magnitude;
-            if (dist <= maxDistanceDelta || dist == 0f)
-            {
-                return target;
-            }
-            return current + d / dist * maxDistanceDelta;
-        }
-
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-        {
-            float mc = current.magnitude;
-            float mt = target.magnitude;
-            if (mc < kEpsilon || mt < kEpsilon)
-            {
-                return MoveTowards(current, target, maxMagnitudeDelta);
-            }
-            float angle = Angle(current, target) * Mathf.Deg2Rad;
-            float t = angle > 0f ? Math.Min(1f, maxRadiansDelta / angle) : 1f;
-            Vector3 dir = SlerpUnclamped(current / mc, target / mt, t).normalized;
-            return dir * Mathf.MoveTowards(mc, mt, maxMagnitudeDelta);
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float sq = vector.sqrMagnitude;
-            if (sq > maxLength * maxLength)
-            {
-                return vector / (float)Math.Sqrt(sq) * maxLength;
-            }
-            return vector;
-        }
-
         public static Vector3 Project(Vector3 vector, Vector3 onNormal)
         {
             float sq = Dot(onNormal, onNormal);
@@ -219,35 +180,6 @@ namespace UnityEngine
         {
             float angle = Angle(from, to);
             return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
-        }
-
-        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)
-        {
-            normal = Normalize(normal);
-            tangent = Normalize(ProjectOnPlane(tangent, normal));
-        }
-
-        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent, ref Vector3 binormal)
-        {
-            OrthoNormalize(ref normal, ref tangent);
-            binormal = Normalize(binormal - Project(binormal, normal) - Project(binormal, tangent));
-        }
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            float vx = currentVelocity.x, vy = currentVelocity.y, vz = currentVelocity.z;
-            Vector3 r = new Vector3(
-                Mathf.SmoothDamp(current.x, target.x, ref vx, smoothTime, float.PositiveInfinity, deltaTime),
-                Mathf.SmoothDamp(current.y, target.y, ref vy, smoothTime, float.PositiveInfinity, deltaTime),
-                Mathf.SmoothDamp(current.z, target.z, ref vz, smoothTime, float.PositiveInfinity, deltaTime));
-            currentVelocity = new Vector3(vx, vy, vz);
-            float maxChange = maxSpeed * smoothTime;
-            Vector3 change = r - current;
-            if (change.sqrMagnitude > maxChange * maxChange)
-            {
-                r = current + ClampMagnitude(change, maxChange);
-            }
-            return r;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

@@ -46,7 +46,6 @@ namespace Unity.Mathematics
         }
 
         public float4 yzwx => new float4(y, z, w, x);
-        public float4 wxyz => new float4(w, x, y, z);
 
         public static float4 operator -(float4 v) => new float4(-v.x, -v.y, -v.z, -v.w);
         public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
