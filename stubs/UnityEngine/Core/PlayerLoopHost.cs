@@ -1,0 +1,284 @@
+// The player loop of the engine stand-in (Unity's own loop is not available here): the player host drives it, frame by frame.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+namespace UnityEngine
+{
+    public static class PlayerLoopHost
+    {
+        sealed class InvokeEntry
+        {
+            public MonoBehaviour target;
+            public string method;
+            public float due;
+            public float repeat;
+        }
+
+        sealed class PendingDestroy
+        {
+            public Object target;
+            public float due;
+        }
+
+        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
+        static readonly List<PendingDestroy> destroys = new List<PendingDestroy>();
+        static bool quitRequested;
+        static float fixedAccumulator;
+
+        // Runs once a frame after Update and the coroutines, before LateUpdate (UI Toolkit's scheduler hooks here).
+        public static event Action PerFrame;
+
+        // Runs at the end of every frame, after LateUpdate and WaitForEndOfFrame coroutines.
+        public static event Action EndOfFrame;
+
+        public static bool isRunning { get; private set; }
+
+        public static bool quitting
+        {
+            get { return quitRequested; }
+        }
+
+        public static int exitCode { get; private set; }
+
+        internal static void Register(MonoBehaviour b)
+        {
+            behaviours.Add(b);
+        }
+
+        internal static void Unregister(MonoBehaviour b)
+        {
+            behaviours.Remove(b);
+        }
+
+        internal static void AddCoroutine(Coroutine c)
+        {
+            coroutines.Add(c);
+        }
+
+        internal static void AddInvoke(MonoBehaviour target, string method, float time, float repeat)
+        {
+            invokes.Add(new InvokeEntry { target = target, method = method, due = Time.time + Math.Max(0f, time), repeat = repeat });
+        }
+
+        internal static void CancelInvoke(MonoBehaviour target, string method)
+        {
+            invokes.RemoveAll(e => ReferenceEquals(e.target, target) && (method == null || e.method == method));
+        }
+
+        internal static bool IsInvoking(MonoBehaviour target, string method)
+        {
+            return invokes.Any(e => ReferenceEquals(e.target, target) && (method == null || e.method == method));
+        }
+
+        internal static void ScheduleDestroy(Object target, float delay)
+        {
+            if (!isRunning && delay <= 0f)
+            {
+                target.DestroyNow();
+                return;
+            }
+            if (delay <= 0f && target.destroyPending)
+            {
+                return;
+            }
+            target.destroyPending = true;
+            destroys.Add(new PendingDestroy { target = target, due = Time.time + Math.Max(0f, delay) });
+        }
+
+        // Asks the loop to stop after the current frame (Application.Quit).
+        public static void RequestQuit(int code)
+        {
+            if (quitRequested)
+            {
+                return;
+            }
+            if (!Application.ConfirmQuit())
+            {
+                return;
+            }
+            exitCode = code;
+            quitRequested = true;
+        }
+
+        // Runs frames until Application.Quit, sleeping frameMilliseconds between them; then shuts the scene down.
+        public static int Run(int frameMilliseconds)
+        {
+            isRunning = true;
+            while (!quitRequested)
+            {
+                RunFrame();
+                if (!quitRequested)
+                {
+                    Thread.Sleep(frameMilliseconds);
+                }
+            }
+            Shutdown();
+            return exitCode;
+        }
+
+        // One frame: Start, FixedUpdate, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
+        public static void RunFrame()
+        {
+            isRunning = true;
+            Time.BeginFrame();
+            MonoBehaviour[] snapshot = behaviours.ToArray();
+            foreach (MonoBehaviour b in snapshot)
+            {
+                if (!b.started && b.awoken && b.isActiveAndEnabled)
+                {
+                    b.started = true;
+                    object r = b.Send(b.messages.start);
+                    if (r is System.Collections.IEnumerator routine && b.isActiveAndEnabled)
+                    {
+                        b.StartCoroutine(routine);
+                    }
+                }
+            }
+            fixedAccumulator += Time.deltaTime;
+            int steps = 0;
+            while (fixedAccumulator >= Time.fixedDeltaTime && steps < 5 && Time.fixedDeltaTime > 0f)
+            {
+                fixedAccumulator -= Time.fixedDeltaTime;
+                steps++;
+                Time.inFixedTimeStep = true;
+                SendToStarted(snapshot, b => b.messages.fixedUpdate);
+                Time.inFixedTimeStep = false;
+            }
+            if (steps == 5)
+            {
+                fixedAccumulator = 0f;
+            }
+            SendToStarted(snapshot, b => b.messages.update);
+            RunInvokes();
+            RunCoroutines(false);
+            Action perFrame = PerFrame;
+            if (perFrame != null)
+            {
+                foreach (Action a in perFrame.GetInvocationList())
+                {
+                    try
+                    {
+                        ((Action)a)();
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
+                }
+            }
+            SendToStarted(behaviours.ToArray(), b => b.messages.lateUpdate);
+            RunCoroutines(true);
+            Action end = EndOfFrame;
+            if (end != null)
+            {
+                try
+                {
+                    end();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+            RunDestroys();
+        }
+
+        static void SendToStarted(MonoBehaviour[] list, Func<MonoBehaviour, System.Reflection.MethodInfo> pick)
+        {
+            foreach (MonoBehaviour b in list)
+            {
+                System.Reflection.MethodInfo m = pick(b);
+                if (m != null && b.started && b.isActiveAndEnabled)
+                {
+                    b.Send(m);
+                }
+            }
+        }
+
+        static void RunInvokes()
+        {
+            foreach (InvokeEntry e in invokes.ToArray())
+            {
+                if (e.target.isDestroyed)
+                {
+                    invokes.Remove(e);
+                    continue;
+                }
+                if (e.due > Time.time || !invokes.Contains(e))
+                {
+                    continue;
+                }
+                if (e.repeat > 0f)
+                {
+                    e.due += e.repeat;
+                }
+                else
+                {
+                    invokes.Remove(e);
+                }
+                if (!e.target.ReceiveMessage(e.method, null))
+                {
+                    Debug.LogError("Trying to Invoke method: " + e.target.GetType().Name + "." + e.method + " couldn't be called.");
+                    invokes.Remove(e);
+                }
+            }
+        }
+
+        static void RunCoroutines(bool endOfFrame)
+        {
+            int frame = Time.frameCount;
+            foreach (Coroutine c in coroutines.ToArray())
+            {
+                if (c.finished || c.owner.isDestroyed)
+                {
+                    continue;
+                }
+                if (c.Ready(endOfFrame) && (endOfFrame || c.lastStep != frame))
+                {
+                    c.Step();
+                }
+            }
+            coroutines.RemoveAll(c => c.finished || c.owner.isDestroyed);
+            foreach (MonoBehaviour b in behaviours)
+            {
+                b.coroutines.RemoveAll(c => c.finished);
+            }
+        }
+
+        static void RunDestroys()
+        {
+            foreach (PendingDestroy d in destroys.ToArray())
+            {
+                if (d.due <= Time.time)
+                {
+                    destroys.Remove(d);
+                    d.target.DestroyNow();
+                }
+            }
+        }
+
+        static void Shutdown()
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray())
+            {
+                if (!b.isDestroyed)
+                {
+                    b.Send(b.messages.onApplicationQuit);
+                }
+            }
+            Application.RaiseQuitting();
+            foreach (GameObject g in GameObject.All())
+            {
+                if (!g.isDestroyed && g.transform.parent == null)
+                {
+                    g.DestroyNow();
+                }
+            }
+            isRunning = false;
+        }
+    }
+}
