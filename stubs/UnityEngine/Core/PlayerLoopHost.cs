@@ -271,6 +271,7 @@ namespace UnityEngine
                 }
             }
             Application.RaiseQuitting();
+            PlayerPrefs.Save();
             foreach (GameObject g in GameObject.All())
             {
                 if (!g.isDestroyed && g.transform.parent == null)
