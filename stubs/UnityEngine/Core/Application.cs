@@ -160,9 +160,7 @@ namespace UnityEngine
 
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode)
         {
-            AsyncOperation op = new AsyncOperation();
-            op.Complete();
-            return op;
+            return new AsyncOperation();
         }
 
         public static bool HasUserAuthorization(UserAuthorization mode)

@@ -1,0 +1,58 @@
+// Stand-in for UnityEngine.FrameTiming and FrameTimingManager (Unity engine, not available here): the CPU main-thread times are the
+// player loop's own; there is no render thread or GPU, so those read zero.
+namespace UnityEngine
+{
+    public struct FrameTiming
+    {
+        public double cpuFrameTime;
+        public double cpuMainThreadFrameTime;
+        public double cpuMainThreadPresentWaitTime;
+        public double cpuRenderThreadFrameTime;
+        public double gpuFrameTime;
+        public ulong frameStartTimestamp;
+        public ulong firstSubmitTimestamp;
+        public ulong cpuTimePresentCalled;
+        public ulong cpuTimeFrameComplete;
+        public float heightScale;
+        public float widthScale;
+        public uint syncInterval;
+    }
+
+    public static class FrameTimingManager
+    {
+        static FrameTiming captured;
+        static bool hasCapture;
+
+        public static void CaptureFrameTimings()
+        {
+            if (Time.frameCount == 0)
+            {
+                return;
+            }
+            captured = new FrameTiming
+            {
+                cpuFrameTime = ProfilerStats.lastFrameMs,
+                cpuMainThreadFrameTime = ProfilerStats.lastWorkMs,
+                heightScale = 1f,
+                widthScale = 1f,
+                syncInterval = (uint)QualitySettings.vSyncCount
+            };
+            hasCapture = true;
+        }
+
+        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings)
+        {
+            if (!hasCapture || timings == null || timings.Length == 0 || numFrames == 0)
+            {
+                return 0;
+            }
+            timings[0] = captured;
+            return 1;
+        }
+
+        public static bool IsFeatureEnabled()
+        {
+            return true;
+        }
+    }
+}

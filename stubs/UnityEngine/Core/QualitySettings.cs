@@ -1,0 +1,56 @@
+// Stand-in for UnityEngine.QualitySettings, ColorSpace and ShadowQuality (Unity engine, not available here): the settings are kept.
+namespace UnityEngine
+{
+    public static class QualitySettings
+    {
+        public static ColorSpace activeColorSpace
+        {
+            get { return ColorSpace.Linear; }
+        }
+
+        public static ColorSpace desiredColorSpace
+        {
+            get { return ColorSpace.Linear; }
+        }
+
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+
+        public static int vSyncCount { get; set; } = 1;
+
+        public static int antiAliasing { get; set; }
+
+        public static float lodBias { get; set; } = 1f;
+
+        public static int GetQualityLevel()
+        {
+            return 0;
+        }
+
+        public static void SetQualityLevel(int index)
+        {
+        }
+
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
+        {
+        }
+
+        public static string[] names
+        {
+            get { return new[] { "Default" }; }
+        }
+    }
+
+    public enum ColorSpace
+    {
+        Uninitialized = -1,
+        Gamma = 0,
+        Linear = 1
+    }
+
+    public enum ShadowQuality
+    {
+        Disable = 0,
+        HardOnly = 1,
+        All = 2
+    }
+}
