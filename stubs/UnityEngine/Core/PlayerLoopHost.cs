@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Diagnostics;
 
 namespace UnityEngine
 {
@@ -28,6 +29,8 @@ namespace UnityEngine
         static readonly List<PendingDestroy> destroys = new List<PendingDestroy>();
         static bool quitRequested;
         static float fixedAccumulator;
+        static readonly Stopwatch frameClock = new Stopwatch();
+        static readonly Stopwatch phaseClock = new Stopwatch();
 
         // Runs once a frame after Update and the coroutines, before LateUpdate (UI Toolkit's scheduler hooks here).
         public static event Action PerFrame;
@@ -124,6 +127,12 @@ namespace UnityEngine
         public static void RunFrame()
         {
             isRunning = true;
+            if (frameClock.IsRunning)
+            {
+                ProfilerStats.lastFrameMs = frameClock.Elapsed.TotalMilliseconds;
+                ProfilerStats.Set("Main Thread", frameClock.Elapsed.Ticks * 100);
+            }
+            frameClock.Restart();
             Time.BeginFrame();
             MonoBehaviour[] snapshot = behaviours.ToArray();
             foreach (MonoBehaviour b in snapshot)
@@ -152,9 +161,12 @@ namespace UnityEngine
             {
                 fixedAccumulator = 0f;
             }
+            phaseClock.Restart();
             SendToStarted(snapshot, b => b.messages.update);
+            Measure("BehaviourUpdate");
             RunInvokes();
             RunCoroutines(false);
+            Measure("CoroutinesDelayedCalls");
             Action perFrame = PerFrame;
             if (perFrame != null)
             {
@@ -170,7 +182,10 @@ namespace UnityEngine
                     }
                 }
             }
+            Measure("UIElementsRuntimeUtility.UpdateRuntimePanels");
+            Animation.UpdateAll(Time.deltaTime);
             SendToStarted(behaviours.ToArray(), b => b.messages.lateUpdate);
+            Measure("LateBehaviourUpdate");
             RunCoroutines(true);
             Action end = EndOfFrame;
             if (end != null)
@@ -185,6 +200,14 @@ namespace UnityEngine
                 }
             }
             RunDestroys();
+            ProfilerStats.lastWorkMs = frameClock.Elapsed.TotalMilliseconds;
+            ProfilerStats.Set("PlayerLoop", frameClock.Elapsed.Ticks * 100);
+        }
+
+        static void Measure(string marker)
+        {
+            ProfilerStats.Set(marker, phaseClock.Elapsed.Ticks * 100);
+            phaseClock.Restart();
         }
 
         static void SendToStarted(MonoBehaviour[] list, Func<MonoBehaviour, System.Reflection.MethodInfo> pick)
