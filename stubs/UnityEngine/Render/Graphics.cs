@@ -1,0 +1,69 @@
+// Stand-in for UnityEngine.Graphics (Unity engine, not available here): no drawing; plain copies move real pixels.
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public static class Graphics
+    {
+        // Without a material a blit is a plain copy, done here; with one it is shader work, which draws nothing.
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            RenderTexture.active = dest;
+            PixelCopy.Stretch(source, dest);
+        }
+
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, mat, -1);
+
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass)
+        {
+            if (mat != null && source != null)
+            {
+                mat.SetTexture("_MainTex", source);
+            }
+            RenderTexture.active = dest;
+        }
+
+        public static void Blit(Texture source, Material mat) => Blit(source, null, mat, -1);
+        public static void Blit(Texture source, Material mat, int pass) => Blit(source, null, mat, pass);
+
+        public static void CopyTexture(Texture src, Texture dst) => PixelCopy.Region(src, 0, 0, src.width, src.height, dst, 0, 0);
+
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
+        {
+            PixelCopy.Region(src, 0, 0, src.width, src.height, dst, 0, 0);
+        }
+
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
+        {
+            PixelCopy.Region(src, srcX, srcY, srcWidth, srcHeight, dst, dstX, dstY);
+        }
+
+        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true)
+        {
+        }
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true)
+        {
+        }
+
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix)
+        {
+        }
+
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex)
+        {
+        }
+
+        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation)
+        {
+        }
+
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null)
+        {
+        }
+
+        public static void ExecuteCommandBuffer(CommandBuffer buffer) => buffer.Execute();
+    }
+}
