@@ -40,9 +40,9 @@ namespace UnityEngine
 
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
         {
-            if (clearColor)
+            if (clearColor && RenderTexture.active != null)
             {
-                PixelCopy.Fill(RenderTexture.active, backgroundColor);
+                RenderTexture.active.FillPixels(backgroundColor);
             }
         }
 

@@ -9,7 +9,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest)
         {
             RenderTexture.active = dest;
-            PixelCopy.Stretch(source, dest);
+            Texture.BlitPixels(source, dest);
         }
 
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, mat, -1);
@@ -26,16 +26,22 @@ namespace UnityEngine
         public static void Blit(Texture source, Material mat) => Blit(source, null, mat, -1);
         public static void Blit(Texture source, Material mat, int pass) => Blit(source, null, mat, pass);
 
-        public static void CopyTexture(Texture src, Texture dst) => PixelCopy.Region(src, 0, 0, src.width, src.height, dst, 0, 0);
+        public static void CopyTexture(Texture src, Texture dst) => Texture.CopyPixels(src, 0, dst, 0);
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
         {
-            PixelCopy.Region(src, 0, 0, src.width, src.height, dst, 0, 0);
+            if (srcMip == 0 && dstMip == 0)
+            {
+                Texture.CopyPixels(src, srcElement, dst, dstElement);
+            }
         }
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight, Texture dst, int dstElement, int dstMip, int dstX, int dstY)
         {
-            PixelCopy.Region(src, srcX, srcY, srcWidth, srcHeight, dst, dstX, dstY);
+            if (srcMip == 0 && dstMip == 0)
+            {
+                Texture.CopyPixels(src, srcElement, srcX, srcY, srcWidth, srcHeight, dst, dstElement, dstX, dstY);
+            }
         }
 
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
