@@ -12,6 +12,27 @@ namespace UnityEngine
             Texture.BlitPixels(source, dest);
         }
 
+        // A plain copy that samples source at uv * scale + offset.
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
+        {
+            RenderTexture.active = dest;
+            PixelBuffer s = source == null ? null : source.GetPixelBuffer(0);
+            PixelBuffer d = dest == null ? null : dest.GetPixelBuffer(0);
+            if (s == null || d == null)
+            {
+                return;
+            }
+            for (int y = 0; y < d.height; y++)
+            {
+                float v = (y + 0.5f) / d.height * scale.y + offset.y;
+                for (int x = 0; x < d.width; x++)
+                {
+                    d.Set(x, y, s.Bilinear((x + 0.5f) / d.width * scale.x + offset.x, v, source.wrapModeU, source.wrapModeV));
+                }
+            }
+            dest.MarkUpdated();
+        }
+
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, mat, -1);
 
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass)

@@ -20,6 +20,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public bool forceRenderingOff { get; set; }
+        public bool isPartOfStaticBatch => false;
 
         // Unity reports whether any camera saw the renderer in its last frame; no camera renders here.
         public bool isVisible => false;
