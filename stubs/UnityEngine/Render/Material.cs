@@ -15,7 +15,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             this.shader = shader;
-            name = "";
         }
 
         public Material(Material source)
@@ -26,6 +25,8 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
+
+        internal override Object InstantiateCopy() => new Material(this);
 
         public int renderQueue
         {
