@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.InputSystem.Controls.ButtonControl (Unity Input System package, not available here).
+namespace UnityEngine.InputSystem.Controls
+{
+    public class ButtonControl : AxisControl
+    {
+        internal int pressedFrame = -1;
+        internal int releasedFrame = -1;
+
+        public float pressPoint = -1f;
+
+        public bool isPressed => value >= (pressPoint > 0f ? pressPoint : 0.5f);
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
+        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for UnityEngine.InputSystem.InputDevice (Unity Input System package, not available here).
+namespace UnityEngine.InputSystem
+{
+    public class InputDevice : InputControl
+    {
+        public InputDevice()
+        {
+            device = this;
+            enabled = true;
+        }
+
+        public bool enabled { get; internal set; }
+        public bool added => InputSystem.deviceList.Contains(this);
+        public int deviceId { get; internal set; }
+
+        public virtual void MakeCurrent()
+        {
+        }
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for UnityEngine.Networking.UnityWebRequestAsyncOperation (Unity engine, not available here).
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request)
+        {
+            webRequest = request;
+        }
+
+        public UnityWebRequest webRequest { get; }
+
+        public override float progress => webRequest.isDone ? 1f : webRequest.downloadProgress;
+
+        internal override bool IsFinished()
+        {
+            return webRequest.isDone;
+        }
+    }
+}
