@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.EventSystems.UIBehaviour (Unity UI package, not available here).
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive()
+        {
+            return isActiveAndEnabled;
+        }
+    }
+}

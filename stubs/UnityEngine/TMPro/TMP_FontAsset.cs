@@ -1,0 +1,52 @@
+// Stand-in for TMPro.TMP_FontAsset (TextMeshPro package, not available here): names its source font; no glyph atlas is rendered.
+using UnityEngine;
+using UnityEngine.TextCore.LowLevel;
+
+namespace TMPro
+{
+    public class TMP_FontAsset : ScriptableObject
+    {
+        public Font sourceFontFile { get; private set; }
+        public string familyName { get; private set; }
+        public string styleName { get; private set; }
+        public AtlasPopulationMode atlasPopulationMode { get; set; }
+        public bool isMultiAtlasTexturesEnabled { get; set; }
+
+        public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
+            int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic,
+            bool enableMultiAtlasSupport = true)
+        {
+            if (font == null)
+            {
+                return null;
+            }
+            TMP_FontAsset asset = CreateInstance<TMP_FontAsset>();
+            asset.name = font.name + " SDF";
+            asset.sourceFontFile = font;
+            asset.familyName = font.name;
+            asset.atlasPopulationMode = atlasPopulationMode;
+            asset.isMultiAtlasTexturesEnabled = enableMultiAtlasSupport;
+            return asset;
+        }
+
+        // Finds the installed font of that family and style, as TMP does for OS fonts; null when none is installed.
+        public static TMP_FontAsset CreateFontAsset(string familyName, string styleName, int pointSize = 90)
+        {
+            foreach (OSFontFile f in OSFontFile.All())
+            {
+                if (string.Equals(f.family, familyName, System.StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(f.style, styleName, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    TMP_FontAsset asset = CreateInstance<TMP_FontAsset>();
+                    asset.name = f.family + " - " + f.style;
+                    asset.sourceFontFile = new Font(f.path);
+                    asset.familyName = f.family;
+                    asset.styleName = f.style;
+                    asset.atlasPopulationMode = AtlasPopulationMode.DynamicOS;
+                    return asset;
+                }
+            }
+            return null;
+        }
+    }
+}

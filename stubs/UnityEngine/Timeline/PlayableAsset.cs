@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.Playables.PlayableAsset (Unity engine, not available here).
+namespace UnityEngine.Playables
+{
+    public abstract class PlayableAsset : ScriptableObject
+    {
+        public virtual double duration => 0d;
+
+        public abstract Playable CreatePlayable(PlayableGraph graph, GameObject owner);
+    }
+}
