@@ -232,6 +232,7 @@ namespace UnityEngine.Networking
             result = outcome;
             error = message;
             done = true;
+            operation.Complete();
         }
 
         void Exchange(Uri uri)
@@ -340,6 +341,7 @@ namespace UnityEngine.Networking
                     throw new WebException("Request aborted", WebExceptionStatus.RequestCanceled);
                 }
                 downloadHandler.Receive(buffer, n);
+                operation.progress = downloadHandler.Progress();
             }
         }
 

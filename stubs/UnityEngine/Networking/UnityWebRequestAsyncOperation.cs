@@ -9,12 +9,5 @@ namespace UnityEngine.Networking
         }
 
         public UnityWebRequest webRequest { get; }
-
-        public override float progress => webRequest.isDone ? 1f : webRequest.downloadProgress;
-
-        internal override bool IsFinished()
-        {
-            return webRequest.isDone;
-        }
     }
 }

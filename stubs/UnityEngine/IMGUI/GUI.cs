@@ -1,0 +1,99 @@
+// Stand-in for UnityEngine.GUI, the immediate-mode GUI (Unity engine, not available here): nothing is drawn and no input reaches it, so controls return the values they were given.
+namespace UnityEngine
+{
+    public class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static bool changed { get; set; }
+        public static bool enabled { get; set; } = true;
+        public static int depth { get; set; }
+
+        public static void Label(Rect position, string text)
+        {
+        }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+        }
+
+        public static void Label(Rect position, GUIContent content, GUIStyle style)
+        {
+        }
+
+        public static void Box(Rect position, string text)
+        {
+        }
+
+        public static void Box(Rect position, GUIContent content, GUIStyle style)
+        {
+        }
+
+        public static bool Button(Rect position, string text)
+        {
+            return false;
+        }
+
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            return false;
+        }
+
+        public static bool Toggle(Rect position, bool value, string text)
+        {
+            return value;
+        }
+
+        public static string TextField(Rect position, string text, GUIStyle style)
+        {
+            return text;
+        }
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+        }
+
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+        }
+
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
+        {
+        }
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
+        {
+            return clientRect;
+        }
+
+        public static void DragWindow()
+        {
+        }
+
+        public static void DragWindow(Rect position)
+        {
+        }
+
+        public static void BeginGroup(Rect position)
+        {
+        }
+
+        public static void EndGroup()
+        {
+        }
+
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+        {
+            return scrollPosition;
+        }
+
+        public static void EndScrollView()
+        {
+        }
+    }
+}
