@@ -15,7 +15,7 @@ namespace UnityEngine
 
         public Transform transform
         {
-            get { return owner != null ? owner.transform : null; }
+            get { return !ReferenceEquals(owner, null) ? owner.tr : null; }
         }
 
         public string tag
@@ -26,12 +26,12 @@ namespace UnityEngine
 
         internal override string NameGet()
         {
-            return owner != null ? owner.name : base.NameGet();
+            return !ReferenceEquals(owner, null) ? owner.name : base.NameGet();
         }
 
         internal override void NameSet(string value)
         {
-            if (owner != null)
+            if (!ReferenceEquals(owner, null))
             {
                 owner.name = value;
             }
@@ -69,7 +69,7 @@ namespace UnityEngine
             }
             Detach();
             base.DestroyNow();
-            if (owner != null)
+            if (!ReferenceEquals(owner, null))
             {
                 owner.components.Remove(this);
             }

@@ -39,6 +39,7 @@ namespace UnityEngine
                 }
             }
             tr = (Transform)CreateComponent(trType);
+            tr.owner = this;
             this.components.Add(tr);
             if (components != null)
             {
