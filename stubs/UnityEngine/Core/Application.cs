@@ -160,7 +160,7 @@ namespace UnityEngine
 
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode)
         {
-            return new AsyncOperation();
+            return AsyncOperation.Finished();
         }
 
         public static bool HasUserAuthorization(UserAuthorization mode)

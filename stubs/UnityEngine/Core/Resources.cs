@@ -118,7 +118,7 @@ namespace UnityEngine
                 }
             }
             GC.Collect();
-            return new AsyncOperation();
+            return AsyncOperation.Finished();
         }
 
         static IEnumerable<string> Candidates(string path)
