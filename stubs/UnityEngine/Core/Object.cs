@@ -14,9 +14,39 @@ namespace UnityEngine
         internal bool isDestroyed;
         internal bool destroyPending;
 
+        static readonly Dictionary<int, WeakReference> byId = new Dictionary<int, WeakReference>();
+
         public Object()
         {
-            instanceId = Interlocked.Decrement(ref lastId);
+            instanceId = NewId(this);
+        }
+
+        static int NewId(Object o)
+        {
+            int id = Interlocked.Decrement(ref lastId);
+            lock (byId)
+            {
+                byId[id] = new WeakReference(o);
+                if ((id & 4095) == 0)
+                {
+                    foreach (int dead in byId.Where(kv => !kv.Value.IsAlive).Select(kv => kv.Key).ToList())
+                    {
+                        byId.Remove(dead);
+                    }
+                }
+            }
+            return id;
+        }
+
+        // The live object with the given instance id, or null.
+        internal static Object FromInstanceId(int id)
+        {
+            lock (byId)
+            {
+                WeakReference w;
+                Object o = byId.TryGetValue(id, out w) ? w.Target as Object : null;
+                return o != null && !o.isDestroyed ? o : null;
+            }
         }
 
         public string name
@@ -40,6 +70,11 @@ namespace UnityEngine
         public int GetInstanceID()
         {
             return instanceId;
+        }
+
+        public EntityId GetEntityId()
+        {
+            return EntityId.Of(instanceId);
         }
 
         public override int GetHashCode()
@@ -92,7 +127,7 @@ namespace UnityEngine
         internal virtual Object InstantiateCopy()
         {
             Object copy = (Object)MemberwiseClone();
-            copy.instanceId = Interlocked.Decrement(ref lastId);
+            copy.instanceId = NewId(copy);
             copy.isDestroyed = false;
             copy.destroyPending = false;
             return copy;
