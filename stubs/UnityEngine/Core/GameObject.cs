@@ -492,6 +492,11 @@ namespace UnityEngine
             return null;
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            return Primitives.Create(type);
+        }
+
         public static GameObject FindWithTag(string tag)
         {
             return FindGameObjectWithTag(tag);
