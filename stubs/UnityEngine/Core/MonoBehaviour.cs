@@ -263,6 +263,7 @@ namespace UnityEngine
         readonly Type type;
         readonly Dictionary<string, MethodInfo[]> byName = new Dictionary<string, MethodInfo[]>();
         public MethodInfo awake, onEnable, start, update, lateUpdate, fixedUpdate, onDisable, onDestroy, onApplicationQuit;
+        public readonly int order;
 
         MessageTable(Type type)
         {
@@ -276,6 +277,8 @@ namespace UnityEngine
             onDisable = FindNoArgs("OnDisable");
             onDestroy = FindNoArgs("OnDestroy");
             onApplicationQuit = FindNoArgs("OnApplicationQuit");
+            DefaultExecutionOrder attribute = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
+            order = attribute != null ? attribute.order : 0;
         }
 
         public static MessageTable For(Type t)

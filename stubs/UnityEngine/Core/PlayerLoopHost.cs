@@ -47,9 +47,15 @@ namespace UnityEngine
 
         public static int exitCode { get; private set; }
 
+        // Keeps behaviours sorted by [DefaultExecutionOrder], in the order they were added within one order.
         internal static void Register(MonoBehaviour b)
         {
-            behaviours.Add(b);
+            int i = behaviours.Count;
+            while (i > 0 && behaviours[i - 1].messages.order > b.messages.order)
+            {
+                i--;
+            }
+            behaviours.Insert(i, b);
         }
 
         internal static void Unregister(MonoBehaviour b)
