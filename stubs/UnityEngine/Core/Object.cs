@@ -377,10 +377,6 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    if (!includeInactive && c is Behaviour b && !b.enabled)
-                    {
-                        continue;
-                    }
                     yield return c;
                 }
             }

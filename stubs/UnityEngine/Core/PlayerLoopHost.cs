@@ -113,7 +113,7 @@ namespace UnityEngine
             quitRequested = true;
         }
 
-        // Runs frames until Application.Quit, sleeping frameMilliseconds between them; then shuts the scene down.
+        // Runs frames until Application.Quit, one every frameMilliseconds (or 1/Application.targetFrameRate s); then shuts the scene down.
         public static int Run(int frameMilliseconds)
         {
             isRunning = true;
@@ -122,7 +122,8 @@ namespace UnityEngine
                 RunFrame();
                 if (!quitRequested)
                 {
-                    Thread.Sleep(frameMilliseconds);
+                    int period = Application.targetFrameRate > 0 ? 1000 / Application.targetFrameRate : frameMilliseconds;
+                    Thread.Sleep(Math.Max(1, period - (int)ProfilerStats.lastWorkMs));
                 }
             }
             Shutdown();
