@@ -249,6 +249,11 @@ namespace UnityEngine
             normalData = Channel(inNormals == null ? null : inNormals.ToArray(), start, length);
         }
 
+        public void SetNormals(Vector3[] inNormals, int start, int length)
+        {
+            normalData = Channel(inNormals, start, length);
+        }
+
         public void GetNormals(List<Vector3> result)
         {
             result.Clear();
@@ -266,6 +271,11 @@ namespace UnityEngine
         public void SetTangents(List<Vector4> inTangents)
         {
             tangents = inTangents == null ? null : inTangents.ToArray();
+        }
+
+        public void SetTangents(Vector4[] inTangents, int start, int length)
+        {
+            tangentData = Channel(inTangents, start, length);
         }
 
         public void GetTangents(List<Vector4> result)
@@ -295,6 +305,11 @@ namespace UnityEngine
         public void SetColors(List<Color32> inColors)
         {
             colors32 = inColors == null ? null : inColors.ToArray();
+        }
+
+        public void SetColors(Color[] inColors, int start, int length)
+        {
+            colorData = Channel(inColors, start, length);
         }
 
         public void GetColors(List<Color> result)
@@ -337,6 +352,13 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs, int start, int length)
         {
             SetUV2(channel, uvs == null ? null : uvs.GetRange(start, length).ToArray());
+        }
+
+        public void SetUVs(int channel, Vector2[] uvs, int start, int length)
+        {
+            Vector2[] part = new Vector2[length];
+            Array.Copy(uvs, start, part, 0, length);
+            SetUV2(channel, part);
         }
 
         public void SetUVs(int channel, List<Vector3> uvs)

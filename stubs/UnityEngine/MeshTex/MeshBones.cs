@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Mesh skinning data: bone weights and bind poses (Unity engine, not available here).
 using System;
 using System.Collections.Generic;
+using Unity.Collections;
 
 namespace UnityEngine
 {
@@ -70,6 +71,28 @@ namespace UnityEngine
                 bonesPerVertex = counts;
                 boneWeightData = all.ToArray();
             }
+        }
+
+        public NativeArray<byte> GetBonesPerVertex()
+        {
+            return new NativeArray<byte>(bonesPerVertex ?? new byte[0], Allocator.Temp);
+        }
+
+        public NativeArray<BoneWeight1> GetAllBoneWeights()
+        {
+            return new NativeArray<BoneWeight1>(boneWeightData ?? new BoneWeight1[0], Allocator.Temp);
+        }
+
+        // Weights come per vertex, heaviest first, as many as bonesPerVertex says.
+        public void SetBoneWeights(NativeArray<byte> bonesPerVertex, NativeArray<BoneWeight1> weights)
+        {
+            if (bonesPerVertex.Length == 0)
+            {
+                ClearBones();
+                return;
+            }
+            this.bonesPerVertex = bonesPerVertex.ToArray();
+            boneWeightData = weights.ToArray();
         }
 
         void ClearBones()
