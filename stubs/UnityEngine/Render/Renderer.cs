@@ -7,9 +7,9 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        readonly HashSet<Material> instances = new HashSet<Material>();
+        HashSet<Material> instances = new HashSet<Material>();
         MaterialPropertyBlock block;
-        readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
+        Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         Bounds? customBounds;
 
         public bool enabled { get; set; } = true;
@@ -65,6 +65,14 @@ namespace UnityEngine
                 return sharedMaterials;
             }
             set { sharedMaterials = value; }
+        }
+
+        // A copy shares the materials but owns none of them, and keeps its own property blocks.
+        internal override void ResetForClone()
+        {
+            base.ResetForClone();
+            instances = new HashSet<Material>();
+            blocks = new Dictionary<int, MaterialPropertyBlock>(blocks);
         }
 
         Material Own(int index)
