@@ -239,9 +239,13 @@ namespace UnityEngine
             gameObject.layer = other.gameObject.layer;
         }
 
-        // Renders the camera's view; there is no GPU here, so nothing is drawn.
+        // Renders the camera's view. There is no GPU here, so nothing is drawn; a solid-colour clear still fills the target texture.
         public void Render()
         {
+            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor)
+            {
+                targetTexture.FillPixels(backgroundColor);
+            }
         }
     }
 }
