@@ -21,6 +21,11 @@ namespace UnityEngine.UIElements
         private readonly HashSet<VisualElement> attached = new HashSet<VisualElement>();
         private readonly Dictionary<VisualElement, Rect> reported = new Dictionary<VisualElement, Rect>();
 
+        static Panel()
+        {
+            PlayerLoopHost.PerFrame += UpdateAll;
+        }
+
         internal Panel(PanelSettings settings)
         {
             this.settings = settings;

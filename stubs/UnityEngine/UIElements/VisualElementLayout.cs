@@ -8,6 +8,8 @@ namespace UnityEngine.UIElements
     {
         private int layoutVersion = -1;
         private Rect layoutRect;
+        private int measuredVersion = -1;
+        private Vector2 measuredSize;
 
         public Rect layout
         {
@@ -155,6 +157,10 @@ namespace UnityEngine.UIElements
 
         private static Vector2 Measure(VisualElement e)
         {
+            if (e.measuredVersion == Panel.layoutVersion)
+            {
+                return e.measuredSize;
+            }
             bool row = IsRow(e);
             float w = 0f;
             float h = 0f;
@@ -181,7 +187,9 @@ namespace UnityEngine.UIElements
             {
                 h = e.inlineStyle.height.value.value;
             }
-            return new Vector2(e.Clamp(w, true, 0f), e.Clamp(h, false, 0f));
+            e.measuredSize = new Vector2(e.Clamp(w, true, 0f), e.Clamp(h, false, 0f));
+            e.measuredVersion = Panel.layoutVersion;
+            return e.measuredSize;
         }
 
         private void LayoutChildren()
