@@ -134,15 +134,15 @@ namespace UnityEngine.UIElements
     {
         public static T Q<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement => e.Query<T>(name, classes).First();
 
-        public static T Q<T>(this VisualElement e, string name, string className) where T : VisualElement => e.Query<T>(name, className).First();
+        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => e.Query<T>(name, className).First();
 
         public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes).First();
 
-        public static VisualElement Q(this VisualElement e, string name, string className) => e.Query<VisualElement>(name, className).First();
+        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className).First();
 
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes);
 
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name, string className) => e.Query<VisualElement>(name, className);
+        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className);
 
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
         {
@@ -161,8 +161,6 @@ namespace UnityEngine.UIElements
             return b;
         }
 
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name, string className) where T : VisualElement => e.Query<T>(name, new[] { className });
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e) => new UQueryBuilder<VisualElement>(e);
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => e.Query<T>(name, new[] { className });
     }
 }
