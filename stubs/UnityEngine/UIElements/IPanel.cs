@@ -137,7 +137,8 @@ namespace UnityEngine.UIElements
                 Rect now = e.layout;
                 Rect before;
                 bool known = reported.TryGetValue(e, out before);
-                if (!known || before.x != now.x || before.y != now.y || before.width != now.width || before.height != now.height)
+                bool moved = !known || before.x != now.x || before.y != now.y || before.width != now.width || before.height != now.height;
+                if (moved)
                 {
                     reported[e] = now;
                     using (GeometryChangedEvent evt = GeometryChangedEvent.GetPooled(known ? before : new Rect(0f, 0f, 0f, 0f), now))
@@ -146,7 +147,7 @@ namespace UnityEngine.UIElements
                         Guard(() => e.SendEvent(evt));
                     }
                 }
-                if (e.repaintPending || !known)
+                if ((e.repaintPending || moved) && e.resolvedStyle.display == DisplayStyle.Flex)
                 {
                     e.repaintPending = false;
                     Action<MeshGenerationContext> draw = e.generateVisualContent;

@@ -23,7 +23,6 @@ namespace UnityEngine.UIElements
         StyleFloat borderTopWidth { get; set; }
         StyleLength bottom { get; set; }
         StyleColor color { get; set; }
-        StyleCursor cursor { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
         StyleLength flexBasis { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }

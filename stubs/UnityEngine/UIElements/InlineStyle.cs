@@ -24,7 +24,6 @@ namespace UnityEngine.UIElements
         private StyleFloat borderTopWidthValue = StyleKeyword.Null;
         private StyleLength bottomValue = StyleKeyword.Null;
         private StyleColor colorValue = StyleKeyword.Null;
-        private StyleCursor cursorValue = StyleKeyword.Null;
         private StyleEnum<DisplayStyle> displayValue = StyleKeyword.Null;
         private StyleLength flexBasisValue = StyleKeyword.Null;
         private StyleEnum<FlexDirection> flexDirectionValue = StyleKeyword.Null;
@@ -200,12 +199,6 @@ namespace UnityEngine.UIElements
         {
             get { return colorValue; }
             set { colorValue = value; }
-        }
-
-        public StyleCursor cursor
-        {
-            get { return cursorValue; }
-            set { cursorValue = value; }
         }
 
         public StyleEnum<DisplayStyle> display

@@ -97,10 +97,4 @@ namespace UnityEngine.UIElements
             y = Length.Auto();
         }
     }
-
-    public struct Cursor
-    {
-        public Texture2D texture { get; set; }
-        public Vector2 hotspot { get; set; }
-    }
 }

@@ -245,31 +245,6 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleCursor : IStyleValue<Cursor>
-    {
-        public Cursor value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleCursor(Cursor v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleCursor(StyleKeyword keyword)
-        {
-            value = default(Cursor);
-            this.keyword = keyword;
-        }
-
-        public static implicit operator StyleCursor(Cursor v) => new StyleCursor(v);
-        public static implicit operator StyleCursor(StyleKeyword keyword) => new StyleCursor(keyword);
-        public static bool operator ==(StyleCursor a, StyleCursor b) => a.keyword == b.keyword && Equals(a.value, b.value);
-        public static bool operator !=(StyleCursor a, StyleCursor b) => !(a == b);
-        public override bool Equals(object obj) => obj is StyleCursor other && this == other;
-        public override int GetHashCode() => (((object)value)?.GetHashCode() ?? 0) ^ (int)keyword;
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
 
     public struct StyleFont : IStyleValue<Font>
     {
