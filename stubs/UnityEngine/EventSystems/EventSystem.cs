@@ -10,20 +10,7 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get => systems.Count > 0 ? systems[0] : null;
-            set
-            {
-                if (value == null)
-                {
-                    return;
-                }
-                systems.Remove(value);
-                systems.Insert(0, value);
-            }
         }
-
-        public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
 
         public bool IsPointerOverGameObject()
         {
@@ -33,11 +20,6 @@ namespace UnityEngine.EventSystems
         public bool IsPointerOverGameObject(int pointerId)
         {
             return false;
-        }
-
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            currentSelectedGameObject = selected;
         }
 
         void OnEnable()

@@ -8,10 +8,8 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static bool changed { get; set; }
-        public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
 
         public static void Label(Rect position, string text)

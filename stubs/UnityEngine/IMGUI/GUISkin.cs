@@ -8,11 +8,6 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
 
-        public GUIStyle FindStyle(string styleName)
-        {
-            return Find(styleName);
-        }
-
         internal GUIStyle Find(string styleName)
         {
             foreach (GUIStyle s in new[] { label, box, button, textField })

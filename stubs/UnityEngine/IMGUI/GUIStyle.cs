@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GUIStyle and GUIStyleState (Unity engine, not available here): keeps its settings; no glyphs are measured, so sizes come from padding and fixed sizes only.
+// Stand-in for UnityEngine.GUIStyle and GUIStyleState (Unity engine, not available here): keeps its settings; no glyphs are measured, so a size is its padding only.
 namespace UnityEngine
 {
     public class GUIStyleState
@@ -25,19 +25,13 @@ namespace UnityEngine
             active = Copy(other.active);
             focused = Copy(other.focused);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             font = other.font;
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             wordWrap = other.wordWrap;
-            richText = other.richText;
-            fixedWidth = other.fixedWidth;
-            fixedHeight = other.fixedHeight;
         }
-
-        public static GUIStyle none => new GUIStyle();
 
         public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
@@ -45,22 +39,16 @@ namespace UnityEngine
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
 
         public Vector2 CalcSize(GUIContent content)
         {
-            float w = fixedWidth > 0f ? fixedWidth : padding.horizontal;
-            float h = fixedHeight > 0f ? fixedHeight : padding.vertical;
-            return new Vector2(w, h);
+            return new Vector2(padding.horizontal, padding.vertical);
         }
 
         public static implicit operator GUIStyle(string str)

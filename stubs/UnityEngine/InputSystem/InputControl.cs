@@ -6,12 +6,6 @@ namespace UnityEngine.InputSystem
         public string name { get; internal set; }
         public string displayName { get; internal set; }
         public InputDevice device { get; internal set; }
-        public string path => device == null || device == this ? "/" + name : device.path + "/" + name;
-
-        public override string ToString()
-        {
-            return path;
-        }
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct

@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
         }
 
         public bool enabled { get; internal set; }
-        public bool added => InputSystem.deviceList.Contains(this);
         public int deviceId { get; internal set; }
 
         public virtual void MakeCurrent()

@@ -7,7 +7,7 @@ namespace UnityEngine.InputSystem
 {
     public static class InputSystem
     {
-        internal static readonly List<InputDevice> deviceList = new List<InputDevice>();
+        static readonly List<InputDevice> deviceList = new List<InputDevice>();
 
         public static IReadOnlyList<InputDevice> devices => deviceList;
 
@@ -16,12 +16,15 @@ namespace UnityEngine.InputSystem
 
         public static void EnableDevice(InputDevice device)
         {
-            SetEnabled(device, true);
-        }
-
-        public static void DisableDevice(InputDevice device)
-        {
-            SetEnabled(device, false);
+            if (device == null)
+            {
+                throw new ArgumentNullException(nameof(device));
+            }
+            if (!device.enabled)
+            {
+                device.enabled = true;
+                onDeviceChange?.Invoke(device, InputDeviceChange.Enabled);
+            }
         }
 
         public static void ResetDevice(InputDevice device, bool alsoResetDontResetControls = false)
@@ -30,21 +33,7 @@ namespace UnityEngine.InputSystem
             {
                 throw new ArgumentNullException(nameof(device));
             }
-            onDeviceChange?.Invoke(device, InputDeviceChange.SoftReset);
-        }
-
-        static void SetEnabled(InputDevice device, bool on)
-        {
-            if (device == null)
-            {
-                throw new ArgumentNullException(nameof(device));
-            }
-            if (device.enabled == on)
-            {
-                return;
-            }
-            device.enabled = on;
-            onDeviceChange?.Invoke(device, on ? InputDeviceChange.Enabled : InputDeviceChange.Disabled);
+            onDeviceChange?.Invoke(device, alsoResetDontResetControls ? InputDeviceChange.HardReset : InputDeviceChange.SoftReset);
         }
     }
 }

@@ -1,11 +1,10 @@
-// Stand-in for UnityEngine.UI.Button (Unity UI package, not available here).
+// Stand-in for UnityEngine.UI.Button (Unity UI package, not available here): no pointer exists, so onClick runs only when invoked.
 using System;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent
@@ -13,13 +12,5 @@ namespace UnityEngine.UI
         }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && interactable)
-            {
-                onClick.Invoke();
-            }
-        }
     }
 }

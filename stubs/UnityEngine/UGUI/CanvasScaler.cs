@@ -13,17 +13,7 @@ namespace UnityEngine.UI
             ConstantPhysicalSize
         }
 
-        public enum ScreenMatchMode
-        {
-            MatchWidthOrHeight,
-            Expand,
-            Shrink
-        }
-
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Graphic and MaskableGraphic (Unity UI package, not available here): keeps colour and material; nothing is drawn.
+// Stand-in for UnityEngine.UI.Graphic and MaskableGraphic (Unity UI package, not available here): keeps its colour; nothing is drawn.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -7,27 +7,11 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public virtual Material material { get; set; }
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual Texture mainTexture => null;
-
-        public virtual void SetAllDirty()
-        {
-        }
-
-        public virtual void SetVerticesDirty()
-        {
-        }
-
-        public virtual void SetMaterialDirty()
-        {
-        }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 }

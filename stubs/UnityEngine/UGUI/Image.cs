@@ -13,8 +13,6 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
         public float alphaHitTestMinimumThreshold { get; set; }
     }
 }

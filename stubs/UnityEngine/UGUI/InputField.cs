@@ -25,46 +25,23 @@ namespace UnityEngine.UI
         {
         }
 
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string>
-        {
-        }
-
         string value = "";
 
         public ContentType contentType { get; set; }
         public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
         public bool isFocused => false;
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public string text
         {
             get => value;
             set
             {
-                string v = value ?? "";
-                if (characterLimit > 0 && v.Length > characterLimit)
+                this.value = value ?? "";
+                if (textComponent != null)
                 {
-                    v = v.Substring(0, characterLimit);
+                    textComponent.text = this.value;
                 }
-                if (v == this.value)
-                {
-                    return;
-                }
-                SetTextWithoutNotify(v);
-                onValueChanged.Invoke(v);
-            }
-        }
-
-        public void SetTextWithoutNotify(string input)
-        {
-            value = input ?? "";
-            if (textComponent != null)
-            {
-                textComponent.text = value;
             }
         }
     }

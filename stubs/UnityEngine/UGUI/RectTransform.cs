@@ -27,23 +27,23 @@ namespace UnityEngine
 
         public Vector2 offsetMin
         {
-            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            get => anchoredPosition - Mul(sizeDelta, pivot);
             set
             {
                 Vector2 change = value - offsetMin;
                 sizeDelta -= change;
-                anchoredPosition += Vector2.Scale(change, Vector2.one - pivot);
+                anchoredPosition += Mul(change, Vector2.one - pivot);
             }
         }
 
         public Vector2 offsetMax
         {
-            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            get => anchoredPosition + Mul(sizeDelta, Vector2.one - pivot);
             set
             {
                 Vector2 change = value - offsetMax;
                 sizeDelta += change;
-                anchoredPosition += Vector2.Scale(change, pivot);
+                anchoredPosition += Mul(change, pivot);
             }
         }
 
@@ -51,7 +51,7 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, ParentSize());
+                Vector2 size = sizeDelta + Mul(anchorMax - anchorMin, ParentSize());
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
@@ -93,6 +93,11 @@ namespace UnityEngine
             {
                 fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
             }
+        }
+
+        static Vector2 Mul(Vector2 a, Vector2 b)
+        {
+            return new Vector2(a.x * b.x, a.y * b.y);
         }
 
         Vector2 ParentSize()

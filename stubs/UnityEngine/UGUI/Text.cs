@@ -8,9 +8,7 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public float lineSpacing { get; set; } = 1f;
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
     }

@@ -11,7 +11,7 @@ namespace UnityEngine.UI
         {
         }
 
-        bool on;
+        bool on = true;
 
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
@@ -25,17 +25,8 @@ namespace UnityEngine.UI
                 {
                     return;
                 }
-                SetIsOnWithoutNotify(value);
+                on = value;
                 onValueChanged.Invoke(value);
-            }
-        }
-
-        public void SetIsOnWithoutNotify(bool value)
-        {
-            on = value;
-            if (graphic != null)
-            {
-                graphic.enabled = value;
             }
         }
     }

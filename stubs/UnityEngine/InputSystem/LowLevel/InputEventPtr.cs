@@ -12,8 +12,6 @@ namespace UnityEngine.InputSystem.LowLevel
             this.eventType = eventType;
         }
 
-        public bool valid => eventType != null;
-
         public bool IsA<TOtherEvent>() where TOtherEvent : struct
         {
             return eventType == typeof(TOtherEvent);
