@@ -55,14 +55,23 @@ namespace XDPaint
                 ObjectForPainting = gameObject;
             }
             targetRenderer = ObjectForPainting.GetComponent<Renderer>();
-            Material.Init(SubMesh);
+            if (targetRenderer == null || Material.SourceMaterial == null)
+            {
+                Debug.LogError("PaintManager: " + ObjectForPainting.name + " has no renderer or source material to paint.");
+                return;
+            }
+            Material.Init();
             Texture source = Material.SourceTexture;
             int width = source != null ? source.width : DefaultTextureSize;
             int height = source != null ? source.height : DefaultTextureSize;
 
             var states = new StatesController();
-            states.OnUndoRedo += Render;
             var layers = new LayersController(new LayersMergeController()) { States = states };
+            states.OnUndoRedo += () =>
+            {
+                layers.InvalidatePrefixCache();
+                Render();
+            };
             layers.Init(width, height);
             states.Disable();
             layers.AddNewLayer("Layer 1");

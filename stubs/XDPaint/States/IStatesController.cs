@@ -14,6 +14,5 @@ namespace XDPaint.States
         void Undo();
         void Redo();
         int GetUndoActionsCount();
-        int GetRedoActionsCount();
     }
 }

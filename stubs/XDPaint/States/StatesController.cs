@@ -95,11 +95,6 @@ namespace XDPaint.States
             return position - MinUndoStatesCount;
         }
 
-        public int GetRedoActionsCount()
-        {
-            return groups.Count - position;
-        }
-
         public int HeavyGroupCount()
         {
             int count = 0;

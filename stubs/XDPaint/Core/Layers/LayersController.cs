@@ -66,7 +66,11 @@ namespace XDPaint.Core.Layers
         {
             this.mergeController = mergeController;
             Layers = new ReadOnlyCollection<ILayer>(layers);
-            layers.CollectionChanged += (sender, args) => OnLayersCollectionChanged?.Invoke(layers, args);
+            layers.CollectionChanged += (sender, args) =>
+            {
+                InvalidatePrefixCache();
+                OnLayersCollectionChanged?.Invoke(layers, args);
+            };
         }
 
         public void Init(int width, int height)
@@ -236,8 +240,14 @@ namespace XDPaint.Core.Layers
             activeIndex = -1;
         }
 
+        internal void InvalidatePrefixCache()
+        {
+            prefixIndex = -1;
+        }
+
         internal void NotifyLayerChanged(ILayer layer)
         {
+            InvalidatePrefixCache();
             OnLayerChanged?.Invoke(layer);
         }
 

@@ -10,9 +10,7 @@ namespace XDPaint.Core.Materials
         private float hardness = 0.9f;
 
         public event Action<Color> OnColorChanged;
-        public event Action<Texture> OnTextureChanged;
 
-        public string Name = "Brush";
         public Color Color { get; private set; } = Color.white;
         public Texture SourceTexture { get; private set; }
         public RenderTexture RenderTexture { get; private set; }
@@ -58,10 +56,9 @@ namespace XDPaint.Core.Materials
             {
                 RenderBrush();
             }
-            OnTextureChanged?.Invoke(texture);
         }
 
-        public void RenderBrush()
+        private void RenderBrush()
         {
             if (RenderTexture != null && SourceTexture != null)
             {

@@ -9,16 +9,14 @@ namespace XDPaint.Core.Materials
         public string ShaderTextureName = "_MainTex";
         public Material Material { get; private set; }
         public Texture SourceTexture { get; private set; }
-        public int Index;
 
         public string Name
         {
             get { return SourceMaterial != null ? SourceMaterial.name : string.Empty; }
         }
 
-        public void Init(int index)
+        public void Init()
         {
-            Index = index;
             SourceTexture = SourceMaterial != null && SourceMaterial.HasProperty(ShaderTextureName)
                 ? SourceMaterial.GetTexture(ShaderTextureName)
                 : null;

@@ -4,6 +4,5 @@ namespace XDPaint.Tools.Image.Base
     public class BasePaintToolSettings
     {
         public bool CanPaintLines = true;
-        public bool DrawOnBrushMove;
     }
 }

@@ -7,7 +7,6 @@ namespace XDPaint.Tools.Raycast.Data
     {
         public object Triangle;
         public Vector2 UVHit;
-        public Vector3 WorldHit;
 
         public RaycastData(object triangle)
         {
