@@ -213,7 +213,7 @@ namespace XDPaint.Core.Layers
                     continue;
                 }
                 Texture source = JalnoNorHooks.ApplyLayerEffects(this, i, layer.RenderTexture);
-                Graphics.Blit(source, result);
+                mergeController?.Blend(source, result, layer.BlendingMode, layer.Opacity);
                 JalnoNorHooks.LayerDraws++;
             }
         }
@@ -232,6 +232,7 @@ namespace XDPaint.Core.Layers
         public void DoDispose()
         {
             ReleasePrefixCache();
+            mergeController?.DoDispose();
             for (int i = 0; i < Layers.Count; i++)
             {
                 (Layers[i] as Layer)?.DoDispose();
