@@ -17,8 +17,6 @@ namespace UnityEngine
             Overscan
         }
 
-        public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
 
         float fov = 60f;
@@ -30,7 +28,6 @@ namespace UnityEngine
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public static Camera current { get; internal set; }
         public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView
         {
@@ -67,12 +64,12 @@ namespace UnityEngine
             set { fieldOfView = FocalLengthToFieldOfView(value, sensorSize.y); }
         }
 
-        public static float FocalLengthToFieldOfView(float focalLength, float sensorSize)
+        static float FocalLengthToFieldOfView(float focalLength, float sensorSize)
         {
             return 2f * Mathf.Atan(sensorSize * 0.5f / focalLength) * Mathf.Rad2Deg;
         }
 
-        public static float FieldOfViewToFocalLength(float fieldOfView, float sensorSize)
+        static float FieldOfViewToFocalLength(float fieldOfView, float sensorSize)
         {
             return sensorSize * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         }
@@ -106,8 +103,6 @@ namespace UnityEngine
 
         public int pixelWidth => Mathf.Max(1, Mathf.RoundToInt(pixelRect.width));
         public int pixelHeight => Mathf.Max(1, Mathf.RoundToInt(pixelRect.height));
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         public float aspect
         {

@@ -8,11 +8,7 @@ namespace UnityEngine
     {
         byte[] data;
 
-        public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default)
-        {
-        }
-
-        public ComputeBuffer(int count, int stride, ComputeBufferType type)
+        public ComputeBuffer(int count, int stride)
         {
             this.count = count;
             this.stride = stride;

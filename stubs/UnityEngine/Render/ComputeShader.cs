@@ -22,15 +22,8 @@ namespace UnityEngine
         public bool HasKernel(string name) => true;
 
         public void SetInt(string name, int val) => values.SetInt(name, val);
-        public void SetInt(int nameID, int val) => values.SetInt(nameID, val);
-        public void SetFloat(string name, float val) => values.SetFloat(name, val);
-        public void SetFloat(int nameID, float val) => values.SetFloat(nameID, val);
-        public void SetVector(string name, Vector4 val) => values.SetVector(name, val);
-        public void SetVector(int nameID, Vector4 val) => values.SetVector(nameID, val);
         public void SetTexture(int kernelIndex, string name, Texture texture) => values.SetTexture(name, texture);
-        public void SetTexture(int kernelIndex, int nameID, Texture texture) => values.SetTexture(nameID, texture);
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => values.SetBuffer(name, buffer);
-        public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => values.SetBuffer(nameID, buffer);
 
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
         {

@@ -44,9 +44,6 @@ namespace UnityEngine
             RenderTexture.active = dest;
         }
 
-        public static void Blit(Texture source, Material mat) => Blit(source, null, mat, -1);
-        public static void Blit(Texture source, Material mat, int pass) => Blit(source, null, mat, pass);
-
         public static void CopyTexture(Texture src, Texture dst) => Texture.CopyPixels(src, 0, dst, 0);
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
@@ -80,10 +77,6 @@ namespace UnityEngine
         }
 
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation)
         {
         }
 

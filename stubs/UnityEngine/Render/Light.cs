@@ -18,7 +18,6 @@ namespace UnityEngine
         public LightRenderMode renderMode { get; set; }
         public float colorTemperature { get; set; } = 6570f;
         public bool useColorTemperature { get; set; }
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public enum LightType

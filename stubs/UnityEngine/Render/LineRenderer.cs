@@ -35,7 +35,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
 
         public void SetPositions(Vector3[] positions)
         {
@@ -43,13 +42,6 @@ namespace UnityEngine
             {
                 points[i] = positions[i];
             }
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Mathf.Min(positions.Length, points.Count);
-            points.CopyTo(0, positions, 0, n);
-            return n;
         }
 
         // The points' box, grown by the widest half-width.

@@ -36,7 +36,6 @@ namespace UnityEngine
 
         public int passCount => shader != null ? shader.passCount : 0;
         public bool doubleSidedGI { get; set; }
-        public bool enableInstancing { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
         string MainColorName => DeclaredBy("_BaseColor") ? "_BaseColor" : "_Color";
@@ -91,8 +90,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => props.SetFloat(nameID, value);
         public void SetInt(string name, int value) => props.SetInt(name, value);
         public void SetInt(int nameID, int value) => props.SetInt(nameID, value);
-        public void SetInteger(string name, int value) => props.SetInteger(name, value);
-        public void SetInteger(int nameID, int value) => props.SetInteger(nameID, value);
         public void SetColor(string name, Color value) => props.SetColor(name, value);
         public void SetColor(int nameID, Color value) => props.SetColor(nameID, value);
         public void SetVector(string name, Vector4 value) => props.SetVector(name, value);
@@ -101,22 +98,15 @@ namespace UnityEngine
         public void SetMatrix(int nameID, Matrix4x4 value) => props.SetMatrix(nameID, value);
         public void SetTexture(string name, Texture value) => props.SetTexture(name, value);
         public void SetTexture(int nameID, Texture value) => props.SetTexture(nameID, value);
-        public void SetBuffer(string name, ComputeBuffer value) => props.SetBuffer(name, value);
-        public void SetBuffer(int nameID, ComputeBuffer value) => props.SetBuffer(nameID, value);
-        public void SetFloatArray(string name, float[] values) => props.SetFloatArray(name, values);
-        public void SetFloatArray(int nameID, float[] values) => props.SetFloatArray(nameID, values);
         public void SetVectorArray(string name, Vector4[] values) => props.SetVectorArray(name, values);
         public void SetVectorArray(int nameID, Vector4[] values) => props.SetVectorArray(nameID, values);
         public void SetVectorArray(string name, List<Vector4> values) => props.SetVectorArray(name, values);
         public void SetVectorArray(int nameID, List<Vector4> values) => props.SetVectorArray(nameID, values);
-        public void SetMatrixArray(string name, Matrix4x4[] values) => props.SetMatrixArray(name, values);
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => props.HasProperty(nameID) ? props.GetFloat(nameID) : Default(nameID);
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public int GetInteger(int nameID) => (int)GetFloat(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID)
         {
@@ -133,16 +123,11 @@ namespace UnityEngine
         public Matrix4x4 GetMatrix(int nameID) => props.GetMatrix(nameID);
         public Texture GetTexture(string name) => props.GetTexture(name);
         public Texture GetTexture(int nameID) => props.GetTexture(nameID);
-        public float[] GetFloatArray(string name) => props.GetFloatArray(name);
-        public Vector4[] GetVectorArray(string name) => props.GetVectorArray(name);
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => props.HasProperty(nameID) || (shader != null && shader.IndexOf(nameID) >= 0);
         public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
         public bool HasTexture(int nameID) => props.HasTexture(nameID) || (shader != null && shader.TextureNames().Contains(Shader.NameOf(nameID)));
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
 
         public void SetTextureScale(string name, Vector2 value)
         {
@@ -235,8 +220,6 @@ namespace UnityEngine
             }
         }
 
-        public bool GetShaderPassEnabled(string passName) => !disabledPasses.Contains(passName);
-
         // Binds the material for immediate drawing; there is no GPU, so nothing is bound.
         public bool SetPass(int pass) => true;
 
@@ -255,7 +238,6 @@ namespace UnityEngine
             queue = mat.queue;
             globalIlluminationFlags = mat.globalIlluminationFlags;
             doubleSidedGI = mat.doubleSidedGI;
-            enableInstancing = mat.enableInstancing;
         }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
-
         public void Clear() => values.Clear();
 
         internal T Get<T>(int nameID, T fallback)
@@ -36,8 +34,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => values[nameID] = value;
         public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
         public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-        public void SetInteger(string name, int value) => values[Shader.PropertyToID(name)] = value;
-        public void SetInteger(int nameID, int value) => values[nameID] = value;
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = (Vector4)value;
         public void SetColor(int nameID, Color value) => values[nameID] = (Vector4)value;
         public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
@@ -46,17 +42,11 @@ namespace UnityEngine
         public void SetMatrix(int nameID, Matrix4x4 value) => values[nameID] = value;
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = new TextureRef(value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = new TextureRef(value);
-        public void SetBuffer(string name, ComputeBuffer value) => values[Shader.PropertyToID(name)] = value;
-        public void SetBuffer(int nameID, ComputeBuffer value) => values[nameID] = value;
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
-        public void SetFloatArray(int nameID, float[] values) => this.values[nameID] = (float[])values.Clone();
-        public void SetFloatArray(string name, List<float> values) => this.values[Shader.PropertyToID(name)] = values.ToArray();
+        internal void SetBuffer(string name, ComputeBuffer value) => values[Shader.PropertyToID(name)] = value;
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) => this.values[nameID] = (Vector4[])values.Clone();
         public void SetVectorArray(string name, List<Vector4> values) => this.values[Shader.PropertyToID(name)] = values.ToArray();
         public void SetVectorArray(int nameID, List<Vector4> values) => this.values[nameID] = values.ToArray();
-        public void SetMatrixArray(string name, Matrix4x4[] values) => this.values[Shader.PropertyToID(name)] = (Matrix4x4[])values.Clone();
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => this.values[nameID] = (Matrix4x4[])values.Clone();
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID)
@@ -70,8 +60,6 @@ namespace UnityEngine
         }
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public int GetInteger(int nameID) => (int)GetFloat(nameID);
         public Color GetColor(string name) => GetVector(name);
         public Color GetColor(int nameID) => GetVector(nameID);
         public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
@@ -80,14 +68,8 @@ namespace UnityEngine
         public Matrix4x4 GetMatrix(int nameID) => Get(nameID, Matrix4x4.identity);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<TextureRef>(nameID, null)?.texture;
-        public float[] GetFloatArray(string name) => Get<float[]>(Shader.PropertyToID(name), null);
-        public Vector4[] GetVectorArray(string name) => Get<Vector4[]>(Shader.PropertyToID(name), null);
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => values.ContainsKey(nameID);
-        public bool HasFloat(string name) => Has<float>(Shader.PropertyToID(name));
-        public bool HasColor(string name) => Has<Vector4>(Shader.PropertyToID(name));
-        public bool HasVector(string name) => Has<Vector4>(Shader.PropertyToID(name));
-        public bool HasTexture(string name) => Has<TextureRef>(Shader.PropertyToID(name));
         public bool HasTexture(int nameID) => Has<TextureRef>(nameID);
 
         // A texture slot, which may hold null and still count as set.

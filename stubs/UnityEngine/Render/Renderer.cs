@@ -18,7 +18,6 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool forceRenderingOff { get; set; }
         public bool isPartOfStaticBatch => false;
 
@@ -93,12 +92,6 @@ namespace UnityEngine
             m.AddRange(mats);
         }
 
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
         public bool HasPropertyBlock() => block != null || blocks.Count > 0;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = Copy(properties);
@@ -166,8 +159,6 @@ namespace UnityEngine
             get { return customBounds ?? WorldBounds; }
             set { customBounds = value; }
         }
-
-        public void ResetBounds() => customBounds = null;
 
         internal static Bounds TransformBounds(Bounds b, Matrix4x4 m)
         {

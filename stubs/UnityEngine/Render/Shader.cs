@@ -115,9 +115,7 @@ namespace UnityEngine
 
         public int GetPropertyCount() => propNames.Count;
         public string GetPropertyName(int propertyIndex) => propNames[propertyIndex];
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(propNames[propertyIndex]);
         public string GetPropertyDescription(int propertyIndex) => propNames[propertyIndex];
-        public float GetPropertyDefaultFloatValue(int propertyIndex) => propDefaults[propertyIndex];
         public Vector2 GetPropertyRangeLimits(int propertyIndex) => new Vector2(0f, 1f);
 
         public ShaderPropertyType GetPropertyType(int propertyIndex)

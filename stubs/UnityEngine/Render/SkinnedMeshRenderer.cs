@@ -13,8 +13,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
 
         internal override Bounds LocalMeshBounds => customLocalBounds ?? (sharedMesh != null ? sharedMesh.bounds : new Bounds());
 

@@ -9,7 +9,6 @@ namespace UnityEngine.Rendering
         readonly List<Action> commands = new List<Action>();
 
         public string name { get; set; }
-        public int sizeInBytes => commands.Count;
 
         public void Clear() => commands.Clear();
         public void Release() => commands.Clear();
@@ -56,9 +55,5 @@ namespace UnityEngine.Rendering
         public void SetGlobalVector(int nameID, Vector4 value) => commands.Add(() => Shader.SetGlobalVector(nameID, value));
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) => commands.Add(() => Shader.SetGlobalMatrix(nameID, value));
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => commands.Add(() => Shader.SetGlobalTexture(nameID, value.texture));
-
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj)
-        {
-        }
     }
 }

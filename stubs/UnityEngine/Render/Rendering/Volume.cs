@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
 
         // Reading profile gives the volume its own copy of the shared profile, as Unity does.
