@@ -49,15 +49,7 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, List<Vector4> values) => this.values[nameID] = values.ToArray();
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID)
-        {
-            object v;
-            if (!values.TryGetValue(nameID, out v))
-            {
-                return 0f;
-            }
-            return v is int i ? i : v is float f ? f : 0f;
-        }
+        public float GetFloat(int nameID) => Get(nameID, 0f);
         public int GetInt(string name) => (int)GetFloat(name);
         public int GetInt(int nameID) => (int)GetFloat(nameID);
         public Color GetColor(string name) => GetVector(name);
