@@ -41,10 +41,8 @@ namespace Unity.Cinemachine
             {
                 CinemachineCore.CameraActivatedEvent.Invoke(new ICinemachineCamera.ActivationEventParams
                 {
-                    Origin = this,
                     OutgoingCamera = outgoing,
-                    IncomingCamera = active,
-                    IsCut = true
+                    IncomingCamera = active
                 });
             }
         }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Cinemachine.CinemachineCamera (Cinemachine package, not available here): keeps its priority and targets; enabled cameras are known to the brain.
+// Stand-in for Unity.Cinemachine.CinemachineCamera (Cinemachine package, not available here): keeps its priority; enabled cameras are known to the brain.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,11 +11,6 @@ namespace Unity.Cinemachine
         internal int activationOrder;
 
         public int Priority;
-        public Transform Follow;
-        public Transform LookAt;
-
-        public string Name => name;
-        public bool IsValid => this != null;
 
         void OnEnable()
         {

@@ -5,15 +5,10 @@ namespace Unity.Cinemachine
 {
     public interface ICinemachineCamera
     {
-        string Name { get; }
-        bool IsValid { get; }
-
         public struct ActivationEventParams
         {
-            public CinemachineBrain Origin;
             public ICinemachineCamera OutgoingCamera;
             public ICinemachineCamera IncomingCamera;
-            public bool IsCut;
         }
 
         public class ActivationEvent : UnityEvent<ActivationEventParams>

@@ -9,11 +9,6 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> listeners = new List<Delegate>();
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         internal void Add(Delegate call)
         {
             if (call != null)

@@ -20,7 +20,6 @@ namespace UnityEngine.InputSystem
                 }
             }
             keys = list.ToArray();
-            anyKey = new ButtonControl { name = "anyKey", displayName = "Any Key", device = this };
             shiftKey = new ButtonControl { name = "shift", displayName = "Shift", device = this };
             ctrlKey = new ButtonControl { name = "ctrl", displayName = "Control", device = this };
             altKey = new ButtonControl { name = "alt", displayName = "Alt", device = this };
@@ -29,7 +28,6 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; private set; }
         public IReadOnlyList<KeyControl> allKeys => keys;
         public KeyControl this[Key key] => keys[(int)key - 1];
-        public ButtonControl anyKey { get; }
         public ButtonControl shiftKey { get; }
         public ButtonControl ctrlKey { get; }
         public ButtonControl altKey { get; }

@@ -14,8 +14,6 @@ namespace UnityEngine.InputSystem
             secondBarrelButton = Control<ButtonControl>("barrel2");
             inRange = Control<ButtonControl>("inRange");
             pressure = Control<AxisControl>("pressure");
-            twist = Control<AxisControl>("twist");
-            tilt = Control<Vector2Control>("tilt");
         }
 
         public static new Pen current { get; private set; }
@@ -25,8 +23,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl secondBarrelButton { get; }
         public ButtonControl inRange { get; }
         public AxisControl pressure { get; }
-        public AxisControl twist { get; }
-        public Vector2Control tilt { get; }
 
         public override void MakeCurrent()
         {

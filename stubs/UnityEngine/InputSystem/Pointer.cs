@@ -8,13 +8,11 @@ namespace UnityEngine.InputSystem
         public Pointer()
         {
             position = Control<Vector2Control>("position");
-            delta = Control<Vector2Control>("delta");
             press = Control<ButtonControl>("press");
         }
 
         public static Pointer current { get; internal set; }
         public Vector2Control position { get; }
-        public Vector2Control delta { get; }
         public ButtonControl press { get; }
 
         public override void MakeCurrent()

@@ -7,10 +7,6 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         public Font sourceFontFile { get; private set; }
-        public string familyName { get; private set; }
-        public string styleName { get; private set; }
-        public AtlasPopulationMode atlasPopulationMode { get; set; }
-        public bool isMultiAtlasTexturesEnabled { get; set; }
 
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
             int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic,
@@ -23,9 +19,6 @@ namespace TMPro
             TMP_FontAsset asset = CreateInstance<TMP_FontAsset>();
             asset.name = font.name + " SDF";
             asset.sourceFontFile = font;
-            asset.familyName = font.name;
-            asset.atlasPopulationMode = atlasPopulationMode;
-            asset.isMultiAtlasTexturesEnabled = enableMultiAtlasSupport;
             return asset;
         }
 
@@ -40,9 +33,6 @@ namespace TMPro
                     TMP_FontAsset asset = CreateInstance<TMP_FontAsset>();
                     asset.name = f.family + " - " + f.style;
                     asset.sourceFontFile = new Font(f.path);
-                    asset.familyName = f.family;
-                    asset.styleName = f.style;
-                    asset.atlasPopulationMode = AtlasPopulationMode.DynamicOS;
                     return asset;
                 }
             }

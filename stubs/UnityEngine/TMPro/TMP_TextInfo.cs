@@ -3,7 +3,6 @@ namespace TMPro
 {
     public class TMP_TextInfo
     {
-        public int characterCount;
         public int lineCount;
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
     }

@@ -3,9 +3,5 @@ namespace UnityEngine.Playables
 {
     public struct FrameData
     {
-        public ulong frameId { get; internal set; }
-        public float deltaTime { get; internal set; }
-        public float weight { get; internal set; }
-        public float effectiveSpeed { get; internal set; }
     }
 }

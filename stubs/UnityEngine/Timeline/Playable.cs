@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.Playables
 {
-    public struct Playable : IEquatable<Playable>
+    public struct Playable
     {
         internal readonly PlayableNode node;
 
@@ -16,24 +16,9 @@ namespace UnityEngine.Playables
 
         public static Playable Create(PlayableGraph graph, int inputCount = 0)
         {
-            PlayableNode node = new PlayableNode(graph, inputCount, null);
+            PlayableNode node = new PlayableNode(inputCount, null);
             graph.Add(node);
             return new Playable(node);
-        }
-
-        public bool IsNull()
-        {
-            return node == null;
-        }
-
-        public bool IsValid()
-        {
-            return node != null && !node.destroyed;
-        }
-
-        public PlayableGraph GetGraph()
-        {
-            return Node.graph;
         }
 
         public double GetTime()
@@ -46,46 +31,18 @@ namespace UnityEngine.Playables
             Node.time = value;
         }
 
-        public double GetDuration()
-        {
-            return Node.duration;
-        }
-
-        public void SetDuration(double value)
-        {
-            Node.duration = value;
-        }
-
-        public int GetInputCount()
-        {
-            return Node.inputCount;
-        }
-
-        public void SetInputCount(int value)
-        {
-            Node.inputCount = value;
-        }
-
-        public bool Equals(Playable other)
-        {
-            return node == other.node;
-        }
-
         PlayableNode Node => node ?? throw new InvalidOperationException("This Playable is invalid or has been destroyed.");
     }
 
     internal class PlayableNode
     {
-        public readonly PlayableGraph graph;
         public readonly PlayableBehaviour behaviour;
         public double time;
-        public double duration = double.MaxValue;
         public int inputCount;
         public bool destroyed;
 
-        public PlayableNode(PlayableGraph graph, int inputCount, PlayableBehaviour behaviour)
+        public PlayableNode(int inputCount, PlayableBehaviour behaviour)
         {
-            this.graph = graph;
             this.inputCount = inputCount;
             this.behaviour = behaviour;
         }

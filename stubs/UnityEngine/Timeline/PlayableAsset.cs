@@ -3,8 +3,6 @@ namespace UnityEngine.Playables
 {
     public abstract class PlayableAsset : ScriptableObject
     {
-        public virtual double duration => 0d;
-
         public abstract Playable CreatePlayable(PlayableGraph graph, GameObject owner);
     }
 }

@@ -27,16 +27,6 @@ namespace UnityEngine.Playables
             return data != null && !data.destroyed;
         }
 
-        public string GetEditorName()
-        {
-            return data?.name;
-        }
-
-        public int GetPlayableCount()
-        {
-            return data == null ? 0 : data.nodes.Count;
-        }
-
         internal void Add(PlayableNode node)
         {
             data?.nodes.Add(node);

@@ -18,26 +18,16 @@ namespace UnityEngine.Playables
         public static ScriptPlayable<T> Create(PlayableGraph graph, T template, int inputCount = 0)
         {
             PlayableBehaviour behaviour = template as PlayableBehaviour;
-            PlayableNode node = new PlayableNode(graph, inputCount, behaviour);
+            PlayableNode node = new PlayableNode(inputCount, behaviour);
             graph.Add(node);
             Playable playable = new Playable(node);
             behaviour?.OnPlayableCreate(playable);
             return new ScriptPlayable<T>(playable);
         }
 
-        public T GetBehaviour()
-        {
-            return handle.node?.behaviour as T;
-        }
-
         public static implicit operator Playable(ScriptPlayable<T> playable)
         {
             return playable.handle;
-        }
-
-        public static explicit operator ScriptPlayable<T>(Playable playable)
-        {
-            return new ScriptPlayable<T>(playable);
         }
     }
 }

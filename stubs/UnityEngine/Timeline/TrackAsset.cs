@@ -5,8 +5,6 @@ namespace UnityEngine.Timeline
 {
     public abstract class TrackAsset : PlayableAsset
     {
-        public bool muted { get; set; }
-
         public virtual Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
         {
             return Playable.Create(graph, inputCount);

@@ -6,9 +6,7 @@ namespace UnityEngine.InputSystem.Controls
         internal int pressedFrame = -1;
         internal int releasedFrame = -1;
 
-        public float pressPoint = -1f;
-
-        public bool isPressed => value >= (pressPoint > 0f ? pressPoint : 0.5f);
+        public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
         public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
     }
