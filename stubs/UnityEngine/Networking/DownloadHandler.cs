@@ -10,8 +10,7 @@ namespace UnityEngine.Networking
         internal long receivedLength;
         internal Encoding encoding;
 
-        public bool isDone { get; internal set; }
-        public string error { get; internal set; }
+        internal bool isDone;
         public byte[] data => GetData();
         public string text => GetText();
 

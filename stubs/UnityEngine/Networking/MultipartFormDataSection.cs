@@ -11,16 +11,9 @@ namespace UnityEngine.Networking
             sectionData = Encoding.UTF8.GetBytes(data ?? "");
         }
 
-        public MultipartFormDataSection(string name, byte[] data, string contentType = null)
-        {
-            sectionName = name;
-            sectionData = data;
-            this.contentType = contentType;
-        }
-
         public string sectionName { get; }
         public byte[] sectionData { get; }
         public string fileName => null;
-        public string contentType { get; }
+        public string contentType => null;
     }
 }

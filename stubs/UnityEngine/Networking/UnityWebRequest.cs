@@ -19,12 +19,7 @@ namespace UnityEngine.Networking
             DataProcessingError
         }
 
-        public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> responseHeaders;
@@ -34,18 +29,9 @@ namespace UnityEngine.Networking
         volatile bool aborted;
         string statusText;
 
-        public UnityWebRequest()
-        {
-            method = kHttpVerbGET;
-        }
-
-        public UnityWebRequest(string url) : this()
+        public UnityWebRequest(string url, string method)
         {
             this.url = url;
-        }
-
-        public UnityWebRequest(string url, string method) : this(url)
-        {
             this.method = method;
         }
 
@@ -59,22 +45,17 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public string method { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone => done;
-        public ulong downloadedBytes => downloadHandler == null ? 0UL : (ulong)downloadHandler.receivedLength;
         public float downloadProgress => done ? 1f : downloadHandler == null ? 0f : downloadHandler.Progress();
-        public float uploadProgress => uploadHandler == null ? (done ? 1f : 0f) : uploadHandler.progress;
 
         public static UnityWebRequest Get(string uri)
         {
-            return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
+            return new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
         }
 
         public static UnityWebRequest Post(string uri, WWWForm formData)
@@ -116,19 +97,9 @@ namespace UnityEngine.Networking
             requestHeaders[name] = value ?? "";
         }
 
-        public string GetRequestHeader(string name)
-        {
-            return requestHeaders.TryGetValue(name, out string v) ? v : null;
-        }
-
         public string GetResponseHeader(string name)
         {
             return responseHeaders != null && responseHeaders.TryGetValue(name, out string v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            return responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders);
         }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -137,7 +108,7 @@ namespace UnityEngine.Networking
             {
                 throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be sent again");
             }
-            operation = new UnityWebRequestAsyncOperation(this);
+            operation = new UnityWebRequestAsyncOperation();
             Thread worker = new Thread(Run) { IsBackground = true, Name = "UnityWebRequest" };
             worker.Start();
             return operation;
@@ -160,14 +131,7 @@ namespace UnityEngine.Networking
         public void Dispose()
         {
             Abort();
-            if (disposeDownloadHandlerOnDispose && downloadHandler != null)
-            {
-                downloadHandler.Dispose();
-            }
-            if (disposeUploadHandlerOnDispose && uploadHandler != null)
-            {
-                uploadHandler.Dispose();
-            }
+            downloadHandler?.Dispose();
         }
 
         void Run()
@@ -239,11 +203,7 @@ namespace UnityEngine.Networking
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
             req.Method = method;
-            req.AllowAutoRedirect = redirectLimit > 0;
-            if (redirectLimit > 0)
-            {
-                req.MaximumAutomaticRedirections = redirectLimit;
-            }
+            req.MaximumAutomaticRedirections = 32;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             int ms = timeout > 0 ? timeout * 1000 : Timeout.Infinite;
             req.Timeout = ms;
@@ -269,10 +229,6 @@ namespace UnityEngine.Networking
                 {
                     s.Write(body, 0, body.Length);
                 }
-            }
-            if (uploadHandler != null)
-            {
-                uploadHandler.progress = 1f;
             }
             HttpWebResponse resp;
             try

@@ -17,11 +17,6 @@ namespace UnityEngine
             sections.Add(new MultipartFormDataSection(fieldName, value));
         }
 
-        public void AddField(string fieldName, int i)
-        {
-            AddField(fieldName, i.ToString());
-        }
-
         public void AddBinaryData(string fieldName, byte[] contents, string fileName = null, string mimeType = null)
         {
             multipart = true;
