@@ -39,6 +39,7 @@ namespace UnityEngine
                 }
             }
             tr = (Transform)CreateComponent(trType);
+            tr.owner = this;
             this.components.Add(tr);
             if (components != null)
             {
@@ -489,6 +490,11 @@ namespace UnityEngine
                 }
             }
             return null;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            return Primitives.Create(type);
         }
 
         public static GameObject FindWithTag(string tag)

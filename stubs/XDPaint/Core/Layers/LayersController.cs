@@ -66,7 +66,11 @@ namespace XDPaint.Core.Layers
         {
             this.mergeController = mergeController;
             Layers = new ReadOnlyCollection<ILayer>(layers);
-            layers.CollectionChanged += (sender, args) => OnLayersCollectionChanged?.Invoke(layers, args);
+            layers.CollectionChanged += (sender, args) =>
+            {
+                InvalidatePrefixCache();
+                OnLayersCollectionChanged?.Invoke(layers, args);
+            };
         }
 
         public void Init(int width, int height)
@@ -209,7 +213,7 @@ namespace XDPaint.Core.Layers
                     continue;
                 }
                 Texture source = JalnoNorHooks.ApplyLayerEffects(this, i, layer.RenderTexture);
-                Graphics.Blit(source, result);
+                mergeController?.Blend(source, result, layer.BlendingMode, layer.Opacity);
                 JalnoNorHooks.LayerDraws++;
             }
         }
@@ -228,6 +232,7 @@ namespace XDPaint.Core.Layers
         public void DoDispose()
         {
             ReleasePrefixCache();
+            mergeController?.DoDispose();
             for (int i = 0; i < Layers.Count; i++)
             {
                 (Layers[i] as Layer)?.DoDispose();
@@ -236,8 +241,14 @@ namespace XDPaint.Core.Layers
             activeIndex = -1;
         }
 
+        internal void InvalidatePrefixCache()
+        {
+            prefixIndex = -1;
+        }
+
         internal void NotifyLayerChanged(ILayer layer)
         {
+            InvalidatePrefixCache();
             OnLayerChanged?.Invoke(layer);
         }
 
