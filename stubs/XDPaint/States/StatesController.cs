@@ -97,8 +97,13 @@ namespace XDPaint.States
 
         public int HeavyGroupCount()
         {
+            return HeavyGroupCount(groups.Count);
+        }
+
+        private int HeavyGroupCount(int end)
+        {
             int count = 0;
-            for (int i = 0; i < groups.Count; i++)
+            for (int i = 0; i < end; i++)
             {
                 if (groups[i].Heavy)
                 {
@@ -257,7 +262,7 @@ namespace XDPaint.States
                 ? maxActionsOverride
                 : Utils.SingletonScriptableObject<StatesSettings>.Instance.UndoRedoMaxActionsCount;
             int totalLimit = lightActionsOverride > heavyLimit ? lightActionsOverride : heavyLimit;
-            while (position > 0 && (groups.Count > totalLimit || HeavyGroupCount() > heavyLimit))
+            while (position > 0 && (position > totalLimit || HeavyGroupCount(position) > heavyLimit))
             {
                 EvictOldest();
             }
