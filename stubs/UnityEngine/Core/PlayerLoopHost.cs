@@ -47,9 +47,15 @@ namespace UnityEngine
 
         public static int exitCode { get; private set; }
 
+        // Keeps behaviours sorted by [DefaultExecutionOrder], in the order they were added within one order.
         internal static void Register(MonoBehaviour b)
         {
-            behaviours.Add(b);
+            int i = behaviours.Count;
+            while (i > 0 && behaviours[i - 1].messages.order > b.messages.order)
+            {
+                i--;
+            }
+            behaviours.Insert(i, b);
         }
 
         internal static void Unregister(MonoBehaviour b)
@@ -107,7 +113,7 @@ namespace UnityEngine
             quitRequested = true;
         }
 
-        // Runs frames until Application.Quit, sleeping frameMilliseconds between them; then shuts the scene down.
+        // Runs frames until Application.Quit, one every frameMilliseconds (or 1/Application.targetFrameRate s); then shuts the scene down.
         public static int Run(int frameMilliseconds)
         {
             isRunning = true;
@@ -116,7 +122,8 @@ namespace UnityEngine
                 RunFrame();
                 if (!quitRequested)
                 {
-                    Thread.Sleep(frameMilliseconds);
+                    int period = Application.targetFrameRate > 0 ? 1000 / Application.targetFrameRate : frameMilliseconds;
+                    Thread.Sleep(Math.Max(1, period - (int)ProfilerStats.lastWorkMs));
                 }
             }
             Shutdown();
