@@ -24,6 +24,7 @@ namespace XDPaint.States
         public bool IsEnabled { get; private set; } = true;
         public int ChangesCount { get { return position; } }
         public int MinUndoStatesCount { get; private set; }
+        internal bool IsGrouping { get { return grouping || customGrouping; } }
 
         public void Enable()
         {

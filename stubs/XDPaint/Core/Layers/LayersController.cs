@@ -168,12 +168,19 @@ namespace XDPaint.Core.Layers
             }
             ILayer upper = Layers[activeIndex];
             ILayer lower = Layers[activeIndex - 1];
-            States?.EnableGrouping();
+            bool group = States != null && !States.IsGrouping;
+            if (group)
+            {
+                States.EnableGrouping();
+            }
             mergeController?.MergeLayer(upper, lower.RenderTexture);
             lower.SaveState();
             RemoveLayer(activeIndex);
             SetActiveLayer(lower);
-            States?.DisableGrouping();
+            if (group)
+            {
+                States.DisableGrouping();
+            }
         }
 
         public void Render(RenderTexture result)
