@@ -1,14 +1,9 @@
-// Stand-in for UnityEngine.UIElements BindableElement and BaseField<T> (Unity UI Toolkit, not available here): a label, an input element and a value that sends ChangeEvent<T> when it changes.
+// Stand-in for UnityEngine.UIElements.BaseField<T> (Unity UI Toolkit, not available here): a label, an input element and a value that sends ChangeEvent<T> when it changes.
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public class BindableElement : VisualElement
-    {
-        public string bindingPath { get; set; }
-    }
-
-    public abstract class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
+    public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         public static readonly string ussClassName = "unity-base-field";
         public static readonly string labelUssClassName = ussClassName + "__label";
@@ -29,7 +24,6 @@ namespace UnityEngine.UIElements
         }
 
         public Label labelElement { get; }
-        public bool showMixedValue { get; set; }
         protected VisualElement visualInput { get; }
         internal VisualElement inputElement => visualInput;
 

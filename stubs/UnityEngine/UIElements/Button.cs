@@ -64,7 +64,7 @@ namespace UnityEngine.UIElements
         {
             if (enabledInHierarchy && clickableValue != null)
             {
-                clickableValue.Invoke(e);
+                clickableValue.Invoke();
                 e.StopPropagation();
             }
         }

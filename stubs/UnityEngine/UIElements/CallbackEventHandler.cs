@@ -8,8 +8,6 @@ namespace UnityEngine.UIElements
     {
         void SendEvent(EventBase e);
         void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class CallbackEventHandler : IEventHandler
@@ -95,10 +93,6 @@ namespace UnityEngine.UIElements
                 }
             }
         }
-
-        public bool HasTrickleDownHandlers() => entries != null && entries.Exists(e => e.trickleDown);
-
-        public bool HasBubbleUpHandlers() => entries != null && entries.Exists(e => !e.trickleDown);
 
         public abstract void SendEvent(EventBase e);
 

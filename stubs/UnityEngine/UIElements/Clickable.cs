@@ -1,15 +1,9 @@
-// Stand-in for UnityEngine.UIElements Manipulator, PointerManipulator, ManipulatorActivationFilter and Clickable (Unity UI Toolkit, not available here): a press released over the element clicks it.
+// Stand-in for UnityEngine.UIElements Manipulator and Clickable (Unity UI Toolkit, not available here): a left press released over the element clicks it.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public interface IManipulator
-    {
-        VisualElement target { get; set; }
-    }
-
-    public abstract class Manipulator : IManipulator
+    public abstract class Manipulator
     {
         private VisualElement targetElement;
 
@@ -35,46 +29,7 @@ namespace UnityEngine.UIElements
         protected abstract void UnregisterCallbacksFromTarget();
     }
 
-    public struct ManipulatorActivationFilter
-    {
-        public MouseButton button { get; set; }
-        public int clickCount { get; set; }
-    }
-
-    public abstract class PointerManipulator : Manipulator
-    {
-        public List<ManipulatorActivationFilter> activators { get; } = new List<ManipulatorActivationFilter>();
-
-        protected bool CanStartManipulation(IPointerEvent e)
-        {
-            if (activators.Count == 0)
-            {
-                return true;
-            }
-            foreach (ManipulatorActivationFilter f in activators)
-            {
-                if ((int)f.button == e.button && (f.clickCount == 0 || e.clickCount >= f.clickCount))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        protected bool CanStopManipulation(IPointerEvent e)
-        {
-            foreach (ManipulatorActivationFilter f in activators)
-            {
-                if ((int)f.button == e.button)
-                {
-                    return true;
-                }
-            }
-            return activators.Count == 0;
-        }
-    }
-
-    public class Clickable : PointerManipulator
+    public class Clickable : Manipulator
     {
         private readonly Action handler;
         private bool active;
@@ -83,19 +38,9 @@ namespace UnityEngine.UIElements
         public Clickable(Action handler)
         {
             this.handler = handler;
-            activators.Add(new ManipulatorActivationFilter { button = MouseButton.LeftMouse });
-        }
-
-        public Clickable(Action<EventBase> handler)
-        {
-            clickedWithEventInfo += handler;
-            activators.Add(new ManipulatorActivationFilter { button = MouseButton.LeftMouse });
         }
 
         public event Action clicked;
-        public event Action<EventBase> clickedWithEventInfo;
-
-        public Vector2 lastMousePosition { get; private set; }
 
         protected override void RegisterCallbacksOnTarget()
         {
@@ -113,11 +58,10 @@ namespace UnityEngine.UIElements
 
         private void OnPointerDown(PointerDownEvent e)
         {
-            if (!active && CanStartManipulation(e) && target.enabledInHierarchy)
+            if (!active && e.button == (int)MouseButton.LeftMouse && target.enabledInHierarchy)
             {
                 active = true;
                 activePointer = e.pointerId;
-                lastMousePosition = e.localPosition;
                 target.CapturePointer(e.pointerId);
                 e.StopPropagation();
             }
@@ -125,16 +69,15 @@ namespace UnityEngine.UIElements
 
         private void OnPointerUp(PointerUpEvent e)
         {
-            if (!active || e.pointerId != activePointer || !CanStopManipulation(e))
+            if (!active || e.pointerId != activePointer || e.button != (int)MouseButton.LeftMouse)
             {
                 return;
             }
             active = false;
             target.ReleasePointer(e.pointerId);
-            lastMousePosition = e.localPosition;
             if (target.ContainsPoint(e.localPosition))
             {
-                Invoke(e);
+                Invoke();
             }
             e.StopPropagation();
         }
@@ -147,11 +90,10 @@ namespace UnityEngine.UIElements
             }
         }
 
-        internal void Invoke(EventBase evt)
+        internal void Invoke()
         {
             handler?.Invoke();
             clicked?.Invoke();
-            clickedWithEventInfo?.Invoke(evt);
         }
     }
 }

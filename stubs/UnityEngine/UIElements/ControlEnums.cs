@@ -6,15 +6,12 @@ namespace UnityEngine.UIElements
     public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum TouchScrollBehavior { Unrestricted, Elastic, Clamped }
     public enum SliderDirection { Horizontal, Vertical }
     public enum SelectionType { None, Single, Multiple }
     public enum CollectionVirtualizationMethod { FixedHeight, DynamicHeight }
     public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
-    public enum UsageHints { None = 0, DynamicTransform = 1, GroupTransform = 2, MaskContainer = 4, DynamicColor = 8 }
     public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
     public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
-    public enum ContextType { Player, Editor }
     public enum LineJoin { Miter, Bevel, Round }
     public enum LineCap { Butt, Round }
     public enum ArcDirection { Clockwise, CounterClockwise }

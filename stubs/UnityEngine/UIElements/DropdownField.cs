@@ -24,36 +24,30 @@ namespace UnityEngine.UIElements
             visualInput.Add(textElement);
         }
 
-        public DropdownField(List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultValue, formatSelectedValueCallback, formatListItemCallback)
+        public DropdownField(List<string> choices, string defaultValue)
+            : this(null, choices, defaultValue)
         {
         }
 
-        public DropdownField(string label, List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
+        public DropdownField(string label, List<string> choices, string defaultValue)
             : this(label)
         {
             this.choices = choices;
-            this.formatSelectedValueCallback = formatSelectedValueCallback;
-            this.formatListItemCallback = formatListItemCallback;
             SetValueWithoutNotify(defaultValue);
         }
 
-        public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultIndex, formatSelectedValueCallback, formatListItemCallback)
+        public DropdownField(List<string> choices, int defaultIndex)
+            : this(null, choices, defaultIndex)
         {
         }
 
-        public DropdownField(string label, List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
+        public DropdownField(string label, List<string> choices, int defaultIndex)
             : this(label)
         {
             this.choices = choices;
-            this.formatSelectedValueCallback = formatSelectedValueCallback;
-            this.formatListItemCallback = formatListItemCallback;
             index = defaultIndex;
         }
 
-        public Func<string, string> formatSelectedValueCallback { get; set; }
-        public Func<string, string> formatListItemCallback { get; set; }
         public string text => textElement.text;
 
         public List<string> choices
@@ -75,8 +69,7 @@ namespace UnityEngine.UIElements
         public override void SetValueWithoutNotify(string newValue)
         {
             base.SetValueWithoutNotify(newValue);
-            string shown = newValue ?? string.Empty;
-            textElement?.SetValueWithoutNotify(formatSelectedValueCallback != null ? formatSelectedValueCallback(shown) : shown);
+            textElement?.SetValueWithoutNotify(newValue);
         }
     }
 
@@ -98,18 +91,10 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
             textElement = new TextElement();
             visualInput.Add(textElement);
-            if (defaultValue != null)
-            {
-                Init(defaultValue);
-            }
+            SetValueWithoutNotify(defaultValue);
         }
 
         public string text => textElement.text;
-
-        public void Init(Enum defaultValue)
-        {
-            SetValueWithoutNotify(defaultValue);
-        }
 
         public override void SetValueWithoutNotify(Enum newValue)
         {

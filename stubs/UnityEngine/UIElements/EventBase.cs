@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
 {
     public abstract class EventBase : IDisposable
     {
-        private static long nextTypeId;
         private static readonly Stopwatch clock = Stopwatch.StartNew();
 
         protected EventBase()
@@ -15,9 +14,6 @@ namespace UnityEngine.UIElements
             Init();
         }
 
-        internal static long RegisterEventType() => ++nextTypeId;
-
-        public abstract long eventTypeId { get; }
         public long timestamp { get; private set; }
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
@@ -27,7 +23,6 @@ namespace UnityEngine.UIElements
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
-        public bool dispatch { get; internal set; }
 
         protected virtual void Init()
         {
@@ -40,7 +35,6 @@ namespace UnityEngine.UIElements
             isPropagationStopped = false;
             isImmediatePropagationStopped = false;
             isDefaultPrevented = false;
-            dispatch = false;
         }
 
         public void StopPropagation()
@@ -73,7 +67,6 @@ namespace UnityEngine.UIElements
             {
                 target = explicitTarget;
             }
-            evt.dispatch = true;
             var path = new List<VisualElement>();
             for (VisualElement p = target.hierarchy.parent; p != null; p = p.hierarchy.parent)
             {
@@ -113,18 +106,11 @@ namespace UnityEngine.UIElements
             }
             evt.propagationPhase = PropagationPhase.None;
             evt.currentTarget = null;
-            evt.dispatch = false;
         }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        private static readonly long typeId = RegisterEventType();
-
-        public static long TypeId() => typeId;
-
-        public override long eventTypeId => typeId;
-
         public static T GetPooled()
         {
             return new T();

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.UIElements.Foldout (Unity UI Toolkit, not available here): a toggle header and a content container shown only while open.
 namespace UnityEngine.UIElements
 {
-    public class Foldout : BindableElement, INotifyValueChanged<bool>
+    public class Foldout : VisualElement, INotifyValueChanged<bool>
     {
         public static readonly string ussClassName = "unity-foldout";
         public static readonly string toggleUssClassName = ussClassName + "__toggle";

@@ -8,10 +8,7 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
-        float scaledPixelsPerPoint { get; }
         VisualElement Pick(Vector2 point);
-        VisualElement PickAll(Vector2 point, List<VisualElement> picked);
     }
 
     internal sealed class Panel : IPanel
@@ -38,8 +35,6 @@ namespace UnityEngine.UIElements
         internal PanelSettings settings { get; }
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
-        public ContextType contextType => ContextType.Player;
-        public float scaledPixelsPerPoint => Scale;
         internal float width => Screen.width / Scale;
         internal float height => Screen.height / Scale;
         internal Dictionary<int, IEventHandler> captures { get; } = new Dictionary<int, IEventHandler>();
@@ -83,17 +78,12 @@ namespace UnityEngine.UIElements
 
         public VisualElement Pick(Vector2 point)
         {
-            return PickAll(point, null);
-        }
-
-        public VisualElement PickAll(Vector2 point, List<VisualElement> picked)
-        {
             VisualElement top = null;
-            PickIn(visualTree, point, picked, ref top);
+            PickIn(visualTree, point, ref top);
             return top;
         }
 
-        private static void PickIn(VisualElement e, Vector2 point, List<VisualElement> picked, ref VisualElement top)
+        private static void PickIn(VisualElement e, Vector2 point, ref VisualElement top)
         {
             if (e.resolvedStyle.display == DisplayStyle.None)
             {
@@ -107,11 +97,10 @@ namespace UnityEngine.UIElements
             if (inside && e.pickingMode == PickingMode.Position && e.resolvedStyle.visibility == Visibility.Visible)
             {
                 top = e;
-                picked?.Add(e);
             }
             foreach (VisualElement c in e.hierarchy.Children())
             {
-                PickIn(c, point, picked, ref top);
+                PickIn(c, point, ref top);
             }
         }
 

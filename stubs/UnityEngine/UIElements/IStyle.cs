@@ -3,7 +3,6 @@ namespace UnityEngine.UIElements
 {
     public interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Align> alignItems { get; set; }
         StyleEnum<Align> alignSelf { get; set; }
         StyleColor backgroundColor { get; set; }
@@ -54,25 +53,14 @@ namespace UnityEngine.UIElements
         StyleScale scale { get; set; }
         StyleEnum<TextOverflow> textOverflow { get; set; }
         StyleLength top { get; set; }
-        StyleTransformOrigin transformOrigin { get; set; }
         StyleTranslate translate { get; set; }
         StyleColor unityBackgroundImageTintColor { get; set; }
         StyleEnum<ScaleMode> unityBackgroundScaleMode { get; set; }
-        StyleFont unityFont { get; set; }
         StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
-        StyleEnum<OverflowClipBox> unityOverflowClipBox { get; set; }
-        StyleLength unityParagraphSpacing { get; set; }
-        StyleInt unitySliceBottom { get; set; }
-        StyleInt unitySliceLeft { get; set; }
-        StyleInt unitySliceRight { get; set; }
-        StyleInt unitySliceTop { get; set; }
         StyleEnum<TextAnchor> unityTextAlign { get; set; }
-        StyleColor unityTextOutlineColor { get; set; }
-        StyleFloat unityTextOutlineWidth { get; set; }
         StyleEnum<TextOverflowPosition> unityTextOverflowPosition { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
         StyleLength width { get; set; }
-        StyleLength wordSpacing { get; set; }
     }
 }

@@ -1,25 +1,16 @@
 // Stand-in for the UnityEngine.UIElements keyboard events (Unity UI Toolkit, not available here).
 namespace UnityEngine.UIElements
 {
-    public interface IKeyboardEvent
-    {
-        char character { get; }
-        KeyCode keyCode { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
-    }
 
-    public abstract class KeyboardEventBase<T> : EventBase<T>, IKeyboardEvent where T : KeyboardEventBase<T>, new()
+    public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public char character { get; set; }
         public KeyCode keyCode { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool altKey { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
+        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
+        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
+        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool actionKey => Application.platform == RuntimePlatform.OSXPlayer ? commandKey : ctrlKey;
 
         protected override void Init()
@@ -29,18 +20,15 @@ namespace UnityEngine.UIElements
             tricklesDown = true;
             character = '\0';
             keyCode = KeyCode.None;
-            shiftKey = ctrlKey = commandKey = altKey = false;
+            modifiers = EventModifiers.None;
         }
 
-        public static T GetPooled(char c, KeyCode keyCode, bool shift = false, bool ctrl = false, bool alt = false, bool command = false)
+        public static T GetPooled(char c, KeyCode keyCode, EventModifiers modifiers)
         {
             T e = GetPooled();
             e.character = c;
             e.keyCode = keyCode;
-            e.shiftKey = shift;
-            e.ctrlKey = ctrl;
-            e.altKey = alt;
-            e.commandKey = command;
+            e.modifiers = modifiers;
             return e;
         }
     }

@@ -1,32 +1,19 @@
-// Stand-in for the UnityEngine.UIElements mouse and wheel events (Unity UI Toolkit, not available here).
+// Stand-in for the UnityEngine.UIElements mouse enter/leave and wheel events (Unity UI Toolkit, not available here).
 namespace UnityEngine.UIElements
 {
-    public interface IMouseEvent
-    {
-        int button { get; }
-        int pressedButtons { get; }
-        Vector2 mousePosition { get; }
-        Vector2 localMousePosition { get; }
-        Vector2 mouseDelta { get; }
-        int clickCount { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
-    }
 
-    public abstract class MouseEventBase<T> : EventBase<T>, IMouseEvent where T : MouseEventBase<T>, new()
+    public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
         public int button { get; set; }
         public int pressedButtons { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 mouseDelta { get; set; }
         public int clickCount { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool altKey { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
+        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
+        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
+        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool actionKey => Application.platform == RuntimePlatform.OSXPlayer ? commandKey : ctrlKey;
 
         public Vector2 localMousePosition
@@ -48,33 +35,12 @@ namespace UnityEngine.UIElements
             mousePosition = Vector2.zero;
             mouseDelta = Vector2.zero;
             clickCount = 0;
-            shiftKey = ctrlKey = commandKey = altKey = false;
+            modifiers = EventModifiers.None;
         }
     }
 
-    public sealed class MouseDownEvent : MouseEventBase<MouseDownEvent>
-    {
-    }
 
-    public sealed class MouseUpEvent : MouseEventBase<MouseUpEvent>
-    {
-    }
 
-    public sealed class MouseMoveEvent : MouseEventBase<MouseMoveEvent>
-    {
-    }
-
-    public sealed class MouseOverEvent : MouseEventBase<MouseOverEvent>
-    {
-    }
-
-    public sealed class MouseOutEvent : MouseEventBase<MouseOutEvent>
-    {
-    }
-
-    public sealed class ContextClickEvent : MouseEventBase<ContextClickEvent>
-    {
-    }
 
     public sealed class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
     {

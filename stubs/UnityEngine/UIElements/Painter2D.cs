@@ -13,7 +13,6 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public LineJoin lineJoin { get; set; } = LineJoin.Miter;
         public LineCap lineCap { get; set; } = LineCap.Butt;
-        public float miterLimit { get; set; } = 10f;
 
         internal int pathPointCount => path.Count;
 
@@ -50,11 +49,6 @@ namespace UnityEngine.UIElements
         {
             float a = endAngle.ToRadians();
             path.Add(new Vector2(center.x + radius * (float)Math.Cos(a), center.y + radius * (float)Math.Sin(a)));
-        }
-
-        public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3)
-        {
-            path.Add(p3);
         }
 
         public void QuadraticCurveTo(Vector2 p1, Vector2 p2)

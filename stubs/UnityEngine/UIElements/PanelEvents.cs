@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements AttachToPanelEvent, DetachFromPanelEvent, GeometryChangedEvent, ChangeEvent, InputEvent and the navigation events (Unity UI Toolkit, not available here).
+// Stand-in for UnityEngine.UIElements AttachToPanelEvent, DetachFromPanelEvent, GeometryChangedEvent, ChangeEvent and NavigationSubmitEvent (Unity UI Toolkit, not available here).
 namespace UnityEngine.UIElements
 {
     public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
@@ -37,11 +37,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface IChangeEvent
-    {
-    }
 
-    public class ChangeEvent<T> : EventBase<ChangeEvent<T>>, IChangeEvent
+    public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
         public T previousValue { get; protected set; }
         public T newValue { get; protected set; }
@@ -64,26 +61,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class InputEvent : EventBase<InputEvent>
-    {
-        public string previousData { get; protected set; }
-        public string newData { get; protected set; }
-
-        protected override void Init()
-        {
-            base.Init();
-            bubbles = true;
-            tricklesDown = true;
-        }
-
-        public static InputEvent GetPooled(string previousData, string newData)
-        {
-            InputEvent e = GetPooled();
-            e.previousData = previousData;
-            e.newData = newData;
-            return e;
-        }
-    }
 
     public abstract class NavigationEventBase<T> : EventBase<T> where T : NavigationEventBase<T>, new()
     {
@@ -99,18 +76,5 @@ namespace UnityEngine.UIElements
     {
     }
 
-    public sealed class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent>
-    {
-    }
 
-    public sealed class NavigationMoveEvent : NavigationEventBase<NavigationMoveEvent>
-    {
-        public Vector2 move { get; set; }
-    }
-
-    public sealed class TooltipEvent : EventBase<TooltipEvent>
-    {
-        public string tooltip { get; set; }
-        public Rect rect { get; set; }
-    }
 }

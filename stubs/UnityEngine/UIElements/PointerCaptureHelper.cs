@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements.PointerCaptureHelper and MouseCaptureController (Unity UI Toolkit, not available here): which handler holds each pointer, per panel.
+// Stand-in for UnityEngine.UIElements.PointerCaptureHelper (Unity UI Toolkit, not available here): which handler holds each pointer, per panel.
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
@@ -47,17 +47,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId)
-        {
-            Dictionary<int, IEventHandler> table = (panel as Panel)?.captures ?? detached;
-            return table.TryGetValue(pointerId, out IEventHandler h) ? h : null;
-        }
-
-        public static void ReleasePointer(this IPanel panel, int pointerId)
-        {
-            GetCapturingElement(panel, pointerId)?.ReleasePointer(pointerId);
-        }
-
         internal static void ForgetWithin(Panel panel, VisualElement removed)
         {
             foreach (KeyValuePair<int, IEventHandler> kv in new List<KeyValuePair<int, IEventHandler>>(panel.captures))
@@ -78,18 +67,4 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public static class MouseCaptureController
-    {
-        public static bool HasMouseCapture(this IEventHandler handler) => handler.HasPointerCapture(PointerId.mousePointerId);
-
-        public static void CaptureMouse(this IEventHandler handler)
-        {
-            handler.CapturePointer(PointerId.mousePointerId);
-        }
-
-        public static void ReleaseMouse(this IEventHandler handler)
-        {
-            handler.ReleasePointer(PointerId.mousePointerId);
-        }
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine.UIElements pointer events (Unity UI Toolkit, not available here): PointerDown/Move/Up/Enter/Leave/Over/Out/Cancel, Click and capture events.
+// Stand-in for the UnityEngine.UIElements pointer events (Unity UI Toolkit, not available here): PointerDown/Move/Up/Enter/Leave, Click and pointer capture events.
 namespace UnityEngine.UIElements
 {
     public interface IPointerEvent
@@ -14,6 +14,7 @@ namespace UnityEngine.UIElements
         float deltaTime { get; }
         int clickCount { get; }
         float pressure { get; }
+        EventModifiers modifiers { get; }
         bool shiftKey { get; }
         bool ctrlKey { get; }
         bool commandKey { get; }
@@ -31,13 +32,8 @@ namespace UnityEngine.UIElements
 
     public static class PointerId
     {
-        public static readonly int maxPointers = 32;
         public static readonly int invalidPointerId = -1;
         public static readonly int mousePointerId = 0;
-        public static readonly int touchPointerIdBase = 1;
-        public static readonly int touchPointerCount = 20;
-        public static readonly int penPointerIdBase = 21;
-        public static readonly int penPointerCount = 2;
     }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
@@ -52,17 +48,11 @@ namespace UnityEngine.UIElements
         public float deltaTime { get; set; }
         public int clickCount { get; set; }
         public float pressure { get; set; }
-        public float tangentialPressure { get; set; }
-        public float altitudeAngle { get; set; }
-        public float azimuthAngle { get; set; }
-        public float twist { get; set; }
-        public Vector2 tilt { get; set; }
-        public Vector2 radius { get; set; }
-        public Vector2 radiusVariance { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool altKey { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
+        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
+        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
+        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool actionKey => Application.platform == RuntimePlatform.OSXPlayer ? commandKey : ctrlKey;
 
         public Vector3 localPosition
@@ -89,7 +79,7 @@ namespace UnityEngine.UIElements
             deltaTime = 0f;
             clickCount = 0;
             pressure = 0f;
-            shiftKey = ctrlKey = commandKey = altKey = false;
+            modifiers = EventModifiers.None;
         }
     }
 
@@ -105,25 +95,11 @@ namespace UnityEngine.UIElements
     {
     }
 
-    public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent>
-    {
-    }
-
-    public sealed class PointerStationaryEvent : PointerEventBase<PointerStationaryEvent>
-    {
-    }
 
     public sealed class ClickEvent : PointerEventBase<ClickEvent>
     {
     }
 
-    public sealed class PointerOverEvent : PointerEventBase<PointerOverEvent>
-    {
-    }
-
-    public sealed class PointerOutEvent : PointerEventBase<PointerOutEvent>
-    {
-    }
 
     public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
     {
@@ -175,11 +151,4 @@ namespace UnityEngine.UIElements
     {
     }
 
-    public sealed class MouseCaptureEvent : PointerCaptureEventBase<MouseCaptureEvent>
-    {
-    }
-
-    public sealed class MouseCaptureOutEvent : PointerCaptureEventBase<MouseCaptureOutEvent>
-    {
-    }
 }

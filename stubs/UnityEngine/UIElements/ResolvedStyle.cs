@@ -7,19 +7,12 @@ namespace UnityEngine.UIElements
         float height { get; }
         float left { get; }
         float top { get; }
-        float right { get; }
-        float bottom { get; }
         Color color { get; }
         Color backgroundColor { get; }
-        Color unityBackgroundImageTintColor { get; }
         DisplayStyle display { get; }
         Visibility visibility { get; }
-        Position position { get; }
-        FlexDirection flexDirection { get; }
         Overflow overflow { get; }
         float opacity { get; }
-        float flexGrow { get; }
-        float flexShrink { get; }
         float fontSize { get; }
         float borderTopWidth { get; }
         float borderLeftWidth { get; }
@@ -29,25 +22,7 @@ namespace UnityEngine.UIElements
         float paddingLeft { get; }
         float paddingRight { get; }
         float paddingBottom { get; }
-        float marginTop { get; }
-        float marginLeft { get; }
-        float marginRight { get; }
-        float marginBottom { get; }
-        Color borderTopColor { get; }
-        Color borderLeftColor { get; }
-        Color borderRightColor { get; }
-        Color borderBottomColor { get; }
-        float borderTopLeftRadius { get; }
-        float borderTopRightRadius { get; }
-        float borderBottomLeftRadius { get; }
-        float borderBottomRightRadius { get; }
-        TextAnchor unityTextAlign { get; }
-        FontStyle unityFontStyleAndWeight { get; }
-        WhiteSpace whiteSpace { get; }
         Background backgroundImage { get; }
-        Vector3 scale { get; }
-        Translate translate { get; }
-        Rotate rotate { get; }
     }
 
     internal sealed class ResolvedStyle : IResolvedStyle
@@ -87,19 +62,12 @@ namespace UnityEngine.UIElements
         public float height => e.layout.height;
         public float left => e.layout.x;
         public float top => e.layout.y;
-        public float right => Len(s.right, ParentWidth);
-        public float bottom => Len(s.bottom, e.hierarchy.parent?.layout.height ?? 0f);
         public Color color => Inherited(st => st.color, new Color(0f, 0f, 0f, 1f));
         public Color backgroundColor => C(s.backgroundColor, new Color(0f, 0f, 0f, 0f));
-        public Color unityBackgroundImageTintColor => C(s.unityBackgroundImageTintColor, new Color(1f, 1f, 1f, 1f));
         public DisplayStyle display => E(s.display, DisplayStyle.Flex);
         public Visibility visibility => Inherited(st => st.visibility, Visibility.Visible);
-        public Position position => E(s.position, Position.Relative);
-        public FlexDirection flexDirection => E(s.flexDirection, FlexDirection.Column);
         public Overflow overflow => E(s.overflow, Overflow.Visible);
         public float opacity => F(s.opacity, 1f);
-        public float flexGrow => F(s.flexGrow, 0f);
-        public float flexShrink => F(s.flexShrink, 1f);
         public float fontSize
         {
             get
@@ -123,24 +91,6 @@ namespace UnityEngine.UIElements
         public float paddingLeft => Len(s.paddingLeft, ParentWidth);
         public float paddingRight => Len(s.paddingRight, ParentWidth);
         public float paddingBottom => Len(s.paddingBottom, ParentWidth);
-        public float marginTop => Len(s.marginTop, ParentWidth);
-        public float marginLeft => Len(s.marginLeft, ParentWidth);
-        public float marginRight => Len(s.marginRight, ParentWidth);
-        public float marginBottom => Len(s.marginBottom, ParentWidth);
-        public Color borderTopColor => C(s.borderTopColor, new Color(0f, 0f, 0f, 1f));
-        public Color borderLeftColor => C(s.borderLeftColor, new Color(0f, 0f, 0f, 1f));
-        public Color borderRightColor => C(s.borderRightColor, new Color(0f, 0f, 0f, 1f));
-        public Color borderBottomColor => C(s.borderBottomColor, new Color(0f, 0f, 0f, 1f));
-        public float borderTopLeftRadius => Len(s.borderTopLeftRadius, e.layout.width);
-        public float borderTopRightRadius => Len(s.borderTopRightRadius, e.layout.width);
-        public float borderBottomLeftRadius => Len(s.borderBottomLeftRadius, e.layout.width);
-        public float borderBottomRightRadius => Len(s.borderBottomRightRadius, e.layout.width);
-        public TextAnchor unityTextAlign => Inherited(st => st.unityTextAlign, TextAnchor.UpperLeft);
-        public FontStyle unityFontStyleAndWeight => Inherited(st => st.unityFontStyleAndWeight, FontStyle.Normal);
-        public WhiteSpace whiteSpace => Inherited(st => st.whiteSpace, WhiteSpace.Normal);
         public Background backgroundImage => Has(s.backgroundImage) ? s.backgroundImage.value : default(Background);
-        public Vector3 scale => Has(s.scale) ? s.scale.value.value : Vector3.one;
-        public Translate translate => Has(s.translate) ? s.translate.value : Translate.None();
-        public Rotate rotate => Has(s.rotate) ? s.rotate.value : Rotate.None();
     }
 }

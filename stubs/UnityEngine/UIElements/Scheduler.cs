@@ -20,8 +20,6 @@ namespace UnityEngine.UIElements
         void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public struct TimerState
@@ -74,10 +72,8 @@ namespace UnityEngine.UIElements
             private long delay;
             private long interval;
             private bool repeat;
-            private long duration = -1;
             private long startedAt;
             private long lastRun = -1;
-            private Func<bool> until;
 
             public Item(VisualElement element, Action<TimerState> action)
             {
@@ -136,29 +132,11 @@ namespace UnityEngine.UIElements
                 return this;
             }
 
-            public IVisualElementScheduledItem Until(Func<bool> stopCondition)
-            {
-                until = stopCondition;
-                return this;
-            }
-
-            public IVisualElementScheduledItem ForDuration(long durationMs)
-            {
-                duration = durationMs;
-                return this;
-            }
-
             internal void Run(long now)
             {
-                if (until != null && until())
-                {
-                    Pause();
-                    return;
-                }
                 var state = new TimerState { start = lastRun < 0 ? startedAt : lastRun, now = now };
                 lastRun = now;
-                bool repeats = repeat || until != null || duration >= 0;
-                if (!repeats)
+                if (!repeat)
                 {
                     Pause();
                 }
@@ -169,10 +147,6 @@ namespace UnityEngine.UIElements
                 if (action != null)
                 {
                     Panel.Guard(() => action(state));
-                }
-                if (duration >= 0 && now - startedAt >= duration)
-                {
-                    Pause();
                 }
             }
         }

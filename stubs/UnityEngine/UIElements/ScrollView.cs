@@ -58,10 +58,6 @@ namespace UnityEngine.UIElements
             get { return slider.highValue; }
             set { slider.highValue = value; }
         }
-
-        public void Adjust(float factor)
-        {
-        }
     }
 
     public class ScrollView : VisualElement
@@ -106,12 +102,6 @@ namespace UnityEngine.UIElements
         public override VisualElement contentContainer => content;
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public TouchScrollBehavior touchScrollBehavior { get; set; } = TouchScrollBehavior.Clamped;
-        public float elasticity { get; set; } = 0.1f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float mouseWheelScrollSize { get; set; } = 18f;
-        public float horizontalPageSize { get; set; } = -1f;
-        public float verticalPageSize { get; set; } = -1f;
 
         private ScrollViewMode modeValue;
 

@@ -17,15 +17,15 @@ namespace UnityEngine.UIElements
         {
             AddToClassList(ussClassName);
             visualInput.AddToClassList(inputUssClassName);
-            dragContainer = new VisualElement();
+            var dragContainer = new VisualElement();
             dragContainer.AddToClassList(dragContainerUssClassName);
             visualInput.Add(dragContainer);
             var tracker = new VisualElement();
             tracker.AddToClassList(trackerUssClassName);
             dragContainer.Add(tracker);
-            dragElement = new VisualElement();
-            dragElement.AddToClassList(draggerUssClassName);
-            dragContainer.Add(dragElement);
+            var dragger = new VisualElement();
+            dragger.AddToClassList(draggerUssClassName);
+            dragContainer.Add(dragger);
             low = start;
             high = end;
             this.direction = direction;
@@ -33,11 +33,7 @@ namespace UnityEngine.UIElements
             SetValueWithoutNotify(start);
         }
 
-        public VisualElement dragContainer { get; }
-        public VisualElement dragElement { get; }
         public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
         public SliderDirection direction { get; set; }
 
         public TValueType lowValue

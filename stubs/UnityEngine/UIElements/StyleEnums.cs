@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
     public enum Overflow { Visible, Hidden }
-    public enum OverflowClipBox { PaddingBox, ContentBox }
     public enum WhiteSpace { Normal, NoWrap, Pre, PreWrap }
     public enum TextOverflow { Clip, Ellipsis }
     public enum TextOverflowPosition { End, Start, Middle }

@@ -5,7 +5,6 @@ namespace UnityEngine.UIElements
 {
     public class StyleSheet : ScriptableObject
     {
-        public bool importedWithErrors { get; set; }
     }
 
     public class ThemeStyleSheet : StyleSheet
@@ -51,39 +50,4 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface ICustomStyle
-    {
-        bool TryGetValue(CustomStyleProperty<float> property, out float value);
-        bool TryGetValue(CustomStyleProperty<int> property, out int value);
-        bool TryGetValue(CustomStyleProperty<bool> property, out bool value);
-        bool TryGetValue(CustomStyleProperty<Color> property, out Color value);
-        bool TryGetValue(CustomStyleProperty<string> property, out string value);
-    }
-
-    public struct CustomStyleProperty<T>
-    {
-        public CustomStyleProperty(string propertyName)
-        {
-            name = propertyName;
-        }
-
-        public string name { get; }
-    }
-
-    internal sealed class CustomStyle : ICustomStyle
-    {
-        internal static readonly CustomStyle Empty = new CustomStyle();
-
-        public bool TryGetValue(CustomStyleProperty<float> property, out float value) => None(out value);
-        public bool TryGetValue(CustomStyleProperty<int> property, out int value) => None(out value);
-        public bool TryGetValue(CustomStyleProperty<bool> property, out bool value) => None(out value);
-        public bool TryGetValue(CustomStyleProperty<Color> property, out Color value) => None(out value);
-        public bool TryGetValue(CustomStyleProperty<string> property, out string value) => None(out value);
-
-        private static bool None<T>(out T value)
-        {
-            value = default(T);
-            return false;
-        }
-    }
 }

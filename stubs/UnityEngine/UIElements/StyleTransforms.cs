@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements Translate, Rotate, Scale, TransformOrigin and BackgroundSize (Unity UI Toolkit, not available here).
+// Stand-in for UnityEngine.UIElements Translate, Rotate, Scale and BackgroundSize (Unity UI Toolkit, not available here).
 namespace UnityEngine.UIElements
 {
     public struct Translate
@@ -61,21 +61,6 @@ namespace UnityEngine.UIElements
         public static Scale None() => new Scale(Vector3.one);
     }
 
-    public struct TransformOrigin
-    {
-        public Length x { get; set; }
-        public Length y { get; set; }
-        public float z { get; set; }
-
-        public TransformOrigin(Length x, Length y, float z = 0f)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
-
-        public static TransformOrigin Initial() => new TransformOrigin(Length.Percent(50f), Length.Percent(50f));
-    }
 
     public struct BackgroundSize
     {

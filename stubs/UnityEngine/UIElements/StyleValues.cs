@@ -63,31 +63,6 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleInt : IStyleValue<int>
-    {
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleInt(int v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleInt(StyleKeyword keyword)
-        {
-            value = default(int);
-            this.keyword = keyword;
-        }
-
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        public static implicit operator StyleInt(StyleKeyword keyword) => new StyleInt(keyword);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.keyword == b.keyword && Equals(a.value, b.value);
-        public static bool operator !=(StyleInt a, StyleInt b) => !(a == b);
-        public override bool Equals(object obj) => obj is StyleInt other && this == other;
-        public override int GetHashCode() => (((object)value)?.GetHashCode() ?? 0) ^ (int)keyword;
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
 
     public struct StyleColor : IStyleValue<Color>
     {
@@ -193,31 +168,6 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
-    public struct StyleTransformOrigin : IStyleValue<TransformOrigin>
-    {
-        public TransformOrigin value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleTransformOrigin(TransformOrigin v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleTransformOrigin(StyleKeyword keyword)
-        {
-            value = default(TransformOrigin);
-            this.keyword = keyword;
-        }
-
-        public static implicit operator StyleTransformOrigin(TransformOrigin v) => new StyleTransformOrigin(v);
-        public static implicit operator StyleTransformOrigin(StyleKeyword keyword) => new StyleTransformOrigin(keyword);
-        public static bool operator ==(StyleTransformOrigin a, StyleTransformOrigin b) => a.keyword == b.keyword && Equals(a.value, b.value);
-        public static bool operator !=(StyleTransformOrigin a, StyleTransformOrigin b) => !(a == b);
-        public override bool Equals(object obj) => obj is StyleTransformOrigin other && this == other;
-        public override int GetHashCode() => (((object)value)?.GetHashCode() ?? 0) ^ (int)keyword;
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
 
     public struct StyleBackgroundSize : IStyleValue<BackgroundSize>
     {
@@ -246,31 +196,6 @@ namespace UnityEngine.UIElements
     }
 
 
-    public struct StyleFont : IStyleValue<Font>
-    {
-        public Font value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleFont(Font v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
-
-        public StyleFont(StyleKeyword keyword)
-        {
-            value = default(Font);
-            this.keyword = keyword;
-        }
-
-        public static implicit operator StyleFont(Font v) => new StyleFont(v);
-        public static implicit operator StyleFont(StyleKeyword keyword) => new StyleFont(keyword);
-        public static bool operator ==(StyleFont a, StyleFont b) => a.keyword == b.keyword && Equals(a.value, b.value);
-        public static bool operator !=(StyleFont a, StyleFont b) => !(a == b);
-        public override bool Equals(object obj) => obj is StyleFont other && this == other;
-        public override int GetHashCode() => (((object)value)?.GetHashCode() ?? 0) ^ (int)keyword;
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
 
     public struct StyleBackground : IStyleValue<Background>
     {

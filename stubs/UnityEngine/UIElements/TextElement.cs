@@ -15,11 +15,6 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
         }
 
-        public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided => false;
-
         public virtual string text
         {
             get { return textValue; }
@@ -129,7 +124,6 @@ namespace UnityEngine.UIElements
         }
 
         public VectorImage vectorImage { get; set; }
-        public Rect sourceRect { get; set; }
         public Rect uv { get; set; }
         public ScaleMode scaleMode { get; set; }
         public Color tintColor { get; set; }

@@ -6,32 +6,12 @@ namespace UnityEngine.UIElements
 {
     public interface ITextEdition
     {
-        bool multiline { get; set; }
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
         bool isDelayed { get; set; }
-        bool isPassword { get; set; }
-        char maskChar { get; set; }
-        bool hideMobileInput { get; set; }
+        int maxLength { get; set; }
         string placeholder { get; set; }
     }
 
-    public interface ITextSelection
-    {
-        bool isSelectable { get; set; }
-        int cursorIndex { get; set; }
-        int selectIndex { get; set; }
-        bool selectAllOnFocus { get; set; }
-        bool selectAllOnMouseUp { get; set; }
-        bool doubleClickSelectsWord { get; set; }
-        bool tripleClickSelectsLine { get; set; }
-        void SelectAll();
-        void SelectNone();
-        void SelectRange(int cursorIndex, int selectionIndex);
-        bool HasSelection();
-    }
-
-    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition, ITextSelection
+    public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
     {
         public new static readonly string ussClassName = "unity-base-text-field";
         public new static readonly string inputUssClassName = ussClassName + "__input";
@@ -48,13 +28,9 @@ namespace UnityEngine.UIElements
             visualInput.Add(textElement);
             maxLengthValue = maxLength;
             this.maskChar = maskChar;
-            isSelectable = true;
-            doubleClickSelectsWord = true;
-            tripleClickSelectsLine = true;
         }
 
         public ITextEdition textEdition => this;
-        public ITextSelection textSelection => this;
 
         public string text
         {
@@ -63,25 +39,13 @@ namespace UnityEngine.UIElements
         }
 
         public bool multiline { get; set; }
-        public bool isReadOnly { get; set; }
         public bool isDelayed { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; }
-        public bool hideMobileInput { get; set; }
         public string placeholder { get; set; }
-        public bool isSelectable { get; set; }
-        public int cursorIndex { get; set; }
-        public int selectIndex { get; set; }
         public bool selectAllOnFocus { get; set; }
-        public bool selectAllOnMouseUp { get; set; }
-        public bool doubleClickSelectsWord { get; set; }
-        public bool tripleClickSelectsLine { get; set; }
-
-        bool ITextEdition.isPassword
-        {
-            get { return isPasswordField; }
-            set { isPasswordField = value; }
-        }
+        public int cursorIndex { get; private set; }
+        public int selectIndex { get; private set; }
 
         public int maxLength
         {
@@ -98,19 +62,6 @@ namespace UnityEngine.UIElements
             selectIndex = 0;
             cursorIndex = text.Length;
         }
-
-        public void SelectNone()
-        {
-            selectIndex = cursorIndex;
-        }
-
-        public void SelectRange(int cursorIndex, int selectionIndex)
-        {
-            this.cursorIndex = Math.Max(0, Math.Min(text.Length, cursorIndex));
-            selectIndex = Math.Max(0, Math.Min(text.Length, selectionIndex));
-        }
-
-        public bool HasSelection() => cursorIndex != selectIndex;
 
         private string Truncate(string s)
         {

@@ -30,8 +30,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public bool toggleOnLabelClick { get; set; } = true;
-
         protected virtual void ToggleValue()
         {
             value = !value;

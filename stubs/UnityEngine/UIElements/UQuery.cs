@@ -31,12 +31,6 @@ namespace UnityEngine.UIElements
 
         public UQueryBuilder<T> Class(string classname) => classname == null ? this : With(e => e.ClassListContains(classname));
 
-        public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) => With(e => e is T t && selectorPredicate(t));
-
-        public UQueryBuilder<T> Visible() => With(e => e.visible);
-
-        public UQueryBuilder<T> Enabled() => With(e => e.enabledInHierarchy);
-
         private bool Matches(VisualElement e)
         {
             if (!(e is T))
@@ -97,34 +91,12 @@ namespace UnityEngine.UIElements
             return list.Count > 0 ? list[0] : null;
         }
 
-        public T Last()
-        {
-            List<T> list = ToList();
-            return list.Count > 0 ? list[list.Count - 1] : null;
-        }
-
-        public T AtIndex(int index)
-        {
-            List<T> list = ToList();
-            return index >= 0 && index < list.Count ? list[index] : null;
-        }
-
         public void ForEach(Action<T> funcCall)
         {
             foreach (T e in ToList())
             {
                 funcCall(e);
             }
-        }
-
-        public List<T2> ForEach<T2>(Func<T, T2> funcCall)
-        {
-            var result = new List<T2>();
-            foreach (T e in ToList())
-            {
-                result.Add(funcCall(e));
-            }
-            return result;
         }
 
         public UQueryBuilder<T> Build() => this;

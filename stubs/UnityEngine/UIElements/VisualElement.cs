@@ -30,14 +30,11 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public object userData { get; set; }
         public string tooltip { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
-        public UsageHints usageHints { get; set; }
         public bool enabledSelf { get; private set; }
         public bool enabledInHierarchy => enabledSelf && (parentElement == null || parentElement.enabledInHierarchy);
         public IStyle style => inlineStyle;
         public IResolvedStyle resolvedStyle => new ResolvedStyle(this);
-        public ICustomStyle customStyle => CustomStyle.Empty;
         public VisualElement parent => parentElement;
         public IPanel panel => elementPanel;
         public virtual VisualElement contentContainer => this;
@@ -169,18 +166,6 @@ namespace UnityEngine.UIElements
             return false;
         }
 
-        public VisualElement FindCommonAncestor(VisualElement other)
-        {
-            for (VisualElement a = this; a != null; a = a.parentElement)
-            {
-                if (a == other || a.Contains(other))
-                {
-                    return a;
-                }
-            }
-            return null;
-        }
-
         public T GetFirstAncestorOfType<T>() where T : class
         {
             for (VisualElement e = parentElement; e != null; e = e.parentElement)
@@ -192,8 +177,6 @@ namespace UnityEngine.UIElements
             }
             return null;
         }
-
-        public T GetFirstOfType<T>() where T : class => this as T ?? GetFirstAncestorOfType<T>();
 
         public void RemoveFromHierarchy()
         {
@@ -272,11 +255,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool ClassListContains(string className) => classes.Contains(className);
-
-        public void ClearClassList()
-        {
-            classes.Clear();
-        }
 
         public IEnumerable<string> GetClasses() => classes.ToArray();
 

@@ -42,17 +42,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Rect paddingRect
-        {
-            get
-            {
-                Rect r = layout;
-                float l = F(inlineStyle.borderLeftWidth);
-                float t = F(inlineStyle.borderTopWidth);
-                return new Rect(l, t, Math.Max(0f, r.width - l - F(inlineStyle.borderRightWidth)), Math.Max(0f, r.height - t - F(inlineStyle.borderBottomWidth)));
-            }
-        }
-
         public Rect localBound => new Rect(layout.x + transformPosition.x, layout.y + transformPosition.y, layout.width, layout.height);
 
         public Rect worldBound
