@@ -44,6 +44,7 @@ namespace UnityEngine.UIElements
         public char maskChar { get; set; }
         public string placeholder { get; set; }
         public bool selectAllOnFocus { get; set; }
+        public bool selectAllOnMouseUp { get; set; }
         public int cursorIndex { get; private set; }
         public int selectIndex { get; private set; }
 
