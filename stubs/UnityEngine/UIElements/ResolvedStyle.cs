@@ -53,6 +53,8 @@ namespace UnityEngine.UIElements
 
         private float Len(StyleLength l, float basis) => Has(l) && !l.value.IsAuto() && !l.value.IsNone() ? (l.value.unit == LengthUnit.Percent ? l.value.value * basis / 100f : l.value.value) : 0f;
 
+        private float Offset(StyleLength l, float basis) => Has(l) && !l.value.IsAuto() && !l.value.IsNone() ? Len(l, basis) : float.NaN;
+
         private float ParentWidth => e.hierarchy.parent?.layout.width ?? 0f;
         private static float F(StyleFloat f, float fallback) => Has(f) ? f.value : fallback;
         private static Color C(StyleColor c, Color fallback) => Has(c) ? c.value : fallback;
@@ -60,8 +62,8 @@ namespace UnityEngine.UIElements
 
         public float width => e.layout.width;
         public float height => e.layout.height;
-        public float left => e.layout.x;
-        public float top => e.layout.y;
+        public float left => Offset(s.left, ParentWidth);
+        public float top => Offset(s.top, e.hierarchy.parent?.layout.height ?? 0f);
         public Color color => Inherited(st => st.color, new Color(0f, 0f, 0f, 1f));
         public Color backgroundColor => C(s.backgroundColor, new Color(0f, 0f, 0f, 0f));
         public DisplayStyle display => E(s.display, DisplayStyle.Flex);
