@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.UIElements TextInputBaseField<T>, TextField, TextValueField<T>, IntegerField and FloatField (Unity UI Toolkit, not available here): the text and the value are kept in step; nothing is typed since there is no keyboard.
-using System;
 using System.Globalization;
 
 namespace UnityEngine.UIElements

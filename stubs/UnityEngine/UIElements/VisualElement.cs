@@ -14,6 +14,7 @@ namespace UnityEngine.UIElements
         private VisualElement parentElement;
         private Panel elementPanel;
         private Scheduler scheduler;
+        private List<StyleSheet> sheets;
         private Vector3 transformPosition;
         private Quaternion transformRotation = Quaternion.identity;
         private Vector3 transformScale = Vector3.one;
@@ -42,7 +43,7 @@ namespace UnityEngine.UIElements
         public ITransform transform => this;
         public IVisualElementScheduler schedule => scheduler ?? (scheduler = new Scheduler(this));
         public VisualElementStyleSheetSet styleSheets => new VisualElementStyleSheetSet(this);
-        internal List<StyleSheet> styleSheetList { get; } = new List<StyleSheet>();
+        internal List<StyleSheet> styleSheetList => sheets ?? (sheets = new List<StyleSheet>());
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
         public override FocusController focusController => elementPanel?.focusController;
         internal Panel elementPanelInternal => elementPanel;
