@@ -19,12 +19,6 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        public static event Action unloading;
-
-        public static event Action lowMemory;
-
-        public static event Action<bool> focusChanged;
-
         public static string productName { get; } = "JalnoNor";
 
         public static string companyName { get; } = "JalnoNor";
@@ -133,11 +127,6 @@ namespace UnityEngine
             get { return false; }
         }
 
-        public static bool isBatchMode
-        {
-            get { return false; }
-        }
-
         public static bool isFocused { get; internal set; } = true;
 
         public static bool runInBackground { get; set; }
@@ -191,30 +180,6 @@ namespace UnityEngine
             if (q != null)
             {
                 q();
-            }
-            Action u = unloading;
-            if (u != null)
-            {
-                u();
-            }
-        }
-
-        internal static void RaiseFocus(bool focused)
-        {
-            isFocused = focused;
-            Action<bool> f = focusChanged;
-            if (f != null)
-            {
-                f(focused);
-            }
-        }
-
-        internal static void RaiseLowMemory()
-        {
-            Action l = lowMemory;
-            if (l != null)
-            {
-                l();
             }
         }
 

@@ -5,8 +5,6 @@ namespace UnityEngine
     {
         public static bool visible { get; set; } = true;
 
-        public static CursorLockMode lockState { get; set; }
-
         internal static Texture2D texture { get; private set; }
 
         internal static Vector2 hotspot { get; private set; }
@@ -22,12 +20,5 @@ namespace UnityEngine
     {
         Auto = 0,
         ForceSoftware = 1
-    }
-
-    public enum CursorLockMode
-    {
-        None = 0,
-        Locked = 1,
-        Confined = 2
     }
 }

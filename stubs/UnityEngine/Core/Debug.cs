@@ -11,8 +11,6 @@ namespace UnityEngine
             get { return false; }
         }
 
-        public static bool developerConsoleVisible { get; set; }
-
         public static void Log(object message)
         {
             Write(LogType.Log, message, null);
@@ -43,16 +41,6 @@ namespace UnityEngine
             Write(LogType.Warning, message, context);
         }
 
-        public static void LogWarningFormat(string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args), null);
-        }
-
-        public static void LogWarningFormat(Object context, string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args), context);
-        }
-
         public static void LogError(object message)
         {
             Write(LogType.Error, message, null);
@@ -61,16 +49,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context)
         {
             Write(LogType.Error, message, context);
-        }
-
-        public static void LogErrorFormat(string format, params object[] args)
-        {
-            Write(LogType.Error, string.Format(format, args), null);
-        }
-
-        public static void LogErrorFormat(Object context, string format, params object[] args)
-        {
-            Write(LogType.Error, string.Format(format, args), context);
         }
 
         public static void LogException(Exception exception)
@@ -116,14 +94,6 @@ namespace UnityEngine
             }
         }
 
-        public static void AssertFormat(bool condition, string format, params object[] args)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, string.Format(format, args), null);
-            }
-        }
-
         public static void DrawLine(Vector3 start, Vector3 end)
         {
         }
@@ -132,19 +102,7 @@ namespace UnityEngine
         {
         }
 
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true)
-        {
-        }
-
         public static void Break()
-        {
-        }
-
-        public static void ClearDeveloperConsole()
         {
         }
 

@@ -10,11 +10,6 @@ namespace UnityEngine
 
         public EventType type { get; set; }
 
-        public EventType rawType
-        {
-            get { return type; }
-        }
-
         public Vector2 mousePosition { get; set; }
 
         public Vector2 delta { get; set; }
@@ -25,13 +20,7 @@ namespace UnityEngine
 
         public KeyCode keyCode { get; set; }
 
-        public char character { get; set; }
-
         public EventModifiers modifiers { get; set; }
-
-        public float pressure { get; set; }
-
-        public string commandName { get; set; }
 
         public bool shift
         {
@@ -51,26 +40,6 @@ namespace UnityEngine
         public bool command
         {
             get { return (modifiers & EventModifiers.Command) != 0; }
-        }
-
-        public bool capsLock
-        {
-            get { return (modifiers & EventModifiers.CapsLock) != 0; }
-        }
-
-        public bool isKey
-        {
-            get { return type == EventType.KeyDown || type == EventType.KeyUp; }
-        }
-
-        public bool isMouse
-        {
-            get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; }
-        }
-
-        public bool isScrollWheel
-        {
-            get { return type == EventType.ScrollWheel; }
         }
 
         public void Use()

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -81,11 +80,6 @@ namespace UnityEngine
         public bool CompareTag(string tag)
         {
             return tagName == tag;
-        }
-
-        public Scene scene
-        {
-            get { return SceneManager.GetActiveScene(); }
         }
 
         public bool activeSelf
@@ -382,45 +376,6 @@ namespace UnityEngine
             return Ancestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         }
 
-        public void SendMessage(string methodName)
-        {
-            SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, options);
-        }
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-            {
-                if (c is MonoBehaviour mb && !c.isDestroyed)
-                {
-                    received |= mb.ReceiveMessage(methodName, value);
-                }
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver)
-            {
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-            }
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (GameObject g in Descendants(true).ToList())
-            {
-                g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-            }
-        }
-
         internal override void DestroyNow()
         {
             if (isDestroyed)
@@ -495,21 +450,6 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             return Primitives.Create(type);
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectWithTag(tag);
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            return all.ToArray().FirstOrDefault(g => g.activeInHierarchy && g.tagName == tag);
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return all.ToArray().Where(g => g.activeInHierarchy && g.tagName == tag).ToArray();
         }
     }
 

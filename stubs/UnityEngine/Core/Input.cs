@@ -8,36 +8,6 @@ namespace UnityEngine
             get { return Vector3.zero; }
         }
 
-        public static Vector2 mouseScrollDelta
-        {
-            get { return Vector2.zero; }
-        }
-
-        public static bool anyKey
-        {
-            get { return false; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return false; }
-        }
-
-        public static string inputString
-        {
-            get { return ""; }
-        }
-
-        public static bool mousePresent
-        {
-            get { return false; }
-        }
-
-        public static int touchCount
-        {
-            get { return 0; }
-        }
-
         public static bool GetKey(KeyCode key)
         {
             return false;
@@ -58,16 +28,6 @@ namespace UnityEngine
             return false;
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return false;
-        }
-
-        public static bool GetKeyUp(string name)
-        {
-            return false;
-        }
-
         public static bool GetMouseButton(int button)
         {
             return false;
@@ -79,31 +39,6 @@ namespace UnityEngine
         }
 
         public static bool GetMouseButtonUp(int button)
-        {
-            return false;
-        }
-
-        public static float GetAxis(string axisName)
-        {
-            return 0f;
-        }
-
-        public static float GetAxisRaw(string axisName)
-        {
-            return 0f;
-        }
-
-        public static bool GetButton(string buttonName)
-        {
-            return false;
-        }
-
-        public static bool GetButtonDown(string buttonName)
-        {
-            return false;
-        }
-
-        public static bool GetButtonUp(string buttonName)
         {
             return false;
         }

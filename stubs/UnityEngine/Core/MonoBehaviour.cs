@@ -14,10 +14,6 @@ namespace UnityEngine
         internal List<Coroutine> coroutines = new List<Coroutine>();
         internal MessageTable messages;
 
-        public bool useGUILayout { get; set; } = true;
-
-        public bool runInEditMode { get; set; }
-
         internal override void Attached()
         {
             messages = MessageTable.For(GetType());

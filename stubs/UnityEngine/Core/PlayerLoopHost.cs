@@ -28,7 +28,6 @@ namespace UnityEngine
         static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
         static readonly List<PendingDestroy> destroys = new List<PendingDestroy>();
         static bool quitRequested;
-        static float fixedAccumulator;
         static readonly Stopwatch frameClock = new Stopwatch();
         static readonly Stopwatch phaseClock = new Stopwatch();
 
@@ -130,13 +129,12 @@ namespace UnityEngine
             return exitCode;
         }
 
-        // One frame: Start, FixedUpdate, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
+        // One frame: Start, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
         public static void RunFrame()
         {
             isRunning = true;
             if (frameClock.IsRunning)
             {
-                ProfilerStats.lastFrameMs = frameClock.Elapsed.TotalMilliseconds;
                 ProfilerStats.Set("Main Thread", frameClock.Elapsed.Ticks * 100);
             }
             frameClock.Restart();
@@ -153,20 +151,6 @@ namespace UnityEngine
                         b.StartCoroutine(routine);
                     }
                 }
-            }
-            fixedAccumulator += Time.deltaTime;
-            int steps = 0;
-            while (fixedAccumulator >= Time.fixedDeltaTime && steps < 5 && Time.fixedDeltaTime > 0f)
-            {
-                fixedAccumulator -= Time.fixedDeltaTime;
-                steps++;
-                Time.inFixedTimeStep = true;
-                SendToStarted(snapshot, b => b.messages.fixedUpdate);
-                Time.inFixedTimeStep = false;
-            }
-            if (steps == 5)
-            {
-                fixedAccumulator = 0f;
             }
             phaseClock.Restart();
             SendToStarted(snapshot, b => b.messages.update);

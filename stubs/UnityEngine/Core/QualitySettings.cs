@@ -8,36 +8,9 @@ namespace UnityEngine
             get { return ColorSpace.Linear; }
         }
 
-        public static ColorSpace desiredColorSpace
-        {
-            get { return ColorSpace.Linear; }
-        }
-
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
 
         public static int vSyncCount { get; set; } = 1;
-
-        public static int antiAliasing { get; set; }
-
-        public static float lodBias { get; set; } = 1f;
-
-        public static int GetQualityLevel()
-        {
-            return 0;
-        }
-
-        public static void SetQualityLevel(int index)
-        {
-        }
-
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
-        {
-        }
-
-        public static string[] names
-        {
-            get { return new[] { "Default" }; }
-        }
     }
 
     public enum ColorSpace

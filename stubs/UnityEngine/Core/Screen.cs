@@ -34,51 +34,14 @@ namespace UnityEngine
             get { return screenHeight; }
         }
 
-        public static float dpi
-        {
-            get { return 96f; }
-        }
-
-        public static bool fullScreen { get; set; }
-
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-
-        public static int sleepTimeout { get; set; } = -1;
-
-        public static Rect safeArea
-        {
-            get { return new Rect(0f, 0f, screenWidth, screenHeight); }
-        }
-
         public static Resolution currentResolution
         {
             get { return new Resolution { width = screenWidth, height = screenHeight, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } }; }
         }
 
-        public static Resolution[] resolutions
-        {
-            get { return new[] { currentResolution }; }
-        }
-
         public static DisplayInfo mainWindowDisplayInfo
         {
-            get { return new DisplayInfo { name = "Display 1", width = screenWidth, height = screenHeight, refreshRate = currentResolution.refreshRateRatio, workArea = new RectInt(0, 0, screenWidth, screenHeight) }; }
-        }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
-
-        public static void SetResolution(int width, int height, FullScreenMode mode)
-        {
-            if (width > 0 && height > 0)
-            {
-                screenWidth = width;
-                screenHeight = height;
-            }
-            fullScreenMode = mode;
-            fullScreen = mode != FullScreenMode.Windowed;
+            get { return new DisplayInfo { name = "Display 1", width = screenWidth, height = screenHeight, refreshRate = currentResolution.refreshRateRatio }; }
         }
     }
 
@@ -118,14 +81,5 @@ namespace UnityEngine
         public int width;
         public int height;
         public RefreshRate refreshRate;
-        public RectInt workArea;
-    }
-
-    public enum FullScreenMode
-    {
-        ExclusiveFullScreen = 0,
-        FullScreenWindow = 1,
-        MaximizedWindow = 2,
-        Windowed = 3
     }
 }

@@ -82,9 +82,5 @@ namespace UnityEngine
             base.DestroyNow();
             live.Remove(this);
         }
-
-        public void SetDirty()
-        {
-        }
     }
 }

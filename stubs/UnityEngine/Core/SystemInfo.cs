@@ -85,24 +85,9 @@ namespace UnityEngine
             }
         }
 
-        public static string deviceName
-        {
-            get { return Environment.MachineName; }
-        }
-
-        public static string deviceModel
-        {
-            get { return "PC"; }
-        }
-
         public static string graphicsDeviceName
         {
             get { return "Null Device"; }
-        }
-
-        public static string graphicsDeviceVendor
-        {
-            get { return ""; }
         }
 
         public static string graphicsDeviceVersion

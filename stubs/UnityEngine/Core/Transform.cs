@@ -12,8 +12,6 @@ namespace UnityEngine
         Quaternion localRot = Quaternion.identity;
         Vector3 localScl = Vector3.one;
 
-        public bool hasChanged { get; set; }
-
         internal List<Transform> ChildList()
         {
             return new List<Transform>(children);
@@ -42,11 +40,6 @@ namespace UnityEngine
                 children.Add(c);
             }
             old.children.Clear();
-        }
-
-        void Changed()
-        {
-            hasChanged = true;
         }
 
         public Transform parent
@@ -109,7 +102,6 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            Changed();
             bool nowActive = gameObject.activeInHierarchy;
             if (wasActive != nowActive)
             {
@@ -145,11 +137,6 @@ namespace UnityEngine
             List<Transform> list = parentTransform.children;
             list.Remove(this);
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
         }
 
         public void SetAsLastSibling()
@@ -217,19 +204,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get { return localPos; }
-            set { localPos = value; Changed(); }
+            set { localPos = value; }
         }
 
         public Quaternion localRotation
         {
             get { return localRot; }
-            set { localRot = value; Changed(); }
+            set { localRot = value; }
         }
 
         public Vector3 localScale
         {
             get { return localScl; }
-            set { localScl = value; Changed(); }
+            set { localScl = value; }
         }
 
         public Vector3 localEulerAngles
@@ -293,29 +280,10 @@ namespace UnityEngine
             get { return localToWorldMatrix.inverse; }
         }
 
-        public void GetPositionAndRotation(out Vector3 pos, out Quaternion rot)
-        {
-            pos = position;
-            rot = rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 pos, out Quaternion rot)
-        {
-            pos = localPos;
-            rot = localRot;
-        }
-
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
         {
             position = pos;
             rotation = rot;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            localPos = pos;
-            localRot = rot;
-            Changed();
         }
 
         public Vector3 TransformPoint(Vector3 p)

@@ -32,11 +32,6 @@ namespace UnityEngine
             return new List<AnimationState>(states).GetEnumerator();
         }
 
-        public int GetClipCount()
-        {
-            return states.Count;
-        }
-
         public void AddClip(AnimationClip clip, string newName)
         {
             if (clip == null)
@@ -45,16 +40,6 @@ namespace UnityEngine
             }
             RemoveState(newName);
             states.Add(new AnimationState(clip, newName));
-        }
-
-        public void RemoveClip(string clipName)
-        {
-            RemoveState(clipName);
-        }
-
-        public void RemoveClip(AnimationClip clip)
-        {
-            states.RemoveAll(s => s.clip == clip);
         }
 
         void RemoveState(string name)

@@ -55,11 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public void ClearCurves()
-        {
-            bindings.Clear();
-        }
-
         // Flips the sign of rotation keys where needed so each key is the shortest way from the one before.
         public void EnsureQuaternionContinuity()
         {

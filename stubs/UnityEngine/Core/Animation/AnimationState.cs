@@ -28,11 +28,5 @@ namespace UnityEngine
         {
             get { return clip.length; }
         }
-
-        public float normalizedTime
-        {
-            get { return length > 0f ? time / length : 0f; }
-            set { time = value * length; }
-        }
     }
 }

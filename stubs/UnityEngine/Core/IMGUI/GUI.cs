@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public static Color backgroundColor { get; set; } = Color.white;
 
-        public static Color contentColor { get; set; } = Color.white;
-
         public static bool enabled { get; set; } = true;
 
         public static bool changed { get; set; }
@@ -168,14 +166,6 @@ namespace UnityEngine
         }
 
         public static void EndScrollView()
-        {
-        }
-
-        public static void FocusControl(string name)
-        {
-        }
-
-        public static void SetNextControlName(string name)
         {
         }
     }

@@ -14,16 +14,6 @@ namespace UnityEngine
             return new GUILayoutOption(GUILayoutOption.Kind.Height, height);
         }
 
-        public static GUILayoutOption ExpandWidth(bool expand)
-        {
-            return new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1 : 0);
-        }
-
-        public static GUILayoutOption ExpandHeight(bool expand)
-        {
-            return new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1 : 0);
-        }
-
         public static void Label(string text, params GUILayoutOption[] options)
         {
         }

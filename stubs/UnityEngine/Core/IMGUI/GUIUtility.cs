@@ -33,13 +33,6 @@ namespace UnityEngine
             Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
             GUI.matrix = toPivot * Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0f, 0f, angle), Vector3.one) * back * GUI.matrix;
         }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            Matrix4x4 toPivot = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
-            Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
-            GUI.matrix = toPivot * Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * back * GUI.matrix;
-        }
     }
 
     public enum FocusType

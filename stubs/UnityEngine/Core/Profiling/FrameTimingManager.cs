@@ -4,18 +4,10 @@ namespace UnityEngine
 {
     public struct FrameTiming
     {
-        public double cpuFrameTime;
         public double cpuMainThreadFrameTime;
         public double cpuMainThreadPresentWaitTime;
         public double cpuRenderThreadFrameTime;
         public double gpuFrameTime;
-        public ulong frameStartTimestamp;
-        public ulong firstSubmitTimestamp;
-        public ulong cpuTimePresentCalled;
-        public ulong cpuTimeFrameComplete;
-        public float heightScale;
-        public float widthScale;
-        public uint syncInterval;
     }
 
     public static class FrameTimingManager
@@ -31,11 +23,7 @@ namespace UnityEngine
             }
             captured = new FrameTiming
             {
-                cpuFrameTime = ProfilerStats.lastFrameMs,
-                cpuMainThreadFrameTime = ProfilerStats.lastWorkMs,
-                heightScale = 1f,
-                widthScale = 1f,
-                syncInterval = (uint)QualitySettings.vSyncCount
+                cpuMainThreadFrameTime = ProfilerStats.lastWorkMs
             };
             hasCapture = true;
         }
@@ -48,11 +36,6 @@ namespace UnityEngine
             }
             timings[0] = captured;
             return 1;
-        }
-
-        public static bool IsFeatureEnabled()
-        {
-            return true;
         }
     }
 }

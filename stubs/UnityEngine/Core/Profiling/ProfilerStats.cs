@@ -8,7 +8,6 @@ namespace UnityEngine
         public static readonly string[] Markers = { "Main Thread", "PlayerLoop", "BehaviourUpdate", "LateBehaviourUpdate", "CoroutinesDelayedCalls", "UIElementsRuntimeUtility.UpdateRuntimePanels" };
         static readonly Dictionary<string, long> values = new Dictionary<string, long>();
 
-        public static double lastFrameMs;
         public static double lastWorkMs;
 
         public static void Set(string marker, long nanoseconds)

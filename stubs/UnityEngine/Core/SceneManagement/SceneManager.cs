@@ -3,31 +3,9 @@ namespace UnityEngine.SceneManagement
 {
     public static class SceneManager
     {
-        static readonly Scene main = new Scene { handle = 1 };
-
-        public static int sceneCount
-        {
-            get { return 1; }
-        }
-
-        public static int sceneCountInBuildSettings
-        {
-            get { return 1; }
-        }
-
         public static Scene GetActiveScene()
         {
-            return main;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            return index == 0 ? main : default(Scene);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            return scene == main;
+            return new Scene { handle = 1 };
         }
     }
 }
