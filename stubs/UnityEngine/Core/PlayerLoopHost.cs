@@ -98,7 +98,7 @@ namespace UnityEngine
         }
 
         // Asks the loop to stop after the current frame (Application.Quit).
-        public static void RequestQuit(int code)
+        internal static void RequestQuit(int code)
         {
             if (quitRequested)
             {
@@ -130,7 +130,7 @@ namespace UnityEngine
         }
 
         // One frame: Start, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
-        public static void RunFrame()
+        internal static void RunFrame()
         {
             isRunning = true;
             if (frameClock.IsRunning)

@@ -45,12 +45,12 @@ namespace UnityEngine
     {
         float until = -1f;
 
+        readonly float waitTime;
+
         public WaitForSecondsRealtime(float time)
         {
             waitTime = time;
         }
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {

@@ -1,19 +1,8 @@
-// Stand-in for UnityEngine.LowLevel.PlayerLoop and PlayerLoopSystem (Unity engine, not available here): describes the stand-in's own loop (PlayerLoopHost).
-using System;
-
+// Stand-in for UnityEngine.LowLevel.PlayerLoop (Unity engine, not available here): the project names the namespace only;
+// the loop itself is PlayerLoopHost.
 namespace UnityEngine.LowLevel
 {
-    public struct PlayerLoopSystem
-    {
-        public Type type;
-        public PlayerLoopSystem[] subSystemList;
-    }
-
     public static class PlayerLoop
     {
-        public static PlayerLoopSystem GetCurrentPlayerLoop()
-        {
-            return new PlayerLoopSystem { type = typeof(PlayerLoopHost), subSystemList = new PlayerLoopSystem[0] };
-        }
     }
 }

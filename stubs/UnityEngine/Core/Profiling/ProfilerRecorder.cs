@@ -1,4 +1,4 @@
-// Stand-in for Unity.Profiling.ProfilerRecorder, ProfilerRecorderOptions, ProfilerCategory and ProfilerMarkerDataUnit (Unity engine,
+// Stand-in for Unity.Profiling.ProfilerRecorder, ProfilerRecorderOptions and ProfilerCategory (Unity engine,
 // not available here): recorders read the timings the player loop measures (see ProfilerStats.Markers); other markers are not valid.
 using System;
 using Unity.Profiling.LowLevel.Unsafe;
@@ -22,11 +22,6 @@ namespace Unity.Profiling
         }
 
         public ProfilerRecorder(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
-            : this(statName, options)
-        {
-        }
-
-        public ProfilerRecorder(string categoryName, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
             : this(statName, options)
         {
         }
@@ -60,11 +55,6 @@ namespace Unity.Profiling
             get { return IsRunning ? ProfilerStats.Get(state.marker) : 0; }
         }
 
-        public double LastValueAsDouble
-        {
-            get { return LastValue; }
-        }
-
         public long CurrentValue
         {
             get { return LastValue; }
@@ -73,11 +63,6 @@ namespace Unity.Profiling
         public int Count
         {
             get { return IsRunning ? 1 : 0; }
-        }
-
-        public ProfilerMarkerDataUnit UnitType
-        {
-            get { return ProfilerMarkerDataUnit.TimeNanoseconds; }
         }
 
         public void Start()
@@ -138,34 +123,9 @@ namespace Unity.Profiling
             get { return new ProfilerCategory("Internal"); }
         }
 
-        public static ProfilerCategory Scripts
-        {
-            get { return new ProfilerCategory("Scripts"); }
-        }
-
-        public static ProfilerCategory Render
-        {
-            get { return new ProfilerCategory("Render"); }
-        }
-
-        public static ProfilerCategory Memory
-        {
-            get { return new ProfilerCategory("Memory"); }
-        }
-
         public override string ToString()
         {
             return Name;
         }
-    }
-
-    public enum ProfilerMarkerDataUnit : byte
-    {
-        Undefined = 0,
-        TimeNanoseconds = 1,
-        Bytes = 2,
-        Count = 3,
-        Percent = 4,
-        FrequencyHz = 5
     }
 }

@@ -26,34 +26,22 @@ namespace Unity.Profiling.LowLevel.Unsafe
         public static ProfilerRecorderDescription GetDescription(ProfilerRecorderHandle handle)
         {
             string name = handle.Valid ? ProfilerStats.Markers[(int)handle.handle - 1] : "";
-            return new ProfilerRecorderDescription(name, name == "Main Thread" ? ProfilerCategory.Internal : ProfilerCategory.Scripts);
+            return new ProfilerRecorderDescription(name);
         }
     }
 
     public struct ProfilerRecorderDescription
     {
         readonly string name;
-        readonly ProfilerCategory category;
 
-        internal ProfilerRecorderDescription(string name, ProfilerCategory category)
+        internal ProfilerRecorderDescription(string name)
         {
             this.name = name;
-            this.category = category;
         }
 
         public string Name
         {
             get { return name; }
-        }
-
-        public ProfilerCategory Category
-        {
-            get { return category; }
-        }
-
-        public ProfilerMarkerDataUnit UnitType
-        {
-            get { return ProfilerMarkerDataUnit.TimeNanoseconds; }
         }
     }
 }
