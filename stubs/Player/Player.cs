@@ -18,7 +18,7 @@ static class Player
         {
             Console.WriteLine("arg: [" + a + "]");
         }
-        AppDomain.CurrentDomain.UnhandledException += (s, e) => Console.Error.WriteLine("Unhandled exception: " + e.ExceptionObject);
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => Debug.LogException(e.ExceptionObject as Exception);
         Assembly app = Assembly.Load("Assembly-CSharp");
         List<KeyValuePair<RuntimeInitializeLoadType, MethodInfo>> initializers = FindInitializers(app);
         RunInitializers(initializers, RuntimeInitializeLoadType.SubsystemRegistration);
