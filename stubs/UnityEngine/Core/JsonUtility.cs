@@ -103,7 +103,7 @@ namespace UnityEngine
             }
         }
 
-        static bool HasAttribute(FieldInfo f, string name)
+        internal static bool HasAttribute(FieldInfo f, string name)
         {
             foreach (object a in f.GetCustomAttributes(false))
             {
@@ -116,7 +116,7 @@ namespace UnityEngine
             return false;
         }
 
-        static bool IsSerializable(Type t)
+        internal static bool IsSerializable(Type t)
         {
             if (t.IsPrimitive || t == typeof(string) || t.IsEnum || typeof(Object).IsAssignableFrom(t))
             {

@@ -77,15 +77,31 @@ namespace UnityEngine
             return go;
         }
 
+        // Engine types copy their whole state; script types copy what Unity serializes (public or [SerializeField] fields),
+        // by value, and keep their other fields as their constructor left them.
         static void CopyFields(object from, object to, Type stopAt)
         {
             for (Type t = from.GetType(); t != null && t != stopAt && t != typeof(Object); t = t.BaseType)
             {
+                bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in t.GetFields(Declared))
                 {
-                    f.SetValue(to, CopyValue(f.GetValue(from)));
+                    if (engine)
+                    {
+                        f.SetValue(to, CopyValue(f.GetValue(from)));
+                    }
+                    else if (Serialized(f))
+                    {
+                        f.SetValue(to, DeepCopy(f.GetValue(from), f.FieldType, 0));
+                    }
                 }
             }
+        }
+
+        static bool Serialized(FieldInfo f)
+        {
+            return !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || JsonUtility.HasAttribute(f, "SerializeField") || JsonUtility.HasAttribute(f, "SerializeReference"))
+                && JsonUtility.IsSerializable(f.FieldType);
         }
 
         static object CopyValue(object v)
@@ -104,6 +120,48 @@ namespace UnityEngine
                 return copy;
             }
             return v;
+        }
+
+        static object DeepCopy(object v, Type type, int depth)
+        {
+            if (v == null || v is Object || v is string || type.IsPrimitive || type.IsEnum)
+            {
+                return v;
+            }
+            if (depth > 10)
+            {
+                return null;
+            }
+            if (v is IList list)
+            {
+                Type element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                IList copy = type.IsArray ? Array.CreateInstance(element, list.Count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < list.Count; i++)
+                {
+                    object item = DeepCopy(list[i], element, depth + 1);
+                    if (type.IsArray)
+                    {
+                        copy[i] = item;
+                    }
+                    else
+                    {
+                        copy.Add(item);
+                    }
+                }
+                return copy;
+            }
+            object result = Activator.CreateInstance(v.GetType(), true);
+            for (Type t = v.GetType(); t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(Declared))
+                {
+                    if (Serialized(f))
+                    {
+                        f.SetValue(result, DeepCopy(f.GetValue(v), f.FieldType, depth + 1));
+                    }
+                }
+            }
+            return result;
         }
 
         // Points references to objects inside the copied hierarchy at their copies, as Unity's Instantiate does.
