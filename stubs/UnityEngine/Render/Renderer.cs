@@ -7,9 +7,9 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        readonly HashSet<Material> instances = new HashSet<Material>();
+        HashSet<Material> instances = new HashSet<Material>();
         MaterialPropertyBlock block;
-        readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
+        Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         Bounds? customBounds;
 
         public bool enabled { get; set; } = true;
@@ -18,7 +18,6 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool forceRenderingOff { get; set; }
         public bool isPartOfStaticBatch => false;
 
@@ -67,6 +66,14 @@ namespace UnityEngine
             set { sharedMaterials = value; }
         }
 
+        // A copy shares the materials but owns none of them, and keeps its own property blocks.
+        internal override void ResetForClone()
+        {
+            base.ResetForClone();
+            instances = new HashSet<Material>();
+            blocks = new Dictionary<int, MaterialPropertyBlock>(blocks);
+        }
+
         Material Own(int index)
         {
             Material m = mats[index];
@@ -83,12 +90,6 @@ namespace UnityEngine
         {
             m.Clear();
             m.AddRange(mats);
-        }
-
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
         }
 
         public bool HasPropertyBlock() => block != null || blocks.Count > 0;
@@ -158,8 +159,6 @@ namespace UnityEngine
             get { return customBounds ?? WorldBounds; }
             set { customBounds = value; }
         }
-
-        public void ResetBounds() => customBounds = null;
 
         internal static Bounds TransformBounds(Bounds b, Matrix4x4 m)
         {
