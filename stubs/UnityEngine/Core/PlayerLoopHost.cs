@@ -39,12 +39,7 @@ namespace UnityEngine
 
         public static bool isRunning { get; private set; }
 
-        public static bool quitting
-        {
-            get { return quitRequested; }
-        }
-
-        public static int exitCode { get; private set; }
+        static int exitCode;
 
         // Keeps behaviours sorted by [DefaultExecutionOrder], in the order they were added within one order.
         internal static void Register(MonoBehaviour b)
@@ -165,7 +160,7 @@ namespace UnityEngine
                 {
                     try
                     {
-                        ((Action)a)();
+                        a();
                     }
                     catch (Exception e)
                     {
