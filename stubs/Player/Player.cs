@@ -14,6 +14,7 @@ static class Player
 
     static int Main(string[] args)
     {
+        PlayerLoopHost.StartPlayerLog();
         foreach (string a in args)
         {
             Console.WriteLine("arg: [" + a + "]");

@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Debug (Unity engine, not available here): writes to the console and raises Application's log events.
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -113,11 +115,45 @@ namespace UnityEngine
         }
 
         static readonly object consoleLock = new object();
+        static StreamWriter playerLog;
+
+        // Starts Player.log beside Application.consoleLogPath, keeping the previous run's as Player-prev.log.
+        internal static void OpenPlayerLog()
+        {
+            try
+            {
+                string path = Application.consoleLogPath;
+                string dir = Path.GetDirectoryName(path);
+                Directory.CreateDirectory(dir);
+                string prev = Path.Combine(dir, "Player-prev.log");
+                if (File.Exists(path))
+                {
+                    File.Copy(path, prev, true);
+                }
+                FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                lock (consoleLock)
+                {
+                    playerLog = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Player.log could not be opened: " + e.Message);
+            }
+        }
 
         static void Emit(LogType type, string text, string stackTrace)
         {
             lock (consoleLock)
             {
+                if (playerLog != null)
+                {
+                    playerLog.WriteLine(text);
+                    if (!string.IsNullOrEmpty(stackTrace))
+                    {
+                        playerLog.WriteLine(stackTrace);
+                    }
+                }
                 if (type == LogType.Log)
                 {
                     Console.Out.WriteLine(text);

@@ -107,6 +107,12 @@ namespace UnityEngine
             quitRequested = true;
         }
 
+        // Writes every later log message to Player.log as well, as a built player does.
+        public static void StartPlayerLog()
+        {
+            Debug.OpenPlayerLog();
+        }
+
         // Runs frames until Application.Quit, one every frameMilliseconds (or 1/Application.targetFrameRate s); then shuts the scene down.
         public static int Run(int frameMilliseconds)
         {
