@@ -60,7 +60,7 @@ namespace UnityEngine
 
         public static void LogException(Exception exception, Object context)
         {
-            string text = exception == null ? "Null exception" : exception.GetType().FullName + ": " + exception.Message;
+            string text = exception == null ? "Null exception" : exception.GetType().Name + ": " + exception.Message;
             Emit(LogType.Exception, text, exception != null ? exception.StackTrace ?? "" : "");
         }
 
