@@ -37,6 +37,10 @@ namespace UnityEngine
         {
         }
 
+        public static void BakeMesh(EntityId meshID, bool convex, MeshColliderCookingOptions cookingOptions)
+        {
+        }
+
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Raycast(origin, direction, out RaycastHit hit, maxDistance, layerMask, queryTriggerInteraction);

@@ -18,6 +18,11 @@ namespace UnityEngine
             get { return collider != null ? collider.transform : null; }
         }
 
+        public EntityId colliderEntityId
+        {
+            get { return collider != null ? collider.GetEntityId() : EntityId.None; }
+        }
+
         public int colliderInstanceID
         {
             get { return collider != null ? collider.GetInstanceID() : 0; }

@@ -53,6 +53,11 @@ namespace UnityEngine
             get { return false; }
         }
 
+        public virtual bool isDataSRGB
+        {
+            get { return GraphicsFormatUtility.IsSRGBFormat(graphicsFormat); }
+        }
+
         public virtual int mipmapCount
         {
             get { return 1; }
