@@ -66,19 +66,19 @@ namespace UnityEngine
         public Vector3[] normals
         {
             get { return normalData == null ? new Vector3[0] : (Vector3[])normalData.Clone(); }
-            set { normalData = Channel(value, 0, value == null ? 0 : value.Length); }
+            set { normalData = Channel(value, 0, value == null ? 0 : value.Length, normalData, "normals"); }
         }
 
         public Vector4[] tangents
         {
             get { return tangentData == null ? new Vector4[0] : (Vector4[])tangentData.Clone(); }
-            set { tangentData = Channel(value, 0, value == null ? 0 : value.Length); }
+            set { tangentData = Channel(value, 0, value == null ? 0 : value.Length, tangentData, "tangents"); }
         }
 
         public Color[] colors
         {
             get { return colorData == null ? new Color[0] : (Color[])colorData.Clone(); }
-            set { colorData = Channel(value, 0, value == null ? 0 : value.Length); }
+            set { colorData = Channel(value, 0, value == null ? 0 : value.Length, colorData, "colors"); }
         }
 
         public Color32[] colors32
@@ -246,12 +246,12 @@ namespace UnityEngine
 
         public void SetNormals(List<Vector3> inNormals, int start, int length)
         {
-            normalData = Channel(inNormals == null ? null : inNormals.ToArray(), start, length);
+            normalData = Channel(inNormals == null ? null : inNormals.ToArray(), start, length, normalData, "normals");
         }
 
         public void SetNormals(Vector3[] inNormals, int start, int length)
         {
-            normalData = Channel(inNormals, start, length);
+            normalData = Channel(inNormals, start, length, normalData, "normals");
         }
 
         public void GetNormals(List<Vector3> result)
@@ -275,7 +275,7 @@ namespace UnityEngine
 
         public void SetTangents(Vector4[] inTangents, int start, int length)
         {
-            tangentData = Channel(inTangents, start, length);
+            tangentData = Channel(inTangents, start, length, tangentData, "tangents");
         }
 
         public void GetTangents(List<Vector4> result)
@@ -309,7 +309,7 @@ namespace UnityEngine
 
         public void SetColors(Color[] inColors, int start, int length)
         {
-            colorData = Channel(inColors, start, length);
+            colorData = Channel(inColors, start, length, colorData, "colors");
         }
 
         public void GetColors(List<Color> result)
@@ -957,7 +957,8 @@ namespace UnityEngine
             for (int s = 0; s < subMeshes.Count; s++)
             {
                 SubMeshDescriptor d = subMeshes[s];
-                if (s != submesh && d.indexStart >= tail && delta != 0)
+                bool after = d.indexStart > old.indexStart || (d.indexStart == old.indexStart && s > submesh);
+                if (s != submesh && after && delta != 0)
                 {
                     d.indexStart += delta;
                     subMeshes[s] = d;
@@ -1040,7 +1041,8 @@ namespace UnityEngine
             }
         }
 
-        T[] Channel<T>(T[] source, int start, int length)
+        // A channel of the wrong length is refused with an error and the old one kept, as Unity does.
+        T[] Channel<T>(T[] source, int start, int length, T[] current, string what)
         {
             if (source == null || length == 0)
             {
@@ -1048,7 +1050,8 @@ namespace UnityEngine
             }
             if (length != positions.Length)
             {
-                throw new ArgumentException("Mesh: the supplied array has " + length + " elements, but the mesh has " + positions.Length + " vertices.");
+                Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+                return current;
             }
             T[] result = new T[length];
             Array.Copy(source, start, result, 0, length);
@@ -1081,8 +1084,12 @@ namespace UnityEngine
             {
                 throw new ArgumentOutOfRangeException(nameof(channel));
             }
-            uvData[channel] = Channel(values, 0, values == null ? 0 : values.Length);
-            uvDimension[channel] = uvData[channel] == null ? 0 : dimension;
+            Vector4[] old = uvData[channel];
+            uvData[channel] = Channel(values, 0, values == null ? 0 : values.Length, old, "uv");
+            if (uvData[channel] != old)
+            {
+                uvDimension[channel] = uvData[channel] == null ? 0 : dimension;
+            }
         }
 
         static void CopyDelta(Vector3[] source, Vector3[] target)

@@ -8,17 +8,25 @@ namespace UnityEngine
         public Mesh sharedMesh
         {
             get { return shared; }
-            set { shared = value; }
+            set
+            {
+                if (!ReferenceEquals(value, shared))
+                {
+                    owned = false;
+                }
+                shared = value;
+            }
         }
 
-        // Reading mesh gives this filter its own copy of a shared mesh, as Unity does, and keeps it from then on.
+        // Reading mesh gives this filter its own copy of a shared mesh (or a new mesh when there is none), as Unity does, and keeps it from then on.
         public Mesh mesh
         {
             get
             {
                 if (shared == null)
                 {
-                    return null;
+                    shared = new Mesh();
+                    owned = true;
                 }
                 if (!owned)
                 {

@@ -318,7 +318,7 @@ namespace UnityEngine
         {
             if (data == null || data.Length < Pixels.data.Length)
             {
-                throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+                throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             }
             Buffer.BlockCopy(data, 0, Pixels.data, 0, Pixels.data.Length);
         }
@@ -327,7 +327,7 @@ namespace UnityEngine
         {
             if (size < Pixels.data.Length)
             {
-                throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+                throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             }
             Marshal.Copy(data, Pixels.data, 0, Pixels.data.Length);
         }
@@ -460,7 +460,7 @@ namespace UnityEngine
         {
             if (width <= 0 || height <= 0)
             {
-                throw new ArgumentException("Failed to create texture because of invalid parameters.");
+                throw new UnityException("Failed to create texture because of invalid parameters.");
             }
             pixelView = null;
             textureFormat = format;

@@ -43,7 +43,7 @@ namespace UnityEngine
             T[] source = data.Buffer;
             if (source == null || Marshal.SizeOf(typeof(T)) * source.Length < Pixels.data.Length)
             {
-                throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+                throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             }
             CopyToBytes(source, Pixels.data);
         }
