@@ -17,11 +17,15 @@ def read_list():
     text = open(PROJ).read()
     start = text.index(BEGIN) + len(BEGIN)
     end = text.index("  </ItemGroup>", start)
-    return text, start, end, re.findall(r'<Compile Remove="([^"]+)" />', text[start:end])
+    return text, start, end, re.findall(r'<Compile Remove="([^"]+)" />\n', text[start:end])
 
-def write_list(files):
+def repeats():
+    """Entries marked as repeats (the class stands in another, built file) stay on the list."""
+    return dict(re.findall(r'<Compile Remove="([^"]+)" />( <!--[^\n]*-->)', read_list()[0]))
+
+def write_list(files, fixed):
     text, start, end, _ = read_list()
-    body = "".join('    <Compile Remove="%s" />\n' % f for f in sorted(files))
+    body = "".join('    <Compile Remove="%s" />%s\n' % (f, fixed.get(f, "")) for f in sorted(set(files) | set(fixed)))
     open(PROJ, "w").write(text[:start] + body + text[end:])
 
 def build(first):
@@ -44,21 +48,22 @@ def build(first):
     return bad, stub_errors
 
 def main():
+    fixed = repeats()
     excluded = set(read_list()[3]) if "--keep" in sys.argv else set()
     first = True
     while True:
-        write_list(excluded)
+        write_list(excluded, fixed)
         bad, stub_errors = build(first)
         if stub_errors and not bad:
             print("\n".join(stub_errors[:40]))
             sys.exit("a referenced project does not build")
         first = False
-        new = bad - excluded
+        new = bad - excluded - set(fixed)
         print("left out %d more, %d in all" % (len(new), len(excluded | new)), flush=True)
         if not new:
             break
         excluded |= new
-    write_list(excluded)
+    write_list(excluded, fixed)
 
 if __name__ == "__main__":
     main()

@@ -1,39 +1,5 @@
 using UnityEngine;
 
-/// Per-dab description of a decal brush.
-public class DecalSettings
-{
-    /// Fill shape. Used when `patternTexture` is null.
-    public Texture2D texture;
-
-    /// Extra stamp the fill is clipped by (alpha mask) - fade is applied around
-    /// its opaque silhouette. Implies tiling.
-    public Texture2D patternTexture;
-
-    /// <summary>
-    /// Tint applied to the dab; its alpha also carries into the colour override and the pressure
-    /// debug colour.
-    /// </summary>
-    public Color color = Color.white;
-
-    /// Decal box radius (world units, before Scale). Some textures are smaller
-    /// than the box on purpose (chalk, speckle); do not override this to make
-    /// them fill.
-    public float radius   = 0.1f;
-    public float angle    = 0f;
-    public float hardness = 1f;
-    public Vector3 scale  = Vector3.one;
-    public float wrapping = 0f;
-    public float normalFront = 1f;
-    public float normalBack  = 0f;
-    public float normalFade  = 0f;
-    public Vector2 tileTexture = Vector2.one;
-    public bool tiling;
-
-    /// Fill disc edge hardness: 0 = feathered, 1 = crisp.
-    public float edgeHardness = 0f;
-}
-
 /// One recorded brush dab in UV space.
 public struct StrokePoint
 {

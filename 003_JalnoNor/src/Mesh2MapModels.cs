@@ -44,21 +44,6 @@ public enum MeshPenLineShape {
 /// </summary>
 public enum ModelFitMode { Height, LargestDimension }
 
-/// <summary>
-/// How a model's texture reference was resolved. NotFound and Ambiguous mean no single file was
-/// picked.
-/// </summary>
-public enum ModelTextureRule {
-    NotFound,
-    RelativePath,
-    AbsolutePath,
-    Embedded,
-    UniqueSearch,
-    Ambiguous,
-    ParentRelative,
-    ParentSearch,
-}
-
 /// <summary>Which way a stamp (brush, splatter, sticker...) faces.</summary>
 public enum OrientationMode { Screen, Normal }
 
@@ -176,15 +161,6 @@ public enum UnifiedLibraryKind {
     RealPaint,
     Decal,
     Megascans,
-    Sketchfab
+    Sketchfab,
+    Local
 }
-
-/// <summary>
-/// Unit system used for displayed sizes.
-/// </summary>
-public enum UnitSystem { Metric, Imperial }
-
-/// <summary>
-/// Whether a viewport gate applies to the camera, to painting, or to both.
-/// </summary>
-public enum ViewportGateScope { Camera, Paint, Both }

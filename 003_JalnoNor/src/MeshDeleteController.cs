@@ -1,4 +1,5 @@
 using UnityEngine;
+using XDPaint;
 using System.Collections;
 using System.Collections.Generic;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using UnityEngine;
+using XDPaint;
 using JalnoNor.AssetForge;
 using JalnoNor.PBR;
 

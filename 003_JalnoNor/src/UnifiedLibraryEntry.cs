@@ -8,15 +8,6 @@
 using System;
 using UnityEngine;
 
-public enum UnifiedLibraryKind
-{
-    LocalDecal,
-    ReferenceImage,
-    LocalImage,
-    FabListing,
-    Factory
-}
-
 public class UnifiedLibraryEntry : System.Object
 {
     public UnifiedLibraryKind kind;

@@ -1,9 +1,11 @@
-// Stand-in for TriLibCore.Fbx.FBXNode (TriLib FBX reader, not available here).
+// Stand-in for the FBX reader's node (TriLib, not available here). It sits in TriLibCore, above TriLibCore.Fbx, so
+// the reader finds it and files that import both TriLibCore.Fbx and the writer see only the writer's FBXNode.
 using System.Collections;
 using System.Collections.Generic;
+using TriLibCore.Fbx;
 using TriLibCore.Utils;
 
-namespace TriLibCore.Fbx
+namespace TriLibCore
 {
     /// <summary>One node of an FBX file: its name, its values and its child nodes.</summary>
     public class FBXNode : IEnumerable<FBXNode>
