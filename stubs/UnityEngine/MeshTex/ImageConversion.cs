@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.ImageConversion (Unity engine, not available here): decodes and encodes through StbImageSharp and StbImageWriteSharp.
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using StbImageSharp;
 using StbImageWriteSharp;

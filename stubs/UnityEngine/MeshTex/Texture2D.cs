@@ -427,11 +427,6 @@ namespace UnityEngine
             return Pixels;
         }
 
-        internal bool IsLinear
-        {
-            get { return linearData; }
-        }
-
         // Replaces the image after a file load; keeps the mip setting.
         internal void SetLoadedImage(PixelBuffer image, TextureFormat loadedFormat)
         {
