@@ -88,25 +88,45 @@ namespace UnityEngine
         public Color32 Get32(int x, int y)
         {
             int o = Offset(x, y);
-            if (format == TextureFormat.RGBA32)
+            switch (format)
             {
-                return new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
+                case TextureFormat.RGBA32:
+                    return new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
+                case TextureFormat.ARGB32:
+                    return new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]);
+                case TextureFormat.RGB24:
+                    return new Color32(data[o], data[o + 1], data[o + 2], 255);
+                default:
+                    return Read(data, o, format);
             }
-            return Read(data, o, format);
         }
 
         public void Set32(int x, int y, Color32 c)
         {
             int o = Offset(x, y);
-            if (format == TextureFormat.RGBA32)
+            switch (format)
             {
-                data[o] = c.r;
-                data[o + 1] = c.g;
-                data[o + 2] = c.b;
-                data[o + 3] = c.a;
-                return;
+                case TextureFormat.RGBA32:
+                    data[o] = c.r;
+                    data[o + 1] = c.g;
+                    data[o + 2] = c.b;
+                    data[o + 3] = c.a;
+                    break;
+                case TextureFormat.ARGB32:
+                    data[o] = c.a;
+                    data[o + 1] = c.r;
+                    data[o + 2] = c.g;
+                    data[o + 3] = c.b;
+                    break;
+                case TextureFormat.RGB24:
+                    data[o] = c.r;
+                    data[o + 1] = c.g;
+                    data[o + 2] = c.b;
+                    break;
+                default:
+                    Write(data, o, format, c);
+                    break;
             }
-            Write(data, o, format, c);
         }
 
         public void Fill(Color c)
@@ -116,9 +136,9 @@ namespace UnityEngine
                 return;
             }
             Write(data, 0, format, c);
-            for (int o = bytesPerPixel; o < data.Length; o += bytesPerPixel)
+            for (int filled = bytesPerPixel; filled < data.Length; filled *= 2)
             {
-                Buffer.BlockCopy(data, 0, data, o, bytesPerPixel);
+                Buffer.BlockCopy(data, 0, data, filled, Math.Min(filled, data.Length - filled));
             }
         }
 
