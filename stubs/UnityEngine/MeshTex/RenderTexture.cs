@@ -73,7 +73,10 @@ namespace UnityEngine
             get { return desc; }
             set
             {
-                CheckNotCreated();
+                if (!CanChange())
+                {
+                    return;
+                }
                 desc = value;
                 texWidth = value.width;
                 texHeight = value.height;
@@ -85,7 +88,10 @@ namespace UnityEngine
             get { return desc.width; }
             set
             {
-                CheckNotCreated();
+                if (!CanChange())
+                {
+                    return;
+                }
                 desc.width = value;
                 texWidth = value;
             }
@@ -96,7 +102,10 @@ namespace UnityEngine
             get { return desc.height; }
             set
             {
-                CheckNotCreated();
+                if (!CanChange())
+                {
+                    return;
+                }
                 desc.height = value;
                 texHeight = value;
             }
@@ -113,7 +122,10 @@ namespace UnityEngine
             get { return desc.graphicsFormat; }
             set
             {
-                CheckNotCreated();
+                if (!CanChange())
+                {
+                    return;
+                }
                 desc.graphicsFormat = value;
             }
         }
@@ -138,7 +150,10 @@ namespace UnityEngine
             get { return desc.colorFormat; }
             set
             {
-                CheckNotCreated();
+                if (!CanChange())
+                {
+                    return;
+                }
                 desc.colorFormat = value;
             }
         }
@@ -441,12 +456,15 @@ namespace UnityEngine
             return v > 0 && (v & (v - 1)) == 0;
         }
 
-        void CheckNotCreated()
+        // Unity refuses, with an error, to change the layout of a render texture that is already created.
+        bool CanChange()
         {
             if (created)
             {
-                throw new InvalidOperationException("Setting this property on a RenderTexture that is already created is not supported.");
+                Debug.LogError("Setting this property of a RenderTexture that is already created is not supported; release it first.");
+                return false;
             }
+            return true;
         }
     }
 }
