@@ -156,7 +156,7 @@ public partial class LayerManager : MonoBehaviour
             sourceFormatTemplate.format, rtFormat);
         // Nearest filtering keeps layer texels from blending across the polygon edge at this
         // stage.
-        screenTex.filterMode = FilterMode.Nearest;
+        screenTex.filterMode = FilterMode.Point;
         // The caller's active render target is saved here and restored once drawing ends.
         RenderTexture previousActive = RenderTexture.active;
         RenderTexture.active = screenTex;
