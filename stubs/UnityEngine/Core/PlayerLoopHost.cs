@@ -28,7 +28,6 @@ namespace UnityEngine
         static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
         static readonly List<PendingDestroy> destroys = new List<PendingDestroy>();
         static bool quitRequested;
-        static float fixedAccumulator;
         static readonly Stopwatch frameClock = new Stopwatch();
         static readonly Stopwatch phaseClock = new Stopwatch();
 
@@ -40,12 +39,7 @@ namespace UnityEngine
 
         public static bool isRunning { get; private set; }
 
-        public static bool quitting
-        {
-            get { return quitRequested; }
-        }
-
-        public static int exitCode { get; private set; }
+        static int exitCode;
 
         // Keeps behaviours sorted by [DefaultExecutionOrder], in the order they were added within one order.
         internal static void Register(MonoBehaviour b)
@@ -99,7 +93,7 @@ namespace UnityEngine
         }
 
         // Asks the loop to stop after the current frame (Application.Quit).
-        public static void RequestQuit(int code)
+        internal static void RequestQuit(int code)
         {
             if (quitRequested)
             {
@@ -111,6 +105,12 @@ namespace UnityEngine
             }
             exitCode = code;
             quitRequested = true;
+        }
+
+        // Writes every later log message to Player.log as well, as a built player does.
+        public static void StartPlayerLog()
+        {
+            Debug.OpenPlayerLog();
         }
 
         // Runs frames until Application.Quit, one every frameMilliseconds (or 1/Application.targetFrameRate s); then shuts the scene down.
@@ -130,13 +130,12 @@ namespace UnityEngine
             return exitCode;
         }
 
-        // One frame: Start, FixedUpdate, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
-        public static void RunFrame()
+        // One frame: Start, Update, Invoke, coroutines, PerFrame, LateUpdate, end-of-frame coroutines, Destroy.
+        internal static void RunFrame()
         {
             isRunning = true;
             if (frameClock.IsRunning)
             {
-                ProfilerStats.lastFrameMs = frameClock.Elapsed.TotalMilliseconds;
                 ProfilerStats.Set("Main Thread", frameClock.Elapsed.Ticks * 100);
             }
             frameClock.Restart();
@@ -154,20 +153,6 @@ namespace UnityEngine
                     }
                 }
             }
-            fixedAccumulator += Time.deltaTime;
-            int steps = 0;
-            while (fixedAccumulator >= Time.fixedDeltaTime && steps < 5 && Time.fixedDeltaTime > 0f)
-            {
-                fixedAccumulator -= Time.fixedDeltaTime;
-                steps++;
-                Time.inFixedTimeStep = true;
-                SendToStarted(snapshot, b => b.messages.fixedUpdate);
-                Time.inFixedTimeStep = false;
-            }
-            if (steps == 5)
-            {
-                fixedAccumulator = 0f;
-            }
             phaseClock.Restart();
             SendToStarted(snapshot, b => b.messages.update);
             Measure("BehaviourUpdate");
@@ -181,7 +166,7 @@ namespace UnityEngine
                 {
                     try
                     {
-                        ((Action)a)();
+                        a();
                     }
                     catch (Exception e)
                     {

@@ -22,10 +22,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -49,12 +45,12 @@ namespace UnityEngine
     {
         float until = -1f;
 
+        readonly float waitTime;
+
         public WaitForSecondsRealtime(float time)
         {
             waitTime = time;
         }
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {
