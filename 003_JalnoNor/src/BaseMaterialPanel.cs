@@ -309,7 +309,7 @@ public class BaseMaterialPanel : MonoBehaviour
         if (pbrPaintMode == null) pbrPaintMode = FindFirstObjectByType<PbrPaintMode>(FindObjectsInactive.Include);
         if (pbrPaintMode != null && !pbrPaintMode.on)
         {
-            pbrPaintMode.RaldeRo(true);
+            pbrPaintMode.SetOn(true);
             if (statusBar != null) statusBar.SetStatus("PBR display on - PBR painting turned on too (P/B/R tab).");
         }
     }
