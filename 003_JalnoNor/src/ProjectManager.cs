@@ -94,6 +94,7 @@ public class ProjectManager : MonoBehaviour
         currentProjectName = Path.GetFileNameWithoutExtension(path);
         assetsDirty = false;
         layerStateDirty = false;
+        RecentProjectFiles.Add(path);
         Raise(true, "Saved " + currentProjectName);
         return true;
     }
@@ -125,6 +126,7 @@ public class ProjectManager : MonoBehaviour
         currentProjectName = Path.GetFileNameWithoutExtension(path);
         assetsDirty = false;
         layerStateDirty = false;
+        RecentProjectFiles.Add(path);
         Raise(true, "Opened " + currentProjectName);
         return true;
     }
