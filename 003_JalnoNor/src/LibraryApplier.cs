@@ -133,7 +133,7 @@ public class LibraryApplier : MonoBehaviour
         // An empty resolved path is reported as a missing file, same as a failed load.
         if (string.IsNullOrEmpty(path)) return Fail(MissingFileMessage(item));
 
-        ReferenceImageItem opened = referenceImages.LoadReferenceFromFile(path);
+        ReferenceImageWindow opened = referenceImages.LoadReferenceFromFile(path);
         if (opened == null) return Fail(MissingFileMessage(item));
         return Ok("Opened " + item.name);
     }
