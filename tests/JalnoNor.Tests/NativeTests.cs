@@ -38,4 +38,19 @@ public class NativeTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void ClipboardBridgeGivesBackTheImageItWasGiven()
+    {
+        var red = new Color32(255, 0, 0, 255);
+        var blue = new Color32(0, 0, 255, 128);
+        Assert.True(CWClipboardBridge.TrySetImageFromPixels(new[] { red, red, blue, red }, 2, 2));
+        Assert.True(CWClipboardBridge.HasImage());
+
+        Texture2D tex;
+        Assert.True(CWClipboardBridge.TryGetImageTexture(out tex));
+        Assert.Equal(2, tex.width);
+        Assert.Equal(blue, tex.GetPixels32()[2]);
+        Assert.Equal(red, tex.GetPixels32()[3]);
+    }
 }
