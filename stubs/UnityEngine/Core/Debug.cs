@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Debug (Unity engine, not available here): writes to the console and raises Application's log events.
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -10,8 +12,6 @@ namespace UnityEngine
         {
             get { return false; }
         }
-
-        public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message)
         {
@@ -43,16 +43,6 @@ namespace UnityEngine
             Write(LogType.Warning, message, context);
         }
 
-        public static void LogWarningFormat(string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args), null);
-        }
-
-        public static void LogWarningFormat(Object context, string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args), context);
-        }
-
         public static void LogError(object message)
         {
             Write(LogType.Error, message, null);
@@ -63,16 +53,6 @@ namespace UnityEngine
             Write(LogType.Error, message, context);
         }
 
-        public static void LogErrorFormat(string format, params object[] args)
-        {
-            Write(LogType.Error, string.Format(format, args), null);
-        }
-
-        public static void LogErrorFormat(Object context, string format, params object[] args)
-        {
-            Write(LogType.Error, string.Format(format, args), context);
-        }
-
         public static void LogException(Exception exception)
         {
             LogException(exception, null);
@@ -80,7 +60,7 @@ namespace UnityEngine
 
         public static void LogException(Exception exception, Object context)
         {
-            string text = exception == null ? "Null exception" : exception.GetType().FullName + ": " + exception.Message;
+            string text = exception == null ? "Null exception" : exception.GetType().Name + ": " + exception.Message;
             Emit(LogType.Exception, text, exception != null ? exception.StackTrace ?? "" : "");
         }
 
@@ -116,14 +96,6 @@ namespace UnityEngine
             }
         }
 
-        public static void AssertFormat(bool condition, string format, params object[] args)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, string.Format(format, args), null);
-            }
-        }
-
         public static void DrawLine(Vector3 start, Vector3 end)
         {
         }
@@ -132,19 +104,7 @@ namespace UnityEngine
         {
         }
 
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true)
-        {
-        }
-
         public static void Break()
-        {
-        }
-
-        public static void ClearDeveloperConsole()
         {
         }
 
@@ -155,11 +115,45 @@ namespace UnityEngine
         }
 
         static readonly object consoleLock = new object();
+        static StreamWriter playerLog;
+
+        // Starts Player.log beside Application.consoleLogPath, keeping the previous run's as Player-prev.log.
+        internal static void OpenPlayerLog()
+        {
+            try
+            {
+                string path = Application.consoleLogPath;
+                string dir = Path.GetDirectoryName(path);
+                Directory.CreateDirectory(dir);
+                string prev = Path.Combine(dir, "Player-prev.log");
+                if (File.Exists(path))
+                {
+                    File.Copy(path, prev, true);
+                }
+                FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                lock (consoleLock)
+                {
+                    playerLog = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Player.log could not be opened: " + e.Message);
+            }
+        }
 
         static void Emit(LogType type, string text, string stackTrace)
         {
             lock (consoleLock)
             {
+                if (playerLog != null)
+                {
+                    playerLog.WriteLine(text);
+                    if (!string.IsNullOrEmpty(stackTrace))
+                    {
+                        playerLog.WriteLine(stackTrace);
+                    }
+                }
                 if (type == LogType.Log)
                 {
                     Console.Out.WriteLine(text);
