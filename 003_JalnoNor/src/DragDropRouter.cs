@@ -240,7 +240,7 @@ public class DragDropRouter : MonoBehaviour
         {
             return;
         }
-        console.SetFilter(Console.Filter.Warnings);
+        console.SetFilter(ConsoleWindowController.FilterMode.Warnings);
         console.Open();
     }
 
