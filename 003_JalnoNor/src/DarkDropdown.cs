@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 /// <summary>
 /// Dark themed dropdown: a button showing the picked choice (after an optional prefix) that opens
 /// a list of rows over the panel. Header rows and rows marked unpickable can't be picked.
-/// onIndexChanged is raised by SetIndex and by picking a row.
+/// onIndexChanged is raised only when the user picks a row; SetIndex changes the shown choice silently.
 /// </summary>
 public class DarkDropdown : VisualElement
 {
@@ -77,12 +77,11 @@ public class DarkDropdown : VisualElement
         return index;
     }
 
-    /// <summary>Shows choice i and raises onIndexChanged.</summary>
+    /// <summary>Shows choice i (out of range shows the placeholder) without raising onIndexChanged.</summary>
     public void SetIndex(int i)
     {
         index = i >= 0 && i < choices.Count ? i : -1;
         Refresh();
-        onIndexChanged?.Invoke(index);
     }
 
     public void ClosePopup()
@@ -137,6 +136,7 @@ public class DarkDropdown : VisualElement
                 {
                     ClosePopup();
                     SetIndex(row);
+                    onIndexChanged?.Invoke(row);
                 }) { text = choices[i] };
                 e.AddToClassList("dark-dropdown-row");
                 if (row == index) e.AddToClassList("dark-dropdown-row-selected");
