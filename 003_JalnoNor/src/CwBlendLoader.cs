@@ -63,7 +63,7 @@ public class BlendReaderState
         if (arr == null) return result;
         // Slots beyond the block's length are left at -1, so a short array never reads past its
         // block.
-        int slots = arr.length / f.header.pointerSize;
+        int slots = (int)(arr.length / f.header.pointerSize);
         for (int i = 0; i < count && i < slots; i++)
         {
             ulong p = f.ReadPointer(arr.bodyOffset + (long)i * f.header.pointerSize);
