@@ -27,6 +27,10 @@ public class AmbientOcclusionBaker : MonoBehaviour
     [Tooltip("Ray reach as a share of the model's size.")]
     [Range(0.01f, 1f)] public float reachFraction = 0.15f;
     [Range(0f, 2f)] public float strength = 1f;
+    [Tooltip("How fast a blocker's darkening fades with its distance: 0 counts every hit fully, higher keeps only near blockers.")]
+    [Range(0f, 4f)] public float falloff = 1f;
+    [Tooltip("Multiplies the rays per texel for smoother results.")]
+    [Range(1, 4)] public int supersample = 1;
     public int maxResolution = 1024;
     public float frameBudgetMs = 12f;
 
@@ -97,7 +101,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
             float modelSize = Mathf.Max(1e-4f, wb.size.magnitude);
             float reach = modelSize * reachFraction;
             float bias = modelSize * 1e-4f;
-            Vector3[] dirs = HemisphereDirections(samples, 1234 + i);
+            Vector3[] dirs = HemisphereDirections(samples * Mathf.Clamp(supersample, 1, 4), 1234 + i);
             Color[] pixels = new Color[total];
             for (int t = 0; t < total; t++)
             {
@@ -105,12 +109,14 @@ public class AmbientOcclusionBaker : MonoBehaviour
                 Vector3 p = xf.TransformPoint(pos[t]);
                 Vector3 n = xf.TransformDirection(nrm[t]).normalized;
                 Quaternion frame = Quaternion.FromToRotation(Vector3.up, n);
-                int open = 0;
+                float blocked = 0f;
                 for (int s = 0; s < dirs.Length; s++)
                 {
-                    if (!Physics.Raycast(p + n * bias, frame * dirs[s], reach)) open++;
+                    RaycastHit hit;
+                    if (Physics.Raycast(p + n * bias, frame * dirs[s], out hit, reach))
+                        blocked += falloff <= 0f ? 1f : Mathf.Pow(Mathf.Clamp01(1f - hit.distance / reach), falloff);
                 }
-                float ao = 1f - (1f - open / (float)dirs.Length) * strength;
+                float ao = 1f - (blocked / dirs.Length) * strength;
                 if (breakup != null) ao = 1f - breakup.Apply(1f - ao, p, modelSize);
                 ao = Mathf.Clamp01(ao);
                 pixels[t] = new Color(ao, ao, ao, 1f);
