@@ -14,6 +14,7 @@ public class MeshGroupExporter : MonoBehaviour
 {
     public PaintEngine paintEngine;
     public LayerManager layerManager;
+    public StatusBarController statusBar;
 
     /// <summary>(ok, message) after an export ends.</summary>
     public event Action<bool, string> OnFinished;
@@ -98,6 +99,7 @@ public class MeshGroupExporter : MonoBehaviour
 
     void Finish(bool ok, string message)
     {
+        if (statusBar != null) statusBar.SetStatus(message);
         if (OnFinished != null) OnFinished(ok, message);
     }
 }
