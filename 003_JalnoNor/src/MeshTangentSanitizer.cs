@@ -33,6 +33,26 @@ public static class MeshTangentSanitizer
         return fixedCount;
     }
 
+    /// <summary>Replaces only the broken tangents, keeping the rest; returns how many.</summary>
+    public static int RepairBad(Mesh mesh)
+    {
+        if (mesh == null) return 0;
+        Vector4[] tangents = mesh.tangents;
+        if (tangents == null || tangents.Length != mesh.vertexCount) return 0;
+        Vector3[] normals = mesh.normals;
+        bool hasNormals = normals != null && normals.Length == tangents.Length;
+        int repaired = 0;
+        for (int i = 0; i < tangents.Length; i++)
+        {
+            Vector3 n = hasNormals ? normals[i] : Vector3.up;
+            if (!IsBad(tangents[i], hasNormals ? n : Vector3.zero)) continue;
+            tangents[i] = Perpendicular(n);
+            repaired++;
+        }
+        if (repaired > 0) mesh.tangents = tangents;
+        return repaired;
+    }
+
     /// <summary>How many tangents are broken (a mesh with no tangents counts all its vertices).</summary>
     public static int CountBadTangents(Mesh mesh)
     {
