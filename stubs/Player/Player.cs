@@ -14,11 +14,12 @@ static class Player
 
     static int Main(string[] args)
     {
+        PlayerLoopHost.StartPlayerLog();
         foreach (string a in args)
         {
             Console.WriteLine("arg: [" + a + "]");
         }
-        AppDomain.CurrentDomain.UnhandledException += (s, e) => Console.Error.WriteLine("Unhandled exception: " + e.ExceptionObject);
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => Debug.LogException(e.ExceptionObject as Exception);
         Assembly app = Assembly.Load("Assembly-CSharp");
         List<KeyValuePair<RuntimeInitializeLoadType, MethodInfo>> initializers = FindInitializers(app);
         RunInitializers(initializers, RuntimeInitializeLoadType.SubsystemRegistration);
