@@ -18,7 +18,7 @@ public class MeshSkinRemapper : MonoBehaviour
 
     public MeshSkinData Capture(SkinnedMeshRenderer smr, Mesh mesh)
     {
-        if (mesh == null || mesh.bindposeCount == 0) return null;
+        if (mesh == null || mesh.bindposes.Length == 0) return null;
         var data = new MeshSkinData
         {
             boneWeights = mesh.boneWeights,
