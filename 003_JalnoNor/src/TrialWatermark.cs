@@ -12,6 +12,32 @@ public class TrialWatermark : MonoBehaviour
     /// <summary>Letter height as a share of the image's shorter side.</summary>
     public float letterHeightFraction = 0.06f;
 
+    static TrialWatermark instance;
+    float nextWire;
+
+    /// <summary>The scene has no saved objects, so the watermark makes itself after the scene loads.</summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+    public static void AutoCreate()
+    {
+        if (instance != null || FindObjectOfType<TrialWatermark>(true) != null) return;
+        var go = new GameObject("TrialWatermark");
+        DontDestroyOnLoad(go);
+        instance = go.AddComponent<TrialWatermark>();
+    }
+
+    /// <summary>Exporters made after startup are wired to the watermark once a second.</summary>
+    void Update()
+    {
+        if (Time.unscaledTime < nextWire) return;
+        nextWire = Time.unscaledTime + 1f;
+        foreach (TextureExporter e in FindObjectsOfType<TextureExporter>(true))
+            if (e.trialWatermark == null) e.trialWatermark = this;
+        foreach (CopyImageController c in FindObjectsOfType<CopyImageController>(true))
+            if (c.trialWatermark == null) c.trialWatermark = this;
+        foreach (ScreenshotCapture s in FindObjectsOfType<ScreenshotCapture>(true))
+            if (s.trialWatermark == null) s.trialWatermark = this;
+    }
+
     // 5x7 glyphs, one string a row, top row first
     static readonly string[] T = { "#####", "..#..", "..#..", "..#..", "..#..", "..#..", "..#.." };
     static readonly string[] R = { "####.", "#...#", "#...#", "####.", "#.#..", "#..#.", "#...#" };
