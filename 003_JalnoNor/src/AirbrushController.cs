@@ -79,6 +79,7 @@ public class AirbrushController : MonoBehaviour, IPaintGateTool
     public RenderTexture GateExtraTarget(PaintManager albedoPm) => null;
     public string GateMapName => "Color";
 
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm)
     {
         return albedoPm;

@@ -545,6 +545,7 @@ public class BlurBrushController : MonoBehaviour, IPaintGateTool
     public string GateExtraName => null;
     public RenderTexture GateExtraTarget(XDPaint.PaintManager albedoPm) => null;
     public string GateMapName => "Color";
+    public bool GateMirrors => true;
     public XDPaint.PaintManager GateTargetFor(XDPaint.PaintManager albedoPm) => albedoPm;
     /// <summary>
     /// Test mode forces full blur strength and opacity; GateTestEnd restores the saved values.

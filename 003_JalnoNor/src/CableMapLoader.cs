@@ -134,7 +134,7 @@ public class CableMapLoader : MonoBehaviour
         // A packed pick whose name did not decode as packed falls back to the ORM layout; every
         // other channel stores layout 0.
         int layout = ch == ChPacked
-            ? (m.slot == PbrSetSlot.Packed ? (int)m.layout : (int)PbrPackedLayout.Orm)
+            ? (m.slot == PbrSetSlot.Packed ? (int)m.layout : (int)PbrPackedLayout.ORM)
             : 0;
 
         tool.ApplyLook(delegate(CableData d)

@@ -230,7 +230,7 @@ public class CableMeshBuilder : MonoBehaviour
                 Vector3 dir = c.MultiplyVector(s.up);
                 // A zero up vector would give no frame, so world up is used instead.
                 if (dir.sqrMagnitude < 1e-12f) dir = Vector3.up;
-                bool fitting = s.role != CableData.StrandRole.Strand;
+                bool fitting = s.role != CableStrand.RoleBody;
                 // A fitting's loops need more roundness at the same scale — a
                 // ring is small and close to the eye.
                 int segs = fitting ? Mathf.Max(sides, 12) : sides;

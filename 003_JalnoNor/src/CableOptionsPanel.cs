@@ -89,7 +89,7 @@ public class CableOptionsPanel : MonoBehaviour
 
         // Only the kind of the selected run decides which half of the panel shows. With no tool
         // this counts as "not a pipe", so the cable controls show.
-        bool pipe = tool != null && tool.Current.kind == CableData.Kind.Pipe;
+        bool pipe = tool != null && tool.Current.kind == CableData.KindPipe;
         // Cable and pipe sections are hidden as whole collapsible sections (header included), not
         // just their content. See SectionOf.
         Show(SectionOf(cableSection), !pipe);
@@ -276,7 +276,7 @@ public class CableOptionsPanel : MonoBehaviour
         // clamped to 3-48, wider than the 4-32 slider.
         sliders.Add(SidebarSliderRow.Build(body, "Sides", 4, 32, () => Cur() != null ? Cur().Sides : 12,
             v => Set(d => { int s = Mathf.Clamp(Mathf.RoundToInt(v), 3, 48);
-                if (d.kind == CableData.Kind.Pipe) d.pipeSides = s; else d.cableSides = s; }),
+                if (d.kind == CableData.KindPipe) d.pipeSides = s; else d.cableSides = s; }),
             v => Mathf.RoundToInt(v).ToString(), "Ring sides round the tube. More = rounder and heavier. Fittings never go below 12."));
 
         // Each section reassigns body. Note(string) and MapRow always add to the current body, so

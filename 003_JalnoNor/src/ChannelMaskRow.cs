@@ -170,7 +170,7 @@ public class ChannelMaskRow : MonoBehaviour
             name.pickingMode = PickingMode.Ignore;   // the chip itself catches the pointer
             chip.Add(name);
 
-            if (ch == PaintChannel.Color)
+            if (ch == PaintChannel.Albedo)
             {
                 // The COLOR chip shows a swatch of the brush colour where the other channels
                 // show a value label.
@@ -184,7 +184,7 @@ public class ChannelMaskRow : MonoBehaviour
                 valueLabels.Add(null);
             }
 
-            if (ch != PaintChannel.Color)
+            if (ch != PaintChannel.Albedo)
             {
                 var val = new Label("");
                 val.AddToClassList("chmask-value");
@@ -275,7 +275,7 @@ public class ChannelMaskRow : MonoBehaviour
 
     string TooltipFor(PaintChannel ch)
     {
-        if (ch == PaintChannel.Color)
+        if (ch == PaintChannel.Albedo)
             return "COLOR. Lit: the stroke paints the brush color.\n\n"
                  + "Off (with any other channel lit): the stroke lays down material and no color - "
                  + "roughness for fingerprints or a wet patch, height for a dent - and whatever "
@@ -349,7 +349,7 @@ public class ChannelMaskRow : MonoBehaviour
             PaintChannel ch = all[i];
             // With no mask, every chip is shown lit.
             bool on = mask == null || mask.IsWriting(ch);
-            bool colourDim = paintOnly && ch != PaintChannel.Color && ch != PaintChannel.Opacity;
+            bool colourDim = paintOnly && ch != PaintChannel.Albedo && ch != PaintChannel.Opacity;
             var col = i < cols.Count ? cols[i] : null;
             if (col != null)
             {
@@ -392,7 +392,7 @@ public class ChannelMaskRow : MonoBehaviour
 
         // Same rule as the chip dim in Refresh: with PBR mode off, the slider is disabled for
         // every channel except COLOR and Opacity.
-        bool paintOnly = pbrMode != null && !pbrMode.on && selected != PaintChannel.Color && selected != PaintChannel.Opacity;
+        bool paintOnly = pbrMode != null && !pbrMode.on && selected != PaintChannel.Albedo && selected != PaintChannel.Opacity;
 
         // A value slider only when the selected channel has a scalar value to drive.
         bool active = plainStroke != null
@@ -436,7 +436,7 @@ public class ChannelMaskRow : MonoBehaviour
     /// </summary>
     public string ValueTextFor(PaintChannel ch)
     {
-        if (plainStroke == null || ch == PaintChannel.Color) return "";
+        if (plainStroke == null || ch == PaintChannel.Albedo) return "";
         float v = plainStroke.ValueFor(ch);
         if (ch == PaintChannel.Normal)
         {

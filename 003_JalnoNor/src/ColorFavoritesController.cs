@@ -372,7 +372,7 @@ public class ColorFavoritesController : MonoBehaviour
         }
         if (fav.hasGradient && gradientManager != null)
         {
-            GradientManager.FillMode mode = fav.gradientFillMode == 1 ? GradientManager.FillMode.Radial : GradientManager.FillMode.Linear;
+            GradientManager.FillMode mode = fav.gradientFillMode == 1 ? GradientManager.FillMode.Radial : GradientManager.FillMode.Drag;
             // Through the panel so its button highlights follow the new gradient.
             if (gradientPanel != null) gradientPanel.ApplyGradientPreset(fav.gradientStart, fav.gradientEnd, mode, fav.gradientStops);
             else

@@ -4820,6 +4820,7 @@ public class DecalBrushController : MonoBehaviour, IPaintGateTool
 
     public string GateMapName => "Color";
 
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) => albedoPm;
 
     public string GateExtraName => "Transparency";

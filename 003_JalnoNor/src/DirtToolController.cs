@@ -266,6 +266,7 @@ public class DirtToolController : MonoBehaviour, IPaintGateTool
 
     public string GateMapName { get { return "Color"; } }
 
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm)
     {
         return albedoPm;

@@ -603,6 +603,7 @@ public class DodgeBurnBrushController : MonoBehaviour, IPaintGateTool
 
     // Reads and writes the albedo PaintManager itself.
     public string GateMapName => "Color";
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) => albedoPm;
 
     private float gateSavedOpacity = 1f;

@@ -258,6 +258,7 @@ public class FaceViewNormalController : MonoBehaviour, IPaintGateTool
     public string GateMapName => "Normal";
     /// <summary>Returns the NORMAL channel's manager for <paramref name="albedoPm"/>, pointing the
     /// bridge at that channel when it is wired.</summary>
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm)
     {
         if (paintEngine == null || albedoPm == null) return null;

@@ -167,7 +167,7 @@ public class FbxExportPanel : MonoBehaviour
 
         // FBX has its own units setting, separate from the terrain exporter's OBJ scale.
         if (TerrainBuilderExportScale.Instance != null)
-            TerrainBuilderExportScale.Instance.exportFormat = TerrainBuilderExportScale.OutputFormat.Fbx;
+            TerrainBuilderExportScale.Instance.exportFormat = TerrainBuilderModelScale.FormatFbx;
         ExportTransformChoice.ApplyToFbx(exporter, appManager, model.transform,
             null,
             UserPreferences.GetExportOriginalScale(true),

@@ -453,7 +453,7 @@ public class FeatureRegistrySeeder : MonoBehaviour
         AddTool("Groove Flow (Fill: Groove)", "Click the valley of a panel line and the paint runs the length of that groove and stops at its walls. Follows bends, crosses UV seams, feathers its own edge. It is the Fill tool's Groove mode.",
                 "groove panel line seam crevice wash bleed capillary valley crease flow",
                 "seedfill", () => { if (toolsPanel != null) toolsPanel.SelectSeedFill();
-                    if (seedFill != null) seedFill.SelectMode(SeedFillController.SeedMode.Groove); });
+                    if (seedFill != null) seedFill.SelectMode(SeedFillController.ModeGroove); });
         AddTool("Rectangle Select", "Drag a rectangle (or an Ellipse, on the top bar) and what is inside becomes a selection: paint lands only inside it, drag inside to move its paint.",
                 "select selection rectangle rect marquee box square ellipse oval circle mask move copy paste",
                 "selection", () => { if (toolsPanel != null) toolsPanel.SelectSelection(); });

@@ -110,7 +110,7 @@ public class FileInfoWindowController : MonoBehaviour
         catch (System.Exception) { }
 
         // Anything other than Gltf, including Unknown, is reported as the Unity layout.
-        PbrMapLayout layout = capture != null ? capture.LayoutForCurrentImport() : PbrMapLayout.Unknown;
+        PbrMapLayout layout = capture != null ? capture.LayoutForCurrentImport() : PbrMapLayout.Unity;
         AddLine(layout == PbrMapLayout.Gltf
             ? "Read in glTF channel layout (roughness in G, metallic in B)."
             : "Read in Unity channel layout (metallic in R, smoothness in A).", "file-info-dim");

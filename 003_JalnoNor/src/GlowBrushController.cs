@@ -468,6 +468,7 @@ public class GlowBrushController : MonoBehaviour, IPaintGateTool
 
     public string GateMapName { get { return "Color"; } }
 
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) { return albedoPm; }
 
     /// <summary>

@@ -169,7 +169,7 @@ public class ImportedSiblingMapFinder : MonoBehaviour
             if (string.Equals(f, albedoPath, System.StringComparison.OrdinalIgnoreCase)) continue;
             MegascansMapMatch m = suffixMap.Match(f);
             // Base color files are skipped: the color file itself anchors the set.
-            if (m == null || !m.matched || m.channel == PaintChannel.BaseColor) continue;
+            if (m == null || !m.matched || m.channel == PaintChannel.Albedo) continue;
             string otherStem;
             if (!TryStripSuffix(f, m, out otherStem)) continue;
             // Only files with exactly the color file's stem belong to the set; for example,

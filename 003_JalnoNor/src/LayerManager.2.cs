@@ -114,7 +114,7 @@ public partial class LayerManager : MonoBehaviour
         // not just the one at the albedo index.
         foreach (PaintChannel ch in (PaintChannel[])Enum.GetValues(typeof(PaintChannel)))
         {
-            if (ch == PaintChannel.Color) continue; // albedo is cleared above
+            if (ch == PaintChannel.Albedo) continue; // albedo is cleared above
             PaintManager chPm = paintEngine.ChannelManagerFor(albedoPm, ch);
             if (chPm == null || !chPm.Initialized || chPm.LayersController == null) continue;
             XDPaint.Core.Layers.ILayersController chLayers = chPm.LayersController;

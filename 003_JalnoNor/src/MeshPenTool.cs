@@ -77,7 +77,7 @@ public class MeshPenTool : MonoBehaviour
     {
         // Only a stored 1 means Strap. Any other stored value falls back to Tube.
         lineShape = (MeshPenLineShape)(PlayerPrefs.GetInt(PrefShape, 0) == 1
-            ? MeshPenLineShape.Strap : MeshPenLineShape.Tube);
+            ? MeshPenLineShape.Strap : MeshPenLineShape.Round);
         // Stored values are clamped on load too, so an out-of-range preference can never reach the
         // strap gauge.
         lineThickPercent = Mathf.Clamp(PlayerPrefs.GetFloat(PrefLineThick, lineThickPercent), 5f, 100f);

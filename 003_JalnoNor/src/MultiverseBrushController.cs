@@ -807,6 +807,7 @@ public class MultiverseBrushController : MonoBehaviour, IPaintGateTool
     public string GateExtraName => null; // image-only AND no extra targets
     public RenderTexture GateExtraTarget(PaintManager albedoPm) => null;
     public string GateMapName => "Color";
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) => albedoPm;
 
     public string GateNotReady()

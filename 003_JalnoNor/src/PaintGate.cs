@@ -35,9 +35,9 @@ public interface IPaintGateTool
     string GateNotReady();
 
     /// <summary>
-    /// Tools that do not implement this answer true.
+    /// True for every tool but those that write no mirrored stroke.
     /// </summary>
-    bool GateMirrors { get { return true; } }
+    bool GateMirrors { get; }
 }
 
 /// <summary>One per plugin: the masking tape's write guard, shared by every tool that composites pixels onto an image.

@@ -288,7 +288,7 @@ public class PbrDecalOverlay : MonoBehaviour
             // Handle ids: 1 is the ring and 2 to 5 are corners 0 to 3. A corner lights up while
             // hovered or while it is being dragged.
             bool active = tool.hoverHandle == 2 + i
-                || (tool.dragKind == PbrDecalTool.DragKind.Corner && tool.dragCorner == i);
+                || (tool.dragKind == PbrDecalTool.DragScale && tool.dragCorner == i);
             p.fillColor = active ? ring : new Color(handleFill.r, handleFill.g, handleFill.b, facing);
             p.strokeColor = ring;
             p.lineWidth = 2f;
@@ -308,7 +308,7 @@ public class PbrDecalOverlay : MonoBehaviour
             p.lineWidth = 1.5f;
             p.BeginPath(); p.MoveTo(knob); p.LineTo(r); p.Stroke();
 
-            bool active = tool.hoverHandle == 1 || tool.dragKind == PbrDecalTool.DragKind.Ring;
+            bool active = tool.hoverHandle == 1 || tool.dragKind == PbrDecalTool.DragRotate;
             p.fillColor = active ? ring : new Color(handleFill.r, handleFill.g, handleFill.b, facing);
             p.lineWidth = 2f;
             p.BeginPath();

@@ -109,7 +109,7 @@ public class PhotoMaterialTool : MonoBehaviour
             // Arriving from the Create grid opens the settings sidebar straight away.
             OpenMore();
         }
-        else if (state == AppManager.AppState.None)
+        else if (state == AppManager.AppState.Empty)
         {
             // Returning to None means the Square load did not land, so the pending start is
             // dropped.

@@ -467,12 +467,12 @@ public class QuiverController : MonoBehaviour
         }
         // With no PbrPaintMode found, nothing is shut.
         return pbrMode != null && !pbrMode.on
-            && ch != PaintChannel.Color && ch != PaintChannel.Opacity;
+            && ch != PaintChannel.Albedo && ch != PaintChannel.Opacity;
     }
 
     public static string ChipLetter(PaintChannel ch)
     {
-        if (ch == PaintChannel.Color)
+        if (ch == PaintChannel.Albedo)
         {
             return "C";
         }

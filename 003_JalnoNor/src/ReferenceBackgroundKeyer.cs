@@ -31,7 +31,7 @@ public class ReferenceBackgroundKeyer : MonoBehaviour
     void Update()
     {
         if (!keyDirty) return;
-        if (window == null || window.keyMode == ReferenceKeyMode.None) return;
+        if (window == null || window.keyMode == ReferenceKeyMode.Off) return;
         // Debounces re-keys; lastBuildTime starts at -999 so the first dirty frame bakes at once.
         if (Time.unscaledTime - lastBuildTime < rebuildInterval) return;
         ApplyNow();
@@ -47,7 +47,7 @@ public class ReferenceBackgroundKeyer : MonoBehaviour
         keyDirty = false;
         lastBuildTime = Time.unscaledTime;
         if (window == null || window.texture == null) return;
-        if (window.keyMode == ReferenceKeyMode.None) { RestoreOriginal(); return; }
+        if (window.keyMode == ReferenceKeyMode.Off) { RestoreOriginal(); return; }
         // Keying always reads originalPixels, never the current texture, so repeated bakes don't
         // compound.
         CaptureBackup();

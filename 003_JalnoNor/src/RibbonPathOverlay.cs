@@ -168,7 +168,7 @@ public class RibbonPathOverlay : MonoBehaviour
             tool.angleSnap.DrawGuide(p, layer, accent);
 
         // rubber band to cursor while placing
-        if (tool.placing && sel.Count > 0 && (tool.cursorOnModel || tool.floatCursor) && tool.dragKind != (int)RibbonPathTool.Drag.Pan)
+        if (tool.placing && sel.Count > 0 && (tool.cursorOnModel || tool.floatCursor) && tool.dragKind != RibbonPathTool.DragPlace)
         {
             // The rubber band starts from the last placed point, which is why sel.Count must be
             // above zero.
@@ -399,12 +399,12 @@ public class RibbonPathOverlay : MonoBehaviour
         float w = RibbonPathBaker.WidthWorld(d, c);
         if (!c.IsClosedLoop())
         {
-            EndBar(p, cam, c, a0, w, accent, camPos, tool.dragKind == (int)RibbonPathTool.Drag.HandleStart);
-            EndBar(p, cam, c, a1, w, accent, camPos, tool.dragKind == (int)RibbonPathTool.Drag.HandleEnd);
+            EndBar(p, cam, c, a0, w, accent, camPos, tool.dragKind == RibbonPathTool.DragStart);
+            EndBar(p, cam, c, a1, w, accent, camPos, tool.dragKind == RibbonPathTool.DragEnd);
         }
         c.Evaluate(am, out var pos, out var nrm, out _);
         if (!NotesProjection.WorldToLayer(cam, layer, pos, out var sp)) return;
-        bool hot = tool.dragKind == (int)RibbonPathTool.Drag.HandleMid;
+        bool hot = tool.dragKind == RibbonPathTool.DragSlide;
         float k = hot ? 8f : 6.5f;
         p.fillColor = dotFill;
         p.strokeColor = accent;
@@ -472,7 +472,7 @@ public class RibbonPathOverlay : MonoBehaviour
                 // Side 0 is the incoming arm, side 1 the outgoing arm; missing arms are skipped.
                 if (side == 0 ? !hasIn : !hasOut) continue;
                 if (!NotesProjection.WorldToLayer(cam, layer, side == 0 ? c1p : c2p, out var gp)) continue;
-                bool hot = tool.dragKind == (int)RibbonPathTool.Drag.Tangent
+                bool hot = tool.dragKind == RibbonPathTool.DragTangent
                            && tool.tangentDot == i && tool.tangentSide == side;
                 p.strokeColor = new Color(accent.r, accent.g, accent.b, a);
                 p.lineWidth = 1.5f;

@@ -232,7 +232,7 @@ public class RibbonPathUndo : MonoBehaviour
             {
                 PaintChannel ch = RibbonPathData.Channels[c];
                 // The colour channel was already searched through the layer manager above.
-                if (ch != PaintChannel.Color && baker.channelLayers.FindLayerByName(i, ch, d.layerName) >= 0)
+                if (ch != PaintChannel.Albedo && baker.channelLayers.FindLayerByName(i, ch, d.layerName) >= 0)
                     return true;
             }
         return false;

@@ -172,8 +172,8 @@ public class RibbonSteepReach : MonoBehaviour
         float width = RibbonPathBaker.WidthWorld(d, c);
         // Weld and Bevel corners can spill a full width past the centreline, other styles only
         // half; the margin is added on top of either.
-        float reach = (((d.corner == RibbonPathData.CornerReach.Weld
-                      || d.corner == RibbonPathData.CornerReach.Bevel) ? width : width * 0.5f))
+        float reach = (((d.corner == RibbonPathData.CornerMiter
+                      || d.corner == RibbonPathData.CornerBevel) ? width : width * 0.5f))
                     + width * widthMargin;
         // The seed search radius never drops below the lock's on-surface tolerance, so a very thin
         // ribbon can still find a face.

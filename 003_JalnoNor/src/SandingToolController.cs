@@ -342,6 +342,7 @@ public class SandingToolController : MonoBehaviour, IPaintGateTool
     /// <summary>The layer it writes, for the test's log.</summary>
     public string GateMapName => "Color";
 
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) { return albedoPm; }
 
     /// <summary>Sanding needs the surface's edge map; until it is built a dab paints nothing.</summary>

@@ -213,7 +213,7 @@ public class SeedFillController : MonoBehaviour
         // With the Gradient switch ON, a fill press becomes a drag (start color -> end color,
         // same as the brush): the preview is a line from the press to the cursor.
         if (!MaskAuthoring() && !MaterialArmed() && gradientManager != null && gradientManager.gradientOn
-            && gradientManager.fillMode == GradientManager.FillMode.GradientDrag)
+            && gradientManager.fillMode == GradientManager.FillMode.Drag)
         {
             UpdateGradientDrag(screenPos, cameraBusy, startInMagic);
             return; // the click path below is replaced by the drag while gradient is on

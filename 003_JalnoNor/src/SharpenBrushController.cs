@@ -490,6 +490,7 @@ public class SharpenBrushController : MonoBehaviour, IPaintGateTool
     public RenderTexture GateExtraTarget(PaintManager albedoPm) { return null; }
 
     public string GateMapName { get { return "Color"; } }
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) { return albedoPm; }
 
     // Test strokes run at full amount and full opacity; the previous values are restored afterwards.

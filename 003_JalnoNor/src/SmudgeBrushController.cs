@@ -562,6 +562,7 @@ public class SmudgeBrushController : MonoBehaviour, IPaintGateTool
     public RenderTexture GateExtraTarget(PaintManager albedoPm) { return null; }
     // The gate checks the colour map.
     public string GateMapName { get { return "Color"; } }
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) { return albedoPm; }
 
     /// <summary>

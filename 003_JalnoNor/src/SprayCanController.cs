@@ -654,6 +654,7 @@ public class SprayCanController : MonoBehaviour, IPaintGateTool
     public string GateExtraName => null;
     public UnityEngine.RenderTexture GateExtraTarget(PaintManager albedoPm) => null;
     public string GateMapName => "Color";
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) => albedoPm;
     public string GateNotReady() => null;
     public void GateTestBegin()

@@ -124,6 +124,7 @@ public class StreakBrushController : MonoBehaviour, IPaintGateTool
     public string GateExtraName => null;
     public RenderTexture GateExtraTarget(PaintManager albedoPm) => null;
     public string GateMapName => "Color";
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) => albedoPm;
     public string GateNotReady()
     {

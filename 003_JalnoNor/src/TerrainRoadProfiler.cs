@@ -156,9 +156,9 @@ public static class TerrainRoadProfiler
     {
         c.zA = c.roadA.curve.ZAt(c.sA);
         c.zB = c.roadB.curve.ZAt(c.sB);
-        if (c.junction) { c.mode = TerrainRoadCrossing.Mode.Level; return; }
+        if (c.junction) { c.mode = TerrainRoadCrossing.ModeLevel; return; }
         bool wA = c.roadA.IsWater(), wB = c.roadB.IsWater();
-        if (wA != wB) { c.mode = wA ? TerrainRoadCrossing.Mode.RoadUnder : TerrainRoadCrossing.Mode.RoadOver; return; }
+        if (wA != wB) { c.mode = wA ? TerrainRoadCrossing.ModeSecondOver : TerrainRoadCrossing.ModeFirstOver; return; }
         // A crossing whose mode was picked by hand keeps it, but its heights were still refreshed
         // above.
         if (c.chosen) return;
@@ -168,9 +168,9 @@ public static class TerrainRoadProfiler
         // plus the deck depth. With 5 m clearance and a 1 m deck, a gap above 4.5 m gives over or
         // under; a smaller gap gives a level crossing.
         if (drop > (need + d.StructureDepth()) * 0.75f)
-            c.mode = c.zA > c.zB ? TerrainRoadCrossing.Mode.RoadOver : TerrainRoadCrossing.Mode.RoadUnder;
+            c.mode = c.zA > c.zB ? TerrainRoadCrossing.ModeFirstOver : TerrainRoadCrossing.ModeSecondOver;
         else
-            c.mode = TerrainRoadCrossing.Mode.Level;
+            c.mode = TerrainRoadCrossing.ModeLevel;
     }
 
     public static void ApplyCrossings(List<TerrainRoadCrossing> crossings, TerrainRoadDesign d)
@@ -517,8 +517,8 @@ public static class TerrainRoadProfiler
     {
         switch (road.edge)
         {
-            case TerrainRoad.EdgeStyle.None: return d.noneBlend;
-            case TerrainRoad.EdgeStyle.Channel:
+            case TerrainRoad.EdgeNone: return d.noneBlend;
+            case TerrainRoad.EdgeGutter:
                 // Channel edge reach is the foreslope over the gutter depth, plus the gutter
                 // bottom, plus a side slope for any height above the gutter. It is capped at the
                 // edge reach.

@@ -107,7 +107,7 @@ public class TextPathHandles : MonoBehaviour
 		// Seeding must come before the drag so Drag finds explicit handles and does not overwrite
 		// zeros.
 		SeedHandles(root, dot);
-		tool.dragKind = TextPathTool.Drag.Handle;
+		tool.dragKind = TextPathTool.DragTangent;
 		dragDot = dot;
 		dragSide = side;
 		tool.selectedDot = dot;

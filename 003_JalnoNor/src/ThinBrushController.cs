@@ -691,6 +691,7 @@ public class ThinBrushController : MonoBehaviour, IPaintGateTool
     public string GateExtraName { get { return null; } }
     public RenderTexture GateExtraTarget(PaintManager albedoPm) { return null; }
     public string GateMapName { get { return "Color"; } }
+    public bool GateMirrors => true;
     public PaintManager GateTargetFor(PaintManager albedoPm) { return albedoPm; }
 
     // Full coverage, full strength: the gate measures paint presence, and

@@ -324,4 +324,67 @@ public partial class ToolsPanel : MonoBehaviour
             switchDepth--;
         }
     }
+
+    string currentTool = ToolBrush;
+    static readonly Color ghostHiddenCyan = new Color(0f, 1f, 1f, 1f);
+
+    /// <summary>
+    /// The id last chosen, special tools included; the dock shows its slot (see DockValueFor).
+    /// </summary>
+    public string CurrentTool { get { return currentTool; } }
+
+    /// <summary>
+    /// True for the pointer and the tools that place objects it can pick (decals, tracks, vines,
+    /// text paths, hair lines), where a right tap is not an eyedropper.
+    /// </summary>
+    public bool ObjectToolActive()
+    {
+        return currentTool == ToolPointer || currentTool == ToolPbrDecal || currentTool == ToolCircleTrack
+            || currentTool == ToolVinePath || currentTool == ToolTextPath || currentTool == ToolHairBrush;
+    }
+
+    void SyncSegmentedBody(string value)
+    {
+        currentTool = value;
+        if (toolSeg != null) toolSeg.SetValue(DockValueFor(value));
+        if (OnToolChanged != null) OnToolChanged(value);
+    }
+
+    // The first commit names no group colours or dock sections beyond the separators.
+    void ApplyGroupTints() { }
+    void ArrangeDockSections(VisualElement root) { }
+
+    static Texture2D Icon(string name) { return Resources.Load<Texture2D>("Icons/" + name); }
+
+    static Texture2D IconOr(string name, ref Texture2D fallback)
+    {
+        Texture2D tex = Icon(name);
+        if (tex != null) return tex;
+        if (fallback == null) fallback = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+        return fallback;
+    }
+
+    static Texture2D GemIcon() { return IconOr("gem", ref gemIconFallback); }
+    static Texture2D GlowIcon() { return IconOr("glow", ref glowIconFallback); }
+    static Texture2D DodgeBurnIcon() { return IconOr("dodgeburn", ref dodgeBurnIconFallback); }
+    static Texture2D DirtIcon() { return IconOr("dirt", ref dirtIconFallback); }
+    static Texture2D SandIcon() { return IconOr("sand", ref sandIconFallback); }
+    static Texture2D FaceViewIcon() { return IconOr("faceview", ref faceViewIconFallback); }
+    static Texture2D WearIcon() { return IconOr("wear", ref wearIconFallback); }
+    static Texture2D EdgeNormalIcon() { return IconOr("edgenormal", ref edgeNormalIconFallback); }
+    static Texture2D BumpIcon() { return IconOr("bump", ref bumpIconFallback); }
+    static Texture2D Airbrush2Icon() { return IconOr("airbrush2", ref airbrush2IconFallback); }
+
+    void SetButtonIcon(Button btn, string iconName) { SetButtonIcon(btn, Icon(iconName)); }
+
+    void SetButtonIcon(Button btn, Texture2D tex)
+    {
+        if (btn == null || tex == null) return;
+        btn.text = string.Empty;
+        VisualElement glyph = new VisualElement();
+        glyph.AddToClassList("btn-glyph");
+        glyph.pickingMode = PickingMode.Ignore;
+        glyph.style.backgroundImage = new StyleBackground(tex);
+        btn.Add(glyph);
+    }
 }

@@ -316,7 +316,7 @@ public class VectorLayer : MonoBehaviour
         PaintChannel ch = (PaintChannel)(key % 8);
         if (!PartUsable(p, out PaintManager pm)) return null;
         int row;
-        if (ch == PaintChannel.Color)
+        if (ch == PaintChannel.Albedo)
         {
             owner = pm;
             row = colorRow;
@@ -469,7 +469,7 @@ public class VectorLayer : MonoBehaviour
             if (rt.useMipMap && !rt.autoGenerateMips) rt.GenerateMips();
             int part = key / 8;
             PaintChannel ch = (PaintChannel)(key % 8);
-            if (ch == PaintChannel.Color)
+            if (ch == PaintChannel.Albedo)
             {
                 // Every colour key of one part shares the same PaintManager, so renderedColors
                 // limits it to a single Render per part.

@@ -79,7 +79,7 @@ public class ViewportChannelBar : MonoBehaviour
             {
                 // COLOR and OPACITY stay usable with PBR off, so they are never handed to the
                 // slide to hide.
-                if (all[i] == PaintChannel.Color || all[i] == PaintChannel.Opacity) continue;
+                if (all[i] == PaintChannel.Albedo || all[i] == PaintChannel.Opacity) continue;
                 slide.AddPbrColumn(cols[i]);
             }
         }
@@ -129,7 +129,7 @@ public class ViewportChannelBar : MonoBehaviour
             chip.AddToClassList("vpch-chip");
             chip.tooltip = ch == PaintChannel.Emissive
                 ? "Emit - paints the brush color as LIGHT (not shaded, glows on the dark side). Click the name or the bar to switch it on and off; click the number for its Strength. Starts at 0 (no light). Double-click it to reset to 0."
-                : ch == PaintChannel.Color
+                : ch == PaintChannel.Albedo
                     ? "Color. Click the name or the bar to switch it on and off; click the swatch to open the color picker."
                     : PlainStrokeChannels.HasScalar(ch)
                         ? ChannelWriteMask.ShortNameOf(ch) + ". Click the name or the bar to switch it on and off; click the number to pop out its slider. Double-click it to reset it to its default."
@@ -145,7 +145,7 @@ public class ViewportChannelBar : MonoBehaviour
             low.AddToClassList("vpch-low");
             chip.Add(low);
 
-            if (ch == PaintChannel.Color)
+            if (ch == PaintChannel.Albedo)
             {
                 VisualElement sw = new VisualElement();
                 sw.name = "vpch-swatch-" + name;
@@ -167,7 +167,7 @@ public class ViewportChannelBar : MonoBehaviour
                 valueLabels.Add(val);
                 swatches.Add(null);
             }
-            if (ch == PaintChannel.Color) low.AddToClassList("vpch-low-swatch");
+            if (ch == PaintChannel.Albedo) low.AddToClassList("vpch-low-swatch");
             low.RegisterCallback<PointerDownEvent>(e => OnLowPointerDown(e, captured, chip), TrickleDown.NoTrickleDown);
 
             col.Add(chip);
@@ -184,7 +184,7 @@ public class ViewportChannelBar : MonoBehaviour
         VisualElement colorChip = null, refChip = null;
         for (int i = 0; i < all.Length && i < chips.Count; i++)
         {
-            if (all[i] == PaintChannel.Color) colorChip = chips[i];
+            if (all[i] == PaintChannel.Albedo) colorChip = chips[i];
             else if (refChip == null) refChip = chips[i];
         }
         if (colorChip == null || refChip == null) return;
@@ -238,7 +238,7 @@ public class ViewportChannelBar : MonoBehaviour
         if (evt.ctrlKey || evt.commandKey) mask.Solo(ch);
         else mask.Toggle(ch);
         // Switching COLOR off while PBR is off would leave the stroke nothing to write, so PBR is turned on.
-        if (ch == PaintChannel.Color && !mask.writeAlbedo && pbrMode != null && !pbrMode.on)
+        if (ch == PaintChannel.Albedo && !mask.writeAlbedo && pbrMode != null && !pbrMode.on)
             pbrMode.SetOn(true);
         Aim(ch);
         ClosePopup();
@@ -281,7 +281,7 @@ public class ViewportChannelBar : MonoBehaviour
         if (PlainStrokeChannels.HasScalar(ch) && plainStroke != null) OpenPopup(ch, chip);
         else ClosePopup();
         // COLOR opens the picker as well, since its chip shows a swatch instead of a number.
-        if (ch == PaintChannel.Color) OpenColorPicker();
+        if (ch == PaintChannel.Albedo) OpenColorPicker();
         PushRefresh();
     }
 
@@ -289,7 +289,7 @@ public class ViewportChannelBar : MonoBehaviour
 
     public bool IsShutDown(PaintChannel ch)
     {
-        return pbrMode != null && !pbrMode.on && ch != PaintChannel.Color && ch != PaintChannel.Opacity;
+        return pbrMode != null && !pbrMode.on && ch != PaintChannel.Albedo && ch != PaintChannel.Opacity;
     }
 
     void Aim(PaintChannel ch)
@@ -320,7 +320,7 @@ public class ViewportChannelBar : MonoBehaviour
             bool writing = mask == null || mask.IsWriting(ch);
             // This uses the same rule as IsShutDown, so hidden columns and ignored clicks always
             // agree.
-            bool dead = collapsed && ch != PaintChannel.Color && ch != PaintChannel.Opacity;
+            bool dead = collapsed && ch != PaintChannel.Albedo && ch != PaintChannel.Opacity;
 
             SetClass(cols[i], "chmask-col-muted", dead);
             SetClass(cols[i], "vpch-col-dead", dead);

@@ -517,7 +517,7 @@ namespace JalnoNor.Fabric
             float w = settings.WidthMm, h = settings.HeightMm;
             // A table keeps its width and fits the height; other kinds keep the height. With a
             // height of 1500 mm and an aspect of 2, the width becomes 3000 mm.
-            if (settings.kind == FabricKind.Table) h = w / aspect;  // keep the width, fit the height
+            if (settings.kind == FabricKind.Rug) h = w / aspect;  // keep the width, fit the height
             else w = h * aspect;                                     // keep the height, fit the width
             // Both sides stay between 100 and 10000 mm, so an extreme aspect is not matched
             // exactly.

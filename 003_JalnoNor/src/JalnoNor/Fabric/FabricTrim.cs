@@ -148,7 +148,7 @@ namespace JalnoNor.Fabric
             if (s.fringeMode <= 0) return null;
             // Fringe is built only on Flat cloth and RoundRug. Other kinds, or a non-positive
             // mode, return null.
-            if (s.kind != FabricKind.Flat && s.kind != FabricKind.RoundRug) return null;
+            if (s.kind != FabricKind.Rug && s.kind != FabricKind.RoundRug) return null;
             float W = s.W, H = s.H;
             // Spacing is floored at 3 mm and length at 5 mm.
             float spacing = Mathf.Max(0.003f, s.fringeSpacingMm * 0.001f);

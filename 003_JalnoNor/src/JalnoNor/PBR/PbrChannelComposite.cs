@@ -60,7 +60,7 @@ namespace JalnoNor.PBR
         public bool HasBaseOverride(int positional, PaintChannel ch)
         {
             // Normal and Base have no scalar base, so they are never treated as overridden.
-            if (ch == PaintChannel.Normal || ch == PaintChannel.Base) return false;
+            if (ch == PaintChannel.Normal || ch == PaintChannel.Albedo) return false;
             var b = baseMaterial != null ? baseMaterial.PeekValues(positional) : null; // non-mutating read
             if (b == null) return false;
             // A freshly built BaseMaterialValues holds the defaults; Approximately tolerates float
@@ -82,7 +82,7 @@ namespace JalnoNor.PBR
         /// <summary>Resolved result texture, or null if that channel is unpainted with no base override.</summary>
         public Texture2D Composite(int positional, PaintChannel ch, int width, int height)
         {
-            if (ch == PaintChannel.Base) return null;
+            if (ch == PaintChannel.Albedo) return null;
             // Guard against zero or negative sizes.
             width = Mathf.Max(1, width); height = Mathf.Max(1, height);
 

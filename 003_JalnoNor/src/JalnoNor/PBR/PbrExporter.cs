@@ -5,7 +5,7 @@ using UnityEngine.UI;
 namespace JalnoNor.PBR
 {
     /// <summary>The PBR channel a painted group maps to.</summary>
-    public enum PaintChannel { Albedo, Normal, Metallic, Rough, AO, Height, Emissive, Opacity }
+    public enum PaintChannel { Albedo, Normal, Metallic, Rough, AO, Height, Emissive, Opacity, None = -1 }
 
     /// <summary>Which slot a source texture fills in a PBR set; Packed = combined
     /// layout input (ORM / Metallic-Smoothness / HDRP).</summary>

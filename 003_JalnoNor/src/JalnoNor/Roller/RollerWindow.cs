@@ -124,7 +124,7 @@ namespace JalnoNor.Roller
 
             // The crop view is not refreshed while a drag is in progress, so a refresh cannot snap
             // the rectangle back under the pointer.
-            if (cropView != null && cropView.dragMode == RollerCropView.None) cropView.Refresh();
+            if (cropView != null && cropView.dragMode == 0) cropView.Refresh();
 
             if (areaLabel != null)
             {
