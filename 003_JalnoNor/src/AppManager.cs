@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using PaintIn3D;
-using SFB;
 using System.Linq;
 using System.IO;
 

@@ -6,7 +6,6 @@ using XDPaint.Tools.Raycast;
 using XDPaint.Tools.Raycast.Data;
 using UnityEngine.Experimental.Rendering;
 using XDPaint.Utils;
-using TriLibCore.Sample;
 using XDPaint.Tools;
 using XDPaint.Tools.Image;
 using System;

@@ -329,7 +329,7 @@ public class InkSwatchController : MonoBehaviour
         if (dragZone == ZoneNone || evt.pointerId != capturedPointer) return;
         Vector2 local = evt.localPosition;
 
-        if (dragZone == ZoneMove) { MoveTo(moveStartPos + (evt.position - moveStartPointer)); return; }
+        if (dragZone == ZoneMove) { MoveTo(moveStartPos + ((Vector2)evt.position - moveStartPointer)); return; }
 
         // Both dials are driven by the change in angle around the disk centre, not by the absolute
         // angle, so grabbing anywhere on a dial does not jump it.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TriLibCore.RuntimeSceneViewer;
 using UnityEngine;
 using UnityEngine.UIElements;
 

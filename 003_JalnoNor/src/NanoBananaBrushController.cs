@@ -699,10 +699,10 @@ public class NanoBananaCursorOverlay : MonoBehaviour
         // the pointer.
         if (nanoBrush.shot != null && !nanoBrush.retaking)
         {
-            Rect region = nanoBrush.shot.region;
-            if (region.width < 1f) { Hide(); return; }
-            Vector2 lo = ToPanel(new Vector2(region.xMin, region.yMin));
-            Vector2 hi = ToPanel(new Vector2(region.xMax, region.yMax));
+            Rect shotRect = nanoBrush.shot.region;
+            if (shotRect.width < 1f) { Hide(); return; }
+            Vector2 lo = ToPanel(new Vector2(shotRect.xMin, shotRect.yMin));
+            Vector2 hi = ToPanel(new Vector2(shotRect.xMax, shotRect.yMax));
             Vector2 centerPanel = (lo + hi) * 0.5f;
             float sidePanel = Mathf.Abs(hi.x - lo.x);
             Color c = busyColor;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Opens the comparison page for the current test. The page is served by a small local

@@ -365,7 +365,7 @@ public class PbrDecalTool : MonoBehaviour {
     /// False defers - the layer may not be built yet, in which case Update retries next frame.</summary>
     public bool ActivateLayerOf(PbrDecalData d) {
         if (d == null || baker == null || baker.layerManager == null) return false;
-        int idx = baker.ResolveColorLayer(baker.GroupOf(d));
+        int idx = baker.ResolveColorLayer(baker.GroupOf(d), false);
         if (idx < 0) return false;
         if (idx != baker.layerManager.GetActiveLayerIndex()) baker.layerManager.SetActiveLayer(idx);
         return true;

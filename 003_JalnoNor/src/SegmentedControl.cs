@@ -244,7 +244,7 @@ public class SegmentedControl
             if (options[i].value != value) continue;
             // Takes the first Label in the button; when the option had no label nothing changes,
             // not even the stored text.
-            Label label = buttons[i].Q<Label>(null, null);
+            Label label = buttons[i].Q<Label>(null, (string)null);
             if (label != null)
             {
                 label.text = text;

@@ -320,7 +320,7 @@ public class SelectionSaveController : MonoBehaviour
 	private void StyleNameField(TextField field)
 	{
 		field.style.color = EditableText;
-		var input = field.Q("unity-text-input", null)
+		var input = field.Q("unity-text-input", (string)null)
 			?? field.Q(null, "unity-base-text-field__input");
 		if (input != null)
 		{

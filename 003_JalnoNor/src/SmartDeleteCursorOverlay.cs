@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Unity.InferenceEngine;
 using TriLibCore;
 using TriLibCore.SFB;
 using UnityEngine.UIElements;

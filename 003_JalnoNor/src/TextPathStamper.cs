@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using JalnoNor.PBR;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using XDPaint;
 using XDPaint.Core.Layers;
 

@@ -304,7 +304,7 @@ public class ToolbarIconMenu : MonoBehaviour
                 // Place runs again on the scheduled callback because resolvedStyle.height is still
                 // unset on the frame the popover turns visible; the first Place only clamps
                 // horizontally.
-                popover.schedule.Execute(delegate { Place(); SyncAll(true); });
+                popover.schedule.Execute((System.Action)delegate { Place(); SyncAll(true); });
             }
         }
 

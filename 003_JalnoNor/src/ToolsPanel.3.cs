@@ -3,7 +3,6 @@ using XDPaint;
 using XDPaint.Core;
 using UnityEngine.UIElements;
 using TMPro;
-using PriroNexApp.UI;
 
 public partial class ToolsPanel : MonoBehaviour
 {

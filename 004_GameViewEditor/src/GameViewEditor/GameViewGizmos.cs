@@ -190,7 +190,7 @@ namespace GameViewEditor
 
             var origin = target.position;
             var rot = (space == GizmoSpace.Local) ? target.rotation : Quaternion.identity;
-            var ax = rot * Vector3.right, ay = rot * Vector3.up, az = rot * Vector3.forward;
+            Vector3 ax = rot * Vector3.right, ay = rot * Vector3.up, az = rot * Vector3.forward;
 
             // Size and axes are computed before this check, so the hit threshold stays current
             // even while the tool is off.

@@ -1,6 +1,5 @@
 using System;
 using JalnoNor.FactoryWindow;
-using JalnoNor.Settings;
 using JalnoNor.TextureFactory;
 using UnityEngine;
 using UnityEngine.UIElements;

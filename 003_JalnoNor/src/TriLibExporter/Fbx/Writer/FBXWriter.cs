@@ -6,7 +6,6 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 using System.Net;
 using JalnoNor.Export;
-using JalnoNor.Util.Utility.CodeExt;
 
 namespace TriLibExporter.Fbx.Writer
 {

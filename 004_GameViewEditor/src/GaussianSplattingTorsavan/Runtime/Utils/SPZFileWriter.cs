@@ -203,7 +203,7 @@ namespace GaussianSplattingTorsavan.Runtime.Utils
         {
             // This assumes the 45 SH floats follow sh1 contiguously: 15 red, then 15 green, then
             // 15 blue.
-            float* rest = &s.sh1;
+            float* rest = (float*)&s.sh1;
             for (int i = 0; i < 15; i++)
             {
                 float r = rest[i];
