@@ -169,7 +169,7 @@ public class AiToolsSettingsPanel : MonoBehaviour
 
         // This field is only for typing a new key. It is never filled with the stored key, and
         // RefreshStatus shows a masked form instead.
-        keyField = NanoBananaWidgets.Line(masked: true);
+        keyField = NanoBananaWidgets.Line(password: true);
         Flush(keyField);
         keyField.style.marginTop = 6;
         body.Add(G(keyField));
@@ -245,7 +245,7 @@ public class AiToolsSettingsPanel : MonoBehaviour
         // ----- model
         body.Add(G(Section("MODEL")));
 
-        modelField = NanoBananaWidgets.Line(masked: false);
+        modelField = NanoBananaWidgets.Line(password: false);
         Flush(modelField);
         modelField.SetValueWithoutNotify(NanoBananaKeyStore.LoadModel());
         // Like the prompt, the model name is saved on each change and save errors are dropped.

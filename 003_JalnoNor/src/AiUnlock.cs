@@ -14,7 +14,7 @@ public static class AiUnlock
     /// <summary>Default off: a fresh install, and any install that never saw the toggle, is unchanged.</summary>
     public static bool IsEnabled()
     {
-        return UserPreferences.GetAiToolsEnabled(defaultValue: false);
+        return UserPreferences.GetAiToolsEnabled(fallback: false);
     }
 
     public static void Save(bool on)

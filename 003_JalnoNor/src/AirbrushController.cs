@@ -231,7 +231,7 @@ public class AirbrushController : MonoBehaviour, IPaintGateTool
         {
             // Every dab of the stroke coalesces into one undo step. It is closed in EndStroke
             // after the commit.
-            paintEngine.BeginUndoGroup(captureBefore: true);
+            paintEngine.BeginUndoGroup(true);
             paintEngine.BeginUndoCoalesce();
         }
         // XD's line connecting would join consecutive sub-dabs with strokes. It stays off for the
@@ -256,7 +256,7 @@ public class AirbrushController : MonoBehaviour, IPaintGateTool
 
         if (paintEngine != null)
         {
-            paintEngine.EndUndoGroup(captureAfter: true);
+            paintEngine.EndUndoGroup(true);
             paintEngine.EndUndoCoalesce();
         }
         touchedManagers.Clear();

@@ -13,7 +13,7 @@ public static class DestructiveConfirmDialog
         string message,
         string confirmText,
         Action onConfirm,
-        Action onCancel)
+        Action onCancel = null)
     {
         // With no root the overlay cannot be shown, so neither callback runs.
         if (appRoot == null)

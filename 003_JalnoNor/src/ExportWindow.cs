@@ -497,7 +497,7 @@ public class ExportWindow : MonoBehaviour
         if (started) Report("Exporting...");
     }
 
-    public static Label SectionLabel(string text, float marginTop)
+    public static Label SectionLabel(string text, float marginTop = 0f)
     {
         Label label = new Label(text);
         label.AddToClassList("mesh-section-label");

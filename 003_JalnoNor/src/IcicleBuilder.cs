@@ -149,7 +149,7 @@ public class IcicleBuilder : MonoBehaviour
 		{
 			// The finder is asked to wait for the edges. If they still are not ready, the frame is
 			// skipped rather than building slots from stale edges.
-			if (!tool.EnsureDripEdges(wait: true)) return;
+			if (!tool.EnsureDripEdges(quiet: true)) return;
 		}
 		if (finder.builds != slotBuilds || settingsVersion != slotSettings)
 		{

@@ -14,7 +14,7 @@ public partial class LayerManager : MonoBehaviour
         // Returning here opens no undo group.
         if (paintEngine == null || !IsValidIndex(index)) return;
 
-        paintEngine.BeginUndoGroup(coalesceLayerStrokes: true);
+        paintEngine.BeginUndoGroup(true);
         try
         {
             // Coalesce this clear (plus its channel clears) into ONE undo frame
@@ -43,7 +43,7 @@ public partial class LayerManager : MonoBehaviour
                     // is the same bracket FillLayerWithTexture uses.
                     FillWrite().Touch(pm, rt);
                     FillRenderTexture(rt, Color.clear);
-                    FillWrite().CommitLayer(pm, layer);
+                    FillWrite().CommitLayer(pm, layer, null, 0);
                 }
 
                 // Grouped: wipe THIS submesh's targeted members. Otherwise wipe
@@ -59,7 +59,7 @@ public partial class LayerManager : MonoBehaviour
             // The ends run in reverse order of the begins inside finally. A throw during any
             // submesh still closes the coalesce and the group.
             paintEngine.EndUndoCoalesce();
-            paintEngine.EndUndoGroup(commitTargetedRequests: true);
+            paintEngine.EndUndoGroup(true);
         }
 
         // This runs once after the undo group closes, and only when the loop completed without
@@ -274,7 +274,7 @@ public partial class LayerManager : MonoBehaviour
             RenderTexture.active = previousActive;
 
             // Commit receives the dilation mesh built for this posed mesh.
-            FillWrite().CommitLayer(pm, layer, MeshGhoster.DilateMeshFor(mesh));
+            FillWrite().CommitLayer(pm, layer, MeshGhoster.DilateMeshFor(mesh), UserPreferences.GetSeamFixSize());
             filled++;
         }
 

@@ -105,7 +105,7 @@ public class NormalGreenFlipper : MonoBehaviour
         var touchedIndex = new List<int>();
 
         // One undo step however many submeshes are flipped.
-        paintEngine.BeginUndoGroup(logGroups: true);
+        paintEngine.BeginUndoGroup(true);
         // The finally always closes the coalesce and group it opened, even if a flip throws, so
         // later edits do not fall into this undo step.
         try
@@ -162,7 +162,7 @@ public class NormalGreenFlipper : MonoBehaviour
                     touched[i].StatesController.DisableGrouping(true);
             }
             paintEngine.EndUndoCoalesce();
-            paintEngine.EndUndoGroup(logGroups: true);
+            paintEngine.EndUndoGroup(true);
         }
 
         // Redraw the flipped submeshes, Normal channel only.

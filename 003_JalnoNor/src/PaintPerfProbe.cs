@@ -60,7 +60,7 @@ public class PaintPerfProbe : MonoBehaviour
 	/// These add straight to the shared hook counters, so counts from before this component existed
 	/// still show up in the totals.
 	/// </summary>
-	public static void CountFullPass(int n) { JalnoNorHooks.FullPasses += n; }
+	public static void CountFullPass(int n = 1) { JalnoNorHooks.FullPasses += n; }
 	public static void CountTileCopies(int n) { JalnoNorHooks.TileCopies += n; }
 
 	/// <summary>

@@ -264,7 +264,7 @@ public class PbrDecalBaker : MonoBehaviour
         return name.Trim();
     }
 
-    public string GroupForNew(PbrDecalData d, PbrDecalData near)
+    public string GroupForNew(PbrDecalData d, PbrDecalData near = null)
     {
         if (!separateLayers) return layerName;
         // Unless a fresh set is forced, new objects can join the active vector layer. They take

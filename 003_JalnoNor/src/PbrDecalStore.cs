@@ -56,7 +56,7 @@ public class PbrDecalStore : MonoBehaviour
     }
 
     /// Tell preview/bake that a decal's data changed: bumps the decal's own revision and the store's.
-    public void Changed(PbrDecalData d)
+    public void Changed(PbrDecalData d = null)
     {
         if (d != null) d.revision++;
         Bump();

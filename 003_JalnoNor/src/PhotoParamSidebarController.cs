@@ -303,7 +303,7 @@ public class PhotoParamSidebarController : MonoBehaviour
             applying = true;
             try
             {
-                photoMaterial.ExtractPbrFromLayer(extractLayerIndex, preview: true);
+                photoMaterial.ExtractPbrFromLayer(extractLayerIndex, proxy: true);
             }
             catch (Exception e)
             {
@@ -373,7 +373,7 @@ public class PhotoParamSidebarController : MonoBehaviour
             applying = true;
             try
             {
-                photoMaterial.ExtractPbrFromLayer(extractLayerIndex, preview: false);
+                photoMaterial.ExtractPbrFromLayer(extractLayerIndex, proxy: false);
             }
             catch (Exception e)
             {

@@ -253,7 +253,7 @@ public class RobloxAvatarController : MonoBehaviour
         {
             // A negative result means the layer was not added; the head clear then has no layer to
             // act on.
-            if (layerManager.AddLayerWithTexture(guideLayerName, template, isDecal: false) < 0)
+            if (layerManager.AddLayerWithTexture(guideLayerName, template, multiplyBlend: false) < 0)
             {
                 Report("Roblox template guide could not be added as a layer (the paint layers were not ready). The avatar is paintable but has no guide.", true);
             }
@@ -276,7 +276,7 @@ public class RobloxAvatarController : MonoBehaviour
         Color32[] clear = new Color32[4 * 4];
         paintArea.SetPixels32(clear);
         paintArea.Apply();
-        layerManager.AddLayerWithTexture(paintLayerName, paintArea, isDecal: false);
+        layerManager.AddLayerWithTexture(paintLayerName, paintArea, multiplyBlend: false);
         Destroy(paintArea);
     }
 

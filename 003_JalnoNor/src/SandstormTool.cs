@@ -480,7 +480,7 @@ public class SandstormTool : MonoBehaviour
         if (PaintMode())
             return webs.Dab(ray, maxT, worldR, hardness,
                             webPaintAmount * Mathf.Clamp01(strength) * PaintOpacity(),
-                            webPaintBuild, PaintColor(), erase: false);
+                            webPaintBuild, PaintColor(), remove: false);
         Color baseColor = look != null ? look.BaseColor() : new Color(0.86f, 0.78f, 0.6f, 1f);
         return webs.Dab(ray, maxT, worldR, hardness,
                         Mathf.Lerp(0.1f, 0.45f, flow) * Mathf.Clamp01(strength),
@@ -643,7 +643,7 @@ public class SandstormTool : MonoBehaviour
             painter.SetSpatter(mode == ModeSpatter, spatterDensity, GritFrequency(), UnityEngine.Random.Range(0f, 1000f));
             int n = painter.PaintAllTops(StormDirection(), angle, softness, PaintColor(), PaintOpacity(), AutoSeamFixEnabled());
             string what = mode == ModeSpatter ? "spattered the sides of " : "dusted the tops of ";
-            int w = WebCoat() != null ? WebCoat().CoatAll(0.8f * PaintOpacity(), webPaintBuild, PaintColor(), erase: false, log: "Dust on all webs") : 0;
+            int w = WebCoat() != null ? WebCoat().CoatAll(0.8f * PaintOpacity(), webPaintBuild, PaintColor(), remove: false, label: "Dust on all webs") : 0;
             Status((n > 0 ? $"Sand: {what}{n} part{(n == 1 ? "" : "s")} on the active layer." : "Sand: nothing to paint (no visible, unlocked parts).") +
                    (w > 0 ? $" Dusted {w}{(w == 1 ? " web." : " webs.")}" : ""));
             return;
@@ -656,7 +656,7 @@ public class SandstormTool : MonoBehaviour
         SandstormRepose repose = field.Repose();
         repose.RelaxAll(repose.passesAtEnd); // the whole surface relaxes once at the end
         RecordPileUndo(before, "Sand All");
-        int webbed = WebCoat() != null ? WebCoat().CoatAll(1f, webPileBuild, look != null ? look.BaseColor() : new Color(0.86f, 0.78f, 0.6f, 1f), erase: false, log: "Dust on all webs") : 0;
+        int webbed = WebCoat() != null ? WebCoat().CoatAll(1f, webPileBuild, look != null ? look.BaseColor() : new Color(0.86f, 0.78f, 0.6f, 1f), remove: false, label: "Dust on all webs") : 0;
         Status($"Sand: full storm over {field.hitCount} points" +
                (corners != null ? $", {corners.seeds} corner points" : "") +
                (webbed > 0 ? $", {webbed}{(webbed == 1 ? " web" : " webs")}" : "") + ".");

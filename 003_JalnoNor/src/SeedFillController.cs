@@ -339,7 +339,7 @@ public class SeedFillController : MonoBehaviour
                 // The undo group is opened only when there is more than one paint call (the twin,
                 // or the channel fan-out), so that one Ctrl+Z removes the whole fill.
                 bool bracket = hc != null && (hcm != null || coversChannels) && paintEngine != null;
-                if (bracket) paintEngine.BeginUndoGroup(forFill: true); // one Ctrl+Z for the whole gradient stroke
+                if (bracket) paintEngine.BeginUndoGroup(true); // one Ctrl+Z for the whole gradient stroke
                 if (hc != null && !albedoSuppressed)
                     layerManager.FillComponentGradient(hc.renderer, hc.mesh, hc.triangleIndicesPerSubmesh,
                         gradientManager.startColor, gradientManager.endColor, 0,
@@ -363,7 +363,7 @@ public class SeedFillController : MonoBehaviour
                     }
                     DisarmChannelGradient();
                 }
-                if (bracket) paintEngine.EndUndoGroup(forFill: true);
+                if (bracket) paintEngine.EndUndoGroup(true);
             }
             else
             {
@@ -576,7 +576,7 @@ public class SeedFillController : MonoBehaviour
                 layerManager.FillScreenMaskGradient(maskTex, camVP, vpr, viewCamera.transform.forward, MaxAngleCos(), cullRef,
                     gradientManager.startColor, gradientManager.endColor, 1,
                     seedScreen, seedScreen, maxR, modelOpacity, targetAlpha, autoSeamFix,
-                    occlusionSamplingScale: 0.5f, flipY: maskFlipY, occlude: occlude);
+                    0.5f, maskFlipY, occlude);
             }
             else if (UsesTextureFill())
             {
@@ -589,7 +589,7 @@ public class SeedFillController : MonoBehaviour
             {
                 Color brushColor = paintEngine.brushColor;
                 layerManager.FillScreenMask(maskTex, camVP, vpr, viewCamera.transform.forward, MaxAngleCos(), cullRef,
-                    brushColor, modelOpacity, targetAlpha, autoSeamFix, occlusionSamplingScale: 0.5f, flipY: maskFlipY, occlude: occlude);
+                    brushColor, modelOpacity, targetAlpha, autoSeamFix, 0.5f, maskFlipY, occlude);
             }
         }
         if (coversChannels)
@@ -642,7 +642,7 @@ public class SeedFillController : MonoBehaviour
                 layerManager.FillScreenMaskGradient(null, camVP, vpr, viewCamera.transform.forward, MaxAngleCos(), cullRef,
                     gradientManager.startColor, gradientManager.endColor, 1,
                     seedScreen, seedScreen, maxR, modelOpacity, targetAlpha, autoSeamFix,
-                    occlusionSamplingScale: 0.5f, flipY: maskFlipY, occlude: false);
+                    0.5f, maskFlipY, false);
             }
             else if (UsesTextureFill())
             {
@@ -655,7 +655,7 @@ public class SeedFillController : MonoBehaviour
             {
                 Color brushColor = paintEngine.brushColor;
                 layerManager.FillScreenMask(null, camVP, vpr, viewCamera.transform.forward, MaxAngleCos(), cullRef,
-                    brushColor, modelOpacity, targetAlpha, autoSeamFix, occlusionSamplingScale: 0.5f, flipY: maskFlipY, occlude: false);
+                    brushColor, modelOpacity, targetAlpha, autoSeamFix, 0.5f, maskFlipY, false);
             }
         }
         if (coversChannels)
@@ -699,7 +699,7 @@ public class SeedFillController : MonoBehaviour
         bool coversChannels = CoversChannels();
         bool albedoSuppressed = ColorFillSuppressed(); // skip the paint call, keep the channels
         bool bracket = (hcm != null || coversChannels) && paintEngine != null;
-        if (bracket) paintEngine.BeginUndoGroup(forFill: true); // one Ctrl+Z for both pieces
+        if (bracket) paintEngine.BeginUndoGroup(true); // one Ctrl+Z for both pieces
         if (!albedoSuppressed)
         {
             if (gradientManager != null && gradientManager.gradientOn)
@@ -760,7 +760,7 @@ public class SeedFillController : MonoBehaviour
             }
             DisarmChannelGradient();
         }
-        if (bracket) paintEngine.EndUndoGroup(forFill: true);
+        if (bracket) paintEngine.EndUndoGroup(true);
     }
 
     static List<MeshComponentResolver.HitComponent> OneComponent(MeshComponentResolver.HitComponent hc)
@@ -859,7 +859,7 @@ public class SeedFillController : MonoBehaviour
         // Bracketed only when more than one paint call will happen, so a single-mesh fill is
         // recorded as a plain undo step.
         bool bracket = (comps.Count > 1 || coversChannels) && paintEngine != null;
-        if (bracket) paintEngine.BeginUndoGroup(forFill: true);
+        if (bracket) paintEngine.BeginUndoGroup(true);
         if (!albedoSuppressed)
         {
             if (gradientManager != null && gradientManager.gradientOn)
@@ -921,7 +921,7 @@ public class SeedFillController : MonoBehaviour
             }
             DisarmChannelGradient();
         }
-        if (bracket) paintEngine.EndUndoGroup(forFill: true);
+        if (bracket) paintEngine.EndUndoGroup(true);
     }
 
     // Linear gradient drag over a list of whole components (Model / Mesh modes).
@@ -933,7 +933,7 @@ public class SeedFillController : MonoBehaviour
         bool coversChannels = CoversChannels();
         bool albedoSuppressed = ColorFillSuppressed();
         bool bracket = (comps.Count > 1 || coversChannels) && paintEngine != null;
-        if (bracket) paintEngine.BeginUndoGroup(forFill: true);
+        if (bracket) paintEngine.BeginUndoGroup(true);
         if (coversChannels) ArmChannelGradient(0, camVP, viewportRect, p0, p1, 0f);
         for (int i = 0; i < comps.Count; i++)
         {
@@ -945,7 +945,7 @@ public class SeedFillController : MonoBehaviour
             if (coversChannels) plainFill.FanOut(hc.renderer, hc.mesh, hc.triangleIndicesPerSubmesh, autoSeamFix);
         }
         DisarmChannelGradient();
-        if (bracket) paintEngine.EndUndoGroup(forFill: true);
+        if (bracket) paintEngine.EndUndoGroup(true);
     }
 
     // The piece under a screen point (within the angle limit while the cutoff is on).

@@ -45,7 +45,7 @@ public static class SidebarSliderRow {
     public static Handle Build(VisualElement parent, string label,
                                float low, float high,
                                Func<float> get, Action<float> set,
-                               Func<float, string> format, string explanation) {
+                               Func<float, string> format, string explanation = null) {
         var root = new VisualElement();
         root.AddToClassList("slider-row");
 

@@ -765,7 +765,7 @@ public class TerrainBuilderTool : MonoBehaviour
         float x = iw >= ih ? longMeters : longMeters * iw / ih;
         float y = iw >= ih ? longMeters * ih / iw : longMeters;
         // Applied only when the size component reports a change is needed.
-        if (size.PlanAction(x, y) != 0) size.Apply(x, y, useChoice: true);
+        if (size.PlanAction(x, y) != 0) size.Apply(x, y, confirmed: true);
     }
 
     /// <summary>Read a hachure map onto the existing terrain (one undo step when recordUndo) and report

@@ -71,7 +71,7 @@ public static class TubeSweep
         int sides,
         float tile,
         bool capTip,
-        Color32? color)
+        Color32? color = null)
     {
         // Fewer than two points gives no segment, so nothing is appended and the buffer is left
         // untouched.

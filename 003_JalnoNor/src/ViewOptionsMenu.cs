@@ -107,7 +107,7 @@ public class ViewOptionsMenu : MonoBehaviour
         popover.pickingMode = PickingMode.Position;
 
         // The bounds-info overlay. Default off.
-        boundsInfoWanted = UserPreferences.GetVisibleBoundsInfo(defaultValue: false);
+        boundsInfoWanted = UserPreferences.GetVisibleBoundsInfo(fallback: false);
         AddRow("Visible Bounds Info", null, null,
             () => boundsInfoWanted,
             () => SetBoundsInfo(!boundsInfoWanted));
@@ -129,7 +129,7 @@ public class ViewOptionsMenu : MonoBehaviour
         boundsRow.icon.Add(boxGlyph);
 
         // The collision-guides overlay on the orbit camera. Default off.
-        collisionGuidesWanted = UserPreferences.GetCollisionGuides(defaultValue: false);
+        collisionGuidesWanted = UserPreferences.GetCollisionGuides(fallback: false);
         AddRow("Show Collision Guides", null, null,
             () => collisionGuidesWanted,
             () => SetCollisionGuides(!collisionGuidesWanted));

@@ -25,7 +25,7 @@ public class WindowResizeGrip
     private float startHeight;
     private bool ceilingsCleared;
 
-    public static WindowResizeGrip Attach(VisualElement window, float minWidth, float minHeight, Action onResized)
+    public static WindowResizeGrip Attach(VisualElement window, float minWidth, float minHeight, Action onResized = null)
     {
         var c = new WindowResizeGrip { window = window, minWidth = minWidth, minHeight = minHeight, onResized = onResized };
         c.Build();

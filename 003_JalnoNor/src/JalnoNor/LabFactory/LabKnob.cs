@@ -21,7 +21,7 @@ namespace JalnoNor.LabFactory
         public List<LabChoice> choices = new List<LabChoice>();
 
         public static LabKnob Range(string page, string key, string label, double def,
-                                    double min, double max, double step, string hint)
+                                    double min, double max, double step, string hint = null)
         { return new LabKnob { page = page, key = key, label = label, kind = "range",
                                def = def, min = min, max = max, step = step, hint = hint ?? "" }; }
 
