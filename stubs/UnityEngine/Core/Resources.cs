@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Resources (Unity engine, not available here): assets are read from the files under
-// <dataPath>/Resources (images as Texture2D, other files as TextAsset); an asset that isn't there loads as null.
+// <dataPath>/Resources (images as Texture2D, .uss as an unparsed StyleSheet, other files as TextAsset); an asset that isn't there loads as null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -174,6 +174,10 @@ namespace UnityEngine
             {
                 Texture2D tex = new Texture2D(2, 2);
                 return tex.LoadImage(File.ReadAllBytes(file)) ? tex : null;
+            }
+            if (ext == ".uss" && type.IsAssignableFrom(typeof(UIElements.StyleSheet)))
+            {
+                return ScriptableObject.CreateInstance<UIElements.StyleSheet>();
             }
             if (!image && type.IsAssignableFrom(typeof(TextAsset)))
             {
