@@ -717,7 +717,7 @@ public class RibbonPathBaker : MonoBehaviour
         if (!symmetry.enabled || !symmetry.CanMirror()) return null;
 
         RibbonPathCurve m = RibbonPathCurve.Build(d, root,
-            OrientationGizmo.PaintRaycastMask(), true, symmetry, stamp: d.corner == 3);
+            OrientationGizmo.PaintRaycastMask(), true, symmetry, splitAtSharp: d.corner == 3);
         return m.Usable ? m : null;
     }
 

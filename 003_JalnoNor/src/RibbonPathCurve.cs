@@ -46,7 +46,7 @@ public class RibbonPathCurve
     /// <summary>Build the world-space curve from the stored model points. `snap` re-finds the surface;
     /// `mirror` non-null builds the mirrored copy of the path; `splitAtSharp` cuts the strand into pieces at sharp
     /// points, and false keeps it one piece.</summary>
-    public static RibbonPathCurve Build(RibbonPathData d, Transform root, int raycastMask, bool snap, SymmetrySettings mirror, bool splitAtSharp)
+    public static RibbonPathCurve Build(RibbonPathData d, Transform root, int raycastMask, bool snap = true, SymmetrySettings mirror = null, bool splitAtSharp = false)
     {
         var c = new RibbonPathCurve();
         if (d == null || root == null || d.Count == 0) return c;

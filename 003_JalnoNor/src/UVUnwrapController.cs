@@ -992,7 +992,7 @@ public class UVUnwrapController : MonoBehaviour
                 p.polygonSizes = r.polygonSizes; parts.Add(p);          // keep surviving n-gons whole
             }
 
-            if (!ObjMultiMaterialWriter.Write(parts, fileName, writeTextFiles: true, result: out writeResult))
+            if (!ObjMultiMaterialWriter.Write(parts, fileName, rightHandedObj: true, result: out writeResult))
             {
                 Report("UV rebuild aborted: could not write the exported OBJ (original kept).");
                 DestroyResultMeshes(); SafeDeleteDir(tempDir); return;
@@ -1093,7 +1093,7 @@ public class UVUnwrapController : MonoBehaviour
                 var p = new ObjExportPart(r.newMesh, 0, r.toRootLocal, materialBaseName, r.resolution);
                 p.polygonSizes = r.polygonSizes; parts.Add(p);          // keep surviving n-gons whole
             }
-            if (!ObjMultiMaterialWriter.Write(parts, fileName, writeTextFiles: true, result: out writeResult))
+            if (!ObjMultiMaterialWriter.Write(parts, fileName, rightHandedObj: true, result: out writeResult))
             {
                 Report("UV rebuild aborted: could not write the exported OBJ (original kept).");
                 DestroyResultMeshes(); return;
