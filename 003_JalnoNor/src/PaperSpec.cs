@@ -1,7 +1,11 @@
-// The project's printer paper sizes for the head-jar wrap sheet.
+// A printer paper size for the Head Jar print sheet.
+
 using System.Collections.Generic;
 
-/// <summary>A sheet of printer paper: its name, portrait size in millimetres and the margin printers keep clear.</summary>
+/// <summary>
+/// A sheet of printer paper in millimetres, with the margin a printer usually cannot reach.
+/// Default and All hand out fresh copies, so editing the picked paper never changes the list.
+/// </summary>
 public class PaperSpec
 {
     public string name;
@@ -20,25 +24,29 @@ public class PaperSpec
     public float PrintableWidthMm { get { return widthMm - 2f * marginMm; } }
     public float PrintableHeightMm { get { return heightMm - 2f * marginMm; } }
 
-    /// <summary>Pixels across the sheet at <paramref name="dpi"/>.</summary>
-    public int PixelsWide(int dpi) { return (int)(widthMm / 25.4f * dpi + 0.5f); }
-    public int PixelsHigh(int dpi) { return (int)(heightMm / 25.4f * dpi + 0.5f); }
-
-    public static List<PaperSpec> All()
+    public PaperSpec Copy()
     {
-        return new List<PaperSpec>
-        {
-            new PaperSpec("A4", 210f, 297f, 5f),
-            new PaperSpec("US Letter", 215.9f, 279.4f, 6.35f),
-            new PaperSpec("A3", 297f, 420f, 5f),
-            new PaperSpec("US Legal", 215.9f, 355.6f, 6.35f),
-            new PaperSpec("Tabloid", 279.4f, 431.8f, 6.35f),
-            new PaperSpec("A5", 148f, 210f, 5f)
-        };
+        return new PaperSpec(name, widthMm, heightMm, marginMm);
     }
+
+    private static readonly PaperSpec[] papers =
+    {
+        new PaperSpec("US Letter (8.5 x 11 in)", 215.9f, 279.4f, 6.35f),
+        new PaperSpec("A4 (210 x 297 mm)", 210f, 297f, 6f),
+        new PaperSpec("US Legal (8.5 x 14 in)", 215.9f, 355.6f, 6.35f),
+        new PaperSpec("Tabloid (11 x 17 in)", 279.4f, 431.8f, 6.35f),
+        new PaperSpec("A3 (297 x 420 mm)", 297f, 420f, 6f),
+    };
 
     public static PaperSpec Default()
     {
-        return All()[0];
+        return papers[0].Copy();
+    }
+
+    public static List<PaperSpec> All()
+    {
+        List<PaperSpec> list = new List<PaperSpec>(papers.Length);
+        for (int i = 0; i < papers.Length; i++) list.Add(papers[i].Copy());
+        return list;
     }
 }
