@@ -33,6 +33,23 @@ namespace UnityEngine
             set { currentSkin = value; }
         }
 
+        static string focusedControl = "";
+
+        /// <summary>IMGUI controls are never drawn, so there is no control to carry the name.</summary>
+        public static void SetNextControlName(string name)
+        {
+        }
+
+        public static void FocusControl(string name)
+        {
+            focusedControl = name ?? "";
+        }
+
+        public static string GetNameOfFocusedControl()
+        {
+            return focusedControl;
+        }
+
         public static void Label(Rect position, string text)
         {
         }

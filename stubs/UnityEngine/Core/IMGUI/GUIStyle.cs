@@ -64,6 +64,8 @@ namespace UnityEngine
 
         public bool wordWrap { get; set; }
 
+        public float fixedHeight { get; set; }
+
         public Vector2 CalcSize(GUIContent content)
         {
             string text = content != null ? content.text ?? "" : "";
