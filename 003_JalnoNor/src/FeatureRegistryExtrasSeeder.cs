@@ -99,7 +99,7 @@ public class FeatureRegistryExtrasSeeder : MonoBehaviour
     {
         // Entries without an action of their own fall back to revealing
         // their element.
-        System.Action fallback = invoke ?? (() =>
+        System.Action fallback = invoke ?? (System.Action)(() =>
         {
             string el = revealElement;
             // Checked when the entry runs, so a revealer assigned after seeding is still used.

@@ -32,7 +32,7 @@ public static class SidebarSegmentRow {
     /// </summary>
     public static Handle Build(VisualElement parent, UIThemeController theme, string label,
                                List<SegmentedControl.Option> options, System.Func<string> get, System.Action<string> set,
-                               string explanation) {
+                               string explanation = null) {
         var root = new VisualElement();
         root.AddToClassList("slider-row");
 

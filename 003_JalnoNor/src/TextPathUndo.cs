@@ -300,7 +300,7 @@ public class TextPathUndo : MonoBehaviour
             {
                 TextPathData d = store.items[i];
                 if (d == null || !d.needsUndoRepaint) continue;
-                TextCurve curve = tool.GetCurve(d);
+                TextPathCurve curve = tool.GetCurve(d);
                 bool ok = baker.Bake(d, curve, false);
                 // A repaint bake is thrown away from the uncommitted set, so it never holds back
                 // LateUpdate recording and never triggers FlushCommit.

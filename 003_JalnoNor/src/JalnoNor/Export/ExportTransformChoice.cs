@@ -187,7 +187,7 @@ namespace JalnoNor.Export
         /// True when the terrain builder's metre scale decides the exported size. An explicit
         /// export resize wins over it unless original scale is chosen.
         /// </summary>
-        public static bool TerrainMeters(MeasureState measure, bool originalScale, Transform root)
+        public static bool TerrainMeters(MeasureState measure, bool originalScale, Transform root = null)
         {
             TerrainBuilderExportScale coordinate = TerrainBuilderExportScale.Instance;
             if (coordinate == null || !coordinate.Applies(root)) return false;
