@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using JalnoNor.PBR;
 using UnityEngine;
 using UnityEngine.Rendering;
 using XDPaint;

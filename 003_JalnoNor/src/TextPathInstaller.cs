@@ -1,3 +1,4 @@
+using JalnoNor.PBR;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using JalnoNor.PBR;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using JalnoNor.FactoryWindow;
+using JalnoNor.PBR;
 using JalnoNor.TextureFactory;
 using UnityEngine;
 using UnityEngine.UIElements;

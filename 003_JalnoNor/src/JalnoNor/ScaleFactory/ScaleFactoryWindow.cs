@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using JalnoNor.FactoryWindow;
+using JalnoNor.PBR;
 using JalnoNor.TextureFactory;
 using UnityEngine;
 using UnityEngine.UIElements;
