@@ -21,7 +21,7 @@ public class DirtBaker : MonoBehaviour
     public BakeRayBatch rayBatch;
     public DirtNormalCrevices normalCrevices;
 
-    [Range(0f, 1f)] public float amount = 0.6f;
+    [Range(0f, 1f)] public float amount = 0.8f;
     [Tooltip("Dig: the crevice value is raised to this power, so higher keeps only the deepest seams.")]
     public float tightness = 1.6f;
     [Tooltip("How far into a crevice the dirt reaches, as a share of the model's size.")]
