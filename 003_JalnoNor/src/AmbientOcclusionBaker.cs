@@ -34,6 +34,11 @@ public class AmbientOcclusionBaker : MonoBehaviour
     public int maxResolution = 1024;
     public float frameBudgetMs = 12f;
 
+    /// <summary>Bake region: only these positional parts when set; every visible part when null.</summary>
+    public System.Collections.Generic.HashSet<int> onlyParts;
+    /// <summary>Bake region: only texels this camera sees (in its view, facing it) when set.</summary>
+    public Camera regionCamera;
+
     public bool isBaking;
     public bool lastBakeCanceled;
     public string lastError = "";
@@ -87,6 +92,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
             PaintManager pm = paintEngine.activePaintManagers[i];
             if (pm == null || !pm.Initialized || pm.ObjectForPainting == null) continue;
             if (layerManager.IsPositionalSubmeshHidden(i)) continue;
+            if (onlyParts != null && !onlyParts.Contains(i)) continue;
             Mesh mesh = PaintEngine.GetPaintManagerPosedMesh(pm);
             if (mesh == null) continue;
             Vector2Int size = paintEngine.GetSubmeshResolution(i);
@@ -108,6 +114,11 @@ public class AmbientOcclusionBaker : MonoBehaviour
                 if (!mapped[t]) continue;
                 Vector3 p = xf.TransformPoint(pos[t]);
                 Vector3 n = xf.TransformDirection(nrm[t]).normalized;
+                if (regionCamera != null && !InView(regionCamera, p, n))
+                {
+                    mapped[t] = false;
+                    continue;
+                }
                 Quaternion frame = Quaternion.FromToRotation(Vector3.up, n);
                 float blocked = 0f;
                 for (int s = 0; s < dirs.Length; s++)
@@ -137,11 +148,22 @@ public class AmbientOcclusionBaker : MonoBehaviour
             }
             int pad = seamDilator != null ? seamDilator.padPixels : 4;
             AOSeamDilator.Dilate(pixels, (bool[])mapped.Clone(), res, res, pad, true);
+            bool region = regionCamera != null;
+            Texture2D tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
+            if (region)
+            {
+                // A region bake keeps the layer's paint outside the region.
+                RenderTexture rt = layerManager.GetLayerRenderTexture(layerIndex);
+                Color[] old = ReadLayer(rt, res);
+                for (int t = 0; t < total; t++)
+                {
+                    if (pixels[t].a <= 0f && old != null) pixels[t] = old[t];
+                }
+            }
             for (int t = 0; t < total; t++)
             {
-                if (pixels[t].a <= 0f) pixels[t] = Color.white;
+                if (pixels[t].a <= 0f) pixels[t] = region ? new Color(1f, 1f, 1f, 0f) : Color.white;
             }
-            Texture2D tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
             tex.SetPixels(pixels);
             tex.Apply();
             layerManager.OverwriteLayerWithImage(layerIndex, tex, i);
@@ -151,6 +173,30 @@ public class AmbientOcclusionBaker : MonoBehaviour
         if (progress != null) progress(1f, written + " part(s) baked");
         if (written == 0) lastError = "no visible painted part to bake";
         Finish(done, written > 0);
+    }
+
+    static bool InView(Camera cam, Vector3 p, Vector3 n)
+    {
+        Vector3 v = cam.WorldToViewportPoint(p);
+        if (v.z <= 0f || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) return false;
+        return Vector3.Dot(n, cam.transform.position - p) > 0f;
+    }
+
+    static Color[] ReadLayer(RenderTexture rt, int res)
+    {
+        if (rt == null) return null;
+        RenderTexture prev = RenderTexture.active;
+        RenderTexture.active = rt;
+        Texture2D full = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
+        full.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
+        full.Apply();
+        RenderTexture.active = prev;
+        Color[] px = new Color[res * res];
+        for (int y = 0; y < res; y++)
+            for (int x = 0; x < res; x++)
+                px[y * res + x] = full.GetPixelBilinear((x + 0.5f) / res, (y + 0.5f) / res);
+        Destroy(full);
+        return px;
     }
 
     void Finish(Action<bool> done, bool ok)
