@@ -18,6 +18,28 @@ public class AuspexScaledExporter : MonoBehaviour
     public string lastPath = "";
     public string lastError = "";
 
+    /// <summary>True when the measurement gives the model a real-world size.</summary>
+    public bool ScaleReady()
+    {
+        return measurement != null && measurement.ExportReady();
+    }
+
+    /// <summary>The model's measured size, e.g. "Measured: 1 unit = 42.42 mm (model 120.5 x 80 x 33.2 mm)".</summary>
+    public string SizeText()
+    {
+        if (!ScaleReady()) return "Not measured yet.";
+        float mm = measurement.MmPerUnit();
+        string text = "Measured: 1 unit = " + mm.ToString("0.##") + " mm";
+        GameObject root = measurement.CurrentRoot();
+        if (root == null) return text;
+        Renderer[] rs = root.GetComponentsInChildren<Renderer>();
+        if (rs.Length == 0) return text;
+        Bounds b = rs[0].bounds;
+        for (int i = 1; i < rs.Length; i++) b.Encapsulate(rs[i].bounds);
+        Vector3 s = b.size * mm;
+        return text + " (model " + s.x.ToString("0.#") + " x " + s.y.ToString("0.#") + " x " + s.z.ToString("0.#") + " mm)";
+    }
+
     public void ExportStl()
     {
         float mmPerUnit;

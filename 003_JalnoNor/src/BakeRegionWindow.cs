@@ -17,6 +17,7 @@ public class BakeRegionWindow : MonoBehaviour
     public OrbitCamera orbitCamera;
     public Camera viewCamera;
 
+    private UIDocument uiDocument;
     private VisualElement window;
     private ScrollView partList;
     private Toggle viewOnlyToggle;
@@ -24,6 +25,11 @@ public class BakeRegionWindow : MonoBehaviour
     private bool open;
 
     public bool IsOpen { get { return open; } }
+
+    public void Initialize(UIDocument doc)
+    {
+        uiDocument = doc;
+    }
 
     public void Toggle()
     {
@@ -46,8 +52,8 @@ public class BakeRegionWindow : MonoBehaviour
     bool Build()
     {
         if (window != null && window.panel != null) return true;
-        UIDocument doc = FindObjectOfType<UIDocument>();
-        VisualElement root = doc != null ? doc.rootVisualElement : null;
+        if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
+        VisualElement root = uiDocument != null ? uiDocument.rootVisualElement : null;
         if (root == null) return false;
         VisualElement layer = root.Q(null, "app") ?? root;
         window = new VisualElement();

@@ -17,6 +17,13 @@ public class BrushCursor : MonoBehaviour
     public Vector3 hitNormal;
     public float slantStretch = 1f;
     public Vector2 lastScreen;
+    /// <summary>Set while a screenshot renders, so edit aids stay out of the picture.</summary>
+    public bool captureHidden;
+
+    public void SetCaptureHidden(bool hidden)
+    {
+        captureHidden = hidden;
+    }
 
     void Update()
     {

@@ -3,25 +3,25 @@ using JalnoNor.PBR;
 using UnityEngine;
 
 /// <summary>
-/// Which PBR channels a stroke writes. Colour (Albedo) is kept as writeAlbedo; the other channels
-/// are flags. "Colour only" means no other channel writes. Every change raises OnChanged.
+/// Which PBR channels a stroke writes, one flag per channel (colour is writeAlbedo). "Colour only"
+/// means no channel other than colour writes. Changes made through the methods raise OnChanged.
 /// </summary>
 public class ChannelWriteMask : MonoBehaviour
 {
     public static readonly PaintChannel[] AllChannels = (PaintChannel[])Enum.GetValues(typeof(PaintChannel));
 
     public bool writeAlbedo = true;
-    private readonly bool[] writing = AllOn();
+    public bool writeNormal = true;
+    public bool writeMetallic = true;
+    public bool writeRough = true;
+    public bool writeAO = true;
+    public bool writeHeight = true;
+    public bool writeEmissive = true;
+    public bool writeOpacity = true;
+
     private bool[] beforeColorOnly;
 
     public event Action OnChanged;
-
-    static bool[] AllOn()
-    {
-        bool[] a = new bool[AllChannels.Length];
-        for (int i = 0; i < a.Length; i++) a[i] = true;
-        return a;
-    }
 
     public static string ShortNameOf(PaintChannel ch)
     {
@@ -37,9 +37,33 @@ public class ChannelWriteMask : MonoBehaviour
 
     public bool IsWriting(PaintChannel ch)
     {
-        if (ch == PaintChannel.Albedo) return writeAlbedo;
-        int i = (int)ch;
-        return i >= 0 && i < writing.Length && writing[i];
+        switch (ch)
+        {
+            case PaintChannel.Albedo: return writeAlbedo;
+            case PaintChannel.Normal: return writeNormal;
+            case PaintChannel.Metallic: return writeMetallic;
+            case PaintChannel.Rough: return writeRough;
+            case PaintChannel.AO: return writeAO;
+            case PaintChannel.Height: return writeHeight;
+            case PaintChannel.Emissive: return writeEmissive;
+            case PaintChannel.Opacity: return writeOpacity;
+            default: return false;
+        }
+    }
+
+    void Write(PaintChannel ch, bool on)
+    {
+        switch (ch)
+        {
+            case PaintChannel.Albedo: writeAlbedo = on; break;
+            case PaintChannel.Normal: writeNormal = on; break;
+            case PaintChannel.Metallic: writeMetallic = on; break;
+            case PaintChannel.Rough: writeRough = on; break;
+            case PaintChannel.AO: writeAO = on; break;
+            case PaintChannel.Height: writeHeight = on; break;
+            case PaintChannel.Emissive: writeEmissive = on; break;
+            case PaintChannel.Opacity: writeOpacity = on; break;
+        }
     }
 
     /// <summary>True when some channel other than colour writes.</summary>
@@ -52,6 +76,12 @@ public class ChannelWriteMask : MonoBehaviour
         return false;
     }
 
+    /// <summary>True when any channel, colour included, writes.</summary>
+    public bool AnyWriting()
+    {
+        return writeAlbedo || AnyChannelWriting();
+    }
+
     /// <summary>Colour is switched off while other channels still write.</summary>
     public bool AlbedoSuppressed()
     {
@@ -61,8 +91,7 @@ public class ChannelWriteMask : MonoBehaviour
     public void Set(PaintChannel ch, bool on)
     {
         if (IsWriting(ch) == on) return;
-        if (ch == PaintChannel.Albedo) writeAlbedo = on;
-        else writing[(int)ch] = on;
+        Write(ch, on);
         Changed();
     }
 
@@ -74,8 +103,7 @@ public class ChannelWriteMask : MonoBehaviour
     /// <summary>This channel on, every other off.</summary>
     public void Solo(PaintChannel ch)
     {
-        writeAlbedo = ch == PaintChannel.Albedo;
-        for (int i = 0; i < writing.Length; i++) writing[i] = (PaintChannel)i == ch;
+        foreach (PaintChannel c in AllChannels) Write(c, c == ch);
         Changed();
     }
 
@@ -85,24 +113,29 @@ public class ChannelWriteMask : MonoBehaviour
         if (on == !AnyChannelWriting()) return;
         if (on)
         {
-            beforeColorOnly = (bool[])writing.Clone();
-            for (int i = 0; i < writing.Length; i++) writing[i] = false;
+            beforeColorOnly = new bool[AllChannels.Length];
+            for (int i = 0; i < AllChannels.Length; i++)
+            {
+                beforeColorOnly[i] = IsWriting(AllChannels[i]);
+                if (AllChannels[i] != PaintChannel.Albedo) Write(AllChannels[i], false);
+            }
             writeAlbedo = true;
         }
         else
         {
-            for (int i = 0; i < writing.Length; i++)
-                writing[i] = beforeColorOnly == null || beforeColorOnly[i];
+            for (int i = 0; i < AllChannels.Length; i++)
+            {
+                if (AllChannels[i] != PaintChannel.Albedo)
+                    Write(AllChannels[i], beforeColorOnly == null || beforeColorOnly[i]);
+            }
             if (!AnyChannelWriting())
-                for (int i = 0; i < writing.Length; i++) writing[i] = true;
+                foreach (PaintChannel c in AllChannels) Write(c, true);
         }
-        writing[(int)PaintChannel.Albedo] = writeAlbedo;
         Changed();
     }
 
     void Changed()
     {
-        writing[(int)PaintChannel.Albedo] = writeAlbedo;
         if (OnChanged != null) OnChanged();
     }
 }
