@@ -14,13 +14,20 @@ public class AlbedoCaptureRig : MonoBehaviour
     private readonly List<Material[]> originals = new List<Material[]>();
     private readonly List<Material> made = new List<Material>();
 
+    /// <summary>What the last Engage did, for the capture log ("4 materials on 2 renderers", "no model").</summary>
+    public string lastResult = "";
+
     public bool Engaged { get { return renderers.Count > 0; } }
 
     /// <summary>Swaps the model's materials for unlit albedo ones; false when there is nothing to swap.</summary>
     public bool Engage(GameObject model)
     {
         Disengage();
-        if (model == null) return false;
+        if (model == null)
+        {
+            lastResult = "no model";
+            return false;
+        }
         Shader shader = Shader.Find(unlitShader);
         foreach (Renderer r in model.GetComponentsInChildren<Renderer>())
         {
@@ -46,6 +53,9 @@ public class AlbedoCaptureRig : MonoBehaviour
             originals.Add(mats);
             r.sharedMaterials = swapped;
         }
+        lastResult = renderers.Count > 0
+            ? made.Count + " material(s) on " + renderers.Count + " renderer(s)" + (shader == null ? ", copies (no unlit shader)" : "")
+            : "nothing to swap";
         return renderers.Count > 0;
     }
 
