@@ -15,6 +15,8 @@ public class MaterialBucketFill : MonoBehaviour
     public PaintEngine paintEngine;
     public LayerManager layerManager;
     public ChannelGroupTargeting channelTargeting;
+    /// <summary>Makes a part transparent before a material with an Opacity map fills it.</summary>
+    public AutoTransparentPaint autoTransparent;
 
     /// <summary>World size of one tile of the material on a component fill.</summary>
     public float tileSize = 1f;
@@ -70,6 +72,7 @@ public class MaterialBucketFill : MonoBehaviour
                     if (tris == null || tris.Count < 3) continue;
                     PaintManager albedoPm = layerManager.FindPaintManagerFor(hc.renderer, si);
                     if (albedoPm == null || paintEngine.IsSubmeshPaintBlocked(albedoPm)) continue;
+                    EnsureTransparent(set, albedoPm);
                     for (int c = 0; c < chans.Count; c++)
                     {
                         PaintManager dest = paintEngine.EnsureChannelManager(albedoPm, chans[c]);
@@ -110,6 +113,7 @@ public class MaterialBucketFill : MonoBehaviour
             {
                 PaintManager pm = all[pi];
                 if (pm == null || paintEngine.IsSubmeshPaintBlocked(pm)) continue;
+                EnsureTransparent(set, pm);
                 if (albedo != null && layerManager.ScreenStencilFillOne(pm, pi, albedo, 1f, seamFix)) parts++;
                 for (int c = 0; c < chans.Count; c++)
                 {
@@ -128,6 +132,13 @@ public class MaterialBucketFill : MonoBehaviour
         }
         if (parts > 0 || lastChannelWrites > 0) materialBrush.NoteStrokeCredit();
         return parts;
+    }
+
+    void EnsureTransparent(OnlineMaterialSet set, PaintManager albedoPm)
+    {
+        if (autoTransparent == null || !set.Has(PaintChannel.Opacity)) return;
+        int positional = paintEngine.activePaintManagers.IndexOf(albedoPm);
+        if (positional >= 0) autoTransparent.EnsureTransparentForStroke(positional);
     }
 
     /// <summary>The mean colour of a map (read once per texture); mid grey when unreadable.</summary>
