@@ -1,229 +1,271 @@
+// The sharp edges of a triangle mesh (welded by position), with their face normals, for rounding bevels in normal maps.
+
 using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// The sharp edges of a triangle mesh (world space), for painting rounded-bevel normals: an
-/// edge shared by two faces whose normals differ by more than the sharp angle, kept when its
-/// kind (convex ridge or concave valley) is asked for. Corners closer than weldEpsilon count as
-/// one, so split normals or UVs do not hide an edge. Near an edge the normal turns from the
-/// face toward the edge's peak (the two faces' bisector), over the bevel width.
+/// Finds edges shared by two triangles whose faces meet at least at the threshold angle, keeping the
+/// convex and/or concave ones as asked. Each edge keeps its two face normals; its peak normal (the
+/// bisector) is what a rounded bevel shows right on the edge, turning to the face normal at the bevel's rim.
 /// </summary>
 public class SharpEdgeTable
 {
     public class Edge
     {
-        public Vector3 a, b;
-        public Vector3 n1, n2;
-        /// <summary>The bisector of the two face normals: the normal on the ridge or valley line.</summary>
-        public Vector3 peak;
+        public Vector3 a;
+        public Vector3 b;
+        public Vector3 normal0;
+        public Vector3 normal1;
+        public float angleDegrees;
         public bool convex;
-        public float angle;
+
+        public Vector3 Peak
+        {
+            get
+            {
+                Vector3 p = normal0 + normal1;
+                return p.sqrMagnitude > 1e-12f ? p.normalized : normal0;
+            }
+        }
     }
 
     public readonly List<Edge> edges = new List<Edge>();
 
-    int candidateEdges, flatEdges, skippedConvex, skippedConcave, openEdges;
-    float sharpAngle;
-    float cell = 1f;
-    readonly Dictionary<long, List<int>> buckets = new Dictionary<long, List<int>>();
+    public int checkedEdges;
+    public int openEdges;
+    public int belowThreshold;
+    public int skippedConvex;
+    public int skippedConcave;
+    public float threshold;
 
-    public static SharpEdgeTable Build(Vector3[] verts, int[] tris, float sharpAngleDegrees,
-        bool roundConvex, bool roundConcave, float weldEpsilon, float bevel)
+    private struct Side
     {
-        var all = new List<int>(tris.Length / 3);
-        for (int t = 0; t < tris.Length / 3; t++) all.Add(t);
-        return Build(verts, tris, all, sharpAngleDegrees, roundConvex, roundConcave, weldEpsilon, bevel);
+        public int tri;
+        public int opposite;
     }
 
-    /// <summary>Only the triangles listed (triangle numbers, not index offsets) are read.</summary>
-    public static SharpEdgeTable Build(Vector3[] verts, int[] tris, List<int> triangles, float sharpAngleDegrees,
-        bool roundConvex, bool roundConcave, float weldEpsilon, float bevel)
+    public static SharpEdgeTable Build(Vector3[] verts, int[] tris, float thresholdDegrees, bool convex, bool concave,
+                                       float weldEpsilon, float bevel)
     {
-        var table = new SharpEdgeTable { sharpAngle = sharpAngleDegrees, cell = Mathf.Max(bevel * 2f, 1e-5f) };
-        float q = Mathf.Max(weldEpsilon, 1e-7f);
-        var weld = new Dictionary<Vector3Int, int>();
-        var sides = new Dictionary<long, List<int>>();
-        var normals = new Dictionary<int, Vector3>();
-        var ids = new int[3];
-        foreach (int t in triangles)
+        return Build(verts, tris, null, thresholdDegrees, convex, concave, weldEpsilon, bevel);
+    }
+
+    /// <summary>
+    /// Builds the table from the listed triangles only (indices into tris / 3), or from all of them when
+    /// triangles is null. Vertices closer than weldEpsilon count as one, so split seams still share edges.
+    /// </summary>
+    public static SharpEdgeTable Build(Vector3[] verts, int[] tris, List<int> triangles, float thresholdDegrees,
+                                       bool convex, bool concave, float weldEpsilon, float bevel)
+    {
+        var table = new SharpEdgeTable();
+        table.threshold = thresholdDegrees;
+        if (verts == null || tris == null) return table;
+
+        int[] weld = Weld(verts, weldEpsilon);
+        int triCount = triangles != null ? triangles.Count : tris.Length / 3;
+        var sides = new Dictionary<long, List<Side>>();
+        for (int k = 0; k < triCount; k++)
         {
-            if (t < 0 || 3 * t + 2 >= tris.Length) continue;
-            Vector3 p0 = verts[tris[3 * t]], p1 = verts[tris[3 * t + 1]], p2 = verts[tris[3 * t + 2]];
-            Vector3 n = Vector3.Cross(p1 - p0, p2 - p0);
-            if (n.sqrMagnitude < 1e-24f) continue;
-            normals[t] = n.normalized;
-            for (int k = 0; k < 3; k++)
+            int t = triangles != null ? triangles[k] : k;
+            if (t < 0 || t * 3 + 2 >= tris.Length) continue;
+            for (int e = 0; e < 3; e++)
             {
-                Vector3 p = verts[tris[3 * t + k]];
-                var key = new Vector3Int(Mathf.RoundToInt(p.x / q), Mathf.RoundToInt(p.y / q), Mathf.RoundToInt(p.z / q));
-                int id;
-                if (!weld.TryGetValue(key, out id)) { id = weld.Count; weld[key] = id; }
-                ids[k] = id;
-            }
-            for (int k = 0; k < 3; k++)
-            {
-                int a = ids[k], b = ids[(k + 1) % 3];
-                if (a == b) continue;
-                long e = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
-                List<int> list;
-                if (!sides.TryGetValue(e, out list)) sides[e] = list = new List<int>(2);
-                list.Add(3 * t + k);
+                int i0 = weld[tris[t * 3 + e]], i1 = weld[tris[t * 3 + (e + 1) % 3]];
+                if (i0 == i1) continue;
+                long key = i0 < i1 ? ((long)i0 << 32) | (uint)i1 : ((long)i1 << 32) | (uint)i0;
+                if (!sides.TryGetValue(key, out List<Side> list))
+                {
+                    list = new List<Side>(2);
+                    sides.Add(key, list);
+                }
+                list.Add(new Side { tri = t, opposite = tris[t * 3 + (e + 2) % 3] });
             }
         }
-        foreach (var kv in sides)
+
+        foreach (KeyValuePair<long, List<Side>> pair in sides)
         {
-            table.candidateEdges++;
-            if (kv.Value.Count != 2) { table.openEdges++; continue; }
-            int c1 = kv.Value[0], c2 = kv.Value[1];
-            Vector3 n1 = normals[c1 / 3], n2 = normals[c2 / 3];
-            float angle = Vector3.Angle(n1, n2);
-            if (angle <= sharpAngleDegrees) { table.flatEdges++; continue; }
-            Vector3 a = verts[tris[c1]], b = verts[tris[c1 / 3 * 3 + (c1 % 3 + 1) % 3]];
-            // The far corner of the second face lies behind the first face on a ridge.
-            Vector3 far = verts[tris[c2 / 3 * 3 + (c2 % 3 + 2) % 3]];
-            bool convex = Vector3.Dot(n1, far - a) < 0f;
-            if (convex && !roundConvex) { table.skippedConvex++; continue; }
-            if (!convex && !roundConcave) { table.skippedConcave++; continue; }
-            Vector3 peak = n1 + n2;
-            table.Add(new Edge { a = a, b = b, n1 = n1, n2 = n2, convex = convex, angle = angle,
-                peak = peak.sqrMagnitude > 1e-12f ? peak.normalized : n1 });
+            table.checkedEdges++;
+            if (pair.Value.Count != 2)
+            {
+                table.openEdges++;
+                continue;
+            }
+            Side s0 = pair.Value[0], s1 = pair.Value[1];
+            Vector3 n0 = FaceNormal(verts, tris, s0.tri), n1 = FaceNormal(verts, tris, s1.tri);
+            float angle = Vector3.Angle(n0, n1);
+            if (angle < thresholdDegrees)
+            {
+                table.belowThreshold++;
+                continue;
+            }
+            Vector3 a = verts[(int)(pair.Key >> 32)], b = verts[(int)(pair.Key & 0xffffffffL)];
+            bool isConvex = Vector3.Dot(n0, verts[s1.opposite] - a) <= 0f;
+            if (isConvex && !convex)
+            {
+                table.skippedConvex++;
+                continue;
+            }
+            if (!isConvex && !concave)
+            {
+                table.skippedConcave++;
+                continue;
+            }
+            table.edges.Add(new Edge { a = a, b = b, normal0 = n0, normal1 = n1, angleDegrees = angle, convex = isConvex });
         }
         return table;
-    }
-
-    // Each edge is filed under every grid cell its box (grown by a cell) touches.
-    void Add(Edge e)
-    {
-        int index = edges.Count;
-        edges.Add(e);
-        Vector3 lo = Vector3.Min(e.a, e.b), hi = Vector3.Max(e.a, e.b);
-        Vector3Int c0 = Cell(lo), c1 = Cell(hi);
-        long cells = (long)(c1.x - c0.x + 3) * (c1.y - c0.y + 3) * (c1.z - c0.z + 3);
-        if (cells > 4096) { File(long.MaxValue, index); return; }
-        for (int x = c0.x - 1; x <= c1.x + 1; x++)
-            for (int y = c0.y - 1; y <= c1.y + 1; y++)
-                for (int z = c0.z - 1; z <= c1.z + 1; z++)
-                    File(Key(x, y, z), index);
-    }
-
-    void File(long key, int index)
-    {
-        List<int> list;
-        if (!buckets.TryGetValue(key, out list)) buckets[key] = list = new List<int>();
-        list.Add(index);
-    }
-
-    Vector3Int Cell(Vector3 p)
-    {
-        return new Vector3Int(Mathf.FloorToInt(p.x / cell), Mathf.FloorToInt(p.y / cell), Mathf.FloorToInt(p.z / cell));
-    }
-
-    static long Key(int x, int y, int z)
-    {
-        return ((long)(x & 0x1FFFFF) << 42) | ((long)(y & 0x1FFFFF) << 21) | (uint)(z & 0x1FFFFF);
-    }
-
-    // the edges filed near p (its cell, plus the few too long to file)
-    IEnumerable<int> Near(Vector3 p)
-    {
-        Vector3Int c = Cell(p);
-        List<int> list;
-        if (buckets.TryGetValue(Key(c.x, c.y, c.z), out list)) foreach (int i in list) yield return i;
-        if (buckets.TryGetValue(long.MaxValue, out list)) foreach (int i in list) yield return i;
     }
 
     /// <summary>The closest point on any sharp edge within radius of p.</summary>
     public bool NearestPointOnEdge(Vector3 p, float radius, out Vector3 point, out float distSq)
     {
         point = p;
-        distSq = float.MaxValue;
+        distSq = float.PositiveInfinity;
+        float limit = radius * radius;
         bool found = false;
-        float r2 = radius * radius;
-        foreach (Edge e in edges)
+        for (int i = 0; i < edges.Count; i++)
         {
-            Vector3 c = ClosestOnSegment(p, e.a, e.b);
-            float d2 = (c - p).sqrMagnitude;
-            if (d2 > r2 || d2 >= distSq) continue;
-            distSq = d2;
-            point = c;
-            found = true;
+            Vector3 q = ClosestOnSegment(p, edges[i].a, edges[i].b);
+            float d = (q - p).sqrMagnitude;
+            if (d <= limit && d < distSq)
+            {
+                distSq = d;
+                point = q;
+                found = true;
+            }
         }
         return found;
     }
 
-    /// <summary>Why no edge was found: the counts of edges left out and the reason for each.</summary>
-    public string RejectionSummary()
+    /// <summary>
+    /// The nearest sharp edge within bevel of p that borders a face turned like faceNormal: its squared
+    /// distance and its peak normal.
+    /// </summary>
+    public bool NearestPeak(Vector3 p, float bevel, Vector3 faceNormal, out float distSq, out Vector3 peakNormal)
     {
-        if (candidateEdges == 0) return "Edge Normal: no mesh under the brush.";
-        if (edges.Count > 0) return "Edge Normal: no sharp edge close enough to the brush - move nearer an edge.";
-        return "Edge Normal: no sharp edge here - " + flatEdges + " edge(s) flatter than " + sharpAngle.ToString("0") + " degrees"
-            + (skippedConvex > 0 ? ", " + skippedConvex + " ridge(s) with Convex off" : "")
-            + (skippedConcave > 0 ? ", " + skippedConcave + " valley(s) with Concave off" : "")
-            + (openEdges > 0 ? ", " + openEdges + " open edge(s)" : "") + ".";
+        distSq = float.PositiveInfinity;
+        peakNormal = faceNormal;
+        float limit = bevel * bevel;
+        bool found = false;
+        for (int i = 0; i < edges.Count; i++)
+        {
+            Edge e = edges[i];
+            if (Mathf.Max(Vector3.Dot(e.normal0, faceNormal), Vector3.Dot(e.normal1, faceNormal)) < 0.5f) continue;
+            float d = DistSqPointSegment(p, e.a, e.b);
+            if (d <= limit && d < distSq)
+            {
+                distSq = d;
+                peakNormal = e.Peak;
+                found = true;
+            }
+        }
+        return found;
     }
 
     /// <summary>
-    /// The bevelled normal at p: each edge within bevel turns the normal from the face (on p's
-    /// side) toward its peak, fully at the edge and not at all at the bevel's rim. Edges are
-    /// weighted by (1 - d)^cornerPower, d the distance as a share of the bevel; sumFaces adds
-    /// their turns instead of averaging. bevelDepth is the nearest edge's d.
+    /// The rounded normal at p: each sharp edge within bevel turns baseNormal from its own face towards the
+    /// edge's peak, fully on the edge and not at all at the rim. Several edges (a corner) are weighted by
+    /// inverse distance to cornerPower (high = nearest wins, 1 = even mix); sumFaces adds their turns instead
+    /// of averaging them. bevelDepth is the nearest edge's distance as a fraction of bevel (0 on the edge).
     /// </summary>
     public bool BlendedNormal(Vector3 p, float bevel, Vector3 baseNormal, float cornerPower, bool sumFaces,
-        out Vector3 normal, out float bevelDepth)
+                              out Vector3 finalNormal, out float bevelDepth)
     {
-        normal = baseNormal;
+        finalNormal = baseNormal;
         bevelDepth = 1f;
-        Vector3 avg = Vector3.zero, sum = Vector3.zero;
-        float weights = 0f;
-        bool any = false;
-        foreach (int i in Near(p))
+        if (bevel <= 0f) return false;
+        Vector3 sum = Vector3.zero;
+        float weightSum = 0f;
+        bool found = false;
+        for (int i = 0; i < edges.Count; i++)
         {
             Edge e = edges[i];
-            float d = Mathf.Sqrt(DistSqPointSegment(p, e.a, e.b)) / bevel;
-            if (d >= 1f) continue;
-            Vector3 face = Vector3.Dot(baseNormal, e.n1) >= Vector3.Dot(baseNormal, e.n2) ? e.n1 : e.n2;
-            Vector3 turned = Vector3.Slerp(e.peak, face, d);
-            float w = Mathf.Pow(1f - d, cornerPower);
-            avg += turned * w;
-            weights += w;
-            sum += turned - face;
-            if (d < bevelDepth) bevelDepth = d;
-            any = true;
+            float d = Mathf.Sqrt(DistSqPointSegment(p, e.a, e.b));
+            if (d > bevel) continue;
+            float t = d / bevel;
+            Vector3 face = Vector3.Dot(e.normal0, baseNormal) >= Vector3.Dot(e.normal1, baseNormal) ? e.normal0 : e.normal1;
+            Vector3 rounded = Vector3.Slerp(e.Peak, face, t);
+            Vector3 turned = Quaternion.FromToRotation(face, rounded) * baseNormal;
+            float w = sumFaces ? 1f - t : Mathf.Pow(1f / Mathf.Max(t, 1e-4f), cornerPower);
+            sum += (turned - baseNormal) * w;
+            weightSum += w;
+            if (t < bevelDepth) bevelDepth = t;
+            found = true;
         }
-        if (!any) return false;
-        Vector3 n = sumFaces ? baseNormal + sum : (weights > 1e-12f ? avg / weights : baseNormal);
-        normal = n.sqrMagnitude > 1e-12f ? n.normalized : baseNormal;
+        if (!found) return false;
+        Vector3 n = sumFaces ? baseNormal + sum : baseNormal + sum / Mathf.Max(weightSum, 1e-12f);
+        finalNormal = n.sqrMagnitude > 1e-12f ? n.normalized : baseNormal;
         return true;
     }
 
-    /// <summary>The nearest edge within bevel that borders a face facing like faceNormal: its squared distance and peak.</summary>
-    public bool NearestPeak(Vector3 p, float bevel, Vector3 faceNormal, out float distSq, out Vector3 peak)
+    /// <summary>Why no edge qualified, for the status bar.</summary>
+    public string RejectionSummary()
     {
-        distSq = float.MaxValue;
-        peak = faceNormal;
-        float r2 = bevel * bevel;
-        foreach (int i in Near(p))
-        {
-            Edge e = edges[i];
-            if (Mathf.Max(Vector3.Dot(e.n1, faceNormal), Vector3.Dot(e.n2, faceNormal)) < 0.985f) continue;
-            float d2 = DistSqPointSegment(p, e.a, e.b);
-            if (d2 > r2 || d2 >= distSq) continue;
-            distSq = d2;
-            peak = e.peak;
-        }
-        return distSq < float.MaxValue;
-    }
-
-    static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)
-    {
-        Vector3 ab = b - a;
-        float l2 = ab.sqrMagnitude;
-        float t = l2 > 1e-20f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / l2) : 0f;
-        return a + ab * t;
+        if (checkedEdges == 0) return "No edges under the brush.";
+        if (edges.Count > 0) return "No sharp edge close enough to the brush; move nearer to an edge.";
+        var parts = new List<string>();
+        if (belowThreshold > 0) parts.Add(belowThreshold + " flatter than " + threshold.ToString("0") + " degrees");
+        if (skippedConvex > 0) parts.Add(skippedConvex + " convex (rounding convex edges is off)");
+        if (skippedConcave > 0) parts.Add(skippedConcave + " concave (rounding concave edges is off)");
+        if (openEdges > 0) parts.Add(openEdges + " open");
+        return "No sharp edge here: of " + checkedEdges + " edges, " + string.Join(", ", parts.ToArray()) + ".";
     }
 
     public static float DistSqPointSegment(Vector3 p, Vector3 a, Vector3 b)
     {
         return (ClosestOnSegment(p, a, b) - p).sqrMagnitude;
+    }
+
+    private static Vector3 ClosestOnSegment(Vector3 p, Vector3 a, Vector3 b)
+    {
+        Vector3 ab = b - a;
+        float len = ab.sqrMagnitude;
+        if (len < 1e-20f) return a;
+        float t = Mathf.Clamp01(Vector3.Dot(p - a, ab) / len);
+        return a + ab * t;
+    }
+
+    private static Vector3 FaceNormal(Vector3[] verts, int[] tris, int t)
+    {
+        Vector3 a = verts[tris[t * 3]], b = verts[tris[t * 3 + 1]], c = verts[tris[t * 3 + 2]];
+        Vector3 n = Vector3.Cross(b - a, c - a);
+        return n.sqrMagnitude > 1e-24f ? n.normalized : Vector3.up;
+    }
+
+    // Each vertex maps to the first vertex at (nearly) the same position, found through a grid of weld-sized cells.
+    private static int[] Weld(Vector3[] verts, float epsilon)
+    {
+        int[] map = new int[verts.Length];
+        float cell = Mathf.Max(epsilon, 1e-7f);
+        var grid = new Dictionary<Vector3Int, List<int>>();
+        for (int i = 0; i < verts.Length; i++)
+        {
+            Vector3 v = verts[i];
+            var c = new Vector3Int(Mathf.FloorToInt(v.x / cell), Mathf.FloorToInt(v.y / cell), Mathf.FloorToInt(v.z / cell));
+            map[i] = i;
+            bool done = false;
+            for (int dx = -1; dx <= 1 && !done; dx++)
+            for (int dy = -1; dy <= 1 && !done; dy++)
+            for (int dz = -1; dz <= 1 && !done; dz++)
+            {
+                if (!grid.TryGetValue(new Vector3Int(c.x + dx, c.y + dy, c.z + dz), out List<int> list)) continue;
+                for (int k = 0; k < list.Count; k++)
+                {
+                    if ((verts[list[k]] - v).sqrMagnitude <= epsilon * epsilon)
+                    {
+                        map[i] = list[k];
+                        done = true;
+                        break;
+                    }
+                }
+            }
+            if (done) continue;
+            if (!grid.TryGetValue(c, out List<int> own))
+            {
+                own = new List<int>();
+                grid.Add(c, own);
+            }
+            own.Add(i);
+        }
+        return map;
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using JalnoNor.FactoryWindow;
-using JalnoNor.Settings;
 using JalnoNor.TextureFactory;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -124,7 +123,7 @@ namespace JalnoNor.Roller
 
             // The crop view is not refreshed while a drag is in progress, so a refresh cannot snap
             // the rectangle back under the pointer.
-            if (cropView != null && cropView.dragMode == RollerCropView.None) cropView.Refresh();
+            if (cropView != null && cropView.dragMode == 0) cropView.Refresh();
 
             if (areaLabel != null)
             {
