@@ -13,6 +13,7 @@ public class TilingAutoOn : MonoBehaviour
 
     public void EnsureOnForTexture(string who)
     {
+        if (decalSettings == null && brushSettingsPanel != null) decalSettings = brushSettingsPanel.decalSettings;
         if (decalSettings == null) decalSettings = FindObjectOfType<DecalSettings>(true);
         if (decalSettings == null || decalSettings.patternTexture == null || decalSettings.tiling) return;
         if (brushSettingsPanel != null) brushSettingsPanel.SetTilingOn(true);
