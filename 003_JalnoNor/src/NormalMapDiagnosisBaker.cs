@@ -1,0 +1,8 @@
+// Bakes a diagnosis map of the normal channel.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class NormalMapDiagnosisBaker : MonoBehaviour
+{
+}

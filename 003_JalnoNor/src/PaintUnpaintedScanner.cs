@@ -1,0 +1,8 @@
+// Scans the painted model for unpainted areas.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class PaintUnpaintedScanner : MonoBehaviour
+{
+}

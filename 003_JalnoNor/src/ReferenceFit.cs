@@ -1,0 +1,8 @@
+// Fits the reference mesh to the painted model.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class ReferenceFit : MonoBehaviour
+{
+}

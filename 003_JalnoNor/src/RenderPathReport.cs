@@ -1,0 +1,8 @@
+// Reports the render path in use.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class RenderPathReport : MonoBehaviour
+{
+}

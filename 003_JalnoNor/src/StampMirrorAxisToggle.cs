@@ -1,0 +1,8 @@
+// The stamp brush's mirror-axis toggle.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class StampMirrorAxisToggle : MonoBehaviour
+{
+}

@@ -1,0 +1,8 @@
+// Builds a UV test map (checker) texture.
+
+using UnityEngine;
+
+/// <summary>Only named as a field type by its callers so far; it carries no members until one uses them.</summary>
+public class UVTestMapBuilder : MonoBehaviour
+{
+}
