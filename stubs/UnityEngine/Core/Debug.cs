@@ -33,6 +33,19 @@ namespace UnityEngine
             Write(LogType.Log, string.Format(format, args), context);
         }
 
+        public static void LogFormat(LogType logType, LogOption logOptions, Object context, string format, params object[] args)
+        {
+            string text = string.Format(format, args);
+            if (logOptions == LogOption.NoStacktrace)
+            {
+                Emit(logType, text, "");
+            }
+            else
+            {
+                Write(logType, text, context);
+            }
+        }
+
         public static void LogWarning(object message)
         {
             Write(LogType.Warning, message, null);
@@ -178,5 +191,11 @@ namespace UnityEngine
         Warning = 2,
         Log = 3,
         Exception = 4
+    }
+
+    public enum LogOption
+    {
+        None = 0,
+        NoStacktrace = 1
     }
 }

@@ -49,6 +49,15 @@ namespace UnityEngine
             }
         }
 
+        // Every live object that is not destroyed, assets included.
+        internal static List<Object> AllLive()
+        {
+            lock (byId)
+            {
+                return byId.Values.Select(w => w.Target as Object).Where(o => o != null && !o.isDestroyed).ToList();
+            }
+        }
+
         public string name
         {
             get { return NameGet(); }

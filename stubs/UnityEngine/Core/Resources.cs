@@ -80,6 +80,16 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            return FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
+        }
+
+        public static Object[] FindObjectsOfTypeAll(Type type)
+        {
+            return Object.AllLive().Where(type.IsInstanceOfType).OrderBy(o => o.GetInstanceID()).ToArray();
+        }
+
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             return (T)GetBuiltinResource(typeof(T), path);

@@ -17,6 +17,11 @@ namespace UnityEngine
             set { bindposeData = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
         }
 
+        public int bindposeCount
+        {
+            get { return bindposeData.Length; }
+        }
+
         public BoneWeight[] boneWeights
         {
             get

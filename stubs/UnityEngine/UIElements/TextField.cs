@@ -8,6 +8,7 @@ namespace UnityEngine.UIElements
         bool isDelayed { get; set; }
         int maxLength { get; set; }
         string placeholder { get; set; }
+        bool hidePlaceholderOnFocus { get; set; }
     }
 
     public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
@@ -42,6 +43,7 @@ namespace UnityEngine.UIElements
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; }
         public string placeholder { get; set; }
+        public bool hidePlaceholderOnFocus { get; set; }
         public bool selectAllOnFocus { get; set; }
         public bool selectAllOnMouseUp { get; set; }
         public int cursorIndex { get; private set; }
