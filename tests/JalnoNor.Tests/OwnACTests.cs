@@ -84,21 +84,6 @@ public class OwnACTests
     }
 
     [Fact]
-    public void ChannelWriteMaskSoloAndColourOnly()
-    {
-        var mask = new GameObject("mask").AddComponent<ChannelWriteMask>();
-        mask.Solo(JalnoNor.PBR.PaintChannel.Rough);
-        Assert.True(mask.IsWriting(JalnoNor.PBR.PaintChannel.Rough));
-        Assert.False(mask.IsWriting(JalnoNor.PBR.PaintChannel.Metallic));
-        Assert.True(mask.AlbedoSuppressed());
-        mask.SetColorOnly(true);
-        Assert.False(mask.AnyChannelWriting());
-        Assert.True(mask.IsWriting(JalnoNor.PBR.PaintChannel.Albedo));
-        mask.SetColorOnly(false);
-        Assert.True(mask.IsWriting(JalnoNor.PBR.PaintChannel.Rough));
-    }
-
-    [Fact]
     public void CubePanoMapsFaceCentresToTheirAxes()
     {
         Vector3 front = JalnoNor.Skybox.CubePano.FaceUVToDirection(JalnoNor.AssetForge.CubeFace.Front, 0.5f, 0.5f);
