@@ -44,7 +44,8 @@ public static class QuadOutline
         if (parent != null) go.transform.SetParent(parent.transform, false);
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
         MeshRenderer mr = go.AddComponent<MeshRenderer>();
-        Shader sh = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
+        Shader sh = Shader.Find("Sprites/Default");
+        if (sh == null) sh = Shader.Find("Unlit/Color");
         if (sh != null)
         {
             Material m = new Material(sh) { name = name };
