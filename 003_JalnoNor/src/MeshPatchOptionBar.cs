@@ -20,6 +20,26 @@ public class MeshPatchOptionBar : MonoBehaviour
     Toggle fitToggle, weldToggle;
     PopupChipBar chipBar;
     bool shown;
+    static Texture2D iconFallback;
+
+    // A hole in a surface with a patch laid over it.
+    public static Texture2D PatchIcon()
+    {
+        var iconAsset = Resources.Load<Texture2D>("Icons/meshpatch");
+        if (iconAsset != null) return iconAsset;
+        if (iconFallback != null) return iconFallback;
+        var px = new Color32[64 * 64];
+        float[] silX = { 4f, 60f, 60f, 4f };
+        float[] silY = { 16f, 16f, 48f, 48f };
+        SculptIconPainter.Poly(px, silX, silY, 1.6f);
+        SculptIconPainter.Line(px, 22, 26, 42, 26, 1.2f);
+        SculptIconPainter.Line(px, 42, 26, 42, 38, 1.2f);
+        SculptIconPainter.Line(px, 42, 38, 22, 38, 1.2f);
+        SculptIconPainter.Line(px, 22, 38, 22, 26, 1.2f);
+        SculptIconPainter.Disc(px, 32, 32, 3f);
+        iconFallback = SculptIconPainter.Finish(px);
+        return iconFallback;
+    }
 
     public void SetVisible(bool on)
     {

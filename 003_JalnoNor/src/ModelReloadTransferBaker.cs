@@ -1,5 +1,6 @@
 // Stand-in for the project's missing ModelReloadTransferBaker, written from its callers.
 using System.Collections.Generic;
+using JalnoNor.PBR;
 using UnityEngine;
 using XDPaint;
 
@@ -15,6 +16,7 @@ public class ModelReloadTransferBaker : MonoBehaviour
     public PaintEngine paintEngine;
     public LayerManager layerManager;
     public MeshBakeRasterizer rasterizer;
+    public StatusBarController statusBar;
     public float reachShare = 0.02f;
 
     public float lastMatchFraction;
