@@ -21,6 +21,20 @@ public class PolygonEdgeSet
         get { return edges.Count; }
     }
 
+    /// <summary>Whether the submesh has any polygon edges recorded.</summary>
+    public bool HasSubmesh(int submesh)
+    {
+        return submesh >= 0 && submesh < edges.Count && edges[submesh].Count > 0;
+    }
+
+    /// <summary>Whether a-b (either way round) is a polygon edge of the submesh.</summary>
+    public bool Contains(int submesh, int a, int b)
+    {
+        if (submesh < 0 || submesh >= seen.Count) return false;
+        int lo = a < b ? a : b, hi = a < b ? b : a;
+        return seen[submesh].Contains(((long)lo << 32) | (uint)hi);
+    }
+
     public void EnsureSubmeshCount(int count)
     {
         while (edges.Count < count)
