@@ -362,10 +362,22 @@ public partial class TestSceneSetup : MonoBehaviour
         texturesPanel = GetOrAddUI<TexturesPanel>();
         texturesWindow = GetOrAddUI<TexturesWindowController>();
         referenceImages = GetOrAddUI<ReferenceImageController>();
-        furFactory = GetOrAddUI<FurFactoryController>();
-        scaleFactory = GetOrAddUI<ScaleFactoryController>();
-        rustFactory = GetOrAddUI<LabFactoryController>();
-        featherFactory = GetOrAddUI<LabFactoryController>();
+        // Each factory controller takes its manager from its own object in Awake, so the
+        // manager goes on first; the feather factory also grows its strokes on the model.
+        GameObject furHost = NewModuleObject("FurFactory", uiRoot);
+        furHost.AddComponent<FurFactoryManager>();
+        furFactory = furHost.AddComponent<FurFactoryController>();
+        GameObject scaleHost = NewModuleObject("ScaleFactory", uiRoot);
+        scaleHost.AddComponent<ScaleFactoryManager>();
+        scaleFactory = scaleHost.AddComponent<ScaleFactoryController>();
+        GameObject rustHost = NewModuleObject("RustFactory", uiRoot);
+        rustHost.AddComponent<JalnoNor.RustFactory.RustFactoryManager>();
+        rustFactory = rustHost.AddComponent<LabFactoryController>();
+        GameObject featherHost = NewModuleObject("FeatherFactory", uiRoot);
+        var featherManager = featherHost.AddComponent<JalnoNor.FeatherFactory.FeatherFactoryManager>();
+        var featherGenerator = featherHost.AddComponent<JalnoNor.FeatherFactory.FeatherOnModelGenerator>();
+        featherFactory = featherHost.AddComponent<LabFactoryController>();
+        featherFactory.baker = MakeLabBaker(featherHost, featherManager, featherGenerator, paintEngine, layerManager);
         mpbrFactory = GetOrAddUI<ModularPbrFactoryController>();
         refsLibraryPanel = GetOrAddUI<RefsLibraryPanel>();
         referenceProjectionPainter = GetOrAddBackend<ReferenceProjectionPainter>();
@@ -595,6 +607,21 @@ public partial class TestSceneSetup : MonoBehaviour
         glowOptionBar = GetOrAddUI<GlowOptionBar>();
         dodgeBurnBrush = GetOrAddUI<DodgeBurnBrushController>();
         dodgeBurnOptionBar = GetOrAddUI<DodgeBurnOptionBar>();
+
+        transparencyMask = GetOrAddBackend<TransparencyMask>();
+        tutorWindow = GetOrAddUI<TutorWindowController>();
+        transparencyHistory = GetOrAddBackend<TransparencyMaskHistory>();
+        pbrChannelExpansion = GetOrAddBackend<PbrChannelExpansion>();
+        patternMaker = GetOrAddUI<PatternMakerController>();
+        textureFactory = GetOrAddUI<TextureFactoryController>();
+        referenceViewCapture = GetOrAddUI<ReferenceViewCapture>();
+        pbrTonemapForCheck = GetOrAddBackend<PbrDisplayTonemap>();
+        pbrChannelTracer = GetOrAddBackend<PbrChannelTracer>();
+        nanoProjector = GetOrAddBackend<NanoBananaProjector>();
+        occluderDebug = GetOrAddUI<MultiverseOccluderDebugView>();
+        gemTool = GetOrAddUI<GemToolController>();
+        diagnosisMeshOverlay = GetOrAddUI<DiagnosisMeshOverlay>();
+        aiIterationArchive = GetOrAddBackend<AiIterationArchive>();
 
         // The Setup* groups read fields made above; the bakers come before the high-poly bake
         // and the groove flow tool, the avatar kits before the Polytoria tool.
