@@ -176,6 +176,7 @@ public partial class TestSceneSetup : MonoBehaviour
         symmetryToggle = GetOrAddUI<SymmetryToolbarToggle>();
         symmetryPlaneOverlay = GetOrAddUI<SymmetryPlaneOverlay>();
         stampVAlign = GetOrAddUI<StampVAlignToggle>();
+        stampMirrorAxis = GetOrAddUI<StampMirrorAxisToggle>();
         textDecalTool = GetOrAddUI<TextDecalToolController>();
         textDecalWindow = GetOrAddUI<TextDecalWindowController>();
         ghostOutlineButton = GetOrAddUI<GhostOutlineButton>();
@@ -240,6 +241,7 @@ public partial class TestSceneSetup : MonoBehaviour
         photoParamSidebar = GetOrAddUI<PhotoParamSidebarController>();
         pbrSettingsPanel = GetOrAddUI<PbrSettingsPanel>();
         pbrChannelsPanel = GetOrAddUI<PbrChannelsPanel>();
+        newObjectDefaults = GetOrAddBackend<NewObjectDefaults>();
         channelEraseTarget = GetOrAddBackend<ChannelEraseTarget>();
         bumpEraseFlatten = GetOrAddBackend<BumpEraseFlatten>();
         detailNormalExtractor = GetOrAddBackend<DetailNormalExtractor>();
@@ -281,6 +283,7 @@ public partial class TestSceneSetup : MonoBehaviour
         grayscaleHeightmapPanel = GetOrAddUI<GrayscaleHeightmapPanel>();
         terrainBuilderTool = GetOrAddUI<TerrainBuilderTool>();
         trimSheetTool = GetOrAddUI<TrimSheetTool>();
+        toolReturnBar = GetOrAddUI<ToolReturnBar>();
         exportWindow = GetOrAddUI<ExportWindowController>();
         exportPlanRunner = GetOrAddBackend<ExportPlanRunner>();
         exportPlanLink = GetOrAddBackend<ExportPlanLink>();
@@ -358,13 +361,17 @@ public partial class TestSceneSetup : MonoBehaviour
         webcamFeed = GetOrAddBackend<WebcamFeed>();
         webcamWindow = GetOrAddUI<WebcamWindowController>();
         consoleLog = GetOrAddBackend<ConsoleLogBuffer>();
+        renderPathReport = GetOrAddBackend<RenderPathReport>();
+        normalChannelProbe = GetOrAddBackend<NormalChannelProbe>();
         pbrStudioEnvForCheck = GetOrAddBackend<PbrStudioEnvironment>();
         pbrTonemapForCheck = GetOrAddBackend<PbrDisplayTonemap>();
         studioCubemapBuilderForCheck = GetOrAddBackend<StudioCubemapBuilder>();
+        pbrOneChecker = GetOrAddBackend<PbrOneConformanceChecker>();
         consoleWindow = GetOrAddUI<ConsoleWindowController>();
         occluderDebug = GetOrAddUI<MultiverseOccluderDebugView>();
         stampsWindow = GetOrAddUI<StampsWindowController>();
         textureLibrary = GetOrAddBackend<TextureLibraryManager>();
+        uvTestMap = GetOrAddBackend<UVTestMapBuilder>();
         texturesPanel = GetOrAddUI<TexturesPanel>();
         texturesWindow = GetOrAddUI<TexturesWindowController>();
         referenceImages = GetOrAddUI<ReferenceImageController>();
@@ -445,6 +452,7 @@ public partial class TestSceneSetup : MonoBehaviour
         eraserOptionBar = GetOrAddUI<EraserOptionBar>();
         eraserLasso = GetOrAddUI<EraserLassoController>();
         crosshairOverlay = GetOrAddUI<CrosshairOverlay>();
+        stampCursorOverlay = GetOrAddUI<StampCursorOverlay>();
         brushCursorOverlay = GetOrAddUI<BrushCursorOverlay>();
         smoothFollowBrush = GetOrAddBackend<SmoothFollowBrush>();
         shiftStrokeModifier = GetOrAddBackend<ShiftStrokeModifier>();
@@ -467,9 +475,12 @@ public partial class TestSceneSetup : MonoBehaviour
         nanoClient = GetOrAddBackend<NanoBananaClient>();
         comfyUiClient = GetOrAddBackend<ComfyUiClient>();
         tutorCorpus = GetOrAddBackend<TutorCorpus>();
+        tutorLocal = GetOrAddBackend<TutorLocalAnswer>();
+        tutorReveals = GetOrAddBackend<TutorReveals>();
         tutorHistory = GetOrAddBackend<TutorHistory>();
         tutorState = GetOrAddBackend<TutorAppState>();
         tutorClient = GetOrAddBackend<TutorClient>();
+        tutorRegistryExport = GetOrAddBackend<TutorRegistryExport>();
         tutorWindow = GetOrAddUI<TutorWindowController>();
         nanoSessionWindow = GetOrAddUI<NanoBananaSessionWindow>();
         aiIterationArchive = GetOrAddBackend<AiIterationArchive>();
@@ -485,9 +496,11 @@ public partial class TestSceneSetup : MonoBehaviour
         smartDeleteCursorOverlay = GetOrAddUI<SmartDeleteCursorOverlay>();
         smartDeleteTool = GetOrAddUI<SmartDeleteController>();
         smartDeleteOptionBar = GetOrAddUI<SmartDeleteOptionBar>();
+        sprayCursorOverlay = GetOrAddUI<SprayCursorOverlay>();
         wireframeOverlay = GetOrAddUI<WireframeOverlay>();
         uvSeamOverlay = GetOrAddUI<UVSeamOverlay>();
         normalLinesOverlay = GetOrAddUI<NormalLinesOverlay>();
+        overlayResetOnLoad = GetOrAddBackend<OverlayResetOnLoad>();
         gridRealScale = GetOrAddBackend<GridRealScale>();
         viewportToggles = GetOrAddBackend<ViewportOverlayToggles>();
         scrollPanel = GetOrAddUI<ScrollSettingsPanel>();
@@ -511,6 +524,8 @@ public partial class TestSceneSetup : MonoBehaviour
             memoryProbe = GetOrAddBackend<DeviceMemoryProbe>();
         pressureCalibWindow = GetOrAddUI<PressureCalibrationWindowController>();
         penInputPanel = GetOrAddUI<PenInputSettingsPanel>();
+        stylusModeTracker = GetOrAddBackend<StylusModeTracker>();
+        touchPointerTracker = GetOrAddBackend<TouchPointerTracker>();
         touchPointerSelfTest = GetOrAddBackend<TouchPointerSelfTest>();
         defaultFoldersPanel = GetOrAddUI<DefaultFoldersPanel>();
         uiScalePanel = GetOrAddUI<UIScaleSettingsPanel>();
@@ -568,15 +583,21 @@ public partial class TestSceneSetup : MonoBehaviour
         visualDetailsPanel = GetOrAddUI<VisualDetailsSettingsPanel>();
         diagnosticTool = GetOrAddUI<DiagnosticToolController>();
         modelPaintAudit = GetOrAddBackend<ModelPaintAudit>();
+        paintIssueScanner = GetOrAddBackend<PaintIssueScanner>();
         paintHiddenScanner = GetOrAddBackend<PaintHiddenScanner>();
         paintUnlitScanner = GetOrAddBackend<PaintUnlitScanner>();
+        paintUnpaintedScanner = GetOrAddBackend<PaintUnpaintedScanner>();
+        paintTexelDensityScanner = GetOrAddBackend<PaintTexelDensityScanner>();
         idealTexelScanner = GetOrAddBackend<IdealTexelScanner>();
         idealTexelsPainter = GetOrAddBackend<IdealTexelsPainter>();
         idealTexelRuler = GetOrAddUI<IdealTexelRulerOverlay>();
         idealTexelHeightRuler = GetOrAddUI<IdealTexelHeightRulerOverlay>();
         paintDiagnosisController = GetOrAddUI<PaintDiagnosisController>();
+        normalMapDiagnosisBaker = GetOrAddBackend<NormalMapDiagnosisBaker>();
+        normalNoiseDiagnosisBaker = GetOrAddBackend<NormalNoiseDiagnosisBaker>();
         diagnosisMeshOverlay = GetOrAddUI<DiagnosisMeshOverlay>();
         diagnosisKeyWindow = GetOrAddUI<DiagnosisKeyWindow>();
+        artCriticCapture = GetOrAddUI<ArtCriticCapture>();
         artCriticController = GetOrAddUI<ArtCriticController>();
         artCriticOverlay = GetOrAddUI<ArtCriticOverlay>();
         artCriticWindow = GetOrAddUI<ArtCriticWindow>();
@@ -624,6 +645,7 @@ public partial class TestSceneSetup : MonoBehaviour
         featherFactory.baker = MakeLabBaker(featherHost, featherManager, featherGenerator, paintEngine, layerManager);
 
         AbrImporter abrImporter = GetOrAddBackend<AbrImporter>();
+        AlbedoCaptureRig albedoCaptureRig = GetOrAddBackend<AlbedoCaptureRig>();
         AnimationRootMotionLock animationRootMotionLock = GetOrAddBackend<AnimationRootMotionLock>();
         AtomicWeldOptionBar atomicWeldOptionBar = GetOrAddUI<AtomicWeldOptionBar>();
         AtomicWeldTool atomicWeldTool = GetOrAddUI<AtomicWeldTool>();
@@ -631,11 +653,13 @@ public partial class TestSceneSetup : MonoBehaviour
         BlendBridgeLoader blendBridgeLoader = GetOrAddBackend<BlendBridgeLoader>();
         BlendWriteBack blendWriteBack = GetOrAddBackend<BlendWriteBack>();
         BlenderHeadlessRunner blenderHeadlessRunner = GetOrAddBackend<BlenderHeadlessRunner>();
+        BrandFooterStamp brandFooterStamp = GetOrAddBackend<BrandFooterStamp>();
         BrushPresetLibrary brushPresetLibrary = GetOrAddBackend<BrushPresetLibrary>();
         CWMenuBarController cwMenuBarController = GetOrAddUI<CWMenuBarController>();
         CameraRollController cameraRollController = GetOrAddUI<CameraRollController>();
         CameraRollSnapController cameraRollSnapController = GetOrAddUI<CameraRollSnapController>();
         CanvasFlipController canvasFlipController = GetOrAddUI<CanvasFlipController>();
+        CapsuleBrushRenderer capsuleBrushRenderer = GetOrAddBackend<CapsuleBrushRenderer>();
         ChannelLayerAmounts channelLayerAmounts = GetOrAddBackend<ChannelLayerAmounts>();
         CinemachineHideManager cinemachineHideManager = GetOrAddBackend<CinemachineHideManager>();
         ClayCaptureRig clayCaptureRig = GetOrAddBackend<ClayCaptureRig>();
@@ -649,6 +673,7 @@ public partial class TestSceneSetup : MonoBehaviour
         CraterSettings craterSettings = GetOrAddBackend<CraterSettings>();
         CraterTool craterTool = GetOrAddUI<CraterTool>();
         DepthCaptureRig depthCaptureRig = GetOrAddBackend<DepthCaptureRig>();
+        DragDropRouter dragDropRouter = GetOrAddBackend<DragDropRouter>();
         DripEdgeFinder dripEdgeFinder = GetOrAddBackend<DripEdgeFinder>();
         EnvironmentStudioToggle environmentStudioToggle = GetOrAddUI<EnvironmentStudioToggle>();
         FaceViewNormalController faceViewNormalController = GetOrAddUI<FaceViewNormalController>();
@@ -687,7 +712,9 @@ public partial class TestSceneSetup : MonoBehaviour
         MeshNormalFlipper meshNormalFlipper = GetOrAddBackend<MeshNormalFlipper>();
         MeshNormalSmoother meshNormalSmoother = GetOrAddBackend<MeshNormalSmoother>();
         PasteImageController pasteImageController = GetOrAddUI<PasteImageController>();
+        PasteIntoLayerController pasteIntoLayerController = GetOrAddUI<PasteIntoLayerController>();
         PathPieceLock pathPieceLock = GetOrAddBackend<PathPieceLock>();
+        PbrBrightnessMatch pbrBrightnessMatch = GetOrAddBackend<PbrBrightnessMatch>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
         PbrDecalOverlay pbrDecalOverlay = GetOrAddUI<PbrDecalOverlay>();
@@ -708,6 +735,7 @@ public partial class TestSceneSetup : MonoBehaviour
         RibbonPathStore ribbonPathStore = GetOrAddBackend<RibbonPathStore>();
         RibbonPathTool ribbonPathTool = GetOrAddUI<RibbonPathTool>();
         RibbonPathUndo ribbonPathUndo = GetOrAddBackend<RibbonPathUndo>();
+        RibbonPbrControlsSync ribbonPbrControlsSync = GetOrAddBackend<RibbonPbrControlsSync>();
         RibbonSteepReach ribbonSteepReach = GetOrAddBackend<RibbonSteepReach>();
         RoundTripFeatureSuite roundTripFeatureSuite = GetOrAddBackend<RoundTripFeatureSuite>();
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
@@ -781,6 +809,7 @@ public partial class TestSceneSetup : MonoBehaviour
         TrimSheetController trimSheetController = GetOrAddUI<TrimSheetController>();
         TrimSheetDiagnostics trimSheetDiagnostics = GetOrAddBackend<TrimSheetDiagnostics>();
         TrimSheetHighlight trimSheetHighlight = GetOrAddUI<TrimSheetHighlight>();
+        TrimSheetOptionBar trimSheetOptionBar = GetOrAddUI<TrimSheetOptionBar>();
         UVMapSharing uvMapSharing = GetOrAddBackend<UVMapSharing>();
         UdimTextureSourceTable udimTextureSourceTable = GetOrAddBackend<UdimTextureSourceTable>();
         UndoJournal undoJournal = GetOrAddBackend<UndoJournal>();
@@ -934,6 +963,9 @@ public partial class TestSceneSetup : MonoBehaviour
         stampManager.paintEngine = paintEngine;
         brushSettingsPanel.paintEngine = paintEngine;
         brushSettingsPanel.decalSettings = decalSettings;
+        resolutionPanel.resizer = canvasResizer;
+        resolutionPanel.confirmDialog = canvasResizeConfirm;
+        resolutionPanel.paintEngine = paintEngine;
         colorPanel.gradientManager = gradientManager;
         stampsPanel.abrImporter = abrImporter;
         layersPanel.paintEngine = paintEngine;
@@ -959,6 +991,7 @@ public partial class TestSceneSetup : MonoBehaviour
         layersPanel.bakeDown = layerBakeDown;
         paintingRig.appManager = appManager;
         paintingRig.paintEngine = paintEngine;
+        lightingPanel.brightnessMatch = pbrBrightnessMatch;
         lightingPanel.gradientBackdrop = gradientBackdrop;
         lightingPanel.clayPreview = clayPreviewController;
         lightingPanel.glow = pbrDisplayGlow;
@@ -1015,6 +1048,7 @@ public partial class TestSceneSetup : MonoBehaviour
         decalBrush.shiftStroke = shiftStrokeModifier;
         decalBrush.depthLock = strokeDepthLock;
         decalBrush.layerStackCache = layerStackCache;
+        decalBrush.capsuleRenderer = capsuleBrushRenderer;
         decalBrush.flat2DDab = flat2DDabRenderer;
         decalBrush.strokeRenderer = strokeBufferRenderer;
         decalBrush.pathSmoother = strokePathSmoother;
@@ -1035,6 +1069,8 @@ public partial class TestSceneSetup : MonoBehaviour
         airbrushTool.paintInputBlocker = inputBlocker;
         airbrushTool.settings = airbrushSettings;
         airbrushTool.viewCamera = viewCamera;
+        airbrushSettingsPanel.airbrush = airbrushTool;
+        airbrushSettingsPanel.settings = airbrushSettings;
         bumpTool.paintEngine = paintEngine;
         bumpTool.appManager = appManager;
         bumpSettingsPanel.bumpTool = bumpTool;
@@ -1045,6 +1081,7 @@ public partial class TestSceneSetup : MonoBehaviour
         edgeNormalSettingsPanel.paintEngine = paintEngine;
         edgeNormalField.paintEngine = paintEngine;
         edgeNormalField.tool = edgeNormalTool;
+        brushBuilderPanel.canvas = brushBuilderCanvas;
         paintMask.layerManager = layerManager;
         paintMask.history = maskHistory;
         multiverseOccluder.viewCamera = viewCamera;
@@ -1055,6 +1092,10 @@ public partial class TestSceneSetup : MonoBehaviour
         gradientPanel.paintEngine = paintEngine;
         gradientPanel.uiDocument = uiDoc;
         symmetry.modelImporter = modelImporter;
+        symmetryPanel.uiDocument = uiDoc;
+        symmetryPanel.symmetry = symmetry;
+        symmetryToggle.uiDocument = uiDoc;
+        symmetryToggle.symmetry = symmetry;
         symmetryPlaneOverlay.symmetry = symmetry;
         symmetryPlaneOverlay.paintEngine = paintEngine;
         symmetryPlaneOverlay.viewCamera = viewCamera;
@@ -1067,6 +1108,7 @@ public partial class TestSceneSetup : MonoBehaviour
         textDecalTool.stampManager = stampManager;
         textDecalTool.paintEngine = paintEngine;
         seamFixPanel.decalManager = decalManager;
+        brushAnglePanel.cutoff = brushAngleCutoff;
         steepToggleButton.cutoff = brushAngleCutoff;
         steepToggleButton.uiDocument = uiDoc;
         brushOrientToolbarButton.uiDocument = uiDoc;
@@ -1358,6 +1400,7 @@ public partial class TestSceneSetup : MonoBehaviour
         roundTripSuite.modelImporter = modelImporter;
         roundTripSuite.statusBar = statusBar;
         roundTripSuite.features = roundTripFeatureSuite;
+        roundTripTestPanel.uiDocument = uiDoc;
         channelLayerMigration.paintEngine = paintEngine;
         channelLayerMigration.channelLayers = channelLayerManager;
         channelLayersPanel.submeshSelection = submeshSelection;
@@ -1448,6 +1491,7 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetTool.toolsPanel = toolsPanel;
         trimSheetTool.controller = trimSheetController;
         trimSheetTool.highlight = trimSheetHighlight;
+        trimSheetTool.optionBar = trimSheetOptionBar;
         trimSheetTool.diagnostics = trimSheetDiagnostics;
         exportPlanRunner.appManager = appManager;
         exportPlanRunner.paintEngine = paintEngine;
@@ -1491,6 +1535,7 @@ public partial class TestSceneSetup : MonoBehaviour
         uvTransferController.appManager = appManager;
         uvTransferController.baker = uvTransferBaker;
         uvTransferController.modelImporter = modelImporter;
+        modelReloadBaker.rasterizer = meshBakeRasterizer;
         uvUnwrapBaker.adjacencyCache = meshAdjacencyShared;
         uvUnwrapBaker.appManager = appManager;
         uvUnwrapBaker.paintEngine = paintEngine;
@@ -1508,6 +1553,9 @@ public partial class TestSceneSetup : MonoBehaviour
         meshGroupExportBaker.appManager = appManager;
         meshGroupExportBaker.paintEngine = paintEngine;
         meshGroupExportBaker.layeredExporter = layeredExporter;
+        meshGroupKeepUVBaker.appManager = appManager;
+        meshGroupKeepUVBaker.paintEngine = paintEngine;
+        meshGroupKeepUVBaker.layeredExporter = layeredExporter;
         sharedTextureMerger.appManager = appManager;
         sharedTextureMerger.paintEngine = paintEngine;
         sharedTextureMerger.layerManager = layerManager;
@@ -1558,6 +1606,7 @@ public partial class TestSceneSetup : MonoBehaviour
         screenshotCapture.appManager = appManager;
         screenshotCapture.statusBar = statusBar;
         screenshotCapture.textureExporter = textureExporter;
+        screenshotCapture.brandFooter = brandFooterStamp;
         screenshotCapture.symmetryPlaneOverlay = symmetryPlaneOverlay;
         screenshotCapture.wireframeOverlay = wireframeOverlay;
         screenshotCapture.gradientBackdrop = gradientBackdrop;
@@ -1580,6 +1629,7 @@ public partial class TestSceneSetup : MonoBehaviour
         screenshotCapture.originGridRenderer = originGridRenderer;
         screenshotCapture.depthRig = depthCaptureRig;
         screenshotCapture.modelImporter = modelImporter;
+        screenshotCapture.albedoRig = albedoCaptureRig;
         screenshotCapture.clayRig = clayCaptureRig;
         screenshotCapture.savedViewStore = savedViewStore;
         regionReferenceCapture.screenshotCapture = screenshotCapture;
@@ -1600,7 +1650,10 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrStudioEnvForCheck.cubemapBuilder = studioCubemapBuilderForCheck;
         pbrStudioEnvForCheck.tonemap = pbrTonemapForCheck;
         pbrStudioEnvForCheck.glow = pbrDisplayGlow;
+        occluderDebug.occluder = multiverseOccluder;
         textureLibrary.decalSettings = decalSettings;
+        referenceImages.appManager = appManager;
+        referenceImages.uiDocument = uiDoc;
         mpbrFactory.uiDocument = uiDoc;
         mpbrFactory.referenceController = referenceImages;
         refsLibraryPanel.controller = referenceImages;
@@ -1664,6 +1717,8 @@ public partial class TestSceneSetup : MonoBehaviour
         liveRegionsPanel.store = liveRegionsStore;
         liveRegionsPanel.regionFill = regionFillTool;
         liveRegionsPanel.toolsPanel = toolsPanel;
+        projectionController.uiDocument = uiDoc;
+        projectionController.orbitCamera = orbitCam;
         viewportRotation.orbitCamera = orbitCam;
         faceTool.appManager = appManager;
         faceTool.orbitCamera = orbitCam;
@@ -1671,6 +1726,10 @@ public partial class TestSceneSetup : MonoBehaviour
         faceTool.uiDocument = uiDoc;
         faceTool.paintInputBlocker = inputBlocker;
         faceTool.submeshVisibility = submeshVisibilityController;
+        runtimeTooltipManager.uiDocument = uiDoc;
+        toolHeader.uiDocument = uiDoc;
+        toolHeader.modeController = modeController;
+        toolHeader.toolsPanel = toolsPanel;
         crashReports.uploader = crashUploader;
         crashReports.memoryWatch = memoryWatch;
         crashReports.statusBar = statusBar;
@@ -1686,6 +1745,7 @@ public partial class TestSceneSetup : MonoBehaviour
         featureSeeder.shortcuts = keyboardShortcuts;
         featureSeeder.copyImage = copyImageController;
         featureSeeder.pasteImage = pasteImageController;
+        featureSeeder.pasteIntoLayer = pasteIntoLayerController;
         featureSeeder.layerManager = layerManager;
         featureSeeder.meshPanel = meshPanel;
         featureSeeder.projectsPanel = projectsPanel;
@@ -1760,10 +1820,13 @@ public partial class TestSceneSetup : MonoBehaviour
         sourceGeometryGuard.ghoster = meshGhoster;
         fabRowAligner.uiDocument = uiDoc;
         fabRowAligner.gizmo = gizmo;
+        projectsPanel.projectManager = projectManager;
+        projectsPanel.appManager = appManager;
         projectSaveButton.projectManager = projectManager;
         projectSaveButton.projectsPanel = projectsPanel;
         projectSaveButton.paintEngine = paintEngine;
         projectSaveButton.saveMenu = projectSaveMenu;
+        projectSaveMenu.projectsPanel = projectsPanel;
         fileCommands.newProjectWindow = newProjectWindow;
         fileCommands.openRouter = openFileRouter;
         fileCommands.projectsPanel = projectsPanel;
@@ -1783,12 +1846,17 @@ public partial class TestSceneSetup : MonoBehaviour
         osFileOpenReceiver.openRouter = openFileRouter;
         osFileOpenReceiver.appManager = appManager;
         osFileOpenReceiver.statusBar = statusBar;
+        registrationPanel.uiDocument = uiDoc;
+        registrationPanel.registration = registrationManager;
         updateChecker.statusBar = statusBar;
+        autosaveSettingsPanel.autosave = projectAutosave;
+        resetPreferencesPanel.uiDocument = uiDoc;
         eyedropper.paintEngine = paintEngine;
         eyedropper.orbitCamera = orbitCam;
         eyedropper.viewCamera = viewCamera;
         eyedropper.paintInputBlocker = inputBlocker;
         eyedropper.toolsPanel = toolsPanel;
+        crosshairOverlay.polygonFill = polygonFill;
         brushCursorOverlay.decalBrush = decalBrush;
         brushCursorOverlay.viewCamera = viewCamera;
         brushCursorOverlay.brushSettings = decalSettings;
@@ -1797,6 +1865,8 @@ public partial class TestSceneSetup : MonoBehaviour
         strokeDepthLock.viewCamera = viewCamera;
         strokeDepthLock.symmetry = symmetry;
         depthPaintPanel.depthLock = strokeDepthLock;
+        streakSettingsPanel.uiDocument = uiDoc;
+        streakSettingsPanel.brush = streakBrush;
         importedPbrViewActivator.seeder = importedPbrChannelSeeder;
         importedPbrViewActivator.cascade = pbrViewCascade;
         importedPbrViewActivator.statusBar = statusBar;
@@ -1813,6 +1883,7 @@ public partial class TestSceneSetup : MonoBehaviour
         eraseCursorOverlay.viewCamera = viewCamera;
         eraseCursorOverlay.brushSettings = decalSettings;
         eraseCursorOverlay.paintInputBlocker = inputBlocker;
+        multiverseCursorOverlay.viewCamera = viewCamera;
         quickTexture.appManager = appManager;
         quickTexture.viewCamera = viewCamera;
         quickTexture.orbitCamera = orbitCam;
@@ -1904,6 +1975,10 @@ public partial class TestSceneSetup : MonoBehaviour
         viewportToggles.uiDocument = uiDoc;
         scrollPanel.orbitCamera = orbitCam;
         scrollPanel.brushSettingsPanel = brushSettingsPanel;
+        autoScalePanel.appManager = appManager;
+        textureExportFormatPanel.uiDocument = uiDoc;
+        rotationStylePanel.uiDocument = uiDoc;
+        rotationStylePanel.orbitCamera = orbitCam;
         subPatchSettingsPanel.subpatchToggle = lwoSubpatchToggle;
         subPatchSettingsPanel.statusBar = statusBar;
         brushCursorSettingsPanel.brushCursorOverlay = brushCursorOverlay;
@@ -1997,10 +2072,12 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrVerifyChart.studioEnvironment = pbrStudioEnvForCheck;
         selectedSubmeshHighlight.paintEngine = paintEngine;
         selectedSubmeshHighlight.selection = submeshSelection;
+        autoSelectPanel.submeshSelection = submeshSelection;
         presentationSettingsPanel.overlay = presentationKeyOverlay;
         presentationKeyOverlay.uiDocument = uiDoc;
         modelPaintAudit.paintEngine = paintEngine;
         modelPaintAudit.modelImporter = modelImporter;
+        artCriticController.capture = artCriticCapture;
         meshesPanel.paintEngine = paintEngine;
         meshesPanel.submeshVisibility = submeshVisibilityController;
         meshesPanel.appManager = appManager;
@@ -2028,6 +2105,13 @@ public partial class TestSceneSetup : MonoBehaviour
         auspexMeasurement.appManager = appManager;
         auspexMeasurement.modelImporter = modelImporter;
         auspexMeasurement.photoMeshBuilder = photoMeshBuilder;
+        auspexExporter.measurement = auspexMeasurement;
+        auspexExporter.pbrExporter = pbrExporter;
+        auspexExporter.statusBar = statusBar;
+        auspexPick.measurement = auspexMeasurement;
+        auspexPick.inputBlocker = inputBlocker;
+        auspexPick.viewCamera = viewCamera;
+        auspexPick.orbitCamera = orbitCam;
         focusToolbar.faceTool = faceTool;
         focusToolbar.focusMeshTool = focusMeshTool;
         focusToolbar.pickBottomTool = pickBottomTool;
@@ -2071,6 +2155,8 @@ public partial class TestSceneSetup : MonoBehaviour
         retopoSceneSaver.modelImporter = modelImporter;
         retopoSceneSaver.toolsPanel = toolsPanel;
         retopoSceneSaver.statusBar = statusBar;
+        retopoCursorRing.brushSettings = decalSettings;
+        retopoCursorRing.viewCamera = viewCamera;
         glowBrush.paintMask = paintMask;
         glowBrush.statusBar = statusBar;
         glowBrush.appManager = appManager;
@@ -2226,6 +2312,13 @@ public partial class TestSceneSetup : MonoBehaviour
         craterTool.painter = craterGroundPainter;
         craterTool.optionBar = craterOptionBar;
         craterTool.optionsPanel = craterOptionsPanel;
+        dragDropRouter.appManager = appManager;
+        dragDropRouter.referenceImages = referenceImages;
+        dragDropRouter.uvPreview = uvPreview;
+        dragDropRouter.uiDocument = uiDoc;
+        dragDropRouter.clipboardStarter = clipboardStarter;
+        dragDropRouter.materialFolderImporter = materialFolderImporter;
+        dragDropRouter.photoMeshDropZone = photoMeshDropZone;
         dripEdgeFinder.paintEngine = paintEngine;
         environmentStudioToggle.environmentLoader = defaultEnvironment;
         environmentStudioToggle.statusBar = statusBar;
@@ -2346,6 +2439,8 @@ public partial class TestSceneSetup : MonoBehaviour
         pasteImageController.uiDocument = uiDoc;
         pasteImageController.clipboardStarter = clipboardStarter;
         pasteImageController.photoMeshDropZone = photoMeshDropZone;
+        pasteIntoLayerController.layerManager = layerManager;
+        pasteIntoLayerController.statusBar = statusBar;
         pbrDecalBaker.paintEngine = paintEngine;
         pbrDecalBaker.layerManager = layerManager;
         pbrDecalBaker.store = pbrDecalStore;
@@ -2395,6 +2490,7 @@ public partial class TestSceneSetup : MonoBehaviour
         ribbonPathBaker.steepReach = ribbonSteepReach;
         ribbonPathOptionBar.uiDocument = uiDoc;
         ribbonPathOptionBar.tool = ribbonPathTool;
+        ribbonPathOptionBar.pbrSync = ribbonPbrControlsSync;
         ribbonPathOptionBar.kitPanel = ribbonKitPanel;
         ribbonPathOptionBar.tickPanel = tickMarksPanel;
         ribbonPathOverlay.uiDocument = uiDoc;
@@ -2650,6 +2746,8 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetController.paintEngine = paintEngine;
         trimSheetController.layerManager = layerManager;
         trimSheetController.statusBar = statusBar;
+        trimSheetOptionBar.uiDocument = uiDoc;
+        trimSheetOptionBar.tool = trimSheetTool;
         undoSettings.paintEngine = paintEngine;
         vectorLayerList.layerManager = layerManager;
         vectorLayerList.statusBar = statusBar;
