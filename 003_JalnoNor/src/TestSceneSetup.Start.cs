@@ -713,7 +713,6 @@ public partial class TestSceneSetup : MonoBehaviour
         MeshNormalSmoother meshNormalSmoother = GetOrAddBackend<MeshNormalSmoother>();
         PasteImageController pasteImageController = GetOrAddUI<PasteImageController>();
         PasteIntoLayerController pasteIntoLayerController = GetOrAddUI<PasteIntoLayerController>();
-        PathPieceLock pathPieceLock = GetOrAddBackend<PathPieceLock>();
         PbrBrightnessMatch pbrBrightnessMatch = GetOrAddBackend<PbrBrightnessMatch>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
@@ -724,19 +723,6 @@ public partial class TestSceneSetup : MonoBehaviour
         PbrDisplayDefault pbrDisplayDefault = GetOrAddBackend<PbrDisplayDefault>();
         PbrDisplayGlow pbrDisplayGlow = GetOrAddBackend<PbrDisplayGlow>();
         QuiverController quiverController = GetOrAddUI<QuiverController>();
-        RibbonBrushLibrary ribbonBrushLibrary = GetOrAddBackend<RibbonBrushLibrary>();
-        RibbonKitBuilder ribbonKitBuilder = GetOrAddBackend<RibbonKitBuilder>();
-        RibbonKitPanel ribbonKitPanel = GetOrAddUI<RibbonKitPanel>();
-        RibbonPathBaker ribbonPathBaker = GetOrAddBackend<RibbonPathBaker>();
-        RibbonPathFillOwners ribbonPathFillOwners = GetOrAddBackend<RibbonPathFillOwners>();
-        RibbonPathOptionBar ribbonPathOptionBar = GetOrAddUI<RibbonPathOptionBar>();
-        RibbonPathOverlay ribbonPathOverlay = GetOrAddUI<RibbonPathOverlay>();
-        RibbonPathStayOnSurface ribbonPathStayOnSurface = GetOrAddBackend<RibbonPathStayOnSurface>();
-        RibbonPathStore ribbonPathStore = GetOrAddBackend<RibbonPathStore>();
-        RibbonPathTool ribbonPathTool = GetOrAddUI<RibbonPathTool>();
-        RibbonPathUndo ribbonPathUndo = GetOrAddBackend<RibbonPathUndo>();
-        RibbonPbrControlsSync ribbonPbrControlsSync = GetOrAddBackend<RibbonPbrControlsSync>();
-        RibbonSteepReach ribbonSteepReach = GetOrAddBackend<RibbonSteepReach>();
         RoundTripFeatureSuite roundTripFeatureSuite = GetOrAddBackend<RoundTripFeatureSuite>();
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
         RoundTripLwoSizeCheck roundTripLwoSizeCheck = GetOrAddBackend<RoundTripLwoSizeCheck>();
@@ -801,8 +787,6 @@ public partial class TestSceneSetup : MonoBehaviour
         TerrainRoadRideBar terrainRoadRideBar = GetOrAddUI<TerrainRoadRideBar>();
         TerrainRoadTool terrainRoadTool = GetOrAddUI<TerrainRoadTool>();
         TextDecalManager textDecalManager = GetOrAddBackend<TextDecalManager>();
-        TickMarksBrushMaker tickMarksBrushMaker = GetOrAddBackend<TickMarksBrushMaker>();
-        TickMarksPanel tickMarksPanel = GetOrAddUI<TickMarksPanel>();
         ToolLayerPaintGate toolLayerPaintGate = GetOrAddUI<ToolLayerPaintGate>();
         ToolLayerRegistry toolLayerRegistry = GetOrAddBackend<ToolLayerRegistry>();
         TouchGestureController touchGestureController = GetOrAddUI<TouchGestureController>();
@@ -952,7 +936,6 @@ public partial class TestSceneSetup : MonoBehaviour
         toolsPanel.trimSheetTool = trimSheetTool;
         toolsPanel.strataTool = strataTool;
         toolsPanel.hairBrushTool = hairBrushTool;
-        toolsPanel.ribbonPathTool = ribbonPathTool;
         toolsPanel.vinePathTool = vinePathTool;
         toolsPanel.pbrDecalTool = pbrDecalTool;
         toolsPanel.guidesTool = guidesController;
@@ -2477,46 +2460,6 @@ public partial class TestSceneSetup : MonoBehaviour
         quiverController.toolsPanel = toolsPanel;
         quiverController.orbitCamera = orbitCam;
         quiverController.statusBar = statusBar;
-        ribbonKitBuilder.library = ribbonBrushLibrary;
-        ribbonKitPanel.tool = ribbonPathTool;
-        ribbonKitPanel.library = ribbonBrushLibrary;
-        ribbonPathBaker.paintEngine = paintEngine;
-        ribbonPathBaker.layerManager = layerManager;
-        ribbonPathBaker.fillOwners = ribbonPathFillOwners;
-        ribbonPathBaker.store = ribbonPathStore;
-        ribbonPathBaker.library = ribbonBrushLibrary;
-        ribbonPathBaker.kit = ribbonKitBuilder;
-        ribbonPathBaker.pieceLock = pathPieceLock;
-        ribbonPathBaker.steepReach = ribbonSteepReach;
-        ribbonPathOptionBar.uiDocument = uiDoc;
-        ribbonPathOptionBar.tool = ribbonPathTool;
-        ribbonPathOptionBar.pbrSync = ribbonPbrControlsSync;
-        ribbonPathOptionBar.kitPanel = ribbonKitPanel;
-        ribbonPathOptionBar.tickPanel = tickMarksPanel;
-        ribbonPathOverlay.uiDocument = uiDoc;
-        ribbonPathOverlay.tool = ribbonPathTool;
-        ribbonPathStayOnSurface.submeshVisibility = submeshVisibilityController;
-        ribbonPathTool.uiDocument = uiDoc;
-        ribbonPathTool.store = ribbonPathStore;
-        ribbonPathTool.baker = ribbonPathBaker;
-        ribbonPathTool.library = ribbonBrushLibrary;
-        ribbonPathTool.overlay = ribbonPathOverlay;
-        ribbonPathTool.optionBar = ribbonPathOptionBar;
-        ribbonPathTool.paintInputBlocker = inputBlocker;
-        ribbonPathTool.orbitCamera = orbitCam;
-        ribbonPathTool.viewCamera = viewCamera;
-        ribbonPathTool.modelImporter = modelImporter;
-        ribbonPathTool.submeshVisibility = submeshVisibilityController;
-        ribbonPathTool.stayOnSurface = ribbonPathStayOnSurface;
-        ribbonPathTool.statusBar = statusBar;
-        ribbonPathTool.paintEngine = paintEngine;
-        ribbonPathTool.toolsPanel = toolsPanel;
-        ribbonPathTool.undo = ribbonPathUndo;
-        ribbonPathUndo.tool = ribbonPathTool;
-        ribbonPathUndo.store = ribbonPathStore;
-        ribbonPathUndo.baker = ribbonPathBaker;
-        ribbonPathUndo.paintEngine = paintEngine;
-        ribbonSteepReach.pieceLock = pathPieceLock;
         roundTripFeatureSuite.io = roundTripFormatIO;
         roundTripFeatureSuite.lwoSize = roundTripLwoSizeCheck;
         roundTripFormatIO.fbxExporter = fbxSceneExporter;
@@ -2729,11 +2672,6 @@ public partial class TestSceneSetup : MonoBehaviour
         textDecalManager.fontLibrary = runtimeFontLibrary;
         textDecalManager.stampManager = stampManager;
         textDecalManager.paintEngine = paintEngine;
-        tickMarksBrushMaker.library = ribbonBrushLibrary;
-        tickMarksBrushMaker.store = ribbonPathStore;
-        tickMarksBrushMaker.tool = ribbonPathTool;
-        tickMarksPanel.tool = ribbonPathTool;
-        tickMarksPanel.maker = tickMarksBrushMaker;
         toolLayerPaintGate.layerManager = layerManager;
         toolLayerPaintGate.registry = toolLayerRegistry;
         toolLayerPaintGate.reveal = hiddenLayerReveal;
@@ -2777,7 +2715,6 @@ public partial class TestSceneSetup : MonoBehaviour
         vinePathTool.statusBar = statusBar;
         vinePathTool.paintEngine = paintEngine;
         vinePathTool.toolsPanel = toolsPanel;
-        vinePathTool.ribbonTool = ribbonPathTool;
         wireframeBaker.paintEngine = paintEngine;
         wireframeBaker.layerManager = layerManager;
         zipAddRouter.materialFolderImporter = materialFolderImporter;
@@ -2800,6 +2737,37 @@ public partial class TestSceneSetup : MonoBehaviour
             decalBridge.surfaceIsland = surfaceIslandShared;
             patternProjector.brushAngle = brushAngleCutoff;
         }
+
+        // The installers add each tool with its overlay and bars; the pointer tool goes last, as
+        // it adapts to the tools installed before it.
+        CableInstaller cable = CableInstaller.Install(uiRoot, uiDoc, modelImporter, orbitCam, inputBlocker,
+            submeshVisibilityController, statusBar, modeController);
+        DropletInstaller droplet = DropletInstaller.Install(uiRoot, uiDoc, modelImporter, orbitCam, inputBlocker,
+            submeshVisibilityController, statusBar, modeController);
+        SpiderWebInstaller spiderWeb = SpiderWebInstaller.Install(uiRoot, uiDoc, modelImporter, orbitCam, inputBlocker,
+            submeshVisibilityController, statusBar, modeController);
+        DecimateBrushInstaller decimate = DecimateBrushInstaller.Install(uiRoot, uiDoc, appManager, paintEngine,
+            orbitCam, inputBlocker, statusBar);
+        MeshSculptInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar,
+            decimate != null ? decimate.tool : null);
+        SkeletonInstaller.Install(uiRoot, uiDoc, pbrDecalTool, modelImporter, orbitCam, inputBlocker,
+            submeshVisibilityController, statusBar, toolsPanel);
+        TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, runtimeFontLibrary, modelImporter,
+            orbitCam, inputBlocker, submeshVisibilityController, statusBar);
+        UVSeamMarkInstaller seamMark = UVSeamMarkInstaller.Install(uiRoot, appManager, orbitCam, inputBlocker, statusBar,
+            meshAdjacencyShared, uvUnwrapBaker);
+        WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar);
+        SurfacePointerInstaller.Install(uiRoot, uiDoc, toolsPanel, inputBlocker, orbitCam, modelImporter,
+            statusBar, submeshVisibilityController);
+        exportPlanRunner.cablePipeTool = cable.tool;
+        exportPlanRunner.dropletTool = droplet.tool;
+        exportPlanRunner.spiderWebTool = spiderWeb.tool;
+        keyboardShortcuts.seamMarkTool = seamMark.controller;
+
+        // The island mask solves through a connectivity component, which nothing else adds.
+        SurfaceConnectivity connectivity = GetOrAddBackend<SurfaceConnectivity>();
+        connectivity.adjacencyCache = meshAdjacencyShared;
+        surfaceIslandShared.connectivity = connectivity;
 
         StartCoroutine(InitUIToolkitNextFrame(sidebar, toolbar, toolsPanel, brushSettingsPanel, resolutionPanel,
             colorPanel, vertexColorPanel, stampsPanel, layersPanel, uvPreview, statusBar, inputBlocker, paintingRig,
