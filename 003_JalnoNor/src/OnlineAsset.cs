@@ -1,6 +1,7 @@
 // The project's record of one material a provider offers online: identity, credits, maps and download offers.
 using System;
 using System.Collections.Generic;
+using JalnoNor.PBR;
 
 /// <summary>
 /// One material in the online catalogue. <see cref="offers"/> holds the downloadable
