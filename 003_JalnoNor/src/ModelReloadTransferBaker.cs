@@ -136,7 +136,7 @@ public class ModelReloadTransferBaker : MonoBehaviour
     }
 
     /// <summary>Squared distance from p to the triangle, with the barycentric weights of the nearest point.</summary>
-    static float ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c, out Vector3 bary)
+    internal static float ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c, out Vector3 bary)
     {
         Vector3 ab = b - a, ac = c - a, ap = p - a;
         float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
