@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// Builds the R6 body in studs (head 2x1x1, torso 2x2x1, limbs 1x2x1) scaled by
-/// <see cref="studSize"/>, feet on the ground. Each part is a child named by
+/// <see cref="studSize"/>, feet on the ground. Each part is a child at the rig's origin named by
 /// <see cref="RobloxTemplateMap.PartName"/> with its own box mesh, so every part becomes a
 /// separate paint surface; each box is unwrapped as a cross (faces never overlap in UV).
 /// </summary>
@@ -59,8 +59,13 @@ public class RobloxRigBuilder : MonoBehaviour
             string partName = RobloxTemplateMap.PartName(part);
             GameObject go = new GameObject(partName);
             go.transform.SetParent(root.transform, false);
-            go.transform.localPosition = PartCenter(part);
             Mesh mesh = BuildBox(PartSizeStuds(part) * studSize);
+            // Vertices sit in rig space with the part at the origin, since the clips key localPosition as the joint offset.
+            Vector3 c = PartCenter(part);
+            Vector3[] v = mesh.vertices;
+            for (int k = 0; k < v.Length; k++) v[k] += c;
+            mesh.vertices = v;
+            mesh.RecalculateBounds();
             mesh.name = partName;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
