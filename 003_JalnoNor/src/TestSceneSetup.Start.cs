@@ -698,7 +698,6 @@ public partial class TestSceneSetup : MonoBehaviour
         ImportedRoughnessMapCapture importedRoughnessMapCapture = GetOrAddUI<ImportedRoughnessMapCapture>();
         ImportedSiblingMapFinder importedSiblingMapFinder = GetOrAddBackend<ImportedSiblingMapFinder>();
         InkSwatchController inkSwatchController = GetOrAddUI<InkSwatchController>();
-        JalsaVoRealtime jalsaVoRealtime = GetOrAddBackend<JalsaVoRealtime>();
         KeyboardShortcuts keyboardShortcuts = GetOrAddBackend<KeyboardShortcuts>();
         LayerBakeDown layerBakeDown = GetOrAddBackend<LayerBakeDown>();
         LayerChannelLink layerChannelLink = GetOrAddBackend<LayerChannelLink>();
@@ -726,7 +725,7 @@ public partial class TestSceneSetup : MonoBehaviour
         RoundTripFeatureSuite roundTripFeatureSuite = GetOrAddBackend<RoundTripFeatureSuite>();
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
         RoundTripLwoSizeCheck roundTripLwoSizeCheck = GetOrAddBackend<RoundTripLwoSizeCheck>();
-        RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraAnimator>();
+        RuntimeCameraTimeline.RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraTimeline.RuntimeCameraAnimator>();
         RuntimeFontLibrary runtimeFontLibrary = GetOrAddBackend<RuntimeFontLibrary>();
         SandstormCorners sandstormCorners = GetOrAddBackend<SandstormCorners>();
         SandstormField sandstormField = GetOrAddBackend<SandstormField>();
@@ -2365,7 +2364,6 @@ public partial class TestSceneSetup : MonoBehaviour
         inkSwatchController.paintEngine = paintEngine;
         inkSwatchController.orbitCamera = orbitCam;
         inkSwatchController.statusBar = statusBar;
-        jalsaVoRealtime.cam = viewCamera;
         keyboardShortcuts.paintEngine = paintEngine;
         keyboardShortcuts.appManager = appManager;
         keyboardShortcuts.referenceImages = referenceImages;
