@@ -36,7 +36,9 @@ def component(n, depth=0):
     return depth < 12 and any(b != n and component(b, depth + 1) for b in bases(n))
 
 def body(t, start):
-    i = t.index("{", start)
+    i = t.find("{", start)
+    if i < 0:
+        return ""
     d = 0
     for j in range(i, len(t)):
         d += {"{": 1, "}": -1}.get(t[j], 0)

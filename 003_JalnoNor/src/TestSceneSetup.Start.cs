@@ -76,6 +76,9 @@ public partial class TestSceneSetup : MonoBehaviour
         appManager.uvChannelSwapper = GetOrAddBackend<UVChannelSwapper>();
         appManager.textPathStore = GetOrAddBackend<TextPathStore>();
 
+        // As with the theme sheet, an unassigned document falls back to Resources/PaintTool.uxml.
+        if (uiToolkitUxml == null)
+            uiToolkitUxml = Resources.Load<VisualTreeAsset>("PaintTool");
         UIDocument uiDoc = FindExistingUIDocument(uiToolkitUxml);
         if (uiDoc == null)
         {
