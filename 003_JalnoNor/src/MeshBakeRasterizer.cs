@@ -16,6 +16,8 @@ public class MeshBakeRasterizer : MonoBehaviour
     public Vector3[] texelWorldNormal;
     public Vector3[] texelWorldTangent;
     public float[] texelTangentSign;
+    /// <summary>Triangle (index into the submesh's triangle list / 3) covering each mapped texel.</summary>
+    public int[] texelTriangle;
 
     public int lastMappedCount;
 
@@ -104,6 +106,7 @@ public class MeshBakeRasterizer : MonoBehaviour
                     texelWorldNormal[idx] = wn;
                     texelWorldTangent[idx] = wt;
                     texelTangentSign[idx] = sign;
+                    texelTriangle[idx] = t / 3;
                     lastMappedCount++;
                 }
             }
@@ -120,6 +123,7 @@ public class MeshBakeRasterizer : MonoBehaviour
             texelWorldNormal = new Vector3[count];
             texelWorldTangent = new Vector3[count];
             texelTangentSign = new float[count];
+            texelTriangle = new int[count];
             return;
         }
         System.Array.Clear(texelMapped, 0, count);
@@ -127,6 +131,8 @@ public class MeshBakeRasterizer : MonoBehaviour
         System.Array.Clear(texelWorldNormal, 0, count);
         System.Array.Clear(texelWorldTangent, 0, count);
         System.Array.Clear(texelTangentSign, 0, count);
+        if (texelTriangle == null || texelTriangle.Length != count) texelTriangle = new int[count];
+        else System.Array.Clear(texelTriangle, 0, count);
     }
 
     /// <summary>The triangle's tangent (direction of increasing u) and handedness.</summary>
