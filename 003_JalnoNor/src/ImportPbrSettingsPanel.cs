@@ -1,0 +1,50 @@
+// Stand-in for the project's missing ImportPbrSettingsPanel, written from its callers.
+using UnityEngine;
+using UnityEngine.UIElements;
+
+/// <summary>
+/// The settings toggle for Import PBR Maps: when on, an imported model's metal, roughness,
+/// normal and other maps are laid into the matching paint channels as their starting paint.
+/// Built in code into the settings page like Auto Transparent; the choice is saved.
+/// </summary>
+public class ImportPbrSettingsPanel : MonoBehaviour
+{
+    public ImportedPbrChannelSeeder seeder;
+    public StatusBarController statusBar;
+    public UIThemeController mpCheckboxTheme;
+
+    private Toggle toggle;
+
+    public void Initialize(UIDocument doc, ImportedPbrChannelSeeder channelSeeder)
+    {
+        seeder = channelSeeder;
+        bool on = UserPreferences.GetImportPbrMaps(seeder == null || seeder.seedEnabled);
+        if (seeder != null) seeder.seedEnabled = on;
+        if (doc == null || doc.rootVisualElement == null) return;
+        VisualElement root = doc.rootVisualElement;
+        toggle = root.Q<Toggle>("import-pbr-toggle");
+        if (toggle == null)
+        {
+            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
+            if (host == null) return;
+            CollapsibleSection section = host as CollapsibleSection;
+            if (section != null) host = section.Content;
+            toggle = new Toggle("Import PBR Maps");
+            toggle.name = "import-pbr-toggle";
+            toggle.tooltip = "When a model comes with metal, roughness, normal or other maps, lay them into the matching paint channels as the starting paint. Takes effect on the next import.";
+            host.Add(toggle);
+        }
+        if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);
+        if (mpCheckboxTheme != null) CheckboxToggle.Attach(toggle, mpCheckboxTheme);
+        toggle.SetValueWithoutNotify(on);
+        toggle.RegisterValueChangedCallback(evt => SetEnabled(evt.newValue));
+    }
+
+    public void SetEnabled(bool on)
+    {
+        if (seeder != null) seeder.SetSeedEnabled(on);
+        else UserPreferences.SaveImportPbrMaps(on);
+        if (toggle != null) toggle.SetValueWithoutNotify(on);
+        if (statusBar != null) statusBar.SetStatus("Import PBR Maps " + (on ? "on" : "off") + " (from the next import).");
+    }
+}
