@@ -77,4 +77,26 @@ public class OwnIMTests
         Assert.InRange(covered, 1, r.mask.Length / 2);
         Assert.True(r.thinnestPx > 0f);
     }
+
+    [Fact]
+    public void IconShrinkAveragesCoverageAndHardSnapsAlpha()
+    {
+        var builder = new GameObject("icon test").AddComponent<IconSurfaceBuilder>();
+        // 4x4 canvas: the left column white and opaque, the rest transparent black.
+        var canvas = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+        var px = new Color[16];
+        for (int y = 0; y < 4; y++)
+            for (int x = 0; x < 4; x++)
+                px[y * 4 + x] = x == 0 ? Color.white : new Color(0f, 0f, 0f, 0f);
+        canvas.SetPixels(px);
+        Texture2D soft = builder.Shrink(canvas, 2, false);
+        Color left = soft.GetPixel(0, 0), right = soft.GetPixel(1, 0);
+        // Half the 2x2 block is covered, and the transparent black does not darken the white.
+        Assert.Equal(0.5f, left.a, 2);
+        Assert.Equal(1f, left.r, 2);
+        Assert.Equal(0f, right.a, 2);
+        Texture2D hard = builder.Shrink(canvas, 2, true);
+        Assert.Equal(1f, hard.GetPixel(0, 1).a, 2);
+        Assert.Equal(0f, hard.GetPixel(1, 1).a, 2);
+    }
 }
