@@ -1,0 +1,89 @@
+// The project's installer of the shared ribbon-path (track) pieces that the circle-track and mecha-line tools build on.
+using UnityEngine;
+using UnityEngine.UIElements;
+
+/// <summary>
+/// Builds the track tool with its store, brush library, baker (with fill renderer and fill
+/// owners), undo, stay-on-surface helper and overlay on one object and wires them to each
+/// other and to the app's components. <see cref="Install"/> reuses a wired installer already
+/// in the scene, so repeated installs never add a second set.
+/// </summary>
+public class RibbonPathInstaller : MonoBehaviour
+{
+    public RibbonPathTool tool;
+    public RibbonPathStore store;
+    public RibbonBrushLibrary library;
+    public RibbonPathBaker baker;
+    public RibbonPathFillRenderer fill;
+    public RibbonPathFillOwners fillOwners;
+    public RibbonPathUndo undo;
+    public RibbonPathStayOnSurface stayOnSurface;
+    public RibbonPathOverlay overlay;
+    public bool wired;
+
+    public static RibbonPathInstaller Install(Transform parent, UIDocument uiDoc, PaintEngine paintEngine, LayerManager layerManager,
+        ModelImporter modelImporter, OrbitCamera orbitCam, PaintInputBlocker inputBlocker, StatusBarController statusBar,
+        ToolsPanel toolsPanel, SubmeshVisibilityController submeshVisibility)
+    {
+        RibbonPathInstaller existing = Object.FindObjectOfType<RibbonPathInstaller>(true);
+        if (existing != null && existing.wired) return existing;
+        RibbonPathInstaller i = existing != null ? existing : new GameObject("RibbonPath").AddComponent<RibbonPathInstaller>();
+        if (parent != null) i.transform.SetParent(parent, false);
+        i.Wire(uiDoc, paintEngine, layerManager, modelImporter, orbitCam, inputBlocker, statusBar, toolsPanel, submeshVisibility);
+        return i;
+    }
+
+    public void Wire(UIDocument uiDoc, PaintEngine paintEngine, LayerManager layerManager, ModelImporter modelImporter,
+        OrbitCamera orbitCam, PaintInputBlocker inputBlocker, StatusBarController statusBar, ToolsPanel toolsPanel,
+        SubmeshVisibilityController submeshVisibility)
+    {
+        if (wired) return;
+        store = Add<RibbonPathStore>();
+        library = Add<RibbonBrushLibrary>();
+        fill = Add<RibbonPathFillRenderer>();
+        fillOwners = Add<RibbonPathFillOwners>();
+        stayOnSurface = Add<RibbonPathStayOnSurface>();
+        stayOnSurface.submeshVisibility = submeshVisibility;
+
+        baker = Add<RibbonPathBaker>();
+        baker.paintEngine = paintEngine;
+        baker.layerManager = layerManager;
+        baker.store = store;
+        baker.library = library;
+        baker.fill = fill;
+        baker.fillOwners = fillOwners;
+
+        tool = Add<RibbonPathTool>();
+        tool.uiDocument = uiDoc;
+        tool.store = store;
+        tool.baker = baker;
+        tool.library = library;
+        tool.paintInputBlocker = inputBlocker;
+        tool.orbitCamera = orbitCam;
+        tool.modelImporter = modelImporter;
+        tool.submeshVisibility = submeshVisibility;
+        tool.stayOnSurface = stayOnSurface;
+        tool.statusBar = statusBar;
+        tool.paintEngine = paintEngine;
+        tool.toolsPanel = toolsPanel;
+
+        undo = Add<RibbonPathUndo>();
+        undo.tool = tool;
+        undo.store = store;
+        undo.baker = baker;
+        undo.paintEngine = paintEngine;
+        tool.undo = undo;
+
+        overlay = Add<RibbonPathOverlay>();
+        overlay.uiDocument = uiDoc;
+        overlay.tool = tool;
+        tool.overlay = overlay;
+        wired = true;
+    }
+
+    T Add<T>() where T : Component
+    {
+        T c = GetComponent<T>();
+        return c != null ? c : gameObject.AddComponent<T>();
+    }
+}
