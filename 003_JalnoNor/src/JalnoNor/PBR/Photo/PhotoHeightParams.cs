@@ -7,6 +7,7 @@ namespace JalnoNor.PBR.Photo
     /// reads brightness), how much broad macro shape is mixed in, the edge fade in pixels, the height range,
     /// and tilt removal ("off" | "plane" | "quadratic").
     /// </summary>
+    [System.Serializable]
     public class PhotoHeightParams
     {
         public string detailMode = "integrate";
