@@ -1,3 +1,4 @@
+using JalnoNor.PBR;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UIElements;
