@@ -5,7 +5,7 @@ namespace JalnoNor.PBR.Photo
 {
     /// <summary>
     /// A point is occluded by how far it lies below the average height around it, measured at
-    /// three radii up to <see cref="PhotoAOParams.radius"/>; ao = 1 - strength * that depth
+    /// three radii up to <see cref="PhotoAOParams.radius"/>; ao = 1 - 2 * strength * the mean depth
     /// (relative to the map's height range), 1 meaning fully lit.
     /// </summary>
     public static class PhotoAO
@@ -31,7 +31,7 @@ namespace JalnoNor.PBR.Photo
                 for (int i = 0; i < n; i++) occ[i] += Math.Max(0f, around.data[i] - height.data[i]) / range;
             }
             PhotoImageGray o = new PhotoImageGray(height.w, height.h) { wrap = height.wrap };
-            for (int i = 0; i < n; i++) o.data[i] = Math.Max(0f, Math.Min(1f, 1f - ap.strength * occ[i] * 2f));
+            for (int i = 0; i < n; i++) o.data[i] = Math.Max(0f, Math.Min(1f, 1f - ap.strength * occ[i] * 2f / radii.Length));
             return o;
         }
     }
