@@ -21,7 +21,7 @@ namespace JalnoNor.PBR
         public AppManager appManager;
         public PaintEngine paintEngine;
         public LayerManager layerManager;
-        // Optional: measured depth when the parameters ask for the "model" depth mode.
+        // Optional (found in the scene when unset): measured depth for the "model" depth mode.
         public PhotoDepthModel depthModel;
 
         public Texture2D sourcePhoto;
@@ -195,6 +195,7 @@ namespace JalnoNor.PBR
             if (parameters == null) parameters = PhotoParams.AppDefault();
             PhotoParams run;
             PhotoImageRGBA prepared = PhotoPipeline.Prepare(src, parameters, out run);
+            if (depthModel == null) depthModel = FindObjectOfType<PhotoDepthModel>();
             if (depthModel != null && run.depth != null && run.depth.mode == "model")
                 run.depthMap = depthModel.Infer(prepared, run.depth);
             usedDepth = run.depthMap != null;
