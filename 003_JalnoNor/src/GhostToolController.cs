@@ -20,6 +20,8 @@ public class GhostToolController : MonoBehaviour
     public GhostMarkOverlay markOverlay;
     public LassoSelectController lassoSelect;
     public DecalSettings brushSettings;
+    /// <summary>The dialog that saves and restores sets of ghosted faces.</summary>
+    public GhostSaveController saveDialog;
 
     public bool ghostActive;
     /// <summary>The brush brings faces back instead of ghosting them (Alt flips it while held).</summary>
