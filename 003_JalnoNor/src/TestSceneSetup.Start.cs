@@ -76,6 +76,9 @@ public partial class TestSceneSetup : MonoBehaviour
         appManager.uvChannelSwapper = GetOrAddBackend<UVChannelSwapper>();
         appManager.textPathStore = GetOrAddBackend<TextPathStore>();
 
+        // As with the theme sheet, an unassigned document falls back to Resources/PaintTool.uxml.
+        if (uiToolkitUxml == null)
+            uiToolkitUxml = Resources.Load<VisualTreeAsset>("PaintTool");
         UIDocument uiDoc = FindExistingUIDocument(uiToolkitUxml);
         if (uiDoc == null)
         {
@@ -137,6 +140,8 @@ public partial class TestSceneSetup : MonoBehaviour
         OrientationGizmoPanel gizmoPanel = GetOrAddUI<OrientationGizmoPanel>();
         GizmoSettingsPanel gizmoSettingsPanel = GetOrAddUI<GizmoSettingsPanel>();
 
+        // One component per field: logic on its own module under _Backend, panels and tools under
+        // the UI root.
         decalSettings = GetOrAddBackend<DecalSettings>();
         decalBrush = GetOrAddUI<DecalBrushController>();
         sprayTool = GetOrAddUI<SprayCanController>();
@@ -644,6 +649,7 @@ public partial class TestSceneSetup : MonoBehaviour
         featherFactory = featherHost.AddComponent<LabFactoryController>();
         featherFactory.baker = MakeLabBaker(featherHost, featherManager, featherGenerator, paintEngine, layerManager);
 
+        // Components the app looks up or holds in fields, which nothing else adds.
         AbrImporter abrImporter = GetOrAddBackend<AbrImporter>();
         AlbedoCaptureRig albedoCaptureRig = GetOrAddBackend<AlbedoCaptureRig>();
         AnimationRootMotionLock animationRootMotionLock = GetOrAddBackend<AnimationRootMotionLock>();
@@ -698,7 +704,6 @@ public partial class TestSceneSetup : MonoBehaviour
         ImportedRoughnessMapCapture importedRoughnessMapCapture = GetOrAddUI<ImportedRoughnessMapCapture>();
         ImportedSiblingMapFinder importedSiblingMapFinder = GetOrAddBackend<ImportedSiblingMapFinder>();
         InkSwatchController inkSwatchController = GetOrAddUI<InkSwatchController>();
-        JalsaVoRealtime jalsaVoRealtime = GetOrAddBackend<JalsaVoRealtime>();
         KeyboardShortcuts keyboardShortcuts = GetOrAddBackend<KeyboardShortcuts>();
         LayerBakeDown layerBakeDown = GetOrAddBackend<LayerBakeDown>();
         LayerChannelLink layerChannelLink = GetOrAddBackend<LayerChannelLink>();
@@ -708,7 +713,10 @@ public partial class TestSceneSetup : MonoBehaviour
         LayerUnderCursorPicker layerUnderCursorPicker = GetOrAddUI<LayerUnderCursorPicker>();
         LwoSubpatchToggle lwoSubpatchToggle = GetOrAddUI<LwoSubpatchToggle>();
         MaskHistory maskHistory = GetOrAddBackend<MaskHistory>();
+        MaterialMissingChannels materialMissingChannels = GetOrAddBackend<MaterialMissingChannels>();
+        MaterialStrokeCoverage materialStrokeCoverage = GetOrAddBackend<MaterialStrokeCoverage>();
         MemoryWarningWindow memoryWarningWindow = GetOrAddUI<MemoryWarningWindow>();
+        MeshLocateController meshLocateController = GetOrAddUI<MeshLocateController>();
         MeshNormalFlipper meshNormalFlipper = GetOrAddBackend<MeshNormalFlipper>();
         MeshNormalSmoother meshNormalSmoother = GetOrAddBackend<MeshNormalSmoother>();
         PasteImageController pasteImageController = GetOrAddUI<PasteImageController>();
@@ -726,7 +734,7 @@ public partial class TestSceneSetup : MonoBehaviour
         RoundTripFeatureSuite roundTripFeatureSuite = GetOrAddBackend<RoundTripFeatureSuite>();
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
         RoundTripLwoSizeCheck roundTripLwoSizeCheck = GetOrAddBackend<RoundTripLwoSizeCheck>();
-        RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraAnimator>();
+        RuntimeCameraTimeline.RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraTimeline.RuntimeCameraAnimator>();
         RuntimeFontLibrary runtimeFontLibrary = GetOrAddBackend<RuntimeFontLibrary>();
         SandstormCorners sandstormCorners = GetOrAddBackend<SandstormCorners>();
         SandstormField sandstormField = GetOrAddBackend<SandstormField>();
@@ -762,6 +770,7 @@ public partial class TestSceneSetup : MonoBehaviour
         StrataTool strataTool = GetOrAddUI<StrataTool>();
         StrokeBufferRenderer strokeBufferRenderer = GetOrAddBackend<StrokeBufferRenderer>();
         StrokePathSmoother strokePathSmoother = GetOrAddBackend<StrokePathSmoother>();
+        SymmetrizeController symmetrizeController = GetOrAddUI<SymmetrizeController>();
         TerrainBuilderColor terrainBuilderColor = GetOrAddBackend<TerrainBuilderColor>();
         TerrainBuilderColorSection terrainBuilderColorSection = GetOrAddBackend<TerrainBuilderColorSection>();
         TerrainBuilderExport terrainBuilderExport = GetOrAddBackend<TerrainBuilderExport>();
@@ -790,6 +799,8 @@ public partial class TestSceneSetup : MonoBehaviour
         ToolLayerPaintGate toolLayerPaintGate = GetOrAddUI<ToolLayerPaintGate>();
         ToolLayerRegistry toolLayerRegistry = GetOrAddBackend<ToolLayerRegistry>();
         TouchGestureController touchGestureController = GetOrAddUI<TouchGestureController>();
+        TrimQuadMesh trimQuadMesh = GetOrAddBackend<TrimQuadMesh>();
+        TrimSheet trimSheet = GetOrAddBackend<TrimSheet>();
         TrimSheetController trimSheetController = GetOrAddUI<TrimSheetController>();
         TrimSheetDiagnostics trimSheetDiagnostics = GetOrAddBackend<TrimSheetDiagnostics>();
         TrimSheetHighlight trimSheetHighlight = GetOrAddUI<TrimSheetHighlight>();
@@ -833,46 +844,17 @@ public partial class TestSceneSetup : MonoBehaviour
         SetupLeaf(paintEngine, layerManager, statusBar, uiDoc, inputBlocker);
         SetupIconBuilder(paintEngine, layerManager, textureExporter, statusBar);
 
-        appManager.modelImporter = modelImporter;
-        appManager.paintEngine = paintEngine;
-        appManager.textureExporter = textureExporter;
-        appManager.importErrorDialog = importErrorDialog;
-        appManager.resolutionDialog = resolutionChoiceDialog;
-        appManager.projectManager = projectManager;
-        appManager.guidesStore = guidesStore;
-        appManager.hairLinesStore = hairLinesStore;
-        appManager.textPathStore = appManager.textPathStore;
-        appManager.retopoTool = retopoTool;
-        appManager.memoryWiper = appManager.memoryWiper;
-        appManager.colliderBaker = colliderBaker;
-        appManager.colliderBakeDialog = colliderBakeDialog;
-        appManager.lodResolver = appManager.lodResolver;
-        appManager.materialSmoothnessReset = appManager.materialSmoothnessReset;
-        appManager.importedPbrMapCapture = appManager.importedPbrMapCapture;
-        appManager.placeholderTextureStripper = appManager.placeholderTextureStripper;
-        appManager.specialMaterialCleanup = appManager.specialMaterialCleanup;
-        appManager.meshBaseColorReset = appManager.meshBaseColorReset;
-        appManager.importedAlphaTemplateReset = appManager.importedAlphaTemplateReset;
-        appManager.meshNormalFixer = appManager.meshNormalFixer;
-        appManager.degenerateTriangleStripper = appManager.degenerateTriangleStripper;
-        appManager.udimDetector = appManager.udimDetector;
-        appManager.importHeightRuler = appManager.importHeightRuler;
-        appManager.sizeSilhouette = appManager.sizeSilhouette;
-        appManager.modelAnimation = appManager.modelAnimation;
-        appManager.poseLocker = appManager.poseLocker;
-        appManager.skinnedSnapshot = appManager.skinnedSnapshot;
-        appManager.uvChannelSwapper = appManager.uvChannelSwapper;
-        appManager.meshOrientation = meshOrientationController;
-        orbitCam.paintEngine = paintEngine;
-        orbitCam.submeshVisibility = submeshVisibilityController;
-        orbitCam.keyboardNav = viewportKeyboardNavigation;
-        orbitCam.quickTexture = quickTexture;
+        // Each component gets the references its public fields name, from the ones made above.
+        modelImporter.blendBridgeLoader = blendBridgeLoader;
+        modelImporter.fbxTextureNodeCapture = fbxTextureNodeCapture;
+        modelImporter.importedRoughnessMapCapture = importedRoughnessMapCapture;
         paintEngine.submeshVisibility = submeshVisibilityController;
         paintEngine.hiddenLayerGate = hiddenLayerPaintGate;
         paintEngine.toolLayerGate = toolLayerPaintGate;
         paintEngine.undoJournal = undoJournal;
         paintEngine.undoSettings = undoSettings;
         paintEngine.gpuGate = gpuMemoryGate;
+        textureExporter.onlineCredits = onlineCredits;
         layerManager.paintEngine = paintEngine;
         layerManager.projectManager = projectManager;
         layerManager.paintMask = paintMask;
@@ -880,12 +862,17 @@ public partial class TestSceneSetup : MonoBehaviour
         layerManager.layerGroups = layerGroups;
         layerManager.channelLayers = channelLayerManager;
         layerManager.transparencyMask = transparencyMask;
+        stampManager.paintEngine = paintEngine;
+        hemisphereTracer.paintEngine = paintEngine;
+        meshGhoster.modelImporter = modelImporter;
+        meshGhoster.viewCamera = viewCamera;
+        meshGhoster.submeshVisibility = submeshVisibilityController;
+        meshGhoster.colliderBaker = colliderBaker;
         statusBar.appManager = appManager;
         statusBar.tutorState = tutorState;
-        textureExporter.onlineCredits = onlineCredits;
-        modelImporter.blendBridgeLoader = blendBridgeLoader;
-        modelImporter.fbxTextureNodeCapture = fbxTextureNodeCapture;
-        modelImporter.importedRoughnessMapCapture = importedRoughnessMapCapture;
+        inputBlocker.appManager = appManager;
+        inputBlocker.submeshVisibility = submeshVisibilityController;
+        inputBlocker.hiddenLayerGate = hiddenLayerPaintGate;
         toolsPanel.paintEngine = paintEngine;
         toolsPanel.lineTool = lineTool;
         toolsPanel.polygonFill = polygonFill;
@@ -940,10 +927,6 @@ public partial class TestSceneSetup : MonoBehaviour
         toolsPanel.pbrDecalTool = pbrDecalTool;
         toolsPanel.guidesTool = guidesController;
         toolsPanel.nanoBrush = nanoBrush;
-        inputBlocker.appManager = appManager;
-        inputBlocker.submeshVisibility = submeshVisibilityController;
-        inputBlocker.hiddenLayerGate = hiddenLayerPaintGate;
-        stampManager.paintEngine = paintEngine;
         brushSettingsPanel.paintEngine = paintEngine;
         brushSettingsPanel.decalSettings = decalSettings;
         resolutionPanel.resizer = canvasResizer;
@@ -959,6 +942,7 @@ public partial class TestSceneSetup : MonoBehaviour
         layersPanel.edgeWearBaker = edgeWearBaker;
         layersPanel.sandpaperBaker = sandpaperBaker;
         layersPanel.bakeProgress = bakeProgressDialog;
+        layersPanel.symmetrizer = symmetrizeController;
         layersPanel.statusBar = statusBar;
         layersPanel.copyImage = copyImageController;
         layersPanel.sliderStyler = sliderStyler;
@@ -990,11 +974,22 @@ public partial class TestSceneSetup : MonoBehaviour
         gizmoPanel.gizmo = gizmo;
         gizmoPanel.rollArrows = gizmoRollArrows;
         gizmoSettingsPanel.gizmoPanel = gizmoPanel;
-        hemisphereTracer.paintEngine = paintEngine;
-        meshGhoster.modelImporter = modelImporter;
-        meshGhoster.viewCamera = viewCamera;
-        meshGhoster.submeshVisibility = submeshVisibilityController;
-        meshGhoster.colliderBaker = colliderBaker;
+        appManager.modelImporter = modelImporter;
+        appManager.paintEngine = paintEngine;
+        appManager.textureExporter = textureExporter;
+        appManager.importErrorDialog = importErrorDialog;
+        appManager.resolutionDialog = resolutionChoiceDialog;
+        appManager.projectManager = projectManager;
+        appManager.guidesStore = guidesStore;
+        appManager.hairLinesStore = hairLinesStore;
+        appManager.retopoTool = retopoTool;
+        appManager.colliderBaker = colliderBaker;
+        appManager.colliderBakeDialog = colliderBakeDialog;
+        appManager.meshOrientation = meshOrientationController;
+        orbitCam.paintEngine = paintEngine;
+        orbitCam.submeshVisibility = submeshVisibilityController;
+        orbitCam.keyboardNav = viewportKeyboardNavigation;
+        orbitCam.quickTexture = quickTexture;
         appManager.importedPbrMapCapture.modelImporter = modelImporter;
         appManager.importedPbrMapCapture.roughnessSources = importedRoughnessMapCapture;
         appManager.importedPbrMapCapture.glbHeightReader = glbHeightMapReader;
@@ -1023,6 +1018,7 @@ public partial class TestSceneSetup : MonoBehaviour
         decalBrush.bumpEraseFlatten = bumpEraseFlatten;
         decalBrush.materialBrush = materialBrush;
         decalBrush.plainStroke = plainStrokeChannels;
+        decalBrush.materialMissing = materialMissingChannels;
         decalBrush.channelTargeting = channelGroupTargeting;
         decalBrush.symmetry = symmetry;
         decalBrush.brushAngle = brushAngleCutoff;
@@ -1067,8 +1063,14 @@ public partial class TestSceneSetup : MonoBehaviour
         brushBuilderPanel.canvas = brushBuilderCanvas;
         paintMask.layerManager = layerManager;
         paintMask.history = maskHistory;
+        maskOverlay.layerManager = layerManager;
+        maskOverlay.viewCamera = viewCamera;
         multiverseOccluder.viewCamera = viewCamera;
         multiverseOccluder.paintEngine = paintEngine;
+        multiverseCorrBaker.rasterizer = meshBakeRasterizer;
+        tapeToolbar.uiDocument = uiDoc;
+        tapeToolbar.paintMask = paintMask;
+        tapeToolbar.maskPanel = maskPanel;
         gradientPanel.gradientManager = gradientManager;
         gradientPanel.liveManager = gradientManager;
         gradientPanel.colorPanel = colorPanel;
@@ -1090,6 +1092,7 @@ public partial class TestSceneSetup : MonoBehaviour
         textDecalTool.window = textDecalWindow;
         textDecalTool.stampManager = stampManager;
         textDecalTool.paintEngine = paintEngine;
+        textDecalWindow.fontLibrary = runtimeFontLibrary;
         seamFixPanel.decalManager = decalManager;
         brushAnglePanel.cutoff = brushAngleCutoff;
         steepToggleButton.cutoff = brushAngleCutoff;
@@ -1301,6 +1304,8 @@ public partial class TestSceneSetup : MonoBehaviour
         glbExportRunner.layerManager = layerManager;
         glbExportRunner.layeredExporter = layeredExporter;
         glbExportRunner.statusBar = statusBar;
+        toolbarDockScroller.uiDocument = uiDoc;
+        toolbarDockRightDrag.uiDocument = uiDoc;
         meshOrientationController.appManager = appManager;
         meshOrientationController.modelImporter = modelImporter;
         meshOrientationController.paintEngine = paintEngine;
@@ -1473,9 +1478,33 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetTool.statusBar = statusBar;
         trimSheetTool.toolsPanel = toolsPanel;
         trimSheetTool.controller = trimSheetController;
+        trimSheetTool.sheet = trimSheet;
+        trimSheetTool.quadMesh = trimQuadMesh;
         trimSheetTool.highlight = trimSheetHighlight;
         trimSheetTool.optionBar = trimSheetOptionBar;
         trimSheetTool.diagnostics = trimSheetDiagnostics;
+        exportWindow.uiDocument = uiDoc;
+        exportWindow.statusBar = statusBar;
+        exportWindow.runner = exportPlanRunner;
+        exportWindow.layeredExporter = layeredExporter;
+        exportWindow.pbrExporter = pbrExporter;
+        exportWindow.sharedMerger = sharedTextureMerger;
+        exportWindow.appManager = appManager;
+        exportWindow.modelImporter = modelImporter;
+        exportWindow.exportLink = textureExportLink;
+        exportWindow.paintEngine = paintEngine;
+        exportWindow.measureState = measureState;
+        exportWindow.projectManager = projectManager;
+        exportWindow.skyboxController = skyboxController;
+        exportWindow.skyboxExporter = skyboxExporter;
+        exportWindow.robloxAvatar = robloxAvatar;
+        exportWindow.robloxExportDialog = robloxExportDialog;
+        exportWindow.r15Avatar = r15Avatar;
+        exportWindow.r15ExportDialog = r15ExportDialog;
+        exportWindow.polytoriaAvatar = polytoriaAvatar;
+        exportWindow.polytoriaExporter = polytoriaExporter;
+        exportWindow.iconController = iconBuilder;
+        exportWindow.iconExporter = iconExporter;
         exportPlanRunner.appManager = appManager;
         exportPlanRunner.paintEngine = paintEngine;
         exportPlanRunner.layerManager = layerManager;
@@ -1518,7 +1547,16 @@ public partial class TestSceneSetup : MonoBehaviour
         uvTransferController.appManager = appManager;
         uvTransferController.baker = uvTransferBaker;
         uvTransferController.modelImporter = modelImporter;
+        modelFileWatcher.modelImporter = modelImporter;
         modelReloadBaker.rasterizer = meshBakeRasterizer;
+        modelReloadController.appManager = appManager;
+        modelReloadController.modelImporter = modelImporter;
+        modelReloadController.paintEngine = paintEngine;
+        modelReloadController.layerManager = layerManager;
+        modelReloadController.statusBar = statusBar;
+        modelReloadController.watcher = modelFileWatcher;
+        modelReloadController.snapshot = modelSurfaceSnapshot;
+        modelReloadController.baker = modelReloadBaker;
         uvUnwrapBaker.adjacencyCache = meshAdjacencyShared;
         uvUnwrapBaker.appManager = appManager;
         uvUnwrapBaker.paintEngine = paintEngine;
@@ -1584,6 +1622,15 @@ public partial class TestSceneSetup : MonoBehaviour
         layeredExporter.exportLink = textureExportLink;
         layeredExporter.exportDirty = exportDirtyTracker;
         layeredExporter.sharedMerger = sharedTextureMerger;
+        meshToolsWindow.appManager = appManager;
+        meshToolsWindow.bevelBaker = bevelBakerController;
+        meshToolsWindow.uvTransfer = uvTransferController;
+        meshToolsWindow.uvUnwrap = uvUnwrapController;
+        meshToolsWindow.uvCombine = uvCombineController;
+        meshToolsWindow.meshGroups = meshGroupExportWindow;
+        meshToolsWindow.modelReload = modelReloadController;
+        meshDiagnosisWindow.appManager = appManager;
+        meshDiagnosisWindow.diagnostics = meshDiagnostics;
         screenshotCapture.viewCamera = viewCamera;
         screenshotCapture.uiDocument = uiDoc;
         screenshotCapture.appManager = appManager;
@@ -1627,6 +1674,8 @@ public partial class TestSceneSetup : MonoBehaviour
         headJarController.exporter = headJarExporter;
         headJarWindow.controller = headJarController;
         headJarWindow.statusBar = statusBar;
+        meshRebuildWindow.paintEngine = paintEngine;
+        meshRebuildWindow.assignment = meshGroupAssignment;
         pbrStudioEnvForCheck.paintEngine = paintEngine;
         pbrStudioEnvForCheck.clayPreview = clayPreviewController;
         pbrStudioEnvForCheck.viewCamera = viewCamera;
@@ -1637,6 +1686,9 @@ public partial class TestSceneSetup : MonoBehaviour
         textureLibrary.decalSettings = decalSettings;
         referenceImages.appManager = appManager;
         referenceImages.uiDocument = uiDoc;
+        patternMaker.statusBar = statusBar;
+        textureFactory.layerManager = layerManager;
+        textureFactory.statusBar = statusBar;
         mpbrFactory.uiDocument = uiDoc;
         mpbrFactory.referenceController = referenceImages;
         refsLibraryPanel.controller = referenceImages;
@@ -1710,6 +1762,7 @@ public partial class TestSceneSetup : MonoBehaviour
         faceTool.paintInputBlocker = inputBlocker;
         faceTool.submeshVisibility = submeshVisibilityController;
         runtimeTooltipManager.uiDocument = uiDoc;
+        pasteButton.uiDocument = uiDoc;
         toolHeader.uiDocument = uiDoc;
         toolHeader.modeController = modeController;
         toolHeader.toolsPanel = toolsPanel;
@@ -1900,6 +1953,9 @@ public partial class TestSceneSetup : MonoBehaviour
         nanoCursorOverlay.nanoBrush = nanoBrush;
         nanoCursorOverlay.viewCamera = viewCamera;
         nanoCursorOverlay.paintInputBlocker = inputBlocker;
+        nanoProjector.paintEngine = paintEngine;
+        nanoProjector.layerManager = layerManager;
+        nanoProjector.viewCamera = viewCamera;
         nanoClient.comfy = comfyUiClient;
         comfyUiClient.uiDoc = uiDoc;
         tutorState.modeController = modeController;
@@ -2060,6 +2116,8 @@ public partial class TestSceneSetup : MonoBehaviour
         presentationKeyOverlay.uiDocument = uiDoc;
         modelPaintAudit.paintEngine = paintEngine;
         modelPaintAudit.modelImporter = modelImporter;
+        idealTexelRuler.viewCamera = viewCamera;
+        idealTexelHeightRuler.viewCamera = viewCamera;
         artCriticController.capture = artCriticCapture;
         meshesPanel.paintEngine = paintEngine;
         meshesPanel.submeshVisibility = submeshVisibilityController;
@@ -2071,6 +2129,7 @@ public partial class TestSceneSetup : MonoBehaviour
         meshesPanel.submeshPriority = submeshPriority;
         meshesPanel.uvPreview = uvPreview;
         meshesPanel.submeshSelection = submeshSelection;
+        meshesPanel.meshLocate = meshLocateController;
         submeshPriority.paintEngine = paintEngine;
         focusMeshTool.appManager = appManager;
         focusMeshTool.paintEngine = paintEngine;
@@ -2173,27 +2232,6 @@ public partial class TestSceneSetup : MonoBehaviour
         dodgeBurnBrush.optionBar = dodgeBurnOptionBar;
         dodgeBurnOptionBar.uiDocument = uiDoc;
         dodgeBurnOptionBar.dodgeBurnBrush = dodgeBurnBrush;
-        furFactory.uiDocument = uiDoc;
-        furFactory.referenceController = referenceImages;
-        furFactory.textureLibrary = textureLibrary;
-        furFactory.texturesPanel = texturesPanel;
-        furFactory.layerManager = layerManager;
-        furFactory.textureExporter = textureExporter;
-        furFactory.hairLines = hairLinesStore;
-        scaleFactory.uiDocument = uiDoc;
-        scaleFactory.referenceController = referenceImages;
-        scaleFactory.textureLibrary = textureLibrary;
-        scaleFactory.texturesPanel = texturesPanel;
-        scaleFactory.layerManager = layerManager;
-        scaleFactory.textureExporter = textureExporter;
-        scaleFactory.hairLines = hairLinesStore;
-        rustFactory.uiDocument = uiDoc;
-        rustFactory.referenceController = referenceImages;
-        rustFactory.textureLibrary = textureLibrary;
-        rustFactory.texturesPanel = texturesPanel;
-        rustFactory.layerManager = layerManager;
-        rustFactory.textureExporter = textureExporter;
-        rustFactory.hairLines = hairLinesStore;
         featherFactory.uiDocument = uiDoc;
         featherFactory.referenceController = referenceImages;
         featherFactory.textureLibrary = textureLibrary;
@@ -2201,6 +2239,27 @@ public partial class TestSceneSetup : MonoBehaviour
         featherFactory.layerManager = layerManager;
         featherFactory.textureExporter = textureExporter;
         featherFactory.hairLines = hairLinesStore;
+        furFactory.uiDocument = uiDoc;
+        furFactory.referenceController = referenceImages;
+        furFactory.textureLibrary = textureLibrary;
+        furFactory.texturesPanel = texturesPanel;
+        furFactory.layerManager = layerManager;
+        furFactory.textureExporter = textureExporter;
+        furFactory.hairLines = hairLinesStore;
+        rustFactory.uiDocument = uiDoc;
+        rustFactory.referenceController = referenceImages;
+        rustFactory.textureLibrary = textureLibrary;
+        rustFactory.texturesPanel = texturesPanel;
+        rustFactory.layerManager = layerManager;
+        rustFactory.textureExporter = textureExporter;
+        rustFactory.hairLines = hairLinesStore;
+        scaleFactory.uiDocument = uiDoc;
+        scaleFactory.referenceController = referenceImages;
+        scaleFactory.textureLibrary = textureLibrary;
+        scaleFactory.texturesPanel = texturesPanel;
+        scaleFactory.layerManager = layerManager;
+        scaleFactory.textureExporter = textureExporter;
+        scaleFactory.hairLines = hairLinesStore;
         atomicWeldOptionBar.tool = atomicWeldTool;
         atomicWeldTool.appManager = appManager;
         atomicWeldTool.paintEngine = paintEngine;
@@ -2365,7 +2424,6 @@ public partial class TestSceneSetup : MonoBehaviour
         inkSwatchController.paintEngine = paintEngine;
         inkSwatchController.orbitCamera = orbitCam;
         inkSwatchController.statusBar = statusBar;
-        jalsaVoRealtime.cam = viewCamera;
         keyboardShortcuts.paintEngine = paintEngine;
         keyboardShortcuts.appManager = appManager;
         keyboardShortcuts.referenceImages = referenceImages;
@@ -2605,6 +2663,9 @@ public partial class TestSceneSetup : MonoBehaviour
         strataTool.overlay = strataOverlay;
         strataTool.optionBar = strataOptionBar;
         strataTool.optionsPanel = strataOptionsPanel;
+        symmetrizeController.paintEngine = paintEngine;
+        symmetrizeController.layerManager = layerManager;
+        symmetrizeController.symmetry = symmetry;
         terrainBuilderColor.field = terrainBuilderField;
         terrainBuilderColor.terrainMesh = terrainBuilderMesh;
         terrainBuilderColor.layerManager = layerManager;
@@ -2680,10 +2741,14 @@ public partial class TestSceneSetup : MonoBehaviour
         toolLayerRegistry.decalStore = pbrDecalStore;
         touchGestureController.orbitCamera = orbitCam;
         touchGestureController.shortcuts = keyboardShortcuts;
+        trimQuadMesh.sheet = trimSheet;
+        trimSheetController.sheet = trimSheet;
+        trimSheetController.quadMesh = trimQuadMesh;
         trimSheetController.appManager = appManager;
         trimSheetController.paintEngine = paintEngine;
         trimSheetController.layerManager = layerManager;
         trimSheetController.statusBar = statusBar;
+        trimSheetHighlight.quadMesh = trimQuadMesh;
         trimSheetOptionBar.uiDocument = uiDoc;
         trimSheetOptionBar.tool = trimSheetTool;
         undoSettings.paintEngine = paintEngine;
@@ -2735,6 +2800,7 @@ public partial class TestSceneSetup : MonoBehaviour
             decalBridge.paintEngine = paintEngine;
             decalBridge.decalBrush = decalBrush;
             decalBridge.surfaceIsland = surfaceIslandShared;
+            decalCompositor.materialCoverage = materialStrokeCoverage;
             patternProjector.brushAngle = brushAngleCutoff;
         }
 
