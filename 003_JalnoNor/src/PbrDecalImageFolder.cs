@@ -110,7 +110,7 @@ public static class PbrDecalImageFolder
         sb.Append(key).Append('=').Append(v.ToString("R", CultureInfo.InvariantCulture)).Append('\n');
     }
 
-    // A file-system-safe stem without the separators PbrSetNaming splits on.
+    // A file-system-safe folder name; the files inside carry only their map suffix, so a decal name cannot be misread as a map.
     static string SafeName(string name)
     {
         StringBuilder sb = new StringBuilder();
