@@ -76,6 +76,9 @@ public partial class TestSceneSetup : MonoBehaviour
         appManager.uvChannelSwapper = GetOrAddBackend<UVChannelSwapper>();
         appManager.textPathStore = GetOrAddBackend<TextPathStore>();
 
+        // As with the theme sheet, an unassigned document falls back to Resources/PaintTool.uxml.
+        if (uiToolkitUxml == null)
+            uiToolkitUxml = Resources.Load<VisualTreeAsset>("PaintTool");
         UIDocument uiDoc = FindExistingUIDocument(uiToolkitUxml);
         if (uiDoc == null)
         {
@@ -710,7 +713,10 @@ public partial class TestSceneSetup : MonoBehaviour
         LayerUnderCursorPicker layerUnderCursorPicker = GetOrAddUI<LayerUnderCursorPicker>();
         LwoSubpatchToggle lwoSubpatchToggle = GetOrAddUI<LwoSubpatchToggle>();
         MaskHistory maskHistory = GetOrAddBackend<MaskHistory>();
+        MaterialMissingChannels materialMissingChannels = GetOrAddBackend<MaterialMissingChannels>();
+        MaterialStrokeCoverage materialStrokeCoverage = GetOrAddBackend<MaterialStrokeCoverage>();
         MemoryWarningWindow memoryWarningWindow = GetOrAddUI<MemoryWarningWindow>();
+        MeshLocateController meshLocateController = GetOrAddUI<MeshLocateController>();
         MeshNormalFlipper meshNormalFlipper = GetOrAddBackend<MeshNormalFlipper>();
         MeshNormalSmoother meshNormalSmoother = GetOrAddBackend<MeshNormalSmoother>();
         PasteImageController pasteImageController = GetOrAddUI<PasteImageController>();
@@ -764,6 +770,7 @@ public partial class TestSceneSetup : MonoBehaviour
         StrataTool strataTool = GetOrAddUI<StrataTool>();
         StrokeBufferRenderer strokeBufferRenderer = GetOrAddBackend<StrokeBufferRenderer>();
         StrokePathSmoother strokePathSmoother = GetOrAddBackend<StrokePathSmoother>();
+        SymmetrizeController symmetrizeController = GetOrAddUI<SymmetrizeController>();
         TerrainBuilderColor terrainBuilderColor = GetOrAddBackend<TerrainBuilderColor>();
         TerrainBuilderColorSection terrainBuilderColorSection = GetOrAddBackend<TerrainBuilderColorSection>();
         TerrainBuilderExport terrainBuilderExport = GetOrAddBackend<TerrainBuilderExport>();
@@ -792,6 +799,8 @@ public partial class TestSceneSetup : MonoBehaviour
         ToolLayerPaintGate toolLayerPaintGate = GetOrAddUI<ToolLayerPaintGate>();
         ToolLayerRegistry toolLayerRegistry = GetOrAddBackend<ToolLayerRegistry>();
         TouchGestureController touchGestureController = GetOrAddUI<TouchGestureController>();
+        TrimQuadMesh trimQuadMesh = GetOrAddBackend<TrimQuadMesh>();
+        TrimSheet trimSheet = GetOrAddBackend<TrimSheet>();
         TrimSheetController trimSheetController = GetOrAddUI<TrimSheetController>();
         TrimSheetDiagnostics trimSheetDiagnostics = GetOrAddBackend<TrimSheetDiagnostics>();
         TrimSheetHighlight trimSheetHighlight = GetOrAddUI<TrimSheetHighlight>();
@@ -933,6 +942,7 @@ public partial class TestSceneSetup : MonoBehaviour
         layersPanel.edgeWearBaker = edgeWearBaker;
         layersPanel.sandpaperBaker = sandpaperBaker;
         layersPanel.bakeProgress = bakeProgressDialog;
+        layersPanel.symmetrizer = symmetrizeController;
         layersPanel.statusBar = statusBar;
         layersPanel.copyImage = copyImageController;
         layersPanel.sliderStyler = sliderStyler;
@@ -1008,6 +1018,7 @@ public partial class TestSceneSetup : MonoBehaviour
         decalBrush.bumpEraseFlatten = bumpEraseFlatten;
         decalBrush.materialBrush = materialBrush;
         decalBrush.plainStroke = plainStrokeChannels;
+        decalBrush.materialMissing = materialMissingChannels;
         decalBrush.channelTargeting = channelGroupTargeting;
         decalBrush.symmetry = symmetry;
         decalBrush.brushAngle = brushAngleCutoff;
@@ -1052,8 +1063,14 @@ public partial class TestSceneSetup : MonoBehaviour
         brushBuilderPanel.canvas = brushBuilderCanvas;
         paintMask.layerManager = layerManager;
         paintMask.history = maskHistory;
+        maskOverlay.layerManager = layerManager;
+        maskOverlay.viewCamera = viewCamera;
         multiverseOccluder.viewCamera = viewCamera;
         multiverseOccluder.paintEngine = paintEngine;
+        multiverseCorrBaker.rasterizer = meshBakeRasterizer;
+        tapeToolbar.uiDocument = uiDoc;
+        tapeToolbar.paintMask = paintMask;
+        tapeToolbar.maskPanel = maskPanel;
         gradientPanel.gradientManager = gradientManager;
         gradientPanel.liveManager = gradientManager;
         gradientPanel.colorPanel = colorPanel;
@@ -1075,6 +1092,7 @@ public partial class TestSceneSetup : MonoBehaviour
         textDecalTool.window = textDecalWindow;
         textDecalTool.stampManager = stampManager;
         textDecalTool.paintEngine = paintEngine;
+        textDecalWindow.fontLibrary = runtimeFontLibrary;
         seamFixPanel.decalManager = decalManager;
         brushAnglePanel.cutoff = brushAngleCutoff;
         steepToggleButton.cutoff = brushAngleCutoff;
@@ -1286,6 +1304,8 @@ public partial class TestSceneSetup : MonoBehaviour
         glbExportRunner.layerManager = layerManager;
         glbExportRunner.layeredExporter = layeredExporter;
         glbExportRunner.statusBar = statusBar;
+        toolbarDockScroller.uiDocument = uiDoc;
+        toolbarDockRightDrag.uiDocument = uiDoc;
         meshOrientationController.appManager = appManager;
         meshOrientationController.modelImporter = modelImporter;
         meshOrientationController.paintEngine = paintEngine;
@@ -1458,9 +1478,33 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetTool.statusBar = statusBar;
         trimSheetTool.toolsPanel = toolsPanel;
         trimSheetTool.controller = trimSheetController;
+        trimSheetTool.sheet = trimSheet;
+        trimSheetTool.quadMesh = trimQuadMesh;
         trimSheetTool.highlight = trimSheetHighlight;
         trimSheetTool.optionBar = trimSheetOptionBar;
         trimSheetTool.diagnostics = trimSheetDiagnostics;
+        exportWindow.uiDocument = uiDoc;
+        exportWindow.statusBar = statusBar;
+        exportWindow.runner = exportPlanRunner;
+        exportWindow.layeredExporter = layeredExporter;
+        exportWindow.pbrExporter = pbrExporter;
+        exportWindow.sharedMerger = sharedTextureMerger;
+        exportWindow.appManager = appManager;
+        exportWindow.modelImporter = modelImporter;
+        exportWindow.exportLink = textureExportLink;
+        exportWindow.paintEngine = paintEngine;
+        exportWindow.measureState = measureState;
+        exportWindow.projectManager = projectManager;
+        exportWindow.skyboxController = skyboxController;
+        exportWindow.skyboxExporter = skyboxExporter;
+        exportWindow.robloxAvatar = robloxAvatar;
+        exportWindow.robloxExportDialog = robloxExportDialog;
+        exportWindow.r15Avatar = r15Avatar;
+        exportWindow.r15ExportDialog = r15ExportDialog;
+        exportWindow.polytoriaAvatar = polytoriaAvatar;
+        exportWindow.polytoriaExporter = polytoriaExporter;
+        exportWindow.iconController = iconBuilder;
+        exportWindow.iconExporter = iconExporter;
         exportPlanRunner.appManager = appManager;
         exportPlanRunner.paintEngine = paintEngine;
         exportPlanRunner.layerManager = layerManager;
@@ -1503,7 +1547,16 @@ public partial class TestSceneSetup : MonoBehaviour
         uvTransferController.appManager = appManager;
         uvTransferController.baker = uvTransferBaker;
         uvTransferController.modelImporter = modelImporter;
+        modelFileWatcher.modelImporter = modelImporter;
         modelReloadBaker.rasterizer = meshBakeRasterizer;
+        modelReloadController.appManager = appManager;
+        modelReloadController.modelImporter = modelImporter;
+        modelReloadController.paintEngine = paintEngine;
+        modelReloadController.layerManager = layerManager;
+        modelReloadController.statusBar = statusBar;
+        modelReloadController.watcher = modelFileWatcher;
+        modelReloadController.snapshot = modelSurfaceSnapshot;
+        modelReloadController.baker = modelReloadBaker;
         uvUnwrapBaker.adjacencyCache = meshAdjacencyShared;
         uvUnwrapBaker.appManager = appManager;
         uvUnwrapBaker.paintEngine = paintEngine;
@@ -1569,6 +1622,15 @@ public partial class TestSceneSetup : MonoBehaviour
         layeredExporter.exportLink = textureExportLink;
         layeredExporter.exportDirty = exportDirtyTracker;
         layeredExporter.sharedMerger = sharedTextureMerger;
+        meshToolsWindow.appManager = appManager;
+        meshToolsWindow.bevelBaker = bevelBakerController;
+        meshToolsWindow.uvTransfer = uvTransferController;
+        meshToolsWindow.uvUnwrap = uvUnwrapController;
+        meshToolsWindow.uvCombine = uvCombineController;
+        meshToolsWindow.meshGroups = meshGroupExportWindow;
+        meshToolsWindow.modelReload = modelReloadController;
+        meshDiagnosisWindow.appManager = appManager;
+        meshDiagnosisWindow.diagnostics = meshDiagnostics;
         screenshotCapture.viewCamera = viewCamera;
         screenshotCapture.uiDocument = uiDoc;
         screenshotCapture.appManager = appManager;
@@ -1612,6 +1674,8 @@ public partial class TestSceneSetup : MonoBehaviour
         headJarController.exporter = headJarExporter;
         headJarWindow.controller = headJarController;
         headJarWindow.statusBar = statusBar;
+        meshRebuildWindow.paintEngine = paintEngine;
+        meshRebuildWindow.assignment = meshGroupAssignment;
         pbrStudioEnvForCheck.paintEngine = paintEngine;
         pbrStudioEnvForCheck.clayPreview = clayPreviewController;
         pbrStudioEnvForCheck.viewCamera = viewCamera;
@@ -1622,6 +1686,9 @@ public partial class TestSceneSetup : MonoBehaviour
         textureLibrary.decalSettings = decalSettings;
         referenceImages.appManager = appManager;
         referenceImages.uiDocument = uiDoc;
+        patternMaker.statusBar = statusBar;
+        textureFactory.layerManager = layerManager;
+        textureFactory.statusBar = statusBar;
         mpbrFactory.uiDocument = uiDoc;
         mpbrFactory.referenceController = referenceImages;
         refsLibraryPanel.controller = referenceImages;
@@ -1695,6 +1762,7 @@ public partial class TestSceneSetup : MonoBehaviour
         faceTool.paintInputBlocker = inputBlocker;
         faceTool.submeshVisibility = submeshVisibilityController;
         runtimeTooltipManager.uiDocument = uiDoc;
+        pasteButton.uiDocument = uiDoc;
         toolHeader.uiDocument = uiDoc;
         toolHeader.modeController = modeController;
         toolHeader.toolsPanel = toolsPanel;
@@ -1885,6 +1953,9 @@ public partial class TestSceneSetup : MonoBehaviour
         nanoCursorOverlay.nanoBrush = nanoBrush;
         nanoCursorOverlay.viewCamera = viewCamera;
         nanoCursorOverlay.paintInputBlocker = inputBlocker;
+        nanoProjector.paintEngine = paintEngine;
+        nanoProjector.layerManager = layerManager;
+        nanoProjector.viewCamera = viewCamera;
         nanoClient.comfy = comfyUiClient;
         comfyUiClient.uiDoc = uiDoc;
         tutorState.modeController = modeController;
@@ -2045,6 +2116,8 @@ public partial class TestSceneSetup : MonoBehaviour
         presentationKeyOverlay.uiDocument = uiDoc;
         modelPaintAudit.paintEngine = paintEngine;
         modelPaintAudit.modelImporter = modelImporter;
+        idealTexelRuler.viewCamera = viewCamera;
+        idealTexelHeightRuler.viewCamera = viewCamera;
         artCriticController.capture = artCriticCapture;
         meshesPanel.paintEngine = paintEngine;
         meshesPanel.submeshVisibility = submeshVisibilityController;
@@ -2056,6 +2129,7 @@ public partial class TestSceneSetup : MonoBehaviour
         meshesPanel.submeshPriority = submeshPriority;
         meshesPanel.uvPreview = uvPreview;
         meshesPanel.submeshSelection = submeshSelection;
+        meshesPanel.meshLocate = meshLocateController;
         submeshPriority.paintEngine = paintEngine;
         focusMeshTool.appManager = appManager;
         focusMeshTool.paintEngine = paintEngine;
@@ -2589,6 +2663,9 @@ public partial class TestSceneSetup : MonoBehaviour
         strataTool.overlay = strataOverlay;
         strataTool.optionBar = strataOptionBar;
         strataTool.optionsPanel = strataOptionsPanel;
+        symmetrizeController.paintEngine = paintEngine;
+        symmetrizeController.layerManager = layerManager;
+        symmetrizeController.symmetry = symmetry;
         terrainBuilderColor.field = terrainBuilderField;
         terrainBuilderColor.terrainMesh = terrainBuilderMesh;
         terrainBuilderColor.layerManager = layerManager;
@@ -2664,10 +2741,14 @@ public partial class TestSceneSetup : MonoBehaviour
         toolLayerRegistry.decalStore = pbrDecalStore;
         touchGestureController.orbitCamera = orbitCam;
         touchGestureController.shortcuts = keyboardShortcuts;
+        trimQuadMesh.sheet = trimSheet;
+        trimSheetController.sheet = trimSheet;
+        trimSheetController.quadMesh = trimQuadMesh;
         trimSheetController.appManager = appManager;
         trimSheetController.paintEngine = paintEngine;
         trimSheetController.layerManager = layerManager;
         trimSheetController.statusBar = statusBar;
+        trimSheetHighlight.quadMesh = trimQuadMesh;
         trimSheetOptionBar.uiDocument = uiDoc;
         trimSheetOptionBar.tool = trimSheetTool;
         undoSettings.paintEngine = paintEngine;
@@ -2719,6 +2800,7 @@ public partial class TestSceneSetup : MonoBehaviour
             decalBridge.paintEngine = paintEngine;
             decalBridge.decalBrush = decalBrush;
             decalBridge.surfaceIsland = surfaceIslandShared;
+            decalCompositor.materialCoverage = materialStrokeCoverage;
             patternProjector.brushAngle = brushAngleCutoff;
         }
 
