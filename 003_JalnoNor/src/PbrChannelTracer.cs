@@ -75,7 +75,34 @@ public class PbrChannelTracer : MonoBehaviour
         bool bound = rt != null && mat.GetTexture(TexProperty[c]) == rt;
         bool gated = mat.HasProperty(GateProperty[c]) && mat.GetFloat(GateProperty[c]) > 0.5f;
         if (!bound || !gated) lastBroken++;
-        return name + ": " + size + ", bound=" + bound + ", gate=" + gated;
+        return name + ": " + size + (rt != null ? (rt.sRGB ? " sRGB" : " linear") + Values(rt) : "")
+            + ", bound=" + bound + ", gate=" + gated;
+    }
+
+    // Mean RGB of the texels and the share of them with any alpha, read back from the texture.
+    static string Values(RenderTexture rt)
+    {
+        RenderTexture prev = RenderTexture.active;
+        Texture2D tex = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
+        RenderTexture.active = rt;
+        tex.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
+        tex.Apply();
+        RenderTexture.active = prev;
+        Color32[] px = tex.GetPixels32();
+        Destroy(tex);
+        if (px.Length == 0) return "";
+        double r = 0, g = 0, b = 0;
+        int covered = 0;
+        for (int i = 0; i < px.Length; i++)
+        {
+            if (px[i].a == 0) continue;
+            covered++;
+            r += px[i].r; g += px[i].g; b += px[i].b;
+        }
+        if (covered == 0) return ", empty";
+        double k = 1.0 / (255.0 * covered);
+        return ", mean=(" + (r * k).ToString("0.00") + ", " + (g * k).ToString("0.00") + ", " + (b * k).ToString("0.00")
+            + "), coverage=" + (100.0 * covered / px.Length).ToString("0.0") + "%";
     }
 
     string Finish(StringBuilder sb)
