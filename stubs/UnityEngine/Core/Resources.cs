@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Resources (Unity engine, not available here): assets are read from the files under
-// <dataPath>/Resources (images as Texture2D, .uss as an unparsed StyleSheet, other files as TextAsset); an asset that isn't there loads as null.
+// <dataPath>/Resources (images as Texture2D, .uss as an unparsed StyleSheet, .uxml as a VisualTreeAsset, other files as TextAsset); an asset that isn't there loads as null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -188,6 +188,10 @@ namespace UnityEngine
             if (ext == ".uss" && type.IsAssignableFrom(typeof(UIElements.StyleSheet)))
             {
                 return ScriptableObject.CreateInstance<UIElements.StyleSheet>();
+            }
+            if (ext == ".uxml" && type.IsAssignableFrom(typeof(UIElements.VisualTreeAsset)))
+            {
+                return UIElements.VisualTreeAsset.FromUxml(File.ReadAllText(file));
             }
             if (!image && type.IsAssignableFrom(typeof(TextAsset)))
             {
