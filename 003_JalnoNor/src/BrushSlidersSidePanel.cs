@@ -21,8 +21,13 @@ public class BrushSlidersSidePanel : MonoBehaviour
 
         side = Mathf.Clamp(UserPreferences.GetBrushSlidersSide(0), 0, 1);
 
-        VisualElement slot = doc.rootVisualElement.Q("brush-sliders-side-seg") ?? doc.rootVisualElement.Q("section-brush-sliders");
-        if (slot == null) return;
+        VisualElement slot = doc.rootVisualElement.Q("brush-sliders-side-seg");
+        if (slot == null)
+        {
+            VisualElement section = doc.rootVisualElement.Q("section-brush-sliders");
+            if (section == null) return;
+            slot = section.Q(null, "collapsible-content") ?? section;
+        }
 
         var opts = new List<SegmentedControl.Option>
         {

@@ -27,7 +27,16 @@ public class BugReportController : MonoBehaviour
         VisualElement root = doc.rootVisualElement;
         appRoot = root.Q(null, "app") ?? root;
         Button open = root.Q<Button>("bug-report-button");
-        if (open != null) open.clicked += Show;
+        if (open == null)
+        {
+            open = new Button { name = "bug-report-button", text = "!", tooltip = "Report a bug or request a feature" };
+            open.AddToClassList("tbtn");
+            open.style.position = Position.Absolute;
+            open.style.left = 40f;
+            open.style.bottom = 8f;
+            (root.Q("viewport-overlay") ?? appRoot).Add(open);
+        }
+        open.clicked += Show;
     }
 
     public void Show()

@@ -25,8 +25,7 @@ public class CS2FinishPanel : MonoBehaviour
     public void Initialize(UIDocument doc)
     {
         if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement window = doc.rootVisualElement.Q("cs2-finish-window");
-        if (window == null) return;
+        VisualElement window = CS2FinishWindowController.EnsureWindow(doc.rootVisualElement);
         VisualElement body = window.Q("cs2-finish-body") ?? window;
         weaponLabel = new Label("");
         body.Add(weaponLabel);

@@ -16,25 +16,48 @@ public class CS2FinishWindowController : MonoBehaviour
     {
         if (doc == null || doc.rootVisualElement == null) return;
         var root = doc.rootVisualElement;
-        window = root.Q("cs2-finish-window");
+        VisualElement appRoot = root.Q(null, "app") ?? root;
+        window = EnsureWindow(root);
         Button openBtn = root.Q<Button>("cs2-finish-btn");
         if (openBtn != null) openBtn.clicked += Toggle;
-        VisualElement appRoot = root.Q(null, "app") ?? root;
         appRoot.RegisterCallback<KeyDownEvent>(OnRootKeyDown, TrickleDown.TrickleDown);
-        if (window != null)
+        VisualElement header = root.Q("cs2-finish-header");
+        if (header != null)
         {
-            VisualElement header = root.Q("cs2-finish-header");
-            if (header != null)
-            {
-                header.Clear();
-                header.Add(WindowChromeButtons.CreateCloseButton(() => SetOpen(false), "Close the CS2 Finish window"));
-                var title = new Label("CS2 Finish");
-                title.AddToClassList("stamps-window-title");
-                title.pickingMode = PickingMode.Ignore;
-                header.Add(title);
-            }
+            header.Clear();
+            header.Add(WindowChromeButtons.CreateCloseButton(() => SetOpen(false), "Close the CS2 Finish window"));
+            var title = new Label("CS2 Finish");
+            title.AddToClassList("stamps-window-title");
+            title.pickingMode = PickingMode.Ignore;
+            header.Add(title);
         }
         SetOpen(false);
+    }
+
+    /// <summary>The layout's "cs2-finish-window", built as a floating window when the layout has none.</summary>
+    public static VisualElement EnsureWindow(VisualElement root)
+    {
+        VisualElement window = root.Q("cs2-finish-window");
+        if (window != null) return window;
+        VisualElement appRoot = root.Q(null, "app") ?? root;
+        window = new VisualElement { name = "cs2-finish-window" };
+        window.style.position = Position.Absolute;
+        window.style.right = 40f;
+        window.style.top = 100f;
+        window.style.width = 320f;
+        window.style.backgroundColor = WindowTitleBar.WindowBackground;
+        var header = new VisualElement { name = "cs2-finish-header" };
+        WindowTitleBar.StyleHeader(header);
+        window.Add(header);
+        var body = new VisualElement { name = "cs2-finish-body" };
+        body.style.paddingLeft = 8f;
+        body.style.paddingRight = 8f;
+        body.style.paddingTop = 6f;
+        body.style.paddingBottom = 8f;
+        window.Add(body);
+        appRoot.Add(window);
+        FloatingWindowDrag.Attach(window, header);
+        return window;
     }
 
     public void Toggle() => SetOpen(!open);
