@@ -12,17 +12,18 @@ public class BakeBreakupNoise : MonoBehaviour
     [Range(0f, 1f)] public float amount = 0.7f;
     [Range(0.05f, 2f)] public float grainScale = 0.5f;
     [Range(0.25f, 4f)] public float contrast = 1.5f;
-    public int seed = 1;
+    public float seed = 1f;
 
     /// <summary>Noise in 0..1 at a world point; blotches are about grainScale x 10% of modelSize across.</summary>
     public float Sample(Vector3 worldPos, float modelSize)
     {
         float cell = Mathf.Max(1e-5f, grainScale * 0.1f * Mathf.Max(modelSize, 1e-4f));
         Vector3 p = worldPos / cell;
+        int s = Mathf.RoundToInt(seed * 1000f);
         float sum = 0f, norm = 0f, amp = 1f;
         for (int octave = 0; octave < 4; octave++)
         {
-            sum += ValueNoise(p, seed + octave * 101) * amp;
+            sum += ValueNoise(p, s + octave * 101) * amp;
             norm += amp;
             amp *= 0.5f;
             p *= 2.03f;

@@ -14,10 +14,10 @@ namespace JalnoNor.FurFactory
     {
         private const string Prefix = "smp.furfactory.";
 
-        public double contrast = 1;
-        public double midpoint = 0.5;
-        public double grain = 0.02;
-        public double brightness = 0;
+        public float contrast = 1f;
+        public float midpoint = 0.5f;
+        public float grain = 0.02f;
+        public float brightness;
         public bool invert;
         public string paletteId = "hide_tan";
         public int seed = 12345;
@@ -37,9 +37,9 @@ namespace JalnoNor.FurFactory
         {
             FurFactorySettings s = new FurFactorySettings();
             if (g == null) return s;
-            s.contrast = g.defaultContrast;
-            s.midpoint = g.defaultMidpoint;
-            s.grain = g.defaultGrain;
+            s.contrast = (float)g.defaultContrast;
+            s.midpoint = (float)g.defaultMidpoint;
+            s.grain = (float)g.defaultGrain;
             s.paletteId = string.IsNullOrEmpty(g.defaultPalette) ? "none" : g.defaultPalette;
             for (int i = 0; i < g.options.Count; i++) s.options[g.options[i].id] = g.options[i].defaultValue;
             return s;
@@ -49,10 +49,10 @@ namespace JalnoNor.FurFactory
         public static FurFactorySettings Load(TfGenerator g)
         {
             FurFactorySettings s = FromDefaults(g);
-            s.contrast = PlayerPrefs.GetFloat(Prefix + "contrast", (float)s.contrast);
-            s.midpoint = PlayerPrefs.GetFloat(Prefix + "midpoint", (float)s.midpoint);
-            s.grain = PlayerPrefs.GetFloat(Prefix + "grain", (float)s.grain);
-            s.brightness = PlayerPrefs.GetFloat(Prefix + "brightness", (float)s.brightness);
+            s.contrast = PlayerPrefs.GetFloat(Prefix + "contrast", s.contrast);
+            s.midpoint = PlayerPrefs.GetFloat(Prefix + "midpoint", s.midpoint);
+            s.grain = PlayerPrefs.GetFloat(Prefix + "grain", s.grain);
+            s.brightness = PlayerPrefs.GetFloat(Prefix + "brightness", s.brightness);
             s.invert = PlayerPrefs.GetInt(Prefix + "invert", s.invert ? 1 : 0) != 0;
             s.paletteId = PlayerPrefs.GetString(Prefix + "palette", s.paletteId);
             s.seed = PlayerPrefs.GetInt(Prefix + "seed", s.seed);
