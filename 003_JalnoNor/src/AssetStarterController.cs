@@ -12,6 +12,8 @@ public abstract class AssetStarterController : MonoBehaviour
     public PaintEngine paintEngine;
     public LayerManager layerManager;
     public StatusBarController statusBar;
+    /// <summary>The prompt asked before the surface is built when askResolution is set and nothing is forced.</summary>
+    public ResolutionChoiceDialogController resolutionDialog;
 
     public string guideLayerName = "Guide";
     public string paintLayerName = "Paint";
@@ -28,6 +30,7 @@ public abstract class AssetStarterController : MonoBehaviour
     public bool lastWasError;
 
     private bool pending;
+    private GameObject built;
 
     /// <summary>Builds the object to paint; null when it cannot be built.</summary>
     public abstract GameObject BuildSurface();
@@ -70,13 +73,16 @@ public abstract class AssetStarterController : MonoBehaviour
                 return;
             }
         }
-        GameObject surface = BuildSurface();
-        if (surface == null)
+        if (forcedResolution <= 0 && askResolution && resolutionDialog != null)
         {
-            Report(GetType().Name + ": the surface could not be built.", true);
+            appManager.askResolutionOnNextLoad = false;
+            resolutionDialog.ShowForFreshCanvas(0, px =>
+            {
+                paintEngine.paintResolutionOverride = px;
+                BuildAndLoad();
+            });
             return;
         }
-        loaded = false;
         if (forcedResolution > 0)
         {
             paintEngine.paintResolutionOverride = forcedResolution;
@@ -86,13 +92,31 @@ public abstract class AssetStarterController : MonoBehaviour
         {
             appManager.askResolutionOnNextLoad = askResolution;
         }
+        BuildAndLoad();
+    }
+
+    void BuildAndLoad()
+    {
+        GameObject surface = BuildSurface();
+        if (surface == null)
+        {
+            Report(GetType().Name + ": the surface could not be built.", true);
+            return;
+        }
+        loaded = false;
         pending = true;
+        built = surface;
         appManager.LoadRebuiltModel(surface, null);
     }
 
     void HandlePaintReady()
     {
-        if (!pending) return;
+        if (!pending)
+        {
+            // Another model became paintable: this starter's surface is no longer the one shown.
+            if (appManager == null || appManager.modelImporter == null || appManager.modelImporter.currentModel != built) loaded = false;
+            return;
+        }
         pending = false;
         SetUpLayers();
         loaded = true;

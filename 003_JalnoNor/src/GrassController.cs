@@ -11,7 +11,6 @@ public class GrassController : AssetStarterController
 {
     public GrassCardBuilder builder;
     public GrassCardGuide guide;
-    public ResolutionChoiceDialogController resolutionDialog;
 
     /// <summary>atlas layouts offered, as cells across and down.</summary>
     public static readonly Vector2Int[] Layouts =

@@ -10,10 +10,11 @@ public class ProjectSaveMenu : MonoBehaviour
 
     public bool IsOpen { get { return menu != null && menu.parent != null; } }
 
-    public void Initialize(UIDocument doc, ProjectsPanelController panel)
+    public void Initialize(UIDocument doc, ProjectsPanelController panel = null)
     {
         uiDocument = doc;
-        projectsPanel = panel;
+        if (panel != null) projectsPanel = panel;
+        if (projectsPanel == null) projectsPanel = FindObjectOfType<ProjectsPanelController>(true);
     }
 
     /// <summary>Opens the menu under <paramref name="anchor"/>; opening it again closes it.</summary>
