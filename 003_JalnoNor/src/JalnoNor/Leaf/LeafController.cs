@@ -316,7 +316,6 @@ namespace JalnoNor.Leaf
             if (photo == null) return "Leaf: load a leaf photo first (Load Leaf Photo... on the Outline page).";
             if (outline == null || outline.Count < 3) return "Leaf: the outline needs at least 3 dots.";
             if (rebuilding) { RequestRebuild(0.3f); return ""; }
-            if (appManager == null || paintEngine == null) Start();
             bool restamp = IsLeafLoaded() && !freshNext;
             freshNext = false;
             FabricLayerSnapshot.Release(carry);
@@ -470,7 +469,7 @@ namespace JalnoNor.Leaf
             if (orbitCamera == null || t == null) return;
             MeshRenderer mr = leafFilter.GetComponent<MeshRenderer>();
             Bounds b = mr != null ? mr.bounds : new Bounds(t.position, Vector3.one * 0.1f);
-            if (withPhoto && backdrop != null && backdrop.shown && backdrop.HasBounds()) b.Encapsulate(backdrop.WorldBounds());
+            if (withPhoto && settings != null && settings.showPhoto && backdrop != null && backdrop.HasBounds()) b.Encapsulate(backdrop.WorldBounds());
             orbitCamera.FocusOn(b);
             Vector3 n = t.TransformDirection(Vector3.forward).normalized;
             float yaw = Mathf.Atan2(-n.x, -n.z) * Mathf.Rad2Deg;
@@ -583,7 +582,11 @@ namespace JalnoNor.Leaf
 
         void Update()
         {
-            if (rebuilding && Time.realtimeSinceStartup - rebuildStart > rebuildTimeout) rebuilding = false;
+            if (rebuilding && Time.realtimeSinceStartup - rebuildStart > rebuildTimeout)
+            {
+                rebuilding = false;
+                openOnReady = false;
+            }
             if (rebuildPending && !rebuilding && Time.unscaledTime >= rebuildAt)
             {
                 rebuildPending = false;
