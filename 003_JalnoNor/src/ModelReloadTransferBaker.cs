@@ -35,6 +35,7 @@ public class ModelReloadTransferBaker : MonoBehaviour
         if (paintEngine == null || layerManager == null || model == null) { reason = "the new model is not ready to paint."; return false; }
         if (rasterizer == null) rasterizer = GetComponent<MeshBakeRasterizer>();
         if (rasterizer == null) rasterizer = gameObject.AddComponent<MeshBakeRasterizer>();
+        if (statusBar != null) statusBar.SetStatus("Carrying " + snapshot.layers.Count + " layer(s) of paint onto the new model...");
 
         // One grid over every old triangle, numbered part by part.
         var world = new List<Vector3>();
