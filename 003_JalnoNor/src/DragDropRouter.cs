@@ -1,5 +1,4 @@
 using System.IO;
-using CollabWorkspace;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
