@@ -40,7 +40,7 @@ public class OwnNR2Tests
         Assert.Equal(255, flat[5].r);
         Assert.Equal(188, flat[0].r);
 
-        // sRGB 188 is about half the light, so diffusion in RGB space turns roughly 74% of it white.
+        // Diffusion in RGB works on the stored values, so about 188 / 255 = 74% of the pixels turn white.
         q.matchSpace = 0;
         Color32[] dithered = q.Quantize(src, w, h, palette, PaletteMatchQuantizer.DitherDiffuse, 1f);
         int white = 0;
