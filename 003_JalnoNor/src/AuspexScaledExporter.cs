@@ -8,7 +8,7 @@ using UnityEngine;
 /// per model unit, so STL files come out in millimetres (what slicers expect) and glTF files in
 /// metres. Refuses, with the step still missing, until the measurement is complete.
 /// </summary>
-public class AuspexScaledExporter : MonoBehaviour
+public class AuspexScaledExporter : AuspexExporter
 {
     public AuspexMeasurement measurement;
     public GlbPbrSceneExporter glbExporter;
