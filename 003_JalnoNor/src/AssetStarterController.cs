@@ -12,6 +12,7 @@ public abstract class AssetStarterController : MonoBehaviour
     public PaintEngine paintEngine;
     public LayerManager layerManager;
     public StatusBarController statusBar;
+    public ResolutionChoiceDialogController resolutionDialog;
 
     public string guideLayerName = "Guide";
     public string paintLayerName = "Paint";

@@ -12,7 +12,7 @@ public class BakeBreakupNoise : MonoBehaviour
     [Range(0f, 1f)] public float amount = 0.7f;
     [Range(0.05f, 2f)] public float grainScale = 0.5f;
     [Range(0.25f, 4f)] public float contrast = 1.5f;
-    public int seed = 1;
+    public float seed = 1f;
 
     /// <summary>Noise in 0..1 at a world point; blotches are about grainScale x 10% of modelSize across.</summary>
     public float Sample(Vector3 worldPos, float modelSize)
@@ -22,7 +22,7 @@ public class BakeBreakupNoise : MonoBehaviour
         float sum = 0f, norm = 0f, amp = 1f;
         for (int octave = 0; octave < 4; octave++)
         {
-            sum += ValueNoise(p, seed + octave * 101) * amp;
+            sum += ValueNoise(p, Mathf.RoundToInt(seed) + octave * 101) * amp;
             norm += amp;
             amp *= 0.5f;
             p *= 2.03f;

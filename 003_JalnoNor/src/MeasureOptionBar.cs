@@ -10,7 +10,7 @@ public class MeasureOptionBar : MonoBehaviour
 {
     public MeasureState measureState;
     public MeasureCalibrateWindow calibrateWindow;
-    public AuspexExporter exporter;
+    public AuspexScaledExporter exporter;
     public StatusBarController statusBar;
 
     ToolsPanel toolsPanel;

@@ -10,10 +10,9 @@ public class ProjectSaveMenu : MonoBehaviour
 
     public bool IsOpen { get { return menu != null && menu.parent != null; } }
 
-    public void Initialize(UIDocument doc, ProjectsPanelController panel)
+    public void Initialize(UIDocument doc)
     {
         uiDocument = doc;
-        projectsPanel = panel;
     }
 
     /// <summary>Opens the menu under <paramref name="anchor"/>; opening it again closes it.</summary>

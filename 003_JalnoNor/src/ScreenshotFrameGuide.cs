@@ -18,8 +18,9 @@ public class ScreenshotFrameGuide : MonoBehaviour
     readonly VisualElement[] shades = new VisualElement[4];
     bool visible;
 
-    public void Initialize(UIDocument doc)
+    public void Initialize(UIDocument doc, ScreenshotCapture shot)
     {
+        capture = shot;
         if (doc == null || doc.rootVisualElement == null) return;
         host = doc.rootVisualElement.Q("viewport-overlay") ?? doc.rootVisualElement;
         layer = Piece(host);

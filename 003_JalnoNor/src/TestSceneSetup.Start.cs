@@ -13,6 +13,7 @@ using JalnoNor.ScaleFactory;
 using JalnoNor.SpaceMetal;
 using JalnoNor.SpherePainter;
 using JalnoNor.TextureFactory;
+using JalnoNor.Tutor;
 using TriLibCore;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -14,10 +14,10 @@ namespace JalnoNor.FurFactory
     {
         private const string Prefix = "smp.furfactory.";
 
-        public double contrast = 1;
-        public double midpoint = 0.5;
-        public double grain = 0.02;
-        public double brightness = 0;
+        public float contrast = 1f;
+        public float midpoint = 0.5f;
+        public float grain = 0.02f;
+        public float brightness = 0f;
         public bool invert;
         public string paletteId = "hide_tan";
         public int seed = 12345;
@@ -37,9 +37,9 @@ namespace JalnoNor.FurFactory
         {
             FurFactorySettings s = new FurFactorySettings();
             if (g == null) return s;
-            s.contrast = g.defaultContrast;
-            s.midpoint = g.defaultMidpoint;
-            s.grain = g.defaultGrain;
+            s.contrast = (float)g.defaultContrast;
+            s.midpoint = (float)g.defaultMidpoint;
+            s.grain = (float)g.defaultGrain;
             s.paletteId = string.IsNullOrEmpty(g.defaultPalette) ? "none" : g.defaultPalette;
             for (int i = 0; i < g.options.Count; i++) s.options[g.options[i].id] = g.options[i].defaultValue;
             return s;

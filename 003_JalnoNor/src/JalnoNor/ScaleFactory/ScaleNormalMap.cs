@@ -11,8 +11,9 @@ namespace JalnoNor.ScaleFactory
     /// </summary>
     public static class ScaleNormalMap
     {
-        public static Color32[] FromHeights(float[] heights, int w, int h, float strength)
+        public static Color32[] FromHeights(float[] heights, int w, int h, double strengthIn)
         {
+            float strength = (float)strengthIn;
             var px = new Color32[w * h];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
