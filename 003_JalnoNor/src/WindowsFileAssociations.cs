@@ -85,6 +85,7 @@ public class WindowsFileAssociations : MonoBehaviour
     public void Start()
     {
         if (OSOpenBootstrap.handedOff) return;      // this copy is closing
+        if (Application.platform != RuntimePlatform.WindowsPlayer) return;   // the registry is Windows' alone
         if (registerOnStartup) { RegisterIfNeeded(); }
     }
 
