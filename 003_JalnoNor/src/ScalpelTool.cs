@@ -242,7 +242,7 @@ public class ScalpelTool : MonoBehaviour
         if (marked == null || marked.Count == 0)
         {
             if (smr == null) polyShave.ExternalCancel();
-            else skinnedCutter.Commit(edit, true);
+            else skinnedCutter.Abandon(edit);
             return false;
         }
         if (splitParts)
@@ -259,7 +259,7 @@ public class ScalpelTool : MonoBehaviour
         if (!ScalpelHoleFiller.Cut(edit, marked, fill, out why))
         {
             if (smr == null) polyShave.ExternalCancel();
-            else skinnedCutter.Commit(edit, true);
+            else skinnedCutter.Abandon(edit);
             Refuse("nothing changed - " + why + ".");
             return false;
         }
