@@ -18,8 +18,9 @@ namespace UnityEngine.UIElements
 
         private void Set<T>(T value, bool layout, [CallerMemberName] string key = null)
         {
+            bool same = values.TryGetValue(key, out object old) && Equals(old, value);
             values[key] = value;
-            if (layout)
+            if (layout && !same)
             {
                 owner.OnStyleChanged();
             }

@@ -38,8 +38,12 @@ namespace UnityEngine.UIElements
 
         public virtual void SetValueWithoutNotify(string newValue)
         {
-            textValue = newValue ?? string.Empty;
-            Panel.TouchLayout();
+            string text = newValue ?? string.Empty;
+            if (text != textValue)
+            {
+                textValue = text;
+                Panel.TouchLayout();
+            }
         }
 
         public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
