@@ -322,6 +322,7 @@ public partial class TestSceneSetup : MonoBehaviour
         skinnedUVRebuildApplier = GetOrAddBackend<SkinnedUVRebuildApplier>();
         staticUVRebuildApplier = GetOrAddBackend<StaticUVRebuildApplier>();
         uvSizeAdvisor = GetOrAddBackend<UVSizeAdvisor>();
+        glbSkinnedExporter = GetOrAddBackend<GlbSkinnedSceneExporter>();
         skinnedRebuildGlbSaver = GetOrAddBackend<SkinnedRebuildGlbSaver>();
         uvUnwrapController = GetOrAddUI<UVUnwrapController>();
         uvCombineBaker = GetOrAddBackend<UVCombineBaker>();
@@ -425,6 +426,7 @@ public partial class TestSceneSetup : MonoBehaviour
         featureReveal = GetOrAddUI<FeatureRevealHighlighter>();
         hiddenLayerReveal = GetOrAddUI<HiddenLayerReveal>();
         hiddenLayerPaintGate = GetOrAddUI<HiddenLayerPaintGate>();
+        hiddenLayerCursor = GetOrAddUI<HiddenLayerCursor>();
         brushCornerBadge = GetOrAddUI<BrushCornerBadge>();
         ghostedMeshToolCursor = GetOrAddUI<GhostedMeshToolCursor>();
         emptyAreaWatcher = GetOrAddUI<EmptyAreaWatcher>();
@@ -503,6 +505,8 @@ public partial class TestSceneSetup : MonoBehaviour
         smartDeleteTool = GetOrAddUI<SmartDeleteController>();
         smartDeleteOptionBar = GetOrAddUI<SmartDeleteOptionBar>();
         sprayCursorOverlay = GetOrAddUI<SprayCursorOverlay>();
+        airbrushCursorOverlay = GetOrAddUI<AirbrushCursorOverlay>();
+        lineCursorOverlay = GetOrAddUI<LineCursorOverlay>();
         wireframeOverlay = GetOrAddUI<WireframeOverlay>();
         uvSeamOverlay = GetOrAddUI<UVSeamOverlay>();
         normalLinesOverlay = GetOrAddUI<NormalLinesOverlay>();
@@ -533,6 +537,7 @@ public partial class TestSceneSetup : MonoBehaviour
         stylusModeTracker = GetOrAddBackend<StylusModeTracker>();
         touchPointerTracker = GetOrAddBackend<TouchPointerTracker>();
         touchPointerSelfTest = GetOrAddBackend<TouchPointerSelfTest>();
+        joystickGate = GetOrAddUI<JoystickInputGate>();
         defaultFoldersPanel = GetOrAddUI<DefaultFoldersPanel>();
         uiScalePanel = GetOrAddUI<UIScaleSettingsPanel>();
         memorySettingsPanel = GetOrAddUI<MemorySettingsPanel>();
@@ -619,6 +624,7 @@ public partial class TestSceneSetup : MonoBehaviour
         measureRuler = GetOrAddUI<MeasureRulerOverlay>();
         focusToolbar = GetOrAddUI<FocusToolbarController>();
         gemTool = GetOrAddUI<GemToolController>();
+        gemOptionBar = GetOrAddUI<GemOptionBar>();
         retopoTool = GetOrAddUI<RetopoToolController>();
         retopoBuilder = GetOrAddBackend<RetopoMeshBuilder>();
         retopoHistory = GetOrAddBackend<RetopoHistory>();
@@ -687,6 +693,7 @@ public partial class TestSceneSetup : MonoBehaviour
         FbxExportMaterialSwap fbxExportMaterialSwap = GetOrAddBackend<FbxExportMaterialSwap>();
         FbxTextureNodeCapture fbxTextureNodeCapture = GetOrAddUI<FbxTextureNodeCapture>();
         Flat2DDabRenderer flat2DDabRenderer = GetOrAddBackend<Flat2DDabRenderer>();
+        GhostMirrorDebug ghostMirrorDebug = GetOrAddBackend<GhostMirrorDebug>();
         GizmoRollArrows gizmoRollArrows = GetOrAddBackend<GizmoRollArrows>();
         GlbHeightMapReader glbHeightMapReader = GetOrAddBackend<GlbHeightMapReader>();
         GlowEmissivePass glowEmissivePass = GetOrAddBackend<GlowEmissivePass>();
@@ -720,10 +727,20 @@ public partial class TestSceneSetup : MonoBehaviour
         MeshLocateController meshLocateController = GetOrAddUI<MeshLocateController>();
         MeshNormalFlipper meshNormalFlipper = GetOrAddBackend<MeshNormalFlipper>();
         MeshNormalSmoother meshNormalSmoother = GetOrAddBackend<MeshNormalSmoother>();
+        MirrorBrushController mirrorBrushController = GetOrAddUI<MirrorBrushController>();
+        NewProjectFooterBar newProjectFooterBar = GetOrAddUI<NewProjectFooterBar>();
+        NewProjectHelpIcons newProjectHelpIcons = GetOrAddUI<NewProjectHelpIcons>();
+        NewProjectHelpLinks newProjectHelpLinks = GetOrAddBackend<NewProjectHelpLinks>();
+        NewProjectRecentList newProjectRecentList = GetOrAddBackend<NewProjectRecentList>();
+        NewProjectRecentProjects newProjectRecentProjects = GetOrAddBackend<NewProjectRecentProjects>();
+        NewProjectStarterCards newProjectStarterCards = GetOrAddBackend<NewProjectStarterCards>();
+        NewProjectTabs newProjectTabs = GetOrAddBackend<NewProjectTabs>();
         PasteImageController pasteImageController = GetOrAddUI<PasteImageController>();
         PasteIntoLayerController pasteIntoLayerController = GetOrAddUI<PasteIntoLayerController>();
         PbrBrightnessMatch pbrBrightnessMatch = GetOrAddBackend<PbrBrightnessMatch>();
+        PbrDecalAlpha pbrDecalAlpha = GetOrAddBackend<PbrDecalAlpha>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
+        PbrDecalInstaller pbrDecalInstaller = GetOrAddBackend<PbrDecalInstaller>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
         PbrDecalOverlay pbrDecalOverlay = GetOrAddUI<PbrDecalOverlay>();
         PbrDecalStore pbrDecalStore = GetOrAddBackend<PbrDecalStore>();
@@ -756,6 +773,7 @@ public partial class TestSceneSetup : MonoBehaviour
         SelectionMover selectionMover = GetOrAddBackend<SelectionMover>();
         SelectionNames selectionNames = GetOrAddBackend<SelectionNames>();
         SelectionPicker selectionPicker = GetOrAddUI<SelectionPicker>();
+        SkyboxBackgroundController skyboxBackgroundController = GetOrAddUI<SkyboxBackgroundController>();
         SnowField snowField = GetOrAddBackend<SnowField>();
         SnowLook snowLook = GetOrAddBackend<SnowLook>();
         SnowMeshBuilder snowMeshBuilder = GetOrAddBackend<SnowMeshBuilder>();
@@ -765,6 +783,7 @@ public partial class TestSceneSetup : MonoBehaviour
         SnowSmoother snowSmoother = GetOrAddBackend<SnowSmoother>();
         SnowTool snowTool = GetOrAddUI<SnowTool>();
         StampToolController stampToolController = GetOrAddUI<StampToolController>();
+        StrataGenerator strataGenerator = GetOrAddBackend<StrataGenerator>();
         StrataOptionBar strataOptionBar = GetOrAddUI<StrataOptionBar>();
         StrataOptionsPanel strataOptionsPanel = GetOrAddUI<StrataOptionsPanel>();
         StrataOverlay strataOverlay = GetOrAddUI<StrataOverlay>();
@@ -800,6 +819,7 @@ public partial class TestSceneSetup : MonoBehaviour
         ToolLayerPaintGate toolLayerPaintGate = GetOrAddUI<ToolLayerPaintGate>();
         ToolLayerRegistry toolLayerRegistry = GetOrAddBackend<ToolLayerRegistry>();
         TouchGestureController touchGestureController = GetOrAddUI<TouchGestureController>();
+        TransparencyMaskApplier transparencyMaskApplier = GetOrAddBackend<TransparencyMaskApplier>();
         TrimQuadMesh trimQuadMesh = GetOrAddBackend<TrimQuadMesh>();
         TrimSheet trimSheet = GetOrAddBackend<TrimSheet>();
         TrimSheetController trimSheetController = GetOrAddUI<TrimSheetController>();
@@ -874,10 +894,13 @@ public partial class TestSceneSetup : MonoBehaviour
         inputBlocker.appManager = appManager;
         inputBlocker.submeshVisibility = submeshVisibilityController;
         inputBlocker.hiddenLayerGate = hiddenLayerPaintGate;
+        toolbar.uiDocument = uiDoc;
+        toolbar.appManager = appManager;
         toolsPanel.paintEngine = paintEngine;
         toolsPanel.lineTool = lineTool;
         toolsPanel.polygonFill = polygonFill;
         toolsPanel.stampTool = stampToolController;
+        toolsPanel.mirrorBrush = mirrorBrushController;
         toolsPanel.quickTexture = quickTexture;
         toolsPanel.blurBrush = blurBrush;
         toolsPanel.dodgeBurnBrush = dodgeBurnBrush;
@@ -957,8 +980,11 @@ public partial class TestSceneSetup : MonoBehaviour
         layersPanel.toolOpener = layerToolOpener;
         layersPanel.vectorList = vectorLayerList;
         layersPanel.bakeDown = layerBakeDown;
+        uvPreview.paintEngine = paintEngine;
+        uvPreview.appManager = appManager;
         paintingRig.appManager = appManager;
         paintingRig.paintEngine = paintEngine;
+        lightingPanel.skyboxBackground = skyboxBackgroundController;
         lightingPanel.brightnessMatch = pbrBrightnessMatch;
         lightingPanel.gradientBackdrop = gradientBackdrop;
         lightingPanel.clayPreview = clayPreviewController;
@@ -971,6 +997,7 @@ public partial class TestSceneSetup : MonoBehaviour
         lineTool.paintEngine = paintEngine;
         lineTool.appManager = appManager;
         lineTool.paintInputBlocker = inputBlocker;
+        lineSettingsPanel.lineTool = lineTool;
         gizmo.mainCamera = viewCamera;
         gizmoPanel.gizmo = gizmo;
         gizmoPanel.rollArrows = gizmoRollArrows;
@@ -1024,6 +1051,7 @@ public partial class TestSceneSetup : MonoBehaviour
         decalBrush.symmetry = symmetry;
         decalBrush.brushAngle = brushAngleCutoff;
         decalBrush.surfaceIsland = surfaceIslandShared;
+        decalBrush.ghostMirrorDebug = ghostMirrorDebug;
         decalBrush.followBrush = smoothFollowBrush;
         decalBrush.shiftStroke = shiftStrokeModifier;
         decalBrush.depthLock = strokeDepthLock;
@@ -1042,6 +1070,8 @@ public partial class TestSceneSetup : MonoBehaviour
         sprayTool.paintInputBlocker = inputBlocker;
         sprayTool.settings = spraySettings;
         sprayTool.viewCamera = viewCamera;
+        spraySettingsPanel.sprayTool = sprayTool;
+        spraySettingsPanel.settings = spraySettings;
         airbrushTool.paintMask = paintMask;
         airbrushTool.statusBar = statusBar;
         airbrushTool.paintEngine = paintEngine;
@@ -1051,6 +1081,9 @@ public partial class TestSceneSetup : MonoBehaviour
         airbrushTool.viewCamera = viewCamera;
         airbrushSettingsPanel.airbrush = airbrushTool;
         airbrushSettingsPanel.settings = airbrushSettings;
+        wearTool.paintEngine = paintEngine;
+        wearTool.appManager = appManager;
+        wearSettingsPanel.wearTool = wearTool;
         bumpTool.paintEngine = paintEngine;
         bumpTool.appManager = appManager;
         bumpSettingsPanel.bumpTool = bumpTool;
@@ -1068,7 +1101,10 @@ public partial class TestSceneSetup : MonoBehaviour
         maskOverlay.viewCamera = viewCamera;
         multiverseOccluder.viewCamera = viewCamera;
         multiverseOccluder.paintEngine = paintEngine;
+        referenceMeshLoader.modelImporter = modelImporter;
+        referenceMeshLoader.statusBar = statusBar;
         multiverseCorrBaker.rasterizer = meshBakeRasterizer;
+        referenceViewCapture.viewCamera = viewCamera;
         tapeToolbar.uiDocument = uiDoc;
         tapeToolbar.paintMask = paintMask;
         tapeToolbar.maskPanel = maskPanel;
@@ -1094,6 +1130,9 @@ public partial class TestSceneSetup : MonoBehaviour
         textDecalTool.stampManager = stampManager;
         textDecalTool.paintEngine = paintEngine;
         textDecalWindow.fontLibrary = runtimeFontLibrary;
+        ghostOutlineButton.ghoster = meshGhoster;
+        stampAxisLockButton.uiDocument = uiDoc;
+        stampAxisLockButton.symmetry = symmetry;
         seamFixPanel.decalManager = decalManager;
         brushAnglePanel.cutoff = brushAngleCutoff;
         steepToggleButton.cutoff = brushAngleCutoff;
@@ -1274,6 +1313,14 @@ public partial class TestSceneSetup : MonoBehaviour
         meshPanel.lodResolver = appManager.lodResolver;
         meshPanel.uvPreview = uvPreview;
         meshPanel.newProjectWindow = newProjectWindow;
+        newProjectWindow.appManager = appManager;
+        newProjectWindow.tabs = newProjectTabs;
+        newProjectWindow.cards = newProjectStarterCards;
+        newProjectWindow.recentList = newProjectRecentList;
+        newProjectWindow.recentProjects = newProjectRecentProjects;
+        newProjectWindow.helpLinks = newProjectHelpLinks;
+        newProjectWindow.helpIcons = newProjectHelpIcons;
+        newProjectWindow.footer = newProjectFooterBar;
         starterCameraFramer.appManager = appManager;
         starterCameraFramer.orbitCamera = orbitCam;
         flat2DDocument.appManager = appManager;
@@ -1406,6 +1453,9 @@ public partial class TestSceneSetup : MonoBehaviour
         channelGroupTargeting.channelLayers = channelLayerManager;
         channelGroupTargeting.layerGroups = layerGroups;
         channelGroupTargeting.channelLink = layerChannelLink;
+        photoMeshBuilder.appManager = appManager;
+        photoMeshBuilder.paintEngine = paintEngine;
+        photoMeshBuilder.layerManager = layerManager;
         photoMeshWindow.meshBuilder = photoMeshBuilder;
         photoMeshWindow.statusBar = statusBar;
         photoMeshWindow.imageCache = imageCacheManager;
@@ -1531,6 +1581,7 @@ public partial class TestSceneSetup : MonoBehaviour
         exportPlanWindow.uiDocument = uiDoc;
         importRouter.animationFileLoader = animationFileLoader;
         importRouter.clipboardStarter = clipboardStarter;
+        importRouter.skyboxBackground = skyboxBackgroundController;
         importRouter.stampManager = stampManager;
         importRouter.abrImporter = abrImporter;
         importRouter.textureLibrary = textureLibrary;
@@ -1545,6 +1596,8 @@ public partial class TestSceneSetup : MonoBehaviour
         bevelNormalBaker.appManager = appManager;
         bevelNormalBaker.paintEngine = paintEngine;
         bevelNormalBaker.layerManager = layerManager;
+        bevelBakerController.appManager = appManager;
+        bevelBakerController.baker = bevelNormalBaker;
         uvTransferController.appManager = appManager;
         uvTransferController.baker = uvTransferBaker;
         uvTransferController.modelImporter = modelImporter;
@@ -1679,6 +1732,7 @@ public partial class TestSceneSetup : MonoBehaviour
         meshRebuildWindow.assignment = meshGroupAssignment;
         pbrStudioEnvForCheck.paintEngine = paintEngine;
         pbrStudioEnvForCheck.clayPreview = clayPreviewController;
+        pbrStudioEnvForCheck.skyboxBackground = skyboxBackgroundController;
         pbrStudioEnvForCheck.viewCamera = viewCamera;
         pbrStudioEnvForCheck.cubemapBuilder = studioCubemapBuilderForCheck;
         pbrStudioEnvForCheck.tonemap = pbrTonemapForCheck;
@@ -1704,6 +1758,7 @@ public partial class TestSceneSetup : MonoBehaviour
         referenceProjectionPainter.paintInputBlocker = inputBlocker;
         referenceProjectionPainter.meshGhoster = meshGhoster;
         referenceProjectionPainter.paintMask = paintMask;
+        referenceProjectionPainter.ghostMirrorDebug = ghostMirrorDebug;
         referenceProjectionPainter.symmetry = symmetry;
         referenceProjectionPainter.depthLock = strokeDepthLock;
         referenceDecalStamp.appManager = appManager;
@@ -1863,7 +1918,6 @@ public partial class TestSceneSetup : MonoBehaviour
         projectSaveButton.projectsPanel = projectsPanel;
         projectSaveButton.paintEngine = paintEngine;
         projectSaveButton.saveMenu = projectSaveMenu;
-        projectSaveMenu.projectsPanel = projectsPanel;
         fileCommands.newProjectWindow = newProjectWindow;
         fileCommands.openRouter = openFileRouter;
         fileCommands.projectsPanel = projectsPanel;
@@ -1883,8 +1937,11 @@ public partial class TestSceneSetup : MonoBehaviour
         osFileOpenReceiver.openRouter = openFileRouter;
         osFileOpenReceiver.appManager = appManager;
         osFileOpenReceiver.statusBar = statusBar;
+        appMenuButton.popup = appMenuPopup;
+        appMenuButton.menuBar = cwMenuBarController;
         registrationPanel.uiDocument = uiDoc;
         registrationPanel.registration = registrationManager;
+        licenseSettingsPanel.registration = registrationManager;
         updateChecker.statusBar = statusBar;
         autosaveSettingsPanel.autosave = projectAutosave;
         resetPreferencesPanel.uiDocument = uiDoc;
@@ -1893,6 +1950,7 @@ public partial class TestSceneSetup : MonoBehaviour
         eyedropper.viewCamera = viewCamera;
         eyedropper.paintInputBlocker = inputBlocker;
         eyedropper.toolsPanel = toolsPanel;
+        eraserLasso.viewCamera = viewCamera;
         crosshairOverlay.polygonFill = polygonFill;
         brushCursorOverlay.decalBrush = decalBrush;
         brushCursorOverlay.viewCamera = viewCamera;
@@ -1904,6 +1962,8 @@ public partial class TestSceneSetup : MonoBehaviour
         depthPaintPanel.depthLock = strokeDepthLock;
         streakSettingsPanel.uiDocument = uiDoc;
         streakSettingsPanel.brush = streakBrush;
+        importPbrPanel.seeder = importedPbrChannelSeeder;
+        importPbrPanel.statusBar = statusBar;
         importedPbrViewActivator.seeder = importedPbrChannelSeeder;
         importedPbrViewActivator.cascade = pbrViewCascade;
         importedPbrViewActivator.statusBar = statusBar;
@@ -2015,12 +2075,15 @@ public partial class TestSceneSetup : MonoBehaviour
         viewportToggles.uiDocument = uiDoc;
         scrollPanel.orbitCamera = orbitCam;
         scrollPanel.brushSettingsPanel = brushSettingsPanel;
+        importSilhouettePanel.appManager = appManager;
+        importSilhouettePanel.statusBar = statusBar;
         autoScalePanel.appManager = appManager;
         textureExportFormatPanel.uiDocument = uiDoc;
         rotationStylePanel.uiDocument = uiDoc;
         rotationStylePanel.orbitCamera = orbitCam;
         subPatchSettingsPanel.subpatchToggle = lwoSubpatchToggle;
         subPatchSettingsPanel.statusBar = statusBar;
+        brushSlidersSidePanel.statusBar = statusBar;
         brushCursorSettingsPanel.brushCursorOverlay = brushCursorOverlay;
         wireframeColorPanel.overlay = wireframeOverlay;
         crashReportPrompt.uploader = crashReportUploader;
@@ -2093,6 +2156,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrViewCascade.paintEngine = paintEngine;
         pbrViewCascade.clayPreview = clayPreviewController;
         pbrViewCascade.studioEnvironment = pbrStudioEnvForCheck;
+        pbrViewCascade.skyboxBackground = skyboxBackgroundController;
         pbrViewCascade.baseMaterial = submeshBaseMaterial;
         pbrViewCascade.modelOpacity = modelOpacityController;
         pbrViewCascade.submeshVisibility = submeshVisibilityController;
@@ -2115,6 +2179,9 @@ public partial class TestSceneSetup : MonoBehaviour
         autoSelectPanel.submeshSelection = submeshSelection;
         presentationSettingsPanel.overlay = presentationKeyOverlay;
         presentationKeyOverlay.uiDocument = uiDoc;
+        hoverInfoProbe.viewCamera = viewCamera;
+        visualDetailsPanel.uiDocument = uiDoc;
+        visualDetailsPanel.orbitCamera = orbitCam;
         modelPaintAudit.paintEngine = paintEngine;
         modelPaintAudit.modelImporter = modelImporter;
         idealTexelRuler.viewCamera = viewCamera;
@@ -2139,6 +2206,8 @@ public partial class TestSceneSetup : MonoBehaviour
         focusMeshTool.uiDocument = uiDoc;
         focusMeshTool.paintInputBlocker = inputBlocker;
         focusMeshTool.submeshVisibility = submeshVisibilityController;
+        pickBottomTool.orbitCamera = orbitCam;
+        pickBottomTool.uiDocument = uiDoc;
         focusPlaneTool.appManager = appManager;
         focusPlaneTool.orbitCamera = orbitCam;
         focusPlaneTool.uiDocument = uiDoc;
@@ -2160,6 +2229,7 @@ public partial class TestSceneSetup : MonoBehaviour
         focusToolbar.pickBottomTool = pickBottomTool;
         focusToolbar.focusPlaneTool = focusPlaneTool;
         focusToolbar.paintInputBlocker = inputBlocker;
+        gemTool.viewCamera = viewCamera;
         retopoTool.appManager = appManager;
         retopoTool.viewCamera = viewCamera;
         retopoTool.paintEngine = paintEngine;
@@ -2476,6 +2546,22 @@ public partial class TestSceneSetup : MonoBehaviour
         meshNormalFlipper.appManager = appManager;
         meshNormalSmoother.modelImporter = modelImporter;
         meshNormalSmoother.appManager = appManager;
+        mirrorBrushController.paintMask = paintMask;
+        mirrorBrushController.statusBar = statusBar;
+        mirrorBrushController.appManager = appManager;
+        mirrorBrushController.viewCamera = viewCamera;
+        mirrorBrushController.paintEngine = paintEngine;
+        mirrorBrushController.layerManager = layerManager;
+        mirrorBrushController.orbitCamera = orbitCam;
+        mirrorBrushController.paintInputBlocker = inputBlocker;
+        mirrorBrushController.uiDocument = uiDoc;
+        mirrorBrushController.brushSettings = decalSettings;
+        mirrorBrushController.symmetry = symmetry;
+        newProjectFooterBar.helpLinks = newProjectHelpLinks;
+        newProjectHelpLinks.window = newProjectWindow;
+        newProjectRecentList.appManager = appManager;
+        newProjectRecentList.window = newProjectWindow;
+        newProjectRecentProjects.window = newProjectWindow;
         pasteImageController.referenceImages = referenceImages;
         pasteImageController.imageCache = imageCacheManager;
         pasteImageController.uiDocument = uiDoc;
@@ -2483,14 +2569,21 @@ public partial class TestSceneSetup : MonoBehaviour
         pasteImageController.photoMeshDropZone = photoMeshDropZone;
         pasteIntoLayerController.layerManager = layerManager;
         pasteIntoLayerController.statusBar = statusBar;
+        pbrDecalAlpha.store = pbrDecalStore;
+        pbrDecalAlpha.baker = pbrDecalBaker;
+        pbrDecalAlpha.tool = pbrDecalTool;
+        pbrDecalAlpha.paintEngine = paintEngine;
+        pbrDecalAlpha.statusBar = statusBar;
         pbrDecalBaker.paintEngine = paintEngine;
         pbrDecalBaker.layerManager = layerManager;
         pbrDecalBaker.store = pbrDecalStore;
+        pbrDecalInstaller.viewCamera = viewCamera;
         pbrDecalOptionBar.uiDocument = uiDoc;
         pbrDecalOptionBar.tool = pbrDecalTool;
         pbrDecalOverlay.uiDocument = uiDoc;
         pbrDecalOverlay.tool = pbrDecalTool;
         pbrDecalTool.uiDocument = uiDoc;
+        pbrDecalTool.installer = pbrDecalInstaller;
         pbrDecalTool.store = pbrDecalStore;
         pbrDecalTool.baker = pbrDecalBaker;
         pbrDecalTool.overlay = pbrDecalOverlay;
@@ -2604,6 +2697,7 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionPicker.orbitCamera = orbitCam;
         selectionPicker.viewCamera = viewCamera;
         selectionPicker.paintInputBlocker = inputBlocker;
+        skyboxBackgroundController.viewCamera = viewCamera;
         snowField.paintEngine = paintEngine;
         snowMeshBuilder.field = snowField;
         snowMeshBuilder.look = snowLook;
@@ -2647,6 +2741,7 @@ public partial class TestSceneSetup : MonoBehaviour
         strataOptionBar.optionsPanel = strataOptionsPanel;
         strataOptionsPanel.uiDocument = uiDoc;
         strataOptionsPanel.tool = strataTool;
+        strataOptionsPanel.generator = strataGenerator;
         strataOverlay.uiDocument = uiDoc;
         strataOverlay.tool = strataTool;
         strataTool.appManager = appManager;
@@ -2661,6 +2756,7 @@ public partial class TestSceneSetup : MonoBehaviour
         strataTool.field = terrainBuilderField;
         strataTool.terrainMesh = terrainBuilderMesh;
         strataTool.size = terrainBuilderSize;
+        strataTool.generator = strataGenerator;
         strataTool.overlay = strataOverlay;
         strataTool.optionBar = strataOptionBar;
         strataTool.optionsPanel = strataOptionsPanel;
@@ -2742,6 +2838,7 @@ public partial class TestSceneSetup : MonoBehaviour
         toolLayerRegistry.decalStore = pbrDecalStore;
         touchGestureController.orbitCamera = orbitCam;
         touchGestureController.shortcuts = keyboardShortcuts;
+        transparencyMaskApplier.decalAlpha = pbrDecalAlpha;
         trimQuadMesh.sheet = trimSheet;
         trimSheetController.sheet = trimSheet;
         trimSheetController.quadMesh = trimQuadMesh;
@@ -2749,6 +2846,7 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetController.paintEngine = paintEngine;
         trimSheetController.layerManager = layerManager;
         trimSheetController.statusBar = statusBar;
+        trimSheetController.resolutionDialog = resolutionChoiceDialog;
         trimSheetHighlight.quadMesh = trimQuadMesh;
         trimSheetOptionBar.uiDocument = uiDoc;
         trimSheetOptionBar.tool = trimSheetTool;
