@@ -55,6 +55,12 @@ public class OnlineMaterialCatalog : MonoBehaviour
     private int inFlight = 0;
     private bool everLoaded = false;
 
+    /// <summary>No caller initializes the catalogue before its searches run, so it reads the user setting on waking.</summary>
+    private void Awake()
+    {
+        Initialize();
+    }
+
     /// <summary>Read the user setting and create the three providers the first time.</summary>
     public void Initialize()
     {

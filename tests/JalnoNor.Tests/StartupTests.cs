@@ -16,4 +16,20 @@ public class StartupTests
         Assert.Contains("[ModelImporter] Built smooth test Sphere.", output);
         Assert.DoesNotContain("Exception", output);
     }
+
+    [Fact]
+    public void LauncherHandsAModelPathToTheAppWhichOpensIt()
+    {
+        string model = Path.Combine(Path.GetTempPath(), "startup test quad.obj");
+        File.WriteAllText(model, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 2/2 3/3 4/4\n");
+
+        string output;
+        int code = ProgramFolder.Run(Path.Combine(ProgramFolder.Root, "JalnoNorLauncher.exe"), new[] { model }, out output, null, 200);
+
+        Assert.Equal(0, code);
+        // LaunchArgsFiles -> OSOpenInbox -> the app's open-file route -> the OBJ importer.
+        Assert.Contains("[AppManager] LoadModelFromPath: " + model, output);
+        Assert.Contains("[ModelImporter] Fast OBJ loaded.", output);
+        Assert.DoesNotContain("sketchfab.com", output);
+    }
 }
