@@ -1,91 +1,20 @@
 using UnityEngine;
 using UnityEngine.UIElements;
 
-/// <summary>
-/// Reticle for the Dirt brush: a ring of the brush radius projected at the surface under the
-/// pointer, in the theme accent colour. Hidden over UI, while tools are dormant, when the Dirt
-/// tool is not armed, or when the reticle is switched off in the cursor settings.
-/// </summary>
-public class DirtCursorOverlay : MonoBehaviour
+/// <summary>Reticle for the Dirt brush: a ring of the brush radius at the surface under the pointer.</summary>
+public class DirtCursorOverlay : BrushRingCursorOverlay
 {
-    public float thickness = 1.5f;
-    public float minCircleRadius = 5f;
-    public float maxCircleRadius = 600f;
-    public bool showReticle = true;
-
     public DirtToolController dirtTool;
-    public UIThemeController theme;
 
-    UIDocument uiDocument;
-    VisualElement ring;
-    float lastRadiusPanel = 40f;
+    protected override string RingName { get { return "dirt-cursor"; } }
 
-    /// <summary>Master on/off for the reticle; off keeps it hidden.</summary>
-    public void SetReticleEnabled(bool on)
-    {
-        showReticle = on;
-        if (!on) Hide();
-    }
-
-    void Start()
-    {
-        showReticle = UserPreferences.GetBrushReticle(true);
-    }
-
-    void Update()
+    protected override bool ToolArmed()
     {
         if (dirtTool == null) dirtTool = FindObjectOfType<DirtToolController>(true);
-        if (!showReticle || dirtTool == null || !dirtTool.dirtActive || !PointerInput.HasDevice()
-            || (dirtTool.paintInputBlocker != null && dirtTool.paintInputBlocker.ToolsDormant)) { Hide(); return; }
-        if (ring == null && !Build()) return;
-        IPanel panel = uiDocument.rootVisualElement.panel;
-        if (panel == null) { Hide(); return; }
-        Vector2 mouse = PointerInput.Position();
-        Vector2 local = ToPanel(mouse);
-        if (panel.Pick(local) != null && !PointerInput.IsPressed()) { Hide(); return; }
-        if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
-        Color c = theme != null ? theme.GetAccent() : new Color(0.10f, 0.90f, 1f, 1f);
-        float r = Mathf.Clamp(ScreenRadius(mouse), minCircleRadius, maxCircleRadius);
-        var s = ring.style;
-        s.left = local.x - r; s.top = local.y - r; s.width = r * 2f; s.height = r * 2f;
-        s.borderTopLeftRadius = r; s.borderTopRightRadius = r; s.borderBottomLeftRadius = r; s.borderBottomRightRadius = r;
-        s.borderTopWidth = thickness; s.borderBottomWidth = thickness; s.borderLeftWidth = thickness; s.borderRightWidth = thickness;
-        s.borderTopColor = c; s.borderBottomColor = c; s.borderLeftColor = c; s.borderRightColor = c;
-        s.display = DisplayStyle.Flex;
+        return dirtTool != null && dirtTool.dirtActive && (dirtTool.paintInputBlocker == null || !dirtTool.paintInputBlocker.ToolsDormant);
     }
 
-    bool Build()
-    {
-        uiDocument = dirtTool.uiDocument != null ? dirtTool.uiDocument : FindObjectOfType<UIDocument>();
-        if (uiDocument == null || uiDocument.rootVisualElement == null) return false;
-        ring = new VisualElement { name = "dirt-cursor" };
-        ring.pickingMode = PickingMode.Ignore;
-        ring.style.position = Position.Absolute;
-        ring.style.display = DisplayStyle.None;
-        uiDocument.rootVisualElement.Add(ring);
-        return true;
-    }
-
-    Vector2 ToPanel(Vector2 screen)
-    {
-        return RuntimePanelUtils.ScreenToPanel(uiDocument.rootVisualElement.panel, new Vector2(screen.x, Screen.height - screen.y));
-    }
-
-    float ScreenRadius(Vector2 screenPos)
-    {
-        Camera cam = dirtTool.viewCamera != null ? dirtTool.viewCamera : Camera.main;
-        if (cam == null) return lastRadiusPanel;
-        RaycastHit hit;
-        if (!Physics.Raycast(cam.ScreenPointToRay(screenPos), out hit, Mathf.Infinity, OrientationGizmo.PaintRaycastMask())) return lastRadiusPanel;
-        float radius = dirtTool.brushSettings != null ? dirtTool.brushSettings.radius : 0.25f;
-        Vector3 a = cam.WorldToScreenPoint(hit.point);
-        Vector3 b = cam.WorldToScreenPoint(hit.point + cam.transform.right * radius);
-        lastRadiusPanel = Vector2.Distance(ToPanel(a), ToPanel(b));
-        return lastRadiusPanel;
-    }
-
-    void Hide()
-    {
-        if (ring != null) ring.style.display = DisplayStyle.None;
-    }
+    protected override UIDocument ToolDocument { get { return dirtTool.uiDocument; } }
+    protected override Camera ToolCamera { get { return dirtTool.viewCamera; } }
+    protected override float BrushRadius { get { return dirtTool.brushSettings != null ? dirtTool.brushSettings.radius : 0.25f; } }
 }
