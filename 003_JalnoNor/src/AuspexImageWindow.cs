@@ -8,7 +8,7 @@ using UnityEngine.UIElements;
 /// card) and two on the thing being measured. The clicks are turned into photo pixels and handed
 /// to the measurement; the status line says which step is next.
 /// </summary>
-public class AuspexImageWindow : MonoBehaviour
+public class AuspexImageWindow : FloatingToolWindow
 {
     public AuspexMeasurement measurement;
     public ReferenceImageController referenceImages;
@@ -16,17 +16,15 @@ public class AuspexImageWindow : MonoBehaviour
     public PhotoMeshWindowController photoMeshWindow;
     public StatusBarController statusBar;
 
-    private UIDocument uiDocument;
-    private VisualElement window;
     private VisualElement photo;
     private Label status;
-    private bool open;
 
-    public bool IsOpen { get { return open; } }
+    protected override string WindowName { get { return "auspex-image-window"; } }
+    protected override string WindowTitle { get { return "Measure Photo"; } }
 
-    public void Initialize(UIDocument doc)
+    public override void Initialize(UIDocument doc)
     {
-        uiDocument = doc;
+        base.Initialize(doc);
         if (measurement != null) measurement.OnChanged += Refresh;
     }
 
@@ -35,22 +33,9 @@ public class AuspexImageWindow : MonoBehaviour
         if (measurement != null) measurement.OnChanged -= Refresh;
     }
 
-    public void SetOpen(bool value)
+    protected override void OnOpened()
     {
-        if (value && !Build()) return;
-        open = value;
-        if (window == null) return;
-        window.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
-        if (value)
-        {
-            window.BringToFront();
-            Refresh();
-        }
-    }
-
-    public void Toggle()
-    {
-        SetOpen(!open);
+        Refresh();
     }
 
     public void ChoosePhoto()
@@ -85,26 +70,11 @@ public class AuspexImageWindow : MonoBehaviour
         else measurement.SetObjPoint(1, pixel);
     }
 
-    bool Build()
+    protected override void BuildContent()
     {
-        if (window != null && window.panel != null) return true;
-        if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
-        VisualElement root = uiDocument != null ? uiDocument.rootVisualElement : null;
-        if (root == null) return false;
-        window = new VisualElement();
-        window.name = "auspex-image-window";
-        window.style.position = Position.Absolute;
         window.style.left = 80f;
         window.style.top = 80f;
         window.style.width = 520f;
-        window.style.backgroundColor = WindowTitleBar.WindowBackground;
-        VisualElement header = new VisualElement();
-        WindowTitleBar.StyleHeader(header);
-        header.Add(WindowTitleBar.CreateCloseButton(() => SetOpen(false), "Close"));
-        Label title = WindowTitleBar.CreateTitle("Measure Photo");
-        title.pickingMode = PickingMode.Ignore;
-        header.Add(title);
-        window.Add(header);
         Button choose = new Button(ChoosePhoto);
         choose.text = "Choose Photo...";
         choose.AddToClassList("tbtn");
@@ -117,10 +87,6 @@ public class AuspexImageWindow : MonoBehaviour
         status = new Label("");
         status.style.whiteSpace = WhiteSpace.Normal;
         window.Add(status);
-        window.style.display = DisplayStyle.None;
-        (root.Q(null, "app") ?? root).Add(window);
-        FloatingWindowDrag.Attach(window, header);
-        return true;
     }
 
     /// <summary>Element coordinates to photo pixels (the photo is fitted inside the element, y up).</summary>

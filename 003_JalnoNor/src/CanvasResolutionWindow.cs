@@ -7,24 +7,22 @@ using UnityEngine.UIElements;
 /// and 512 / 1K / 2K / 4K / 8K buttons. It resizes the same way the Settings section does:
 /// through the CanvasResizer, always asking first with the confirm dialog.
 /// </summary>
-public class CanvasResolutionWindow : MonoBehaviour
+public class CanvasResolutionWindow : FloatingToolWindow
 {
     public CanvasResizer resizer;
     public CanvasResizeConfirmDialog confirmDialog;
 
     private static readonly int[] Sizes = { 512, 1024, 2048, 4096, 8192 };
 
-    private UIDocument uiDocument;
-    private VisualElement window;
     private Label currentLabel;
     private Label statusLabel;
-    private bool open;
 
-    public bool IsOpen { get { return open; } }
+    protected override string WindowName { get { return "canvas-resolution-window"; } }
+    protected override string WindowTitle { get { return "Canvas Resolution"; } }
 
-    public void Initialize(UIDocument doc)
+    public override void Initialize(UIDocument doc)
     {
-        uiDocument = doc;
+        base.Initialize(doc);
         if (resizer == null) resizer = FindObjectOfType<CanvasResizer>(true);
         if (confirmDialog == null) confirmDialog = FindObjectOfType<CanvasResizeConfirmDialog>(true);
         if (resizer != null) resizer.OnResizeFinished += HandleResizeFinished;
@@ -35,50 +33,17 @@ public class CanvasResolutionWindow : MonoBehaviour
         if (resizer != null) resizer.OnResizeFinished -= HandleResizeFinished;
     }
 
-    public void SetOpen(bool value)
+    protected override void OnOpened()
     {
-        if (value && !Build()) return;
-        open = value;
-        if (window == null) return;
-        window.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
-        if (value)
-        {
-            window.BringToFront();
-            Refresh();
-        }
+        Refresh();
     }
 
-    public void Toggle()
+    protected override void BuildContent()
     {
-        SetOpen(!open);
-    }
-
-    bool Build()
-    {
-        if (window != null && window.panel != null) return true;
-        if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
-        VisualElement root = uiDocument != null ? uiDocument.rootVisualElement : null;
-        if (root == null) return false;
-        VisualElement layer = root.Q(null, "app") ?? root;
-        window = new VisualElement();
-        window.name = "canvas-resolution-window";
-        window.style.position = Position.Absolute;
         window.style.left = 160f;
         window.style.top = 120f;
         window.style.width = 360f;
-        window.style.backgroundColor = WindowTitleBar.WindowBackground;
-        VisualElement header = new VisualElement();
-        WindowTitleBar.StyleHeader(header);
-        header.Add(WindowTitleBar.CreateCloseButton(() => SetOpen(false), "Close"));
-        Label title = WindowTitleBar.CreateTitle("Canvas Resolution");
-        title.pickingMode = PickingMode.Ignore;
-        header.Add(title);
-        window.Add(header);
-        VisualElement body = new VisualElement();
-        body.style.paddingLeft = 10f;
-        body.style.paddingRight = 10f;
-        body.style.paddingTop = 8f;
-        body.style.paddingBottom = 10f;
+        VisualElement body = PaddedBody(10f, 8f, 10f);
         currentLabel = new Label("");
         body.Add(currentLabel);
         VisualElement row = new VisualElement();
@@ -99,10 +64,6 @@ public class CanvasResolutionWindow : MonoBehaviour
         statusLabel.style.marginTop = 6f;
         body.Add(statusLabel);
         window.Add(body);
-        window.style.display = DisplayStyle.None;
-        layer.Add(window);
-        FloatingWindowDrag.Attach(window, header);
-        return true;
     }
 
     void Refresh()
