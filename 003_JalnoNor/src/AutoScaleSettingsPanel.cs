@@ -16,7 +16,7 @@ public class AutoScaleSettingsPanel : MonoBehaviour
         appManager = app;
         bool on = UserPreferences.GetAutoScaleOnImport(appManager == null || appManager.autoNormalizeHeight);
         if (appManager != null) appManager.autoNormalizeHeight = on;
-        toggle = AddToggle(doc, "auto-scale-toggle", "Auto scale on import",
+        toggle = SettingsToggle.Bind(doc, "auto-scale-toggle", "Auto scale on import",
             "Scale every imported model to a standard height. Off keeps the file's own size.", on, SetEnabled);
     }
 
@@ -25,27 +25,5 @@ public class AutoScaleSettingsPanel : MonoBehaviour
         if (appManager != null) appManager.autoNormalizeHeight = on;
         UserPreferences.SaveAutoScaleOnImport(on);
         if (toggle != null) toggle.SetValueWithoutNotify(on);
-    }
-
-    /// <summary>A toggle bound by name, or added to the settings section when the layout has none.</summary>
-    static Toggle AddToggle(UIDocument doc, string name, string label, string tip, bool value, System.Action<bool> changed)
-    {
-        if (doc == null || doc.rootVisualElement == null) return null;
-        VisualElement root = doc.rootVisualElement;
-        Toggle t = root.Q<Toggle>(name);
-        if (t == null)
-        {
-            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
-            CollapsibleSection section = host as CollapsibleSection;
-            if (section != null) host = section.Content;
-            if (host == null) return null;
-            t = new Toggle(label);
-            t.name = name;
-            t.tooltip = tip;
-            host.Add(t);
-        }
-        t.SetValueWithoutNotify(value);
-        t.RegisterValueChangedCallback(evt => changed(evt.newValue));
-        return t;
     }
 }

@@ -6,88 +6,20 @@ using UnityEngine.UIElements;
 /// session window, Stop while a request runs, Clear Style, and a line with the brush's state.
 /// Without an API key the line says so and Set Key points at the AI section of the sidebar.
 /// </summary>
-public class NanoBananaOptionBar : MonoBehaviour
+public class NanoBananaOptionBar : StatusChipOptionBar
 {
     public NanoBananaBrushController nanoBrush;
     public FeatureRevealHighlighter revealer;
-    public DecalSettings decalSettings;
-    public PaintEngine paintEngine;
-    public UIThemeController theme;
 
-    private UIDocument uiDocument;
-    private ToolsPanel toolsPanel;
-    private VisualElement barRoot;
-    private PopupChipBar chipBar;
     private Button sessionBtn, stopBtn, styleBtn, keyBtn;
-    private Label statusLabel;
-    private bool visible;
     private static Texture2D iconFallback;
 
-    public void Initialize(UIDocument doc, ToolsPanel tools)
+    protected override string ToolName { get { return ToolsPanel.ToolNanoBanana; } }
+    protected override string BarName { get { return "nano-banana-options"; } }
+
+    protected override void BuildContent(VisualElement panel)
     {
-        uiDocument = doc;
-        toolsPanel = tools;
-        if (toolsPanel != null) toolsPanel.OnToolChanged += OnToolChanged;
-    }
-
-    private void OnDestroy()
-    {
-        if (toolsPanel != null) toolsPanel.OnToolChanged -= OnToolChanged;
-        if (barRoot != null && barRoot.parent != null) barRoot.parent.Remove(barRoot);
-    }
-
-    private void OnToolChanged(string tool)
-    {
-        SetVisible(tool == ToolsPanel.ToolNanoBanana);
-    }
-
-    public void SetVisible(bool on)
-    {
-        visible = on;
-        if (on) EnsureBar();
-        if (barRoot != null) barRoot.style.display = on ? DisplayStyle.Flex : DisplayStyle.None;
-        if (!on)
-        {
-            if (chipBar != null) chipBar.ClosePopup();
-            return;
-        }
-        if (chipBar != null) { chipBar.RefreshTheme(); chipBar.RefreshValues(); }
-        Sync();
-    }
-
-    private void Update()
-    {
-        if (!visible || barRoot == null) return;
-        if (chipBar != null) chipBar.Tick(barRoot);
-        Sync();
-    }
-
-    private void EnsureBar()
-    {
-        if (barRoot != null || uiDocument == null || uiDocument.rootVisualElement == null) return;
-        if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
-        VisualElement root = uiDocument.rootVisualElement;
-        VisualElement host = root.Q<VisualElement>("central-tool-settings") ?? root.Q<VisualElement>("viewport-overlay")
-                           ?? root.Q<VisualElement>("app") ?? root;
-
-        barRoot = new VisualElement();
-        barRoot.name = "nano-banana-options";
-        barRoot.pickingMode = PickingMode.Ignore;
-        barRoot.style.flexDirection = FlexDirection.Row;
-        barRoot.style.justifyContent = Justify.Center;
-        VisualElement panel = new VisualElement();
-        panel.style.flexDirection = FlexDirection.Row;
-        panel.style.alignItems = Align.Center;
-        panel.style.paddingLeft = panel.style.paddingRight = 8f;
-        panel.style.height = 40f;
-        panel.style.backgroundColor = new Color(0.05f, 0.07f, 0.09f, 0.92f);
-        panel.style.borderTopLeftRadius = panel.style.borderTopRightRadius = 10f;
-        panel.style.borderBottomLeftRadius = panel.style.borderBottomRightRadius = 10f;
-
-        chipBar = new PopupChipBar(uiDocument, theme);
         chipBar.chipWidth = 130f;
-        chipBar.useValueBar = true;
-        chipBar.compactChip = true;
         VisualElement size = chipBar.BuildChip("Size", 0.01f, 1f,
             () => decalSettings != null ? decalSettings.radius : 0.25f,
             v =>
@@ -108,16 +40,6 @@ public class NanoBananaOptionBar : MonoBehaviour
             () => { if (nanoBrush != null) nanoBrush.ClearStyle(); });
         keyBtn = AddButton(panel, "Set Key", "The AI Brush needs your own API key: show where it goes.",
             () => { if (revealer != null) revealer.RevealElement("section-ai-tools"); });
-
-        statusLabel = new Label();
-        statusLabel.style.marginLeft = 10f;
-        statusLabel.style.unityFontStyleAndWeight = FontStyle.Italic;
-        panel.Add(statusLabel);
-
-        chipBar.EnsurePopup();
-        barRoot.Add(panel);
-        host.Add(barRoot);
-        barRoot.style.display = DisplayStyle.None;
     }
 
     private Button AddButton(VisualElement panel, string text, string tip, System.Action onClick)
@@ -128,23 +50,29 @@ public class NanoBananaOptionBar : MonoBehaviour
         return b;
     }
 
-    private void Sync()
+    protected override void SyncControls()
     {
-        bool hasKey = NanoBananaKeyStore.HasApiKey();
         bool busy = nanoBrush != null && nanoBrush.busy;
-        if (keyBtn != null) keyBtn.style.display = hasKey ? DisplayStyle.None : DisplayStyle.Flex;
+        if (keyBtn != null) keyBtn.style.display = NanoBananaKeyStore.HasApiKey() ? DisplayStyle.None : DisplayStyle.Flex;
         if (stopBtn != null) stopBtn.SetEnabled(busy);
         if (sessionBtn != null) sessionBtn.SetEnabled(nanoBrush != null && nanoBrush.sessionWindow != null);
         if (styleBtn != null) styleBtn.SetEnabled(nanoBrush != null && !busy);
-        if (statusLabel == null) return;
-        string text;
-        if (nanoBrush == null) text = "";
-        else if (!hasKey) text = "No API key set";
-        else if (busy) text = (string.IsNullOrEmpty(nanoBrush.phase) ? "Waiting for the AI" : nanoBrush.phase) + "... " + Mathf.FloorToInt(nanoBrush.ElapsedSeconds()) + " s";
-        else if (paintEngine == null || paintEngine.GetSubmeshCount() == 0) text = "Load a model to paint on";
-        else if (nanoBrush.shot != null) text = "Shot ready: paint it from the session window";
-        else text = nanoBrush.patchesPainted > 0 ? nanoBrush.patchesPainted + " patch(es) painted" : "Click the model to take a shot";
-        if (statusLabel.text != text) statusLabel.text = text;
+    }
+
+    protected override void Tick()
+    {
+        SyncControls();
+        UpdateStatus();
+    }
+
+    protected override string StatusText()
+    {
+        if (nanoBrush == null) return "";
+        if (!NanoBananaKeyStore.HasApiKey()) return "No API key set";
+        if (nanoBrush.busy) return (string.IsNullOrEmpty(nanoBrush.phase) ? "Waiting for the AI" : nanoBrush.phase) + "... " + Mathf.FloorToInt(nanoBrush.ElapsedSeconds()) + " s";
+        if (paintEngine == null || paintEngine.GetSubmeshCount() == 0) return "Load a model to paint on";
+        if (nanoBrush.shot != null) return "Shot ready: paint it from the session window";
+        return nanoBrush.patchesPainted > 0 ? nanoBrush.patchesPainted + " patch(es) painted" : "Click the model to take a shot";
     }
 
     /// <summary>The AI Brush icon: a saved one from Resources, else a brush tip with three sparkles, drawn once.</summary>

@@ -39,12 +39,12 @@ public class PaletteMatchOptionsPanel : MonoBehaviour
         PaletteMatchQuantizer q = tool.quantizer;
 
         VisualElement body = ToolOptionsSidebarPage.AddSection(page, "Colors").Content;
-        Note(body, "Only these colors go on the layer, so everything on it can be painted by hand with real paint.");
-        swatchToggle = Tick(body, "Swatches", "Use the swatches under the color circle.",
+        SidebarControls.Note(body, "Only these colors go on the layer, so everything on it can be painted by hand with real paint.");
+        swatchToggle = SidebarControls.Tick(body, theme, "Swatches", "Use the swatches under the color circle.",
             v => { if (source != null) source.useSwatches = v; Changed(); });
-        jarToggle = Tick(body, "Paint Jars", "Use the paint jars on the bench.",
+        jarToggle = SidebarControls.Tick(body, theme, "Paint Jars", "Use the paint jars on the bench.",
             v => { if (source != null) source.useJars = v; Changed(); });
-        gradientToggle = Tick(body, "Gradient Swatches", "Use both ends of each gradient swatch as colors.",
+        gradientToggle = SidebarControls.Tick(body, theme, "Gradient Swatches", "Use both ends of each gradient swatch as colors.",
             v => { if (source != null) source.includeGradients = v; Changed(); });
         paletteLabel = new Label();
         paletteLabel.style.marginTop = 6;
@@ -55,9 +55,9 @@ public class PaletteMatchOptionsPanel : MonoBehaviour
         body.Add(paletteRow);
 
         body = ToolOptionsSidebarPage.AddSection(page, "Matching").Content;
-        perceptualToggle = Tick(body, "Match By Eye", "Compare colors as the eye sees them (Lab). Off compares raw RGB values.",
+        perceptualToggle = SidebarControls.Tick(body, theme, "Match By Eye", "Compare colors as the eye sees them (Lab). Off compares raw RGB values.",
             v => { if (q != null) q.matchSpace = v ? 1 : 0; Changed(); });
-        serpentineToggle = Tick(body, "Serpentine Scan", "Dither every other row right to left, which breaks up diagonal streaks.",
+        serpentineToggle = SidebarControls.Tick(body, theme, "Serpentine Scan", "Dither every other row right to left, which breaks up diagonal streaks.",
             v => { if (q != null) q.serpentine = v; Changed(); });
         sliders.Add(SidebarSliderRow.Build(body, "Alpha Cutoff", 0f, 1f,
             () => q != null ? q.alphaCutoff : 0f, v => { if (q != null) q.alphaCutoff = v; Changed(); },
@@ -67,9 +67,9 @@ public class PaletteMatchOptionsPanel : MonoBehaviour
             v => Mathf.RoundToInt(v * 100f) + "%", "How far the Pattern crosshatch reaches between neighbouring colors."));
 
         body = ToolOptionsSidebarPage.AddSection(page, "Result").Content;
-        Note(body, "The result is live on the model. Apply keeps it as one Undo step; leaving the tool without Apply puts the layer back.");
-        MakeButton(body, "Apply", "Keep the matched layer.", () => { tool.Apply(); Refresh(); });
-        MakeButton(body, "Revert", "Put the layer back as it was.", () => { tool.Revert(); Refresh(); });
+        SidebarControls.Note(body, "The result is live on the model. Apply keeps it as one Undo step; leaving the tool without Apply puts the layer back.");
+        SidebarControls.Button(body, theme, "Apply", "Keep the matched layer.", () => { tool.Apply(); Refresh(); });
+        SidebarControls.Button(body, theme, "Revert", "Put the layer back as it was.", () => { tool.Revert(); Refresh(); });
         Refresh();
     }
 
@@ -87,14 +87,14 @@ public class PaletteMatchOptionsPanel : MonoBehaviour
         SidebarSliderRow.RefreshAll(sliders);
         if (source != null)
         {
-            SetToggle(swatchToggle, source.useSwatches);
-            SetToggle(jarToggle, source.useJars);
-            SetToggle(gradientToggle, source.includeGradients);
+            SidebarControls.SetToggle(swatchToggle, source.useSwatches, theme);
+            SidebarControls.SetToggle(jarToggle, source.useJars, theme);
+            SidebarControls.SetToggle(gradientToggle, source.includeGradients, theme);
         }
         if (q != null)
         {
-            SetToggle(perceptualToggle, q.matchSpace == 1);
-            SetToggle(serpentineToggle, q.serpentine);
+            SidebarControls.SetToggle(perceptualToggle, q.matchSpace == 1, theme);
+            SidebarControls.SetToggle(serpentineToggle, q.serpentine, theme);
         }
         List<Color> colors = source != null ? source.Colors() : new List<Color>();
         shownSignature = source != null ? source.Signature() : 0;
@@ -118,45 +118,5 @@ public class PaletteMatchOptionsPanel : MonoBehaviour
         tool.Refresh();
         if (optionBar != null) optionBar.SyncFromTool();
         Refresh();
-    }
-
-    private Toggle Tick(VisualElement body, string label, string tip, Action<bool> set)
-    {
-        var t = new Toggle(label);
-        t.tooltip = tip;
-        t.style.marginTop = 6;
-        CheckboxToggle.Attach(t, theme);
-        t.RegisterValueChangedCallback(e => set(e.newValue));
-        body.Add(t);
-        return t;
-    }
-
-    private void SetToggle(Toggle t, bool v)
-    {
-        if (t == null || t.value == v) return;
-        t.SetValueWithoutNotify(v);
-        CheckboxToggle.Refresh(t, theme);
-    }
-
-    private static void Note(VisualElement body, string text)
-    {
-        var n = new Label(text);
-        n.AddToClassList("tint-note");
-        n.style.whiteSpace = WhiteSpace.Normal;
-        body.Add(n);
-    }
-
-    private Button MakeButton(VisualElement body, string text, string tip, Action onClick)
-    {
-        var b = new Button();
-        b.text = text;
-        b.tooltip = tip;
-        b.AddToClassList("tbtn");
-        b.style.height = 28;
-        b.style.marginTop = 6;
-        b.clicked += onClick;
-        AccentHoverButton.AttachAll(theme, b);
-        body.Add(b);
-        return b;
     }
 }

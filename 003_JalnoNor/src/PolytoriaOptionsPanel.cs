@@ -55,9 +55,9 @@ public class PolytoriaOptionsPanel : MonoBehaviour
             if (on) bodyButtons[i].AddToClassList("selected");
             else bodyButtons[i].RemoveFromClassList("selected");
         }
-        SetToggle(guideToggle, avatar != null && avatar.IsGuideVisible());
+        SidebarControls.SetToggle(guideToggle, avatar != null && avatar.IsGuideVisible(), theme);
         if (guideToggle != null) guideToggle.SetEnabled(avatar != null && avatar.HasGuideLayer());
-        SetToggle(headToggle, avatar != null && avatar.IsHeadLocked());
+        SidebarControls.SetToggle(headToggle, avatar != null && avatar.IsHeadLocked(), theme);
     }
 
     private void EnsureBuilt()
@@ -69,65 +69,25 @@ public class PolytoriaOptionsPanel : MonoBehaviour
         if (page == null) return;
 
         VisualElement body = ToolOptionsSidebarPage.AddSection(page, "Body").Content;
-        Note(body, "Pick the body to paint on. Your paint is carried over to the new body as a layer.");
+        SidebarControls.Note(body, "Pick the body to paint on. Your paint is carried over to the new body as a layer.");
         int count = bodies != null ? bodies.Count : 0;
         for (int i = 0; i < count; i++)
         {
             int index = i;
-            Button b = MakeButton(bodies.NameOf(i), bodies.NoteOf(i), () => { if (tool != null) tool.PickBody(index); Refresh(); });
-            body.Add(b);
+            Button b = SidebarControls.Button(body, theme, bodies.NameOf(i), bodies.NoteOf(i), () => { if (tool != null) tool.PickBody(index); Refresh(); });
             bodyButtons.Add(b);
         }
 
         body = ToolOptionsSidebarPage.AddSection(page, "Template").Content;
-        guideToggle = Tick(body, "Show Guide", "The template guide layer: where each part of the clothing image lands.",
+        guideToggle = SidebarControls.Tick(body, theme, "Show Guide", "The template guide layer: where each part of the clothing image lands.",
             v => { if (avatar != null) avatar.SetGuideVisible(v); if (tool != null) tool.RefreshControls(); });
-        headToggle = Tick(body, "Lock Head", "Keep paint off the head; the face is exported on its own.",
+        headToggle = SidebarControls.Tick(body, theme, "Lock Head", "Keep paint off the head; the face is exported on its own.",
             v => { if (avatar != null) avatar.SetHeadLocked(v); if (tool != null) tool.RefreshControls(); });
 
         body = ToolOptionsSidebarPage.AddSection(page, "Export").Content;
-        Note(body, "Clothing writes the shirt and pants image Polytoria takes; Face writes the head's face image.");
-        body.Add(MakeButton("Export Clothing PNG", "Write the clothing texture.", () => { if (tool != null) tool.ExportClothing(); }));
-        body.Add(MakeButton("Export Face PNG", "Write the face texture.", () => { if (tool != null) tool.ExportFace(); }));
+        SidebarControls.Note(body, "Clothing writes the shirt and pants image Polytoria takes; Face writes the head's face image.");
+        SidebarControls.Button(body, theme, "Export Clothing PNG", "Write the clothing texture.", () => { if (tool != null) tool.ExportClothing(); });
+        SidebarControls.Button(body, theme, "Export Face PNG", "Write the face texture.", () => { if (tool != null) tool.ExportFace(); });
         Refresh();
-    }
-
-    private Toggle Tick(VisualElement body, string label, string tip, Action<bool> set)
-    {
-        var t = new Toggle(label);
-        t.tooltip = tip;
-        t.style.marginTop = 6;
-        CheckboxToggle.Attach(t, theme);
-        t.RegisterValueChangedCallback(e => set(e.newValue));
-        body.Add(t);
-        return t;
-    }
-
-    private void SetToggle(Toggle t, bool v)
-    {
-        if (t == null || t.value == v) return;
-        t.SetValueWithoutNotify(v);
-        CheckboxToggle.Refresh(t, theme);
-    }
-
-    private static void Note(VisualElement body, string text)
-    {
-        var n = new Label(text);
-        n.AddToClassList("tint-note");
-        n.style.whiteSpace = WhiteSpace.Normal;
-        body.Add(n);
-    }
-
-    private Button MakeButton(string text, string tip, Action onClick)
-    {
-        var b = new Button();
-        b.text = text;
-        b.tooltip = tip;
-        b.AddToClassList("tbtn");
-        b.style.height = 28;
-        b.style.marginTop = 6;
-        b.clicked += onClick;
-        AccentHoverButton.AttachAll(theme, b);
-        return b;
     }
 }

@@ -34,8 +34,8 @@ public class RetopoOptionsPanel : MonoBehaviour
     {
         if (page == null || tool == null) return;
         SidebarSliderRow.RefreshAll(sliders);
-        SetToggle(quadToggle, tool.quadMode);
-        SetToggle(brushToggle, tool.brushMode);
+        SidebarControls.SetToggle(quadToggle, tool.quadMode, theme);
+        SidebarControls.SetToggle(brushToggle, tool.brushMode, theme);
         if (undoButton != null) undoButton.SetEnabled(tool.CanUndo);
         if (redoButton != null) redoButton.SetEnabled(tool.CanRedo);
     }
@@ -48,10 +48,10 @@ public class RetopoOptionsPanel : MonoBehaviour
         if (page == null) return;
 
         VisualElement body = ToolOptionsSidebarPage.AddSection(page, "Build").Content;
-        Note(body, "Click points on the model to lay new faces over it; Shift erases. Brush mode paints a grid of faces instead.");
-        quadToggle = Tick(body, "Quads", "Four corners make a face. Off: three corners (triangles).",
+        SidebarControls.Note(body, "Click points on the model to lay new faces over it; Shift erases. Brush mode paints a grid of faces instead.");
+        quadToggle = SidebarControls.Tick(body, theme, "Quads", "Four corners make a face. Off: three corners (triangles).",
             v => { tool.SetQuadMode(v); AfterChange(); });
-        brushToggle = Tick(body, "Brush", "Paint faces on a grid instead of clicking every corner.",
+        brushToggle = SidebarControls.Tick(body, theme, "Brush", "Paint faces on a grid instead of clicking every corner.",
             v => { tool.SetBrushMode(v); AfterChange(); });
         sliders.Add(SidebarSliderRow.Build(body, "Cell Size", RetopoToolController.CellMin, RetopoToolController.CellMax,
             () => tool.cellFraction, v => { tool.SetCellFraction(v); AfterChange(); },
@@ -61,17 +61,17 @@ public class RetopoOptionsPanel : MonoBehaviour
             v => v.ToString("0.###"), "How far the new faces float above the model, so they stay visible."));
 
         body = ToolOptionsSidebarPage.AddSection(page, "Edit").Content;
-        undoButton = MakeButton(body, "Undo", "Take back the last change to the cage.", () => { tool.TryUndo(); Refresh(); });
-        redoButton = MakeButton(body, "Redo", "Put back the change just undone.", () => { tool.TryRedo(); Refresh(); });
-        MakeButton(body, "Clear All", "Remove every face of the cage.", () => { tool.ClearAll(); Refresh(); });
+        undoButton = SidebarControls.Button(body, theme, "Undo", "Take back the last change to the cage.", () => { tool.TryUndo(); Refresh(); });
+        redoButton = SidebarControls.Button(body, theme, "Redo", "Put back the change just undone.", () => { tool.TryRedo(); Refresh(); });
+        SidebarControls.Button(body, theme, "Clear All", "Remove every face of the cage.", () => { tool.ClearAll(); Refresh(); });
 
         body = ToolOptionsSidebarPage.AddSection(page, "Output").Content;
-        Note(body, "Bake moves the model's paint onto the new faces; Export writes the cage as a mesh file.");
-        MakeButton(body, "Bake Paint", "Transfer the painted textures onto the cage.", () => { if (baker != null) baker.Bake(); });
-        MakeButton(body, "Export OBJ...", "Write the cage as an OBJ file.", () => { if (exporter != null) exporter.ExportObj(); });
-        MakeButton(body, "Export FBX...", "Write the cage as an FBX file.", () => { if (exporter != null) exporter.ExportFbx(); });
-        MakeButton(body, "Save Cage...", "Save the cage to work on later.", () => { if (sceneSaver != null) sceneSaver.SaveAs(); });
-        MakeButton(body, "Load Cage...", "Load a saved cage onto this model.", () => { if (sceneSaver != null) sceneSaver.LoadFrom(); Refresh(); });
+        SidebarControls.Note(body, "Bake moves the model's paint onto the new faces; Export writes the cage as a mesh file.");
+        SidebarControls.Button(body, theme, "Bake Paint", "Transfer the painted textures onto the cage.", () => { if (baker != null) baker.Bake(); });
+        SidebarControls.Button(body, theme, "Export OBJ...", "Write the cage as an OBJ file.", () => { if (exporter != null) exporter.ExportObj(); });
+        SidebarControls.Button(body, theme, "Export FBX...", "Write the cage as an FBX file.", () => { if (exporter != null) exporter.ExportFbx(); });
+        SidebarControls.Button(body, theme, "Save Cage...", "Save the cage to work on later.", () => { if (sceneSaver != null) sceneSaver.SaveAs(); });
+        SidebarControls.Button(body, theme, "Load Cage...", "Load a saved cage onto this model.", () => { if (sceneSaver != null) sceneSaver.LoadFrom(); Refresh(); });
         Refresh();
     }
 
@@ -79,45 +79,5 @@ public class RetopoOptionsPanel : MonoBehaviour
     {
         if (optionBar != null) optionBar.SyncFromTool();
         Refresh();
-    }
-
-    private Toggle Tick(VisualElement body, string label, string tip, Action<bool> set)
-    {
-        var t = new Toggle(label);
-        t.tooltip = tip;
-        t.style.marginTop = 6;
-        CheckboxToggle.Attach(t, theme);
-        t.RegisterValueChangedCallback(e => set(e.newValue));
-        body.Add(t);
-        return t;
-    }
-
-    private void SetToggle(Toggle t, bool v)
-    {
-        if (t == null || t.value == v) return;
-        t.SetValueWithoutNotify(v);
-        CheckboxToggle.Refresh(t, theme);
-    }
-
-    private static void Note(VisualElement body, string text)
-    {
-        var n = new Label(text);
-        n.AddToClassList("tint-note");
-        n.style.whiteSpace = WhiteSpace.Normal;
-        body.Add(n);
-    }
-
-    private Button MakeButton(VisualElement body, string text, string tip, Action onClick)
-    {
-        var b = new Button();
-        b.text = text;
-        b.tooltip = tip;
-        b.AddToClassList("tbtn");
-        b.style.height = 28;
-        b.style.marginTop = 6;
-        b.clicked += onClick;
-        AccentHoverButton.AttachAll(theme, b);
-        body.Add(b);
-        return b;
     }
 }

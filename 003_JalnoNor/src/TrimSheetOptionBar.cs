@@ -4,13 +4,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 
-public class TrimSheetOptionBar : MonoBehaviour
+public class TrimSheetOptionBar : ToolTopBar
 {
-    public UIDocument uiDocument;
-    public UIThemeController theme;
     public TrimSheetTool tool;
 
-    private VisualElement barRoot;
     private VisualElement palette;
     private SegmentedControl modeSeg;
     private Button flipUButton;
@@ -18,13 +15,11 @@ public class TrimSheetOptionBar : MonoBehaviour
     private Label rotationLabel;
     private readonly Dictionary<int, Button> chips = new Dictionary<int, Button>();
 
-    private static readonly Color BarText = new Color(0.86f, 0.9f, 0.93f, 1f);
     private static Texture2D iconFallback;
 
     public void SetVisible(bool on)
     {
-        if (on) EnsureBar();
-        if (barRoot != null) barRoot.style.display = on ? DisplayStyle.Flex : DisplayStyle.None;
+        ShowBar(on);
         if (on)
         {
             RebuildPalette();
@@ -71,39 +66,13 @@ public class TrimSheetOptionBar : MonoBehaviour
         if (rotationLabel != null) rotationLabel.text = (tool.rotation * 90) + "°";
     }
 
-    private void EnsureBar()
+    protected override string BarName { get { return "trimsheet-options"; } }
+    protected override string Caption { get { return "Trim Sheet"; } }
+    protected override float CaptionGap { get { return 8f; } }
+
+    protected override void BuildContent(VisualElement panel)
     {
-        if (barRoot != null) return;
-        if (uiDocument == null || uiDocument.rootVisualElement == null) return;
-        if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
-        VisualElement root = uiDocument.rootVisualElement;
-        VisualElement host = root.Q("central-tool-settings") ?? root.Q("viewport-overlay") ?? root.Q("app") ?? root;
-
-        barRoot = new VisualElement();
-        barRoot.name = "trimsheet-options";
-        barRoot.pickingMode = PickingMode.Ignore;
-        barRoot.style.flexDirection = FlexDirection.Row;
-        barRoot.style.justifyContent = Justify.Center;
-        barRoot.style.alignItems = Align.Center;
-
-        var panel = new VisualElement();
-        panel.AddToClassList("tool-options-panel");
-        panel.style.flexDirection = FlexDirection.Row;
-        panel.style.alignItems = Align.Center;
         panel.style.flexWrap = Wrap.Wrap;
-        panel.style.paddingLeft = 8f;
-        panel.style.paddingRight = 8f;
-        panel.style.paddingTop = 4f;
-        panel.style.paddingBottom = 4f;
-        panel.style.backgroundColor = new Color(0.12f, 0.125f, 0.14f, 0.95f);
-
-        var caption = new Label("Trim Sheet");
-        caption.pickingMode = PickingMode.Ignore;
-        caption.style.color = BarText;
-        caption.style.unityFontStyleAndWeight = FontStyle.Bold;
-        caption.style.marginRight = 8f;
-        panel.Add(caption);
-
         palette = new VisualElement();
         palette.style.flexDirection = FlexDirection.Row;
         palette.style.flexWrap = Wrap.Wrap;
@@ -128,35 +97,6 @@ public class TrimSheetOptionBar : MonoBehaviour
         AddButton(panel, "Fill All", "Lay the piece on every quad of the room.", () => { if (tool != null) tool.FillAll(); });
         AddButton(panel, "Clear All", "Blank every quad.", () => { if (tool != null) tool.ClearAll(); });
         AddButton(panel, "New Room", "Start a new room (replaces the current model; click twice to confirm).", () => { if (tool != null) tool.NewRoom(false); });
-
-        barRoot.Add(panel);
-        host.Add(barRoot);
-        barRoot.style.display = DisplayStyle.None;
-    }
-
-    private Button AddButton(VisualElement panel, string text, string tip, System.Action onClick)
-    {
-        var b = new Button(onClick);
-        b.text = text;
-        b.tooltip = tip;
-        b.AddToClassList("tbtn");
-        b.style.marginLeft = 6f;
-        AccentHoverButton.AttachAll(theme, b);
-        panel.Add(b);
-        return b;
-    }
-
-    private void SetLit(Button b, bool on)
-    {
-        if (b == null) return;
-        if (theme != null) theme.SetAccentBorder(b, on);
-        if (on) b.AddToClassList("selected");
-        else b.RemoveFromClassList("selected");
-    }
-
-    private void OnDestroy()
-    {
-        if (barRoot != null && barRoot.parent != null) barRoot.parent.Remove(barRoot);
     }
 
     /// <summary>A sheet cut into pieces with one piece lifted out - the Trim Sheet icon in the tool dock.</summary>
