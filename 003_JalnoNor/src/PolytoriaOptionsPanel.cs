@@ -1,6 +1,5 @@
 // The Polytoria tool's More sidebar: every body with its note, the guide and head switches, and both exports.
 
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;

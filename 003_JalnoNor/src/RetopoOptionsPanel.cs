@@ -1,6 +1,5 @@
 // The retopo tool's More Settings sidebar: faces and input, cell size and surface offset, and the cage's bake, export and files.
 
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
