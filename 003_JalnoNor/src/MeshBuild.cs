@@ -162,7 +162,19 @@ public static class MeshBuild
     /// </summary>
     public static Mesh MakeInwardUvSphere(float radius, int stacks, int slices)
     {
-        stacks = Mathf.Max(2, stacks);
+        return MakeInwardGrid("Inward UV Sphere", radius, 0f, Mathf.Max(2, stacks), slices, (theta, v) =>
+        {
+            float phi = Mathf.PI * v - Mathf.PI * 0.5f;
+            return new Vector3(Mathf.Cos(phi) * Mathf.Sin(theta), Mathf.Sin(phi), Mathf.Cos(phi) * Mathf.Cos(theta));
+        });
+    }
+
+    /// <summary>An inward-facing (stacks + 1) x (slices + 1) grid: u = theta / 2 pi once round with the
+    /// seam column duplicated, v up the stacks; each point is direction(theta, v) * radius raised by
+    /// (v - 0.5) * height, its normal -direction.</summary>
+    public static Mesh MakeInwardGrid(string name, float radius, float height, int stacks, int slices, System.Func<float, float, Vector3> direction)
+    {
+        stacks = Mathf.Max(1, stacks);
         slices = Mathf.Max(3, slices);
         int cols = slices + 1;
         var verts = new Vector3[(stacks + 1) * cols];
@@ -171,14 +183,13 @@ public static class MeshBuild
         for (int s = 0; s <= stacks; s++)
         {
             float v = (float)s / stacks;
-            float phi = Mathf.PI * v - Mathf.PI * 0.5f;
+            float y = (v - 0.5f) * height;
             for (int i = 0; i <= slices; i++)
             {
                 float u = (float)i / slices;
-                float theta = u * Mathf.PI * 2f;
-                Vector3 dir = new Vector3(Mathf.Cos(phi) * Mathf.Sin(theta), Mathf.Sin(phi), Mathf.Cos(phi) * Mathf.Cos(theta));
+                Vector3 dir = direction(u * Mathf.PI * 2f, v);
                 int k = s * cols + i;
-                verts[k] = dir * radius;
+                verts[k] = dir * radius + new Vector3(0f, y, 0f);
                 normals[k] = -dir;
                 uvs[k] = new Vector2(u, v);
             }
@@ -194,7 +205,7 @@ public static class MeshBuild
             }
         }
         var mesh = new Mesh();
-        mesh.name = "Inward UV Sphere";
+        mesh.name = name;
         if (verts.Length > 65000) mesh.indexFormat = IndexFormat.UInt32;
         mesh.vertices = verts;
         mesh.normals = normals;
@@ -225,16 +236,25 @@ public static class MeshBuild
             if (v[i].sqrMagnitude > 1e-10f && Vector3.Dot(n[i], v[i]) >= 0f) { why = "normal " + i + " points outward"; return false; }
             if (uv[i].x < 0f || uv[i].x > 1f || uv[i].y < 0f || uv[i].y > 1f) { why = "UV " + i + " is outside 0..1"; return false; }
         }
+        return SeamDuplicated(v, uv, stacks, slices, "seam column ", out why) && WindingInward(mesh, v, out why);
+    }
+
+    /// <summary>True when each row's first and last vertex coincide with u 0 and 1.</summary>
+    public static bool SeamDuplicated(Vector3[] v, Vector2[] uv, int stacks, int slices, string label, out string why)
+    {
+        why = "";
+        int cols = slices + 1;
         for (int s = 0; s <= stacks; s++)
         {
             int a = s * cols, b = s * cols + slices;
-            if ((v[a] - v[b]).sqrMagnitude > 1e-8f || uv[a].x != 0f || uv[b].x != 1f) { why = "seam column " + s + " is not duplicated"; return false; }
+            if ((v[a] - v[b]).sqrMagnitude > 1e-8f || uv[a].x != 0f || uv[b].x != 1f) { why = label + s + " is not duplicated"; return false; }
         }
-        return WindingInward(mesh, v, out why);
+        return true;
     }
 
-    /// <summary>True when every non-degenerate triangle's face normal points toward the origin.</summary>
-    public static bool WindingInward(Mesh mesh, Vector3[] v, out string why)
+    /// <summary>True when every non-degenerate triangle's face normal points toward the origin
+    /// (toward the y axis when aroundAxis).</summary>
+    public static bool WindingInward(Mesh mesh, Vector3[] v, out string why, bool aroundAxis = false)
     {
         why = "";
         int[] t = mesh.triangles;
@@ -244,6 +264,7 @@ public static class MeshBuild
             Vector3 face = Vector3.Cross(b - a, c - a);
             if (face.sqrMagnitude < 1e-14f) continue;
             Vector3 centre = (a + b + c) / 3f;
+            if (aroundAxis) centre.y = 0f;
             if (Vector3.Dot(face, centre) >= 0f) { why = "triangle " + (i / 3) + " faces outward"; return false; }
         }
         return true;

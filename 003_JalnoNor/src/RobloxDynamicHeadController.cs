@@ -1,5 +1,4 @@
 // The project's Roblox dynamic head feature: loads a lone head model with a face guide layer for painting a face.
-using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -7,41 +6,22 @@ using UnityEngine;
 /// paint-ready event it adds a face-guide layer and an empty paint layer; the head counts as
 /// loaded until paint is cleared.
 /// </summary>
-public class RobloxDynamicHeadController : MonoBehaviour
+public class RobloxDynamicHeadController : BuiltModelFeatureController
 {
-    [Header("Dependencies")]
-    public AppManager appManager;
-    public PaintEngine paintEngine;
-    public LayerManager layerManager;
-    public StatusBarController statusBar;
     public RobloxDynamicHeadBuilder headBuilder;
-
-    [Header("Behaviour")]
     public string faceGuideLayerName = "Face Guide";
-    public string paintLayerName = "Paint";
     public Color faceLineColor = new Color(1f, 0.85f, 0.3f, 0.85f);
-    public int forcedResolution = 1024;
 
     public bool headLoaded;
 
-    bool pendingSetup;
-
-    void Start()
+    protected override string LogTag
     {
-        if (paintEngine != null)
-        {
-            paintEngine.OnPaintReady += HandlePaintReady;
-            paintEngine.OnPaintCleared += HandlePaintCleared;
-        }
+        get { return "[RobloxDynamicHead]"; }
     }
 
-    void OnDestroy()
+    protected override void SetLoaded(bool loaded)
     {
-        if (paintEngine != null)
-        {
-            paintEngine.OnPaintReady -= HandlePaintReady;
-            paintEngine.OnPaintCleared -= HandlePaintCleared;
-        }
+        headLoaded = loaded;
     }
 
     public void OpenDynamicHead()
@@ -54,10 +34,7 @@ public class RobloxDynamicHeadController : MonoBehaviour
         GameObject root = new GameObject("RobloxDynamicHead");
         GameObject head = headBuilder.BuildHeadObject(Vector3.zero);
         head.transform.SetParent(root.transform, false);
-        pendingSetup = true;
-        headLoaded = false;
-        paintEngine.paintResolutionOverride = forcedResolution;
-        appManager.LoadRebuiltModel(root, "");
+        LoadBuiltModel(root);
     }
 
     /// <summary>The submesh whose display name contains "head"; -1 when none does.</summary>
@@ -78,53 +55,23 @@ public class RobloxDynamicHeadController : MonoBehaviour
         return headLoaded;
     }
 
-    void HandlePaintReady()
+    protected override void SetupLoaded()
     {
-        if (!pendingSetup)
-        {
-            headLoaded = false;
-            return;
-        }
-        pendingSetup = false;
-        StartCoroutine(RunSetupNextFrame());
-    }
-
-    void HandlePaintCleared()
-    {
-        headLoaded = false;
-    }
-
-    IEnumerator RunSetupNextFrame()
-    {
-        yield return null;
         if (GetHeadSubmeshIndex() < 0)
         {
             Report("Dynamic head loaded but no Head submesh was recognized.", true);
-            yield break;
+            return;
         }
         headLoaded = true;
         if (layerManager != null)
         {
-            paintEngine.SetUndoRecordingEnabled(false);
-            int resolution = forcedResolution > 0 ? forcedResolution : 1024;
-            Texture2D guide = RobloxDynamicHeadBuilder.BuildFaceGuideTexture(resolution, faceLineColor);
-            layerManager.AddLayerWithTexture(faceGuideLayerName, guide, multiplyBlend: false);
-            Destroy(guide);
-            Texture2D paintArea = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-            paintArea.SetPixels32(new Color32[16]);
-            paintArea.Apply();
-            layerManager.AddLayerWithTexture(paintLayerName, paintArea, multiplyBlend: false);
-            Destroy(paintArea);
-            paintEngine.SetUndoRecordingEnabled(true);
-            paintEngine.ClearUndoHistory();
+            SeedLayers(() =>
+            {
+                Texture2D guide = RobloxDynamicHeadBuilder.BuildFaceGuideTexture(GuideResolution, faceLineColor);
+                layerManager.AddLayerWithTexture(faceGuideLayerName, guide, multiplyBlend: false);
+                Destroy(guide);
+            });
         }
         Report("Dynamic head ready - paint the face inside the guide.", false);
-    }
-
-    void Report(string message, bool isError)
-    {
-        if (isError) Debug.LogWarning("[RobloxDynamicHead] " + message);
-        else Debug.Log("[RobloxDynamicHead] " + message);
-        if (statusBar != null) statusBar.SetStatus(message);
     }
 }

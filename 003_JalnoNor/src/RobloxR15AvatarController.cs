@@ -1,5 +1,4 @@
 // The project's Roblox R15 avatar feature: builds the fifteen-part rig, loads it and seeds its guide layers.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using XDPaint;
@@ -11,47 +10,28 @@ using XDPaint.Core.Layers;
 /// (kept only on the head) and an empty paint layer. The avatar counts as loaded once the
 /// head and both torso parts are found among the submeshes.
 /// </summary>
-public class RobloxR15AvatarController : MonoBehaviour
+public class RobloxR15AvatarController : BuiltModelFeatureController
 {
-    [Header("Dependencies")]
-    public AppManager appManager;
-    public PaintEngine paintEngine;
-    public LayerManager layerManager;
     public SubmeshVisibilityController submeshVisibility;
-    public StatusBarController statusBar;
     public RobloxR15RigBuilder rigBuilder;
     public RobloxR15Guide r15Guide;
     public RobloxR15AnimationBuilder animationBuilder;
     public RobloxDynamicHeadController dynamicHead;
-
-    [Header("Behaviour")]
     public bool addAnimations = true;
     public bool addGuideLayers = true;
     public string guideLayerName = "Template Guide";
     public string faceGuideLayerName = "Face Guide";
-    public string paintLayerName = "Paint";
-    public int forcedResolution = 1024;
 
     public bool avatarLoaded;
 
-    bool pendingSetup;
-
-    void Start()
+    protected override string LogTag
     {
-        if (paintEngine != null)
-        {
-            paintEngine.OnPaintReady += HandlePaintReady;
-            paintEngine.OnPaintCleared += HandlePaintCleared;
-        }
+        get { return "[RobloxR15Avatar]"; }
     }
 
-    void OnDestroy()
+    protected override void SetLoaded(bool loaded)
     {
-        if (paintEngine != null)
-        {
-            paintEngine.OnPaintReady -= HandlePaintReady;
-            paintEngine.OnPaintCleared -= HandlePaintCleared;
-        }
+        avatarLoaded = loaded;
     }
 
     public void OpenAvatar()
@@ -75,10 +55,7 @@ public class RobloxR15AvatarController : MonoBehaviour
         if (addAnimations && animationBuilder != null) animationBuilder.AddAnimations(rig, rigBuilder);
         // A dynamic head left armed by an earlier project would claim this avatar's head.
         if (dynamicHead != null) dynamicHead.headLoaded = false;
-        pendingSetup = true;
-        avatarLoaded = false;
-        paintEngine.paintResolutionOverride = forcedResolution;
-        appManager.LoadRebuiltModel(rig, "");
+        LoadBuiltModel(rig);
     }
 
     public int GetPartSubmeshIndex(RobloxR15Map.Part part)
@@ -104,44 +81,21 @@ public class RobloxR15AvatarController : MonoBehaviour
             && GetPartSubmeshIndex(RobloxR15Map.Part.LowerTorso) >= 0;
     }
 
-    void HandlePaintReady()
+    protected override void SetupLoaded()
     {
-        if (!pendingSetup)
-        {
-            avatarLoaded = false;
-            return;
-        }
-        pendingSetup = false;
-        StartCoroutine(RunSetupNextFrame());
-    }
-
-    void HandlePaintCleared()
-    {
-        avatarLoaded = false;
-    }
-
-    IEnumerator RunSetupNextFrame()
-    {
-        yield return null;
         if (!HasCoreParts())
         {
             Report("Roblox R15 avatar loaded but its head and torso submeshes were not recognized - export disabled.", true);
-            yield break;
+            return;
         }
         avatarLoaded = true;
-        if (addGuideLayers && layerManager != null)
-        {
-            paintEngine.SetUndoRecordingEnabled(false);
-            AddLayers(GetPartSubmeshIndex(RobloxR15Map.Part.Head));
-            paintEngine.SetUndoRecordingEnabled(true);
-            paintEngine.ClearUndoHistory();
-        }
+        if (addGuideLayers && layerManager != null) SeedLayers(() => AddGuideLayers(GetPartSubmeshIndex(RobloxR15Map.Part.Head)));
         Report("Roblox R15 avatar ready - paint the body and face. Export with Roblox R15... next to Save.", false);
     }
 
-    void AddLayers(int head)
+    void AddGuideLayers(int head)
     {
-        int resolution = forcedResolution > 0 ? forcedResolution : 1024;
+        int resolution = GuideResolution;
         int count = paintEngine.GetSubmeshCount();
         Texture2D body = r15Guide != null ? r15Guide.BuildGuideTexture(resolution) : null;
         if (body != null)
@@ -160,11 +114,6 @@ public class RobloxR15AvatarController : MonoBehaviour
             }
             Destroy(face);
         }
-        Texture2D paintArea = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-        paintArea.SetPixels32(new Color32[16]);
-        paintArea.Apply();
-        layerManager.AddLayerWithTexture(paintLayerName, paintArea, multiplyBlend: false);
-        Destroy(paintArea);
     }
 
     void ClearLayerOnSubmesh(int positionalIndex, string layerName)
@@ -184,12 +133,5 @@ public class RobloxR15AvatarController : MonoBehaviour
             break;
         }
         manager.Render();
-    }
-
-    void Report(string message, bool isError)
-    {
-        if (isError) Debug.LogWarning("[RobloxR15Avatar] " + message);
-        else Debug.Log("[RobloxR15Avatar] " + message);
-        if (statusBar != null) statusBar.SetStatus(message);
     }
 }

@@ -6,77 +6,24 @@ using UnityEngine.UIElements;
 /// Exports each R15 part's composite (guide layers hidden) through the exporter's
 /// TextureExporter, one PNG per part named after the part, or the head alone for a face.
 /// </summary>
-public class RobloxR15ExportDialogController : MonoBehaviour
+public class RobloxR15ExportDialogController : OptionModalController
 {
     public RobloxR15Exporter exporter;
     public RobloxR15AvatarController avatar;
     public StatusBarController statusBar;
 
-    VisualElement appRoot;
-    VisualElement overlay;
-
-    public void Initialize(UIDocument doc)
-    {
-        if (doc == null) return;
-        VisualElement root = doc.rootVisualElement;
-        appRoot = root.Q(className: "app") ?? root;
-    }
-
     public void Show()
     {
-        if (appRoot == null)
-        {
-            Debug.LogWarning("[RobloxR15ExportDialog] Not initialized.");
-            return;
-        }
+        if (!Ready("[RobloxR15ExportDialog]")) return;
         if (avatar == null || !avatar.IsR15AvatarLoaded())
         {
             SetStatus("Load the Roblox R15 avatar first (New Project > Roblox R15).");
             return;
         }
-        Hide();
-        overlay = new VisualElement();
-        overlay.AddToClassList("modal-overlay");
-        overlay.RegisterCallback<PointerDownEvent>(evt => { if (evt.target == overlay) Hide(); });
-        overlay.RegisterCallback<KeyDownEvent>(evt =>
-        {
-            if (evt.keyCode != KeyCode.Escape) return;
-            Hide();
-            evt.StopPropagation();
-        });
-        VisualElement box = new VisualElement();
-        box.AddToClassList("modal-box");
-        overlay.Add(box);
-        Label title = new Label("Export Roblox R15");
-        title.AddToClassList("modal-title");
-        box.Add(title);
-        Label message = new Label("Saves the painted texture of every R15 part as a PNG named after the part, or only the head's face.");
-        message.AddToClassList("modal-message");
-        box.Add(message);
-        VisualElement buttons = new VisualElement();
-        buttons.AddToClassList("modal-buttons");
-        box.Add(buttons);
-        AddButton(buttons, "All Parts", false);
-        AddButton(buttons, "Face Only", true);
-        Button cancel = new Button(Hide);
-        cancel.text = "Cancel";
-        cancel.AddToClassList("modal-btn");
-        buttons.Add(cancel);
-        appRoot.Add(overlay);
-        cancel.Focus();
-    }
-
-    void AddButton(VisualElement row, string text, bool faceOnly)
-    {
-        Button b = new Button(() =>
-        {
-            Hide();
-            ExportParts(faceOnly);
-        });
-        b.text = text;
-        b.AddToClassList("modal-btn");
-        b.AddToClassList("save-opt-confirm");
-        row.Add(b);
+        VisualElement buttons = OpenModal("Export Roblox R15", "Saves the painted texture of every R15 part as a PNG named after the part, or only the head's face.");
+        AddOption(buttons, "All Parts", () => ExportParts(false));
+        AddOption(buttons, "Face Only", () => ExportParts(true));
+        ShowModal(buttons);
     }
 
     /// <summary>Returns the number of parts exported.</summary>
@@ -114,13 +61,6 @@ public class RobloxR15ExportDialogController : MonoBehaviour
         }
         SetStatus(exported > 0 ? "Roblox R15: exported " + exported + " part texture(s)." : "Roblox R15: no part textures to export.");
         return exported;
-    }
-
-    public void Hide()
-    {
-        if (overlay == null) return;
-        overlay.RemoveFromHierarchy();
-        overlay = null;
     }
 
     void SetStatus(string message)

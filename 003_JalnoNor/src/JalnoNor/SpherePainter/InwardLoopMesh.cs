@@ -1,7 +1,5 @@
 // Stand-in for the project's missing JalnoNor.SpherePainter.InwardLoopMesh, written from its callers.
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace JalnoNor.SpherePainter
 {
@@ -29,46 +27,8 @@ namespace JalnoNor.SpherePainter
 
         public static Mesh Make(float radius, float height, int slices, int stacks)
         {
-            slices = Mathf.Max(3, slices);
-            stacks = Mathf.Max(1, stacks);
-            int cols = slices + 1;
-            var verts = new Vector3[(stacks + 1) * cols];
-            var normals = new Vector3[verts.Length];
-            var uvs = new Vector2[verts.Length];
-            for (int s = 0; s <= stacks; s++)
-            {
-                float v = (float)s / stacks;
-                float y = (v - 0.5f) * height;
-                for (int i = 0; i <= slices; i++)
-                {
-                    float u = (float)i / slices;
-                    float theta = u * Mathf.PI * 2f;
-                    Vector3 dir = new Vector3(Mathf.Sin(theta), 0f, Mathf.Cos(theta));
-                    int k = s * cols + i;
-                    verts[k] = dir * radius + new Vector3(0f, y, 0f);
-                    normals[k] = -dir;
-                    uvs[k] = new Vector2(u, v);
-                }
-            }
-            var tris = new List<int>(stacks * slices * 6);
-            for (int s = 0; s < stacks; s++)
-            {
-                for (int i = 0; i < slices; i++)
-                {
-                    int a = s * cols + i, b = a + 1, c = a + cols, d = c + 1;
-                    tris.Add(a); tris.Add(d); tris.Add(b);
-                    tris.Add(a); tris.Add(c); tris.Add(d);
-                }
-            }
-            var mesh = new Mesh();
-            mesh.name = "Inward Loop";
-            if (verts.Length > 65000) mesh.indexFormat = IndexFormat.UInt32;
-            mesh.vertices = verts;
-            mesh.normals = normals;
-            mesh.uv = uvs;
-            mesh.SetTriangles(tris, 0);
-            mesh.RecalculateBounds();
-            return mesh;
+            return MeshBuild.MakeInwardGrid("Inward Loop", radius, height, stacks, slices,
+                (theta, v) => new Vector3(Mathf.Sin(theta), 0f, Mathf.Cos(theta)));
         }
 
         /// <summary>Checks a wall from Make: vertex count, radius and height, normals and winding
@@ -94,21 +54,7 @@ namespace JalnoNor.SpherePainter
                 if (Vector3.Dot(n[i], radial) >= 0f) { why = "normal " + i + " points outward"; return false; }
                 if (uv[i].x < 0f || uv[i].x > 1f || uv[i].y < 0f || uv[i].y > 1f) { why = "UV " + i + " is outside 0..1"; return false; }
             }
-            for (int s = 0; s <= stacks; s++)
-            {
-                int a = s * cols, b = s * cols + slices;
-                if ((v[a] - v[b]).sqrMagnitude > 1e-8f || uv[a].x != 0f || uv[b].x != 1f) { why = "seam row " + s + " is not duplicated"; return false; }
-            }
-            int[] t = mesh.triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
-                Vector3 face = Vector3.Cross(b - a, c - a);
-                Vector3 centre = (a + b + c) / 3f;
-                centre.y = 0f;
-                if (face.sqrMagnitude > 1e-14f && Vector3.Dot(face, centre) >= 0f) { why = "triangle " + (i / 3) + " faces outward"; return false; }
-            }
-            return true;
+            return MeshBuild.SeamDuplicated(v, uv, stacks, slices, "seam row ", out why) && MeshBuild.WindingInward(mesh, v, out why, true);
         }
     }
 }
