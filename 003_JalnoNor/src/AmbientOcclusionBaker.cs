@@ -114,7 +114,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
                 if (!mapped[t]) continue;
                 Vector3 p = xf.TransformPoint(pos[t]);
                 Vector3 n = xf.TransformDirection(nrm[t]).normalized;
-                if (regionCamera != null && !InView(regionCamera, p, n))
+                if (regionCamera != null && !BakeRegion.InView(regionCamera, p, n))
                 {
                     mapped[t] = false;
                     continue;
@@ -154,7 +154,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
             {
                 // A region bake keeps the layer's paint outside the region.
                 RenderTexture rt = layerManager.GetLayerRenderTexture(layerIndex);
-                Color[] old = ReadLayer(rt, res);
+                Color[] old = BakeRegion.ReadLayer(rt, res);
                 for (int t = 0; t < total; t++)
                 {
                     if (pixels[t].a <= 0f && old != null) pixels[t] = old[t];
@@ -173,30 +173,6 @@ public class AmbientOcclusionBaker : MonoBehaviour
         if (progress != null) progress(1f, written + " part(s) baked");
         if (written == 0) lastError = "no visible painted part to bake";
         Finish(done, written > 0);
-    }
-
-    static bool InView(Camera cam, Vector3 p, Vector3 n)
-    {
-        Vector3 v = cam.WorldToViewportPoint(p);
-        if (v.z <= 0f || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) return false;
-        return Vector3.Dot(n, cam.transform.position - p) > 0f;
-    }
-
-    static Color[] ReadLayer(RenderTexture rt, int res)
-    {
-        if (rt == null) return null;
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        Texture2D full = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
-        full.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-        full.Apply();
-        RenderTexture.active = prev;
-        Color[] px = new Color[res * res];
-        for (int y = 0; y < res; y++)
-            for (int x = 0; x < res; x++)
-                px[y * res + x] = full.GetPixelBilinear((x + 0.5f) / res, (y + 0.5f) / res);
-        Destroy(full);
-        return px;
     }
 
     void Finish(Action<bool> done, bool ok)
