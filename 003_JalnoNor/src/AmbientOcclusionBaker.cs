@@ -11,43 +11,20 @@ using XDPaint;
 /// brightness. Breakup noise can make it uneven; seams are padded; the result replaces the
 /// layer's content for each submesh.
 /// </summary>
-public class AmbientOcclusionBaker : MonoBehaviour
+public class AmbientOcclusionBaker : RegionLayerBaker
 {
-    public AppManager appManager;
-    public PaintEngine paintEngine;
-    public LayerManager layerManager;
     public TextureExporter textureExporter;
-    public MeshBakeRasterizer rasterizer;
-    public AOSeamDilator seamDilator;
     public HemisphereTracer tracer;
     public HemisphereTraceCache traceCache;
-    public BakeBreakupNoise breakup;
 
     [Range(4, 256)] public int samples = 32;
     [Tooltip("Ray reach as a share of the model's size.")]
     [Range(0.01f, 1f)] public float reachFraction = 0.15f;
-    [Range(0f, 2f)] public float strength = 1f;
     [Tooltip("How fast a blocker's darkening fades with its distance: 0 counts every hit fully, higher keeps only near blockers.")]
     [Range(0f, 4f)] public float falloff = 1f;
     [Tooltip("Multiplies the rays per texel for smoother results.")]
     [Range(1, 4)] public int supersample = 1;
     public int maxResolution = 1024;
-    public float frameBudgetMs = 12f;
-
-    /// <summary>Bake region: only these positional parts when set; every visible part when null.</summary>
-    public System.Collections.Generic.HashSet<int> onlyParts;
-    /// <summary>Bake region: only texels this camera sees (in its view, facing it) when set.</summary>
-    public Camera regionCamera;
-
-    public bool isBaking;
-    public bool lastBakeCanceled;
-    public string lastError = "";
-    private bool cancelRequested;
-
-    public void RequestCancel()
-    {
-        if (isBaking) cancelRequested = true;
-    }
 
     /// <summary>Bakes at once, blocking; true when at least one submesh was written.</summary>
     public bool BakeAOIntoLayer(int layerIndex)
@@ -64,20 +41,12 @@ public class AmbientOcclusionBaker : MonoBehaviour
     /// <summary>Bakes over several frames, reporting progress (0..1, detail) and the outcome.</summary>
     public void StartBakeAOIntoLayer(int layerIndex, Action<float, string> progress, Action<bool> done)
     {
-        if (isBaking)
-        {
-            if (done != null) done(false);
-            return;
-        }
-        StartCoroutine(Run(layerIndex, false, progress, done));
+        StartBake(Run(layerIndex, false, progress, done), done);
     }
 
     IEnumerator Run(int layerIndex, bool synchronous, Action<float, string> progress, Action<bool> done)
     {
-        isBaking = true;
-        cancelRequested = false;
-        lastBakeCanceled = false;
-        lastError = "";
+        BeginRun();
         int written = 0;
         if (paintEngine == null || layerManager == null || !layerManager.HasLayers())
         {
@@ -114,7 +83,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
                 if (!mapped[t]) continue;
                 Vector3 p = xf.TransformPoint(pos[t]);
                 Vector3 n = xf.TransformDirection(nrm[t]).normalized;
-                if (regionCamera != null && !BakeRegion.InView(regionCamera, p, n))
+                if (regionCamera != null && !InView(regionCamera, p, n))
                 {
                     mapped[t] = false;
                     continue;
@@ -154,7 +123,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
             {
                 // A region bake keeps the layer's paint outside the region.
                 RenderTexture rt = layerManager.GetLayerRenderTexture(layerIndex);
-                Color[] old = BakeRegion.ReadLayer(rt, res);
+                Color[] old = ReadLayer(rt, res);
                 for (int t = 0; t < total; t++)
                 {
                     if (pixels[t].a <= 0f && old != null) pixels[t] = old[t];
@@ -173,13 +142,6 @@ public class AmbientOcclusionBaker : MonoBehaviour
         if (progress != null) progress(1f, written + " part(s) baked");
         if (written == 0) lastError = "no visible painted part to bake";
         Finish(done, written > 0);
-    }
-
-    void Finish(Action<bool> done, bool ok)
-    {
-        isBaking = false;
-        cancelRequested = false;
-        if (done != null) done(ok);
     }
 
     /// <summary>Cosine-weighted directions over the +Y hemisphere, stratified so few samples still cover it.</summary>

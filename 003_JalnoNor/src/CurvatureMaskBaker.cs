@@ -1,7 +1,6 @@
 // The project's curvature mask bakes (grime in cavities, wear on edges): the shared run into a paint layer.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using XDPaint;
@@ -11,32 +10,11 @@ using XDPaint;
 /// by part: <see cref="MaskColor"/> with the mask (<see cref="MaskAt"/>) as alpha, seams padded;
 /// texels outside the region (onlyParts, or outside regionCamera's view) keep the layer's paint.
 /// </summary>
-public abstract class CurvatureMaskBaker : MonoBehaviour
+public abstract class CurvatureMaskBaker : RegionLayerBaker
 {
-    public AppManager appManager;
-    public PaintEngine paintEngine;
-    public LayerManager layerManager;
     public CurvatureBaker curvatureBaker;
-    public AOSeamDilator seamDilator;
-    public BakeBreakupNoise breakup;
-    public MeshBakeRasterizer rasterizer;
 
-    [Range(0f, 2f)] public float strength = 1f;
     [Range(0.2f, 4f)] public float contrast = 1.5f;
-    public float frameBudgetMs = 12f;
-
-    public HashSet<int> onlyParts;
-    public Camera regionCamera;
-    public bool isBaking;
-    public bool lastBakeCanceled;
-    public string lastError = "";
-
-    bool cancelRequested;
-
-    public void RequestCancel()
-    {
-        if (isBaking) cancelRequested = true;
-    }
 
     /// <summary>Mask colour of the bake; its alpha is replaced by the mask.</summary>
     protected abstract Color MaskColor { get; }
@@ -49,12 +27,7 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
 
     protected void StartBake(int layerIndex, Action<float, string> progress, Action<bool> done)
     {
-        if (isBaking)
-        {
-            if (done != null) done(false);
-            return;
-        }
-        StartCoroutine(Run(layerIndex, progress, done));
+        StartBake(Run(layerIndex, progress, done), done);
     }
 
     /// <summary>Raw mask (0..1) raised to the contrast, scaled by strength and broken up over the surface.</summary>
@@ -67,10 +40,7 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
 
     IEnumerator Run(int layerIndex, Action<float, string> progress, Action<bool> done)
     {
-        isBaking = true;
-        cancelRequested = false;
-        lastBakeCanceled = false;
-        lastError = "";
+        BeginRun();
         if (paintEngine == null || layerManager == null || curvatureBaker == null || !layerManager.HasLayers())
         {
             lastError = curvatureBaker == null ? "no curvature baker" : "no painted model";
@@ -103,7 +73,7 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
                 if (!mapped[t]) continue;
                 Vector3 p = xf.TransformPoint(data.localPos[t]);
                 Vector3 n = data.worldNormal[t].normalized;
-                if (regionCamera != null && !BakeRegion.InView(regionCamera, p, n))
+                if (regionCamera != null && !InView(regionCamera, p, n))
                 {
                     mapped[t] = false;
                     continue;
@@ -129,7 +99,7 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
             AOSeamDilator.Dilate(pixels, filled, res, res, seamDilator != null ? seamDilator.padPixels : 4, true);
             if (regionCamera != null || onlyParts != null)
             {
-                Color[] old = BakeRegion.ReadLayer(layerManager.GetLayerRenderTexture(layerIndex), res);
+                Color[] old = ReadLayer(layerManager.GetLayerRenderTexture(layerIndex), res);
                 if (old != null)
                     for (int t = 0; t < total; t++)
                         if (!filled[t]) pixels[t] = old[t];
@@ -146,10 +116,4 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
         Finish(done, written > 0);
     }
 
-    void Finish(Action<bool> done, bool ok)
-    {
-        isBaking = false;
-        cancelRequested = false;
-        if (done != null) done(ok);
-    }
 }
