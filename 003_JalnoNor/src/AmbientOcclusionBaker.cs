@@ -11,43 +11,20 @@ using XDPaint;
 /// brightness. Breakup noise can make it uneven; seams are padded; the result replaces the
 /// layer's content for each submesh.
 /// </summary>
-public class AmbientOcclusionBaker : MonoBehaviour
+public class AmbientOcclusionBaker : RegionLayerBaker
 {
-    public AppManager appManager;
-    public PaintEngine paintEngine;
-    public LayerManager layerManager;
     public TextureExporter textureExporter;
-    public MeshBakeRasterizer rasterizer;
-    public AOSeamDilator seamDilator;
     public HemisphereTracer tracer;
     public HemisphereTraceCache traceCache;
-    public BakeBreakupNoise breakup;
 
     [Range(4, 256)] public int samples = 32;
     [Tooltip("Ray reach as a share of the model's size.")]
     [Range(0.01f, 1f)] public float reachFraction = 0.15f;
-    [Range(0f, 2f)] public float strength = 1f;
     [Tooltip("How fast a blocker's darkening fades with its distance: 0 counts every hit fully, higher keeps only near blockers.")]
     [Range(0f, 4f)] public float falloff = 1f;
     [Tooltip("Multiplies the rays per texel for smoother results.")]
     [Range(1, 4)] public int supersample = 1;
     public int maxResolution = 1024;
-    public float frameBudgetMs = 12f;
-
-    /// <summary>Bake region: only these positional parts when set; every visible part when null.</summary>
-    public System.Collections.Generic.HashSet<int> onlyParts;
-    /// <summary>Bake region: only texels this camera sees (in its view, facing it) when set.</summary>
-    public Camera regionCamera;
-
-    public bool isBaking;
-    public bool lastBakeCanceled;
-    public string lastError = "";
-    private bool cancelRequested;
-
-    public void RequestCancel()
-    {
-        if (isBaking) cancelRequested = true;
-    }
 
     /// <summary>Bakes at once, blocking; true when at least one submesh was written.</summary>
     public bool BakeAOIntoLayer(int layerIndex)
@@ -64,20 +41,12 @@ public class AmbientOcclusionBaker : MonoBehaviour
     /// <summary>Bakes over several frames, reporting progress (0..1, detail) and the outcome.</summary>
     public void StartBakeAOIntoLayer(int layerIndex, Action<float, string> progress, Action<bool> done)
     {
-        if (isBaking)
-        {
-            if (done != null) done(false);
-            return;
-        }
-        StartCoroutine(Run(layerIndex, false, progress, done));
+        StartBake(Run(layerIndex, false, progress, done), done);
     }
 
     IEnumerator Run(int layerIndex, bool synchronous, Action<float, string> progress, Action<bool> done)
     {
-        isBaking = true;
-        cancelRequested = false;
-        lastBakeCanceled = false;
-        lastError = "";
+        BeginRun();
         int written = 0;
         if (paintEngine == null || layerManager == null || !layerManager.HasLayers())
         {
@@ -173,37 +142,6 @@ public class AmbientOcclusionBaker : MonoBehaviour
         if (progress != null) progress(1f, written + " part(s) baked");
         if (written == 0) lastError = "no visible painted part to bake";
         Finish(done, written > 0);
-    }
-
-    static bool InView(Camera cam, Vector3 p, Vector3 n)
-    {
-        Vector3 v = cam.WorldToViewportPoint(p);
-        if (v.z <= 0f || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) return false;
-        return Vector3.Dot(n, cam.transform.position - p) > 0f;
-    }
-
-    static Color[] ReadLayer(RenderTexture rt, int res)
-    {
-        if (rt == null) return null;
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        Texture2D full = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
-        full.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-        full.Apply();
-        RenderTexture.active = prev;
-        Color[] px = new Color[res * res];
-        for (int y = 0; y < res; y++)
-            for (int x = 0; x < res; x++)
-                px[y * res + x] = full.GetPixelBilinear((x + 0.5f) / res, (y + 0.5f) / res);
-        Destroy(full);
-        return px;
-    }
-
-    void Finish(Action<bool> done, bool ok)
-    {
-        isBaking = false;
-        cancelRequested = false;
-        if (done != null) done(ok);
     }
 
     /// <summary>Cosine-weighted directions over the +Y hemisphere, stratified so few samples still cover it.</summary>
