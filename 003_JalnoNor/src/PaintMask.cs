@@ -46,30 +46,7 @@ public class PaintMask : MonoBehaviour
     /// <summary>Makes one cleared mask per part, sized like the part's active layer; masks of a changed size are remade.</summary>
     public void EnsureMasks()
     {
-        PaintEngine pe = Engine();
-        if (pe == null) return;
-        int count = pe.activePaintManagers != null ? pe.activePaintManagers.Count : 0;
-        while (maskRTs.Count > count)
-        {
-            Release(maskRTs[maskRTs.Count - 1]);
-            maskRTs.RemoveAt(maskRTs.Count - 1);
-        }
-        for (int i = 0; i < count; i++)
-        {
-            int w = fallbackResolution, h = fallbackResolution;
-            RenderTexture layer = layerManager != null ? layerManager.GetActiveLayerRenderTexture(pe.activePaintManagers[i]) : null;
-            if (layer != null) { w = layer.width; h = layer.height; }
-            if (i < maskRTs.Count && maskRTs[i] != null && maskRTs[i].width == w && maskRTs[i].height == h) continue;
-            RenderTexture rt = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32) { name = "PaintMask_" + i };
-            rt.Create();
-            Clear(rt);
-            if (i < maskRTs.Count)
-            {
-                Release(maskRTs[i]);
-                maskRTs[i] = rt;
-            }
-            else maskRTs.Add(rt);
-        }
+        PartMaskTextures.Ensure(maskRTs, Engine(), layerManager, fallbackResolution, "PaintMask_", new Color(0f, 0f, 0f, 0f));
     }
 
     public RenderTexture GetMaskRTByIndex(int index)
@@ -143,7 +120,7 @@ public class PaintMask : MonoBehaviour
     public void ClearAllTape()
     {
         EnsureMasks();
-        for (int i = 0; i < maskRTs.Count; i++) Clear(maskRTs[i]);
+        for (int i = 0; i < maskRTs.Count; i++) PartMaskTextures.Fill(maskRTs[i], new Color(0f, 0f, 0f, 0f));
         hasTape = false;
         tapeVersion++;
         PushTapeHistory();
@@ -153,7 +130,7 @@ public class PaintMask : MonoBehaviour
     public Texture2D ReadLiveMask(int index)
     {
         RenderTexture rt = GetMaskRTByIndex(index);
-        return rt != null ? Read(rt) : null;
+        return rt != null ? PartMaskTextures.Read(rt) : null;
     }
 
     public void SetLiveMask(int index, Texture2D tex)
@@ -197,9 +174,9 @@ public class PaintMask : MonoBehaviour
         if (!HasAnyMask || snapshot == null || target == null) return;
         RenderTexture maskRT = GetMaskRTByIndex(index);
         if (maskRT == null) return;
-        Texture2D mask = Read(maskRT);
-        Texture2D snap = Read(snapshot);
-        Texture2D live = Read(target);
+        Texture2D mask = PartMaskTextures.Read(maskRT);
+        Texture2D snap = PartMaskTextures.Read(snapshot);
+        Texture2D live = PartMaskTextures.Read(target);
         int w = live.width, h = live.height;
         Color[] px = live.GetPixels();
         bool sameSnap = snap.width == w && snap.height == h;
@@ -228,41 +205,7 @@ public class PaintMask : MonoBehaviour
 
     private bool ScanForTape()
     {
-        for (int i = 0; i < maskRTs.Count; i++)
-        {
-            if (maskRTs[i] == null) continue;
-            Texture2D t = Read(maskRTs[i]);
-            Color32[] px = t.GetPixels32();
-            Destroy(t);
-            for (int k = 0; k < px.Length; k++) if (px[k].r > 0) return true;
-        }
-        return false;
-    }
-
-    private static Texture2D Read(RenderTexture rt)
-    {
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        Texture2D t = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
-        t.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-        t.Apply(false);
-        RenderTexture.active = prev;
-        return t;
-    }
-
-    private static void Clear(RenderTexture rt)
-    {
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        GL.Clear(false, true, new Color(0f, 0f, 0f, 0f));
-        RenderTexture.active = prev;
-    }
-
-    private static void Release(RenderTexture rt)
-    {
-        if (rt == null) return;
-        rt.Release();
-        Destroy(rt);
+        return PartMaskTextures.AnyTexel(maskRTs, px => px.r > 0);
     }
 
     private static void DestroyAll(Texture2D[] textures)
@@ -273,8 +216,7 @@ public class PaintMask : MonoBehaviour
 
     private void OnDestroy()
     {
-        for (int i = 0; i < maskRTs.Count; i++) Release(maskRTs[i]);
-        maskRTs.Clear();
+        PartMaskTextures.ReleaseAll(maskRTs);
         ResetSlots();
     }
 }

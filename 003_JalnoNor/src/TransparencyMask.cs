@@ -44,29 +44,7 @@ public class TransparencyMask : MonoBehaviour
     public void EnsureMasks()
     {
         Wire();
-        if (paintEngine == null) return;
-        int count = paintEngine.activePaintManagers != null ? paintEngine.activePaintManagers.Count : 0;
-        while (maskRTs.Count > count)
-        {
-            Release(maskRTs[maskRTs.Count - 1]);
-            maskRTs.RemoveAt(maskRTs.Count - 1);
-        }
-        for (int i = 0; i < count; i++)
-        {
-            int w = fallbackResolution, h = fallbackResolution;
-            RenderTexture layer = layerManager != null ? layerManager.GetActiveLayerRenderTexture(paintEngine.activePaintManagers[i]) : null;
-            if (layer != null) { w = layer.width; h = layer.height; }
-            if (i < maskRTs.Count && maskRTs[i] != null && maskRTs[i].width == w && maskRTs[i].height == h) continue;
-            RenderTexture rt = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32) { name = "TransparencyMask_" + i };
-            rt.Create();
-            Fill(rt, Color.white);
-            if (i < maskRTs.Count)
-            {
-                Release(maskRTs[i]);
-                maskRTs[i] = rt;
-            }
-            else maskRTs.Add(rt);
-        }
+        PartMaskTextures.Ensure(maskRTs, paintEngine, layerManager, fallbackResolution, "TransparencyMask_", Color.white);
     }
 
     public int IndexOfManager(XDPaint.PaintManager pm)
@@ -97,7 +75,7 @@ public class TransparencyMask : MonoBehaviour
     public Texture2D ReadLiveMask(int index)
     {
         RenderTexture rt = GetMaskRTByIndex(index);
-        return rt != null ? Read(rt) : null;
+        return rt != null ? PartMaskTextures.Read(rt) : null;
     }
 
     public void SetLiveMask(int index, Texture2D tex)
@@ -127,7 +105,7 @@ public class TransparencyMask : MonoBehaviour
     /// <summary>Ends an edit of the masks: re-reads whether any texel is see-through.</summary>
     public void MarkTransparencyChanged()
     {
-        hasTransparency = ScanForTransparency();
+        hasTransparency = PartMaskTextures.AnyTexel(maskRTs, px => px.a < 255);
         version++;
     }
 
@@ -136,54 +114,14 @@ public class TransparencyMask : MonoBehaviour
     {
         EnsureMasks();
         if (history != null) history.CaptureBaselineIfEmpty();
-        for (int i = 0; i < maskRTs.Count; i++) Fill(maskRTs[i], Color.white);
+        for (int i = 0; i < maskRTs.Count; i++) PartMaskTextures.Fill(maskRTs[i], Color.white);
         hasTransparency = false;
         version++;
         if (history != null) history.PushState();
     }
 
-    private bool ScanForTransparency()
-    {
-        for (int i = 0; i < maskRTs.Count; i++)
-        {
-            if (maskRTs[i] == null) continue;
-            Texture2D t = Read(maskRTs[i]);
-            Color32[] px = t.GetPixels32();
-            Destroy(t);
-            for (int k = 0; k < px.Length; k++) if (px[k].a < 255) return true;
-        }
-        return false;
-    }
-
-    private static Texture2D Read(RenderTexture rt)
-    {
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        Texture2D t = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
-        t.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
-        t.Apply(false);
-        RenderTexture.active = prev;
-        return t;
-    }
-
-    private static void Fill(RenderTexture rt, Color c)
-    {
-        RenderTexture prev = RenderTexture.active;
-        RenderTexture.active = rt;
-        GL.Clear(false, true, c);
-        RenderTexture.active = prev;
-    }
-
-    private static void Release(RenderTexture rt)
-    {
-        if (rt == null) return;
-        rt.Release();
-        Destroy(rt);
-    }
-
     private void OnDestroy()
     {
-        for (int i = 0; i < maskRTs.Count; i++) Release(maskRTs[i]);
-        maskRTs.Clear();
+        PartMaskTextures.ReleaseAll(maskRTs);
     }
 }

@@ -36,24 +36,15 @@ namespace UnityEngine.UIElements
         public static readonly int mousePointerId = 0;
     }
 
-    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : ButtonEventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
         public string pointerType { get; set; }
         public bool isPrimary { get; set; }
-        public int button { get; set; }
-        public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
         public Vector3 deltaPosition { get; set; }
         public float deltaTime { get; set; }
-        public int clickCount { get; set; }
         public float pressure { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool actionKey => Application.platform == RuntimePlatform.OSXPlayer ? commandKey : ctrlKey;
 
         public Vector3 localPosition
         {
@@ -67,19 +58,14 @@ namespace UnityEngine.UIElements
         protected override void Init()
         {
             base.Init();
-            bubbles = true;
-            tricklesDown = true;
             pointerId = 0;
             pointerType = PointerType.mouse;
             isPrimary = true;
             button = -1;
-            pressedButtons = 0;
             position = Vector3.zero;
             deltaPosition = Vector3.zero;
             deltaTime = 0f;
-            clickCount = 0;
             pressure = 0f;
-            modifiers = EventModifiers.None;
         }
     }
 
