@@ -18,24 +18,11 @@ public class AutoTransparentSettingsPanel : MonoBehaviour
     {
         bool on = UserPreferences.GetAutoTransparent(autoTransparent != null && autoTransparent.enableAutoTransparent);
         if (autoTransparent != null) autoTransparent.SetEnabled(on, false);
-        if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement root = doc.rootVisualElement;
-        toggle = root.Q<Toggle>("auto-transparent-toggle");
-        if (toggle == null)
-        {
-            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
-            if (host == null) return;
-            CollapsibleSection section = host as CollapsibleSection;
-            if (section != null) host = section.Content;
-            toggle = new Toggle("Auto Transparent");
-            toggle.name = "auto-transparent-toggle";
-            toggle.tooltip = "Painting with less than full opacity on an opaque mesh switches that mesh to Transparent, so the see-through paint shows. Undo takes the switch back with the stroke.";
-            host.Add(toggle);
-        }
+        toggle = SettingsToggle.Bind(doc, "auto-transparent-toggle", "Auto Transparent",
+            "Painting with less than full opacity on an opaque mesh switches that mesh to Transparent, so the see-through paint shows. Undo takes the switch back with the stroke.", on, SetEnabled);
+        if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);
         if (mpCheckboxTheme != null) CheckboxToggle.Attach(toggle, mpCheckboxTheme);
-        toggle.SetValueWithoutNotify(on);
-        toggle.RegisterValueChangedCallback(evt => SetEnabled(evt.newValue));
     }
 
     public void SetEnabled(bool on)

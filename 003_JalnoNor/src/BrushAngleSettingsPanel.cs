@@ -22,7 +22,7 @@ public class BrushAngleSettingsPanel : MonoBehaviour
             cutoff.SetEnabled(on);
             cutoff.SetAngle(degrees);
         }
-        toggle = AddToggle(doc, "brush-angle-toggle", "Skip steep surfaces",
+        toggle = SettingsToggle.Bind(doc, "brush-angle-toggle", "Skip steep surfaces",
             "The brush leaves out surface turned away from where you paint by more than the angle below.", on, SetEnabled);
         if (toggle == null || toggle.parent == null) return;
         angleSlider = new Slider("Max angle", 5f, 180f);
@@ -45,27 +45,5 @@ public class BrushAngleSettingsPanel : MonoBehaviour
         float v = cutoff != null ? cutoff.maxAngleDegrees : degrees;
         UserPreferences.SaveBrushAngleDegrees(v);
         if (angleSlider != null) angleSlider.SetValueWithoutNotify(v);
-    }
-
-    /// <summary>A toggle bound by name, or added to the settings section when the layout has none.</summary>
-    static Toggle AddToggle(UIDocument doc, string name, string label, string tip, bool value, System.Action<bool> changed)
-    {
-        if (doc == null || doc.rootVisualElement == null) return null;
-        VisualElement root = doc.rootVisualElement;
-        Toggle t = root.Q<Toggle>(name);
-        if (t == null)
-        {
-            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
-            CollapsibleSection section = host as CollapsibleSection;
-            if (section != null) host = section.Content;
-            if (host == null) return null;
-            t = new Toggle(label);
-            t.name = name;
-            t.tooltip = tip;
-            host.Add(t);
-        }
-        t.SetValueWithoutNotify(value);
-        t.RegisterValueChangedCallback(evt => changed(evt.newValue));
-        return t;
     }
 }

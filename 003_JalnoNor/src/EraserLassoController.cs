@@ -18,8 +18,8 @@ public class EraserLassoController : MonoBehaviour
     public int lastErased;
 
     readonly List<Vector2> loop = new List<Vector2>();
+    LassoOverlay overlay;
     UIDocument uiDocument;
-    VisualElement layer;
     bool dragging;
 
     public void Initialize(UIDocument doc)
@@ -42,7 +42,7 @@ public class EraserLassoController : MonoBehaviour
         Camera cam = viewCamera != null ? viewCamera : Camera.main;
         if (layerManager == null || cam == null) return;
         Vector2 pos = PointerInput.Position();
-        if (PointerInput.WasPressedThisFrame() && !OverUi(pos))
+        if (PointerInput.WasPressedThisFrame() && !LassoOverlay.OverUi(uiDocument, pos))
         {
             dragging = true;
             loop.Clear();
@@ -88,42 +88,9 @@ public class EraserLassoController : MonoBehaviour
         return cam.projectionMatrix * cam.worldToCameraMatrix;
     }
 
-    bool OverUi(Vector2 screen)
-    {
-        if (uiDocument == null || uiDocument.rootVisualElement == null || uiDocument.rootVisualElement.panel == null) return false;
-        IPanel panel = uiDocument.rootVisualElement.panel;
-        VisualElement picked = panel.Pick(RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y)));
-        return picked != null && picked != uiDocument.rootVisualElement && picked.pickingMode == PickingMode.Position;
-    }
-
     void Redraw()
     {
-        if (layer == null)
-        {
-            if (uiDocument == null || uiDocument.rootVisualElement == null) return;
-            layer = new VisualElement { name = "eraser-lasso", pickingMode = PickingMode.Ignore };
-            layer.style.position = Position.Absolute;
-            layer.style.left = 0; layer.style.top = 0; layer.style.right = 0; layer.style.bottom = 0;
-            layer.generateVisualContent += Draw;
-            uiDocument.rootVisualElement.Add(layer);
-        }
-        layer.MarkDirtyRepaint();
-    }
-
-    void Draw(MeshGenerationContext ctx)
-    {
-        if (loop.Count < 2 || uiDocument.rootVisualElement.panel == null) return;
-        IPanel panel = uiDocument.rootVisualElement.panel;
-        Painter2D p = ctx.painter2D;
-        p.strokeColor = new Color(1f, 0.45f, 0.45f, 1f);
-        p.lineWidth = 1.5f;
-        p.BeginPath();
-        for (int i = 0; i < loop.Count; i++)
-        {
-            Vector2 q = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(loop[i].x, Screen.height - loop[i].y));
-            if (i == 0) p.MoveTo(q); else p.LineTo(q);
-        }
-        p.ClosePath();
-        p.Stroke();
+        if (overlay == null) overlay = new LassoOverlay("eraser-lasso", new Color(1f, 0.45f, 0.45f, 1f), loop);
+        overlay.Redraw(uiDocument);
     }
 }

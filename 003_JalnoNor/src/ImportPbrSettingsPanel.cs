@@ -20,24 +20,11 @@ public class ImportPbrSettingsPanel : MonoBehaviour
         seeder = channelSeeder;
         bool on = UserPreferences.GetImportPbrMaps(seeder == null || seeder.seedEnabled);
         if (seeder != null) seeder.seedEnabled = on;
-        if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement root = doc.rootVisualElement;
-        toggle = root.Q<Toggle>("import-pbr-toggle");
-        if (toggle == null)
-        {
-            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
-            if (host == null) return;
-            CollapsibleSection section = host as CollapsibleSection;
-            if (section != null) host = section.Content;
-            toggle = new Toggle("Import PBR Maps");
-            toggle.name = "import-pbr-toggle";
-            toggle.tooltip = "When a model comes with metal, roughness, normal or other maps, lay them into the matching paint channels as the starting paint. Takes effect on the next import.";
-            host.Add(toggle);
-        }
+        toggle = SettingsToggle.Bind(doc, "import-pbr-toggle", "Import PBR Maps",
+            "When a model comes with metal, roughness, normal or other maps, lay them into the matching paint channels as the starting paint. Takes effect on the next import.", on, SetEnabled);
+        if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);
         if (mpCheckboxTheme != null) CheckboxToggle.Attach(toggle, mpCheckboxTheme);
-        toggle.SetValueWithoutNotify(on);
-        toggle.RegisterValueChangedCallback(evt => SetEnabled(evt.newValue));
     }
 
     public void SetEnabled(bool on)

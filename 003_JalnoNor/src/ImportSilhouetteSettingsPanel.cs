@@ -20,24 +20,11 @@ public class ImportSilhouetteSettingsPanel : MonoBehaviour
         appManager = app;
         bool on = UserPreferences.GetImportSilhouette(appManager != null && appManager.useSilhouette);
         if (appManager != null) appManager.useSilhouette = on;
-        if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement root = doc.rootVisualElement;
-        toggle = root.Q<Toggle>("import-silhouette-toggle");
-        if (toggle == null)
-        {
-            VisualElement host = root.Q("section-settings") ?? root.Q("settings-content");
-            if (host == null) return;
-            CollapsibleSection section = host as CollapsibleSection;
-            if (section != null) host = section.Content;
-            toggle = new Toggle("Import Silhouette");
-            toggle.name = "import-silhouette-toggle";
-            toggle.tooltip = "Show a newly imported model beside a human silhouette for scale, instead of the height ruler.";
-            host.Add(toggle);
-        }
+        toggle = SettingsToggle.Bind(doc, "import-silhouette-toggle", "Import Silhouette",
+            "Show a newly imported model beside a human silhouette for scale, instead of the height ruler.", on, SetEnabled);
+        if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);
         if (mpCheckboxTheme != null) CheckboxToggle.Attach(toggle, mpCheckboxTheme);
-        toggle.SetValueWithoutNotify(on);
-        toggle.RegisterValueChangedCallback(evt => SetEnabled(evt.newValue));
     }
 
     public void SetEnabled(bool on)

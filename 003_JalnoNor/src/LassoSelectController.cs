@@ -20,8 +20,8 @@ public class LassoSelectController : MonoBehaviour
     public int lastMarked;
 
     readonly List<Vector2> loop = new List<Vector2>();
+    LassoOverlay overlay;
     bool dragging;
-    VisualElement layer;
 
     public void SetActive(bool on)
     {
@@ -36,7 +36,7 @@ public class LassoSelectController : MonoBehaviour
         Mouse mouse = Mouse.current;
         if (mouse == null) return;
         Vector2 pos = mouse.position.ReadValue();
-        if (mouse.leftButton.wasPressedThisFrame && !OverUi(pos))
+        if (mouse.leftButton.wasPressedThisFrame && !LassoOverlay.OverUi(uiDocument, pos))
         {
             dragging = true;
             loop.Clear();
@@ -58,42 +58,9 @@ public class LassoSelectController : MonoBehaviour
         Redraw();
     }
 
-    bool OverUi(Vector2 screen)
-    {
-        if (uiDocument == null || uiDocument.rootVisualElement == null || uiDocument.rootVisualElement.panel == null) return false;
-        IPanel panel = uiDocument.rootVisualElement.panel;
-        VisualElement picked = panel.Pick(RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y)));
-        return picked != null && picked != uiDocument.rootVisualElement && picked.pickingMode == PickingMode.Position;
-    }
-
     void Redraw()
     {
-        if (layer == null)
-        {
-            if (uiDocument == null || uiDocument.rootVisualElement == null) return;
-            layer = new VisualElement { name = "lasso-select", pickingMode = PickingMode.Ignore };
-            layer.style.position = Position.Absolute;
-            layer.style.left = 0; layer.style.top = 0; layer.style.right = 0; layer.style.bottom = 0;
-            layer.generateVisualContent += Draw;
-            uiDocument.rootVisualElement.Add(layer);
-        }
-        layer.MarkDirtyRepaint();
-    }
-
-    void Draw(MeshGenerationContext ctx)
-    {
-        if (loop.Count < 2 || uiDocument == null || uiDocument.rootVisualElement.panel == null) return;
-        IPanel panel = uiDocument.rootVisualElement.panel;
-        Painter2D p = ctx.painter2D;
-        p.strokeColor = new Color(0.3f, 1f, 0.4f, 1f);
-        p.lineWidth = 1.5f;
-        p.BeginPath();
-        for (int i = 0; i < loop.Count; i++)
-        {
-            Vector2 q = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(loop[i].x, Screen.height - loop[i].y));
-            if (i == 0) p.MoveTo(q); else p.LineTo(q);
-        }
-        p.ClosePath();
-        p.Stroke();
+        if (overlay == null) overlay = new LassoOverlay("lasso-select", new Color(0.3f, 1f, 0.4f, 1f), loop);
+        overlay.Redraw(uiDocument);
     }
 }
