@@ -46,42 +46,12 @@ public class BakeProgressDialogController : MonoBehaviour
         isOpen = true;
         if (appRoot == null) return;
 
-        overlay = new VisualElement();
-        overlay.name = "bake-progress-overlay";
-        overlay.AddToClassList("modal-overlay");
-
-        VisualElement box = new VisualElement();
-        box.AddToClassList("modal-box");
-        box.style.width = boxWidth;
-        overlay.Add(box);
-
-        Label titleLabel = new Label(title ?? "");
-        titleLabel.AddToClassList("modal-title");
-        box.Add(titleLabel);
-
-        messageLabel = new Label(message ?? "");
-        messageLabel.AddToClassList("modal-message");
-        box.Add(messageLabel);
-
-        VisualElement track = new VisualElement();
-        track.style.height = 6f;
-        track.style.backgroundColor = new Color(1f, 1f, 1f, 0.08f);
-        track.style.overflow = Overflow.Hidden;
-        box.Add(track);
-
-        fill = new VisualElement();
-        fill.AddToClassList("accent-bg");
-        fill.style.height = Length.Percent(100f);
-        fill.style.width = Length.Percent(0f);
-        track.Add(fill);
-
-        percentLabel = new Label("0%");
-        percentLabel.AddToClassList("modal-message");
-        box.Add(percentLabel);
-
-        detailLabel = new Label("");
-        detailLabel.AddToClassList("modal-message");
-        box.Add(detailLabel);
+        overlay = ProgressModal.Overlay("bake-progress-overlay", boxWidth, out VisualElement box);
+        ProgressModal.AddLabel(box, title ?? "", "modal-title");
+        messageLabel = ProgressModal.AddLabel(box, message ?? "", "modal-message");
+        fill = ProgressModal.AddBar(box, true);
+        percentLabel = ProgressModal.AddLabel(box, "0%", "modal-message");
+        detailLabel = ProgressModal.AddLabel(box, "", "modal-message");
 
         VisualElement buttons = new VisualElement();
         buttons.AddToClassList("modal-buttons");
