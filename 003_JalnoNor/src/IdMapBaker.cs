@@ -1,4 +1,3 @@
-// Stand-in for the project's missing IdMapBaker, written from its callers.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing ImageFileLoader, written from its callers.
 using System;
 using System.IO;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing ImportHeightRulerController, written from its callers.
 using System.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing ImportedMaterialNameProbe, written from its callers.
 using UnityEngine;
 
 /// <summary>

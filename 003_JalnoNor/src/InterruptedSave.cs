@@ -1,4 +1,3 @@
-// Stand-in for the project's missing InterruptedSave, written from its callers.
 using System;
 using System.Collections.Generic;
 using System.IO;

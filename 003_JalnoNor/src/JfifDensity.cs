@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JfifDensity, written from its callers.
 
 /// <summary>
 /// The print density in a JPEG's JFIF header (APP0 "JFIF\0": units, X and Y density), so a

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LayerGroups, written from its callers.
 using System.Collections.Generic;
 using System.Text;
 using JalnoNor.PBR;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LibraryItem, written from its callers.
 using System;
 using UnityEngine;
 

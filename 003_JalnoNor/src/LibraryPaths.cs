@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LibraryPaths, written from its callers.
 using System.IO;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LoadProfiler, written from its callers.
 using System.Diagnostics;
 using System.Text;
 

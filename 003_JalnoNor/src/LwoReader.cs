@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LwoReader, written from its callers.
 using System;
 using System.Text;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LwoSourceFile, written from its callers.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LwoSurfBlock, written from its callers.
 
 /// <summary>
 /// One LWO2 surface BLOK as far as the colour texture needs it: the header kind (IMAP, PROC,

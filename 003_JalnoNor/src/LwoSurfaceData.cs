@@ -1,4 +1,3 @@
-// Stand-in for the project's missing LwoSurfaceData, written from its callers.
 
 /// <summary>
 /// A surface as the LWO2 encoder writes it: its name, the 1-based CLIP of its colour image

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MaterialBrushController, written from its callers.
 using System;
 using System.Collections.Generic;
 using JalnoNor.PBR;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MaterialBrushRelease, written from its callers.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MaterialTriplanarBaker, written from its callers.
 using JalnoNor.PBR;
 using UnityEngine;
 using XDPaint;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MechaLineBrushMaker, written from its callers.
 using System.Diagnostics;
 using UnityEngine;
 

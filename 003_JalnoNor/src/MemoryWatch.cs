@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MemoryWatch, written from its callers.
 using System;
 using System.Diagnostics;
 using System.Text;

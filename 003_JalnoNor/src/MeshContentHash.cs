@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MeshContentHash, written from its callers.
 using System;
 using UnityEngine;
 

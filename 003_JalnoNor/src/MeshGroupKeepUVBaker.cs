@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MeshGroupKeepUVBaker, written from its callers.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MeshPatchRimLoop, written from its callers.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MeshSectionTerminology, written from its callers.
 using System.IO;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MeshWinding, written from its callers.
 using UnityEngine;
 
 /// <summary>

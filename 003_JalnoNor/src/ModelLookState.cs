@@ -1,4 +1,3 @@
-// Stand-in for the project's missing ModelLookState, written from its callers.
 using System.Collections;
 using UnityEngine;
 

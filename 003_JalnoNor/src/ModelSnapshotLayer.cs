@@ -1,4 +1,3 @@
-// Stand-in for the project's missing ModelSnapshotLayer, written from its callers.
 using XDPaint.Core;
 
 /// <summary>

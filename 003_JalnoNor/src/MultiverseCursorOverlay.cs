@@ -1,4 +1,3 @@
-// Stand-in for the project's missing MultiverseCursorOverlay, written from its callers.
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalsaVo.JalsaVoTextureManager, written from its callers.
 using UnityEngine;
 
 namespace JalsaVo

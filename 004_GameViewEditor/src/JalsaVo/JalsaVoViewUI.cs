@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalsaVo.JalsaVoViewUI, written from its callers.
 using UnityEngine;
 using UnityEngine.UI;
 

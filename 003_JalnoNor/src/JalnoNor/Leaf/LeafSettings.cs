@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalnoNor.Leaf.LeafSettings, written from its callers.
 using UnityEngine;
 
 namespace JalnoNor.Leaf

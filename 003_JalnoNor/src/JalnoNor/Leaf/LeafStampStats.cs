@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalnoNor.Leaf.LeafStampStats, written from its callers.
 namespace JalnoNor.Leaf
 {
     // What the last leaf build made, for the window's status line.

@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalnoNor.SpherePainter.InwardLoopMesh, written from its callers.
 using UnityEngine;
 
 namespace JalnoNor.SpherePainter

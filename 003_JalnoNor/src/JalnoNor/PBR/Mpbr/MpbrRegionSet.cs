@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalnoNor.PBR.Mpbr.MpbrRegionSet, written from its callers.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;

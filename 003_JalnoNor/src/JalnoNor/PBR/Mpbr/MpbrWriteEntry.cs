@@ -1,4 +1,3 @@
-// Stand-in for the project's missing JalnoNor.PBR.Mpbr.MpbrWriteEntry, written from its callers.
 namespace JalnoNor.PBR.Mpbr
 {
     /// <summary>One payload handed to <see cref="MpbrWriter"/>: its tag, codec, colour space,
