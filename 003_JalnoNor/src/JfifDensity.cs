@@ -1,4 +1,3 @@
-
 /// <summary>
 /// The print density in a JPEG's JFIF header (APP0 "JFIF\0": units, X and Y density), so a
 /// printer scales the page to the intended dots per inch.

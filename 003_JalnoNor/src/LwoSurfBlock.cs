@@ -1,4 +1,3 @@
-
 /// <summary>
 /// One LWO2 surface BLOK as far as the colour texture needs it: the header kind (IMAP, PROC,
 /// GRAD, SHDR), its ordinal, channel and enable flag, and the image map's projection, clip and

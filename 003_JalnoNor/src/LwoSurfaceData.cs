@@ -1,4 +1,3 @@
-
 /// <summary>
 /// A surface as the LWO2 encoder writes it: its name, the 1-based CLIP of its colour image
 /// (0 for none), and an optional captured Space Metal look.
