@@ -88,6 +88,7 @@ public class PaintDiagnosisController : MonoBehaviour
         // The bake makes the Diagnosis layer active; painting goes back to the layer it was on.
         int active = check.layerManager != null && check.layerManager.HasLayers() ? check.layerManager.GetActiveLayerIndex() : -1;
         if (statusBar != null) statusBar.SetStatus(title + ": checking...");
+        check.progress = 0f;
         check.StartBakeIntoOwnLayer(
             (f, msg) => { if (statusBar != null && msg != null) statusBar.SetStatus(title + ": " + msg); },
             ok =>
