@@ -1,19 +1,25 @@
-// The project's save/new orchestrator: keeps the current project's file, name and dirty state, writes the project file and its data folder.
+// The project's save/open orchestrator: keeps the current project's file, name and dirty state, writes the project archive and its data folder, and opens one back.
 using System;
 using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// A project is a text file (<see cref="ProjectData"/>, extension .mpaint) with a data folder
-/// beside it, "&lt;file without extension&gt;_Data". On save the other systems write their files
-/// through <see cref="OnWriteExtras"/> into a staging folder, which then replaces the data folder
-/// (<see cref="lastExtrasInstalled"/> tells whether that worked). <see cref="OnResult"/> reports
-/// every outcome: messages start with "Saved", "Opened" or "New".
+/// A project is a single file (<see cref="ProjectArchive"/>, extension .mpaint): a zip holding
+/// project.smp (<see cref="ProjectData"/>), the layer images, the mesh where the source file can't
+/// rebuild it, and the extras of the other systems. Beside it sits its data folder,
+/// "&lt;file without extension&gt;_Data", holding the same files unpacked. On save everything is
+/// written into a staging folder (the other systems write theirs through <see cref="OnWriteExtras"/>),
+/// packed into the file, and the staging folder then replaces the data folder
+/// (<see cref="lastExtrasInstalled"/> tells whether that worked). Open unpacks the file into the
+/// data folder, rebuilds the model, its canvases and layers, and raises "Opened" only after, so the
+/// extras' owners read their files then. <see cref="OnResult"/> reports every outcome: messages start
+/// with "Saved", "Opened" or "New".
 /// </summary>
-public class ProjectManager : MonoBehaviour
+public partial class ProjectManager : MonoBehaviour
 {
     public const string Extension = ".mpaint";
     public const string DataSuffix = "_Data";
+    public const string ManifestName = "project.smp";
 
     public PaintEngine paintEngine;
     public UVSeamMarks seamMarks;
@@ -22,6 +28,7 @@ public class ProjectManager : MonoBehaviour
     public JarSwatchController jarSwatches;
     public ColorFavoritesController colorFavorites;
     public ExportDirtyTracker exportDirty;
+    public StatusBarController statusBar;
 
     /// <summary>The project as last saved or opened; its fields are written on save.</summary>
     public ProjectData data = new ProjectData();
@@ -64,6 +71,14 @@ public class ProjectManager : MonoBehaviour
     public void MarkLayerStateDirty() { layerStateDirty = true; }
     public void MarkMeshNameChanged() { assetsDirty = true; }
 
+    /// <summary>The session now matches the file: nothing dirty, and the paint history's save point moves here.</summary>
+    public void MarkAsSaved()
+    {
+        assetsDirty = false;
+        layerStateDirty = false;
+        if (paintEngine != null) paintEngine.MarkSavePoint();
+    }
+
     /// <summary>Forgets the current project (New): no file, default name, nothing dirty.</summary>
     public void ClearCurrentProject()
     {
@@ -92,14 +107,16 @@ public class ProjectManager : MonoBehaviour
         if (!Write(path)) return false;
         currentProjectFilePath = path;
         currentProjectName = Path.GetFileNameWithoutExtension(path);
-        assetsDirty = false;
-        layerStateDirty = false;
+        MarkAsSaved();
         RecentProjectFiles.Add(path);
         Raise(true, "Saved " + currentProjectName);
         return true;
     }
 
-    /// <summary>Reads a project file and makes it current; the extras' owners load from its data folder on "Opened".</summary>
+    /// <summary>
+    /// Opens a project file: refuses a file that holds no project, else unpacks it into its data
+    /// folder and starts the restore. "Opened" follows once the model and its layers are back.
+    /// </summary>
     public bool OpenProject(string path)
     {
         if (busy || string.IsNullOrEmpty(path) || !File.Exists(path))
@@ -107,27 +124,23 @@ public class ProjectManager : MonoBehaviour
             Raise(false, "Project not found: " + path);
             return false;
         }
-        busy = true;
-        try
+        string manifest = ProjectArchive.ReadManifestText(path);
+        ProjectData parsed = ProjectData.Parse(manifest);
+        if (parsed == null)
         {
-            ProjectData parsed = ProjectData.Parse(File.ReadAllText(path));
-            if (parsed == null) throw new InvalidDataException("not a project file");
-            data = parsed;
-        }
-        catch (Exception ex)
-        {
-            lastError = ex.Message;
-            busy = false;
-            Raise(false, "Could not open " + Path.GetFileName(path) + ": " + ex.Message);
+            lastError = "not a project file";
+            Raise(false, "Could not open " + Path.GetFileName(path) + ": it is not a JalnoNor project.");
             return false;
         }
-        busy = false;
-        currentProjectFilePath = path;
-        currentProjectName = Path.GetFileNameWithoutExtension(path);
-        assetsDirty = false;
-        layerStateDirty = false;
-        RecentProjectFiles.Add(path);
-        Raise(true, "Opened " + currentProjectName);
+        string error;
+        if (!ProjectArchive.Unpack(path, DataDirFor(path), out error))
+        {
+            lastError = error;
+            Raise(false, "Could not open " + Path.GetFileName(path) + ": " + error);
+            return false;
+        }
+        busy = true;
+        StartCoroutine(RestoreSession(path, parsed));
         return true;
     }
 
@@ -145,14 +158,10 @@ public class ProjectManager : MonoBehaviour
         string staging = DataDirFor(path) + ".saving";
         try
         {
-            string folder = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
-            data.projectName = Path.GetFileNameWithoutExtension(path);
-            string tmp = path + ".tmp";
-            File.WriteAllText(tmp, data.ToText());
-
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             Directory.CreateDirectory(staging);
+            CaptureSession(staging);
+            data.projectName = Path.GetFileNameWithoutExtension(path);
             if (OnWriteExtras != null)
             {
                 foreach (Action<string> handler in OnWriteExtras.GetInvocationList())
@@ -161,13 +170,14 @@ public class ProjectManager : MonoBehaviour
                     catch (Exception ex) { Debug.LogWarning("[ProjectManager] extras writer failed: " + ex.Message); }
                 }
             }
+            File.WriteAllText(Path.Combine(staging, ManifestName), data.ToText());
+
+            string error;
+            if (!ProjectArchive.Pack(staging, path, out error)) throw new IOException(error);
             string dataDir = DataDirFor(path);
             if (Directory.Exists(dataDir)) Directory.Delete(dataDir, true);
             Directory.Move(staging, dataDir);
             lastExtrasInstalled = true;
-
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
             return true;
         }
         catch (Exception ex)
@@ -185,6 +195,7 @@ public class ProjectManager : MonoBehaviour
 
     private void Raise(bool ok, string message)
     {
+        if (statusBar != null) statusBar.SetStatus(message);
         if (OnResult != null) OnResult(ok, message);
     }
 

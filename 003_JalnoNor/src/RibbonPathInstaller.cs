@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 
 /// <summary>
 /// Builds the track tool with its store, brush library, baker (with fill renderer and fill
-/// owners), undo, stay-on-surface helper and overlay on one object and wires them to each
+/// owners), undo, stay-on-surface helper, overlay and project sync on one object and wires them to each
 /// other and to the app's components. <see cref="Install"/> reuses a wired installer already
 /// in the scene, so repeated installs never add a second set.
 /// </summary>
@@ -19,6 +19,7 @@ public class RibbonPathInstaller : MonoBehaviour
     public RibbonPathUndo undo;
     public RibbonPathStayOnSurface stayOnSurface;
     public RibbonPathOverlay overlay;
+    public RibbonPathProjectSync projectSync;
     public bool wired;
 
     public static RibbonPathInstaller Install(Transform parent, UIDocument uiDoc, PaintEngine paintEngine, LayerManager layerManager,
@@ -78,6 +79,14 @@ public class RibbonPathInstaller : MonoBehaviour
         overlay.uiDocument = uiDoc;
         overlay.tool = tool;
         tool.overlay = overlay;
+
+        projectSync = Add<RibbonPathProjectSync>();
+        projectSync.projectManager = Object.FindObjectOfType<ProjectManager>(true);
+        projectSync.modelImporter = modelImporter;
+        projectSync.store = store;
+        projectSync.baker = baker;
+        projectSync.undo = undo;
+        projectSync.library = library;
         wired = true;
     }
 
