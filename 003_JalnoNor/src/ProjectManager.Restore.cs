@@ -216,6 +216,8 @@ public partial class ProjectManager
         if (p.avatarKind == "polytoria" && polytoriaAvatar != null) polytoriaAvatar.RestoreFromProject();
         if (p.avatarKind == "spherical" && sphericalPainter != null) sphericalPainter.RestoreFromProject();
         if (referenceImages == null) return;
+        // The pictures of the session being replaced go; the project's own come back.
+        for (int i = referenceImages.windows.Count - 1; i >= 0; i--) referenceImages.CloseWindow(referenceImages.windows[i]);
         for (int i = 0; i < p.references.Count; i++)
         {
             ProjectData.ReferenceInfo r = p.references[i];
