@@ -16,7 +16,7 @@ public class AutoScaleSettingsPanel : MonoBehaviour
         appManager = app;
         bool on = UserPreferences.GetAutoScaleOnImport(appManager == null || appManager.autoNormalizeHeight);
         if (appManager != null) appManager.autoNormalizeHeight = on;
-        toggle = SettingsToggle.Bind(doc, "auto-scale-toggle", "Auto scale on import",
+        toggle = SettingsToggle.Bind(doc, "section-auto-scale-import", "auto-scale-toggle", "Auto scale on import",
             "Scale every imported model to a standard height. Off keeps the file's own size.", on, SetEnabled);
     }
 

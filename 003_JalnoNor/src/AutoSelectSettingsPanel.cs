@@ -17,7 +17,7 @@ public class AutoSelectSettingsPanel : MonoBehaviour
         submeshSelection = selection;
         bool on = UserPreferences.GetAutoSelectSubmesh(submeshSelection == null || submeshSelection.autoSelect);
         if (submeshSelection != null) submeshSelection.autoSelect = on;
-        toggle = SettingsToggle.Bind(doc, "auto-select-toggle", "Auto select part",
+        toggle = SettingsToggle.Bind(doc, "section-auto-select", "auto-select-toggle", "Auto select part",
             "Painting on a part selects it. Off, the selected part only changes when you pick one.", on, SetEnabled);
     }
 

@@ -18,7 +18,7 @@ public class AutoTransparentSettingsPanel : MonoBehaviour
     {
         bool on = UserPreferences.GetAutoTransparent(autoTransparent != null && autoTransparent.enableAutoTransparent);
         if (autoTransparent != null) autoTransparent.SetEnabled(on, false);
-        toggle = SettingsToggle.Bind(doc, "auto-transparent-toggle", "Auto Transparent",
+        toggle = SettingsToggle.Bind(doc, "section-auto-transparent", "auto-transparent-toggle", "Auto Transparent",
             "Painting with less than full opacity on an opaque mesh switches that mesh to Transparent, so the see-through paint shows. Undo takes the switch back with the stroke.", on, SetEnabled);
         if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);

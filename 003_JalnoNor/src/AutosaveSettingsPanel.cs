@@ -17,7 +17,7 @@ public class AutosaveSettingsPanel : MonoBehaviour
         bool on = UserPreferences.GetAutosaveEnabled(autosave != null && autosave.autosaveEnabled);
         if (autosave != null) autosave.autosaveEnabled = on;
         string every = autosave != null ? " every " + autosave.intervalMinutes.ToString("0.#") + " minutes" : "";
-        toggle = SettingsToggle.Bind(doc, "autosave-toggle", "Autosave",
+        toggle = SettingsToggle.Bind(doc, "section-autosave", "autosave-toggle", "Autosave",
             "Keep a safety copy of the open project" + every + ", in " + ProjectAutosave.AutosaveFolder() + ".", on, SetEnabled);
     }
 

@@ -2,9 +2,10 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// UI for the bevel normal bake: the layout's "bevel-bake-btn" opens a small floating window with
-/// the bevel width, sharp-edge angle, bump strength and which edges to round, and its Bake button
-/// runs the BevelNormalBaker with those settings. Baking is only offered while painting.
+/// UI for the bevel normal bake: the Mesh Tools window's Bake Bevel Normals button opens a small
+/// floating window with the bevel width, sharp-edge angle, bump strength and which edges to round,
+/// and its Bake button runs the BevelNormalBaker with those settings. Baking is only offered while
+/// painting.
 /// </summary>
 public class BevelNormalBakerController : MonoBehaviour
 {
@@ -13,7 +14,6 @@ public class BevelNormalBakerController : MonoBehaviour
 
     private VisualElement host;
     private VisualElement window;
-    private Button openBtn;
     private Button bakeBtn;
 
     public bool IsOpen { get { return window != null && window.parent != null; } }
@@ -25,8 +25,6 @@ public class BevelNormalBakerController : MonoBehaviour
         if (doc == null || doc.rootVisualElement == null) return;
         VisualElement root = doc.rootVisualElement;
         host = root.Q("viewport-overlay") ?? root;
-        openBtn = root.Q<Button>("bevel-bake-btn");
-        if (openBtn != null) openBtn.clicked += Toggle;
         if (appManager != null)
         {
             appManager.OnStateChanged += HandleStateChanged;
@@ -103,7 +101,6 @@ public class BevelNormalBakerController : MonoBehaviour
     private void HandleStateChanged(AppManager.AppState state)
     {
         bool painting = state == AppManager.AppState.Painting;
-        if (openBtn != null) openBtn.SetEnabled(painting);
         if (bakeBtn != null) bakeBtn.SetEnabled(painting && baker != null);
     }
 }

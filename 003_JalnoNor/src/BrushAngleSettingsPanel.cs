@@ -22,7 +22,7 @@ public class BrushAngleSettingsPanel : MonoBehaviour
             cutoff.SetEnabled(on);
             cutoff.SetAngle(degrees);
         }
-        toggle = SettingsToggle.Bind(doc, "brush-angle-toggle", "Skip steep surfaces",
+        toggle = SettingsToggle.Bind(doc, "section-brush-angle", "brush-angle-toggle", "Skip steep surfaces",
             "The brush leaves out surface turned away from where you paint by more than the angle below.", on, SetEnabled);
         if (toggle == null || toggle.parent == null) return;
         angleSlider = new Slider("Max angle", 5f, 180f);

@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
 /// The Brush Settings section of the sidebar: tiling on/off, the tile size in world units,
-/// follow-stroke and stick-to-surface. The controls are built in code into the section's
+/// follow-stroke and the brush orientation (Front Projection, or Poly Normal Projection: stick to
+/// the surface). The controls are built in code into the section's
 /// content; other tools that change these settings call the Sync/Set methods so the controls
 /// and the saved preferences stay in step with the brush.
 /// </summary>
@@ -24,7 +26,7 @@ public class BrushSettingsPanel : MonoBehaviour
     private Slider tileSizeSlider;
     private Label tileSizeValue;
     private Toggle followToggle;
-    private Toggle stickToggle;
+    private SegmentedControl stickSeg;
 
     public void Initialize(UIDocument doc, PaintEngine engine, DecalSettings settings)
     {
@@ -58,12 +60,20 @@ public class BrushSettingsPanel : MonoBehaviour
             UserPreferences.SaveBrushFollowStroke(v);
             if (stampsPanel != null) stampsPanel.SyncFollowStrokeFromBrush();
         });
-        stickToggle = AddToggle("Stick to surface", "Lay the brush flat on the surface under it instead of facing the screen.", v =>
+        stickSeg = new SegmentedControl(mpCheckboxTheme);
+        stickSeg.onChange = v =>
         {
             if (decalBrush == null) return;
-            decalBrush.stickToSurface = v;
-            UserPreferences.SaveBrushStickToSurface(v);
-        });
+            decalBrush.stickToSurface = v == "surface";
+            UserPreferences.SaveBrushStickToSurface(decalBrush.stickToSurface);
+        };
+        VisualElement orientation = stickSeg.Build(new List<SegmentedControl.Option>
+        {
+            new SegmentedControl.Option { value = "screen", label = "Front Projection", tooltip = "The brush faces the screen: a stroke stays a smooth ribbon inside the cursor." },
+            new SegmentedControl.Option { value = "surface", label = "Poly Normal Projection", tooltip = "Lay the brush flat on the surface under it, so a stroke bends around curves." },
+        }, null);
+        orientation.name = "stick-surface-seg";
+        body.Add(orientation);
         SyncAll();
     }
 
@@ -118,6 +128,6 @@ public class BrushSettingsPanel : MonoBehaviour
 
     public void SyncBrushOrientationFromBrush()
     {
-        if (stickToggle != null && decalBrush != null) stickToggle.SetValueWithoutNotify(decalBrush.stickToSurface);
+        if (stickSeg != null && decalBrush != null) stickSeg.SetValue(decalBrush.stickToSurface ? "surface" : "screen");
     }
 }

@@ -6,7 +6,9 @@ using UnityEngine.UIElements;
 /// <summary>
 /// The in-app Console: a floating window listing the messages the ConsoleLogBuffer has kept,
 /// newest last, filtered to all, warnings and errors, or errors only. It refreshes while open
-/// whenever the buffer changes, and can copy what it shows or clear the buffer.
+/// whenever the buffer changes, and can copy what it shows or clear the buffer. The Settings
+/// sidebar's Console section opens it (console-open-btn) and shows the warning and error counts
+/// (console-counts).
 /// </summary>
 public class ConsoleWindowController : MonoBehaviour
 {
@@ -27,6 +29,8 @@ public class ConsoleWindowController : MonoBehaviour
     private VisualElement window;
     private ScrollView list;
     private Label countsLabel;
+    private Label sectionCounts;
+    private int sectionVersion = -1;
     private readonly Dictionary<FilterMode, Button> filterButtons = new Dictionary<FilterMode, Button>();
     private bool open;
     private int shownVersion = -1;
@@ -37,6 +41,11 @@ public class ConsoleWindowController : MonoBehaviour
     {
         uiDocument = doc;
         log = buffer;
+        VisualElement root = doc != null ? doc.rootVisualElement : null;
+        if (root == null) return;
+        Button openBtn = root.Q<Button>("console-open-btn");
+        if (openBtn != null) openBtn.clicked += Open;
+        sectionCounts = root.Q<Label>("console-counts");
     }
 
     public void SetFilter(FilterMode mode)
@@ -78,6 +87,16 @@ public class ConsoleWindowController : MonoBehaviour
     void Update()
     {
         if (open && log != null && log.version != shownVersion) Refresh();
+        if (sectionCounts != null && log != null && log.version != sectionVersion)
+        {
+            sectionVersion = log.version;
+            sectionCounts.text = Counts();
+        }
+    }
+
+    string Counts()
+    {
+        return log.errorCount + " errors, " + log.warningCount + " warnings, " + log.infoCount + " messages";
     }
 
     bool Build()
@@ -190,7 +209,7 @@ public class ConsoleWindowController : MonoBehaviour
             list.Add(row);
         }
         if (countsLabel != null && log != null)
-            countsLabel.text = log.errorCount + " errors, " + log.warningCount + " warnings, " + log.infoCount + " messages";
+            countsLabel.text = Counts();
     }
 
     static string Line(ConsoleLogBuffer.Entry e)

@@ -12,9 +12,7 @@ public class DefaultFoldersPanel : MonoBehaviour
     public void Initialize(UIDocument doc)
     {
         if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement host = doc.rootVisualElement.Q("section-settings") ?? doc.rootVisualElement.Q("settings-content");
-        CollapsibleSection section = host as CollapsibleSection;
-        if (section != null) host = section.Content;
+        VisualElement host = SettingsToggle.SectionContent(doc.rootVisualElement, "section-default-folders");
         if (host == null || host.Q("default-folders") != null) return;
         var box = new VisualElement { name = "default-folders" };
         box.Add(new Label("Default folders"));

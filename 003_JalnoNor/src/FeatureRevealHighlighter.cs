@@ -2,13 +2,15 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Shows the user where a feature lives: the named element is scrolled into view and outlined in
-/// the accent colour for a moment. An element that isn't in the document, or is hidden, is only
-/// reported (lastReport).
+/// Shows the user where a feature lives: the tab sidebar holding the named element is switched to
+/// (ModeController), the collapsible sections around it unfold, and it is scrolled into view and
+/// outlined in the accent colour for a moment. An element that isn't in the document, or is still
+/// hidden (a closed window), is only reported (lastReport).
 /// </summary>
 public class FeatureRevealHighlighter : MonoBehaviour
 {
     public UIThemeController theme;
+    public ModeController modeController;
     public long pulseMs = 1600;
     public float borderWidth = 2f;
 
@@ -22,6 +24,7 @@ public class FeatureRevealHighlighter : MonoBehaviour
     {
         root = doc != null ? doc.rootVisualElement : null;
         if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
+        if (modeController == null) modeController = FindObjectOfType<ModeController>(true);
     }
 
     public void RevealElement(string elementName)
@@ -33,6 +36,7 @@ public class FeatureRevealHighlighter : MonoBehaviour
             lastReport = "'" + elementName + "' is not in the interface.";
             return;
         }
+        Open(target);
         for (VisualElement e = target; e != null; e = e.parent)
         {
             if (e.resolvedStyle.display == DisplayStyle.None)
@@ -62,6 +66,36 @@ public class FeatureRevealHighlighter : MonoBehaviour
         pending = target.schedule.Execute(End);
         pending.ExecuteLater(pulseMs);
         lastReport = "Revealed '" + elementName + "'.";
+    }
+
+    /// <summary>
+    /// Makes the target reachable: unfolds the target (a section) and every section around it, and
+    /// switches to the tab whose sidebar holds it.
+    /// </summary>
+    void Open(VisualElement target)
+    {
+        for (VisualElement e = target; e != null; e = e.parent)
+        {
+            CollapsibleSection section = e as CollapsibleSection;
+            if (section != null && section.IsCollapsed) section.SetCollapsed(false);
+            ModeController.UIMode mode;
+            if (modeController != null && TabOf(e.name, out mode)) modeController.SetMode(mode);
+        }
+    }
+
+    /// <summary>The tab whose sidebar is the element of this name (ModeController's lookups).</summary>
+    static bool TabOf(string name, out ModeController.UIMode mode)
+    {
+        switch (name)
+        {
+            case "sidebar": mode = ModeController.UIMode.Paint; return true;
+            case "meshes-sidebar": mode = ModeController.UIMode.Meshes; return true;
+            case "lighting-sidebar": mode = ModeController.UIMode.Lighting; return true;
+            case "settings-sidebar": mode = ModeController.UIMode.Settings; return true;
+            case "library-sidebar": mode = ModeController.UIMode.Library; return true;
+        }
+        mode = ModeController.UIMode.Paint;
+        return false;
     }
 
     void End()

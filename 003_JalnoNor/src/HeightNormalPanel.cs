@@ -7,7 +7,7 @@ using XDPaint.Core.Layers;
 /// <summary>
 /// "Height to Normal": turns the painted Height channel of the selected part (or of every part)
 /// into its Normal channel with HeightNormalGenerator, at the strength on the slider, as one
-/// undo step. Built in code under the PBR channels' display warning, like NormalFlipPanel.
+/// undo step. Built in code into the Meshes sidebar's Generate Normal from Height section.
 /// </summary>
 public class HeightNormalPanel : MonoBehaviour
 {
@@ -29,8 +29,8 @@ public class HeightNormalPanel : MonoBehaviour
         VisualElement root = doc.rootVisualElement;
         VisualElement existing = root.Q(BlockName);
         if (existing != null) existing.RemoveFromHierarchy();
-        VisualElement anchor = root.Q("pbr-display-warning");
-        if (anchor == null || anchor.parent == null) return;
+        VisualElement host = SettingsToggle.SectionContent(root, "section-normal-from-height");
+        if (host == null) return;
 
         var block = new VisualElement { name = BlockName };
         block.style.marginTop = 6;
@@ -47,7 +47,7 @@ public class HeightNormalPanel : MonoBehaviour
         row.Add(one);
         row.Add(all);
         block.Add(row);
-        anchor.parent.Insert(anchor.parent.IndexOf(anchor) + 1, block);
+        host.Add(block);
     }
 
     /// <summary>Converts the selected part, or all; returns how many parts were converted.</summary>

@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 /// <summary>
 /// Settings rows for the model inspection aids: the hover info card, the Diagnose tool (a click
 /// on the model says why paint does or does not land) and the model paint audit, which lists
-/// every part and whether it has a paint target. Added to the settings section.
+/// every part and whether it has a paint target. Added to the Hover Info section.
 /// </summary>
 public class HoverInfoSettingsPanel : MonoBehaviour
 {
@@ -25,9 +25,7 @@ public class HoverInfoSettingsPanel : MonoBehaviour
         if (overlay != null && overlay.probe == null) overlay.probe = probe;
         if (diagnosticTool != null && diagnosticTool.probe == null) diagnosticTool.probe = probe;
         if (doc == null || doc.rootVisualElement == null) return;
-        VisualElement host = doc.rootVisualElement.Q("section-settings") ?? doc.rootVisualElement.Q("settings-content");
-        CollapsibleSection section = host as CollapsibleSection;
-        if (section != null) host = section.Content;
+        VisualElement host = SettingsToggle.SectionContent(doc.rootVisualElement, "section-hover-info");
         if (host == null) return;
 
         hoverToggle = new Toggle("Hover info") { name = "hover-info-toggle" };

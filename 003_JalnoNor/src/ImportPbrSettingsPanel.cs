@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 /// <summary>
 /// The settings toggle for Import PBR Maps: when on, an imported model's metal, roughness,
 /// normal and other maps are laid into the matching paint channels as their starting paint.
-/// Built in code into the settings page like Auto Transparent; the choice is saved.
+/// Shares the Model Import section's toggle with PbrSettingsPanel; the choice is saved.
 /// </summary>
 public class ImportPbrSettingsPanel : MonoBehaviour
 {
@@ -19,7 +19,7 @@ public class ImportPbrSettingsPanel : MonoBehaviour
         seeder = channelSeeder;
         bool on = UserPreferences.GetImportPbrMaps(seeder == null || seeder.seedEnabled);
         if (seeder != null) seeder.seedEnabled = on;
-        toggle = SettingsToggle.Bind(doc, "import-pbr-toggle", "Import PBR Maps",
+        toggle = SettingsToggle.Bind(doc, "section-model-import", "import-pbr-maps-toggle", "Import PBR Maps",
             "When a model comes with metal, roughness, normal or other maps, lay them into the matching paint channels as the starting paint. Takes effect on the next import.", on, SetEnabled);
         if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);

@@ -19,7 +19,7 @@ public class ImportSilhouetteSettingsPanel : MonoBehaviour
         appManager = app;
         bool on = UserPreferences.GetImportSilhouette(appManager != null && appManager.useSilhouette);
         if (appManager != null) appManager.useSilhouette = on;
-        toggle = SettingsToggle.Bind(doc, "import-silhouette-toggle", "Import Silhouette",
+        toggle = SettingsToggle.Bind(doc, "section-import-silhouettes", "import-silhouette-toggle", "Import Silhouette",
             "Show a newly imported model beside a human silhouette for scale, instead of the height ruler.", on, SetEnabled);
         if (toggle == null) return;
         if (mpCheckboxTheme == null) mpCheckboxTheme = FindObjectOfType<UIThemeController>(true);

@@ -5,7 +5,8 @@ using UnityEngine.UIElements;
 /// <summary>
 /// The PBR Materials Settings section: the master switch of the free CC0 material browser, what an
 /// Apply covers (the selected part or every visible part), whether exports write the credits file,
-/// and the download cache with its size and a Clear button.
+/// the project's material credits (Credits... lists who made each downloaded material and where it
+/// came from), and the download cache with its size and a Clear button.
 /// </summary>
 public class OnlineMaterialSettingsPanel : MonoBehaviour
 {
@@ -17,6 +18,7 @@ public class OnlineMaterialSettingsPanel : MonoBehaviour
     private Toggle allPartsToggle;
     private Toggle creditsToggle;
     private Label cacheLabel;
+    private Label creditsList;
 
     public void Initialize(UIDocument doc)
     {
@@ -53,6 +55,14 @@ public class OnlineMaterialSettingsPanel : MonoBehaviour
                 if (credits != null) credits.SetWriteOnExport(on);
                 else UserPreferences.SaveOnlineCredits(on);
             });
+        creditsToggle.name = "online-write-credits";
+        Button creditsBtn = new Button(ToggleCredits) { name = "online-credits-btn", text = "Credits...", tooltip = "Every material downloaded into this project, who made it, and where it came from." };
+        host.Add(creditsBtn);
+        creditsList = new Label { name = "online-credits-list" };
+        creditsList.style.whiteSpace = WhiteSpace.Normal;
+        creditsList.style.display = DisplayStyle.None;
+        host.Add(creditsList);
+        if (credits != null) credits.OnCreditsChanged += RefreshCredits;
 
         VisualElement row = new VisualElement();
         row.style.flexDirection = FlexDirection.Row;
@@ -73,6 +83,34 @@ public class OnlineMaterialSettingsPanel : MonoBehaviour
         t.RegisterValueChangedCallback(e => changed(e.newValue));
         host.Add(t);
         return t;
+    }
+
+    /// <summary>Shows or hides the credit list under the Credits... button.</summary>
+    public void ToggleCredits()
+    {
+        if (creditsList == null) return;
+        bool show = creditsList.style.display == DisplayStyle.None;
+        creditsList.style.display = show ? DisplayStyle.Flex : DisplayStyle.None;
+        RefreshCredits();
+    }
+
+    private void RefreshCredits()
+    {
+        if (creditsList == null) return;
+        if (credits == null || !credits.HasAny)
+        {
+            creditsList.text = "No downloaded materials in this project yet.";
+            return;
+        }
+        var lines = new System.Text.StringBuilder();
+        foreach (OnlineMaterialCredit c in credits.credits)
+            if (c != null) lines.AppendLine(c.OneLine() + (string.IsNullOrEmpty(c.sourceUrl) ? "" : " - " + c.sourceUrl));
+        creditsList.text = lines.ToString().TrimEnd();
+    }
+
+    private void OnDestroy()
+    {
+        if (credits != null) credits.OnCreditsChanged -= RefreshCredits;
     }
 
     /// <summary>Bytes held by the material and thumbnail caches.</summary>

@@ -1683,6 +1683,11 @@ public partial class TestSceneSetup : MonoBehaviour
         meshToolsWindow.uvCombine = uvCombineController;
         meshToolsWindow.meshGroups = meshGroupExportWindow;
         meshToolsWindow.modelReload = modelReloadController;
+        BlendMeshToolsRow blendMeshToolsRow = GetOrAddUI<BlendMeshToolsRow>();
+        blendMeshToolsRow.modelImporter = modelImporter;
+        blendMeshToolsRow.bridge = blendBridgeLoader;
+        blendMeshToolsRow.writeBack = blendWriteBack;
+        meshToolsWindow.blendRow = blendMeshToolsRow;
         meshDiagnosisWindow.appManager = appManager;
         meshDiagnosisWindow.diagnostics = meshDiagnostics;
         screenshotCapture.viewCamera = viewCamera;
