@@ -1688,6 +1688,14 @@ public partial class TestSceneSetup : MonoBehaviour
         blendMeshToolsRow.bridge = blendBridgeLoader;
         blendMeshToolsRow.writeBack = blendWriteBack;
         meshToolsWindow.blendRow = blendMeshToolsRow;
+        QuiverSettingsPanel quiverSettingsPanel = GetOrAddUI<QuiverSettingsPanel>();
+        quiverSettingsPanel.uiDocument = uiDoc;
+        quiverSettingsPanel.quiver = quiverController;
+        NavigationSettingsPanel navigationSettingsPanel = GetOrAddUI<NavigationSettingsPanel>();
+        navigationSettingsPanel.uiDocument = uiDoc;
+        navigationSettingsPanel.keyboardNav = viewportKeyboardNavigation;
+        navigationSettingsPanel.canvasFlip = canvasFlipController;
+        navigationSettingsPanel.statusBar = statusBar;
         meshDiagnosisWindow.appManager = appManager;
         meshDiagnosisWindow.diagnostics = meshDiagnostics;
         screenshotCapture.viewCamera = viewCamera;

@@ -347,6 +347,7 @@ public partial class ToolsPanel : MonoBehaviour
     {
         currentTool = value;
         if (toolSeg != null) toolSeg.SetValue(DockValueFor(value));
+        if (photoMeshTool != null) photoMeshTool.SetActive(value == ToolPhotoMesh);
         if (OnToolChanged != null) OnToolChanged(value);
     }
 
