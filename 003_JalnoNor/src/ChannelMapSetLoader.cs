@@ -82,6 +82,8 @@ public class ChannelMapSetLoader : MonoBehaviour
             string lower = name.ToLowerInvariant();
             if (kind == 3) Invert(tex);
             if (kind == 1 && (lower.Contains("normaldx") || lower.EndsWith("_dx"))) FlipGreen(tex);
+            if (channelLayers != null && channelLayers.paintEngine != null)
+                channelLayers.paintEngine.EnsureChannelManager(channelLayers.AlbedoManagerFor(positional), channel);
             if (channelLayers != null && channelLayers.AddImageLayerUndoable(positional, channel, name, tex) >= 0)
             {
                 loaded++;

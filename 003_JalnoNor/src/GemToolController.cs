@@ -15,6 +15,7 @@ public class GemToolController : MonoBehaviour
     public LayerManager layerManager;
     public StatusBarController statusBar;
     public Camera viewCamera;
+    public GemOptionBar optionBar;
 
     public float maxAngleDegrees = 12f;
     public float radiusTexels = 2f;
@@ -26,6 +27,7 @@ public class GemToolController : MonoBehaviour
     public void SetActive(bool on)
     {
         gemActive = on;
+        if (optionBar != null) optionBar.SetVisible(on);
     }
 
     void Update()

@@ -4,10 +4,12 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Keeps one window per note of <see cref="store"/> in a picking-through overlay over the viewport.
-/// A window shows the title (drag it to move), a collapse and a delete button and the editable
-/// body; edits go straight back into the note. <see cref="SyncWindows"/> rebuilds the windows after
-/// the store changed from outside (a new model, a loaded project).
+/// Keeps one window per open note of <see cref="store"/> in a picking-through overlay over the viewport.
+/// A window shows the title (drag it to move), the arrow handle (drag it onto the model to aim the
+/// note's pointer), a minimise and a close button and the editable body; edits go straight back into
+/// the note. A minimised note folds down to its marker on the model; a closed one lives on in the list
+/// window until it is deleted there. <see cref="SyncWindows"/> rebuilds the windows after the store
+/// changed from outside (a new model, a loaded project).
 /// </summary>
 public class NotesController : MonoBehaviour
 {
@@ -41,6 +43,10 @@ public class NotesController : MonoBehaviour
         host.style.position = Position.Absolute;
         host.style.left = host.style.top = host.style.right = host.style.bottom = 0f;
         parent.Add(host);
+        if (pointerLayer != null) pointerLayer.Initialize(this);
+        if (markerLayer != null) markerLayer.Initialize(this);
+        if (optionBar != null) optionBar.Initialize(doc, this);
+        if (listWindow != null) listWindow.Initialize(doc, this);
         if (store != null) store.OnChanged += SyncWindows;
         SyncWindows();
     }
@@ -79,6 +85,40 @@ public class NotesController : MonoBehaviour
         if (store == null) return null;
         if (!active) SetActive(true);
         return store.Add("Note", "");
+    }
+
+    /// <summary>Folds an aimed note down to its marker on the model; a note without an aimed arrow stays open.</summary>
+    public bool Minimize(NoteData n)
+    {
+        if (n == null || !n.CanMinimizeToAnchor()) return false;
+        n.collapsed = true;
+        n.showMarker = true;
+        if (store != null) store.Changed();
+        return true;
+    }
+
+    /// <summary>Takes a note off the view; it stays in the list of notes until deleted there.</summary>
+    public void Close(NoteData n)
+    {
+        if (n == null) return;
+        n.collapsed = true;
+        n.showMarker = false;
+        if (store != null) store.Changed();
+    }
+
+    /// <summary>Shows a minimised or closed note's window again.</summary>
+    public void Reopen(NoteData n)
+    {
+        if (n == null) return;
+        if (!active) SetActive(true);
+        n.collapsed = false;
+        n.showMarker = false;
+        if (store != null) store.Changed();
+    }
+
+    public void Delete(NoteData n)
+    {
+        if (n != null && store != null) store.Remove(n.id);
     }
 
     /// <summary>Makes the windows match the store: missing ones built, removed ones dropped, the rest refreshed.</summary>
@@ -131,8 +171,17 @@ public class NotesController : MonoBehaviour
         title.style.unityFontStyleAndWeight = FontStyle.Bold;
         title.style.color = new Color(0.15f, 0.13f, 0.05f, 1f);
         bar.Add(title);
-        bar.Add(new Button(() => { n.collapsed = !n.collapsed; Layout(w, n); }) { text = "_", tooltip = "Collapse" });
-        bar.Add(new Button(() => { if (store != null) store.Remove(n.id); }) { text = "x", tooltip = "Delete this note" });
+        Label aim = new Label("Aim");
+        aim.name = "note-aim";
+        aim.tooltip = "Drag onto the model to point this note at that spot";
+        aim.style.color = new Color(0.1f, 0.45f, 0.15f, 1f);
+        aim.style.marginRight = 4f;
+        if (pointerLayer != null) pointerLayer.AttachAimHandle(aim, n);
+        bar.Add(aim);
+        Button minimize = new Button(() => Minimize(n)) { text = "_", tooltip = "Minimize to a marker on the model (aim the arrow first)" };
+        minimize.name = "note-minimize";
+        bar.Add(minimize);
+        bar.Add(new Button(() => Close(n)) { text = "x", tooltip = "Close this note (it stays in the List of Notes)" });
         w.Add(bar);
 
         TextField body = new TextField { multiline = true, value = n.body };
@@ -179,13 +228,13 @@ public class NotesController : MonoBehaviour
         w.style.left = n.windowX;
         w.style.top = n.windowY;
         w.style.width = n.windowW;
-        w.style.height = n.collapsed ? StyleKeyword.Auto : (StyleLength)n.windowH;
+        w.style.height = n.windowH;
+        // A minimised or closed note has no window on the view.
+        w.style.display = n.collapsed ? DisplayStyle.None : DisplayStyle.Flex;
         VisualElement body = w.Q<VisualElement>("note-body");
-        if (body != null)
-        {
-            body.style.display = n.collapsed ? DisplayStyle.None : DisplayStyle.Flex;
-            body.style.fontSize = Mathf.Clamp(n.fontSize, NoteData.MinFontSize, NoteData.MaxFontSize);
-        }
+        if (body != null) body.style.fontSize = Mathf.Clamp(n.fontSize, NoteData.MinFontSize, NoteData.MaxFontSize);
+        Button minimize = w.Q<Button>("note-minimize");
+        if (minimize != null) minimize.SetEnabled(n.CanMinimizeToAnchor());
         if (n.hasColor) w.style.backgroundColor = new Color(n.color.r, n.color.g, n.color.b, 0.96f);
         Label title = w.Q<Label>("note-title");
         if (title != null) title.text = n.DisplayTitle();

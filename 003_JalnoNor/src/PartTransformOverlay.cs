@@ -95,7 +95,7 @@ public class PartTransformOverlay : MonoBehaviour
             headLength, headWidth, ringWidth, sizeBoxHalf, originDotRadius, backHalfDim, degenerateDim);
     }
 
-    private static ReferenceGizmoGeometry.Frame Shifted(ReferenceGizmoGeometry.Frame f, Vector2 d)
+    internal static ReferenceGizmoGeometry.Frame Shifted(ReferenceGizmoGeometry.Frame f, Vector2 d)
     {
         // Only panel-space points move by d; world origin, scale and per-axis flags are copied
         // unchanged.

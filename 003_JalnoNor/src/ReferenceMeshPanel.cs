@@ -4,8 +4,9 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Initialize finds the layout's "reference-gizmo-btn"; RefreshGizmoButton shows it only once a gizmo is wired
-/// (the gizmo is made after the panel). Its other controls depend on the reference loader, which no caller
+/// Initialize finds the layout's "reference-gizmo-btn", which takes out or puts away the reference's move /
+/// turn / size gizmo; RefreshGizmoButton shows it only once a gizmo is wired (the gizmo is made after the
+/// panel) and names what a click does. Its other controls depend on the reference loader, which no caller
 /// names members of yet.
 /// </summary>
 public class ReferenceMeshPanel : MonoBehaviour
@@ -28,6 +29,7 @@ public class ReferenceMeshPanel : MonoBehaviour
         uiDocument = doc;
         if (uiDocument == null || uiDocument.rootVisualElement == null) return;
         gizmoButton = uiDocument.rootVisualElement.Q<Button>("reference-gizmo-btn");
+        if (gizmoButton != null) gizmoButton.clicked += () => { if (gizmo != null) gizmo.Toggle(); };
         RefreshGizmoButton();
     }
 
@@ -36,5 +38,8 @@ public class ReferenceMeshPanel : MonoBehaviour
         if (gizmoButton == null) return;
         gizmoButton.style.display = gizmo != null ? DisplayStyle.Flex : DisplayStyle.None;
         gizmoButton.SetEnabled(gizmo != null);
+        bool armed = gizmo != null && gizmo.armed;
+        gizmoButton.text = armed ? "Done" : "Move / Turn / Size";
+        gizmoButton.tooltip = armed ? "Put the reference gizmo away." : "Move, turn and size the reference mesh over the model.";
     }
 }

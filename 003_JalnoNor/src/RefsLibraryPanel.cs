@@ -23,6 +23,7 @@ public class RefsLibraryPanel : MonoBehaviour
         VisualElement root = doc.rootVisualElement;
         grid = root.Q<VisualElement>("refs-library");
         emptyLabel = root.Q<Label>("refs-empty");
+        if (controller != null) controller.OnWindowAdded += Rebuild;
         Rebuild();
     }
 
@@ -32,8 +33,8 @@ public class RefsLibraryPanel : MonoBehaviour
         {
             return;
         }
-        // Every tile is rebuilt from scratch, so callers must call Rebuild again after any window
-        // is added, closed, shown or hidden.
+        // Every tile is rebuilt from scratch; it runs again on each change the controller reports
+        // (a window added, closed, shown or hidden).
         grid.Clear();
 
         int count = controller != null ? controller.windows.Count : 0;

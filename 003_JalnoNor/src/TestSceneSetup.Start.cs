@@ -884,6 +884,7 @@ public partial class TestSceneSetup : MonoBehaviour
         layerManager.channelLayers = channelLayerManager;
         layerManager.transparencyMask = transparencyMask;
         stampManager.paintEngine = paintEngine;
+        stampManager.decalSettings = decalSettings;
         hemisphereTracer.paintEngine = paintEngine;
         meshGhoster.modelImporter = modelImporter;
         meshGhoster.viewCamera = viewCamera;
@@ -2230,6 +2231,9 @@ public partial class TestSceneSetup : MonoBehaviour
         focusToolbar.focusPlaneTool = focusPlaneTool;
         focusToolbar.paintInputBlocker = inputBlocker;
         gemTool.viewCamera = viewCamera;
+        gemTool.optionBar = gemOptionBar;
+        gemOptionBar.uiDocument = uiDoc;
+        gemOptionBar.gemTool = gemTool;
         retopoTool.appManager = appManager;
         retopoTool.viewCamera = viewCamera;
         retopoTool.paintEngine = paintEngine;
