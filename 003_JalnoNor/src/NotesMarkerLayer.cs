@@ -69,7 +69,17 @@ public class NotesMarkerLayer : MonoBehaviour
             b.style.top = at.y - 22f;
             b.style.display = DisplayStyle.Flex;
         }
+        List<int> gone = new List<int>();
         foreach (KeyValuePair<int, Button> kv in markers)
-            if (!keep.Contains(kv.Key)) kv.Value.style.display = DisplayStyle.None;
+        {
+            if (keep.Contains(kv.Key)) continue;
+            kv.Value.style.display = DisplayStyle.None;
+            if (controller.store.Find(kv.Key) == null) gone.Add(kv.Key);
+        }
+        foreach (int id in gone)
+        {
+            markers[id].RemoveFromHierarchy();
+            markers.Remove(id);
+        }
     }
 }

@@ -1,0 +1,25 @@
+using UnityEngine;
+using Xunit;
+
+public class BrushTipTests
+{
+    [Fact]
+    public void APickedTipReachesTheDecalSettingsTheBrushReadsAndClearingEmptiesThem()
+    {
+        GameObject app = new GameObject("app");
+        DecalSettings decal = app.AddComponent<DecalSettings>();
+        StampManager stamps = app.AddComponent<StampManager>();
+        stamps.decalSettings = decal;
+        StampsPanel panel = app.AddComponent<StampsPanel>();
+        panel.decalSettings = decal;
+        Texture2D tip = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+
+        stamps.SelectStamp(stamps.AddImageStampFromTexture(tip, "tip", false));
+        Assert.Same(tip, decal.texture);
+        Assert.False(panel.CustomBrushActive());
+
+        stamps.ClearStamp();
+        Assert.Null(decal.texture);
+        Assert.True(panel.CustomBrushActive());
+    }
+}
