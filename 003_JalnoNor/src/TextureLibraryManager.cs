@@ -199,6 +199,7 @@ public class TextureLibraryManager : MonoBehaviour
         int index = builtIns.Count - 1;
         textures.Insert(index, texture);
         if (currentTextureIndex >= index) currentTextureIndex++;
+        RaiseLibraryChanged();
         return index;
     }
     
