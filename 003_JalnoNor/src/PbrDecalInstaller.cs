@@ -33,6 +33,7 @@ public class PbrDecalInstaller : MonoBehaviour
         if (tool == null) tool = FindObjectOfType<PbrDecalTool>(true);
         if (modelImporter == null) modelImporter = FindObjectOfType<ModelImporter>(true);
         if (tool != null) tool.installer = this;
+        if (tool != null && tool.library == null) tool.library = library;
         lastModel = modelImporter != null ? modelImporter.currentModel : null;
         wired = store != null && baker != null;
     }

@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 
 /// <summary>
 /// Builds the track tool with its store, brush library, baker (with fill renderer and fill
-/// owners), undo, stay-on-surface helper and overlay on one object and wires them to each
+/// owners), undo, stay-on-surface helper, overlay and option bar on one object and wires them to each
 /// other and to the app's components. <see cref="Install"/> reuses a wired installer already
 /// in the scene, so repeated installs never add a second set.
 /// </summary>
@@ -19,6 +19,7 @@ public class RibbonPathInstaller : MonoBehaviour
     public RibbonPathUndo undo;
     public RibbonPathStayOnSurface stayOnSurface;
     public RibbonPathOverlay overlay;
+    public RibbonPathOptionBar optionBar;
     public bool wired;
 
     public static RibbonPathInstaller Install(Transform parent, UIDocument uiDoc, PaintEngine paintEngine, LayerManager layerManager,
@@ -78,6 +79,12 @@ public class RibbonPathInstaller : MonoBehaviour
         overlay.uiDocument = uiDoc;
         overlay.tool = tool;
         tool.overlay = overlay;
+
+        optionBar = Add<RibbonPathOptionBar>();
+        optionBar.uiDocument = uiDoc;
+        optionBar.theme = FindObjectOfType<UIThemeController>(true);
+        optionBar.tool = tool;
+        tool.optionBar = optionBar;
         wired = true;
     }
 

@@ -741,6 +741,7 @@ public partial class TestSceneSetup : MonoBehaviour
         PbrDecalAlpha pbrDecalAlpha = GetOrAddBackend<PbrDecalAlpha>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
         PbrDecalInstaller pbrDecalInstaller = GetOrAddBackend<PbrDecalInstaller>();
+        GetOrAddBackend<PbrDecalLibrary>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
         PbrDecalOverlay pbrDecalOverlay = GetOrAddUI<PbrDecalOverlay>();
         PbrDecalStore pbrDecalStore = GetOrAddBackend<PbrDecalStore>();
@@ -2913,17 +2914,50 @@ public partial class TestSceneSetup : MonoBehaviour
             submeshVisibilityController, statusBar, modeController);
         DecimateBrushInstaller decimate = DecimateBrushInstaller.Install(uiRoot, uiDoc, appManager, paintEngine,
             orbitCam, inputBlocker, statusBar);
-        MeshSculptInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar,
-            decimate != null ? decimate.tool : null);
-        SkeletonInstaller.Install(uiRoot, uiDoc, pbrDecalTool, modelImporter, orbitCam, inputBlocker,
-            submeshVisibilityController, statusBar, toolsPanel);
-        TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, runtimeFontLibrary, modelImporter,
-            orbitCam, inputBlocker, submeshVisibilityController, statusBar);
+        MeshSculptInstaller sculpt = MeshSculptInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
+            inputBlocker, statusBar, decimate != null ? decimate.tool : null);
+        SkeletonInstaller skeleton = SkeletonInstaller.Install(uiRoot, uiDoc, pbrDecalTool, modelImporter, orbitCam,
+            inputBlocker, submeshVisibilityController, statusBar, toolsPanel);
+        TextPathInstaller textPath = TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager,
+            runtimeFontLibrary, modelImporter, orbitCam, inputBlocker, submeshVisibilityController, statusBar);
         UVSeamMarkInstaller seamMark = UVSeamMarkInstaller.Install(uiRoot, appManager, orbitCam, inputBlocker, statusBar,
             meshAdjacencyShared, uvUnwrapBaker);
-        WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar);
-        SurfacePointerInstaller.Install(uiRoot, uiDoc, toolsPanel, inputBlocker, orbitCam, modelImporter,
-            statusBar, submeshVisibilityController);
+        WireRevealInstaller wireReveal = WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
+            inputBlocker, statusBar);
+        // Circle Track and Mecha Line build on the shared track pieces.
+        RibbonPathInstaller track = RibbonPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, modelImporter,
+            orbitCam, inputBlocker, statusBar, toolsPanel, submeshVisibilityController);
+        CircleTrackInstaller circleTrack = CircleTrackInstaller.Install(uiRoot, uiDoc, track, modelImporter, orbitCam,
+            inputBlocker, statusBar, toolsPanel);
+        MechaLineInstaller mechaLine = MechaLineInstaller.Install(uiRoot, uiDoc, track, paintEngine, modelImporter,
+            orbitCam, inputBlocker, statusBar, toolsPanel);
+        // The tools panel switches each installed tool on when it is picked.
+        toolsPanel.decimateTool = decimate.tool;
+        toolsPanel.meshSmoothTool = sculpt.smoothTool;
+        toolsPanel.scalpelTool = sculpt.scalpelTool;
+        toolsPanel.flattenerTool = sculpt.flattenerTool;
+        toolsPanel.cornersTool = sculpt.cornersTool;
+        toolsPanel.modelDecimateTool = sculpt.modelDecimateTool;
+        toolsPanel.texturizeTool = sculpt.texturizeTool;
+        toolsPanel.printSliceTool = sculpt.printSliceTool;
+        toolsPanel.levelModelTool = sculpt.levelModelTool;
+        toolsPanel.meshPenTool = sculpt.meshPenTool;
+        toolsPanel.meshPatchTool = sculpt.meshPatchTool;
+        toolsPanel.meshInflateTool = sculpt.meshInflateTool;
+        toolsPanel.meshDragTool = sculpt.meshDragTool;
+        toolsPanel.polyLineTool = sculpt.polyLineTool;
+        toolsPanel.skeletonTool = skeleton.tool;
+        toolsPanel.textPathTool = textPath.tool;
+        toolsPanel.uvSeamMarkTool = seamMark.controller;
+        toolsPanel.wireRevealTool = wireReveal.tool;
+        toolsPanel.ribbonPathTool = track.tool;
+        toolsPanel.circleTrackTool = circleTrack.tool;
+        toolsPanel.mechaLineTool = mechaLine.tool;
+        toolsPanel.spiderWebTool = spiderWeb.tool;
+        toolsPanel.cablePipeTool = cable.tool;
+        toolsPanel.dropletTool = droplet.tool;
+        toolsPanel.surfacePointerTool = SurfacePointerInstaller.Install(uiRoot, uiDoc, toolsPanel, inputBlocker,
+            orbitCam, modelImporter, statusBar, submeshVisibilityController).tool;
         exportPlanRunner.cablePipeTool = cable.tool;
         exportPlanRunner.dropletTool = droplet.tool;
         exportPlanRunner.spiderWebTool = spiderWeb.tool;

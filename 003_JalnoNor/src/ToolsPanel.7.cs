@@ -345,9 +345,82 @@ public partial class ToolsPanel : MonoBehaviour
 
     void SyncSegmentedBody(string value)
     {
+        // The previous tool's controller goes off first (inside the switch, so it does not fall
+        // back to the brush), then the chosen one goes on with its option bar.
+        string previous = currentTool;
         currentTool = value;
+        if (previous != value) SetToolController(previous, false);
+        SetToolController(value, true);
         if (toolSeg != null) toolSeg.SetValue(DockValueFor(value));
         if (OnToolChanged != null) OnToolChanged(value);
+    }
+
+    /// <summary>
+    /// Turns the controller behind a tool id on or off; its SetActive shows or hides its option
+    /// bar. Ids whose Select method sets their own tool, or whose bar follows OnToolChanged
+    /// (wear, palette match, ideal texels, auspex, measure), are not listed.
+    /// </summary>
+    void SetToolController(string tool, bool on)
+    {
+        switch (tool)
+        {
+            case ToolQuickTexture: if (quickTexture != null) quickTexture.SetActive(on); break;
+            case ToolNanoBanana: if (nanoBrush != null) nanoBrush.SetActive(on); break;
+            case ToolSand: if (sandTool != null) sandTool.SetActive(on); break;
+            case ToolSnow: if (snowTool != null) snowTool.SetActive(on); break;
+            case ToolSandstorm: if (sandstormTool != null) sandstormTool.SetActive(on); break;
+            case ToolSmartDelete: if (smartDeleteTool != null) smartDeleteTool.SetActive(on); break;
+            case ToolFaceView: if (faceViewTool != null) faceViewTool.SetActive(on); break;
+            case ToolSpray: if (sprayTool != null) sprayTool.SetActive(on); break;
+            case ToolAirbrush: if (airbrushTool != null) airbrushTool.SetActive(on); break;
+            case ToolBump: if (bumpTool != null) bumpTool.SetActive(on); break;
+            case ToolEdgeNormal: if (edgeNormalTool != null) edgeNormalTool.SetActive(on); break;
+            case ToolFocus: if (focusToolbar != null) focusToolbar.SetActive(on); break;
+            case ToolDiagnostic: if (diagnosticTool != null) diagnosticTool.SetActive(on); break;
+            case ToolNotes: if (notesTool != null) notesTool.SetActive(on); break;
+            case ToolGuides: if (guidesTool != null) guidesTool.SetActive(on); break;
+            case ToolRetopo: if (retopoTool != null) retopoTool.SetActive(on); break;
+            case ToolAtomicWeld: if (atomicWeldTool != null) atomicWeldTool.SetActive(on); break;
+            case ToolDecimate: if (decimateTool != null) decimateTool.SetActive(on); break;
+            case ToolSmoothMesh: if (meshSmoothTool != null) meshSmoothTool.SetActive(on); break;
+            case ToolScalpel: if (scalpelTool != null) scalpelTool.SetActive(on); break;
+            case ToolFlattener: if (flattenerTool != null) flattenerTool.SetActive(on); break;
+            case ToolCorners: if (cornersTool != null) cornersTool.SetActive(on); break;
+            case ToolModelDecimate: if (modelDecimateTool != null) modelDecimateTool.SetActive(on); break;
+            case ToolTexturize: if (texturizeTool != null) texturizeTool.SetActive(on); break;
+            case ToolPrintSlice: if (printSliceTool != null) printSliceTool.SetActive(on); break;
+            case ToolLevelModel: if (levelModelTool != null) levelModelTool.SetActive(on); break;
+            case ToolMoveParts: if (partGizmo != null) partGizmo.SetToolActive(on); break;
+            case ToolMeshPen: if (meshPenTool != null) meshPenTool.SetActive(on); break;
+            case ToolMeshPatch: if (meshPatchTool != null) meshPatchTool.SetActive(on); break;
+            case ToolBuildUp: if (meshInflateTool != null) meshInflateTool.SetActive(on); break;
+            case ToolMeshDrag: if (meshDragTool != null) meshDragTool.SetActive(on); break;
+            case ToolPolyLine: if (polyLineTool != null) polyLineTool.SetActive(on); break;
+            case ToolWireReveal: if (wireRevealTool != null) wireRevealTool.SetActive(on); break;
+            case ToolUVSeamMark: if (uvSeamMarkTool != null) uvSeamMarkTool.SetActive(on); break;
+            case ToolLightMesh: if (lightMeshTool != null) lightMeshTool.SetActive(on); break;
+            case ToolTerrain: if (terrainTool != null) terrainTool.SetActive(on); break;
+            case ToolStrata: if (strataTool != null) strataTool.SetActive(on); break;
+            case ToolCrater: if (craterTool != null) craterTool.SetActive(on); break;
+            case ToolPlanet: if (planetTool != null) planetTool.SetActive(on); break;
+            case ToolOrnament: if (ornamentTool != null) ornamentTool.SetActive(on); break;
+            case ToolPolytoria: if (polytoriaTool != null) polytoriaTool.SetActive(on); break;
+            case ToolPhotoMesh: if (photoMeshTool != null) photoMeshTool.SetActive(on); break;
+            case ToolPhotoMaterial: if (photoMaterialTool != null) photoMaterialTool.SetActive(on); break;
+            case ToolTrimSheet: if (trimSheetTool != null) trimSheetTool.SetActive(on); break;
+            case ToolHairBrush: if (hairBrushTool != null) hairBrushTool.SetActive(on); break;
+            case ToolTextPath: if (textPathTool != null) textPathTool.SetActive(on); break;
+            case ToolRibbonPath: if (ribbonPathTool != null) ribbonPathTool.SetActive(on); break;
+            case ToolVinePath: if (vinePathTool != null) vinePathTool.SetActive(on); break;
+            case ToolSpiderWeb: if (spiderWebTool != null) spiderWebTool.SetActive(on); break;
+            case ToolCablePipe: if (cablePipeTool != null) cablePipeTool.SetActive(on); break;
+            case ToolDroplets: if (dropletTool != null) dropletTool.SetActive(on); break;
+            case ToolPbrDecal: if (pbrDecalTool != null) pbrDecalTool.SetActive(on); break;
+            case ToolSkeleton: if (skeletonTool != null) skeletonTool.SetActive(on); break;
+            case ToolMechaLine: if (mechaLineTool != null) mechaLineTool.SetActive(on); break;
+            case ToolCircleTrack: if (circleTrackTool != null) circleTrackTool.SetActive(on); break;
+            case ToolPointer: if (surfacePointerTool != null) surfacePointerTool.SetActive(on); break;
+        }
     }
 
     // The first commit names no group colours or dock sections beyond the separators.
