@@ -642,11 +642,23 @@ public partial class TestSceneSetup : MonoBehaviour
         // Each factory controller takes its manager from its own object in Awake, so the
         // manager goes on first; the feather factory also grows its strokes on the model.
         GameObject furHost = NewModuleObject("FurFactory", uiRoot);
-        furHost.AddComponent<FurFactoryManager>();
+        FurFactoryManager furManager = furHost.AddComponent<FurFactoryManager>();
         furFactory = furHost.AddComponent<FurFactoryController>();
+        FurOnModelBaker furBaker = furHost.AddComponent<FurOnModelBaker>();
+        furBaker.manager = furManager;
+        furBaker.generator = furHost.AddComponent<FurOnModelGenerator>();
+        furBaker.rasterizer = furHost.AddComponent<MeshBakeRasterizer>();
+        furFactory.baker = furBaker;
+        // The scale manager finds its tile generator on its own object, so the generator goes first.
         GameObject scaleHost = NewModuleObject("ScaleFactory", uiRoot);
-        scaleHost.AddComponent<ScaleFactoryManager>();
+        scaleHost.AddComponent<ScaleTileGenerator>();
+        ScaleFactoryManager scaleManager = scaleHost.AddComponent<ScaleFactoryManager>();
         scaleFactory = scaleHost.AddComponent<ScaleFactoryController>();
+        ScaleOnModelBaker scaleBaker = scaleHost.AddComponent<ScaleOnModelBaker>();
+        scaleBaker.manager = scaleManager;
+        scaleBaker.generator = scaleHost.AddComponent<ScaleOnModelGenerator>();
+        scaleBaker.rasterizer = scaleHost.AddComponent<MeshBakeRasterizer>();
+        scaleFactory.baker = scaleBaker;
         GameObject rustHost = NewModuleObject("RustFactory", uiRoot);
         rustHost.AddComponent<JalnoNor.RustFactory.RustFactoryManager>();
         rustFactory = rustHost.AddComponent<LabFactoryController>();
@@ -2318,6 +2330,16 @@ public partial class TestSceneSetup : MonoBehaviour
         furFactory.layerManager = layerManager;
         furFactory.textureExporter = textureExporter;
         furFactory.hairLines = hairLinesStore;
+        furBaker.paintEngine = paintEngine;
+        furBaker.layerManager = layerManager;
+        furBaker.hairBrush = hairBrushTool;
+        furBaker.hairLines = hairLinesStore;
+        furBaker.channelLayers = channelLayerManager;
+        furBaker.viewCascade = pbrViewCascade;
+        furBaker.writeMask = channelWriteMask;
+        furBaker.layerGroups = layerGroups;
+        furBaker.channelLink = layerChannelLink;
+        furBaker.plainStroke = plainStrokeChannels;
         rustFactory.uiDocument = uiDoc;
         rustFactory.referenceController = referenceImages;
         rustFactory.textureLibrary = textureLibrary;
@@ -2332,6 +2354,16 @@ public partial class TestSceneSetup : MonoBehaviour
         scaleFactory.layerManager = layerManager;
         scaleFactory.textureExporter = textureExporter;
         scaleFactory.hairLines = hairLinesStore;
+        scaleBaker.paintEngine = paintEngine;
+        scaleBaker.layerManager = layerManager;
+        scaleBaker.hairBrush = hairBrushTool;
+        scaleBaker.hairLines = hairLinesStore;
+        scaleBaker.channelLayers = channelLayerManager;
+        scaleBaker.viewCascade = pbrViewCascade;
+        scaleBaker.writeMask = channelWriteMask;
+        scaleBaker.layerGroups = layerGroups;
+        scaleBaker.channelLink = layerChannelLink;
+        scaleBaker.plainStroke = plainStrokeChannels;
         atomicWeldOptionBar.tool = atomicWeldTool;
         atomicWeldTool.appManager = appManager;
         atomicWeldTool.paintEngine = paintEngine;
