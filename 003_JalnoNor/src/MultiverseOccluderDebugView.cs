@@ -16,6 +16,14 @@ public class MultiverseOccluderDebugView : MonoBehaviour
     VisualElement image;
     Label info;
 
+    /// <summary>The Console section's "console-occluder-debug" toggle shows and hides the panel.</summary>
+    void Start()
+    {
+        if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
+        Toggle toggle = uiDocument != null ? uiDocument.rootVisualElement.Q<Toggle>("console-occluder-debug") : null;
+        if (toggle != null) toggle.RegisterValueChangedCallback(e => SetShown(e.newValue));
+    }
+
     public void SetShown(bool on)
     {
         shown = on;

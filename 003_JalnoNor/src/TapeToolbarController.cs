@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Wires the layout's "tape-edit-btn", "tape-undo-btn", "tape-redo-btn" and "tape-clear-btn" (each optional)
+/// Wires the layout's "tape-edit-btn" (and the dock's "tape-btn"), "tape-undo-btn", "tape-redo-btn" and "tape-clear-btn" (each optional)
 /// to the PaintMask, opens the mask panel while tape is being edited, and lights the edit button while
 /// edit mode is on.
 /// </summary>
@@ -29,6 +29,8 @@ public class TapeToolbarController : MonoBehaviour
         if (uiDocument == null || uiDocument.rootVisualElement == null) return;
         VisualElement root = uiDocument.rootVisualElement;
         editButton = Wire(root, "tape-edit-btn", ToggleEdit);
+        // The dock's Masking Tape button toggles tape editing the same way.
+        Wire(root, "tape-btn", ToggleEdit);
         Wire(root, "tape-undo-btn", () => { if (paintMask != null) paintMask.TryUndo(); });
         Wire(root, "tape-redo-btn", () => { if (paintMask != null) paintMask.TryRedo(); });
         clearButton = Wire(root, "tape-clear-btn", () => { if (paintMask != null) paintMask.ClearAllTape(); });

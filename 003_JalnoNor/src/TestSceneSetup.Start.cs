@@ -845,6 +845,7 @@ public partial class TestSceneSetup : MonoBehaviour
         UndoSettings undoSettings = GetOrAddBackend<UndoSettings>();
         VectorLayerList vectorLayerList = GetOrAddBackend<VectorLayerList>();
         VectorStack vectorStack = GetOrAddBackend<VectorStack>();
+        ViewportBrushSliders viewportBrushSliders = GetOrAddUI<ViewportBrushSliders>();
         ViewportKeyboardNavigation viewportKeyboardNavigation = GetOrAddBackend<ViewportKeyboardNavigation>();
         VineBrushes vineBrushes = GetOrAddBackend<VineBrushes>();
         VinePathBaker vinePathBaker = GetOrAddBackend<VinePathBaker>();
@@ -1751,6 +1752,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrStudioEnvForCheck.tonemap = pbrTonemapForCheck;
         pbrStudioEnvForCheck.glow = pbrDisplayGlow;
         occluderDebug.occluder = multiverseOccluder;
+        occluderDebug.uiDocument = uiDoc;
         textureLibrary.decalSettings = decalSettings;
         referenceImages.appManager = appManager;
         referenceImages.uiDocument = uiDoc;
@@ -2137,6 +2139,9 @@ public partial class TestSceneSetup : MonoBehaviour
         onlineApplier.viewCascade = pbrViewCascade;
         onlineApplier.baker = materialTriplanarBaker;
         onlineApplier.heightEstimator = heightStrengthEstimator;
+        // The saved settings are read back once everything they use is set.
+        onlineApplier.Initialize();
+        onlineCredits.Initialize();
         materialTriplanarBaker.rasterizer = meshBakeRasterizer;
         onlinePanel.catalog = onlineCatalog;
         onlinePanel.downloader = onlineDownloader;
@@ -2645,6 +2650,7 @@ public partial class TestSceneSetup : MonoBehaviour
         quiverController.toolsPanel = toolsPanel;
         quiverController.orbitCamera = orbitCam;
         quiverController.statusBar = statusBar;
+        quiverController.viewportBrushSliders = viewportBrushSliders;
         roundTripFeatureSuite.io = roundTripFormatIO;
         roundTripFeatureSuite.lwoSize = roundTripLwoSizeCheck;
         roundTripFormatIO.fbxExporter = fbxSceneExporter;
@@ -2883,9 +2889,12 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetHighlight.quadMesh = trimQuadMesh;
         trimSheetOptionBar.uiDocument = uiDoc;
         trimSheetOptionBar.tool = trimSheetTool;
-        undoSettings.paintEngine = paintEngine;
+        undoSettings.Initialize(paintEngine);
         vectorLayerList.layerManager = layerManager;
         vectorLayerList.statusBar = statusBar;
+        viewportBrushSliders.uiDocument = uiDoc;
+        viewportBrushSliders.decalSettings = decalSettings;
+        viewportBrushSliders.paintEngine = paintEngine;
         viewportKeyboardNavigation.orbitCamera = orbitCam;
         viewportKeyboardNavigation.uiDocument = uiDoc;
         vinePathBaker.paintEngine = paintEngine;

@@ -40,6 +40,8 @@ public class UVPreviewController : MonoBehaviour
             previewPanel.wireframeOverlay = new GameObject("UVWireframe", typeof(RectTransform)).AddComponent<RawImage>();
         if (doc == null || doc.rootVisualElement == null) return;
         VisualElement root = doc.rootVisualElement;
+        Button uvButton = root.Q<Button>("uvmap-btn");
+        if (uvButton != null) uvButton.clicked += Toggle;
         panel = root.Q("uv-panel");
         if (panel == null) panel = BuildWindow(root.Q(null, "app") ?? root);
         display = panel.Q<Image>("uv-display");
