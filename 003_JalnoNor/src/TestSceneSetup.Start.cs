@@ -293,7 +293,8 @@ public partial class TestSceneSetup : MonoBehaviour
         exportWindow = GetOrAddUI<ExportWindowController>();
         exportPlanRunner = GetOrAddBackend<ExportPlanRunner>();
         exportPlanLink = GetOrAddBackend<ExportPlanLink>();
-        exportPlanWindow = GetOrAddUI<ExportWindow>();
+        // The controller is the export window itself, so both fields hold the one window.
+        exportPlanWindow = exportWindow;
         importRouter = GetOrAddBackend<ImportRouter>();
         importWindow = GetOrAddUI<ImportWindow>();
         exportTargetSettings = GetOrAddBackend<ExportTargetSettings>();
@@ -680,6 +681,7 @@ public partial class TestSceneSetup : MonoBehaviour
         BlenderHeadlessRunner blenderHeadlessRunner = GetOrAddBackend<BlenderHeadlessRunner>();
         BrandFooterStamp brandFooterStamp = GetOrAddBackend<BrandFooterStamp>();
         BrushPresetLibrary brushPresetLibrary = GetOrAddBackend<BrushPresetLibrary>();
+        CWDragDropReceiver cwDragDropReceiver = GetOrAddUI<CWDragDropReceiver>();
         CWMenuBarController cwMenuBarController = GetOrAddUI<CWMenuBarController>();
         CameraRollController cameraRollController = GetOrAddUI<CameraRollController>();
         CameraRollSnapController cameraRollSnapController = GetOrAddUI<CameraRollSnapController>();
