@@ -44,6 +44,15 @@ public partial class TestSceneSetup : MonoBehaviour
             keyLight.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
         }
         RenderSettings.ambientIntensity = defaultAmbientStrength;
+        // The JalsaVo realtime renderer draws through a camera of its own that rides on the view
+        // camera; the view camera stays the background view that draws the scene. Its runtime
+        // panel sits beside it, where the panel looks first.
+        GameObject jalsaVoObj = new GameObject("JalsaVo Camera");
+        jalsaVoObj.transform.SetParent(cameraObj.transform, false);
+        jalsaVoObj.AddComponent<Camera>().enabled = false;
+        // The realtime view starts off; the Torsavan View button turns it on.
+        jalsaVoObj.AddComponent<JalsaVo.JalsaVoRealtime>().SetRealtimeActive(false);
+        jalsaVoObj.AddComponent<JalsaVo.TorsavanRealtimeRuntimePanel>();
 
         // AppManager looks up the importer, engine and exporter on its own object.
         ModelImporter modelImporter = appObj.AddComponent<ModelImporter>();
@@ -768,6 +777,9 @@ public partial class TestSceneSetup : MonoBehaviour
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
         RoundTripLwoSizeCheck roundTripLwoSizeCheck = GetOrAddBackend<RoundTripLwoSizeCheck>();
         RuntimeCameraTimeline.RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraTimeline.RuntimeCameraAnimator>();
+        RuntimeCameraTimeline.CameraTimelineUI cameraTimelineUI = GetOrAddUI<RuntimeCameraTimeline.CameraTimelineUI>();
+        GameViewEditor.GameViewController gameViewController = GetOrAddUI<GameViewEditor.GameViewController>();
+        GetOrAddUI<JalsaVo.GaussianSplatRuntimeLoader>();
         RuntimeFontLibrary runtimeFontLibrary = GetOrAddBackend<RuntimeFontLibrary>();
         SandstormCorners sandstormCorners = GetOrAddBackend<SandstormCorners>();
         SandstormField sandstormField = GetOrAddBackend<SandstormField>();
@@ -2660,6 +2672,8 @@ public partial class TestSceneSetup : MonoBehaviour
         roundTripFormatIO.modelImporter = modelImporter;
         roundTripLwoSizeCheck.io = roundTripFormatIO;
         runtimeCameraAnimator.targetCamera = viewCamera;
+        cameraTimelineUI.animator = runtimeCameraAnimator;
+        gameViewController.targetCamera = viewCamera;
         sandstormCorners.field = sandstormField;
         sandstormField.paintEngine = paintEngine;
         sandstormField.corners = sandstormCorners;
