@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 
 /// <summary>
 /// Builds the track tool with its store, brush library, baker (with fill renderer and fill
-/// owners), undo, stay-on-surface helper, overlay and project sync on one object and wires them to each
+/// owners), undo, stay-on-surface helper, overlay, option bar and project sync on one object and wires them to each
 /// other and to the app's components. <see cref="Install"/> reuses a wired installer already
 /// in the scene, so repeated installs never add a second set.
 /// </summary>
@@ -20,6 +20,7 @@ public class RibbonPathInstaller : MonoBehaviour
     public RibbonPathStayOnSurface stayOnSurface;
     public RibbonPathOverlay overlay;
     public RibbonPathProjectSync projectSync;
+    public RibbonPathOptionBar optionBar;
     public bool wired;
 
     public static RibbonPathInstaller Install(Transform parent, UIDocument uiDoc, PaintEngine paintEngine, LayerManager layerManager,
@@ -87,6 +88,11 @@ public class RibbonPathInstaller : MonoBehaviour
         projectSync.baker = baker;
         projectSync.undo = undo;
         projectSync.library = library;
+        optionBar = Add<RibbonPathOptionBar>();
+        optionBar.uiDocument = uiDoc;
+        optionBar.theme = FindObjectOfType<UIThemeController>(true);
+        optionBar.tool = tool;
+        tool.optionBar = optionBar;
         wired = true;
     }
 

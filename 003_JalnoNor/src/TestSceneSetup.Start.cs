@@ -44,6 +44,15 @@ public partial class TestSceneSetup : MonoBehaviour
             keyLight.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
         }
         RenderSettings.ambientIntensity = defaultAmbientStrength;
+        // The JalsaVo realtime renderer draws through a camera of its own that rides on the view
+        // camera; the view camera stays the background view that draws the scene. Its runtime
+        // panel sits beside it, where the panel looks first.
+        GameObject jalsaVoObj = new GameObject("JalsaVo Camera");
+        jalsaVoObj.transform.SetParent(cameraObj.transform, false);
+        jalsaVoObj.AddComponent<Camera>().enabled = false;
+        // The realtime view starts off; the Torsavan View button turns it on.
+        jalsaVoObj.AddComponent<JalsaVo.JalsaVoRealtime>().SetRealtimeActive(false);
+        jalsaVoObj.AddComponent<JalsaVo.TorsavanRealtimeRuntimePanel>();
 
         // AppManager looks up the importer, engine and exporter on its own object.
         ModelImporter modelImporter = appObj.AddComponent<ModelImporter>();
@@ -293,7 +302,8 @@ public partial class TestSceneSetup : MonoBehaviour
         exportWindow = GetOrAddUI<ExportWindowController>();
         exportPlanRunner = GetOrAddBackend<ExportPlanRunner>();
         exportPlanLink = GetOrAddBackend<ExportPlanLink>();
-        exportPlanWindow = GetOrAddUI<ExportWindow>();
+        // The controller is the export window itself, so both fields hold the one window.
+        exportPlanWindow = exportWindow;
         importRouter = GetOrAddBackend<ImportRouter>();
         importWindow = GetOrAddUI<ImportWindow>();
         exportTargetSettings = GetOrAddBackend<ExportTargetSettings>();
@@ -642,11 +652,23 @@ public partial class TestSceneSetup : MonoBehaviour
         // Each factory controller takes its manager from its own object in Awake, so the
         // manager goes on first; the feather factory also grows its strokes on the model.
         GameObject furHost = NewModuleObject("FurFactory", uiRoot);
-        furHost.AddComponent<FurFactoryManager>();
+        FurFactoryManager furManager = furHost.AddComponent<FurFactoryManager>();
         furFactory = furHost.AddComponent<FurFactoryController>();
+        FurOnModelBaker furBaker = furHost.AddComponent<FurOnModelBaker>();
+        furBaker.manager = furManager;
+        furBaker.generator = furHost.AddComponent<FurOnModelGenerator>();
+        furBaker.rasterizer = furHost.AddComponent<MeshBakeRasterizer>();
+        furFactory.baker = furBaker;
+        // The scale manager finds its tile generator on its own object, so the generator goes first.
         GameObject scaleHost = NewModuleObject("ScaleFactory", uiRoot);
-        scaleHost.AddComponent<ScaleFactoryManager>();
+        scaleHost.AddComponent<ScaleTileGenerator>();
+        ScaleFactoryManager scaleManager = scaleHost.AddComponent<ScaleFactoryManager>();
         scaleFactory = scaleHost.AddComponent<ScaleFactoryController>();
+        ScaleOnModelBaker scaleBaker = scaleHost.AddComponent<ScaleOnModelBaker>();
+        scaleBaker.manager = scaleManager;
+        scaleBaker.generator = scaleHost.AddComponent<ScaleOnModelGenerator>();
+        scaleBaker.rasterizer = scaleHost.AddComponent<MeshBakeRasterizer>();
+        scaleFactory.baker = scaleBaker;
         GameObject rustHost = NewModuleObject("RustFactory", uiRoot);
         rustHost.AddComponent<JalnoNor.RustFactory.RustFactoryManager>();
         rustFactory = rustHost.AddComponent<LabFactoryController>();
@@ -668,6 +690,7 @@ public partial class TestSceneSetup : MonoBehaviour
         BlenderHeadlessRunner blenderHeadlessRunner = GetOrAddBackend<BlenderHeadlessRunner>();
         BrandFooterStamp brandFooterStamp = GetOrAddBackend<BrandFooterStamp>();
         BrushPresetLibrary brushPresetLibrary = GetOrAddBackend<BrushPresetLibrary>();
+        CWDragDropReceiver cwDragDropReceiver = GetOrAddUI<CWDragDropReceiver>();
         CWMenuBarController cwMenuBarController = GetOrAddUI<CWMenuBarController>();
         CameraRollController cameraRollController = GetOrAddUI<CameraRollController>();
         CameraRollSnapController cameraRollSnapController = GetOrAddUI<CameraRollSnapController>();
@@ -741,6 +764,7 @@ public partial class TestSceneSetup : MonoBehaviour
         PbrDecalAlpha pbrDecalAlpha = GetOrAddBackend<PbrDecalAlpha>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
         PbrDecalInstaller pbrDecalInstaller = GetOrAddBackend<PbrDecalInstaller>();
+        GetOrAddBackend<PbrDecalLibrary>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
         PbrDecalOverlay pbrDecalOverlay = GetOrAddUI<PbrDecalOverlay>();
         PbrDecalStore pbrDecalStore = GetOrAddBackend<PbrDecalStore>();
@@ -753,6 +777,9 @@ public partial class TestSceneSetup : MonoBehaviour
         RoundTripFormatIO roundTripFormatIO = GetOrAddBackend<RoundTripFormatIO>();
         RoundTripLwoSizeCheck roundTripLwoSizeCheck = GetOrAddBackend<RoundTripLwoSizeCheck>();
         RuntimeCameraTimeline.RuntimeCameraAnimator runtimeCameraAnimator = GetOrAddBackend<RuntimeCameraTimeline.RuntimeCameraAnimator>();
+        RuntimeCameraTimeline.CameraTimelineUI cameraTimelineUI = GetOrAddUI<RuntimeCameraTimeline.CameraTimelineUI>();
+        GameViewEditor.GameViewController gameViewController = GetOrAddUI<GameViewEditor.GameViewController>();
+        GetOrAddUI<JalsaVo.GaussianSplatRuntimeLoader>();
         RuntimeFontLibrary runtimeFontLibrary = GetOrAddBackend<RuntimeFontLibrary>();
         SandstormCorners sandstormCorners = GetOrAddBackend<SandstormCorners>();
         SandstormField sandstormField = GetOrAddBackend<SandstormField>();
@@ -832,6 +859,7 @@ public partial class TestSceneSetup : MonoBehaviour
         UndoSettings undoSettings = GetOrAddBackend<UndoSettings>();
         VectorLayerList vectorLayerList = GetOrAddBackend<VectorLayerList>();
         VectorStack vectorStack = GetOrAddBackend<VectorStack>();
+        ViewportBrushSliders viewportBrushSliders = GetOrAddUI<ViewportBrushSliders>();
         ViewportKeyboardNavigation viewportKeyboardNavigation = GetOrAddBackend<ViewportKeyboardNavigation>();
         VineBrushes vineBrushes = GetOrAddBackend<VineBrushes>();
         VinePathBaker vinePathBaker = GetOrAddBackend<VinePathBaker>();
@@ -1752,6 +1780,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrStudioEnvForCheck.tonemap = pbrTonemapForCheck;
         pbrStudioEnvForCheck.glow = pbrDisplayGlow;
         occluderDebug.occluder = multiverseOccluder;
+        occluderDebug.uiDocument = uiDoc;
         textureLibrary.decalSettings = decalSettings;
         referenceImages.appManager = appManager;
         referenceImages.uiDocument = uiDoc;
@@ -2139,6 +2168,9 @@ public partial class TestSceneSetup : MonoBehaviour
         onlineApplier.viewCascade = pbrViewCascade;
         onlineApplier.baker = materialTriplanarBaker;
         onlineApplier.heightEstimator = heightStrengthEstimator;
+        // The saved settings are read back once everything they use is set.
+        onlineApplier.Initialize();
+        onlineCredits.Initialize();
         materialTriplanarBaker.rasterizer = meshBakeRasterizer;
         onlinePanel.catalog = onlineCatalog;
         onlinePanel.downloader = onlineDownloader;
@@ -2335,6 +2367,16 @@ public partial class TestSceneSetup : MonoBehaviour
         furFactory.layerManager = layerManager;
         furFactory.textureExporter = textureExporter;
         furFactory.hairLines = hairLinesStore;
+        furBaker.paintEngine = paintEngine;
+        furBaker.layerManager = layerManager;
+        furBaker.hairBrush = hairBrushTool;
+        furBaker.hairLines = hairLinesStore;
+        furBaker.channelLayers = channelLayerManager;
+        furBaker.viewCascade = pbrViewCascade;
+        furBaker.writeMask = channelWriteMask;
+        furBaker.layerGroups = layerGroups;
+        furBaker.channelLink = layerChannelLink;
+        furBaker.plainStroke = plainStrokeChannels;
         rustFactory.uiDocument = uiDoc;
         rustFactory.referenceController = referenceImages;
         rustFactory.textureLibrary = textureLibrary;
@@ -2349,6 +2391,16 @@ public partial class TestSceneSetup : MonoBehaviour
         scaleFactory.layerManager = layerManager;
         scaleFactory.textureExporter = textureExporter;
         scaleFactory.hairLines = hairLinesStore;
+        scaleBaker.paintEngine = paintEngine;
+        scaleBaker.layerManager = layerManager;
+        scaleBaker.hairBrush = hairBrushTool;
+        scaleBaker.hairLines = hairLinesStore;
+        scaleBaker.channelLayers = channelLayerManager;
+        scaleBaker.viewCascade = pbrViewCascade;
+        scaleBaker.writeMask = channelWriteMask;
+        scaleBaker.layerGroups = layerGroups;
+        scaleBaker.channelLink = layerChannelLink;
+        scaleBaker.plainStroke = plainStrokeChannels;
         atomicWeldOptionBar.tool = atomicWeldTool;
         atomicWeldTool.appManager = appManager;
         atomicWeldTool.paintEngine = paintEngine;
@@ -2638,6 +2690,7 @@ public partial class TestSceneSetup : MonoBehaviour
         quiverController.toolsPanel = toolsPanel;
         quiverController.orbitCamera = orbitCam;
         quiverController.statusBar = statusBar;
+        quiverController.viewportBrushSliders = viewportBrushSliders;
         roundTripFeatureSuite.io = roundTripFormatIO;
         roundTripFeatureSuite.lwoSize = roundTripLwoSizeCheck;
         roundTripFormatIO.fbxExporter = fbxSceneExporter;
@@ -2645,6 +2698,8 @@ public partial class TestSceneSetup : MonoBehaviour
         roundTripFormatIO.modelImporter = modelImporter;
         roundTripLwoSizeCheck.io = roundTripFormatIO;
         runtimeCameraAnimator.targetCamera = viewCamera;
+        cameraTimelineUI.animator = runtimeCameraAnimator;
+        gameViewController.targetCamera = viewCamera;
         sandstormCorners.field = sandstormField;
         sandstormField.paintEngine = paintEngine;
         sandstormField.corners = sandstormCorners;
@@ -2883,9 +2938,12 @@ public partial class TestSceneSetup : MonoBehaviour
         trimSheetHighlight.quadMesh = trimQuadMesh;
         trimSheetOptionBar.uiDocument = uiDoc;
         trimSheetOptionBar.tool = trimSheetTool;
-        undoSettings.paintEngine = paintEngine;
+        undoSettings.Initialize(paintEngine);
         vectorLayerList.layerManager = layerManager;
         vectorLayerList.statusBar = statusBar;
+        viewportBrushSliders.uiDocument = uiDoc;
+        viewportBrushSliders.decalSettings = decalSettings;
+        viewportBrushSliders.paintEngine = paintEngine;
         viewportKeyboardNavigation.orbitCamera = orbitCam;
         viewportKeyboardNavigation.uiDocument = uiDoc;
         vinePathBaker.paintEngine = paintEngine;
@@ -2951,17 +3009,50 @@ public partial class TestSceneSetup : MonoBehaviour
             submeshVisibilityController, statusBar, modeController);
         DecimateBrushInstaller decimate = DecimateBrushInstaller.Install(uiRoot, uiDoc, appManager, paintEngine,
             orbitCam, inputBlocker, statusBar);
-        MeshSculptInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar,
-            decimate != null ? decimate.tool : null);
-        SkeletonInstaller.Install(uiRoot, uiDoc, pbrDecalTool, modelImporter, orbitCam, inputBlocker,
-            submeshVisibilityController, statusBar, toolsPanel);
-        TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, runtimeFontLibrary, modelImporter,
-            orbitCam, inputBlocker, submeshVisibilityController, statusBar);
+        MeshSculptInstaller sculpt = MeshSculptInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
+            inputBlocker, statusBar, decimate != null ? decimate.tool : null);
+        SkeletonInstaller skeleton = SkeletonInstaller.Install(uiRoot, uiDoc, pbrDecalTool, modelImporter, orbitCam,
+            inputBlocker, submeshVisibilityController, statusBar, toolsPanel);
+        TextPathInstaller textPath = TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager,
+            runtimeFontLibrary, modelImporter, orbitCam, inputBlocker, submeshVisibilityController, statusBar);
         UVSeamMarkInstaller seamMark = UVSeamMarkInstaller.Install(uiRoot, appManager, orbitCam, inputBlocker, statusBar,
             meshAdjacencyShared, uvUnwrapBaker);
-        WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam, inputBlocker, statusBar);
-        SurfacePointerInstaller.Install(uiRoot, uiDoc, toolsPanel, inputBlocker, orbitCam, modelImporter,
-            statusBar, submeshVisibilityController);
+        WireRevealInstaller wireReveal = WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
+            inputBlocker, statusBar);
+        // Circle Track and Mecha Line build on the shared track pieces.
+        RibbonPathInstaller track = RibbonPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, modelImporter,
+            orbitCam, inputBlocker, statusBar, toolsPanel, submeshVisibilityController);
+        CircleTrackInstaller circleTrack = CircleTrackInstaller.Install(uiRoot, uiDoc, track, modelImporter, orbitCam,
+            inputBlocker, statusBar, toolsPanel);
+        MechaLineInstaller mechaLine = MechaLineInstaller.Install(uiRoot, uiDoc, track, paintEngine, modelImporter,
+            orbitCam, inputBlocker, statusBar, toolsPanel);
+        // The tools panel switches each installed tool on when it is picked.
+        toolsPanel.decimateTool = decimate.tool;
+        toolsPanel.meshSmoothTool = sculpt.smoothTool;
+        toolsPanel.scalpelTool = sculpt.scalpelTool;
+        toolsPanel.flattenerTool = sculpt.flattenerTool;
+        toolsPanel.cornersTool = sculpt.cornersTool;
+        toolsPanel.modelDecimateTool = sculpt.modelDecimateTool;
+        toolsPanel.texturizeTool = sculpt.texturizeTool;
+        toolsPanel.printSliceTool = sculpt.printSliceTool;
+        toolsPanel.levelModelTool = sculpt.levelModelTool;
+        toolsPanel.meshPenTool = sculpt.meshPenTool;
+        toolsPanel.meshPatchTool = sculpt.meshPatchTool;
+        toolsPanel.meshInflateTool = sculpt.meshInflateTool;
+        toolsPanel.meshDragTool = sculpt.meshDragTool;
+        toolsPanel.polyLineTool = sculpt.polyLineTool;
+        toolsPanel.skeletonTool = skeleton.tool;
+        toolsPanel.textPathTool = textPath.tool;
+        toolsPanel.uvSeamMarkTool = seamMark.controller;
+        toolsPanel.wireRevealTool = wireReveal.tool;
+        toolsPanel.ribbonPathTool = track.tool;
+        toolsPanel.circleTrackTool = circleTrack.tool;
+        toolsPanel.mechaLineTool = mechaLine.tool;
+        toolsPanel.spiderWebTool = spiderWeb.tool;
+        toolsPanel.cablePipeTool = cable.tool;
+        toolsPanel.dropletTool = droplet.tool;
+        toolsPanel.surfacePointerTool = SurfacePointerInstaller.Install(uiRoot, uiDoc, toolsPanel, inputBlocker,
+            orbitCam, modelImporter, statusBar, submeshVisibilityController).tool;
         exportPlanRunner.cablePipeTool = cable.tool;
         exportPlanRunner.dropletTool = droplet.tool;
         exportPlanRunner.spiderWebTool = spiderWeb.tool;
