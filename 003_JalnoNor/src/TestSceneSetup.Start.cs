@@ -764,7 +764,7 @@ public partial class TestSceneSetup : MonoBehaviour
         PbrDecalAlpha pbrDecalAlpha = GetOrAddBackend<PbrDecalAlpha>();
         PbrDecalBaker pbrDecalBaker = GetOrAddBackend<PbrDecalBaker>();
         PbrDecalInstaller pbrDecalInstaller = GetOrAddBackend<PbrDecalInstaller>();
-        GetOrAddBackend<PbrDecalLibrary>();
+        PbrDecalLibrary pbrDecalLibrary = GetOrAddBackend<PbrDecalLibrary>();
         PbrDecalOptionBar pbrDecalOptionBar = GetOrAddUI<PbrDecalOptionBar>();
         PbrDecalOverlay pbrDecalOverlay = GetOrAddUI<PbrDecalOverlay>();
         PbrDecalStore pbrDecalStore = GetOrAddBackend<PbrDecalStore>();
@@ -2678,6 +2678,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrDecalProjectSync.baker = pbrDecalBaker;
         pbrDecalProjectSync.tool = pbrDecalTool;
         pbrDecalProjectSync.undo = pbrDecalUndo;
+        pbrDecalProjectSync.library = pbrDecalLibrary;
         pbrDisplayDefault.appManager = appManager;
         pbrDisplayDefault.paintEngine = paintEngine;
         pbrDisplayDefault.cascade = pbrViewCascade;
