@@ -51,8 +51,7 @@ public class AbrImporter : MonoBehaviour
             for (int i = 0; i < tips.Count; i++)
             {
                 int index = stampManager.AddImageStampFromTexture(tips[i], baseName + " " + (i + 1), true);
-                Destroy(tips[i]);
-                if (index < 0) continue;
+                if (index < 0) { Destroy(tips[i]); continue; }
                 if (first < 0) first = index;
                 lastImportCount++;
             }

@@ -90,6 +90,8 @@ public abstract class AssetStarterController : MonoBehaviour
         }
         else
         {
+            // No forced size: an earlier override is dropped, so the surface keeps its own size.
+            paintEngine.paintResolutionOverride = 0;
             appManager.askResolutionOnNextLoad = askResolution;
         }
         BuildAndLoad();
@@ -106,6 +108,9 @@ public abstract class AssetStarterController : MonoBehaviour
         loaded = false;
         pending = true;
         built = surface;
+        // Subscribed again so the starter's layers are set up after LayerManager's first stack.
+        paintEngine.OnPaintReady -= HandlePaintReady;
+        paintEngine.OnPaintReady += HandlePaintReady;
         appManager.LoadRebuiltModel(surface, null);
     }
 
@@ -130,6 +135,10 @@ public abstract class AssetStarterController : MonoBehaviour
         if (layerManager == null || !layerManager.HasLayers()) return;
         Vector2Int res = paintEngine.GetSubmeshCount() > 0 ? paintEngine.GetSubmeshResolution(0) : new Vector2Int(1024, 1024);
         Texture2D guide = BuildGuideTexture(Mathf.Max(res.x, res.y));
+        // LayerManager's first stack (base, Layer 1) gives way to the starter's: the paint layer
+        // alone, or the guide under the paint layer.
+        while (layerManager.GetLayerCount() > (addGuideLayer ? 2 : 1) && layerManager.CanRemoveLayer())
+            layerManager.RemoveLayer(layerManager.GetLayerCount() - 1);
         layerManager.RenameLayer(0, addGuideLayer ? guideLayerName : paintLayerName);
         if (guide != null)
         {
@@ -138,7 +147,7 @@ public abstract class AssetStarterController : MonoBehaviour
         }
         if (addGuideLayer)
         {
-            layerManager.AddLayer();
+            if (layerManager.GetLayerCount() < 2) layerManager.AddLayer();
             int top = layerManager.GetLayerCount() - 1;
             layerManager.RenameLayer(top, paintLayerName);
             layerManager.SetActiveLayer(top);

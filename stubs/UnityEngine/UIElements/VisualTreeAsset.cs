@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements.VisualTreeAsset (Unity UI Toolkit, not available here): holds a UXML document and builds its elements (type by tag, attributes set as the matching properties; inline style is ignored).
+// Stand-in for UnityEngine.UIElements.VisualTreeAsset (Unity UI Toolkit, not available here): holds a UXML document and builds its elements (type by tag, attributes set as the matching properties; inline style sets the length, number and keyword values of element.style).
 using System;
 using System.Globalization;
 using System.Reflection;
@@ -73,7 +73,11 @@ namespace UnityEngine.UIElements
                 {
                     valueAttribute = attribute;
                 }
-                else if (key != "style")
+                else if (key == "style")
+                {
+                    SetStyle(element, attribute.Value);
+                }
+                else
                 {
                     SetProperty(element, key, attribute.Value);
                 }
@@ -93,14 +97,57 @@ namespace UnityEngine.UIElements
             return element;
         }
 
-        private static void SetProperty(VisualElement element, string attribute, string text)
+        /// <summary>Inline "name: value;" pairs onto element.style: lengths (px, %, auto), numbers and keywords; other values are skipped.</summary>
+        private static void SetStyle(VisualElement element, string text)
         {
-            string[] parts = attribute.Split('-');
+            foreach (string pair in text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int colon = pair.IndexOf(':');
+                if (colon < 0)
+                {
+                    continue;
+                }
+                PropertyInfo property = typeof(IStyle).GetProperty(Member(pair.Substring(0, colon).Trim()));
+                string value = pair.Substring(colon + 1).Trim();
+                bool percent = value.EndsWith("%");
+                float number;
+                bool isNumber = float.TryParse(percent ? value.TrimEnd('%') : value.Replace("px", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+                Type type = property != null ? property.PropertyType : null;
+                if (type == typeof(StyleLength) && value == "auto")
+                {
+                    property.SetValue(element.style, new StyleLength(StyleKeyword.Auto));
+                }
+                else if (type == typeof(StyleLength) && isNumber)
+                {
+                    property.SetValue(element.style, new StyleLength(new Length(number, percent ? LengthUnit.Percent : LengthUnit.Pixel)));
+                }
+                else if (type == typeof(StyleFloat) && isNumber)
+                {
+                    property.SetValue(element.style, new StyleFloat(number));
+                }
+                else if (type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(StyleEnum<>))
+                {
+                    Type enumType = type.GetGenericArguments()[0];
+                    property.SetValue(element.style, Activator.CreateInstance(type, Enum.Parse(enumType, value.Replace("-", ""), true)));
+                }
+            }
+        }
+
+        /// <summary>A UXML or USS name in C# form: "flex-grow" gives "flexGrow".</summary>
+        private static string Member(string name)
+        {
+            string[] parts = name.Split('-');
             string member = parts[0];
             for (int i = 1; i < parts.Length; i++)
             {
                 member += char.ToUpperInvariant(parts[i][0]) + parts[i].Substring(1);
             }
+            return member;
+        }
+
+        private static void SetProperty(VisualElement element, string attribute, string text)
+        {
+            string member = Member(attribute);
             PropertyInfo property = null;
             for (Type t = element.GetType(); t != null && property == null; t = t.BaseType)
             {
