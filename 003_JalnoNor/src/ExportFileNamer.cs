@@ -17,14 +17,15 @@ public static class ExportFileNamer
 
     /// <summary>
     /// stem + suffix, file-safe. A mesh-names or empty stem uses meshNameFallback's usable part,
-    /// and "Texture" when that has none.
+    /// and "Texture" when that has none. A UDIM tile marker ends the name: "a@1001_BaseColor"
+    /// gives "a_BaseColor.1001".
     /// </summary>
     public static string Compose(string stem, string suffix, string meshNameFallback)
     {
         string head = stem;
         if (string.IsNullOrEmpty(head) || IsMeshNamesStem(head))
             head = MeshNamePart(meshNameFallback) ?? "Texture";
-        return Safe(head + (suffix ?? ""));
+        return UdimExportNaming.MoveTileToEnd(Safe(head + (suffix ?? "")));
     }
 
     /// <summary>

@@ -111,6 +111,7 @@ public class ExportWindow : MonoBehaviour
             plan.format = exportLink.format;
             plan.keepLink = true;
         }
+        else plan.format = TextureExportFormatSetting.Current();
         // Falls back to the last folder remembered by a successful export only when neither the
         // link nor earlier state gave one; the stated folder below still takes precedence.
         if (string.IsNullOrEmpty(plan.folder))
