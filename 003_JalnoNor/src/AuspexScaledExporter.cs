@@ -32,11 +32,19 @@ public class AuspexScaledExporter : AuspexExporter
         string text = "Measured: 1 unit = " + mm.ToString("0.##") + " mm";
         GameObject root = measurement.CurrentRoot();
         if (root == null) return text;
-        Renderer[] rs = root.GetComponentsInChildren<Renderer>();
-        if (rs.Length == 0) return text;
-        Bounds b = rs[0].bounds;
-        for (int i = 1; i < rs.Length; i++) b.Encapsulate(rs[i].bounds);
-        Vector3 s = b.size * mm;
+        // Measured on the parts the writers get (root-local, so the import auto-scale is left
+        // out), so the size is the written file's.
+        bool any = false;
+        Bounds b = new Bounds();
+        foreach (GlbExportPart part in BuildParts(mm))
+            foreach (Vector3 v in part.mesh.vertices)
+            {
+                Vector3 p = part.toRootLocal.MultiplyPoint3x4(v);
+                if (any) b.Encapsulate(p); else b = new Bounds(p, Vector3.zero);
+                any = true;
+            }
+        if (!any) return text;
+        Vector3 s = b.size;
         return text + " (model " + s.x.ToString("0.#") + " x " + s.y.ToString("0.#") + " x " + s.z.ToString("0.#") + " mm)";
     }
 
