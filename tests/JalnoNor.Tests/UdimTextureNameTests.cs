@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class UdimTextureNameTests
+{
+    [Fact]
+    public void TileMapsAreWrittenWithTheTileNumberEndingTheName()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "udim-names-" + Guid.NewGuid().ToString("N"));
+        TextureExporter exporter = new GameObject("exporter").AddComponent<TextureExporter>();
+        var textures = new List<Texture2D> { new Texture2D(4, 4), new Texture2D(4, 4) };
+        // The suffixes as the layered exporter plans them for two UDIM tiles of one surface.
+        var suffixes = new List<string> { "_udimmat@1001_BaseColor", "_udimmat@1002_BaseColor" };
+
+        Assert.True(exporter.ExportNamedTexturesToFolder(textures, suffixes, "udim_MP", folder, false, "", TextureFileFormat.Png));
+
+        string[] written = Directory.GetFiles(folder);
+        Array.Sort(written);
+        Assert.Equal(new[] { "udim_MP_udimmat_BaseColor.1001.png", "udim_MP_udimmat_BaseColor.1002.png" },
+            Array.ConvertAll(written, Path.GetFileName));
+        Directory.Delete(folder, true);
+    }
+}
