@@ -2828,6 +2828,7 @@ public partial class TestSceneSetup : MonoBehaviour
         terrainRoadTool.uiDocument = uiDoc;
         terrainRoadTool.viewCamera = viewCamera;
         textDecalManager.fontLibrary = runtimeFontLibrary;
+        textDecalManager.generator = GetOrAddBackend<TextStampGenerator>();
         textDecalManager.stampManager = stampManager;
         textDecalManager.paintEngine = paintEngine;
         toolLayerPaintGate.layerManager = layerManager;

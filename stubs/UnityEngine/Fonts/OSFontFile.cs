@@ -70,7 +70,7 @@ namespace UnityEngine
         }
 
         // Reads the family (name id 1) and subfamily (name id 2) from the font's 'name' table.
-        static OSFontFile Read(string file)
+        internal static OSFontFile Read(string file)
         {
             try
             {

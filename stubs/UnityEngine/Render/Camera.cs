@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Camera (Unity engine, not available here): real view/projection math and screen conversions; Render draws nothing.
+// Stand-in for UnityEngine.Camera (Unity engine, not available here): real view/projection math and screen conversions; Render draws only
+// TextMeshPro text (glyphs rasterised on the CPU), as text strips are rendered by camera; meshes draw nothing.
 using System.Linq;
 using UnityEngine.Rendering;
 
@@ -234,13 +235,26 @@ namespace UnityEngine
             gameObject.layer = other.gameObject.layer;
         }
 
-        // Renders the camera's view. There is no GPU here, so nothing is drawn; a solid-colour clear still fills the target texture.
+        // Renders the camera's view. There is no GPU here: a solid-colour clear still fills the target texture, and the
+        // TextMeshPro texts on the layers the camera culls for are drawn into it; meshes draw nothing.
         public void Render()
         {
-            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor)
+            if (targetTexture == null)
+            {
+                return;
+            }
+            if (clearFlags == CameraClearFlags.SolidColor)
             {
                 targetTexture.FillPixels(backgroundColor);
             }
+            foreach (TMPro.TMP_Text text in FindObjectsOfType<TMPro.TMP_Text>())
+            {
+                if (text.isActiveAndEnabled && (cullingMask & (1 << text.gameObject.layer)) != 0)
+                {
+                    text.DrawInto(this, targetTexture.GetPixelBuffer(0));
+                }
+            }
+            targetTexture.MarkUpdated();
         }
     }
 }
