@@ -1,16 +1,22 @@
+using System.Collections.Generic;
+using JalnoNor.Tutor;
 using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
 /// The Tutor window ("tutor-window"): a question box and the conversation. Ask sends the
 /// question with a summary of the app's state and the recent turns (TutorClient); the answer,
-/// or why there is none, is added below. Esc or the X closes it.
+/// or why there is none, is added below. When the online tutor is off, the local manual answers
+/// (TutorLocalAnswer): the matching passages, each with a button that shows its control
+/// (TutorReveals). Esc or the X closes it.
 /// </summary>
 public class TutorWindowController : MonoBehaviour
 {
     public TutorClient client;
     public TutorHistory history;
     public TutorAppState appState;
+    public TutorLocalAnswer local;
+    public TutorReveals reveals;
 
     VisualElement window;
     ScrollView log;
@@ -73,9 +79,11 @@ public class TutorWindowController : MonoBehaviour
         if (client == null) client = FindObjectOfType<TutorClient>(true);
         if (history == null) history = FindObjectOfType<TutorHistory>(true);
         if (appState == null) appState = FindObjectOfType<TutorAppState>(true);
+        if (local == null) local = FindObjectOfType<TutorLocalAnswer>(true);
+        if (reveals == null) reveals = FindObjectOfType<TutorReveals>(true);
         Line("You: " + q, false);
         question.SetValueWithoutNotify("");
-        if (client == null) { Line("The tutor is not available in this build.", true); return; }
+        if (client == null) { AnswerLocally(q); return; }
         ask.SetEnabled(false);
         client.Ask(q, appState != null ? appState.Build() : "", history != null ? history.Text() : "", r =>
         {
@@ -85,8 +93,33 @@ public class TutorWindowController : MonoBehaviour
                 Line(r.answer, true);
                 if (history != null) history.Add(q, r.answer);
             }
+            else if (r != null && r.status == "off") AnswerLocally(q);
             else Line(r == null ? "No reply." : (string.IsNullOrEmpty(r.parseError) ? "The tutor answered " + r.status + "." : r.parseError), true);
         });
+    }
+
+    /// <summary>The manual's passages for the question, each with a Show button when it names a control.</summary>
+    void AnswerLocally(string q)
+    {
+        List<TutorChunk> passages = local != null ? local.Passages(q) : new List<TutorChunk>();
+        if (passages.Count == 0)
+        {
+            Line(local == null ? "The tutor is not available in this build."
+                : (local.corpus != null && local.corpus.chunks.Count > 0 ? "The manual has nothing on that. Try other words." : local.Note), true);
+            return;
+        }
+        Line("From the manual:", true);
+        foreach (TutorChunk c in passages)
+        {
+            Line(c.title + (string.IsNullOrEmpty(c.section) ? "" : "  (" + c.section + ")") + "\n" + c.text, true);
+            if (string.IsNullOrEmpty(c.reveal) || reveals == null) continue;
+            string feature = c.reveal;
+            var show = new Button(() => reveals.Reveal(feature)) { text = "Show me: " + c.title };
+            show.AddToClassList("tbtn");
+            show.AddToClassList("tutor-reveal-btn");
+            log.Add(show);
+        }
+        if (history != null) history.Add(q, passages[0].title + ": " + passages[0].text);
     }
 
     void Line(string text, bool fromTutor)
