@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// One entry per distinct paint (brand, line and code), with how many times it was applied and
-/// the colour last used. Entries come in through <see cref="Note"/> on every swatch Apply.
+/// One entry per distinct paint (brand, line and code), with how many strokes used it and the
+/// colour last used. Entries come in through <see cref="Note"/> on every pick (swatch Apply or the
+/// paint picker) with no use yet; a stroke (a paint step the undo journal records, not an undo or
+/// redo) counts one use for the picked paint whose colour the brush holds.
 /// </summary>
 public class PaintUseLog : MonoBehaviour
 {
@@ -23,11 +25,46 @@ public class PaintUseLog : MonoBehaviour
     public PaintEngine paintEngine;
     public UndoJournal undoJournal;
     public List<Entry> entries = new List<Entry>();
+    public event System.Action OnChanged;
+
+    bool replaying;
+    int strokeFrame = -1;
 
     public void Initialize(PaintEngine engine, UndoJournal journal)
     {
         paintEngine = engine;
         undoJournal = journal;
+        if (journal != null) journal.OnManagerTouched += pm => Stroke();
+        if (engine != null)
+        {
+            engine.BeforeUndoRedo += () => replaying = true;
+            engine.AfterUndoRedo += () => replaying = false;
+        }
+    }
+
+    /// <summary>One stroke, however many parts it touched in its frame, for the paint on the brush.</summary>
+    void Stroke()
+    {
+        if (replaying || paintEngine == null || strokeFrame == Time.frameCount) return;
+        Entry e = OnBrush(paintEngine.brushColor);
+        if (e == null) return;
+        strokeFrame = Time.frameCount;
+        e.uses++;
+        e.lastUsedTime = Time.realtimeSinceStartup;
+        OnChanged?.Invoke();
+    }
+
+    /// <summary>The most recently used picked paint of that colour (to 8 bits), or null.</summary>
+    public Entry OnBrush(Color brush)
+    {
+        Color32 b = brush;
+        Entry best = null;
+        foreach (Entry e in entries)
+        {
+            Color32 c = e.color;
+            if (c.r == b.r && c.g == b.g && c.b == b.b && (best == null || e.lastUsedTime > best.lastUsedTime)) best = e;
+        }
+        return best;
     }
 
     public void Note(string brand, string line, string code, string paintName, string hex, Color color)
@@ -41,8 +78,8 @@ public class PaintUseLog : MonoBehaviour
         e.paintName = paintName ?? "";
         e.hex = hex ?? "";
         e.color = color;
-        e.uses++;
         e.lastUsedTime = Time.realtimeSinceStartup;
+        OnChanged?.Invoke();
     }
 
     public Entry Find(string brand, string line, string code)
@@ -58,5 +95,6 @@ public class PaintUseLog : MonoBehaviour
     public void Clear()
     {
         entries.Clear();
+        OnChanged?.Invoke();
     }
 }
