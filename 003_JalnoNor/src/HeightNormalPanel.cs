@@ -5,16 +5,21 @@ using XDPaint;
 using XDPaint.Core.Layers;
 
 /// <summary>
-/// "Height to Normal": turns the painted Height channel of the selected part (or of every part)
-/// into its Normal channel with HeightNormalGenerator, at the strength on the slider, as one
-/// undo step. Built in code under the PBR channels' display warning, like NormalFlipPanel.
+/// "Generate Normal from Height": turns the active Height layer of the selected part (or of every
+/// part) into a new, editable "Normal from Height" layer of its Normal channel with
+/// HeightNormalGenerator, at the strength on the slider, as one undo step. Built in code into the
+/// sidebar's Generate Normal from Height section, or under the PBR channels' display warning when
+/// the layout has no such section.
 /// </summary>
 public class HeightNormalPanel : MonoBehaviour
 {
     public const string BlockName = "pbr-height-normal-block";
+    public const string SectionName = "section-normal-from-height";
+    public const string LayerName = "Normal from Height";
 
     public PaintEngine paintEngine;
     public HeightNormalGenerator generator;
+    public ChannelLayerManager channelLayers;
     public SubmeshSelectionController submeshSelection;
     public StatusBarController statusBar;
     public float strength = 4f;
@@ -29,8 +34,10 @@ public class HeightNormalPanel : MonoBehaviour
         VisualElement root = doc.rootVisualElement;
         VisualElement existing = root.Q(BlockName);
         if (existing != null) existing.RemoveFromHierarchy();
+        VisualElement section = root.Q(SectionName);
+        VisualElement content = section != null ? section.Q(className: "collapsible-content") : null;
         VisualElement anchor = root.Q("pbr-display-warning");
-        if (anchor == null || anchor.parent == null) return;
+        if (content == null && (anchor == null || anchor.parent == null)) return;
 
         var block = new VisualElement { name = BlockName };
         block.style.marginTop = 6;
@@ -40,14 +47,15 @@ public class HeightNormalPanel : MonoBehaviour
         block.Add(strengthSlider);
         var row = new VisualElement();
         row.style.flexDirection = FlexDirection.Row;
-        var one = new Button(() => Convert(false)) { text = "This Mesh", tooltip = "Make the selected part's Normal map from its Height map." };
-        var all = new Button(() => Convert(true)) { text = "All Meshes", tooltip = "Make every part's Normal map from its Height map." };
+        var one = new Button(() => Convert(false)) { text = "This Mesh", tooltip = "Add a Normal layer made from the selected part's Height map." };
+        var all = new Button(() => Convert(true)) { text = "All Meshes", tooltip = "Add a Normal layer made from every part's Height map." };
         one.AddToClassList("tbtn");
         all.AddToClassList("tbtn");
         row.Add(one);
         row.Add(all);
         block.Add(row);
-        anchor.parent.Insert(anchor.parent.IndexOf(anchor) + 1, block);
+        if (content != null) content.Add(block);
+        else anchor.parent.Insert(anchor.parent.IndexOf(anchor) + 1, block);
     }
 
     /// <summary>Converts the selected part, or all; returns how many parts were converted.</summary>
@@ -56,9 +64,10 @@ public class HeightNormalPanel : MonoBehaviour
         if (paintEngine == null) paintEngine = FindObjectOfType<PaintEngine>(true);
         if (generator == null) generator = FindObjectOfType<HeightNormalGenerator>(true);
         if (submeshSelection == null) submeshSelection = FindObjectOfType<SubmeshSelectionController>(true);
+        if (channelLayers == null) channelLayers = FindObjectOfType<ChannelLayerManager>(true);
         if (statusBar == null) statusBar = FindObjectOfType<StatusBarController>(true);
         lastConverted = 0;
-        if (paintEngine == null || generator == null) return 0;
+        if (paintEngine == null || generator == null || channelLayers == null) return 0;
         int count = paintEngine.activePaintManagers.Count;
         int first = allParts ? 0 : (submeshSelection != null ? submeshSelection.SelectedIndex : -1);
         int last = allParts ? count - 1 : first;
@@ -77,25 +86,24 @@ public class HeightNormalPanel : MonoBehaviour
         {
             paintEngine.EndUndoGroup(true);
         }
-        Say(lastConverted > 0 ? "Normal map made from height on " + lastConverted + " part(s)." : "No part has both a Height and a Normal channel.");
+        if (lastConverted > 0 && !paintEngine.useSmpPbrDisplay) paintEngine.SetSmpPbrDisplay(true);
+        Say(lastConverted > 0 ? "\"" + LayerName + "\" layer added on " + lastConverted + " part(s)." : "No part has a painted Height map.");
         return lastConverted;
     }
 
+    // The Height channel's active layer is converted; the Normal channel is made when the part has none yet.
     bool ConvertOne(int positional)
     {
         PaintManager albedo = paintEngine.GetPaintManagerByIndex(positional);
         if (albedo == null || !albedo.Initialized) return false;
-        PaintManager heightPm = paintEngine.ChannelManagerFor(albedo, PaintChannel.Height);
-        PaintManager normalPm = paintEngine.ChannelManagerFor(albedo, PaintChannel.Normal);
-        ILayer height = ActiveLayer(heightPm);
-        ILayer normal = ActiveLayer(normalPm);
-        if (height == null || normal == null) return false;
+        ILayer height = ActiveLayer(paintEngine.ChannelManagerFor(albedo, PaintChannel.Height));
+        if (height == null || paintEngine.EnsureChannelManager(albedo, PaintChannel.Normal) == null) return false;
         RenderTexture result = generator.Convert(height.RenderTexture, null, baseHeight, strength);
         if (result == null) return false;
-        Graphics.Blit(result, normal.RenderTexture);
+        int idx = channelLayers.AddImageLayerUndoable(positional, PaintChannel.Normal, LayerName, result);
         result.Release();
-        normal.SaveState();
-        normalPm.Render();
+        if (idx < 0) return false;
+        channelLayers.SetActiveLayer(positional, PaintChannel.Normal, idx);
         return true;
     }
 

@@ -1,42 +1,35 @@
-// The Smart Wear bake's region window: bake wear into a chosen region of the model.
-
+using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 /// <summary>
-/// Initialize finds the layout's "smartwear-region-window"; Toggle shows or hides it. Its contents depend on the
-/// wear baker, which no caller names members of yet.
+/// Smart Wear region: a floating window to bake wear (WearMaskBaker) into only part of the model -
+/// the parts ticked in its list, and optionally only the surface the view shows right now (the
+/// rest of the layer keeps its paint). Bakes into the active layer.
 /// </summary>
-public class SmartWearRegionWindow : MonoBehaviour
+public class SmartWearRegionWindow : RegionBakeWindow
 {
     public WearMaskBaker wearBaker;
-    public LayerManager layerManager;
-    public StatusBarController statusBar;
-    public BakeProgressDialogController bakeProgress;
-    public AppManager appManager;
-    public OrbitCamera orbitCamera;
-    public Camera viewCamera;
 
-    private VisualElement window;
+    protected override string WindowName { get { return "smartwear-region-window"; } }
+    protected override string WindowTitle { get { return "Bake Smart Wear Region"; } }
+    protected override string BakeLabel { get { return "Bake wear"; } }
+    protected override string Subject { get { return "wear"; } }
+    protected override PaintEngine Engine { get { return wearBaker != null ? wearBaker.paintEngine : null; } }
+    protected override bool Ready { get { return wearBaker != null && !wearBaker.isBaking; } }
 
-    public bool IsOpen
+    protected override void StartBake(int layerIndex)
     {
-        get { return window != null && window.style.display == DisplayStyle.Flex; }
-    }
-
-    public void Initialize(UIDocument doc)
-    {
-        if (doc == null || doc.rootVisualElement == null) return;
-        window = doc.rootVisualElement.Q("smartwear-region-window");
-    }
-
-    public void Toggle()
-    {
-        if (window == null)
+        HashSet<int> parts;
+        Camera regionCamera;
+        if (!PickRegion(out parts, out regionCamera)) return;
+        wearBaker.onlyParts = parts;
+        wearBaker.regionCamera = regionCamera;
+        ShowProgress("Baking Smart Wear (Region)", "Finding the worn edges of the chosen region. You can cancel any time.", () => wearBaker.RequestCancel());
+        wearBaker.StartBakeWearIntoLayer(layerIndex, ReportProgress, ok =>
         {
-            if (statusBar != null) statusBar.SetStatus("The Smart Wear region window is not in this layout.");
-            return;
-        }
-        window.style.display = IsOpen ? DisplayStyle.None : DisplayStyle.Flex;
+            wearBaker.onlyParts = null;
+            wearBaker.regionCamera = null;
+            Finish(ok, ok ? "Wear baked into the region." : wearBaker.lastBakeCanceled ? "Wear bake canceled." : "Wear bake failed (" + wearBaker.lastError + ").");
+        });
     }
 }
