@@ -28,6 +28,10 @@ namespace UnityEngine
         readonly SD.FontFamily family;
         readonly SD.FontStyle style;
         readonly Dictionary<long, Glyph> glyphs = new Dictionary<long, Glyph>();
+        // The font file's own ascender and descender (its 'hhea' table) as shares of the em, as text
+        // layout reads them, and where libgdiplus puts the baseline below a path's origin; GDI's cell
+        // metrics (the Windows ones) stand in when the file is not known.
+        float lineAscent = -1f, lineDescent = -1f;
 
         FontRaster(SD.FontFamily family, SD.FontStyle style)
         {
@@ -75,15 +79,42 @@ namespace UnityEngine
                 family = SD.FontFamily.GenericSansSerif;
             }
             raster = new FontRaster(family, s);
+            if (!string.IsNullOrEmpty(fontName) && File.Exists(fontName))
+            {
+                raster.ReadLineMetrics(fontName);
+            }
             byFont[key] = raster;
             return raster;
         }
 
         float Em => family.GetEmHeight(style);
 
-        public float Ascent(float size) => size * family.GetCellAscent(style) / Em;
+        public float Ascent(float size) => lineAscent >= 0f ? size * lineAscent : size * family.GetCellAscent(style) / Em;
 
-        public float Descent(float size) => size * family.GetCellDescent(style) / Em;
+        public float Descent(float size) => lineDescent >= 0f ? size * lineDescent : size * family.GetCellDescent(style) / Em;
+
+        void ReadLineMetrics(string file)
+        {
+            try
+            {
+                using (BinaryReader r = new BinaryReader(File.OpenRead(file)))
+                {
+                    long head = OSFontFile.TableOffset(r, "head"), hhea = OSFontFile.TableOffset(r, "hhea");
+                    if (head < 0 || hhea < 0)
+                    {
+                        return;
+                    }
+                    r.BaseStream.Position = head + 18;
+                    float em = Math.Max(1, OSFontFile.U16(r));
+                    r.BaseStream.Position = hhea + 4;
+                    lineAscent = (short)OSFontFile.U16(r) / em;
+                    lineDescent = -(short)OSFontFile.U16(r) / em;
+                }
+            }
+            catch (IOException)
+            {
+            }
+        }
 
         public float LineSpacing(float size) => size * family.GetLineSpacing(style) / Em;
 
@@ -186,7 +217,7 @@ namespace UnityEngine
             }
         }
 
-        // The path's layout origin is the top of the line cell; the baseline lies one ascent below it.
+        // The path's layout origin is the top of the line; the baseline lies one ascent below it.
         GraphicsPath Path(string s, int size)
         {
             GraphicsPath path = new GraphicsPath();

@@ -76,19 +76,10 @@ namespace UnityEngine
             {
                 using (BinaryReader r = new BinaryReader(File.OpenRead(file)))
                 {
-                    r.BaseStream.Position = 4;
-                    int tables = U16(r);
-                    r.BaseStream.Position = 12;
-                    for (int i = 0; i < tables; i++)
+                    long offset = TableOffset(r, "name");
+                    if (offset >= 0)
                     {
-                        string tag = Encoding.ASCII.GetString(r.ReadBytes(4));
-                        r.ReadBytes(4);
-                        long offset = U32(r);
-                        U32(r);
-                        if (tag == "name")
-                        {
-                            return ReadNames(r, offset, file);
-                        }
+                        return ReadNames(r, offset, file);
                     }
                 }
             }
@@ -99,6 +90,26 @@ namespace UnityEngine
             {
             }
             return null;
+        }
+
+        // Where the font's table of that tag starts, or -1.
+        internal static long TableOffset(BinaryReader r, string wanted)
+        {
+            r.BaseStream.Position = 4;
+            int tables = U16(r);
+            r.BaseStream.Position = 12;
+            for (int i = 0; i < tables; i++)
+            {
+                string tag = Encoding.ASCII.GetString(r.ReadBytes(4));
+                r.ReadBytes(4);
+                long offset = U32(r);
+                U32(r);
+                if (tag == wanted)
+                {
+                    return offset;
+                }
+            }
+            return -1;
         }
 
         static OSFontFile ReadNames(BinaryReader r, long table, string file)
@@ -136,7 +147,7 @@ namespace UnityEngine
             return string.IsNullOrEmpty(f.family) ? null : f;
         }
 
-        static int U16(BinaryReader r)
+        internal static int U16(BinaryReader r)
         {
             byte[] b = r.ReadBytes(2);
             return (b[0] << 8) | b[1];
