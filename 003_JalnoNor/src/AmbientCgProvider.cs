@@ -10,6 +10,7 @@ using UnityEngine.Networking;
 public class AmbientCgProvider : IOnlineProvider, IOnlinePagedProvider
 {
     public const string ProviderName = "ambientCG";
+    public const string UrlKey = "smp.online.ambientcg.url";
 
     private const string NextPageKey = "\"nextPageHttp\"";
     /// <summary>
@@ -43,7 +44,7 @@ public class AmbientCgProvider : IOnlineProvider, IOnlinePagedProvider
     {
         // Example: page 2 with a limit of 500 asks for offset 1000. Page 0 sends no offset.
         int offset = pageIndex * catalogLimit;
-        string url = "https://ambientcg.com/api/v3/assets?type=material&sort=" + sort
+        string url = UnityEngine.PlayerPrefs.GetString(UrlKey, "https://ambientcg.com") + "/api/v3/assets?type=material&sort=" + sort
                      + "&limit=" + catalogLimit.ToString()
                      + (offset > 0 ? "&offset=" + offset.ToString() : "")
                      + "&include=downloads,thumbnails,maps,title,url,tags,releaseDate";

@@ -28,6 +28,7 @@ public class CrashUploadJob : MonoBehaviour
 {
     // --- config (override per platform before Begin if need be) ----------
     public string endpoint = "https://uploads.crashreports.example/upload/upload.php";
+    public const string EndpointKey = "smp.crash.url";
     public string uploadToken = "YOUR_UPLOAD_TOKEN";
     public int chunkBytes = 4 * 1024 * 1024;
     public long maxFileBytes = 200L * 1024 * 1024;
@@ -207,7 +208,7 @@ public class CrashUploadJob : MonoBehaviour
                 form.AddField("name", sendName);
                 form.AddBinaryData("chunk", buffer, "chunk.bin", "application/octet-stream");
 
-                UnityWebRequest req = UnityWebRequest.Post(endpoint, form);
+                UnityWebRequest req = UnityWebRequest.Post(PlayerPrefs.GetString(EndpointKey, endpoint), form);
                 req.SetRequestHeader("X-Upload-Token", uploadToken);
                 req.timeout = requestTimeoutSeconds;
 

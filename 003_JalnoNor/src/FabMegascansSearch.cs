@@ -6,10 +6,10 @@ using UnityEngine.Networking;
 
 /// <summary>
 /// The Megascans catalogue of the unified library: free fab.com Megascans listings, searched with
-/// GET <see cref="endpoint"/>?q=...&amp;count=...&amp;cursor=... and paged with the cursor the answer
+/// GET <see cref="Endpoint"/>?q=...&amp;count=...&amp;cursor=... and paged with the cursor the answer
 /// hands back (JSON: "results" rows with uid/title/url/thumbnail, "cursors.next" or "next").
-/// No address is built in: with <see cref="endpoint"/> empty, or the PBR Materials switch off,
-/// nothing is sent and the panel shows why.
+/// The address is the setting <see cref="EndpointKey"/>, else <see cref="endpoint"/>. No address is
+/// built in: with it empty, or the PBR Materials switch off, nothing is sent and the panel shows why.
 /// </summary>
 public class FabMegascansSearch : MonoBehaviour
 {
@@ -17,6 +17,7 @@ public class FabMegascansSearch : MonoBehaviour
     public const string TypeKey = "megascans-material";
 
     public string endpoint = "";
+    public const string EndpointKey = "smp.online.fab.url";
     public int pageSize = 24;
     public float requestDelay = 0.4f;
     public int timeoutSeconds = 20;
@@ -41,6 +42,7 @@ public class FabMegascansSearch : MonoBehaviour
     int serial;
 
     public bool Allowed() => pbrCatalog == null || pbrCatalog.enabledByUser;
+    public string Endpoint() => PlayerPrefs.GetString(EndpointKey, endpoint);
     public bool HasMore() => !string.IsNullOrEmpty(nextCursor);
 
     /// <summary>Debounced: the search goes out requestDelay seconds after the last change.</summary>
@@ -56,7 +58,7 @@ public class FabMegascansSearch : MonoBehaviour
 
     public void LoadMore()
     {
-        if (!HasMore() || loading || !Allowed() || string.IsNullOrEmpty(endpoint)) return;
+        if (!HasMore() || loading || !Allowed() || string.IsNullOrEmpty(Endpoint())) return;
         serial++;
         StartCoroutine(Fetch(query, nextCursor, serial));
     }
@@ -71,7 +73,7 @@ public class FabMegascansSearch : MonoBehaviour
             Refuse("PBR Materials is switched off in Settings, so JalnoNor does not contact fab.com.");
             return;
         }
-        if (string.IsNullOrEmpty(endpoint))
+        if (string.IsNullOrEmpty(Endpoint()))
         {
             Refuse("No fab.com search address is set, so Megascans results cannot be listed.");
             return;
@@ -92,7 +94,7 @@ public class FabMegascansSearch : MonoBehaviour
 
     public string UrlFor(string q, string cursor)
     {
-        string url = endpoint + (endpoint.IndexOf('?') >= 0 ? "&" : "?") + "count=" + Mathf.Clamp(pageSize, 1, 100);
+        string url = Endpoint() + (Endpoint().IndexOf('?') >= 0 ? "&" : "?") + "count=" + Mathf.Clamp(pageSize, 1, 100);
         if (!string.IsNullOrEmpty(q)) url += "&q=" + Uri.EscapeDataString(q);
         if (!string.IsNullOrEmpty(cursor)) url += "&cursor=" + Uri.EscapeDataString(cursor);
         return url;

@@ -147,7 +147,7 @@ public class NanoBananaClient : MonoBehaviour
             catch (Exception) { styleB64 = ""; }
         }
 
-        string url = NanoBananaRequest.Url(model);
+        string url = PlayerPrefs.GetString(NanoBananaRequest.EndpointKey, NanoBananaRequest.Url(model));
         string json = NanoBananaRequest.Body(model, composedPrompt, b64, styleB64, NanoBananaPrompt.StyleRefGuard);
         // Counts characters of the JSON, not UTF-8 bytes; the base64 payload is ASCII, so the two
         // are close.

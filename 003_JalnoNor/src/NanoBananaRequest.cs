@@ -9,6 +9,8 @@ public static class NanoBananaRequest
 {
     /// <summary>The interactions endpoint of the image service; the model id goes in the body.</summary>
     public const string Endpoint = "https://generativelanguage.googleapis.com/v1beta/interactions";
+    /// <summary>The setting that points the client at another address of the same service.</summary>
+    public const string EndpointKey = "smp.ai.google.url";
     public const string KeyHeader = "x-goog-api-key";
 
     // The model is shown the capture itself, so the aspect ratio is only a hint.

@@ -121,7 +121,6 @@ public class OnlineMaterialDownloader : MonoBehaviour
                     }
                 }
                 if (error == null && offer.isArchive) error = Unpack(Path.Combine(folder, "archive.zip"), folder);
-                if (error == null) File.WriteAllText(Path.Combine(folder, Marker), DateTime.UtcNow.ToString("o"));
             }
         }
         OnlineMaterialSet set = null;
@@ -130,6 +129,8 @@ public class OnlineMaterialDownloader : MonoBehaviour
             Report(1f, "Reading the maps...");
             set = Decode(asset, resolution, folder, out error);
         }
+        // The marker goes down only once the maps have been read, so a download without usable maps is asked for again.
+        if (error == null && !IsCached(asset, resolution)) File.WriteAllText(Path.Combine(folder, Marker), DateTime.UtcNow.ToString("o"));
         busy = false;
         Report(error == null ? 1f : 0f, error ?? ("Downloaded " + asset.title + "."));
         if (error == null) { if (done != null) done(set); }

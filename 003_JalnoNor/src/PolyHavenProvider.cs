@@ -13,7 +13,8 @@ public class PolyHavenProvider : IOnlineProvider
 {
     public const string ProviderName = "Poly Haven";
 
-    private const string ApiRoot = "https://api.polyhaven.com";
+    public const string UrlKey = "smp.online.polyhaven.url";
+    private static string ApiRoot { get { return UnityEngine.PlayerPrefs.GetString(UrlKey, "https://api.polyhaven.com"); } }
     private static readonly string[] Resolutions = { "1k", "2k", "4k" };
 
     public string Name { get { return ProviderName; } }

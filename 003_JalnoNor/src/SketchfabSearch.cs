@@ -274,6 +274,7 @@ public static class SketchfabListing
 public class SketchfabSearch : MonoBehaviour
 {
     public string endpoint = "https://api.sketchfab.com/v3/search";
+    public const string EndpointKey = "smp.online.sketchfab.url";
     public string creator = "ffishAsia-and-floraZia";
     public string sourceLabel = "Kyushu University (ffish.asia / floraZia.com)";
 
@@ -358,7 +359,7 @@ public class SketchfabSearch : MonoBehaviour
 
     public string UrlFor(string q, string cursor)
     {
-        string url = endpoint + "?type=models"
+        string url = PlayerPrefs.GetString(EndpointKey, endpoint) + "?type=models"
                    + "&user=" + Uri.EscapeDataString(creator)
                    + "&count=" + Mathf.Clamp(pageSize, 1, 24);
         if (downloadableOnly) url += "&downloadable=true";

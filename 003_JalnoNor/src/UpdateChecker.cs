@@ -13,6 +13,7 @@ public class UpdateChecker : MonoBehaviour
     {
         // The plain-text update manifest (format: see UpdateInfo).
         public string manifestUrl = "https://www.paintsite.example/latest.txt";
+        public const string ManifestUrlKey = "smp.update.url";
 
         // What "Go to download page" opens when the manifest carries no url of its own.
         public string fallbackDownloadUrl = "https://www.paintsite.example/";
@@ -95,6 +96,7 @@ public class UpdateChecker : MonoBehaviour
             isChecking = true;
             lastError = "";
             Notify();
+            manifestUrl = PlayerPrefs.GetString(ManifestUrlKey, manifestUrl);
 
             if (string.IsNullOrEmpty(manifestUrl))
             {
