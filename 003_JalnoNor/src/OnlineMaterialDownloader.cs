@@ -92,6 +92,7 @@ public class OnlineMaterialDownloader : MonoBehaviour
                     current = null;
                     if (OnlineHttp.Failed(req)) error = OnlineHttp.Describe(req, provider.Name);
                     else if (!provider.ParseFiles(asset, req.downloadHandler.text, out error)) error = string.IsNullOrEmpty(error) ? "The file list did not read." : error;
+                    else error = null;
                 }
             }
             OnlineMapOffer offer = error == null ? Offer(asset, resolution) : null;

@@ -14,7 +14,6 @@ class CrashUploads
     public CrashUploads(string folder)
     {
         this.folder = folder;
-        Directory.CreateDirectory(folder);
     }
 
     public void Receive(HttpListenerContext context)
@@ -37,6 +36,7 @@ class CrashUploads
         }
         lock (gate)
         {
+            Directory.CreateDirectory(folder);
             string part = Path.Combine(folder, id + ".part");
             long held = File.Exists(part) ? new FileInfo(part).Length : 0L;
             if (offset != held)
