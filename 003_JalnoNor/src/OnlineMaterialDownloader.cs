@@ -92,6 +92,7 @@ public class OnlineMaterialDownloader : MonoBehaviour
                     current = null;
                     if (OnlineHttp.Failed(req)) error = OnlineHttp.Describe(req, provider.Name);
                     else if (!provider.ParseFiles(asset, req.downloadHandler.text, out error)) error = string.IsNullOrEmpty(error) ? "The file list did not read." : error;
+                    else error = null;
                 }
             }
             OnlineMapOffer offer = error == null ? Offer(asset, resolution) : null;
@@ -121,7 +122,6 @@ public class OnlineMaterialDownloader : MonoBehaviour
                     }
                 }
                 if (error == null && offer.isArchive) error = Unpack(Path.Combine(folder, "archive.zip"), folder);
-                if (error == null) File.WriteAllText(Path.Combine(folder, Marker), DateTime.UtcNow.ToString("o"));
             }
         }
         OnlineMaterialSet set = null;
@@ -130,6 +130,8 @@ public class OnlineMaterialDownloader : MonoBehaviour
             Report(1f, "Reading the maps...");
             set = Decode(asset, resolution, folder, out error);
         }
+        // The marker goes down only once the maps have been read, so a download without usable maps is asked for again.
+        if (error == null && !IsCached(asset, resolution)) File.WriteAllText(Path.Combine(folder, Marker), DateTime.UtcNow.ToString("o"));
         busy = false;
         Report(error == null ? 1f : 0f, error ?? ("Downloaded " + asset.title + "."));
         if (error == null) { if (done != null) done(set); }
