@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.ImageConversion (Unity engine, not available here): decodes and encodes through StbImageSharp and StbImageWriteSharp.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using StbImageSharp;
 using StbImageWriteSharp;
@@ -174,11 +175,20 @@ namespace UnityEngine
         {
             TextureFormat tf = GraphicsFormatUtility.GetTextureFormat(format);
             PixelBuffer p = new PixelBuffer((int)width, (int)height, tf);
-            int bytes = Buffer.ByteLength(array);
+            // Any array of blittable structs (bytes, Color32 ...) is copied as its raw memory.
+            int bytes = array.Length * Marshal.SizeOf(array.GetType().GetElementType());
             int rowSize = p.width * p.bytesPerPixel;
             int stride = rowBytes == 0 ? rowSize : (int)rowBytes;
             byte[] raw = new byte[bytes];
-            Buffer.BlockCopy(array, 0, raw, 0, bytes);
+            GCHandle pin = GCHandle.Alloc(array, GCHandleType.Pinned);
+            try
+            {
+                Marshal.Copy(pin.AddrOfPinnedObject(), raw, 0, bytes);
+            }
+            finally
+            {
+                pin.Free();
+            }
             for (int y = 0; y < p.height && (long)y * stride + rowSize <= bytes; y++)
             {
                 Buffer.BlockCopy(raw, y * stride, p.data, y * rowSize, rowSize);
