@@ -1,4 +1,4 @@
-// Stand-in for XDPaint.PaintManager (XDPaint package, not available here): sets up a painted object's layers, history, brush and tools and shows the layer stack through its material; painting and blending are GPU work and draw nothing.
+// Stand-in for XDPaint.PaintManager (XDPaint package, not available here): sets up a painted object's layers, history, brush and tools and shows the layer stack through its material; painting is GPU work and draws nothing; the layers are blended on the CPU.
 using System;
 using UnityEngine;
 using XDPaint.Controllers;

@@ -1,4 +1,4 @@
-// Stand-in for XDPaint.Core.Layers.LayersController (XDPaint package, not available here): the layer stack of one PaintManager. Layer order, the active layer and every change are kept and recorded for undo; blending the stack is GPU work and draws nothing.
+// Stand-in for XDPaint.Core.Layers.LayersController (XDPaint package, not available here): the layer stack of one PaintManager. Layer order, the active layer and every change are kept and recorded for undo; the stack is blended on the CPU by the merge controller.
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
