@@ -28,7 +28,43 @@ namespace XDPaint.States
 
         public void Enable()
         {
+            if (!IsEnabled)
+            {
+                // What setup changed while recording was off is where a layer's history starts.
+                foreach (ILayer layer in new List<ILayer>(evictedBases.Keys))
+                {
+                    if (!HasSnapshot(layer))
+                    {
+                        KeepBase(layer);
+                    }
+                }
+            }
             IsEnabled = true;
+        }
+
+        /// <summary>Keeps the layer's present image as the one its history starts from (a new layer's first image).</summary>
+        internal void KeepBase(ILayer layer)
+        {
+            if (layer == null || layer.RenderTexture == null)
+            {
+                return;
+            }
+            if (evictedBases.TryGetValue(layer, out RenderTexture kept) && kept.width == layer.RenderTexture.width && kept.height == layer.RenderTexture.height)
+            {
+                CopyInto(layer.RenderTexture, kept);
+                return;
+            }
+            ForgetBase(layer);
+            evictedBases[layer] = SnapshotTracker.Create(layer.RenderTexture, layer.Name + " base");
+        }
+
+        internal void ForgetBase(ILayer layer)
+        {
+            if (layer != null && evictedBases.TryGetValue(layer, out RenderTexture old))
+            {
+                SnapshotTracker.Release(old);
+                evictedBases.Remove(layer);
+            }
         }
 
         public void Disable()
@@ -301,6 +337,21 @@ namespace XDPaint.States
                 }
             }
             ReleaseGroup(group);
+        }
+
+        private bool HasSnapshot(ILayer layer)
+        {
+            for (int g = 0; g < groups.Count; g++)
+            {
+                foreach (StateRecord record in groups[g].Records)
+                {
+                    if (record.Layer == layer && record.Snapshot != null)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         private void RestoreLayerBefore(ILayer layer, int groupIndex, int recordIndex)

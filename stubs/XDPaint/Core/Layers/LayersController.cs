@@ -91,13 +91,14 @@ namespace XDPaint.Core.Layers
             {
                 layer.SetTexture(source);
             }
+            States?.KeepBase(layer);
             int index = Mathf.Clamp(activeIndex + 1, 0, Layers.Count);
             int previousActive = activeIndex;
             Insert(layer, index);
             States?.AddState(
                 () => { Remove(layer); SwitchActive(previousActive); },
                 () => Insert(layer, index),
-                () => { if (!Layers.Contains(layer)) layer.DoDispose(); });
+                () => { if (!Layers.Contains(layer)) Dispose(layer); });
             return layer;
         }
 
@@ -115,11 +116,11 @@ namespace XDPaint.Core.Layers
                 States.AddState(
                     () => { Insert(layer, index); SwitchActive(previousActive); },
                     () => Remove(layer),
-                    () => { if (!Layers.Contains(layer)) (layer as Layer)?.DoDispose(); });
+                    () => { if (!Layers.Contains(layer)) Dispose(layer); });
             }
             else
             {
-                (layer as Layer)?.DoDispose();
+                Dispose(layer);
             }
         }
 
@@ -279,6 +280,12 @@ namespace XDPaint.Core.Layers
             RenderTexture.active = target;
             GL.Clear(false, true, Color.clear);
             RenderTexture.active = previous;
+        }
+
+        private void Dispose(ILayer layer)
+        {
+            States?.ForgetBase(layer);
+            (layer as Layer)?.DoDispose();
         }
 
         private void Insert(ILayer layer, int index)
