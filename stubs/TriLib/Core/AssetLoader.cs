@@ -1,4 +1,4 @@
-// Stand-in for TriLibCore.AssetLoader (TriLib, not available here).
+// Stand-in for TriLibCore.AssetLoader (TriLib, not available here): FBX, OBJ and glTF.
 using System;
 using System.IO;
 using TriLibCore.Fbx;
@@ -8,9 +8,10 @@ using UnityEngine;
 namespace TriLibCore
 {
     /// <summary>
-    /// Loads a model file into a GameObject hierarchy. FBX (binary and ASCII) and OBJ are read;
-    /// any other format reports an error through onError. The load runs at once, on the caller's
-    /// thread: onPreLoad, onProgress, onLoad and onMaterialsLoad are called before it returns.
+    /// Loads a model file into a GameObject hierarchy. FBX (binary and ASCII), OBJ and glTF (.glb,
+    /// .gltf, through SharpGLTF) are read; any other format reports an error through onError. The
+    /// load runs at once, on the caller's thread: onPreLoad, onProgress, onLoad and
+    /// onMaterialsLoad are called before it returns.
     /// </summary>
     public static class AssetLoader
     {
@@ -48,6 +49,10 @@ namespace TriLibCore
                 else if (context.FileExtension == "obj")
                 {
                     context.RootGameObject = ObjSceneBuilder.Build(path, context, rootName);
+                }
+                else if (context.FileExtension == "glb" || context.FileExtension == "gltf")
+                {
+                    context.RootGameObject = GltfSceneBuilder.Build(path, context, rootName);
                 }
                 else
                 {

@@ -7,9 +7,11 @@ using UnityEngine.Rendering;
 namespace TriLibCore
 {
     /// <summary>
-    /// Collects polygons corner by corner (each corner its own vertex), fan-triangulates them per
-    /// material slot and makes the mesh, filter and renderer. Positions and normals arrive already
-    /// in Unity's left-handed axes; the winding is reversed to match.
+    /// Collects polygons corner by corner, fan-triangulates them per material slot and makes the
+    /// mesh, filter and renderer. Corners with the same position, normal and UV share one vertex;
+    /// a corner given its file point shares only with corners of that same point, so points the
+    /// file keeps apart stay apart. Positions and normals arrive already in Unity's left-handed
+    /// axes; the winding is reversed to match.
     /// </summary>
     internal class MeshAssembler
     {
@@ -20,8 +22,16 @@ namespace TriLibCore
         private bool _hasNormals;
         private bool _hasUVs;
 
-        public int AddCorner(Vector3 position, Vector3? normal, Vector2? uv)
+        private readonly Dictionary<(int, Vector3, Vector3?, Vector2?), int> _shared = new Dictionary<(int, Vector3, Vector3?, Vector2?), int>();
+
+        public int AddCorner(Vector3 position, Vector3? normal, Vector2? uv, int point = -1)
         {
+            var key = (point, position, normal, uv);
+            if (_shared.TryGetValue(key, out var index))
+            {
+                return index;
+            }
+            _shared.Add(key, _vertices.Count);
             _vertices.Add(position);
             _normals.Add(normal ?? Vector3.zero);
             _uvs.Add(uv ?? Vector2.zero);

@@ -94,7 +94,7 @@ namespace TriLibCore.Fbx
                     modelMaterials.TryGetValue(pair.Key, out var slots);
                     foreach (var geometryId in pair.Value)
                     {
-                        var assembler = ReadMesh(document.ObjectNodes[geometryId], scale);
+                        var assembler = ReadMesh(document.ObjectNodes[geometryId], scale, context.Options != null && context.Options.MergeKeepsSourcePoints);
                         if (assembler.IsEmpty)
                         {
                             continue;
@@ -304,7 +304,7 @@ namespace TriLibCore.Fbx
             return index;
         }
 
-        private static MeshAssembler ReadMesh(FBXNode geometry, float scale)
+        private static MeshAssembler ReadMesh(FBXNode geometry, float scale, bool keepPoints)
         {
             var assembler = new MeshAssembler();
             var points = Doubles(geometry.GetNodeByName("Vertices"));
@@ -347,7 +347,7 @@ namespace TriLibCore.Fbx
                         uv = new Vector2((float)uvs[u * 2], (float)uvs[u * 2 + 1]);
                     }
                 }
-                corners.Add(assembler.AddCorner(position, normal, uv));
+                corners.Add(assembler.AddCorner(position, normal, uv, keepPoints ? point : -1));
                 if (last)
                 {
                     var slot = materialIndices != null ? LayerIndex(materialLayer, materialIndices, point, corner, polygon) : 0;
