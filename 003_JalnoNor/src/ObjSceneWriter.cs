@@ -11,7 +11,9 @@ using UnityEngine;
 /// Writes "&lt;file&gt;.obj" and "&lt;file&gt;.mtl". Points go through each part's toRootLocal, X
 /// negated for OBJ's right-handed axes and faces reversed. With <see cref="WeldVertices"/> the
 /// corners that land on exactly the same point share one "v" line (UVs and normals stay per corner).
-/// Faces come back as the source's quads and n-gons when a <see cref="SourcePolygons"/> record fits.
+/// Faces come back as the source's quads and n-gons when a <see cref="SourcePolygons"/> record fits,
+/// each written from the corner whose fan gives back the source's triangles (a reader splits a
+/// polygon as a fan from its first corner); a face that is no fan from any corner stays triangles.
 /// The MTL names the colour map (map_Kd) and, from the PBR plan, normal (norm), roughness (map_Pr)
 /// and metallic (map_Pm) maps.
 /// </summary>
@@ -83,6 +85,7 @@ public static class ObjSceneWriter
             {
                 int split;
                 faces = PolygonRebuilder.Rebuild(tris, table, out sizes, out split);
+                faces = StartOnFan(tris, table, faces, ref sizes, ref split);
                 LastSplitFaceCount += split;
                 LastPolygonCount += PolygonRebuilder.CountPolygons(sizes);
             }
@@ -156,5 +159,71 @@ public static class ObjSceneWriter
             LastError = ex.Message;
             return false;
         }
+    }
+    /// <summary>
+    /// Reorders each rebuilt polygon so that the corner written first (the faces are written last
+    /// corner first) is one whose fan has exactly the source triangles; with none, the face goes
+    /// back to its triangles and counts as split.
+    /// </summary>
+    static int[] StartOnFan(int[] tris, int[] table, int[] faces, ref int[] sizes, ref int split)
+    {
+        if (faces == null) return null;
+        var outFaces = new List<int>(faces.Length);
+        var outSizes = new List<int>(sizes.Length);
+        var source = new HashSet<(int, int, int)>();
+        int t = 0, f0 = 0, o = 0;
+        for (int f = 0; f < table.Length; f++)
+        {
+            int n = table[f];
+            int count = (n - 2) * 3;
+            if (n > 3 && sizes[o] == n)
+            {
+                source.Clear();
+                for (int k = 0; k < count; k += 3) source.Add(TriangleKey(tris[t + k], tris[t + k + 1], tris[t + k + 2]));
+                int apex = -1;
+                for (int j = 0; j < n && apex < 0; j++)
+                {
+                    bool fan = true;
+                    for (int i = 1; i + 1 < n && fan; i++)
+                        fan = source.Contains(TriangleKey(faces[f0 + j], faces[f0 + (j + i) % n], faces[f0 + (j + i + 1) % n]));
+                    if (fan) apex = j;
+                }
+                if (apex >= 0)
+                {
+                    for (int k = 0; k < n; k++) outFaces.Add(faces[f0 + (apex + 1 + k) % n]);
+                    outSizes.Add(n);
+                }
+                else
+                {
+                    for (int k = 0; k < count; k++) outFaces.Add(tris[t + k]);
+                    for (int k = 0; k < n - 2; k++) outSizes.Add(3);
+                    split++;
+                }
+                f0 += n;
+                o++;
+            }
+            else
+            {
+                // A triangle, or a face the rebuild already left as its triangles.
+                int kept = n > 3 ? n - 2 : 1;
+                for (int k = 0; k < kept; k++)
+                {
+                    for (int c = 0; c < 3; c++) outFaces.Add(faces[f0 + c]);
+                    outSizes.Add(3);
+                    f0 += 3;
+                    o++;
+                }
+            }
+            t += count;
+        }
+        sizes = outSizes.ToArray();
+        return outFaces.ToArray();
+    }
+
+    /// <summary>The three corners of a triangle in any order, as one key.</summary>
+    static (int, int, int) TriangleKey(int a, int b, int c)
+    {
+        int lo = Math.Min(a, Math.Min(b, c)), hi = Math.Max(a, Math.Max(b, c));
+        return (lo, a + b + c - lo - hi, hi);
     }
 }
