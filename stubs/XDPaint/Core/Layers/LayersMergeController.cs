@@ -17,30 +17,54 @@ namespace XDPaint.Core.Layers
                 return;
             }
             int width = destination.width, height = destination.height;
-            Color32[] src = Read(source, width, height);
-            Color32[] dst = Read(destination, width, height);
-            bool changed = false;
-            for (int i = 0; i < dst.Length; i++)
+            byte[] src = Read(source, width, height);
+            int first = 3;
+            while (first < src.Length && src[first] == 0)
             {
-                float sa = src[i].a / 255f * opacity;
-                if (sa <= 0f)
-                {
-                    continue;
-                }
-                Color s = src[i], b = dst[i];
-                Color mixed = b.a > 0f ? Color.Lerp(s, Mix(b, s, mode), b.a) : s;
-                float outA = sa + b.a * (1f - sa);
-                Color outC = (mixed * sa + b * (b.a * (1f - sa))) / outA;
-                outC.a = outA;
-                dst[i] = outC;
-                changed = true;
+                first += 4;
             }
-            if (!changed)
+            if (first >= src.Length)
             {
                 return;
             }
+            byte[] dst = Read(destination, width, height);
+            bool normal = mode == BlendingMode.Normal;
+            for (int i = first - 3; i < dst.Length; i += 4)
+            {
+                if (src[i + 3] == 0)
+                {
+                    continue;
+                }
+                float sa = src[i + 3] / 255f * opacity;
+                float ba = dst[i + 3] / 255f;
+                if (normal && (sa >= 1f || ba <= 0f))
+                {
+                    // Opaque over anything, or anything over nothing: the layer itself.
+                    dst[i] = src[i];
+                    dst[i + 1] = src[i + 1];
+                    dst[i + 2] = src[i + 2];
+                    dst[i + 3] = Byte(sa);
+                    continue;
+                }
+                float sr = src[i] / 255f, sg = src[i + 1] / 255f, sb = src[i + 2] / 255f;
+                float br = dst[i] / 255f, bg = dst[i + 1] / 255f, bb = dst[i + 2] / 255f;
+                if (!normal && ba > 0f)
+                {
+                    // Where the backdrop is painted the mode's mix shows, by the backdrop's cover.
+                    Color mixed = Mix(new Color(br, bg, bb), new Color(sr, sg, sb), mode);
+                    sr += (mixed.r - sr) * ba;
+                    sg += (mixed.g - sg) * ba;
+                    sb += (mixed.b - sb) * ba;
+                }
+                float outA = sa + ba * (1f - sa);
+                float under = ba * (1f - sa);
+                dst[i] = Byte((sr * sa + br * under) / outA);
+                dst[i + 1] = Byte((sg * sa + bg * under) / outA);
+                dst[i + 2] = Byte((sb * sa + bb * under) / outA);
+                dst[i + 3] = Byte(outA);
+            }
             var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
-            texture.SetPixels32(dst);
+            texture.LoadRawTextureData(dst);
             texture.Apply();
             Graphics.CopyTexture(texture, destination);
             Object.Destroy(texture);
@@ -58,8 +82,8 @@ namespace XDPaint.Core.Layers
         {
         }
 
-        /// <summary>The texture's pixels at width x height (scaled when its size differs).</summary>
-        private static Color32[] Read(Texture texture, int width, int height)
+        /// <summary>The texture's pixels at width x height as RGBA bytes (scaled when its size differs).</summary>
+        private static byte[] Read(Texture texture, int width, int height)
         {
             RenderTexture target = texture as RenderTexture;
             bool temporary = target == null || target.width != width || target.height != height;
@@ -77,9 +101,14 @@ namespace XDPaint.Core.Layers
             {
                 RenderTexture.ReleaseTemporary(target);
             }
-            Color32[] pixels = read.GetPixels32();
+            byte[] pixels = read.GetRawTextureData();
             Object.Destroy(read);
             return pixels;
+        }
+
+        private static byte Byte(float value)
+        {
+            return value <= 0f ? (byte)0 : value >= 1f ? (byte)255 : (byte)(value * 255f + 0.5f);
         }
 
         /// <summary>The mode's mix of backdrop b and source s (colour only).</summary>
