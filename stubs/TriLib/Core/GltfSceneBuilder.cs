@@ -84,11 +84,14 @@ namespace TriLibCore
                     var uvs = primitive.GetVertexAccessor("TEXCOORD_0")?.AsVector2Array();
                     var slot = slots.Count;
                     slots.Add(MaterialOf(primitive.Material, materials));
-                    foreach (var (a, b, c) in primitive.GetTriangleIndices())
+                    var indices = primitive.IndexAccessor != null ? primitive.GetIndices() : null;
+                    var count = indices != null ? indices.Count : points.Count;
+                    for (var first = 0; first + 2 < count; first += 3)
                     {
                         var corners = new List<int>(3);
-                        foreach (var i in new[] { a, b, c })
+                        for (var k = first; k < first + 3; k++)
                         {
+                            var i = indices != null ? (int)indices[k] : k;
                             var p = points[i];
                             Vector3? normal = normals != null ? new Vector3(-normals[i].X, normals[i].Y, normals[i].Z) : (Vector3?)null;
                             Vector2? uv = uvs != null ? new Vector2(uvs[i].X, 1f - uvs[i].Y) : (Vector2?)null;
