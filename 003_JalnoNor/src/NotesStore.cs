@@ -41,6 +41,16 @@ public class NotesStore : MonoBehaviour
         Changed();
     }
 
+    /// <summary>Adopts a project's notes in place of the current ones; each gets a fresh id.</summary>
+    public void ReplaceAll(List<NoteData> list)
+    {
+        Clear();
+        if (list != null)
+            for (int i = 0; i < list.Count; i++)
+                if (list[i] != null) { list[i].id = nextId++; items.Add(list[i]); }
+        Changed();
+    }
+
     public void Changed()
     {
         for (int i = 0; i < items.Count; i++) if (items[i] != null && items[i].id >= nextId) nextId = items[i].id + 1;

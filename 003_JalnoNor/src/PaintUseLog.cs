@@ -92,6 +92,14 @@ public class PaintUseLog : MonoBehaviour
         return null;
     }
 
+    /// <summary>Adopts a project's entries in place of the current ones.</summary>
+    public void ReplaceAll(List<Entry> list)
+    {
+        entries.Clear();
+        if (list != null) entries.AddRange(list);
+        OnChanged?.Invoke();
+    }
+
     public void Clear()
     {
         entries.Clear();

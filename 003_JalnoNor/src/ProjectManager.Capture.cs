@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using JalnoNor.Export;
 using JalnoNor.PBR;
+using JalnoNor.SpaceMetal;
 using JalnoNor.SpherePainter;
 using UnityEngine;
 
@@ -26,6 +27,16 @@ public partial class ProjectManager
     public RobloxAvatarController robloxAvatar;
     public PolytoriaAvatarController polytoriaAvatar;
     public SphericalPainterController sphericalPainter;
+    public SelectionStore selectionStore;
+    public SavedViewStore savedViews;
+    public TextureLibraryManager textureLibrary;
+    public OnlineMaterialCredits onlineCredits;
+    public SymmetrySettings symmetry;
+    public ModelOpacityController modelOpacity;
+    public SubmeshBaseMaterialController baseMaterial;
+    public SpaceMetalController spaceMetal;
+    public ExportShareGroups shareGroups;
+    public ExportTargetSettings exportTarget;
 
     /// <summary>Fills the pieces nobody assigned from the scene.</summary>
     private void Wire()
@@ -50,6 +61,16 @@ public partial class ProjectManager
         if (polytoriaAvatar == null) polytoriaAvatar = FindObjectOfType<PolytoriaAvatarController>(true);
         if (sphericalPainter == null) sphericalPainter = FindObjectOfType<SphericalPainterController>(true);
         if (seamMarks == null) seamMarks = FindObjectOfType<UVSeamMarks>(true);
+        if (selectionStore == null) selectionStore = FindObjectOfType<SelectionStore>(true);
+        if (savedViews == null) savedViews = FindObjectOfType<SavedViewStore>(true);
+        if (textureLibrary == null) textureLibrary = FindObjectOfType<TextureLibraryManager>(true);
+        if (onlineCredits == null) onlineCredits = FindObjectOfType<OnlineMaterialCredits>(true);
+        if (symmetry == null) symmetry = FindObjectOfType<SymmetrySettings>(true);
+        if (modelOpacity == null) modelOpacity = FindObjectOfType<ModelOpacityController>(true);
+        if (baseMaterial == null) baseMaterial = FindObjectOfType<SubmeshBaseMaterialController>(true);
+        if (spaceMetal == null) spaceMetal = FindObjectOfType<SpaceMetalController>(true);
+        if (shareGroups == null) shareGroups = FindObjectOfType<ExportShareGroups>(true);
+        if (exportTarget == null) exportTarget = FindObjectOfType<ExportTargetSettings>(true);
     }
 
     /// <summary>Replaces <see cref="data"/> with the session as it stands and writes its files into <paramref name="dir"/>.</summary>
@@ -97,6 +118,7 @@ public partial class ProjectManager
         CaptureLayers(d, dir, count);
         if (model != null && count > 0 && NeedsProjectMesh(d)) WriteProjectMesh(d, dir, model);
         CaptureOwners(d, dir, model);
+        CaptureStores(d, dir);
         data = d;
     }
 
@@ -231,6 +253,97 @@ public partial class ProjectManager
             if (rel != null) rel.WriteProjectState(r);
             WritePng(win.texture, Path.Combine(dir, r.fileName));
             d.references.Add(r);
+        }
+    }
+
+    /// <summary>The project's lists and settings kept by the app's stores and controllers.</summary>
+    private void CaptureStores(ProjectData d, string dir)
+    {
+        if (appManager != null && appManager.notesStore != null) d.notes.AddRange(appManager.notesStore.items);
+        if (appManager != null && appManager.guidesStore != null) d.guides.AddRange(appManager.guidesStore.guides);
+        if (appManager != null && appManager.hairLinesStore != null) d.hairLines.AddRange(appManager.hairLinesStore.items);
+        if (appManager != null && appManager.textPathStore != null) d.textPaths.AddRange(appManager.textPathStore.items);
+        if (selectionStore != null) d.selections.AddRange(selectionStore.items);
+        if (savedViews != null) d.savedViews = savedViews.SnapshotForSave();
+        if (colorFavorites != null)
+            foreach (ColorFavoritesController.Favorite f in colorFavorites.favorites)
+                if (f != null && !f.IsMaterial)
+                    d.favorites.Add(new ProjectData.FavoriteInfo
+                    {
+                        color = f.color, preserveColor = f.preserveColor, stampIndex = f.stampIndex, hasGradient = f.hasGradient,
+                        gradientStart = f.gradientStart, gradientEnd = f.gradientEnd, gradientFillMode = f.gradientFillMode,
+                        isAuto = f.isAuto, gradientStops = f.gradientStops ?? "",
+                    });
+        if (jarSwatches != null)
+        {
+            jarSwatches.SyncPositions();
+            foreach (JarSwatch j in jarSwatches.jars)
+                d.jars.Add(new ProjectData.JarInfo { brand = j.brand, line = j.line, code = j.code, paintName = j.paintName, hex = j.hex, color = j.color, normX = j.normX, normY = j.normY });
+        }
+        if (paintUseLog != null)
+            foreach (PaintUseLog.Entry e in paintUseLog.entries)
+                d.paintUses.Add(new ProjectData.PaintUseInfo { brand = e.brand, line = e.line, code = e.code, paintName = e.paintName, hex = e.hex, color = e.color, strokes = e.uses, used = e.uses > 0 });
+        ReferenceMeshLoader refLoader = referencePanel != null ? referencePanel.loader : null;
+        if (refLoader != null && refLoader.HasReference())
+        {
+            Transform r = refLoader.reference.transform;
+            d.referenceMeshPath = refLoader.referencePath;
+            d.referenceMeshVisible = referencePanel.ghost == null || referencePanel.ghost.visible;
+            d.referenceFitScale = r.localScale.x;
+            d.referenceFitX = r.localPosition.x;
+            d.referenceFitY = r.localPosition.y;
+            d.referenceFitZ = r.localPosition.z;
+            d.referenceFitPitch = r.localEulerAngles.x;
+            d.referenceFitYaw = r.localEulerAngles.y;
+            d.referenceFitRoll = r.localEulerAngles.z;
+        }
+        if (textureLibrary != null)
+        {
+            for (int i = 0; i < textureLibrary.textures.Count; i++)
+            {
+                Texture2D t = textureLibrary.textures[i];
+                var info = new ProjectData.TextureInfo { name = t != null ? t.name : "", builtIn = textureLibrary.IsBuiltIn(t), linear = t != null && !t.isDataSRGB };
+                if (!info.builtIn) WritePng(t, Path.Combine(dir, info.fileName = "texture_" + i + ".png"));
+                d.libraryTextures.Add(info);
+            }
+            d.selectedTexture = textureLibrary.currentTextureIndex;
+        }
+        if (onlineCredits != null)
+            foreach (OnlineMaterialCredit c in onlineCredits.credits)
+                d.onlineCredits.Add(new ProjectData.OnlineCreditInfo { provider = c.provider, assetId = c.assetId, title = c.title, authors = c.authors, license = c.license, sourceUrl = c.sourceUrl, resolution = c.resolution, fetchedUtc = c.fetchedUtc });
+        if (symmetry != null)
+        {
+            d.symmetryEnabled = symmetry.enabled;
+            d.symmetryAxis = (int)symmetry.axis;
+            d.symmetryPlane = symmetry.planeWorldCoord;
+        }
+        if (modelOpacity != null)
+        {
+            d.transparentSubmeshes = modelOpacity.TransparentIndices();
+            d.cutoutSubmeshes = modelOpacity.CutoutIndices();
+        }
+        if (baseMaterial != null)
+            foreach (int i in baseMaterial.TrackedIndices())
+            {
+                BaseMaterialValues v = baseMaterial.PeekValues(i);
+                d.baseMatIndices.Add(i);
+                d.baseMatAlbedo.Add(v.albedo);
+                d.baseMatMetallic.Add(v.metallic);
+                d.baseMatRough.Add(v.rough);
+                d.baseMatAO.Add(v.ao);
+                d.baseMatHeight.Add(v.height);
+            }
+        if (spaceMetal != null) d.spaceMetal = SpaceMetalSerializer.ToText(spaceMetal);
+        if (appManager != null && appManager.uvChannelSwapper != null) d.uvChannelSwaps = appManager.uvChannelSwapper.RecordString();
+        if (shareGroups != null) d.uvShareLetters = shareGroups.ToTextForCurrent();
+        if (exportTarget != null) d.exportTarget = exportTarget.GetTarget().ToString();
+        // The .blend the model came from goes along, so Blender can still be run on it when the original is gone.
+        string blend = BlendSourceFile.Current(modelImporter);
+        if (blend.Length > 0)
+        {
+            d.blendSourcePath = BlendSourceFile.OriginalPath(modelImporter);
+            d.blendSourceFileName = Path.GetFileName(blend);
+            if (File.Exists(blend)) File.Copy(blend, Path.Combine(dir, d.blendSourceFileName), true);
         }
     }
 

@@ -1,8 +1,11 @@
 // The project's open half of ProjectManager: rebuilds the model from its source file or the project's own OBJs, then the canvases, layer pixels and the state of the restore hooks.
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using JalnoNor.Export;
 using JalnoNor.PBR;
+using JalnoNor.SpaceMetal;
 using UnityEngine;
 
 public partial class ProjectManager
@@ -58,6 +61,7 @@ public partial class ProjectManager
             RestoreCanvases(dir, p, fromObjs);
         }
         RestoreOwners(dir, p);
+        RestoreStores(dir, p);
         data = p;
         currentProjectFilePath = path;
         currentProjectName = Path.GetFileNameWithoutExtension(path);
@@ -99,6 +103,11 @@ public partial class ProjectManager
         if (!fromObjs) paintEngine.pendingOnDemandOrder.AddRange(p.onDemandParts);
         appManager.askResolutionOnNextLoad = false;
         if (channelLayerIO != null) channelLayerIO.RegisterClaims(p);
+        if (appManager.uvChannelSwapper != null)
+        {
+            appManager.uvChannelSwapper.pendingSwaps = p.uvChannelSwaps;
+            appManager.uvChannelSwapper.pendingForPath = p.sourceModelPath;
+        }
     }
 
     /// <summary>One object per saved canvas OBJ, under one root, in canvas order.</summary>
@@ -232,6 +241,96 @@ public partial class ProjectManager
             CameraRelationship rel = win.GetComponent<CameraRelationship>();
             if (rel != null) rel.ReadProjectState(r);
         }
+    }
+
+    /// <summary>The project's lists and settings back into the app's stores and controllers, replacing the session's.</summary>
+    private void RestoreStores(string dir, ProjectData p)
+    {
+        if (appManager != null && appManager.notesStore != null) appManager.notesStore.ReplaceAll(p.notes);
+        if (appManager != null && appManager.guidesStore != null) appManager.guidesStore.ReplaceAll(p.guides);
+        if (appManager != null && appManager.hairLinesStore != null) appManager.hairLinesStore.ReplaceAll(p.hairLines);
+        if (appManager != null && appManager.textPathStore != null) appManager.textPathStore.ReplaceAll(p.textPaths);
+        if (selectionStore != null) selectionStore.ReplaceAll(p.selections);
+        if (savedViews != null) savedViews.LoadFrom(p.savedViews);
+        if (colorFavorites != null)
+        {
+            colorFavorites.ClearAll();
+            foreach (ProjectData.FavoriteInfo f in p.favorites)
+                colorFavorites.AddRestored(f.color, f.stampIndex, f.preserveColor, f.hasGradient, f.gradientStart, f.gradientEnd,
+                    f.gradientFillMode, f.isAuto, f.gradientStops);
+        }
+        if (jarSwatches != null)
+        {
+            jarSwatches.ClearAll();
+            foreach (ProjectData.JarInfo j in p.jars)
+                jarSwatches.AddRestored(j.brand, j.line, j.code, j.paintName, j.hex, j.color, j.normX, j.normY);
+        }
+        if (paintUseLog != null)
+            paintUseLog.ReplaceAll(p.paintUses.ConvertAll(u => new PaintUseLog.Entry
+                { brand = u.brand, line = u.line, code = u.code, paintName = u.paintName, hex = u.hex, color = u.color, uses = u.strokes }));
+        ReferenceMeshLoader refLoader = referencePanel != null ? referencePanel.loader : null;
+        if (refLoader != null)
+        {
+            if (string.IsNullOrEmpty(p.referenceMeshPath)) refLoader.Clear();
+            else refLoader.Load(p.referenceMeshPath);
+            if (refLoader.HasReference())
+            {
+                Transform r = refLoader.reference.transform;
+                r.localPosition = new Vector3(p.referenceFitX, p.referenceFitY, p.referenceFitZ);
+                r.localEulerAngles = new Vector3(p.referenceFitPitch, p.referenceFitYaw, p.referenceFitRoll);
+                r.localScale = Vector3.one * p.referenceFitScale;
+                if (referencePanel.ghost != null) referencePanel.ghost.SetVisible(p.referenceMeshVisible);
+            }
+        }
+        if (textureLibrary != null)
+        {
+            textureLibrary.ClearAll();
+            foreach (ProjectData.TextureInfo t in p.libraryTextures)
+            {
+                string png = Path.Combine(dir, t.fileName);
+                Texture2D tex = !t.builtIn && File.Exists(png) ? ImageFileLoader.Load(png, t.linear) : null;
+                if (tex == null) continue;
+                tex.name = t.name;
+                tex.wrapMode = TextureWrapMode.Repeat;
+                textureLibrary.AddRestoredTexture(tex);
+            }
+            if (p.selectedTexture >= 0) textureLibrary.SelectTexture(p.selectedTexture);
+        }
+        if (onlineCredits != null)
+        {
+            onlineCredits.Clear();
+            foreach (ProjectData.OnlineCreditInfo c in p.onlineCredits)
+                onlineCredits.Add(new OnlineMaterialCredit { provider = c.provider, assetId = c.assetId, title = c.title, authors = c.authors,
+                    license = c.license, sourceUrl = c.sourceUrl, resolution = c.resolution, fetchedUtc = c.fetchedUtc });
+        }
+        if (symmetry != null)
+        {
+            symmetry.planeWorldCoord = p.symmetryPlane;
+            symmetry.SetEnabledAxis(p.symmetryEnabled, (SymmetrySettings.Axis)p.symmetryAxis);
+        }
+        if (modelOpacity != null)
+        {
+            modelOpacity.RestoreTransparentSet(p.transparentSubmeshes);
+            if (p.hasCutoutKey) modelOpacity.RestoreCutoutSet(p.cutoutSubmeshes);
+        }
+        if (baseMaterial != null)
+            for (int i = 0; i < p.baseMatIndices.Count; i++)
+                baseMaterial.SetValues(p.baseMatIndices[i], new BaseMaterialValues
+                {
+                    albedo = p.baseMatAlbedo[i], metallic = p.baseMatMetallic[i], rough = p.baseMatRough[i], ao = p.baseMatAO[i], height = p.baseMatHeight[i],
+                });
+        if (spaceMetal != null && p.spaceMetal.Length > 0)
+        {
+            SpaceMetalSerializer.Apply(spaceMetal, p.spaceMetal);
+            spaceMetal.AfterExternalChange();
+        }
+        GameObject model = modelImporter != null ? modelImporter.currentModel : null;
+        if (shareGroups != null && model != null && p.uvShareLetters.Length > 0) shareGroups.RecordText(model, p.uvShareLetters);
+        ExportTarget target;
+        if (exportTarget != null && Enum.TryParse(p.exportTarget, out target)) exportTarget.SetTarget(target);
+        // A model load forgets the .blend and .lwo a project came from; the project's own come back.
+        BlendSourceFile.RememberProjectBlend(p.blendSourcePath, p.blendSourceFileName.Length > 0 ? Path.Combine(dir, p.blendSourceFileName) : "");
+        LwoContentSource.RememberProjectSource(p.sourceModelPath);
     }
 
     private static ExportPlan PlanOf(ProjectData d)

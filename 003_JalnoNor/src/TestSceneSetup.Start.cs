@@ -84,7 +84,6 @@ public partial class TestSceneSetup : MonoBehaviour
         appManager.poseLocker = GetOrAddBackend<AnimationPoseLocker>();
         appManager.skinnedSnapshot = GetOrAddBackend<SkinnedMeshSnapshot>();
         appManager.uvChannelSwapper = GetOrAddBackend<UVChannelSwapper>();
-        appManager.textPathStore = GetOrAddBackend<TextPathStore>();
 
         // As with the theme sheet, an unassigned document falls back to Resources/PaintTool.uxml.
         if (uiToolkitUxml == null)
@@ -3017,6 +3016,8 @@ public partial class TestSceneSetup : MonoBehaviour
             inputBlocker, submeshVisibilityController, statusBar, toolsPanel);
         TextPathInstaller textPath = TextPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager,
             runtimeFontLibrary, modelImporter, orbitCam, inputBlocker, submeshVisibilityController, statusBar);
+        // The app clears and saves the store the Text Path tool draws from.
+        appManager.textPathStore = textPath.store;
         UVSeamMarkInstaller seamMark = UVSeamMarkInstaller.Install(uiRoot, appManager, orbitCam, inputBlocker, statusBar,
             meshAdjacencyShared, uvUnwrapBaker);
         WireRevealInstaller wireReveal = WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
