@@ -1092,6 +1092,7 @@ public partial class TestSceneSetup : MonoBehaviour
         decalBrush.brushLibrary = brushPresetLibrary;
         decalBrush.colorBreakup = colorBreakup;
         decalBrush.gradientManager = gradientManager;
+        decalBrush.Initialize(uiDoc);
         sprayTool.paintMask = paintMask;
         sprayTool.statusBar = statusBar;
         sprayTool.paintEngine = paintEngine;
