@@ -22,4 +22,20 @@ public class BrushTipTests
         Assert.Null(decal.texture);
         Assert.True(panel.CustomBrushActive());
     }
+
+    [Fact]
+    public void AnAppliedTextStampIsTheTipTheBrushReads()
+    {
+        GameObject app = new GameObject("app");
+        DecalSettings decal = app.AddComponent<DecalSettings>();
+        StampManager stamps = app.AddComponent<StampManager>();
+        stamps.decalSettings = decal;
+        TextDecalManager texts = app.AddComponent<TextDecalManager>();
+        texts.stampManager = stamps;
+        Texture2D words = new Texture2D(8, 4, TextureFormat.RGBA32, false);
+        texts.decals.Add(new TextDecalManager.TextDecal { label = "HI", text = "HI", texture = words });
+
+        Assert.True(texts.Apply(0));
+        Assert.Same(words, decal.texture);
+    }
 }
