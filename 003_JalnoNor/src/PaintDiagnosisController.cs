@@ -238,6 +238,8 @@ public class PaintDiagnosisController : MonoBehaviour
             if (go == null) continue;
             MeshFilter mf = go.GetComponent<MeshFilter>();
             if (mf != null && mf.sharedMesh != null) Destroy(mf.sharedMesh);
+            // Off the model now: Destroy waits for the frame's end, and a check that starts this frame reads the model's meshes.
+            go.transform.SetParent(null, false);
             Destroy(go);
         }
         marks.Clear();
