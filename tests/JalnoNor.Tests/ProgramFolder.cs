@@ -20,14 +20,14 @@ static class ProgramFolder
     /// Runs exe under mono, each argument one argv entry (Mono splits Arguments by shell rules), and
     /// returns its exit code; output holds what it and its children printed until they all closed.
     /// The player quits after quitFrames frames, with its settings in a fresh folder where the
-    /// online libraries are switched off, so no run asks an outside host.
+    /// online libraries and the startup update check are switched off, so no run asks an outside host.
     /// </summary>
     public static int Run(string exe, string[] args, out string output, Action<Process> whileRunning = null, int quitFrames = 3)
     {
         string config = Path.Combine(Path.GetTempPath(), "jalnonor-test-" + Guid.NewGuid().ToString("N"));
         string prefs = Path.Combine(config, "unity3d", "JalnoNor", "JalnoNor");
         Directory.CreateDirectory(prefs);
-        File.WriteAllText(Path.Combine(prefs, "prefs"), "i\tsmp.online.enabled\t0\n");
+        File.WriteAllText(Path.Combine(prefs, "prefs"), "i\tsmp.online.enabled\t0\ni\tsmp.update.auto\t0\n");
         var line = new StringBuilder(ShellQuote(exe));
         foreach (string a in args) line.Append(' ').Append(ShellQuote(a));
         var psi = new ProcessStartInfo("mono", line.ToString())
