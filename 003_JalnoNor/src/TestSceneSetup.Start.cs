@@ -2741,6 +2741,9 @@ public partial class TestSceneSetup : MonoBehaviour
         savedViewStore.orbitCamera = orbitCam;
         savedViewStore.viewCamera = viewCamera;
         savedViewStore.statusBar = statusBar;
+        SavedViewHotkeys savedViewHotkeys = GetOrAddBackend<SavedViewHotkeys>();
+        savedViewHotkeys.store = savedViewStore;
+        savedViewHotkeys.keyboardNav = viewportKeyboardNavigation;
         selectionActions.tool = selectionTool;
         selectionActions.layerManager = layerManager;
         selectionActions.paintMask = paintMask;
