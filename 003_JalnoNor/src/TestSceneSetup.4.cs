@@ -1236,6 +1236,17 @@ public partial class TestSceneSetup : MonoBehaviour
         // windows have been attached.
         layersPanel.Initialize(uiDoc, layerManager);
         uvPreview.Initialize(uiDoc, paintEngine, appManager);
+        // The UV channel toggle and its Use button fill the UV window built just above.
+        UVChannelToggleController uvChannelToggle = GetOrAddUI<UVChannelToggleController>();
+        uvChannelToggle.paintEngine = paintEngine;
+        uvChannelToggle.preview = uvPreview.previewPanel;
+        uvChannelToggle.Initialize(uiDoc.rootVisualElement);
+        UVChannelUseController uvChannelUse = GetOrAddUI<UVChannelUseController>();
+        uvChannelUse.toggle = uvChannelToggle;
+        uvChannelUse.paintEngine = paintEngine;
+        uvChannelUse.appManager = appManager;
+        uvChannelUse.Initialize(uiDoc.rootVisualElement);
+        uvChannelToggle.OnChannelChanged += c => uvChannelUse.Refresh();
         statusBar.Initialize(uiDoc, appManager);
         inputBlocker.Initialize(uiDoc, appManager);
         // The orbit camera is set after Initialize for the blocker, the line tool and the spray

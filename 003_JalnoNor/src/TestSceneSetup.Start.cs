@@ -1183,6 +1183,14 @@ public partial class TestSceneSetup : MonoBehaviour
         blurBrush.channelTargeting = channelGroupTargeting;
         blurBrush.paintMask = paintMask;
         blurBrush.statusBar = statusBar;
+        QuickBlurController quickBlur = GetOrAddUI<QuickBlurController>();
+        quickBlur.orbitCamera = orbitCam;
+        quickBlur.blurBrush = blurBrush;
+        quickBlur.toolsPanel = toolsPanel;
+        quickBlur.appManager = appManager;
+        quickBlur.paintInputBlocker = inputBlocker;
+        quickBlur.decalBrush = decalBrush;
+        quickBlur.Initialize();
         smudgeBrush.paintMask = paintMask;
         smudgeBrush.statusBar = statusBar;
         smudgeBrush.appManager = appManager;
@@ -2544,6 +2552,11 @@ public partial class TestSceneSetup : MonoBehaviour
         hairBrushTool.submeshVisibility = submeshVisibilityController;
         hairBrushTool.statusBar = statusBar;
         hairBrushTool.furFactory = furFactory;
+        HairLineUndo hairLineUndo = GetOrAddBackend<HairLineUndo>();
+        hairLineUndo.store = hairLinesStore;
+        hairLineUndo.tool = hairBrushTool;
+        hairLineUndo.paintEngine = paintEngine;
+        hairLineUndo.toolsPanel = toolsPanel;
         heightFromNormalGenerator.paintEngine = paintEngine;
         heightFromNormalGenerator.channelLayers = channelLayerManager;
         heightFromNormalGenerator.selection = submeshSelection;

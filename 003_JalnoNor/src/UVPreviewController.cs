@@ -99,6 +99,10 @@ public class UVPreviewController : MonoBehaviour
         var channels = new VisualElement { name = "uv-channel-toggle" };
         channels.style.flexDirection = FlexDirection.Row;
         window.Add(channels);
+        // Beside the row, not in it: the channel toggle clears the row when it fills it.
+        var useBtn = new Button { name = "uv-channel-use-btn" };
+        useBtn.style.display = DisplayStyle.None;
+        window.Add(useBtn);
 
         host.Add(window);
         FloatingWindowDrag.Attach(window, header);

@@ -10,7 +10,7 @@ namespace TriLibCore
     /// <summary>
     /// Makes one GameObject per node of the default scene (placed by its local transform) and, for
     /// a node with a mesh, a mesh with one material slot per triangle primitive: positions,
-    /// normals and the first UV set, the file's vertices kept as they are. Each material gets its
+    /// normals and the first two UV sets, the file's vertices kept as they are. Each material gets its
     /// base colour, and its textures go through the texture loader from the image data the file
     /// holds. glTF is right-handed with the UV origin at the top: X is mirrored and V flipped.
     /// </summary>
@@ -82,6 +82,7 @@ namespace TriLibCore
                     var points = positions.AsVector3Array();
                     var normals = primitive.GetVertexAccessor("NORMAL")?.AsVector3Array();
                     var uvs = primitive.GetVertexAccessor("TEXCOORD_0")?.AsVector2Array();
+                    var uvs2 = primitive.GetVertexAccessor("TEXCOORD_1")?.AsVector2Array();
                     var slot = slots.Count;
                     slots.Add(MaterialOf(primitive.Material, materials));
                     var indices = primitive.IndexAccessor != null ? primitive.GetIndices() : null;
@@ -95,7 +96,8 @@ namespace TriLibCore
                             var p = points[i];
                             Vector3? normal = normals != null ? new Vector3(-normals[i].X, normals[i].Y, normals[i].Z) : (Vector3?)null;
                             Vector2? uv = uvs != null ? new Vector2(uvs[i].X, 1f - uvs[i].Y) : (Vector2?)null;
-                            corners.Add(assembler.AddCorner(new Vector3(-p.X, p.Y, p.Z) * scale, normal, uv, offset + i));
+                            Vector2? uv2 = uvs2 != null ? new Vector2(uvs2[i].X, 1f - uvs2[i].Y) : (Vector2?)null;
+                            corners.Add(assembler.AddCorner(new Vector3(-p.X, p.Y, p.Z) * scale, normal, uv, offset + i, uv2));
                         }
                         assembler.AddPolygon(corners, slot);
                     }

@@ -8,7 +8,7 @@ namespace TriLibCore
 {
     /// <summary>
     /// Collects polygons corner by corner, fan-triangulates them per material slot and makes the
-    /// mesh, filter and renderer. Corners with the same position, normal and UV share one vertex;
+    /// mesh, filter and renderer. Corners with the same position, normal and UVs share one vertex;
     /// a corner given its file point shares only with corners of that same point, so points the
     /// file keeps apart stay apart. Positions and normals arrive already in Unity's left-handed
     /// axes; the winding is reversed to match.
@@ -18,15 +18,17 @@ namespace TriLibCore
         private readonly List<Vector3> _vertices = new List<Vector3>();
         private readonly List<Vector3> _normals = new List<Vector3>();
         private readonly List<Vector2> _uvs = new List<Vector2>();
+        private readonly List<Vector2> _uvs2 = new List<Vector2>();
         private readonly List<List<int>> _slots = new List<List<int>>();
         private bool _hasNormals;
         private bool _hasUVs;
+        private bool _hasUVs2;
 
-        private readonly Dictionary<(int, Vector3, Vector3?, Vector2?), int> _shared = new Dictionary<(int, Vector3, Vector3?, Vector2?), int>();
+        private readonly Dictionary<(int, Vector3, Vector3?, Vector2?, Vector2?), int> _shared = new Dictionary<(int, Vector3, Vector3?, Vector2?, Vector2?), int>();
 
-        public int AddCorner(Vector3 position, Vector3? normal, Vector2? uv, int point = -1)
+        public int AddCorner(Vector3 position, Vector3? normal, Vector2? uv, int point = -1, Vector2? uv2 = null)
         {
-            var key = (point, position, normal, uv);
+            var key = (point, position, normal, uv, uv2);
             if (_shared.TryGetValue(key, out var index))
             {
                 return index;
@@ -35,8 +37,10 @@ namespace TriLibCore
             _vertices.Add(position);
             _normals.Add(normal ?? Vector3.zero);
             _uvs.Add(uv ?? Vector2.zero);
+            _uvs2.Add(uv2 ?? Vector2.zero);
             _hasNormals |= normal.HasValue;
             _hasUVs |= uv.HasValue;
+            _hasUVs2 |= uv2.HasValue;
             return _vertices.Count - 1;
         }
 
@@ -73,6 +77,10 @@ namespace TriLibCore
             if (_hasUVs)
             {
                 mesh.uv = _uvs.ToArray();
+            }
+            if (_hasUVs2)
+            {
+                mesh.uv2 = _uvs2.ToArray();
             }
             mesh.subMeshCount = Mathf.Max(1, _slots.Count);
             for (var i = 0; i < _slots.Count; i++)
