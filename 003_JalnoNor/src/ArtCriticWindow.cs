@@ -25,6 +25,8 @@ public class ArtCriticWindow : MonoBehaviour
         uiDocument = doc;
         if (controller == null) controller = FindObjectOfType<ArtCriticController>(true);
         if (overlay == null) overlay = FindObjectOfType<ArtCriticOverlay>(true);
+        Button dockBtn = doc != null && doc.rootVisualElement != null ? doc.rootVisualElement.Q<Button>("art-critic-btn") : null;
+        if (dockBtn != null) dockBtn.clicked += Open;
     }
 
     public void Open()

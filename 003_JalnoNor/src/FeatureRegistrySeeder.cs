@@ -808,6 +808,13 @@ public class FeatureRegistrySeeder : MonoBehaviour
         if (entry != null) entry.revealPrepare = OpenArtCritic;
     }
 
+    // A dock button its window does not wire runs its entry's action when clicked.
+    void DockButtonEntry(FeatureEntry entry)
+    {
+        Button btn = uiDocument != null && uiDocument.rootVisualElement != null ? uiDocument.rootVisualElement.Q<Button>(entry.revealElement) : null;
+        if (btn != null) btn.clicked += entry.invoke;
+    }
+
     void OpenArtCritic()
     {
         if (artCriticWindow != null) artCriticWindow.Open();
@@ -1095,25 +1102,25 @@ public class FeatureRegistrySeeder : MonoBehaviour
             "Left toolbar > Fur Factory",
             () => { if (furFactory != null) furFactory.OpenWindow(); }, "furfactory-dock-btn");
 
-        Add("Scale Factory", "Generate tiling reptile skin - lizard, snake, crocodile and dragon scales, overlapping or not - or grow it on the model.",
+        DockButtonEntry(Add("Scale Factory", "Generate tiling reptile skin - lizard, snake, crocodile and dragon scales, overlapping or not - or grow it on the model.",
             "scales scale reptile lizard snake dragon crocodile croc gecko iguana python rattlesnake gila skin hide armor wyvern serpent generator factory",
             "Left toolbar > Scale Factory",
-            () => { if (scaleFactory != null) scaleFactory.OpenWindow(); }, "scalefactory-dock-btn");
+            () => { if (scaleFactory != null) scaleFactory.OpenWindow(); }, "scalefactory-dock-btn"));
 
-        Add("Rust Factory", "Generate tiling rust - flash rust, pitting, flaking scale, blistered and chipped paint, streaks, verdigris - with color, normal, height, rough and metal maps.",
+        DockButtonEntry(Add("Rust Factory", "Generate tiling rust - flash rust, pitting, flaking scale, blistered and chipped paint, streaks, verdigris - with color, normal, height, rough and metal maps.",
             "rust rusty corrosion corroded oxide patina verdigris tarnish weathering corten pitting flaking scale chipped paint blister streak drip grime metal derelict generator factory",
             "Left toolbar > Rust Factory",
-            () => { if (rustFactory != null) rustFactory.OpenWindow(); }, "rustfactory-dock-btn");
+            () => { if (rustFactory != null) rustFactory.OpenWindow(); }, "rustfactory-dock-btn"));
 
-        Add("Feather Factory", "Generate tiling plumage - owls, hawks, peacocks, hummingbirds, budgies, phoenix and griffin - feather by feather, with normal and height maps.",
+        DockButtonEntry(Add("Feather Factory", "Generate tiling plumage - owls, hawks, peacocks, hummingbirds, budgies, phoenix and griffin - feather by feather, with normal and height maps.",
             "feather feathers plumage bird wing owl hawk peacock hummingbird budgie parakeet pheasant raven phoenix griffin down plume quill generator factory",
             "Left toolbar > Feather Factory",
-            () => { if (featherFactory != null) featherFactory.OpenWindow(); }, "featherfactory-dock-btn");
+            () => { if (featherFactory != null) featherFactory.OpenWindow(); }, "featherfactory-dock-btn"));
 
-        Add("Material Maker", "Make your own PBR material: load one image or one map of a set (its other maps in the folder come too), Make Missing Maps builds normal, rough, AO, height and metal from the color, then Save to My Library, Use on Model, or save one .mpbr file. Batch a whole folder of sets.",
+        DockButtonEntry(Add("Material Maker", "Make your own PBR material: load one image or one map of a set (its other maps in the folder come too), Make Missing Maps builds normal, rough, AO, height and metal from the color, then Save to My Library, Use on Model, or save one .mpbr file. Batch a whole folder of sets.",
             "material maker make my own pbr material texture from image photo generate normal roughness ao height metal missing maps personal library my library save mpbr modularpbr modular pbr pack package one file export convert pbr set texture set maps factory",
             "Left toolbar > Material Maker",
-            () => { if (mpbrFactory != null) mpbrFactory.OpenWindow(); }, "mpbrfactory-dock-btn");
+            () => { if (mpbrFactory != null) mpbrFactory.OpenWindow(); }, "mpbrfactory-dock-btn"));
 
         Add("Mesh Tools Window", "Diagnosis, UV rebuild and repair tools for the loaded meshes.",
             "repair fix uv rebuild diagnose flask", "Top bar > flask button", () =>

@@ -16,6 +16,8 @@ public abstract class FloatingPanelWindowController : MonoBehaviour
     protected abstract string Title { get; }
     protected abstract VisualElement PanelRoot { get; }
     protected abstract void RefreshPanel();
+    // The dock button that opens the window, if it has one.
+    protected virtual string DockButton { get { return null; } }
 
     public void Initialize(UIDocument doc)
     {
@@ -65,6 +67,8 @@ public abstract class FloatingPanelWindowController : MonoBehaviour
         if (PanelRoot != null) window.Add(PanelRoot);
         VisualElement app = root.Q(null, "app") ?? root;
         app.Add(window);
+        Button dockBtn = DockButton != null ? root.Q<Button>(DockButton) : null;
+        if (dockBtn != null) dockBtn.clicked += () => SetOpen(true);
         app.RegisterCallback<KeyDownEvent>(e => { if (open && e.keyCode == KeyCode.Escape) SetOpen(false); }, TrickleDown.TrickleDown);
         SetOpen(false);
     }

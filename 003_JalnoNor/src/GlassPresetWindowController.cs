@@ -24,6 +24,8 @@ public class GlassPresetWindowController : MonoBehaviour
             if (panel != null) panel.Initialize(doc);
         }
         window.style.display = DisplayStyle.None;
+        Button dockBtn = root.Q<Button>("glass-btn");
+        if (dockBtn != null) dockBtn.clicked += () => SetOpen(true);
     }
 
     VisualElement Build(VisualElement root)

@@ -29,6 +29,8 @@ public class MeshRebuildWindowController : MonoBehaviour
         if (assignment != null) assignment.OnChanged += Rebuild;
         if (doc == null || doc.rootVisualElement == null) return;
         host = doc.rootVisualElement.Q("viewport-overlay") ?? doc.rootVisualElement;
+        Button dockBtn = doc.rootVisualElement.Q<Button>("meshrebuild-btn");
+        if (dockBtn != null) dockBtn.clicked += Toggle;
     }
 
     void OnDestroy()

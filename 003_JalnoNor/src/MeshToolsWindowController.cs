@@ -42,6 +42,8 @@ public class MeshToolsWindowController : MonoBehaviour
         if (window == null) Build();
         window.style.display = DisplayStyle.None;
         host.Add(window);
+        Button dockBtn = doc.rootVisualElement.Q<Button>("mesh-tools-btn");
+        if (dockBtn != null) dockBtn.clicked += () => SetOpen(true);
         if (blendRow != null) blendRow.Initialize(doc);
     }
 

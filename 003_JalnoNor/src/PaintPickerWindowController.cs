@@ -8,6 +8,7 @@ public class PaintPickerWindowController : FloatingPanelWindowController
     protected override string WindowName { get { return "paintpicker-window"; } }
     protected override string Title { get { return "Real Paints"; } }
     protected override VisualElement PanelRoot { get { return panel != null ? panel.root : null; } }
+    protected override string DockButton { get { return "paint-picker-btn"; } }
 
     protected override void RefreshPanel()
     {

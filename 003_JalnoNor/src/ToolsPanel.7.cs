@@ -351,6 +351,9 @@ public partial class ToolsPanel : MonoBehaviour
         currentTool = value;
         if (previous != value) SetToolController(previous, false);
         SetToolController(value, true);
+        // Rectangle, Lasso and Poly Select turn the selection tool on themselves; any other tool
+        // turns it off, so it stops holding the left button.
+        if (selectionTool != null && !IsSelectionTool(value)) selectionTool.SetActive(false);
         if (toolSeg != null) toolSeg.SetValue(DockValueFor(value));
         if (photoMeshTool != null) photoMeshTool.SetActive(value == ToolPhotoMesh);
         if (OnToolChanged != null) OnToolChanged(value);
@@ -359,7 +362,7 @@ public partial class ToolsPanel : MonoBehaviour
     /// <summary>
     /// Turns the controller behind a tool id on or off; its SetActive shows or hides its option
     /// bar. Ids whose Select method sets their own tool, or whose bar follows OnToolChanged
-    /// (wear, palette match, ideal texels, auspex, measure), are not listed.
+    /// (wear, palette match, ideal texels, auspex, measure, notes), are not listed.
     /// </summary>
     void SetToolController(string tool, bool on)
     {
@@ -378,7 +381,6 @@ public partial class ToolsPanel : MonoBehaviour
             case ToolEdgeNormal: if (edgeNormalTool != null) edgeNormalTool.SetActive(on); break;
             case ToolFocus: if (focusToolbar != null) focusToolbar.SetActive(on); break;
             case ToolDiagnostic: if (diagnosticTool != null) diagnosticTool.SetActive(on); break;
-            case ToolNotes: if (notesTool != null) notesTool.SetActive(on); break;
             case ToolGuides: if (guidesTool != null) guidesTool.SetActive(on); break;
             case ToolRetopo: if (retopoTool != null) retopoTool.SetActive(on); break;
             case ToolAtomicWeld: if (atomicWeldTool != null) atomicWeldTool.SetActive(on); break;

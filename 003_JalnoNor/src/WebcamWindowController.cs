@@ -36,6 +36,8 @@ public class WebcamWindowController : MonoBehaviour
             feed.OnStateChanged += Refresh;
         }
         Build(root.Q("viewport-overlay") ?? app);
+        Button dockBtn = root.Q<Button>("webcam-btn");
+        if (dockBtn != null) dockBtn.clicked += () => SetOpen(true);
         app.RegisterCallback<KeyDownEvent>(e =>
         {
             if (open && e.keyCode == KeyCode.Escape) { SetOpen(false); e.StopPropagation(); }

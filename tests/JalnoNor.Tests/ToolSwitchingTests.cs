@@ -26,4 +26,25 @@ public class ToolSwitchingTests
         Assert.Equal(ToolsPanel.ToolBrush, panel.CurrentTool);
         Object.DestroyImmediate(go);
     }
+
+    [Fact]
+    public void PickingAToolOtherThanASelectToolSwitchesTheSelectionToolOff()
+    {
+        var go = new GameObject("selection switching test");
+        ToolsPanel panel = go.AddComponent<ToolsPanel>();
+        SelectionTool select = panel.selectionTool = go.AddComponent<SelectionTool>();
+        select.paintInputBlocker = go.AddComponent<PaintInputBlocker>();
+        select.orbitCamera = go.AddComponent<OrbitCamera>();
+
+        panel.SelectSelection();
+        Assert.True(select.paintInputBlocker.selectionToolActive);
+        Assert.True(select.orbitCamera.suppressPlainLeftRotate);
+
+        // Brush leaves the left button to the camera again.
+        panel.SelectTool(ToolsPanel.ToolBrush);
+        Assert.False(select.toolActive);
+        Assert.False(select.paintInputBlocker.selectionToolActive);
+        Assert.False(select.orbitCamera.suppressPlainLeftRotate);
+        Object.DestroyImmediate(go);
+    }
 }

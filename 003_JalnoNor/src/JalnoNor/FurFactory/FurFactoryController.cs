@@ -35,6 +35,12 @@ namespace JalnoNor.FurFactory
             return window != null && !window.hidden;
         }
 
+        void Start()
+        {
+            Button dockBtn = uiDocument != null ? uiDocument.rootVisualElement.Q<Button>("furfactory-dock-btn") : null;
+            if (dockBtn != null) dockBtn.clicked += OpenWindow;
+        }
+
         public void OpenWindow()
         {
             if (manager == null) { Debug.LogError("[FurFactory] No manager wired."); return; }

@@ -24,6 +24,13 @@ namespace JalnoNor.PatternMaker
         private Texture2D source;
         private Texture2D result;
 
+        void Start()
+        {
+            if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
+            Button dockBtn = uiDocument != null ? uiDocument.rootVisualElement.Q<Button>("patternfactory-dock-btn") : null;
+            if (dockBtn != null) dockBtn.clicked += OpenWindow;
+        }
+
         public void OpenWindow()
         {
             if (overlay == null) Build();

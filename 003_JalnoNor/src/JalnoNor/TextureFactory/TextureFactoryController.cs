@@ -27,6 +27,13 @@ namespace JalnoNor.TextureFactory
         private Image preview;
         private Texture2D result;
 
+        void Start()
+        {
+            if (uiDocument == null) uiDocument = FindObjectOfType<UIDocument>();
+            Button dockBtn = uiDocument != null ? uiDocument.rootVisualElement.Q<Button>("texturefactory-dock-btn") : null;
+            if (dockBtn != null) dockBtn.clicked += OpenWindow;
+        }
+
         public void OpenWindow()
         {
             EnsureGenerators();
