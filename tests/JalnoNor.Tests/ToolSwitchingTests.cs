@@ -1,4 +1,7 @@
+using System.Reflection;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Xunit;
 
 public class ToolSwitchingTests
@@ -24,6 +27,42 @@ public class ToolSwitchingTests
         panel.SelectTool(ToolsPanel.ToolBrush);
         Assert.False(panel.circleTrackTool.active);
         Assert.Equal(ToolsPanel.ToolBrush, panel.CurrentTool);
+        Object.DestroyImmediate(go);
+    }
+
+    [Fact]
+    public void PickingSnowThenSandstormMovesTheReticleToThatTool()
+    {
+        var go = new GameObject("reticle test");
+        var doc = go.AddComponent<UIDocument>();
+        if (Mouse.current == null) new Mouse().MakeCurrent();
+        ToolsPanel panel = go.AddComponent<ToolsPanel>();
+        panel.snowTool = go.AddComponent<SnowTool>();
+        panel.sandstormTool = go.AddComponent<SandstormTool>();
+        var snowReticle = go.AddComponent<SnowCursorOverlay>();
+        snowReticle.snowTool = panel.snowTool;
+        snowReticle.Initialize(doc);
+        var sandReticle = go.AddComponent<SandstormCursorOverlay>();
+        sandReticle.sandTool = panel.sandstormTool;
+        sandReticle.Initialize(doc);
+        // Each reticle is one element at the document's root, in the order they were made.
+        VisualElement snowRing = doc.rootVisualElement[0], sandRing = doc.rootVisualElement[1];
+        BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+        System.Action frame = () =>
+        {
+            typeof(SnowCursorOverlay).GetMethod("Update", own).Invoke(snowReticle, null);
+            typeof(SandstormCursorOverlay).GetMethod("Update", own).Invoke(sandReticle, null);
+        };
+
+        panel.SelectTool(ToolsPanel.ToolSnow);
+        frame();
+        Assert.Equal(DisplayStyle.Flex, snowRing.style.display.value);
+        Assert.Equal(DisplayStyle.None, sandRing.style.display.value);
+
+        panel.SelectTool(ToolsPanel.ToolSandstorm);
+        frame();
+        Assert.Equal(DisplayStyle.None, snowRing.style.display.value);
+        Assert.Equal(DisplayStyle.Flex, sandRing.style.display.value);
         Object.DestroyImmediate(go);
     }
 }
