@@ -14,8 +14,8 @@ using UnityEngine;
 /// Faces come back as the source's quads and n-gons when a <see cref="SourcePolygons"/> record fits,
 /// each written from the corner whose fan gives back the source's triangles (a reader splits a
 /// polygon as a fan from its first corner); a face that is no fan from any corner stays triangles.
-/// The MTL names the colour map (map_Kd) and, from the PBR plan, normal (norm), roughness (map_Pr)
-/// and metallic (map_Pm) maps.
+/// The MTL names the colour map (map_Kd, else the PBR plan's base colour) and, from the PBR plan,
+/// normal (norm), roughness (map_Pr) and metallic (map_Pm) maps.
 /// </summary>
 public static class ObjSceneWriter
 {
@@ -62,8 +62,9 @@ public static class ObjSceneWriter
 
             mtl.Append("\nnewmtl ").Append(unique).Append("\nKa 0 0 0\nKd 1 1 1\nd 1\nillum 2\n");
             string map = mapNames != null && p < mapNames.Count ? mapNames[p] : null;
-            if (!string.IsNullOrEmpty(map)) mtl.Append("map_Kd ").Append(Path.GetFileName(map)).Append('\n');
             PbrSubmeshFiles pbr = pbrPlans != null && p < pbrPlans.Count ? pbrPlans[p] : null;
+            if (string.IsNullOrEmpty(map) && pbr != null) map = pbr.baseColor;
+            if (!string.IsNullOrEmpty(map)) mtl.Append("map_Kd ").Append(Path.GetFileName(map)).Append('\n');
             if (pbr != null)
             {
                 if (!string.IsNullOrEmpty(pbr.normal)) mtl.Append("norm ").Append(Path.GetFileName(pbr.normal)).Append('\n');

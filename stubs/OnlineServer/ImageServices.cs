@@ -1,10 +1,12 @@
 // Stand-in for the AI brush's image services, the Google image API (POST .../interactions) and a ComfyUI server
 // (/system_stats, /object_info, /upload/image, /prompt, /history/<id>, /view, /interrupt, /queue). Image
 // generation can't be had here, so this one is plain: each answers in its own format with the request's own
-// input picture. ComfyUI's model lists are the files in comfyui/models/<kind>/, its uploads go to
-// comfyui/input/ and its results to comfyui/output/.
+// input picture (Google's scaled to the image size the request names). ComfyUI's model lists are the files in
+// comfyui/models/<kind>/, its uploads go to comfyui/input/ and its results to comfyui/output/.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 
@@ -33,7 +35,7 @@ class ImageServices
         Directory.CreateDirectory(Path.Combine(comfy, "output"));
     }
 
-    /// <summary>Google: the first image of the request's input comes back as the output image.</summary>
+    /// <summary>Google: the first image of the request's input comes back as the output image, at the request's image size.</summary>
     public void Google(HttpListenerContext context)
     {
         if (string.IsNullOrEmpty(context.Request.Headers["x-goog-api-key"]))
@@ -47,13 +49,32 @@ class ImageServices
         {
             Dictionary<string, object> p = part as Dictionary<string, object>;
             if (p == null || !"image".Equals(Get(p, "type")) || Get(p, "data") == null) continue;
+            string data = Scaled((string)Get(p, "data"), Get(body, "response_format") as Dictionary<string, object>);
             OnlineServer.Json(context, new Dictionary<string, object>
             {
-                { "outputs", new[] { new Dictionary<string, object> { { "type", "image" }, { "data", Get(p, "data") } } } },
+                { "outputs", new[] { new Dictionary<string, object> { { "type", "image" }, { "data", data } } } },
             });
             return;
         }
         OnlineServer.Status(context, 400, "{\"error\":{\"message\":\"The request has no input image.\"}}");
+    }
+
+    /// <summary>The picture at the response format's image_size ("1K", the default: 1024 pixels on the long side) and
+    /// aspect_ratio ("1:1" the default), as its mime_type asks: JPEG for "image/jpeg" (opaque, as the service's
+    /// answers are), else PNG.</summary>
+    static string Scaled(string base64, Dictionary<string, object> format)
+    {
+        format = format ?? new Dictionary<string, object>();
+        string[] ratio = (Get(format, "aspect_ratio") as string ?? "1:1").Split(':');
+        int side = int.Parse((Get(format, "image_size") as string ?? "1K").TrimEnd('K')) * 1024;
+        int w = int.Parse(ratio[0]), h = int.Parse(ratio[1]);
+        using (Image input = Image.FromStream(new MemoryStream(Convert.FromBase64String(base64))))
+        using (Bitmap output = new Bitmap(input, w >= h ? side : side * w / h, h >= w ? side : side * h / w))
+        using (MemoryStream file = new MemoryStream())
+        {
+            output.Save(file, "image/jpeg".Equals(Get(format, "mime_type")) ? ImageFormat.Jpeg : ImageFormat.Png);
+            return Convert.ToBase64String(file.ToArray());
+        }
     }
 
     public void Comfy(HttpListenerContext context, string path)

@@ -1,7 +1,7 @@
 // Stand-in for the servers the app's online jobs call (the JalnoNor Materials, ambientCG and Poly Haven
 // catalogues, the Sketchfab and fab.com searches, the update site, the crash upload endpoint, and the Google
-// and ComfyUI image services), which can't be reached here: one local HTTP server on 127.0.0.1 that serves
-// them from a folder.
+// and ComfyUI image services), which can't be reached here: one local HTTP server on 127.0.0.1 (also named
+// localhost) that serves them from a folder.
 //
 // Usage: mono OnlineServer.exe <folder> <port>
 //   <folder>/materials/<Material>/*_Color.png ...   the material catalogues (see MaterialCatalogues)
@@ -42,6 +42,7 @@ static class OnlineServer
 
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add(site + "/");
+        listener.Prefixes.Add("http://localhost:" + int.Parse(args[1]) + "/");
         listener.Start();
         Console.WriteLine("OnlineServer: serving " + root + " at " + site);
         while (listener.IsListening)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using JalnoNor.Gltf;
 using UnityEngine;
 using Xunit;
 
@@ -21,6 +22,22 @@ public class UdimTextureNameTests
         Array.Sort(written);
         Assert.Equal(new[] { "udim_MP_udimmat_BaseColor.1001.png", "udim_MP_udimmat_BaseColor.1002.png" },
             Array.ConvertAll(written, Path.GetFileName));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void PbrSetObjNamesTheBaseColorTileInMapKd()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "udim-mtl-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Mesh mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
+        var parts = new List<GlbExportPart> { new GlbExportPart { name = "udimmat", mesh = mesh } };
+        // A PBR set plans no composite colour names, only the PBR files.
+        var pbr = new List<PbrSubmeshFiles> { new PbrSubmeshFiles { baseColor = "udim_MP_udimmat_BaseColor.1001.png" } };
+
+        Assert.True(ObjSceneWriter.Write(Path.Combine(folder, "udim.obj"), parts, new List<string>(), pbr, null));
+
+        Assert.Contains("map_Kd udim_MP_udimmat_BaseColor.1001.png\n", File.ReadAllText(Path.Combine(folder, "udim.mtl")));
         Directory.Delete(folder, true);
     }
 }
