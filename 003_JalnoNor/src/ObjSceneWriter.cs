@@ -40,8 +40,7 @@ public static class ObjSceneWriter
         CultureInfo inv = CultureInfo.InvariantCulture;
         string dir = Path.GetDirectoryName(path);
         if (string.IsNullOrEmpty(dir)) dir = Directory.GetCurrentDirectory();
-        string fileBase = ObjNameSanitizer.FileBase(Path.GetFileNameWithoutExtension(path));
-        string mtlName = fileBase + ".mtl";
+        string mtlName = Path.GetFileNameWithoutExtension(path) + ".mtl";
 
         StringBuilder obj = new StringBuilder(1 << 16);
         StringBuilder mtl = new StringBuilder(1024);

@@ -35,9 +35,10 @@ public class UdimTextureNameTests
         // A PBR set plans no composite colour names, only the PBR files.
         var pbr = new List<PbrSubmeshFiles> { new PbrSubmeshFiles { baseColor = "udim_MP_udimmat_BaseColor.1001.png" } };
 
-        Assert.True(ObjSceneWriter.Write(Path.Combine(folder, "udim.obj"), parts, new List<string>(), pbr, null));
+        // A name the app picks beside an earlier export; its library is named as the export plan lists it.
+        Assert.True(ObjSceneWriter.Write(Path.Combine(folder, "udim (2).obj"), parts, new List<string>(), pbr, null));
 
-        Assert.Contains("map_Kd udim_MP_udimmat_BaseColor.1001.png\n", File.ReadAllText(Path.Combine(folder, "udim.mtl")));
+        Assert.Contains("map_Kd udim_MP_udimmat_BaseColor.1001.png\n", File.ReadAllText(Path.Combine(folder, "udim (2).mtl")));
         Directory.Delete(folder, true);
     }
 }
