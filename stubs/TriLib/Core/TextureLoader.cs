@@ -36,6 +36,17 @@ namespace TriLibCore
             {
                 unityMaterial.SetTexture(slot, loading.UnityTexture);
             }
+            // Cutout alpha materials: a material with a transparency texture, or whose diffuse texture has
+            // see-through texels, is made an alpha-cutout material.
+            if (options != null && options.AlphaMaterialMode == AlphaMaterialMode.Cutout && unityMaterial != null
+                && (textureType == TextureType.Transparency ? loading.UnityTexture != null
+                    : textureType == TextureType.Diffuse && HasAlphaPixels(loading.UnityTexture as Texture2D)))
+            {
+                unityMaterial.SetFloat("_Mode", 1f);
+                unityMaterial.SetOverrideTag("RenderType", "TransparentCutout");
+                unityMaterial.EnableKeyword("_ALPHATEST_ON");
+                unityMaterial.renderQueue = 2450;
+            }
         }
 
         private static void Load(TextureLoadingContext loading)
@@ -103,6 +114,22 @@ namespace TriLibCore
                 loading.UnityTexture = result;
                 loading.OriginalUnityTexture = result;
             }
+        }
+
+        private static bool HasAlphaPixels(Texture2D texture)
+        {
+            if (texture == null)
+            {
+                return false;
+            }
+            foreach (var pixel in texture.GetPixels32())
+            {
+                if (pixel.a < 255)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>The file as named, else by its name in the model's folder (and below it when the options say so).</summary>
