@@ -2228,6 +2228,7 @@ public partial class TestSceneSetup : MonoBehaviour
         submeshVisibilityController.paintEngine = paintEngine;
         submeshVisibilityController.statusBar = statusBar;
         submeshVisibilityController.submeshSelection = submeshSelection;
+        submeshVisibilityController.Initialize();
         BlendHiddenObjectApplier blendHiddenObjectApplier = GetOrAddBackend<BlendHiddenObjectApplier>();
         blendHiddenObjectApplier.paintEngine = paintEngine;
         blendHiddenObjectApplier.submeshVisibility = submeshVisibilityController;
@@ -2294,6 +2295,7 @@ public partial class TestSceneSetup : MonoBehaviour
         submeshBaseMaterial.modelImporter = modelImporter;
         submeshBaseMaterial.appManager = appManager;
         submeshBaseMaterial.statusBar = statusBar;
+        submeshBaseMaterial.Initialize();
         BlendScalarApplier blendScalarApplier = GetOrAddBackend<BlendScalarApplier>();
         blendScalarApplier.paintEngine = paintEngine;
         blendScalarApplier.baseMaterial = submeshBaseMaterial;
