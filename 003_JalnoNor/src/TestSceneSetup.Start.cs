@@ -2867,7 +2867,6 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionMask.store = selectionStore;
         selectionMask.mover = selectionMover;
         selectionMask.paintMask = paintMask;
-        paintMask.selectionMask = selectionMask;
         selectionMask.layerManager = layerManager;
         selectionMask.paintEngine = paintEngine;
         selectionMask.viewCamera = viewCamera;
