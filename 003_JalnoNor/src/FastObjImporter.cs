@@ -210,7 +210,8 @@ public static class FastObjImporter
             }
             else if (current != null && importTextures && p[0] == "map_Kd" && p.Length >= 2)
             {
-                string texPath = Path.Combine(folder, p[p.Length - 1]);
+                // The file name is the rest of the line (it may hold spaces), else the last word after options.
+                string texPath = Path.Combine(folder, p[1][0] != '-' ? line.Substring(6).Trim() : p[p.Length - 1]);
                 if (!File.Exists(texPath)) continue;
                 Texture2D t = new Texture2D(2, 2);
                 if (t.LoadImage(File.ReadAllBytes(texPath)))

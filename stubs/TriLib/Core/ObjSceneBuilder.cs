@@ -178,7 +178,9 @@ namespace TriLibCore
                             references = new List<KeyValuePair<string, string>>();
                             textureReferences.Add(current, references);
                         }
-                        references.Add(new KeyValuePair<string, string>(statement, parts[parts.Length - 1]));
+                        // The file name is the rest of the line (it may hold spaces), else the last word after options.
+                        var file = parts[1][0] != '-' ? line.Substring(parts[0].Length).Trim() : parts[parts.Length - 1];
+                        references.Add(new KeyValuePair<string, string>(statement, file));
                     }
                 }
             }
