@@ -583,6 +583,7 @@ public partial class TestSceneSetup : MonoBehaviour
         materialSwatchActions = GetOrAddBackend<MaterialSwatchActions>();
         plainStrokeChannels = GetOrAddBackend<PlainStrokeChannels>();
         channelWriteMask = GetOrAddBackend<ChannelWriteMask>();
+        channelWriteMask.Initialize();
         onlineSettingsPanel = GetOrAddUI<OnlineMaterialSettingsPanel>();
         megascansSuffixMap = GetOrAddBackend<MegascansSuffixMap>();
         materialFolderImporter = GetOrAddBackend<MaterialFolderImporter>();
@@ -1156,6 +1157,7 @@ public partial class TestSceneSetup : MonoBehaviour
         symmetryPlaneOverlay.paintEngine = paintEngine;
         symmetryPlaneOverlay.viewCamera = viewCamera;
         symmetryPlaneOverlay.skinnedSnapshot = appManager.skinnedSnapshot;
+        symmetryPlaneOverlay.Initialize(symmetry, paintEngine);
         stampVAlign.stampTool = stampToolController;
         stampVAlign.symmetry = symmetry;
         stampVAlign.uiDocument = uiDoc;
@@ -1816,6 +1818,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrStudioEnvForCheck.cubemapBuilder = studioCubemapBuilderForCheck;
         pbrStudioEnvForCheck.tonemap = pbrTonemapForCheck;
         pbrStudioEnvForCheck.glow = pbrDisplayGlow;
+        pbrStudioEnvForCheck.Initialize(paintEngine, clayPreviewController, skyboxBackgroundController, viewCamera);
         occluderDebug.occluder = multiverseOccluder;
         occluderDebug.uiDocument = uiDoc;
         textureLibrary.decalSettings = decalSettings;
@@ -1883,6 +1886,7 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionLibrary.tool = selectionTool;
         selectionLibrary.store = selectionStore;
         selectionLibrary.selectionMask = selectionMask;
+        selectionLibrary.Initialize();
         selectionSaveDialog.uiDocument = uiDoc;
         selectionSaveDialog.store = selectionLibrary;
         liveRegionsPanel.store = liveRegionsStore;
@@ -2037,6 +2041,7 @@ public partial class TestSceneSetup : MonoBehaviour
         brushCursorOverlay.viewCamera = viewCamera;
         brushCursorOverlay.brushSettings = decalSettings;
         brushCursorOverlay.paintInputBlocker = inputBlocker;
+        brushCursorOverlay.Initialize(uiDoc);
         shiftStrokeModifier.depthLock = strokeDepthLock;
         strokeDepthLock.viewCamera = viewCamera;
         strokeDepthLock.symmetry = symmetry;
@@ -2049,18 +2054,22 @@ public partial class TestSceneSetup : MonoBehaviour
         importedPbrViewActivator.cascade = pbrViewCascade;
         importedPbrViewActivator.statusBar = statusBar;
         importedPbrViewActivator.baseMaterial = submeshBaseMaterial;
+        importedPbrViewActivator.Initialize(importedPbrChannelSeeder, pbrViewCascade);
         smoothFollowOverlay.followBrush = smoothFollowBrush;
         smoothFollowOverlay.decalBrush = decalBrush;
         smoothFollowOverlay.paintInputBlocker = inputBlocker;
+        smoothFollowOverlay.Initialize(uiDoc);
         referenceOverlayCursorOverlay.controller = referenceImages;
         referenceOverlayCursorOverlay.viewCamera = viewCamera;
         referenceOverlayCursorOverlay.brushSettings = decalSettings;
         referenceOverlayCursorOverlay.paintInputBlocker = inputBlocker;
         referenceOverlayCursorOverlay.appManager = appManager;
+        referenceOverlayCursorOverlay.Initialize(uiDoc);
         eraseCursorOverlay.decalBrush = decalBrush;
         eraseCursorOverlay.viewCamera = viewCamera;
         eraseCursorOverlay.brushSettings = decalSettings;
         eraseCursorOverlay.paintInputBlocker = inputBlocker;
+        eraseCursorOverlay.Initialize(uiDoc);
         multiverseCursorOverlay.viewCamera = viewCamera;
         quickTexture.appManager = appManager;
         quickTexture.viewCamera = viewCamera;
@@ -2075,9 +2084,11 @@ public partial class TestSceneSetup : MonoBehaviour
         quickTexture.brushSettings = decalSettings;
         quickTexture.brushSettingsPanel = brushSettingsPanel;
         quickTexture.statusBar = statusBar;
+        quickTexture.Initialize(uiDoc, orbitCam);
         quickTextureCursorOverlay.quickTexture = quickTexture;
         quickTextureCursorOverlay.viewCamera = viewCamera;
         quickTextureCursorOverlay.paintInputBlocker = inputBlocker;
+        quickTextureCursorOverlay.Initialize(uiDoc);
         nanoBrush.appManager = appManager;
         nanoBrush.viewCamera = viewCamera;
         nanoBrush.orbitCamera = orbitCam;
@@ -2095,6 +2106,7 @@ public partial class TestSceneSetup : MonoBehaviour
         nanoCursorOverlay.nanoBrush = nanoBrush;
         nanoCursorOverlay.viewCamera = viewCamera;
         nanoCursorOverlay.paintInputBlocker = inputBlocker;
+        nanoCursorOverlay.Initialize(uiDoc);
         nanoProjector.paintEngine = paintEngine;
         nanoProjector.layerManager = layerManager;
         nanoProjector.viewCamera = viewCamera;
@@ -2111,23 +2123,28 @@ public partial class TestSceneSetup : MonoBehaviour
         blurCursorOverlay.viewCamera = viewCamera;
         blurCursorOverlay.brushSettings = decalSettings;
         blurCursorOverlay.paintInputBlocker = inputBlocker;
+        blurCursorOverlay.Initialize(uiDoc);
         glowCursorOverlay.glowBrush = glowBrush;
         glowCursorOverlay.viewCamera = viewCamera;
         glowCursorOverlay.brushSettings = decalSettings;
         glowCursorOverlay.paintInputBlocker = inputBlocker;
+        glowCursorOverlay.Initialize(uiDoc);
         dodgeBurnCursorOverlay.dodgeBurnBrush = dodgeBurnBrush;
         dodgeBurnCursorOverlay.viewCamera = viewCamera;
         dodgeBurnCursorOverlay.brushSettings = decalSettings;
         dodgeBurnCursorOverlay.paintInputBlocker = inputBlocker;
+        dodgeBurnCursorOverlay.Initialize(uiDoc);
         sharpenCursorOverlay.sharpenBrush = sharpenBrush;
         sharpenCursorOverlay.thinBrush = thinBrush;
         sharpenCursorOverlay.viewCamera = viewCamera;
         sharpenCursorOverlay.brushSettings = decalSettings;
         sharpenCursorOverlay.paintInputBlocker = inputBlocker;
+        sharpenCursorOverlay.Initialize(uiDoc);
         smartDeleteCursorOverlay.smartDeleteTool = smartDeleteTool;
         smartDeleteCursorOverlay.viewCamera = viewCamera;
         smartDeleteCursorOverlay.brushSettings = decalSettings;
         smartDeleteCursorOverlay.paintInputBlocker = inputBlocker;
+        smartDeleteCursorOverlay.Initialize(uiDoc);
         // Brush reticles of the crater, sandstorm, snow and terrain tools.
         UIThemeController reticleTheme = Object.FindObjectOfType<UIThemeController>(true);
         CraterCursorOverlay craterCursorOverlay = GetOrAddUI<CraterCursorOverlay>();
@@ -2178,7 +2195,9 @@ public partial class TestSceneSetup : MonoBehaviour
         wireframeOverlay.paintEngine = paintEngine;
         wireframeOverlay.confirmDialog = wireframeConfirmDialog;
         wireframeOverlay.progressDialog = bakeProgressDialog;
+        wireframeOverlay.Initialize(paintEngine);
         normalLinesOverlay.paintEngine = paintEngine;
+        normalLinesOverlay.Initialize(paintEngine);
         gridRealScale.gridRenderer = originGridRenderer;
         viewportToggles.wireframeOverlay = wireframeOverlay;
         viewportToggles.uvSeamOverlay = uvSeamOverlay;
@@ -2278,6 +2297,7 @@ public partial class TestSceneSetup : MonoBehaviour
         plainStrokeChannels.paintEngine = paintEngine;
         plainStrokeChannels.writeMask = channelWriteMask;
         plainStrokeChannels.pbrMode = pbrPaintMode;
+        plainStrokeChannels.Initialize(paintEngine);
         materialFolderImporter.suffixMap = megascansSuffixMap;
         materialFolderImporter.applier = onlineApplier;
         materialFolderImporter.modelImporter = modelImporter;
@@ -2311,6 +2331,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrVerifyChart.studioEnvironment = pbrStudioEnvForCheck;
         selectedSubmeshHighlight.paintEngine = paintEngine;
         selectedSubmeshHighlight.selection = submeshSelection;
+        selectedSubmeshHighlight.Initialize();
         autoSelectPanel.submeshSelection = submeshSelection;
         presentationSettingsPanel.overlay = presentationKeyOverlay;
         presentationKeyOverlay.uiDocument = uiDoc;
@@ -2334,6 +2355,7 @@ public partial class TestSceneSetup : MonoBehaviour
         meshesPanel.submeshSelection = submeshSelection;
         meshesPanel.meshLocate = meshLocateController;
         submeshPriority.paintEngine = paintEngine;
+        submeshPriority.Initialize(paintEngine);
         focusMeshTool.appManager = appManager;
         focusMeshTool.paintEngine = paintEngine;
         focusMeshTool.orbitCamera = orbitCam;
@@ -2508,6 +2530,7 @@ public partial class TestSceneSetup : MonoBehaviour
         blendBridgeLoader.runner = blenderHeadlessRunner;
         blendBridgeLoader.statusBar = statusBar;
         blendBridgeLoader.progress = taskProgressWindow;
+        blendBridgeLoader.Initialize();
         BlendModifierNotice blendModifierNotice = GetOrAddUI<BlendModifierNotice>();
         blendModifierNotice.modelImporter = modelImporter;
         blendModifierNotice.statusBar = statusBar;
@@ -2521,6 +2544,7 @@ public partial class TestSceneSetup : MonoBehaviour
         brushPresetLibrary.settings = decalSettings;
         brushPresetLibrary.bridge = decalBridge;
         brushPresetLibrary.brush = decalBrush;
+        brushPresetLibrary.Initialize();
         cwMenuBarController.shortcuts = keyboardShortcuts;
         cwMenuBarController.copyImage = copyImageController;
         cwMenuBarController.pasteImage = pasteImageController;
@@ -2614,6 +2638,7 @@ public partial class TestSceneSetup : MonoBehaviour
         faceViewNormalController.seamFixBrush = decalBrush;
         faceViewNormalController.statusBar = statusBar;
         faceViewNormalController.channelTargeting = channelGroupTargeting;
+        faceViewNormalController.Initialize(uiDoc, paintEngine, appManager);
         fbxExportMaterialSwap.paintEngine = paintEngine;
         fbxExportMaterialSwap.pbrExporter = pbrExporter;
         fbxExportMaterialSwap.layerManager = layerManager;
@@ -2787,6 +2812,7 @@ public partial class TestSceneSetup : MonoBehaviour
         pbrDisplayDefault.layerManager = layerManager;
         pbrDisplayDefault.channelLayers = channelLayerManager;
         pbrDisplayDefault.baseMaterial = submeshBaseMaterial;
+        pbrDisplayDefault.Initialize();
         pbrDisplayGlow.viewCamera = viewCamera;
         pbrDisplayGlow.paintEngine = paintEngine;
         quiverController.paintEngine = paintEngine;
@@ -3120,6 +3146,7 @@ public partial class TestSceneSetup : MonoBehaviour
             decalManager.brush = decalBrush;
             decalManager.settings = decalSettings;
             decalManager.projector = patternProjector;
+            decalManager.Initialize(uiDoc);
             decalBridge.paintEngine = paintEngine;
             decalBridge.decalBrush = decalBrush;
             decalBridge.surfaceIsland = surfaceIslandShared;
