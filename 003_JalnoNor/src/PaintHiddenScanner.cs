@@ -1,7 +1,5 @@
 // Scans the painted model for paint that lands on hidden parts.
 
-using System;
-using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -10,64 +8,28 @@ using UnityEngine;
 /// hemisphere above it; a point is seen when one of those rays leaves the model without meeting
 /// an opaque part (Transparent parts let rays through).
 /// </summary>
-public class PaintHiddenScanner : MeshMapBaker
+public class PaintHiddenScanner : PaintRayScanner
 {
-    public static readonly Color HiddenColor = Color.black;
-
-    public StatusBarController statusBar;
-    public PaintDiagnosisController diagnosis;
     public int directions = 24;
-    public string lastReport = "";
-    public int triangles, hiddenTriangles, markedTexels;
 
-    float reach;
     Vector3[] hemisphere;
 
     public override string MapName { get { return "Paint Hidden"; } }
-    public override bool NeedsModelColliders { get { return true; } }
 
     protected override void OnBeforeBake(GameObject model)
     {
-        triangles = hiddenTriangles = markedTexels = 0;
-        reach = Mathf.Max(1e-3f, ModelBounds(model).size.magnitude * 2f);
+        base.OnBeforeBake(model);
         hemisphere = Hemisphere(Mathf.Max(4, directions));
     }
 
-    protected override IEnumerator BakeSubmeshRoutine(MeshMapBakeTarget target, int res, Color[] pixels, bool[] written,
-        Action<float, string> onProgress, Action<bool> result)
+    protected override string Report()
     {
-        int[] tris = target.mesh.GetTriangles(target.submesh);
-        Vector3[] v = target.mesh.vertices;
-        Matrix4x4 m = target.transform.localToWorldMatrix;
-        var colors = new Color[tris.Length / 3];
-        for (int t = 0; t < colors.Length; t++)
-        {
-            Vector3 a = m.MultiplyPoint3x4(v[tris[t * 3]]), b = m.MultiplyPoint3x4(v[tris[t * 3 + 1]]), c = m.MultiplyPoint3x4(v[tris[t * 3 + 2]]);
-            Vector3 normal = Vector3.Cross(b - a, c - a);
-            if (normal.sqrMagnitude < 1e-20f) continue;
-            normal.Normalize();
-            triangles++;
-            // Rays leave from inside the model too, so they must meet the inner side of its faces.
-            bool savedBackfaces = Physics.queriesHitBackfaces;
-            Physics.queriesHitBackfaces = true;
-            if (!AllSeen(a, b, c, normal)) { colors[t] = HiddenColor; hiddenTriangles++; }
-            Physics.queriesHitBackfaces = savedBackfaces;
-            if ((t & 63) == 63 && onProgress != null) onProgress((t + 1) / (float)colors.Length, "looking out");
-            if ((t & 63) == 63 && !Synchronous()) yield return null;
-        }
-        markedTexels += PaintDiagnosisController.PaintPolygons(rasterizer, colors, pixels, written);
-        result(true);
-    }
-
-    protected override void OnAfterBake()
-    {
-        lastReport = "Paint Hidden: " + hiddenTriangles + " of " + triangles + " triangles cannot be seen from outside, in part or whole (black, "
+        return "Paint Hidden: " + markedTriangles + " of " + triangles + " triangles cannot be seen from outside, in part or whole (black, "
             + markedTexels + " texels).";
-        if (statusBar != null && diagnosis == null) statusBar.SetStatus(lastReport);
     }
 
-    /// <summary>True when every sample point of the triangle can see out of the model.</summary>
-    bool AllSeen(Vector3 a, Vector3 b, Vector3 c, Vector3 normal)
+    /// <summary>Marks the triangle unless every sample point of it can see out of the model.</summary>
+    protected override bool Marks(Vector3 a, Vector3 b, Vector3 c, Vector3 normal)
     {
         Quaternion frame = Quaternion.FromToRotation(Vector3.up, normal);
         float bias = reach * 1e-5f;
@@ -76,16 +38,10 @@ public class PaintHiddenScanner : MeshMapBaker
         {
             bool seen = false;
             for (int d = 0; d < hemisphere.Length && !seen; d++)
-                seen = !Blocked(p + normal * bias, frame * hemisphere[d]);
-            if (!seen) return false;
+                seen = !Blocked(p + normal * bias, frame * hemisphere[d], reach);
+            if (!seen) return true;
         }
-        return true;
-    }
-
-    bool Blocked(Vector3 origin, Vector3 dir)
-    {
-        if (diagnosis != null) return diagnosis.Blocked(origin, dir, reach);
-        return Physics.Raycast(origin, dir, reach);
+        return false;
     }
 
     /// <summary>Directions over the +Y hemisphere, straight up first, then a golden-angle spiral.</summary>
