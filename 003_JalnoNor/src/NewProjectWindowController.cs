@@ -34,6 +34,7 @@ public class NewProjectWindowController : MonoBehaviour
     public SphericalPainterController spherical;
     public FabricController fabric;
     public JalnoNor.Planet.PlanetController planet;
+    public CraterController crater;
     public JalnoNor.Roller.RollerController roller;
     public JalnoNor.Ornament.OrnamentController ornament;
     public JalnoNor.Leaf.LeafController leaf;
@@ -66,6 +67,7 @@ public class NewProjectWindowController : MonoBehaviour
         AddCard("np-box-btn", "Box", OnBox);
         AddCard("np-sphere-btn", "Sphere", OnSphere);
         AddCard("np-ninesquare-btn", "Nine Square", OnNineSquare);
+        AddCard("np-canvas2d-btn", "2D Canvas", OnCanvas2D);
         AddCard("np-polytoria-btn", "Polytoria Avatar", OnPolytoria);
         AddCard("np-roblox-btn", "Roblox R6 Avatar", OnRoblox);
         AddCard("np-r15-btn", "Roblox R15 Avatar", OnRobloxR15);
@@ -78,6 +80,7 @@ public class NewProjectWindowController : MonoBehaviour
         AddCard("np-photopbr-btn", "PBR From Photo", OnPhotoPbr);
         AddCard("np-fabric-btn", "Fabric", OnFabric);
         AddCard("np-leaf-btn", "Leaf", OnLeaf);
+        AddCard("np-crater-btn", "Crater", OnCrater);
         AddCard("np-planet-btn", "Planet", OnPlanet);
         AddCard("np-ornament-btn", "Ornament", OnOrnament);
         AddCard("np-roller-btn", "Roller", OnRoller);
@@ -250,9 +253,18 @@ public class NewProjectWindowController : MonoBehaviour
     public void OnIcon() { SetOpen(false); if (iconBuilder != null) iconBuilder.OpenIcon(); }
     public void OnFabric() { SetOpen(false); if (fabric != null) fabric.OpenFabric(); }
     public void OnLeaf() { SetOpen(false); if (leaf != null) leaf.OpenLeaf(); }
+    public void OnCrater() { SetOpen(false); if (crater != null) crater.OpenCrater(); }
     public void OnPlanet() { SetOpen(false); if (planet != null) planet.OpenPlanet(); }
     public void OnOrnament() { SetOpen(false); if (ornament != null) ornament.OpenOrnament(); }
     public void OnRoller() { SetOpen(false); if (roller != null) roller.OpenRoller(); }
+
+    // 2D Canvas asks for the document size first; the dialog makes the document on Create.
+    public void OnCanvas2D()
+    {
+        SetOpen(false);
+        Flat2DNewDocumentDialog dialog = FindObjectOfType<Flat2DNewDocumentDialog>(true);
+        if (dialog != null) dialog.Show();
+    }
 
     // Mesh From Photo starts on Square, then selects the tool with its settings open.
     public void OnPhotoMesh()

@@ -2592,6 +2592,7 @@ public partial class TestSceneSetup : MonoBehaviour
         craterController.statusBar = statusBar;
         craterController.paintEngine = paintEngine;
         craterController.layerManager = layerManager;
+        newProjectWindow.crater = craterController;
         craterGroundPainter.layerManager = layerManager;
         craterOptionBar.uiDocument = uiDoc;
         craterOptionBar.tool = craterTool;
