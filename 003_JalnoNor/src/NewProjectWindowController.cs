@@ -39,6 +39,12 @@ public class NewProjectWindowController : MonoBehaviour
     public JalnoNor.Leaf.LeafController leaf;
     public IconBuilderController iconBuilder;
     public PhotoMaterialTool photoMaterialTool;
+    public ClipboardStarterController clipboardStarter;
+    // The File menu's LightMesh, New Terrain and New Trim Room run on these too.
+    public GrayscaleHeightmapPanel heightmapPanel;
+    public TerrainBuilderTool terrainTool;
+    public TrimSheetTool trimSheetTool;
+    public StarterCameraFramer starterCameraFramer;
 
     VisualElement overlay;
     VisualElement starterList;
@@ -62,6 +68,7 @@ public class NewProjectWindowController : MonoBehaviour
         starterList = overlay.Q("np-starter-list");
 
         AddCard("np-import-btn", "Import", OpenImportDialog);
+        AddCard("np-clipboard-btn", "Clipboard", OnClipboard);
         AddCard("np-square-btn", "Square", OnSquare);
         AddCard("np-box-btn", "Box", OnBox);
         AddCard("np-sphere-btn", "Sphere", OnSphere);
@@ -76,6 +83,9 @@ public class NewProjectWindowController : MonoBehaviour
         AddCard("np-icon-btn", "Icon", OnIcon);
         AddCard("np-photomesh-btn", "Mesh From Photo", OnPhotoMesh);
         AddCard("np-photopbr-btn", "PBR From Photo", OnPhotoPbr);
+        AddCard("np-lightmesh-btn", "LightMesh", OnLightMesh);
+        AddCard("np-terrain-btn", "Terrain", OnTerrain);
+        AddCard("np-trimsheet-btn", "Trim Sheet", OnTrimSheet);
         AddCard("np-fabric-btn", "Fabric", OnFabric);
         AddCard("np-leaf-btn", "Leaf", OnLeaf);
         AddCard("np-planet-btn", "Planet", OnPlanet);
@@ -253,6 +263,31 @@ public class NewProjectWindowController : MonoBehaviour
     public void OnPlanet() { SetOpen(false); if (planet != null) planet.OpenPlanet(); }
     public void OnOrnament() { SetOpen(false); if (ornament != null) ornament.OpenOrnament(); }
     public void OnRoller() { SetOpen(false); if (roller != null) roller.OpenRoller(); }
+    public void OnLightMesh() { SetOpen(false); if (heightmapPanel != null) heightmapPanel.SetOpen(true); }
+
+    // Terrain and Trim Sheet arm the camera framer before the object is made, as the File menu does.
+    public void OnTerrain()
+    {
+        SetOpen(false);
+        if (starterCameraFramer != null) starterCameraFramer.Arm();
+        if (terrainTool != null) terrainTool.NewTerrainAndSelect();
+    }
+
+    public void OnTrimSheet()
+    {
+        SetOpen(false);
+        if (starterCameraFramer != null) starterCameraFramer.Arm();
+        if (trimSheetTool != null) trimSheetTool.NewRoomAndSelect();
+    }
+
+    // A copied picture becomes a plane; with none, the status bar says so.
+    public void OnClipboard()
+    {
+        SetOpen(false);
+        if (clipboardStarter == null || clipboardStarter.TryStartFromClipboard()) return;
+        StatusBarController bar = FindObjectOfType<StatusBarController>(true);
+        if (bar != null) bar.SetWarning("The clipboard has no picture: copy one first.");
+    }
 
     // Mesh From Photo starts on Square, then selects the tool with its settings open.
     public void OnPhotoMesh()

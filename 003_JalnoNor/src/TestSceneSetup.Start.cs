@@ -1365,6 +1365,11 @@ public partial class TestSceneSetup : MonoBehaviour
         newProjectWindow.helpLinks = newProjectHelpLinks;
         newProjectWindow.helpIcons = newProjectHelpIcons;
         newProjectWindow.footer = newProjectFooterBar;
+        newProjectWindow.clipboardStarter = clipboardStarter;
+        newProjectWindow.heightmapPanel = grayscaleHeightmapPanel;
+        newProjectWindow.terrainTool = terrainBuilderTool;
+        newProjectWindow.trimSheetTool = trimSheetTool;
+        newProjectWindow.starterCameraFramer = starterCameraFramer;
         starterCameraFramer.appManager = appManager;
         starterCameraFramer.orbitCamera = orbitCam;
         flat2DDocument.appManager = appManager;
