@@ -40,6 +40,12 @@ public class NewProjectWindowController : MonoBehaviour
     public JalnoNor.Leaf.LeafController leaf;
     public IconBuilderController iconBuilder;
     public PhotoMaterialTool photoMaterialTool;
+    public ClipboardStarterController clipboardStarter;
+    // The File menu's LightMesh, New Terrain and New Trim Room run on these too.
+    public GrayscaleHeightmapPanel heightmapPanel;
+    public TerrainBuilderTool terrainTool;
+    public TrimSheetTool trimSheetTool;
+    public StarterCameraFramer starterCameraFramer;
 
     VisualElement overlay;
     VisualElement starterList;
@@ -63,6 +69,7 @@ public class NewProjectWindowController : MonoBehaviour
         starterList = overlay.Q("np-starter-list");
 
         AddCard("np-import-btn", "Import", OpenImportDialog);
+        AddCard("np-clipboard-btn", "Clipboard", OnClipboard);
         AddCard("np-square-btn", "Square", OnSquare);
         AddCard("np-box-btn", "Box", OnBox);
         AddCard("np-sphere-btn", "Sphere", OnSphere);
@@ -78,6 +85,9 @@ public class NewProjectWindowController : MonoBehaviour
         AddCard("np-icon-btn", "Icon", OnIcon);
         AddCard("np-photomesh-btn", "Mesh From Photo", OnPhotoMesh);
         AddCard("np-photopbr-btn", "PBR From Photo", OnPhotoPbr);
+        AddCard("np-lightmesh-btn", "LightMesh", OnLightMesh);
+        AddCard("np-terrain-btn", "Terrain", OnTerrain);
+        AddCard("np-trimsheet-btn", "Trim Sheet", OnTrimSheet);
         AddCard("np-fabric-btn", "Fabric", OnFabric);
         AddCard("np-leaf-btn", "Leaf", OnLeaf);
         AddCard("np-crater-btn", "Crater", OnCrater);
@@ -257,6 +267,31 @@ public class NewProjectWindowController : MonoBehaviour
     public void OnPlanet() { SetOpen(false); if (planet != null) planet.OpenPlanet(); }
     public void OnOrnament() { SetOpen(false); if (ornament != null) ornament.OpenOrnament(); }
     public void OnRoller() { SetOpen(false); if (roller != null) roller.OpenRoller(); }
+    public void OnLightMesh() { SetOpen(false); if (heightmapPanel != null) heightmapPanel.SetOpen(true); }
+
+    // Terrain and Trim Sheet arm the camera framer before the object is made, as the File menu does.
+    public void OnTerrain()
+    {
+        SetOpen(false);
+        if (starterCameraFramer != null) starterCameraFramer.Arm();
+        if (terrainTool != null) terrainTool.NewTerrainAndSelect();
+    }
+
+    public void OnTrimSheet()
+    {
+        SetOpen(false);
+        if (starterCameraFramer != null) starterCameraFramer.Arm();
+        if (trimSheetTool != null) trimSheetTool.NewRoomAndSelect();
+    }
+
+    // A copied picture becomes a plane; with none, the status bar says so.
+    public void OnClipboard()
+    {
+        SetOpen(false);
+        if (clipboardStarter == null || clipboardStarter.TryStartFromClipboard()) return;
+        StatusBarController bar = FindObjectOfType<StatusBarController>(true);
+        if (bar != null) bar.SetWarning("The clipboard has no picture: copy one first.");
+    }
 
     // 2D Canvas asks for the document size first; the dialog makes the document on Create.
     public void OnCanvas2D()
