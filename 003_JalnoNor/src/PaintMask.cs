@@ -15,6 +15,8 @@ public class PaintMask : MonoBehaviour
     public PaintEngine paintEngine;
     public LayerManager layerManager;
     public MaskHistory history;
+    /// <summary>The Edit Selection: while it is enforcing, restores also keep the snapshot outside it.</summary>
+    public SelectionMask selectionMask;
     public Shader maskRestoreShader;
     /// <summary>Mask size for a part whose layer size is unknown.</summary>
     public int fallbackResolution = 2048;
@@ -33,7 +35,7 @@ public class PaintMask : MonoBehaviour
 
     private readonly List<Texture2D[]> slots = new List<Texture2D[]>();
 
-    public bool HasAnyMask { get { return hasTape && !suspended; } }
+    public bool HasAnyMask { get { return (hasTape && !suspended) || (selectionMask != null && selectionMask.Enforcing); } }
     public int SubmeshCount { get { EnsureMasks(); return maskRTs.Count; } }
     public int MaskSlotCount { get { return slots.Count; } }
 
@@ -168,10 +170,11 @@ public class PaintMask : MonoBehaviour
         RestoreMaskedLayerByIndex(IndexOf(pm), snapshot, target);
     }
 
-    /// <summary>target = lerp(target, snapshot, mask * tapeStrength), texel by texel (mask sampled to the target's size).</summary>
+    /// <summary>The selection keeps the snapshot outside it; then target = lerp(target, snapshot, mask * tapeStrength), texel by texel (mask sampled to the target's size).</summary>
     public void RestoreMaskedLayerByIndex(int index, RenderTexture snapshot, RenderTexture target)
     {
-        if (!HasAnyMask || snapshot == null || target == null) return;
+        if (selectionMask != null) selectionMask.Restore(index, snapshot, target);
+        if (!hasTape || suspended || snapshot == null || target == null) return;
         RenderTexture maskRT = GetMaskRTByIndex(index);
         if (maskRT == null) return;
         Texture2D mask = PartMaskTextures.Read(maskRT);

@@ -2893,6 +2893,7 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionMask.store = selectionStore;
         selectionMask.mover = selectionMover;
         selectionMask.paintMask = paintMask;
+        paintMask.selectionMask = selectionMask;
         selectionMask.layerManager = layerManager;
         selectionMask.paintEngine = paintEngine;
         selectionMask.viewCamera = viewCamera;
