@@ -93,7 +93,6 @@ public class ColliderBakeDialogController : MonoBehaviour
     public void SetStep(string text)
     {
         if (stepLabel != null) stepLabel.text = text ?? "";
-        if (statusBar != null && !string.IsNullOrEmpty(text)) statusBar.SetStatus(text);
     }
 
     /// <summary>Shows the outcome, then closes after a moment.</summary>

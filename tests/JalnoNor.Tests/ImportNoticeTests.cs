@@ -2,6 +2,7 @@ using System.IO;
 using TriLibCore;
 using TriLibCore.General;
 using UnityEngine;
+using UnityEngine.UIElements;
 using XDPaint;
 using Xunit;
 
@@ -115,6 +116,27 @@ public class ImportNoticeTests
         Directory.Delete(content, true);
         Assert.Equal(0, code);
         Assert.Contains("[LightWave] LightWave3D Content Directory Detected - " + content + " (found: Objects, Images, Scenes)", output);
+    }
+
+    [Fact]
+    public void ALoadNoticeStaysOnTheStatusLineWhileTheLoadDialogShowsItsStep()
+    {
+        var go = new GameObject("notice test");
+        var doc = go.AddComponent<UIDocument>();
+        doc.rootVisualElement.Add(new Label { name = "status-label" });
+        var statusBar = go.AddComponent<StatusBarController>();
+        statusBar.Initialize(doc, go.AddComponent<AppManager>());
+        // Joined as the scene's start joins them.
+        var dialog = go.AddComponent<ColliderBakeDialogController>();
+        dialog.Initialize(doc, statusBar);
+        dialog.Show();
+        statusBar.SetStatus(LwoContentAnnouncer.DetectedMessage);
+
+        dialog.SetStep("Waiting for the paint resolution choice...");
+
+        Assert.Equal(LwoContentAnnouncer.DetectedMessage, doc.rootVisualElement.Q<Label>("status-label").text);
+        Assert.Contains(doc.rootVisualElement.Q("collider-bake-overlay").Query<Label>().ToList(),
+            l => l.text == "Waiting for the paint resolution choice...");
     }
 
     // An LWO2 file: one quad on one layer (TAGS, LAYR, PNTS, a TXUV map, POLS, PTAG, SURF with COLR).
