@@ -211,13 +211,15 @@ public static class FastObjImporter
             else if (current != null && importTextures && p[0] == "map_Kd" && p.Length >= 2)
             {
                 // The file name is the rest of the line (it may hold spaces), else the last word after options.
-                string texPath = Path.Combine(folder, p[1][0] != '-' ? line.Substring(6).Trim() : p[p.Length - 1]);
+                string reference = p[1][0] != '-' ? line.Substring(6).Trim() : p[p.Length - 1];
+                string texPath = Path.Combine(folder, reference);
                 if (!File.Exists(texPath)) continue;
                 Texture2D t = new Texture2D(2, 2);
                 if (t.LoadImage(File.ReadAllBytes(texPath)))
                 {
                     t.name = Path.GetFileNameWithoutExtension(texPath);
                     current.mainTexture = t;
+                    UdimTextureSourceTable.RegisterStatic(t, reference, texPath, folder, "obj");
                 }
             }
         }

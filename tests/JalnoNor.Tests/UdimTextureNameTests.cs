@@ -41,4 +41,28 @@ public class UdimTextureNameTests
         Assert.Contains("map_Kd udim_MP_udimmat_BaseColor.1001.png\n", File.ReadAllText(Path.Combine(folder, "udim (2).mtl")));
         Directory.Delete(folder, true);
     }
+
+    [Fact]
+    public void ReopenedObjBindsTile1002ToItsSiblingFile()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "udim-reopen-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Texture2D red = new Texture2D(2, 2), blue = new Texture2D(2, 2);
+        red.SetPixels(new[] { Color.red, Color.red, Color.red, Color.red });
+        blue.SetPixels(new[] { Color.blue, Color.blue, Color.blue, Color.blue });
+        File.WriteAllBytes(Path.Combine(folder, "m_BaseColor.1001.png"), red.EncodeToPNG());
+        File.WriteAllBytes(Path.Combine(folder, "m_BaseColor.1002.png"), blue.EncodeToPNG());
+        File.WriteAllText(Path.Combine(folder, "m.mtl"), "newmtl m\nmap_Kd m_BaseColor.1001.png\n");
+        File.WriteAllText(Path.Combine(folder, "m.obj"), "mtllib m.mtl\nv 0 0 0\nv 1 0 0\nv 0 1 0\nusemtl m\nf 1 2 3\n");
+        UdimTextureSourceTable table = new GameObject("sources").AddComponent<UdimTextureSourceTable>();
+        // Loaded as ModelImporter.LoadObjFast loads it.
+        GameObject model = FastObjImporter.Load(Path.Combine(folder, "m.obj"), null, false, FastObjImporter.AxisConversion.FlipX, true);
+
+        string outcome;
+        Texture tile = UdimTileTextureBinder.ResolveTileTexture(model.GetComponentInChildren<Renderer>().sharedMaterial.mainTexture, 1002, null, table, null, null, out outcome);
+
+        Assert.Equal("bound", outcome);
+        Assert.Equal(Color.blue, ((Texture2D)tile).GetPixel(0, 0));
+        Directory.Delete(folder, true);
+    }
 }
