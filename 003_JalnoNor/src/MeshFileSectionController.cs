@@ -10,6 +10,7 @@ using UnityEngine.UIElements;
 public class MeshFileSectionController : MonoBehaviour
 {
     public AppManager appManager;
+    public FileInfoWindowController fileInfo;
 
     private Label nameLabel;
     private Label folderLabel;
@@ -43,6 +44,9 @@ public class MeshFileSectionController : MonoBehaviour
         copyButton = new Button(CopyPath) { text = "Copy Path", tooltip = "Copy the model file's full path." };
         copyButton.AddToClassList("tbtn");
         box.Add(copyButton);
+        Button infoButton = new Button(OpenFileInfo) { text = "File Info", tooltip = "Show the model file, its size and its materials' maps." };
+        infoButton.AddToClassList("tbtn");
+        box.Add(infoButton);
         host.Insert(0, box);
 
         if (appManager != null) appManager.OnStateChanged += HandleStateChanged;
@@ -74,5 +78,10 @@ public class MeshFileSectionController : MonoBehaviour
     {
         string path = CurrentPath;
         if (!string.IsNullOrEmpty(path)) GUIUtility.systemCopyBuffer = path;
+    }
+
+    void OpenFileInfo()
+    {
+        if (fileInfo != null) fileInfo.Open();
     }
 }

@@ -181,12 +181,18 @@ public partial class TestSceneSetup : MonoBehaviour
             texBtn.tooltip = "Export the painted grass card as a transparent cutout PNG";
             texBtn.AddToClassList("uv-nav-btn");
 
+            Button setBtn = new Button(() => { if (grassExportDialog != null) grassExportDialog.Show(); });
+            setBtn.name = "uv-grass-set-btn";
+            setBtn.text = "Grass Set...";
+            setBtn.tooltip = "Export the grass card as a full texture set for the selected engine";
+            setBtn.AddToClassList("uv-nav-btn");
+
             int insertIdxG = uvSaveBtn.parent.IndexOf(uvSaveBtn);
-            // Both buttons go in at the same index, and the later insert pushes the earlier one
-            // right. The texture button therefore ends up left of the mesh button. Swap these two
-            // calls to swap their order on screen.
+            // The buttons go in at the same index, and each later insert pushes the earlier ones
+            // right. On screen they read set, texture, mesh. Swap these calls to swap their order.
             uvSaveBtn.parent.Insert(insertIdxG, meshBtn);
             uvSaveBtn.parent.Insert(insertIdxG, texBtn);
+            uvSaveBtn.parent.Insert(insertIdxG, setBtn);
         }
     }
 

@@ -1377,6 +1377,7 @@ public partial class TestSceneSetup : MonoBehaviour
         fileInfoWindow.seeder = importedPbrChannelSeeder;
         fileInfoWindow.paintEngine = paintEngine;
         fileInfoWindow.fbxNodes = fbxTextureNodeCapture;
+        meshFileSection.fileInfo = fileInfoWindow;
         normalSmoothPanel.smoother = meshNormalSmoother;
         normalSmoothPanel.appManager = appManager;
         normalSmoothPanel.modelImporter = modelImporter;

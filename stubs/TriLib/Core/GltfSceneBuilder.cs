@@ -11,8 +11,9 @@ namespace TriLibCore
     /// Makes one GameObject per node of the default scene (placed by its local transform) and, for
     /// a node with a mesh, a mesh with one material slot per triangle primitive: positions,
     /// normals and the first two UV sets, the file's vertices kept as they are. Each material gets its
-    /// base colour, and its textures go through the texture loader from the image data the file
-    /// holds. glTF is right-handed with the UV origin at the top: X is mirrored and V flipped.
+    /// base colour (and its metallic, roughness and normal-scale factors where those maps are), and its
+    /// textures go through the texture loader from the image data the file holds. glTF is
+    /// right-handed with the UV origin at the top: X is mirrored and V flipped.
     /// </summary>
     internal static class GltfSceneBuilder
     {
@@ -53,7 +54,18 @@ namespace TriLibCore
                         texture.DataStream = new MemoryStream(image.Content.Content.ToArray(), false);
                         textures.Add(channel.Texture, texture);
                     }
-                    TextureLoader.Apply(context, pair.Value, unityMaterial, texture, TextureLoader.TypeOf(channel.Key));
+                    // The metallic-roughness map is one texture (roughness in G, metallic in B) for the metallic slot, with its factors.
+                    var metallicRoughness = channel.Key == "MetallicRoughness";
+                    if (metallicRoughness && unityMaterial != null)
+                    {
+                        unityMaterial.SetFloat("_Metallic", channel.GetFactor("MetallicFactor"));
+                        unityMaterial.SetFloat("_Glossiness", 1f - channel.GetFactor("RoughnessFactor"));
+                    }
+                    if (channel.Key == "Normal" && unityMaterial != null)
+                    {
+                        unityMaterial.SetFloat("_BumpScale", channel.GetFactor("NormalScale"));
+                    }
+                    TextureLoader.Apply(context, pair.Value, unityMaterial, texture, metallicRoughness ? TriLibCore.General.TextureType.Metalness : TextureLoader.TypeOf(channel.Key));
                 }
             }
             return root;
