@@ -6,7 +6,8 @@ using UnityEngine.UIElements;
 /// <summary>
 /// A modal card with one button per texture size. The choice is remembered as the preferred size and,
 /// for a model, written to <see cref="PaintEngine.paintResolutionOverride"/>; loaders wait while
-/// <see cref="IsAwaiting"/>. Cancelling keeps the current (or remembered) size.
+/// <see cref="IsAwaiting"/>. Keep Current keeps the current size of a model; a fresh canvas gets the
+/// remembered (else the suggested) size, saving no new preference.
 /// </summary>
 public class ResolutionChoiceDialogController : MonoBehaviour
 {
@@ -21,6 +22,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
     private VisualElement buttonRow;
     private Action<int> onChosen;
     private bool awaiting;
+    private int keepPx;
 
     public bool IsAwaiting { get { return awaiting; } }
 
@@ -33,7 +35,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
     /// <summary>Asks for the size of a new blank canvas; <paramref name="chosen"/> receives the pixels.</summary>
     public void ShowForFreshCanvas(int defaultPx, Action<int> chosen)
     {
-        Show("Paint resolution for the new canvas:", defaultPx > 0 ? defaultPx : UserPreferences.GetPaintResolution(DefaultSize), chosen);
+        Show("Paint resolution for the new canvas:", defaultPx > 0 ? defaultPx : UserPreferences.GetPaintResolution(DefaultSize), chosen, true);
     }
 
     /// <summary>Asks for the paint size of an imported model; the answer goes to the paint engine.</summary>
@@ -44,7 +46,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         {
             if (paintEngine == null) paintEngine = FindObjectOfType<PaintEngine>(true);
             if (paintEngine != null) paintEngine.paintResolutionOverride = px;
-        });
+        }, false);
     }
 
     public void CancelIfShowing()
@@ -53,7 +55,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         Finish(0);
     }
 
-    private void Show(string text, int suggested, Action<int> chosen)
+    private void Show(string text, int suggested, Action<int> chosen, bool keepAnswers)
     {
         if (awaiting) Finish(0);
         onChosen = chosen;
@@ -68,6 +70,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         message.text = text;
         buttonRow.Clear();
         int pick = Nearest(suggested);
+        keepPx = keepAnswers ? UserPreferences.GetPaintResolution(pick) : 0;
         for (int i = 0; i < Sizes.Length; i++)
         {
             int px = Sizes[i];
@@ -80,7 +83,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         overlay.BringToFront();
     }
 
-    private void Finish(int px)
+    private void Finish(int px, bool save = true)
     {
         awaiting = false;
         if (overlay != null) overlay.style.display = DisplayStyle.None;
@@ -88,7 +91,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         onChosen = null;
         if (px > 0)
         {
-            UserPreferences.SavePaintResolution(px);
+            if (save) UserPreferences.SavePaintResolution(px);
             if (cb != null) cb(px);
         }
     }
@@ -121,7 +124,7 @@ public class ResolutionChoiceDialogController : MonoBehaviour
         buttonRow.style.flexDirection = FlexDirection.Row;
         buttonRow.style.marginTop = 10f;
         card.Add(buttonRow);
-        Button cancel = new Button(() => Finish(0)) { text = "Keep Current" };
+        Button cancel = new Button(() => Finish(keepPx, false)) { text = "Keep Current" };
         cancel.style.marginTop = 10f;
         card.Add(cancel);
         overlay.Add(card);
