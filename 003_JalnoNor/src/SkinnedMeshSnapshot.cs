@@ -5,7 +5,8 @@ using UnityEngine;
 /// <summary>
 /// Posed copies of the loaded model's skinned meshes. A skinned renderer's shared mesh is the
 /// bind pose; raycasts, colliders, outlines and welds need the pose on screen, so each skinned
-/// renderer gets a baked mesh, re-baked while the animation plays or on RefreshNow.
+/// renderer gets a baked mesh, re-baked while the animation plays, when a sample or a stop changes
+/// the pose, or on RefreshNow.
 /// poseVersion counts the re-bakes and OnSnapshotsRebuilt announces them.
 /// </summary>
 public class SkinnedMeshSnapshot : MonoBehaviour
@@ -22,14 +23,6 @@ public class SkinnedMeshSnapshot : MonoBehaviour
 
     private readonly Dictionary<SkinnedMeshRenderer, Mesh> posed = new Dictionary<SkinnedMeshRenderer, Mesh>();
 
-    /// <summary>The scene has no saved objects, so the snapshot makes itself after the scene loads.</summary>
-    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-    public static void AutoCreate()
-    {
-        if (Instance != null || FindObjectOfType<SkinnedMeshSnapshot>(true) != null) return;
-        new GameObject("SkinnedMeshSnapshot").AddComponent<SkinnedMeshSnapshot>();
-    }
-
     void Awake()
     {
         if (Instance == null) Instance = this;
@@ -37,12 +30,13 @@ public class SkinnedMeshSnapshot : MonoBehaviour
 
     void Start()
     {
-        AppManager app = FindObjectOfType<AppManager>(true);
-        if (app != null && app.skinnedSnapshot == null) app.skinnedSnapshot = this;
+        if (modelAnimation == null) modelAnimation = FindObjectOfType<ModelAnimationController>(true);
+        if (modelAnimation != null) modelAnimation.OnPoseChanged += RefreshNow;
     }
 
     void OnDestroy()
     {
+        if (modelAnimation != null) modelAnimation.OnPoseChanged -= RefreshNow;
         ReleaseAll();
         if (Instance == this) Instance = null;
     }
