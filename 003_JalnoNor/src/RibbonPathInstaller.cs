@@ -3,8 +3,9 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// Builds the track tool with its store, brush library, baker (with fill renderer and fill
-/// owners), undo, stay-on-surface helper, overlay, option bar and project sync on one object and wires them to each
+/// Builds the track tool with its store, brush library, baker (with fill renderer, fill
+/// owners, kit builder, piece lock and steep reach), undo, stay-on-surface helper, overlay, option bar (with its Kit
+/// and Tick Marks sections), see-through alpha and project sync on one object and wires them to each
 /// other and to the app's components. <see cref="Install"/> reuses a wired installer already
 /// in the scene, so repeated installs never add a second set.
 /// </summary>
@@ -54,6 +55,13 @@ public class RibbonPathInstaller : MonoBehaviour
         baker.library = library;
         baker.fill = fill;
         baker.fillOwners = fillOwners;
+        baker.kit = Add<RibbonKitBuilder>();
+        baker.kit.library = library;
+        baker.pieceLock = Add<PathPieceLock>();
+        baker.pieceLock.paintEngine = paintEngine;
+        baker.pieceLock.submeshVisibility = submeshVisibility;
+        baker.steepReach = Add<RibbonSteepReach>();
+        baker.steepReach.pieceLock = baker.pieceLock;
 
         tool = Add<RibbonPathTool>();
         tool.uiDocument = uiDoc;
@@ -93,6 +101,28 @@ public class RibbonPathInstaller : MonoBehaviour
         optionBar.theme = FindObjectOfType<UIThemeController>(true);
         optionBar.tool = tool;
         tool.optionBar = optionBar;
+        // The Kit and Tick Marks sections join the sidebar page, which is built on the first Track pick.
+        optionBar.kitPanel = Add<RibbonKitPanel>();
+        optionBar.kitPanel.tool = tool;
+        optionBar.kitPanel.library = library;
+        optionBar.kitPanel.theme = optionBar.theme;
+        TickMarksBrushMaker tickMaker = Add<TickMarksBrushMaker>();
+        tickMaker.library = library;
+        tickMaker.store = store;
+        tickMaker.tool = tool;
+        optionBar.tickPanel = Add<TickMarksPanel>();
+        optionBar.tickPanel.tool = tool;
+        optionBar.tickPanel.maker = tickMaker;
+        optionBar.tickPanel.theme = optionBar.theme;
+
+        RibbonPathTrackAlpha trackAlpha = Add<RibbonPathTrackAlpha>();
+        trackAlpha.tool = tool;
+        trackAlpha.store = store;
+        trackAlpha.library = library;
+        trackAlpha.baker = baker;
+        trackAlpha.fill = fill;
+        trackAlpha.fillOwners = fillOwners;
+        trackAlpha.paintEngine = paintEngine;
         wired = true;
     }
 

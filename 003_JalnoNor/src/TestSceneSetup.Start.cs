@@ -3187,6 +3187,19 @@ public partial class TestSceneSetup : MonoBehaviour
         // Circle Track and Mecha Line build on the shared track pieces.
         RibbonPathInstaller track = RibbonPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, modelImporter,
             orbitCam, inputBlocker, statusBar, toolsPanel, submeshVisibilityController);
+        // The one Vector layer holds tracks, vines and decals; the propagator repaints the entries above a re-bake.
+        VectorLayer vectorLayer = GetOrAddBackend<VectorLayer>();
+        vectorLayer.paintEngine = paintEngine;
+        vectorLayer.layerManager = layerManager;
+        vectorLayer.channelLayers = channelLayerManager;
+        vectorLayer.trackTool = track.tool;
+        vectorLayer.vineTool = vinePathTool;
+        vectorLayer.decalTool = pbrDecalTool;
+        VectorStackPropagator vectorStackPropagator = GetOrAddBackend<VectorStackPropagator>();
+        vectorStackPropagator.stack = vectorStack;
+        vectorStackPropagator.paintEngine = paintEngine;
+        vectorStackPropagator.projectManager = projectManager;
+        vectorStackPropagator.appManager = appManager;
         CircleTrackInstaller circleTrack = CircleTrackInstaller.Install(uiRoot, uiDoc, track, modelImporter, orbitCam,
             inputBlocker, statusBar, toolsPanel);
         MechaLineInstaller mechaLine = MechaLineInstaller.Install(uiRoot, uiDoc, track, paintEngine, modelImporter,
