@@ -615,6 +615,7 @@ public partial class TestSceneSetup : MonoBehaviour
         ghostCursor = GetOrAddUI<GhostCursor>();
         ghostCursor.viewCamera = orbitCam.GetComponent<Camera>();
         ghostCursor.ghostTool = ghostTool;
+        ghostCursor.brushSettings = decalSettings;
 
         // Lasso.
         var lassoSelect = GetOrAddUI<LassoSelectController>();
@@ -643,6 +644,7 @@ public partial class TestSceneSetup : MonoBehaviour
         toolsPanel.multiverseBrush = multiverseBrush;
         // multiverseOccluder comes from a field and may still be null if set up later.
         multiverseBrush.occluder = multiverseOccluder;
+        multiverseBrush.corrCache = multiverseCorrCache;
 
         // Hover overlay reacting to the Multiverse Brush.
         multiverseHover = AddBackend<MultiverseHoverOverlay>();

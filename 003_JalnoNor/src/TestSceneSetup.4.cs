@@ -894,6 +894,7 @@ public partial class TestSceneSetup : MonoBehaviour
         idealTexelMode.painter = idealTexelsPainter;
         idealTexelMode.calibrator = idealTexelCalibrator;
         idealTexelMode.modeController = modeController;
+        idealTexelMode.statusBar = statusBar;
         idealTexelMode.Initialize(uiDoc, toolsPanel);
 
         // Auspex — draw-to-measure tool.

@@ -2477,6 +2477,9 @@ public partial class TestSceneSetup : MonoBehaviour
         featherFactory.layerManager = layerManager;
         featherFactory.textureExporter = textureExporter;
         featherFactory.hairLines = hairLinesStore;
+        featherFactory.baker.hairBrush = hairBrushTool;
+        featherFactory.baker.hairLines = hairLinesStore;
+        featherFactory.baker.viewCascade = pbrViewCascade;
         furFactory.uiDocument = uiDoc;
         furFactory.referenceController = referenceImages;
         furFactory.textureLibrary = textureLibrary;
@@ -2837,11 +2840,15 @@ public partial class TestSceneSetup : MonoBehaviour
         runtimeCameraAnimator.targetCamera = viewCamera;
         cameraTimelineUI.animator = runtimeCameraAnimator;
         gameViewController.targetCamera = viewCamera;
+        SandstormRim sandstormRim = sandstormMeshBuilder.gameObject.AddComponent<SandstormRim>();
+        sandstormRim.field = sandstormField;
         sandstormCorners.field = sandstormField;
+        sandstormCorners.rim = sandstormRim;
         sandstormField.paintEngine = paintEngine;
         sandstormField.corners = sandstormCorners;
         sandstormMeshBuilder.field = sandstormField;
         sandstormMeshBuilder.look = sandstormLook;
+        sandstormMeshBuilder.rim = sandstormRim;
         sandstormOptionBar.uiDocument = uiDoc;
         sandstormOptionBar.tool = sandstormTool;
         sandstormOptionBar.decalSettings = decalSettings;
@@ -2855,6 +2862,7 @@ public partial class TestSceneSetup : MonoBehaviour
         sandstormPainter.statusBar = statusBar;
         sandstormSmoother.field = sandstormField;
         sandstormSmoother.meshBuilder = sandstormMeshBuilder;
+        sandstormSmoother.rim = sandstormRim;
         sandstormTool.appManager = appManager;
         sandstormTool.viewCamera = viewCamera;
         sandstormTool.paintEngine = paintEngine;
@@ -2941,8 +2949,11 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionPicker.paintInputBlocker = inputBlocker;
         skyboxBackgroundController.viewCamera = viewCamera;
         snowField.paintEngine = paintEngine;
+        SnowRim snowRim = snowMeshBuilder.gameObject.AddComponent<SnowRim>();
+        snowRim.field = snowField;
         snowMeshBuilder.field = snowField;
         snowMeshBuilder.look = snowLook;
+        snowMeshBuilder.rim = snowRim;
         snowOptionBar.uiDocument = uiDoc;
         snowOptionBar.tool = snowTool;
         snowOptionBar.decalSettings = decalSettings;
@@ -2957,6 +2968,7 @@ public partial class TestSceneSetup : MonoBehaviour
         snowPainter.statusBar = statusBar;
         snowSmoother.field = snowField;
         snowSmoother.meshBuilder = snowMeshBuilder;
+        snowSmoother.rim = snowRim;
         snowTool.appManager = appManager;
         snowTool.viewCamera = viewCamera;
         snowTool.paintEngine = paintEngine;
@@ -3158,6 +3170,7 @@ public partial class TestSceneSetup : MonoBehaviour
             decalBridge.paintEngine = paintEngine;
             decalBridge.decalBrush = decalBrush;
             decalBridge.surfaceIsland = surfaceIslandShared;
+            decalBridge.surfaceDepthClamp = GetOrAddBackend<SurfaceDepthClamp>();
             decalCompositor.materialCoverage = materialStrokeCoverage;
             patternProjector.brushAngle = brushAngleCutoff;
         }
@@ -3184,6 +3197,7 @@ public partial class TestSceneSetup : MonoBehaviour
             meshAdjacencyShared, uvUnwrapBaker);
         WireRevealInstaller wireReveal = WireRevealInstaller.Install(uiRoot, uiDoc, appManager, paintEngine, orbitCam,
             inputBlocker, statusBar);
+        sculpt.smoothTool.wireReveal = wireReveal.tool;
         // Circle Track and Mecha Line build on the shared track pieces.
         RibbonPathInstaller track = RibbonPathInstaller.Install(uiRoot, uiDoc, paintEngine, layerManager, modelImporter,
             orbitCam, inputBlocker, statusBar, toolsPanel, submeshVisibilityController);
@@ -3211,6 +3225,7 @@ public partial class TestSceneSetup : MonoBehaviour
         toolsPanel.uvSeamMarkTool = seamMark.controller;
         toolsPanel.wireRevealTool = wireReveal.tool;
         toolsPanel.ribbonPathTool = track.tool;
+        skeleton.tool.ribbonTool = track.tool;
         toolsPanel.circleTrackTool = circleTrack.tool;
         toolsPanel.mechaLineTool = mechaLine.tool;
         toolsPanel.spiderWebTool = spiderWeb.tool;
