@@ -643,6 +643,7 @@ public partial class TestSceneSetup : MonoBehaviour
         toolsPanel.multiverseBrush = multiverseBrush;
         // multiverseOccluder comes from a field and may still be null if set up later.
         multiverseBrush.occluder = multiverseOccluder;
+        multiverseBrush.viewCapture = referenceViewCapture;
 
         // Hover overlay reacting to the Multiverse Brush.
         multiverseHover = AddBackend<MultiverseHoverOverlay>();

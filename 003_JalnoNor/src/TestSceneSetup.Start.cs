@@ -657,6 +657,7 @@ public partial class TestSceneSetup : MonoBehaviour
         FurOnModelBaker furBaker = furHost.AddComponent<FurOnModelBaker>();
         furBaker.manager = furManager;
         furBaker.generator = furHost.AddComponent<FurOnModelGenerator>();
+        furBaker.generator.coats = furManager.generator;
         furBaker.rasterizer = furHost.AddComponent<MeshBakeRasterizer>();
         furFactory.baker = furBaker;
         // The scale manager finds its tile generator on its own object, so the generator goes first.
@@ -896,6 +897,9 @@ public partial class TestSceneSetup : MonoBehaviour
         // Each component gets the references its public fields name, from the ones made above.
         modelImporter.blendBridgeLoader = blendBridgeLoader;
         modelImporter.fbxTextureNodeCapture = fbxTextureNodeCapture;
+        FbxNodeWriteBack fbxNodeWriteBack = GetOrAddBackend<FbxNodeWriteBack>();
+        fbxNodeWriteBack.modelImporter = modelImporter;
+        fbxNodeWriteBack.capture = fbxTextureNodeCapture;
         modelImporter.importedRoughnessMapCapture = importedRoughnessMapCapture;
         paintEngine.submeshVisibility = submeshVisibilityController;
         paintEngine.hiddenLayerGate = hiddenLayerPaintGate;
@@ -1830,6 +1834,9 @@ public partial class TestSceneSetup : MonoBehaviour
         occluderDebug.occluder = multiverseOccluder;
         occluderDebug.uiDocument = uiDoc;
         textureLibrary.decalSettings = decalSettings;
+        PinchedCellsBuilder pinchedCellsBuilder = GetOrAddBackend<PinchedCellsBuilder>();
+        pinchedCellsBuilder.textureLibrary = textureLibrary;
+        pinchedCellsBuilder.EnsureBuilt();
         referenceImages.appManager = appManager;
         referenceImages.uiDocument = uiDoc;
         patternMaker.statusBar = statusBar;
@@ -2259,6 +2266,10 @@ public partial class TestSceneSetup : MonoBehaviour
         blendHiddenObjectApplier.paintEngine = paintEngine;
         blendHiddenObjectApplier.submeshVisibility = submeshVisibilityController;
         blendHiddenObjectApplier.Initialize();
+        LwoHiddenLayerApplier lwoHiddenLayerApplier = GetOrAddBackend<LwoHiddenLayerApplier>();
+        lwoHiddenLayerApplier.paintEngine = paintEngine;
+        lwoHiddenLayerApplier.submeshVisibility = submeshVisibilityController;
+        lwoHiddenLayerApplier.Initialize();
         submeshSelection.appManager = appManager;
         submeshSelection.paintEngine = paintEngine;
         submeshSelection.uvPreview = uvPreview;
@@ -2905,6 +2916,13 @@ public partial class TestSceneSetup : MonoBehaviour
         selectionMask.layerManager = layerManager;
         selectionMask.paintEngine = paintEngine;
         selectionMask.viewCamera = viewCamera;
+        GeneratorSelect generatorSelect = GetOrAddBackend<GeneratorSelect>();
+        generatorSelect.runner = generatorWindow.runner;
+        generatorSelect.cache = generatorWindow.cache;
+        generatorSelect.selectionMask = selectionMask;
+        generatorSelect.store = selectionStore;
+        generatorSelect.paintEngine = paintEngine;
+        generatorWindow.generatorSelect = generatorSelect;
         selectionMover.tool = selectionTool;
         selectionMover.layerManager = layerManager;
         selectionMover.paintEngine = paintEngine;
@@ -3022,6 +3040,12 @@ public partial class TestSceneSetup : MonoBehaviour
         terrainBuilderColorSection.fill = terrainBuilderTextureFill;
         terrainBuilderExport.field = terrainBuilderField;
         terrainBuilderExport.terrainMesh = terrainBuilderMesh;
+        TerrainBuilderExportScale terrainBuilderExportScale = GetOrAddBackend<TerrainBuilderExportScale>();
+        terrainBuilderExportScale.appManager = appManager;
+        terrainBuilderExportScale.terrainMesh = terrainBuilderMesh;
+        terrainBuilderExportScale.roadNetwork = terrainRoadNetwork;
+        terrainBuilderExportScale.size = terrainBuilderSize;
+        terrainBuilderExportScale.modelScale = terrainBuilderModelScale;
         terrainBuilderHachureSection.tool = terrainBuilderTool;
         terrainBuilderHachureSection.hachure = terrainBuilderHachureImport;
         terrainBuilderMesh.meshBuilder = photoMeshBuilder;
