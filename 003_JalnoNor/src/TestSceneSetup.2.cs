@@ -645,6 +645,7 @@ public partial class TestSceneSetup : MonoBehaviour
         // multiverseOccluder comes from a field and may still be null if set up later.
         multiverseBrush.occluder = multiverseOccluder;
         multiverseBrush.corrCache = multiverseCorrCache;
+        multiverseBrush.viewCapture = referenceViewCapture;
 
         // Hover overlay reacting to the Multiverse Brush.
         multiverseHover = AddBackend<MultiverseHoverOverlay>();
