@@ -14,7 +14,8 @@ namespace JalnoNor.PBR
     /// object's z scale (<see cref="SetDepth"/>, <see cref="GetEffectiveDepthScale"/>), so depth
     /// changes never rebuild. Height comes from the photo pipeline, or from
     /// <see cref="heightSourceOverride"/> for the heightmap and terrain tools. OnBuilt is raised
-    /// at the end of every successful Build.
+    /// once for every successful Build: when the new model's Photo layer is in place, or at the
+    /// end of Build when there is no paint engine.
     /// </summary>
     public class PhotoMeshBuilder : MonoBehaviour
     {
@@ -165,7 +166,7 @@ namespace JalnoNor.PBR
             if (appManager != null) appManager.LoadRebuiltModel(root, "");
             Debug.Log("[PhotoMesh] Built " + gw + "x" + gh + " grid, " + lastTotalTriangles + " triangles"
                 + (lastCutTriangles > 0 ? ", " + lastCutTriangles + " stretched cut" : "") + ".");
-            if (OnBuilt != null) OnBuilt();
+            if (paintEngine == null && OnBuilt != null) OnBuilt();
         }
 
         /// <summary>
@@ -320,7 +321,7 @@ namespace JalnoNor.PBR
             StartCoroutine(ApplyPhotoNextFrame());
         }
 
-        /// <summary>Puts the photo on the new model's first layer once the paint system is set up.</summary>
+        /// <summary>Puts the photo on the new model's first layer once the paint system is set up, then raises OnBuilt.</summary>
         private IEnumerator ApplyPhotoNextFrame()
         {
             yield return null;
@@ -333,6 +334,7 @@ namespace JalnoNor.PBR
             }
             if (pendingAlbedo != null) Destroy(pendingAlbedo);
             pendingAlbedo = null;
+            if (OnBuilt != null) OnBuilt();
         }
 
         private static Texture2D CopyPhoto(Texture2D src)
