@@ -132,7 +132,11 @@ public partial class TestSceneSetup : MonoBehaviour
         if (uvTransferController != null)
         {
             if (uvTransferBaker != null)
+            {
                 uvTransferBaker.statusBar = statusBar;
+                uvTransferBaker.paintEngine = paintEngine;
+                uvTransferBaker.layerManager = layerManager;
+            }
             uvTransferController.statusBar = statusBar;
             uvTransferController.Initialize(uiDoc, appManager, uvTransferBaker, modelImporter);
         }
