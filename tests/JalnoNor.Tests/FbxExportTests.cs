@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using JalnoNor.Export;
 using TriLibCore;
-using TriLibCore.Fbx;
 using UnityEngine;
 using Xunit;
 
@@ -45,51 +42,6 @@ public class FbxExportTests
         }
         finally
         {
-            Directory.Delete(folder, true);
-        }
-    }
-
-    [Fact]
-    public void FbxExportWritesBackTheSourceFilesTextureAndVideoNodes()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "fbx-write-back-" + Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        string source = Path.Combine(folder, "tex.fbx");
-        // A quad whose material takes a normal and a specular map, each texture with its video.
-        File.WriteAllText(source, "Objects:  {\n"
-            + "Geometry: 1, \"Geometry::Panel\", \"Mesh\" {\nVertices: *12 {\na: 0,0,0,1,0,0,1,1,0,0,1,0\n}\nPolygonVertexIndex: *4 {\na: 0,1,2,-4\n}\n}\n"
-            + "Model: 2, \"Model::Panel\", \"Mesh\" {\n}\nMaterial: 3, \"Material::Hull\", \"\" {\n}\n"
-            + "Texture: 4, \"Texture::HullNormal\", \"\" {\nFileName: \"hull_normal.png\"\n}\nTexture: 5, \"Texture::HullSpec\", \"\" {\nFileName: \"hull_spec.png\"\n}\n"
-            + "Video: 6, \"Video::HullNormalClip\", \"Clip\" {\nRelativeFilename: \"hull_normal.png\"\n}\nVideo: 7, \"Video::HullSpecClip\", \"Clip\" {\nRelativeFilename: \"hull_spec.png\"\n}\n}\n"
-            + "Connections:  {\nC: \"OO\",2,0\nC: \"OO\",1,2\nC: \"OO\",3,2\nC: \"OP\",4,3, \"NormalMap\"\nC: \"OP\",5,3, \"SpecularColor\"\nC: \"OO\",6,4\nC: \"OO\",7,5\n}\n");
-        // Joined as the start joins them.
-        var app = new GameObject("fbx write-back");
-        var importer = app.AddComponent<ModelImporter>();
-        importer.fbxTextureNodeCapture = app.AddComponent<FbxTextureNodeCapture>();
-        var writeBack = app.AddComponent<FbxNodeWriteBack>();
-        writeBack.modelImporter = importer;
-        writeBack.capture = importer.fbxTextureNodeCapture;
-        try
-        {
-            importer.LoadModel(source);
-            var exporter = app.AddComponent<FbxSceneExporter>();
-            Material material = FbxSceneExporter.CreateFallbackMaterial("Hull");
-            material.SetTexture("_MainTex", Quadrants());
-            Mesh mesh = importer.currentModel.GetComponentInChildren<MeshFilter>().sharedMesh;
-            var parts = new List<FbxExportPart> { FbxExportPart.FromSubmesh("Panel", mesh, 0, Matrix4x4.identity, material) };
-            string path = Path.Combine(folder, "painted.fbx");
-            exporter.ExportGameObject(exporter.BuildTempRoot("painted", parts, new List<Mesh>(), new List<Material>()), path);
-
-            AssetLoaderContext context = AssetLoader.LoadModelFromFile(path);
-            List<string> names = ((FBXDocument)context.RootModel).RawCapture.Objects.Select(o => o.Kind + "::" + o.Name).ToList();
-            Assert.Contains("Texture::HullNormal", names);
-            Assert.Contains("Texture::HullSpec", names);
-            Assert.Contains("Video::HullNormalClip", names);
-            Assert.Contains("Video::HullSpecClip", names);
-        }
-        finally
-        {
-            Object.DestroyImmediate(app);
             Directory.Delete(folder, true);
         }
     }

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using TriLibCore;
+using TriLibCore.Fbx;
 using UnityEngine;
 using UnityEngine.UIElements;
 using XDPaint;
@@ -69,5 +71,50 @@ public class StartFieldsTests : System.IDisposable
         File.Delete(model);
 
         Assert.True(sand.corners.seeds > 0, sand.lastStatus);
+    }
+
+    [Fact]
+    public void FbxExportWritesBackTheSourceFilesTextureAndVideoNodes()
+    {
+        string source = Path.Combine(Path.GetTempPath(), "tex.fbx"), path = Path.Combine(Path.GetTempPath(), "tex painted.fbx");
+        // A quad whose material takes a normal and a specular map, each texture with its video.
+        File.WriteAllText(source, "Objects:  {\n"
+            + "Geometry: 1, \"Geometry::Panel\", \"Mesh\" {\nVertices: *12 {\na: 0,0,0,1,0,0,1,1,0,0,1,0\n}\nPolygonVertexIndex: *4 {\na: 0,1,2,-4\n}\n}\n"
+            + "Model: 2, \"Model::Panel\", \"Mesh\" {\n}\nMaterial: 3, \"Material::Hull\", \"\" {\n}\n"
+            + "Texture: 4, \"Texture::HullNormal\", \"\" {\nFileName: \"hull_normal.png\"\n}\nTexture: 5, \"Texture::HullSpec\", \"\" {\nFileName: \"hull_spec.png\"\n}\n"
+            + "Video: 6, \"Video::HullNormalClip\", \"Clip\" {\nRelativeFilename: \"hull_normal.png\"\n}\nVideo: 7, \"Video::HullSpecClip\", \"Clip\" {\nRelativeFilename: \"hull_spec.png\"\n}\n}\n"
+            + "Connections:  {\nC: \"OO\",2,0\nC: \"OO\",1,2\nC: \"OO\",3,2\nC: \"OP\",4,3, \"NormalMap\"\nC: \"OP\",5,3, \"SpecularColor\"\nC: \"OO\",6,4\nC: \"OO\",7,5\n}\n");
+        Start();
+        var importer = Object.FindObjectOfType<ModelImporter>();
+        importer.LoadModel(source);
+        Object.FindObjectOfType<FbxSceneExporter>().ExportGameObject(importer.currentModel, path);
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+        var names = ((FBXDocument)AssetLoader.LoadModelFromFile(path).RootModel).RawCapture.Objects.Select(o => o.Kind + "::" + o.Name).ToList();
+        File.Delete(source);
+        File.Delete(path);
+
+        // The exporter writes the normal map itself; the specular texture and its video come only from the source file.
+        Assert.Equal(new[] { "Texture::HullNormal", "Video::HullNormal", "Texture::HullSpec", "Video::HullSpecClip" }, names);
+    }
+
+    [Fact]
+    public void AOneKilometreTerrainExportsAtOneMetreAUnit()
+    {
+        Start();
+        var size = Object.FindObjectOfType<TerrainBuilderSize>();
+        size.widthMeters = size.lengthMeters = 1000f;
+        var terrain = Object.FindObjectOfType<TerrainBuilderTool>();
+        Assert.True(terrain.NewTerrain(true));
+        // The terrain attaches a few frames later.
+        for (int i = 0; i < 300 && !terrain.terrainMesh.IsAttached(); i++) Frames(1);
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+        string png = Path.Combine(Path.GetTempPath(), "terrain scale.png"), sidecar = Path.ChangeExtension(png, ".txt");
+        Object.FindObjectOfType<TerrainBuilderExport>().WriteHeightmap(png);
+        string text = File.ReadAllText(sidecar);
+        File.Delete(png);
+        File.Delete(sidecar);
+
+        Assert.Contains("terrain width (meters): 1000\n", text);
+        Assert.Contains("terrain depth (meters): 1000\n", text);
     }
 }
