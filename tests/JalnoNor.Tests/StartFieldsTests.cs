@@ -18,10 +18,12 @@ public class StartFieldsTests : System.IDisposable
         for (int i = 0; i < n; i++) frame.Invoke(null, null);
     }
 
-    // The bootstrap on a fresh scene; its default sphere is loaded after these frames.
+    // The bootstrap on a fresh scene, asking no outside host; its default sphere is loaded after these frames.
     PaintEngine Start()
     {
         Dispose();
+        UserPreferences.SaveUpdateCheckOnStartup(false);
+        UserPreferences.SaveOnlineMaterialsEnabled(false);
         new GameObject("Scene").AddComponent<TestSceneSetup>();
         Frames(40);
         return Object.FindObjectOfType<PaintEngine>();
@@ -116,5 +118,57 @@ public class StartFieldsTests : System.IDisposable
 
         Assert.Contains("terrain width (meters): 1000\n", text);
         Assert.Contains("terrain depth (meters): 1000\n", text);
+    }
+
+    [Fact]
+    public void RebuildUVsCarriesThePaintIntoAUVTransferLayer()
+    {
+        Start();
+        var layers = Object.FindObjectOfType<LayerManager>();
+        var stripes = new Texture2D(64, 32);
+        for (int y = 0; y < 32; y++)
+            for (int x = 0; x < 64; x++) stripes.SetPixel(x, y, (x / 8) % 2 == 0 ? Color.red : Color.blue);
+        string png = Path.Combine(Path.GetTempPath(), "uv rebuild stripes.png");
+        File.WriteAllBytes(png, stripes.EncodeToPNG());
+        Object.FindObjectOfType<LayersPanel>().ImportImageIntoLayerFromPath(1, png);
+
+        // Rebuild UVs with the structure kept, then Continue in its modal.
+        var unwrap = Object.FindObjectOfType<UVUnwrapController>();
+        var stages = new System.Collections.Generic.List<string>();
+        unwrap.onFlowStage += stages.Add;
+        unwrap.BeginFlow();
+        unwrap.keepStructureToggle.value = true;
+        var modal = (VisualElement)typeof(UVUnwrapController).GetField("confirmOverlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unwrap);
+        Button go = modal.Query<Button>().ToList().Find(b => b.text == "Continue");
+        using (var press = NavigationSubmitEvent.GetPooled()) { press.target = go; go.SendEvent(press); }
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!stages.Contains("done") && clock.Elapsed.TotalSeconds < 20) Frames(1);
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+        File.Delete(png);
+
+        // The transfer waits for the baker's layer manager, which the start hands it.
+        Assert.Contains("transfer", stages);
+        Assert.Equal("UV Transfer", layers.GetLayerName(2));
+    }
+
+    [Fact]
+    public void ALightMeshBuiltFromAnImageGetsItsHeightmapLayer()
+    {
+        Start();
+        var image = new Texture2D(24, 16, TextureFormat.RGBA32, false);
+        for (int i = 0; i < 24 * 16; i++) image.SetPixel(i % 24, i / 24, new Color32((byte)(i % 24 * 10), 90, 40, 255));
+        string path = Path.Combine(Path.GetTempPath(), "lightmesh test.png");
+        File.WriteAllBytes(path, image.EncodeToPNG());
+        var lightMesh = Object.FindObjectOfType<JalnoNor.PBR.GrayscaleHeightmapBuilder>();
+        Assert.True(lightMesh.LoadImage(path));
+        File.Delete(path);
+        Assert.True(lightMesh.Build());
+        // The paint system and the photo layer come some frames after the build.
+        var layers = Object.FindObjectOfType<LayerManager>();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (layers.FindLayerByName("Heightmap") < 0 && clock.Elapsed.TotalSeconds < 30) Frames(1);
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+
+        Assert.True(layers.FindLayerByName("Heightmap") >= 0);
     }
 }
