@@ -229,6 +229,10 @@ namespace UnityEngine
         public Color32[] GetPixels32(int miplevel)
         {
             PixelBuffer p = Level(miplevel);
+            if (p.format == TextureFormat.RGBA32)
+            {
+                return FromBytes<Color32>(p.data);
+            }
             Color32[] result = new Color32[p.width * p.height];
             int i = 0;
             for (int y = 0; y < p.height; y++)
@@ -295,6 +299,11 @@ namespace UnityEngine
             CheckBlock(x, y, blockWidth, blockHeight, colors == null ? 0 : colors.Length, miplevel);
             if (miplevel != 0)
             {
+                return;
+            }
+            if (x == 0 && y == 0 && blockWidth == Pixels.width && blockHeight == Pixels.height && Pixels.format == TextureFormat.RGBA32)
+            {
+                CopyToBytes(colors, Pixels.data);
                 return;
             }
             int i = 0;
