@@ -1,6 +1,5 @@
 // Builds a paintable relief mesh from a photo (or a given height map) and loads it as the model.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using JalnoNor.PBR.Photo;
@@ -318,13 +317,12 @@ namespace JalnoNor.PBR
         {
             if (!pendingSetup) return;
             pendingSetup = false;
-            StartCoroutine(ApplyPhotoNextFrame());
+            ApplyPhoto();
         }
 
-        /// <summary>Puts the photo on the new model's first layer once the paint system is set up, then raises OnBuilt.</summary>
-        private IEnumerator ApplyPhotoNextFrame()
+        /// <summary>Puts the photo on the new model's first layer as soon as the paint system is set up, then raises OnBuilt.</summary>
+        private void ApplyPhoto()
         {
-            yield return null;
             if (layerManager != null && pendingAlbedo != null && paintEngine != null)
             {
                 paintEngine.SetUndoRecordingEnabled(false);
