@@ -31,12 +31,18 @@ public class SkinnedMeshSnapshot : MonoBehaviour
     void Start()
     {
         if (modelAnimation == null) modelAnimation = FindObjectOfType<ModelAnimationController>(true);
-        if (modelAnimation != null) modelAnimation.OnPoseChanged += RefreshNow;
+        if (modelAnimation != null) modelAnimation.OnPoseChanged += HandlePoseChanged;
+    }
+
+    // While playing, LateUpdate re-bakes after the frame's sample and anything that adjusts it.
+    void HandlePoseChanged()
+    {
+        if (!modelAnimation.isPlaying) RefreshNow();
     }
 
     void OnDestroy()
     {
-        if (modelAnimation != null) modelAnimation.OnPoseChanged -= RefreshNow;
+        if (modelAnimation != null) modelAnimation.OnPoseChanged -= HandlePoseChanged;
         ReleaseAll();
         if (Instance == this) Instance = null;
     }
@@ -44,7 +50,6 @@ public class SkinnedMeshSnapshot : MonoBehaviour
     void LateUpdate()
     {
         if (!enableSnapshots || posed.Count == 0) return;
-        if (modelAnimation == null) modelAnimation = FindObjectOfType<ModelAnimationController>(true);
         if (modelAnimation != null && modelAnimation.isPlaying) RefreshNow();
     }
 

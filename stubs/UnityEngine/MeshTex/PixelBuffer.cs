@@ -220,7 +220,8 @@ namespace UnityEngine
             {
                 return;
             }
-            int[] from = ByteOrder(src.format), to = ByteOrder(dst.format);
+            // Between two formats of four 8-bit channels a copy moves bytes, with no float round trip.
+            bool bytes = FourBytes(src.format) && FourBytes(dst.format);
             for (int y = 0; y < h; y++)
             {
                 if (src.format == dst.format)
@@ -228,15 +229,11 @@ namespace UnityEngine
                     Buffer.BlockCopy(src.data, src.Offset(srcX, srcY + y), dst.data, dst.Offset(dstX, dstY + y), w * src.bytesPerPixel);
                     continue;
                 }
-                if (from != null && to != null)
+                if (bytes)
                 {
-                    int s = src.Offset(srcX, srcY + y), d = dst.Offset(dstX, dstY + y);
-                    for (int x = 0; x < w * 4; x += 4)
+                    for (int x = 0; x < w; x++)
                     {
-                        dst.data[d + x + to[0]] = src.data[s + x + from[0]];
-                        dst.data[d + x + to[1]] = src.data[s + x + from[1]];
-                        dst.data[d + x + to[2]] = src.data[s + x + from[2]];
-                        dst.data[d + x + to[3]] = src.data[s + x + from[3]];
+                        dst.Set32(dstX + x, dstY + y, src.Get32(srcX + x, srcY + y));
                     }
                     continue;
                 }
@@ -247,20 +244,9 @@ namespace UnityEngine
             }
         }
 
-        // Where r, g, b and a sit in a four-byte format, so a copy between two of them only moves bytes.
-        static int[] ByteOrder(TextureFormat f)
+        static bool FourBytes(TextureFormat f)
         {
-            switch (f)
-            {
-                case TextureFormat.RGBA32:
-                    return new[] { 0, 1, 2, 3 };
-                case TextureFormat.ARGB32:
-                    return new[] { 1, 2, 3, 0 };
-                case TextureFormat.BGRA32:
-                    return new[] { 2, 1, 0, 3 };
-                default:
-                    return null;
-            }
+            return f == TextureFormat.RGBA32 || f == TextureFormat.ARGB32 || f == TextureFormat.BGRA32;
         }
 
         // Scales src over the whole of this buffer with bilinear filtering, as a plain blit does.
