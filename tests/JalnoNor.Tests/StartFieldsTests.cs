@@ -86,6 +86,10 @@ public class StartFieldsTests : System.IDisposable
             + "Texture: 4, \"Texture::HullNormal\", \"\" {\nFileName: \"hull_normal.png\"\n}\nTexture: 5, \"Texture::HullSpec\", \"\" {\nFileName: \"hull_spec.png\"\n}\n"
             + "Video: 6, \"Video::HullNormalClip\", \"Clip\" {\nRelativeFilename: \"hull_normal.png\"\n}\nVideo: 7, \"Video::HullSpecClip\", \"Clip\" {\nRelativeFilename: \"hull_spec.png\"\n}\n}\n"
             + "Connections:  {\nC: \"OO\",2,0\nC: \"OO\",1,2\nC: \"OO\",3,2\nC: \"OP\",4,3, \"NormalMap\"\nC: \"OP\",5,3, \"SpecularColor\"\nC: \"OO\",6,4\nC: \"OO\",7,5\n}\n");
+        // The images the source names, beside it.
+        string normal = Path.Combine(Path.GetTempPath(), "hull_normal.png"), spec = Path.Combine(Path.GetTempPath(), "hull_spec.png");
+        File.WriteAllBytes(normal, new Texture2D(2, 2).EncodeToPNG());
+        File.WriteAllBytes(spec, new Texture2D(2, 2).EncodeToPNG());
         Start();
         var importer = Object.FindObjectOfType<ModelImporter>();
         importer.LoadModel(source);
@@ -94,6 +98,8 @@ public class StartFieldsTests : System.IDisposable
         var names = ((FBXDocument)AssetLoader.LoadModelFromFile(path).RootModel).RawCapture.Objects.Select(o => o.Kind + "::" + o.Name).ToList();
         File.Delete(source);
         File.Delete(path);
+        File.Delete(normal);
+        File.Delete(spec);
 
         // The exporter writes the normal map itself; the specular texture and its video come only from the source file.
         Assert.Equal(new[] { "Texture::HullNormal", "Video::HullNormal", "Texture::HullSpec", "Video::HullSpecClip" }, names);
