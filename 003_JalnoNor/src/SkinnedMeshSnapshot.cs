@@ -126,7 +126,7 @@ public class SkinnedMeshSnapshot : MonoBehaviour
             m.indexFormat = smr.sharedMesh.indexFormat;
             posed[smr] = m;
         }
-        smr.BakeMesh(m, true);
+        smr.BakeMesh(m, false);
         return m;
     }
 

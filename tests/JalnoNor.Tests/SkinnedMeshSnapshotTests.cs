@@ -27,12 +27,15 @@ public class SkinnedMeshSnapshotTests
         model.AddComponent<Animation>().AddClip(lift, "Lift");
         animation.Bind(model);
         snapshot.Bind(model);
+        // The import scales the model after the snapshot binds.
+        model.transform.localScale = Vector3.one * 2;
         // One frame runs the snapshot's Start.
         typeof(PlayerLoopHost).GetMethod("RunFrame", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
 
         animation.SetTime(1f);
         Assert.False(animation.isPlaying);
+        // In the renderer's local space, without its scale.
         Assert.Equal(3f, SkinnedMeshSnapshot.MeshFor(skin).bounds.max.y, 3);
         Object.DestroyImmediate(model);
         Object.DestroyImmediate(app);
