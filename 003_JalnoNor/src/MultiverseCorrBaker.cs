@@ -62,6 +62,8 @@ public class MultiverseCorrBaker : MonoBehaviour
         float reach = Mathf.Max(1e-5f, bounds.size.magnitude * reachShare);
         var found = new List<int>();
         long texels = 0, matched = 0;
+        // Kept apart until the bake is known to succeed, so a refused bake leaves the cache as it was.
+        var newMaps = new List<KeyValuePair<PaintManager, Texture2D>>();
 
         int parts = paintEngine.GetSubmeshCount();
         for (int i = 0; i < parts; i++)
@@ -103,12 +105,18 @@ public class MultiverseCorrBaker : MonoBehaviour
             map.wrapMode = TextureWrapMode.Clamp;
             map.SetPixels(px);
             map.Apply(false);
-            corrCache.Store(pm, map);
+            newMaps.Add(new KeyValuePair<PaintManager, Texture2D>(pm, map));
             lastPartCount++;
         }
         lastMatchFraction = texels > 0 ? (float)matched / texels : 0f;
         if (lastPartCount == 0) { lastError = "No part of the model could be laid out in UV space."; return false; }
-        if (matched == 0) { lastError = "The reference mesh does not lie on the model - place it over the model first."; return false; }
+        if (matched == 0)
+        {
+            lastError = "The reference mesh does not lie on the model - place it over the model first.";
+            foreach (KeyValuePair<PaintManager, Texture2D> m in newMaps) Destroy(m.Value);
+            return false;
+        }
+        foreach (KeyValuePair<PaintManager, Texture2D> m in newMaps) corrCache.Store(m.Key, m.Value);
         return true;
     }
 

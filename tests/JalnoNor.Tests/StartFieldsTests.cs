@@ -42,12 +42,21 @@ public class StartFieldsTests : System.IDisposable
         PaintManager pm = engine.GetPaintManagerByIndex(0);
         Object.FindObjectOfType<LayerManager>().AddLayer();
         brush.SetSourceLayerIndex(0);
-        Assert.True(Object.FindObjectOfType<MultiverseCorrBaker>().BakeAll(pm.ObjectForPainting));
+        var baker = Object.FindObjectOfType<MultiverseCorrBaker>();
+        Assert.True(baker.BakeAll(pm.ObjectForPainting));
+        var good = (Texture2D)baker.corrCache.GetOrNull(pm);
+        Color[] goodPixels = good.GetPixels();
+        // A reference far off the model is refused and leaves the good map as it was.
+        var slab = new GameObject("Slab").AddComponent<MeshFilter>();
+        slab.sharedMesh = new Mesh { vertices = new[] { new Vector3(100, 0, 0), new Vector3(101, 0, 0), new Vector3(100, 1, 0) }, uv = new[] { Vector2.zero, Vector2.right, Vector2.up }, triangles = new[] { 0, 1, 2 } };
+        Assert.False(baker.BakeAll(slab.gameObject));
+        Assert.Same(good, baker.corrCache.GetOrNull(pm));
+        Assert.Equal(goodPixels, good.GetPixels());
         brush.mode = MultiverseBrushController.CorrespondenceMode.Mapped;
         brush.SetActive(true);
         typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
 
-        Assert.NotNull(brush.CorrespondenceMapFor(pm));
+        Assert.Same(good, brush.CorrespondenceMapFor(pm));
         Assert.True(brush.CanPaintHere(pm));
     }
 
