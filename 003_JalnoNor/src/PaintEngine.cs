@@ -324,7 +324,10 @@ public class PaintEngine : MonoBehaviour
 
             for (int sub = 0; sub < count; sub++)
             {
-                Material mat = mats[sub];
+                // The live slot is taken: an earlier submesh's Init can give the renderer its own
+                // copies of the later slots, and the canvas must go on the material Init reads.
+                Material[] live = renderer.sharedMaterials;
+                Material mat = sub < live.Length && live[sub] != null ? live[sub] : mats[sub];
                 if (mat == null)
                 {
                     Debug.LogWarning("[PaintEngine] Null material at index " + sub + " on " + objectName + ", skipping.");

@@ -76,6 +76,31 @@ public class StartFieldsTests : System.IDisposable
     }
 
     [Fact]
+    public void EverySubmeshGetsThePaintSizeAnsweredAtTheStart()
+    {
+        string model = Path.Combine(Path.GetTempPath(), "two materials.obj"), mtl = Path.ChangeExtension(model, ".mtl");
+        File.WriteAllText(mtl, "newmtl Red\nKd 1 0 0\nnewmtl Blue\nKd 0 0 1\n");
+        File.WriteAllText(model, "mtllib two materials.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 2 0 0\nv 2 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n"
+            + "usemtl Red\nf 1/1 2/2 3/3 4/4\nusemtl Blue\nf 2/1 5/2 6/3 3/4\n");
+        PaintEngine engine = Start();
+        // Opened as a dropped file is, which asks for the paint size.
+        var app = Object.FindObjectOfType<AppManager>();
+        app.askResolutionOnNextLoad = true;
+        app.LoadModelFromPath(model);
+        Frames(10);
+        var prompt = (VisualElement)typeof(ResolutionChoiceDialogController).GetField("overlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Object.FindObjectOfType<ResolutionChoiceDialogController>());
+        Button size = prompt.Query<Button>().ToList().Find(b => b.text == "512");
+        using (var press = NavigationSubmitEvent.GetPooled()) { press.target = size; size.SendEvent(press); }
+        Frames(20);
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+        File.Delete(model);
+        File.Delete(mtl);
+
+        // Each submesh's layers are made at the answered size, not only the first one's.
+        Assert.Equal(new[] { "512x512", "512x512" }, engine.activePaintManagers.Select(pm => string.Join(" ", pm.LayersController.Layers.Select(l => l.RenderTexture.width + "x" + l.RenderTexture.height).Distinct())));
+    }
+
+    [Fact]
     public void FbxExportWritesBackTheSourceFilesTextureAndVideoNodes()
     {
         string source = Path.Combine(Path.GetTempPath(), "tex.fbx"), path = Path.Combine(Path.GetTempPath(), "tex painted.fbx");
