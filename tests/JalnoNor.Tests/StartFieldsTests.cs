@@ -34,6 +34,19 @@ public class StartFieldsTests : System.IDisposable
         foreach (GameObject left in Object.FindObjectsOfType<GameObject>(true)) Object.DestroyImmediate(left);
     }
 
+    // Opens model as a dropped file is, which asks for the paint size, and answers 512 in the prompt.
+    static void OpenAnswering512(string model)
+    {
+        var app = Object.FindObjectOfType<AppManager>();
+        app.askResolutionOnNextLoad = true;
+        app.LoadModelFromPath(model);
+        Frames(10);
+        var prompt = (VisualElement)typeof(ResolutionChoiceDialogController).GetField("overlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Object.FindObjectOfType<ResolutionChoiceDialogController>());
+        Button size = prompt.Query<Button>().ToList().Find(b => b.text == "512");
+        using (var press = NavigationSubmitEvent.GetPooled()) { press.target = size; size.SendEvent(press); }
+        Frames(20);
+    }
+
     [Fact]
     public void AMapBakedIntoTheCacheLetsTheMultiverseBrushPaintInMappedMode()
     {
@@ -69,12 +82,7 @@ public class StartFieldsTests : System.IDisposable
             + "vt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 4/4 3/3 2/2\n"
             + "f 5/1 8/4 7/3 6/2\nf 9/1 10/2 11/3 12/4\nf 5/1 6/2 10/3 9/4\nf 8/1 12/4 11/3 7/2\nf 5/1 9/2 12/3 8/4\nf 6/1 7/4 11/3 10/2\n");
         Start();
-        Object.FindObjectOfType<AppManager>().LoadModelFromPath(model);
-        Frames(10);
-        // The paint resolution the app asks for after a load.
-        Button size = Object.FindObjectsOfType<UIDocument>().SelectMany(d => d.rootVisualElement.Query<Button>().ToList()).First(b => b.text == "512");
-        using (var press = NavigationSubmitEvent.GetPooled()) { press.target = size; size.SendEvent(press); }
-        Frames(20);
+        OpenAnswering512(model);
         var sand = Object.FindObjectOfType<SandstormTool>();
         sand.SetMode(SandstormTool.ModePile);
         sand.SandAll();
@@ -92,15 +100,7 @@ public class StartFieldsTests : System.IDisposable
         File.WriteAllText(model, "mtllib two materials.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 2 0 0\nv 2 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n"
             + "usemtl Red\nf 1/1 2/2 3/3 4/4\nusemtl Blue\nf 2/1 5/2 6/3 3/4\n");
         PaintEngine engine = Start();
-        // Opened as a dropped file is, which asks for the paint size.
-        var app = Object.FindObjectOfType<AppManager>();
-        app.askResolutionOnNextLoad = true;
-        app.LoadModelFromPath(model);
-        Frames(10);
-        var prompt = (VisualElement)typeof(ResolutionChoiceDialogController).GetField("overlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Object.FindObjectOfType<ResolutionChoiceDialogController>());
-        Button size = prompt.Query<Button>().ToList().Find(b => b.text == "512");
-        using (var press = NavigationSubmitEvent.GetPooled()) { press.target = size; size.SendEvent(press); }
-        Frames(20);
+        OpenAnswering512(model);
         typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
         File.Delete(model);
         File.Delete(mtl);
