@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using XDPaint;
 
@@ -28,6 +29,8 @@ public class BevelNormalBaker : MonoBehaviour
 
     public int lastSubmeshesBaked = 0;
     public int lastSharpEdgeCount = 0;
+
+    private readonly HashSet<Texture2D> bakedTextures = new HashSet<Texture2D>();
 
     /// <summary>
     /// Returns true only when at least one submesh was baked; the counters are reset on every call
@@ -323,18 +326,21 @@ public class BevelNormalBaker : MonoBehaviour
     {
         if (pm.ObjectForPainting == null)
         {
+            Destroy(normalTex);
             return;
         }
 
         Renderer rend = pm.ObjectForPainting.GetComponent<Renderer>();
         if (rend == null)
         {
+            Destroy(normalTex);
             return;
         }
 
         Material[] mats = rend.sharedMaterials;
         if (pm.SubMesh < 0 || pm.SubMesh >= mats.Length || mats[pm.SubMesh] == null)
         {
+            Destroy(normalTex);
             return;
         }
 
@@ -344,7 +350,13 @@ public class BevelNormalBaker : MonoBehaviour
         // submeshes sharing it overwrite earlier ones.
         if (src.HasProperty("_BumpMap"))
         {
+            Texture2D oldBaked = src.GetTexture("_BumpMap") as Texture2D;
             src.SetTexture("_BumpMap", normalTex);
+            bakedTextures.Add(normalTex);
+            if (oldBaked != null && oldBaked != normalTex && bakedTextures.Remove(oldBaked))
+            {
+                Destroy(oldBaked);
+            }
             src.EnableKeyword("_NORMALMAP");
             if (src.HasProperty("_BumpScale"))
             {
@@ -356,6 +368,7 @@ public class BevelNormalBaker : MonoBehaviour
         else
         {
             Debug.LogWarning("[BevelNormalBaker] Material '" + src.name + "' has no _BumpMap; normal map not applied to submesh " + pm.SubMesh + ".");
+            Destroy(normalTex);
         }
     }
 
