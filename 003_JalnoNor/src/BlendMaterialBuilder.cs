@@ -106,8 +106,9 @@ public static class BlendMaterialBuilder
             || input.imageIndex >= doc.images.Count)
             return null;
 
-        // The Alpha output always selects channel 3, whatever channel the input itself names.
-        int channel = input.imageOutput == "Alpha" ? 3 : input.channel;
+        // Unless the image is kept whole, the Alpha output selects channel 3, whatever channel the
+        // input itself names.
+        int channel = keepWhole ? -1 : input.imageOutput == "Alpha" ? 3 : input.channel;
         bool invert = input.invert && !keepWhole;
         // A plain whole-image read is not derived, so its key, such as "3:lin:-1", is the same as
         // the raw key and reuses the raw decode.
