@@ -92,9 +92,9 @@ public static class BlendNativeRelinkPlanner
             if (writes.Count == 1 && writes[0].component < 0 && !writes[0].invert)
             {
                 newPath = writes[0].file;
-                // A direct link picks the colour space from the key, so only base color is sRGB. A
-                // rebuilt image keeps the colour space of the original image.
-                colorspace = writes[0].key == "base_color" ? "sRGB" : "Non-Color";
+                // A direct link picks the colour space from the key, so only base color and emission
+                // are sRGB. A rebuilt image keeps the colour space of the original image.
+                colorspace = writes[0].key == "base_color" || writes[0].key == "emission" ? "sRGB" : "Non-Color";
             }
             else
             {
@@ -229,8 +229,9 @@ public static class BlendNativeRelinkPlanner
 
         string name = BlendMapWriter.Safe(Path.GetFileNameWithoutExtension(img.filePath.Length > 0 ? img.filePath : img.name));
         string dir = Path.Combine(blendDir, "textures");
-        // The output name depends only on the image, so a later run overwrites the same file. This
-        // assumes the textures folder already exists beside the .blend.
+        // The output name depends only on the image, so a later run overwrites the same file. The
+        // textures folder beside the .blend is created when it does not exist yet.
+        Directory.CreateDirectory(dir);
         string path = Path.Combine(dir, name + "_jalnonor.png");
         File.WriteAllBytes(path, outTex.EncodeToPNG());
         Object.Destroy(outTex);
