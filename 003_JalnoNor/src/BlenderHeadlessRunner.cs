@@ -417,10 +417,11 @@ public static class BlenderLocator
             si.CreateNoWindow         = true;
             using (Process p = Process.Start(si))
             {
-                // Output is read to the end before waiting, so a full pipe cannot block the child
-                // while we wait on it.
-                string text = p.StandardOutput.ReadToEnd();
+                // Output is read in the background while we wait, so a full pipe cannot block the
+                // child and output that never closes cannot hold us past the timeout.
+                System.Threading.Tasks.Task<string> read = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } }
+                string text = read.Wait(timeoutMs) ? read.Result : "";
                 System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(
                     text, @"Blender\s+(\d+)\.(\d+)(\.\d+)?");
                 // The patch part is optional: "Blender 4.1" gives "4.1".
