@@ -274,27 +274,26 @@ public class CableMapLoader : MonoBehaviour
             switch (m.slot)
             {
                 case PbrSetSlot.Color:
-                    if (color == "") { color = f; keep = true; }
+                    if (color == "" && Readable(f, false)) { color = f; keep = true; }
                     break;
                 case PbrSetSlot.Normal:
-                    if (normal == "") { normal = f; dx = m.normalIsDirectX; keep = true; }
+                    if (normal == "" && Readable(f, true)) { normal = f; dx = m.normalIsDirectX; keep = true; }
                     break;
                 case PbrSetSlot.Roughness:
-                    if (rough == "") { rough = f; gloss = m.invertToRoughness; keep = true; }
+                    if (rough == "" && Readable(f, true)) { rough = f; gloss = m.invertToRoughness; keep = true; }
                     break;
                 case PbrSetSlot.Metallic:
-                    if (metal == "") { metal = f; keep = true; }
+                    if (metal == "" && Readable(f, true)) { metal = f; keep = true; }
                     break;
                 case PbrSetSlot.Height:
-                    if (height == "") { height = f; keep = true; }
+                    if (height == "" && Readable(f, true)) { height = f; keep = true; }
                     break;
                 case PbrSetSlot.Packed:
-                    if (packed == "") { packed = f; layout = (int)m.layout; keep = true; }
+                    if (packed == "" && Readable(f, true)) { packed = f; layout = (int)m.layout; keep = true; }
                     break;
             }
-            // An unreadable file still holds its slot path in the local, so that slot's path is
-            // set even though it is reported as not used.
-            if (keep && !Readable(f, m.slot != PbrSetSlot.Color)) keep = false;
+            // An unreadable file never takes its slot, so a readable duplicate later in the pick
+            // can still fill it.
             if (keep) used.Add(PbrSetNaming.Label(m.slot));
             else ignored.Add(Path.GetFileName(f));
         }
