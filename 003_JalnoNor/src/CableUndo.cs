@@ -88,10 +88,14 @@ public class CableUndo : MonoBehaviour
 
     private float lastChange;
 
+    /// <summary>True when the latest store change was made while the user was editing.</summary>
+    private bool changedWhileEditing;
+
     private void OnStoreChanged()
     {
         if (restoring) return;
         lastChange = Time.unscaledTime;
+        changedWhileEditing = UserEditing();
     }
 
     private void Update()
@@ -110,6 +114,13 @@ public class CableUndo : MonoBehaviour
 
         if (!UserEditing())
         {
+            // An edit made before the tool was switched is still recorded as a step.
+            if (changedWhileEditing)
+            {
+                changedWhileEditing = false;
+                RecordPending();
+                return;
+            }
             // Another tool, or editing is disabled: adopt, so
             // it becomes the baseline rather than going stale and recording as
             // an edit the next time the user really is drawing.
