@@ -99,6 +99,8 @@ public class CameraRollSnapController : MonoBehaviour
 
         // Any roll animation of the camera's own is stopped too.
         orbitCamera.StopRollAnimation();
+        // A held key waits holdDelay after each press before it starts repeating.
+        waitUntil = Time.unscaledTime + holdDelay;
 
         float sign = Sign(dir);
         // The step is at least 1 degree, so a gridDegrees of 0 or below cannot cause a division by
@@ -140,8 +142,6 @@ public class CameraRollSnapController : MonoBehaviour
         {
             // Off a step: snap straight onto the nearest one.
             ApplyRoll(nearest);
-            // After a snap, a held key waits holdDelay before it starts repeating.
-            waitUntil = Time.unscaledTime + holdDelay;
         }
     }
 
@@ -174,8 +174,8 @@ public class CameraRollSnapController : MonoBehaviour
             {
                 stepping = false;
                 // Holding the key goes again, another step past where this one
-                // ended rather than waiting for the delay.
-                if (heldDirection != 0)
+                // ended, once the hold delay has passed.
+                if (heldDirection != 0 && Time.unscaledTime >= waitUntil)
                 {
                     float sign = Sign(heldDirection);
                     // The chained step begins exactly at the previous end, so a held key moves in
