@@ -74,9 +74,8 @@ public class ChannelMaskRow : MonoBehaviour
             if (row != null) row.style.display = DisplayStyle.None;
             return;
         }
-        // The row starts hidden even with a mask present; only unshown code can display it again,
-        // because nothing in this class sets it back to Flex.
-        if (row != null) row.style.display = DisplayStyle.None;
+        // With a mask present the row is shown, in case it was hidden earlier.
+        if (row != null) row.style.display = DisplayStyle.Flex;
 
         // BuildChips must run before the first Refresh, since Refresh returns early while the chip
         // list is empty.
