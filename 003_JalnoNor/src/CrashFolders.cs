@@ -181,7 +181,8 @@ public static class CrashFolders
         }
 
         long total = 0;
-        for (int i = 0; i < kept.Count; i++) total += kept[i].totalBytes;
+        for (int i = 0; i < kept.Count; i++)
+            if (!string.IsNullOrEmpty(root) && kept[i].folder.Replace('/', '\\').StartsWith(root.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase)) total += kept[i].totalBytes;
         // Walks from the oldest kept report back, stopping before index 0 so the newest survives
         // even when it alone exceeds capBytes.
         for (int i = kept.Count - 1; i >= 1 && total > capBytes; i--)
