@@ -130,7 +130,7 @@ public class CrashReportPrompt : MonoBehaviour
         buttons.Add(yesBtn);
 
         // Default focus is on No, so an accidental Enter declines.
-        noBtn.Focus();
+        noBtn.schedule.Execute(() => noBtn.Focus());
     }
 
     // States what is being sent RIGHT NOW, not what the product may grow into later. A
