@@ -218,7 +218,7 @@ public class CrashUploadJob : MonoBehaviour
                 long code = req.responseCode;
                 // The body is read before Dispose, because the download handler goes away with the
                 // request.
-                string body = ok ? req.downloadHandler.text : "";
+                string body = req.downloadHandler != null ? req.downloadHandler.text : "";
                 req.Dispose();
 
                 if (ok)
@@ -245,10 +245,14 @@ public class CrashUploadJob : MonoBehaviour
                 {
                     // Our offset was off - jump to where the server says it got to.
                     long srvReceived = ParseReceived(body);
-                    if (srvReceived >= 0)
+                    if (srvReceived >= 0 && srvReceived != offset)
                     {
                         offset = srvReceived;
                         sentBytes = fileStart + offset;
+                        // The buffer holds bytes for the old offset, so leave the attempt loop
+                        // and let the outer loop read the chunk from the new offset.
+                        sent = true;
+                        break;
                     }
                     yield return new WaitForSecondsRealtime(0.5f);
                 }
