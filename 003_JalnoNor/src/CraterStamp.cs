@@ -39,7 +39,7 @@ public static class CraterStamp
         bool rt = c.rays > 0 && Mathf.Abs(c.rayStrength) > 0f && c.age < 1f;
         // Rampart reach of 2.9 covers the corona ring centred near 2 plus its angular wobble and
         // falloff.
-        float domL = Mathf.Max(Mathf.Max(1.05f, c.ejectaReach), Mathf.Max(rt ? c.rayLength : 0f, c.rampart > 0f ? 2.9f : 0f));
+        float domL = Mathf.Max(Mathf.Max(Mathf.Max(1.05f, c.ejectaReach) * 1.2f, 1.7f), Mathf.Max(rt ? c.rayLength : 0f, c.rampart > 0f ? 2.9f : 0f));
         domL = Mathf.Max(domL, PieReach(c));
         return rb * domL * (1f + c.rimIrregular) * rpk;
     }
