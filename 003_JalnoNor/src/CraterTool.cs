@@ -158,7 +158,6 @@ public class CraterTool : MonoBehaviour
         settings.NewSeed();
         // A new seed only reshapes the last crater when Live Edit is on, and SettingsChanged
         // checks that.
-        if (hasLast) liveQueued = true;
         SettingsChanged();
     }
 
@@ -309,7 +308,7 @@ public class CraterTool : MonoBehaviour
         if (!hasLast || lastBefore == null || settings == null) return;
         // Any other edit to the field since the last crater, undo included, makes lastBefore
         // stale, and restoring it would wipe that edit out.
-        if (!EnsureSurface() || field.version != lastFieldVersion) { hasLast = false; return; }
+        if (!EnsureSurface() || !hasLast || field.version != lastFieldVersion) { hasLast = false; return; }
         // A plate of another size can't be restored cell by cell from this snapshot.
         if (lastBefore.height.Length != surface.height.Length) { hasLast = false; return; }
 
