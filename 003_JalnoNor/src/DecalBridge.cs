@@ -189,8 +189,8 @@ public class DecalBridge : MonoBehaviour
             {
                 return cached;
             }
-            DisposeScratch(pm);
         }
+        DisposeScratch(pm);
 
         GameObject go = pm.gameObject;
         if (go.GetComponent<Renderer>() == null)
@@ -244,6 +244,7 @@ public class DecalBridge : MonoBehaviour
         if (!scratch.Activated)
         {
             Debug.LogWarning("[DecalBridge] Scratch texture failed to activate (mesh not readable?).");
+            Destroy(scratch);
             return null;
         }
 
