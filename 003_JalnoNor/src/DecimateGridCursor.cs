@@ -61,16 +61,17 @@ public class DecimateGridCursor : MonoBehaviour
         if (!Physics.Raycast(viewCamera.ScreenPointToRay(PointerInput.Position()), out RaycastHit hit, float.PositiveInfinity, OrientationGizmo.PaintRaycastMask()))
         { Hide(); return; }
 
-        Vector3 u, v, n;
+        Vector3 u, v, n, o;
         // During a stroke the frame fixed at stroke start is reused, so the drawn lattice stays
         // aligned with the cells the dabs bin into instead of turning with each hit normal.
         if (tool.strokeActive && tool.strokeGridSet)
         {
-            u = tool.strokeGridU; v = tool.strokeGridV; n = tool.strokeGridN;
+            u = tool.strokeGridU; v = tool.strokeGridV; n = tool.strokeGridN; o = tool.strokeGridOrigin;
         }
         else
         {
             tool.GridFrame(hit.normal, out u, out v, out n);
+            o = tool.GridOrigin();
         }
 
         EnsureObjects();
@@ -100,14 +101,10 @@ public class DecimateGridCursor : MonoBehaviour
             }
             else
             {
-                // Only a 3 by 3 patch of lines around the hit point is drawn, each two cells long,
-                // so lastGridLines ends at 6.
-                for (int s = -1; s <= 1; s++)
-                {
-                    AddSeg(gridIdx, c + u * (s * cell) - v * cell, c + u * (s * cell) + v * cell);
-                    AddSeg(gridIdx, c + v * (s * cell) - u * cell, c + v * (s * cell) + u * cell);
-                    lastGridLines += 2;
-                }
+                // Both families of lattice lines, aligned to the cells and clipped to the brush
+                // circle.
+                AddFamily(c, u, v, Vector3.Dot(c - o, u), cell, r);
+                AddFamily(c, v, u, Vector3.Dot(c - o, v), cell, r);
             }
         }
 
