@@ -151,7 +151,7 @@ public class DecimateUvPatchWriter : MonoBehaviour
         var recompose = new HashSet<long>();
         for (int i = 0; i < undo.entries.Count; i++)
         {
-            var e = undo.entries[i];
+            var e = undo.entries[after ? i : undo.entries.Count - 1 - i];
             var src = after ? e.after : e.before;
             if (e.target == null || src == null || !e.target.IsCreated()) continue;
             // Only the saved rect is copied back, at its original offset, so paint outside it is
