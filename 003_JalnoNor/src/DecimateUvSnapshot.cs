@@ -233,9 +233,8 @@ public static class DecimateUvSnapshot
 			// so no closer face can lie in an unvisited cell.
 			if (bestI >= 0 && best <= (ring * cell) * (ring * cell)) return bestI;
 		}
-		// A hit found in the rings but never confirmed by the radius test is still returned rather
-		// than rescanned.
-		if (bestI >= 0) return bestI;
+		// A hit found in the rings but never confirmed by the radius test is checked against every
+		// copy by the full scan.
 		for (int j = 0; j < count; j++)
 		{
 			if (rSub[j] != sub) continue;
