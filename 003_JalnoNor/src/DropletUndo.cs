@@ -49,6 +49,11 @@ public class DropletUndo : MonoBehaviour
     /// </summary>
     private float lastChange;
     /// <summary>
+    /// Set when the store changes while the Droplets tool is in use, so a stroke still inside the
+    /// quiet window when the user switches tools is recorded rather than adopted.
+    /// </summary>
+    private bool editPending;
+    /// <summary>
     /// These flags stop Hook from subscribing twice, because Start calls it and Update calls it
     /// again once the engine turns up.
     /// </summary>
@@ -104,6 +109,7 @@ public class DropletUndo : MonoBehaviour
         if (restoring) return;
         // Only the time is stamped here. Recording waits until Update sees the quiet window pass.
         lastChange = Time.unscaledTime;
+        if (UserEditing()) editPending = true;
     }
 
     void Update()
@@ -123,6 +129,12 @@ public class DropletUndo : MonoBehaviour
 
         if (!UserEditing())
         {
+            // A stroke made before the tool switch still records as its own step.
+            if (editPending)
+            {
+                RecordPending();
+                return;
+            }
             // An import, or an open project, just rebuilt the store.
             Resync();
             return;
@@ -152,6 +164,7 @@ public class DropletUndo : MonoBehaviour
     public void RecordPending()
     {
         if (store == null || restoring || store.revision == committedRevision) return;
+        editPending = false;
         if (paintEngine == null || paintEngine.undoJournal == null)
         {
             // No journal to record into: absorb the drift so it cannot re-fire.
@@ -193,6 +206,7 @@ public class DropletUndo : MonoBehaviour
     public void Resync()
     {
         if (store == null) return;
+        editPending = false;
         committed = store.Snapshot();
         committedRevision = store.revision;
     }
