@@ -35,8 +35,8 @@ public static class DwgConverterLocator
     /// <summary>The first converter found, or null.</summary>
     public static Converter Find()
     {
-        // The list is already sorted by kind, so this returns an ODA converter whenever one was
-        // found.
+        // The list puts the artist's setting first, then sorts by kind, so ODA comes ahead of
+        // LibreDWG after that.
         List<Converter> all = FindAll();
         return all.Count > 0 ? all[0] : null;
     }
@@ -109,8 +109,12 @@ public static class DwgConverterLocator
             AddOnPath(found, "dwg2dxf", Kind.LibreDwg);
         }
 
-        // ODA first; LibreDWG is the fallback.
-        found.Sort((a, b) => a.kind.CompareTo(b.kind));
+        // The artist's setting first, then ODA; LibreDWG is the fallback.
+        found.Sort((a, b) =>
+        {
+            int s = (b.foundBy == "your DWG converter setting").CompareTo(a.foundBy == "your DWG converter setting");
+            return s != 0 ? s : a.kind.CompareTo(b.kind);
+        });
         for (int i = 0; i < found.Count; i++)
             why.Append(found[i].Label).Append(" at ").Append(found[i].exe).Append(" (").Append(found[i].foundBy).Append(")\n");
         if (found.Count == 0) why.Append("No DWG converter found.\n");
