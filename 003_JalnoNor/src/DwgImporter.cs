@@ -147,7 +147,9 @@ public static class DwgImporter
                 {
                     // Kill can throw if the process exits on its own in the meantime. Either way
                     // the run counts as timed out.
-                    try { p.Kill(); } catch (Exception) { }
+                    try { p.Kill(); p.WaitForExit(TimeoutMs); } catch (Exception) { }
+                    // A partial DXF left here would be read as a cached conversion next time.
+                    try { foreach (string partial in Directory.GetFiles(outDir, "*.dxf")) File.Delete(partial); } catch (Exception) { }
                     error = conv.Label + " did not finish in " + (TimeoutMs / 1000) + " seconds.";
                     lastConverterOutput = output.ToString();
                     return false;
