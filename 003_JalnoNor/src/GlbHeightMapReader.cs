@@ -181,17 +181,30 @@ public class GlbHeightMapReader : MonoBehaviour
     /// </summary>
     static ImportedPbrMapSet FindRow(JsonValue root, List<ImportedPbrMapSet> sets, int materialIndex, string matName)
     {
-        // The first row whose cleaned material name matches wins, so with duplicate names the node
-        // walk is the only way to pick the right one.
+        // A name match wins only when it names one material; with duplicate names the node walk
+        // is the only way to pick the right one.
         if (!string.IsNullOrEmpty(matName))
         {
+            ImportedPbrMapSet named = null;
+            bool ambiguous = false;
             for (int s = 0; s < sets.Count; s++)
             {
                 ImportedPbrMapSet row = sets[s];
                 if (row != null && row.material != null && CleanName(row.material.name) == matName)
                 {
-                    return row;
+                    if (named == null)
+                    {
+                        named = row;
+                    }
+                    else if (named.material != row.material)
+                    {
+                        ambiguous = true;
+                    }
                 }
+            }
+            if (named != null && !ambiguous)
+            {
+                return named;
             }
         }
 
