@@ -129,6 +129,7 @@ public class GlowBrushController : MonoBehaviour, IPaintGateTool
             // BeginStroke always runs on a press, even on a miss. That keeps the Shift guide
             // anchored to where the pointer went down.
             if (shiftStroke != null) shiftStroke.BeginStroke(pos);
+            if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting) { CommitPaint(); LockCamera(false); }
             return;
         }
 
