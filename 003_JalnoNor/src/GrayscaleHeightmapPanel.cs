@@ -334,7 +334,7 @@ public class GrayscaleHeightmapPanel : MonoBehaviour {
         // Layout may not be resolved yet (zero or NaN sizes before the first layout pass); bail
         // out and leave wantCenter set so the GeometryChangedEvent callback retries once real
         // sizes exist.
-        if (parentW <= 0f || parentH <= 0f || w <= 0f || h <= 0f) return;
+        if (!(parentW > 0f) || !(parentH > 0f) || !(w > 0f) || !(h > 0f)) return;
         // Half the spare space on each axis, floored at 0 so an oversized window stays at the
         // top-left instead of going negative. E.g. (1000 - 320) * 0.5 = 340.
         window.style.left = Mathf.Max(0f, (parentW - w) * 0.5f);
