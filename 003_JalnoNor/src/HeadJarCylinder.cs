@@ -289,6 +289,9 @@ public class HeadJarCylinder : MonoBehaviour
 
         mat.SetOverrideTag("RenderType", "Transparent");
         mat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+        // For Standard, _Mode 2 is the fade (alpha-blended) mode, driven by _ALPHABLEND_ON.
+        if (mat.HasProperty("_Mode")) mat.SetFloat("_Mode", 2f);
+        mat.EnableKeyword("_ALPHABLEND_ON");
         mat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
         mat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
         // Glass writes no depth, so the paper behind it is never hidden.
