@@ -129,7 +129,7 @@ public class HeadJarReferencePicker
 
         RenderTexture rt = RenderTexture.GetTemporary(
             src.width, src.height, 0,
-            RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+            RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
 
         RenderTexture previous = RenderTexture.active;
         Texture2D copy = null;
