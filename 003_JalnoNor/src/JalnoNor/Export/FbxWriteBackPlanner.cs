@@ -122,7 +122,7 @@ namespace JalnoNor.Export
                 {
                     // A texture can be replaced for one matched row and carried for another, so it
                     // may sit in both sets.
-                    if (IsReplaced(raw, source.Id, connection.Destination, matched[m])) { replaced.Add(source.Id); continue; }
+                    if (matched[m].WrittenCanonical.Contains(Canonical(connection.Property))) { replaced.Add(source.Id); continue; }
                     carrier.Add(source.Id);
                     FbxWriteBackLink link = new FbxWriteBackLink();
                     link.Texture = source;
@@ -172,17 +172,6 @@ namespace JalnoNor.Export
             return plan;
         }
 
-        private static bool IsReplaced(FBXRawCapture raw, long texId, long sourceMaterial, FbxWriteBackMaterial target)
-        {
-            for (int i=0;i<raw.Connections.Count;++i)
-            {
-                FBXRawConnection c=raw.Connections[i];
-                // Replaced only when the role of this exact texture-to-material link is one the
-                // target wrote.
-                if (c.Source==texId && c.Destination==sourceMaterial && target.WrittenCanonical.Contains(Canonical(c.Property))) return true;
-            }
-            return false;
-        }
         private static bool HasLink(FbxWriteBackPlan plan, long texId)
         {
             for (int i=0;i<plan.Links.Count;++i) if (plan.Links[i].Texture.Id==texId) return true;
