@@ -47,6 +47,7 @@ namespace JalnoNor.Export
 
         private Vector2[][] memberUVs;
         private int[][] memberIndices;
+        private bool mergeLinear; // true while a data channel (not color) is being merged
 
         public bool CanMerge()
         {
@@ -547,7 +548,10 @@ namespace JalnoNor.Export
             // If no member painted the channel, the result is null rather than a map of
             // all-neutral values. The per-member textures are always destroyed, because the merge
             // copies their pixels.
-            Texture2D merged = painted ? Merge(perMember) : null;
+            Texture2D merged;
+            mergeLinear = true;
+            try { merged = painted ? Merge(perMember) : null; }
+            finally { mergeLinear = false; }
             DestroyAll(perMember);
             cache[ch] = merged;
             return merged;
@@ -691,8 +695,8 @@ namespace JalnoNor.Export
             Dilate(pixels, mapped, res, dilationPasses);
 
             // The merged texture is created without mip maps. Clamp wrapping stops border texels
-            // sampling from the opposite edge.
-            var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
+            // sampling from the opposite edge. Data channels are created linear so they are not decoded as color.
+            var tex = new Texture2D(res, res, TextureFormat.RGBA32, false, mergeLinear);
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.SetPixels32(pixels);
             tex.Apply(false);
