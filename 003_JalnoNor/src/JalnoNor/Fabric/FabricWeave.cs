@@ -84,10 +84,10 @@ namespace JalnoNor.Fabric
                     warpOver = (((ix + iy) & 3) < 2);
                     break;
                 case FabricWeaveType.Satin:
-                    // Weft shows on one cell in five per row, shifted by 3 each column, which
-                    // gives long warp floats. Threads = 8 is not a multiple of 5, so this pattern
-                    // is not periodic at the tile edge.
-                    warpOver = ((ix * 3 + iy) % 5) != 0;
+                    // Weft shows on one cell in Threads per row, shifted by 3 each column, which
+                    // gives long warp floats. The period equals Threads, so this pattern
+                    // repeats exactly at the tile edge.
+                    warpOver = ((ix * 3 + iy) % Threads) != 0;
                     // An exponent below 1 flattens the thread profile for a smoother satin sheen.
                     profilePow = 0.6f;
                     break;
