@@ -110,12 +110,12 @@ namespace JalnoNor.FactoryWindow
             onClose = close;
 
             // Before the host has had a layout pass its resolved size can be zero or NaN; NaN
-            // fails the < 1f test and passes straight through. A value under 1 falls back to
-            // 1000x700.
+            // is caught on its own, since it fails the < 1f test. NaN or a value under 1 falls
+            // back to 1000x700.
             float hostW = host.resolvedStyle.width;
-            if (hostW < 1f) hostW = 1000f;
+            if (float.IsNaN(hostW) || hostW < 1f) hostW = 1000f;
             float hostH = host.resolvedStyle.height;
-            if (hostH < 1f) hostH = 700f;
+            if (float.IsNaN(hostH) || hostH < 1f) hostH = 700f;
 
             // The window is kept 20px smaller than the host on each axis, so a 980 wide window in
             // a 900 wide host becomes 880 wide.
