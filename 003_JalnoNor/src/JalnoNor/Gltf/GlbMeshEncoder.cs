@@ -46,6 +46,8 @@ namespace JalnoNor.Gltf
             // export. A transform that already mirrors has its second mirror cancelled by the X
             // flip.
             bool reverseWinding = toRootLocal.determinant >= 0f;
+            // Normals go through the inverse-transpose so they stay perpendicular under non-uniform scale.
+            Matrix4x4 normalMatrix = toRootLocal.inverse.transpose;
 
             // Re-indexed: every vertex of this mesh that is referenced by this submesh gets its own slot, once.
             Dictionary<int, int> remap = new Dictionary<int, int>(srcPositions.Length);
@@ -82,7 +84,7 @@ namespace JalnoNor.Gltf
 
                 if (normals != null)
                 {
-                    Vector3 n = toRootLocal.MultiplyVector(srcNormals[src]); // a direction, not a point
+                    Vector3 n = normalMatrix.MultiplyVector(srcNormals[src]); // a direction, not a point
                     float sq = n.sqrMagnitude;
                     // A zero-length normal, such as one collapsed by a degenerate transform, is
                     // replaced with +Y rather than normalized into NaNs.
