@@ -34,7 +34,8 @@ namespace JalnoNor.Gltf
             // running export. It still fires OnFinished(false).
             if (isRunning)
             {
-                Fail("A GLB export is already running.");
+                Debug.LogError("[GLB PBR] A GLB export is already running.");
+                if (OnFinished != null) OnFinished(false, "A GLB export is already running.");
                 return;
             }
 
