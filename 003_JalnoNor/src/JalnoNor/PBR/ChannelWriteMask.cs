@@ -175,11 +175,11 @@ namespace JalnoNor.PBR
         public void Solo(PaintChannel ch)
         {
             bool soloed = IsWriting(ch);
-            // Opacity counts here. In the launch state Solo(Color) therefore does not see Color as
-            // already soloed, and it leaves Color and Opacity on.
+            // Opacity does not count here, since Solo leaves it alone. In the launch state Solo(Color)
+            // therefore sees Color as already soloed.
             for (int i = 0; i < AllChannels.Length && soloed; i++)
             {
-                if (AllChannels[i] != ch && IsWriting(AllChannels[i])) { soloed = false; }
+                if (AllChannels[i] != ch && AllChannels[i] != PaintChannel.Opacity && IsWriting(AllChannels[i])) { soloed = false; }
             }
             // SetAll(true) leaves Emissive and Opacity as they are, so un-soloing never turns
             // Emission on.
