@@ -88,7 +88,7 @@ namespace JalnoNor.PBR
             // Sizes below 1 are raised to 1, so the result is never an empty texture.
             var px = new Color32[Mathf.Max(1, w) * Mathf.Max(1, h)];
             for (int i = 0; i < px.Length; i++) px[i] = new Color32(b, b, b, 255);
-            var tex = new Texture2D(Mathf.Max(1, w), Mathf.Max(1, h), TextureFormat.RGBA32, false) { name = "PBR_Solid" };
+            var tex = new Texture2D(Mathf.Max(1, w), Mathf.Max(1, h), TextureFormat.RGBA32, false, true) { name = "PBR_Solid" };
             tex.SetPixels32(px);
             tex.Apply(false);
             return tex;
