@@ -41,10 +41,12 @@ namespace JalnoNor.Roller
                         Color32 c = src[(y * 2 + 1) * w + x * 2];
                         Color32 d = src[(y * 2 + 1) * w + x * 2 + 1];
                         // Adding 2 before dividing by 4 rounds to nearest rather than down.
+                        // Colours are weighted by alpha, so hidden colours of see-through bits do not count.
+                        int sa = a.a + b.a + c.a + d.a;
                         small[y * nw + x] = new Color32(
-                            (byte)((a.r + b.r + c.r + d.r + 2) / 4),
-                            (byte)((a.g + b.g + c.g + d.g + 2) / 4),
-                            (byte)((a.b + b.b + c.b + d.b + 2) / 4),
+                            sa == 0 ? (byte)((a.r + b.r + c.r + d.r + 2) / 4) : (byte)((a.r * a.a + b.r * b.a + c.r * c.a + d.r * d.a + sa / 2) / sa),
+                            sa == 0 ? (byte)((a.g + b.g + c.g + d.g + 2) / 4) : (byte)((a.g * a.a + b.g * b.a + c.g * c.a + d.g * d.a + sa / 2) / sa),
+                            sa == 0 ? (byte)((a.b + b.b + c.b + d.b + 2) / 4) : (byte)((a.b * a.a + b.b * b.a + c.b * c.a + d.b * d.a + sa / 2) / sa),
                             (byte)((a.a + b.a + c.a + d.a + 2) / 4));
                     }
                 }
@@ -106,16 +108,16 @@ namespace JalnoNor.Roller
             Color32 c = px[y1 * width + x0];
             Color32 d = px[y1 * width + x1];
 
-            float r = (a.r * (1f - u) + b.r * u) * (1f - v) + (c.r * (1f - u) + d.r * u) * v;
-            float g = (a.g * (1f - u) + b.g * u) * (1f - v) + (c.g * (1f - u) + d.g * u) * v;
-            float bl = (a.b * (1f - u) + b.b * u) * (1f - v) + (c.b * (1f - u) + d.b * u) * v;
-            // Alpha is blended the same way, then used to lay the colour over white.
+            float r = ((a.r * a.a * (1f - u) + b.r * b.a * u) * (1f - v) + (c.r * c.a * (1f - u) + d.r * d.a * u) * v) / 255f;
+            float g = ((a.g * a.a * (1f - u) + b.g * b.a * u) * (1f - v) + (c.g * c.a * (1f - u) + d.g * d.a * u) * v) / 255f;
+            float bl = ((a.b * a.a * (1f - u) + b.b * b.a * u) * (1f - v) + (c.b * c.a * (1f - u) + d.b * d.a * u) * v) / 255f;
+            // Alpha is blended the same way; the colour, already weighted by it, is laid over white.
             float al = ((a.a * (1f - u) + b.a * u) * (1f - v) + (c.a * (1f - u) + d.a * u) * v) / 255f;
 
             // Adding 0.5 rounds on the byte cast; the result is always opaque.
-            return new Color32((byte)(r * al + 255f * (1f - al) + 0.5f),
-                               (byte)(g * al + 255f * (1f - al) + 0.5f),
-                               (byte)(bl * al + 255f * (1f - al) + 0.5f), 255);
+            return new Color32((byte)(r + 255f * (1f - al) + 0.5f),
+                               (byte)(g + 255f * (1f - al) + 0.5f),
+                               (byte)(bl + 255f * (1f - al) + 0.5f), 255);
         }
     }
 }
