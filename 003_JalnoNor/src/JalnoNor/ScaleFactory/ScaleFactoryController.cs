@@ -110,6 +110,7 @@ namespace JalnoNor.ScaleFactory
             Texture2D t = GenerateFull();
             if (t == null) return "Could not generate the tile.";
             textureExporter.ExportSingleTexture(t, manager.OutputName());
+            UnityEngine.Object.Destroy(t);
             return "";
         }
 
