@@ -94,6 +94,7 @@ namespace JalnoNor.ScaleFactory
             string pattern = j.pattern;
 
             var outp = new float[res * res];
+            for (int i = 0; i < outp.Length; i++) outp[i] = 0.3f;
             int rowsDone = 0;
             Parallel.For(0, res, delegate (int y, ParallelLoopState loop)
             {
