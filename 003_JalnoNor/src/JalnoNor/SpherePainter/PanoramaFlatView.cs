@@ -28,7 +28,7 @@ namespace JalnoNor.SpherePainter
         public bool   applied;
         public string lastReport = "";
 
-        bool snapPbrMode, snapThreeIbl, snapGradient, snapEnvLight, snapEnvBackground;
+        bool snapPbrMode, snapSmpPbrDisplay, snapThreeIbl, snapGradient, snapEnvLight, snapEnvBackground;
         ClayPreviewController.Mode snapClayMode;
         bool snapKeyVisible, snapShadows;
         Color snapAmbientColor;
@@ -132,8 +132,11 @@ namespace JalnoNor.SpherePainter
             if (!restoreOnExit) return;
 
             if (pbrPaintMode != null) pbrPaintMode.SetOn(snapPbrMode);
+            if (paintEngine != null && paintEngine.useSmpPbrDisplay != snapSmpPbrDisplay)
+                paintEngine.SetSmpPbrDisplay(snapSmpPbrDisplay);
             if (paintEngine != null && paintEngine.threeIBL != snapThreeIbl)
                 paintEngine.SetThreeIBL(snapThreeIbl);
+            if (baseMaterialPanel != null) baseMaterialPanel.Refresh();
             if (baseMaterialPanel != null) baseMaterialPanel.RefreshThreeIblButton();
             if (clayPreview != null && clayPreview.mode != snapClayMode)
                 clayPreview.SetMode(snapClayMode);
@@ -172,6 +175,7 @@ namespace JalnoNor.SpherePainter
         void TakeSnapshot()
         {
             snapPbrMode   = pbrPaintMode != null && pbrPaintMode.on;
+            snapSmpPbrDisplay = paintEngine != null && paintEngine.useSmpPbrDisplay;
             snapThreeIbl  = paintEngine != null && paintEngine.threeIBL;
             // A missing controller counts as on for these three (and for lighting below), while
             // PBR mode and Enhanced PBR count as off; Restore skips missing controllers anyway.
