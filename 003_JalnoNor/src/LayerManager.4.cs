@@ -177,6 +177,7 @@ public partial class LayerManager : MonoBehaviour
         // Refuse to create a new layer when there is no room for it; nothing is added yet.
         if (paintEngine != null && !paintEngine.HasRoomForNewLayer(-1, "a new layer")) return -1;
 
+        int added = -1;
         for (int p = 0; p < paintEngine.activePaintManagers.Count; p++)
         {
             PaintManager pm = paintEngine.activePaintManagers[p];
@@ -195,11 +196,12 @@ public partial class LayerManager : MonoBehaviour
             // Moving the new layer to the last slot puts it on top, so its index is the same on
             // every controller.
             ctrl.SetLayerOrder(l, ctrl.Layers.Count - 1);
+            if (added < 0) added = ctrl.Layers.Count - 1;
         }
 
-        // The index is found by name, so a layer that already had this name is returned in place
-        // of the new one.
-        int active = FindLayerByName(name);
+        // The index is the new layer's top slot, so a layer that already had this name is never
+        // returned in place of the new one.
+        int active = added;
         if (active >= 0) SetActiveLayer(active);
         RenderAll();
         RaiseChanged();
@@ -214,6 +216,7 @@ public partial class LayerManager : MonoBehaviour
         // Refuse to create a new layer when there is no room for it.
         if (paintEngine != null && !paintEngine.HasRoomForNewLayer(-1, "a new layer")) return -1;
 
+        int added = -1;
         for (int pmIdx = 0; pmIdx < paintEngine.activePaintManagers.Count; pmIdx++)
         {
             PaintManager pm = paintEngine.activePaintManagers[pmIdx];
@@ -229,11 +232,12 @@ public partial class LayerManager : MonoBehaviour
             ILayer l = ctrl.AddNewLayer(name, texture);
             if (multiplyBlend && l != null) l.BlendingMode = BlendingMode.Multiply;
             if (l != null) ctrl.SetLayerOrder(l, ctrl.Layers.Count - 1);
+            if (l != null && added < 0) added = ctrl.Layers.Count - 1;
             if (states != null) states.DisableGrouping(true);
         }
         RenderAll();
         RaiseChanged();
-        return FindLayerByName(name);
+        return added;
     }
 
     /// <summary>PER-SUBMESH content: like <see cref="AddImageLayerUndoable"/> but composition i gets
@@ -242,6 +246,7 @@ public partial class LayerManager : MonoBehaviour
     {
         if (!HasLayers() || paintEngine == null || textures == null) return -1;
         if (paintEngine != null && !paintEngine.HasRoomForNewLayer(-1, "a new layer")) return -1;
+        int added = -1;
         for (int pmIdx = 0; pmIdx < paintEngine.activePaintManagers.Count; pmIdx++)
         {
             PaintManager pm = paintEngine.activePaintManagers[pmIdx];
@@ -255,11 +260,12 @@ public partial class LayerManager : MonoBehaviour
             Texture tex = pmIdx < textures.Count ? textures[pmIdx] : null;
             ILayer l = tex != null ? ctrl.AddNewLayer(name, tex) : ctrl.AddNewLayer(name);
             if (l != null) ctrl.SetLayerOrder(l, ctrl.Layers.Count - 1);
+            if (l != null && added < 0) added = ctrl.Layers.Count - 1;
             if (states != null) states.DisableGrouping(true);
         }
         RenderAll();
         RaiseChanged();
-        return FindLayerByName(name);
+        return added;
     }
 
     /// <summary>Blits `texture` into a layer's RenderTexture on every visible controller.</summary>
