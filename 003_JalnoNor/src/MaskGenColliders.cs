@@ -13,6 +13,7 @@ public class MaskGenColliders : MonoBehaviour
     {
         // Drops colliders from an earlier call first, so calling Setup twice never leaves extra
         // colliders behind.
+        List<MeshCollider> previous = new List<MeshCollider>(added);
         Cleanup();
         if (model == null) return;
 
@@ -21,7 +22,7 @@ public class MaskGenColliders : MonoBehaviour
             if (!mf.gameObject.activeInHierarchy) continue;
             if (!MeshBakeRasterizer.MeshHasTriangles(mf.sharedMesh)) continue;
             MeshCollider mc = mf.GetComponent<MeshCollider>();
-            if (mc == null)
+            if (mc == null || previous.Contains(mc))
             {
                 mc = mf.gameObject.AddComponent<MeshCollider>();
                 // Only colliders created here are tracked, so Cleanup leaves colliders the model
@@ -36,7 +37,7 @@ public class MaskGenColliders : MonoBehaviour
             if (!smr.gameObject.activeInHierarchy) continue;
             if (!MeshBakeRasterizer.MeshHasTriangles(smr.sharedMesh)) continue;
             MeshCollider mc = smr.GetComponent<MeshCollider>();
-            if (mc == null)
+            if (mc == null || previous.Contains(mc))
             {
                 mc = smr.gameObject.AddComponent<MeshCollider>();
                 added.Add(mc);
