@@ -106,7 +106,7 @@ public class MeshAdjacencyCache : MonoBehaviour
     
         // The pending entry is removed here, so Update never sees this build and skips its
         // generation check and logging.
-        pendingBuild.task.Wait();
+        try { pendingBuild.task.Wait(); } catch (System.AggregateException) { }
         pending.Remove(mesh);
         pendingCount = pending.Count;
 
