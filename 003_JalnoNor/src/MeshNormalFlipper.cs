@@ -2,8 +2,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Flips every mesh of the current model to the OTHER side: vertex normals and tangents negated,
-/// triangle winding reversed. On a closed model that reads as turning it inside out.
+/// Flips every mesh of the current model to the OTHER side: vertex normals negated, tangent
+/// handedness flipped, triangle winding reversed. On a closed model that reads as turning it
+/// inside out.
 /// Winding changes backface culling, normals change lighting, tangents change normal-map shading.
 /// </summary>
 public class MeshNormalFlipper : MonoBehaviour
@@ -62,7 +63,7 @@ public class MeshNormalFlipper : MonoBehaviour
         if (count > 0 && OnNormalsChanged != null) OnNormalsChanged();
         if (logChanges)
             Debug.Log("[MeshNormalFlipper] flipped " + count +
-                " mesh(es): winding reversed, normals and tangents negated, colliders refreshed.");
+                " mesh(es): winding reversed, normals negated, tangent handedness flipped, colliders refreshed.");
     }
 
     /// <summary>True when every submesh is a TRIANGLE list. Meshes with other topologies are left untouched.</summary>
@@ -92,7 +93,7 @@ public class MeshNormalFlipper : MonoBehaviour
     }
 
     /// <summary>
-    /// Invert a single mesh in place: reverse winding, negate normals and tangents.
+    /// Invert a single mesh in place: reverse winding, negate normals, flip tangent handedness.
     /// Returns false (and changes nothing) when the mesh is NOT readable.
     /// </summary>
     public bool FlipMesh(Mesh mesh)
@@ -139,16 +140,16 @@ public class MeshNormalFlipper : MonoBehaviour
             mesh.RecalculateNormals();
         }
 
-        // --- Tangents: xyz negated, w (handedness sign) kept.
+        // --- Tangents: xyz kept, w (handedness sign) negated.
         Vector4[] tan = mesh.tangents;
         if (tan != null && tan.Length > 0)
         {
             for (int i = 0; i < tan.Length; i++)
             {
                 Vector4 t = tan[i];
-                // w holds the bitangent handedness sign; only the direction is negated so that
-                // sign is preserved.
-                tan[i] = new Vector4(-t.x, -t.y, -t.z, t.w);
+                // w holds the bitangent handedness sign; the direction still follows U, and the
+                // sign is negated to match the negated normal so the bitangent still follows V.
+                tan[i] = new Vector4(t.x, t.y, t.z, -t.w);
             }
             mesh.tangents = tan;
         }
