@@ -163,6 +163,10 @@ public class MeshNormalSmoother : MonoBehaviour
                 split = false;       // marks keyed to this mesh - don't split
                 meshesSplitBlocked++;
             }
+            // A normal-only rewrite drops appended vertices, so a split mesh is kept while marks remain.
+            Snapshot prior;
+            if (!split && snapshots.TryGetValue(mesh, out prior) && prior.dupSource != null && prior.dupSource.Count > 0
+                && meshGhoster != null && !meshGhoster.ForgetMesh(mesh)) continue;
             int added;
             if (!SmoothMesh(mesh, split, out added)) continue;
             meshesSmoothed++;
