@@ -80,7 +80,7 @@ public class MeshPanelController : MonoBehaviour
         if (lodResolver == null && appManager != null) lodResolver = appManager.lodResolver;
         lodDropdown?.RegisterValueChangedCallback(OnLodChanged);
         if (lodResolver != null) lodResolver.OnLODsChanged += RefreshLodPicker;
-        if (meshBtn != null) meshBtn.clicked += OnImport;
+        if (meshBtn != null) meshBtn.clicked += Toggle;
         if (importBtn != null) importBtn.clicked += OnImport;
         if (restBtn != null) restBtn.clicked += OnRestOnGround;
         if (clearBtn != null) clearBtn.clicked += OnClear;
