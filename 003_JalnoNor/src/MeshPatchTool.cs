@@ -909,7 +909,7 @@ public class MeshPatchTool : MonoBehaviour
                 // The fallback fill goes only to the part chosen for the fill. When there is no
                 // such part, it goes to the first part, so a failed seal on other parts does not
                 // stack extra copies.
-                if ((takesFill || fillPart == null || i == 0)
+                if ((takesFill || (fillPart == null && i == 0))
                     && field.Build(plane, samples, bendToFit, patchRadius * fitReachShare, patchRadius * fitLayerShare, Thickness(), fallback)
                     && MeshDrawCommit.Commit(polyShave, part, fallback, out why))
                 {
