@@ -52,6 +52,7 @@ public static class OSOpenBootstrap
         WindowsOpenPipe.StartServer();
         // The server is stopped on quit so the pipe does not outlive the session.
         Application.quitting += WindowsOpenPipe.StopServer;
+        Application.deepLinkActivated += OnDeepLink;
 
         if (launchFiles.Length > 0)
         {
