@@ -208,7 +208,7 @@ public class OrbitCamera : MonoBehaviour
         }
 
         yaw = transform.eulerAngles.y;
-        pitch = transform.eulerAngles.x;
+        pitch = Mathf.DeltaAngle(0f, transform.eulerAngles.x);
         initialized = true;
         SyncTrackballFromYawPitch();
 
