@@ -30,12 +30,14 @@ public class PatternProjector : MonoBehaviour
     public bool occludeDabs = true;
 
     /// <summary>
-    /// Per-frame caches: the occlusion maps are built at most once per frame.
+    /// Per-frame caches: the occlusion map is built at most once per frame, the mirror map once
+    /// per frame and reflect.
     /// </summary>
     bool occValid;
     bool mirrorOccValid;
     int occFrame = -1;
     int mirrorOccFrame = -1;
+    Matrix4x4 mirrorOccReflect;
     string occAnnounced = "";
     Material material;
 
@@ -290,16 +292,17 @@ public class PatternProjector : MonoBehaviour
     }
 
     /// <summary>
-    /// Build -- at most once per frame, and against
+    /// Build -- at most once per frame and reflect, and against
     /// the CURRENT dab's <paramref name="reflect"/> -- the per-copy MIRROR depth map.
     /// </summary>
     public void EnsureMirrorOcclusionMap(Matrix4x4 reflect)
     {
         if (occluder == null) { mirrorOccValid = false; return; }
-        // There is one mirror map per frame, so a second mirrored dab with a different reflect in
-        // the same frame reuses the first dab's map.
-        if (mirrorOccFrame == Time.frameCount) return;
+        // The mirror map is reused only within one frame for the same reflect, so a mirrored dab
+        // with a different reflect in the same frame rebuilds it.
+        if (mirrorOccFrame == Time.frameCount && mirrorOccReflect == reflect) return;
         mirrorOccFrame = Time.frameCount;
+        mirrorOccReflect = reflect;
         mirrorOccValid = occluder.BuildMirror(reflect);
     }
 
