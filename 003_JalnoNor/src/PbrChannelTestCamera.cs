@@ -92,6 +92,7 @@ public class PbrChannelTestCamera : MonoBehaviour
             camData.renderPostProcessing = true;
             cam.targetTexture = ldrTarget;
             cam.Render();
+            urpVolume.enabled = false;
             return;
         }
 
