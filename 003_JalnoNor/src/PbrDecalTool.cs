@@ -541,6 +541,14 @@ public class PbrDecalTool : MonoBehaviour {
             dragKind = DragMove;
             return;
         }
+        PbrDecalData picked = DecalAt(cam, root, pos);
+        if (picked != null) {
+            selected = picked;
+            pendingActivate = picked;
+            if (optionBar != null) optionBar.SyncFromTool();
+            dragKind = DragMove;
+            return;
+        }
         if (!cursorOnModel) {
             if (selected != null) { selected = null; RestoreEntryLayer(); if (optionBar != null) optionBar.SyncFromTool(); }
             return;
