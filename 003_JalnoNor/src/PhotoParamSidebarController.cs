@@ -681,13 +681,13 @@ public class PhotoParamSidebarController : MonoBehaviour
 
         if (applyBtn != null)
         {
-            // Apply and Revert are disabled with no photo even in extract mode, where ApplyFull
-            // itself would not need one.
-            applyBtn.SetEnabled(hasPhoto);
+            // Apply and Revert are disabled with no photo, except in extract mode, where ApplyFull
+            // itself does not need one.
+            applyBtn.SetEnabled(hasPhoto || extractMode);
         }
         if (revertBtn != null)
         {
-            revertBtn.SetEnabled(hasPhoto);
+            revertBtn.SetEnabled(hasPhoto || extractMode);
         }
     }
 
