@@ -132,7 +132,8 @@ public class PressureCalibrationWindowController : MonoBehaviour
         if (open)
         {
             // Each open starts a fresh session, so a peak from an earlier session is never applied
-            // by mistake.
+            // by mistake. Samples queued while closed are discarded for the same reason.
+            PointerInput.ClearPenSamples();
             ResetMax();
             RefreshCurrentLabel();
             ApplyDefaultPosition();
@@ -169,12 +170,12 @@ public class PressureCalibrationWindowController : MonoBehaviour
             {
                 // Cleared first so the scan only sees samples drained this frame.
                 sampleBuffer.Clear();
-                // Samples are drained only while the pointer is over the pad, so those arriving
-                // elsewhere wait in PointerInput and are not counted here.
+                // Samples are drained only while the pointer is over the pad; those that arrived
+                // elsewhere are drained too but not counted, as each is tested at its own position.
                 if (PointerInput.DrainPenSamples(sampleBuffer) > 0)
                 {
                     for (int i = 0; i < sampleBuffer.Count; i++)
-                        if (sampleBuffer[i].pressure > sessionMaxRaw) sessionMaxRaw = sampleBuffer[i].pressure;
+                        if (sampleBuffer[i].pressure > sessionMaxRaw && IsPointerInPad(sampleBuffer[i].position)) sessionMaxRaw = sampleBuffer[i].pressure;
                 }
             }
         }
