@@ -48,6 +48,8 @@ public class ReferenceProjectionPainter : MonoBehaviour
         ReferenceImageWindow win = controller.activeOverlayWindow;
         if (win == null)
         {
+            if (strokePainting) CommitPaint();
+            LockCamera(false);
             return;
         }
 
@@ -148,7 +150,7 @@ public class ReferenceProjectionPainter : MonoBehaviour
             lastPaintScreen = screenPos;
             RenderPainted();
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The release point is painted before committing, so the final drag segment is not
             // lost.
