@@ -134,9 +134,9 @@ public class RetopoCursorBlock : MonoBehaviour
 
         Transform t = mf.transform;
         Vector3 lo = t.InverseTransformPoint(worldRay.origin);
-        // The ray is moved into local space, so d is a local distance; with scaled transforms it
-        // can rank parts differently than world distance.
-        Vector3 ld = t.InverseTransformDirection(worldRay.direction);
+        // The ray is moved into local space with scale kept, so d is measured along the world
+        // ray and ranks parts by world distance.
+        Vector3 ld = t.InverseTransformVector(worldRay.direction);
 
         bool hit = false;
         // Stops short of a trailing incomplete triple.
