@@ -105,13 +105,13 @@ public static class RetopoFanCloser
             found = a;
         }
         if (found < 0) return null;
-        return new int[] { x, y, found };
+        return new int[] { y, x, found };
     }
 
     /// <summary>
     /// A quad behind the edge: a boundary neighbour a0 of x and a boundary neighbour b0 of y that
     /// are themselves joined by a boundary edge, making a 4-cycle with all sides open. Ring order
-    /// is x, y, b0, a0. Refused when ambiguous.
+    /// is y, x, a0, b0. Refused when ambiguous.
     /// </summary>
     public static int[] FindQuadFill(RetopoMeshBuilder builder, int x, int y)
     {
@@ -143,7 +143,7 @@ public static class RetopoFanCloser
             }
         }
         if (foundA0 < 0) return null;
-        return new int[] { x, y, foundB0, foundA0 };
+        return new int[] { y, x, foundA0, foundB0 };
     }
 
     /// <summary>
