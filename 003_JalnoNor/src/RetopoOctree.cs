@@ -260,12 +260,12 @@ public class RetopoOctree : MonoBehaviour
             int ox = c & 1, oy = (c >> 1) & 1, oz = (c >> 2) & 1;
             // Along each nonzero axis, only the children on the face toward x are kept. For dx = 1
             // the neighbour lies at +x, so its low-x children (ox = 0) are the ones touching.
-            if (dx == 1 && ox == 0) continue;
-            if (dx == -1 && ox == 1) continue;
-            if (dy == 1 && oy == 0) continue;
-            if (dy == -1 && oy == 1) continue;
-            if (dz == 1 && oz == 0) continue;
-            if (dz == -1 && oz == 1) continue;
+            if (dx == 1 && ox == 1) continue;
+            if (dx == -1 && ox == 0) continue;
+            if (dy == 1 && oy == 1) continue;
+            if (dy == -1 && oy == 0) continue;
+            if (dz == 1 && oz == 1) continue;
+            if (dz == -1 && oz == 0) continue;
             int ci = i * 2 + ox, cj = j * 2 + oy, ck = k * 2 + oz;
             long key = Key(cl, ci, cj, ck);
             if (leaves.TryGetValue(key, out RetopoOctreeNode leaf))
