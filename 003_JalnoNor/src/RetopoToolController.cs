@@ -718,6 +718,13 @@ public partial class RetopoToolController : MonoBehaviour
                 placeArmed = false;
                 seedFloating = placeSeedWasFloating;
             }
+            if ((dragVertex >= 0 || pressArmed) && !PointerInput.IsPressed())
+            {
+                dragVertex = -1;
+                pressArmed = false;
+                pressVertex = -1;
+                if (overlay != null) overlay.Invalidate();
+            }
         }
 
         PlaceCursorRing(viewportPointer, pos);
