@@ -39,12 +39,12 @@ public class RibbonBrushLibrary : MonoBehaviour
     public void Reload()
     {
         EnsureLoaded();
-        // Drop the user's own brushes (built ones stay), then read the folders again.
+        // Drop the brushes the folders hold (built and session ones stay), then read the folders again.
         for (int i = brushes.Count - 1; i >= 0; i--)
         {
             RibbonBrush b = brushes[i];
             if (b == null) { brushes.RemoveAt(i); continue; }
-            if (!b.builtIn)
+            if (!b.builtIn && InFolders(b))
             {
                 brushes.RemoveAt(i);
                 Destroy(b.gameObject);
@@ -52,6 +52,15 @@ public class RibbonBrushLibrary : MonoBehaviour
         }
         LoadUserFolder();
         revision++;
+    }
+
+    /// <summary>Whether reading the folders brings the brush back: it was read from a folder in
+    /// the user brushes folder or in the PBR decal folder.</summary>
+    static bool InFolders(RibbonBrush b)
+    {
+        string f = b.sourceFolder ?? "";
+        return f.StartsWith(UserFolder() + Path.DirectorySeparatorChar)
+            || f.StartsWith(PbrDecalLibrary.UserFolder() + Path.DirectorySeparatorChar);
     }
 
     /// <summary>Load one brush folder and keep it for this session. Returns it, or null.</summary>
