@@ -39,7 +39,7 @@ public static class RoundTripShape
             new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f)
         };
         m.normals = new Vector3[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back };
-        m.triangles = new int[] { 0, 1, 2, 0, 2, 3 };
+        m.triangles = new int[] { 0, 2, 1, 0, 3, 2 };
         m.RecalculateBounds();
         return m;
     }
