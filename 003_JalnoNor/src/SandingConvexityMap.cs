@@ -87,7 +87,7 @@ public class SandingConvexityMap : MonoBehaviour
                 return true;
             }
             BuildMap(pm);
-            return true;
+            if (HasFreshMap(pm)) return true;
         }
         return false;
     }
