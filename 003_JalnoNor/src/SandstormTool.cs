@@ -269,7 +269,7 @@ public class SandstormTool : MonoBehaviour
             lastPaintScreen = effective;
             AfterFrame();
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The release frame paints the final segment before committing, so the last bit of
             // movement is not lost.
@@ -588,7 +588,7 @@ public class SandstormTool : MonoBehaviour
         if (field.IsBuiltFor(root)) { PushReach(); return true; }
         // A new field is built along the current storm direction; changing the direction later
         // does not rebuild an existing field.
-        if (!field.Build(root, StormDirection(), resolution)) { Status($"Sand: {field.lastProblem}"); return false; }
+        if (!field.Build(root, root.TransformDirection(StormDirection()), resolution)) { Status($"Sand: {field.lastProblem}"); return false; }
         PushReach();
         Status($"Sand: surface sampled, {field.nx} x {field.RowsIn()}, {field.LayerCount()} level{(field.LayerCount() == 1 ? "" : "s")}, {field.underCanopy} points under overhangs ({field.buildMs} ms).");
         return true;
