@@ -89,10 +89,9 @@ public class ScalpelLassoOverlay : MonoBehaviour
 
     Vector2 ToLocal(Vector2 s)
     {
-        // Screen points arrive top-left; ScreenToPanel takes a bottom-left
-        // mouse position.
+        // Screen points arrive top-left, which is what ScreenToPanel takes.
         var panelPt = RuntimePanelUtils.ScreenToPanel(
-            uiDocument.rootVisualElement.panel, new Vector2(s.x, Screen.height - s.y));
+            uiDocument.rootVisualElement.panel, s);
         return overlay.WorldToLocal(panelPt);
     }
 
