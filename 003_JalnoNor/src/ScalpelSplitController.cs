@@ -230,6 +230,19 @@ public class ScalpelSplitController : MonoBehaviour
             }
             lastNewName = newNames[0];
 
+            // The new piece is built from the source mesh, brought into the model root's space,
+            // before anything is captured or torn down, so a refusal here loses nothing.
+            Matrix4x4 toModel = model.transform.worldToLocalMatrix
+                             * source.transform.localToWorldMatrix;
+            Mesh newMesh = ScalpelPieceBuilder.Build(source.sharedMesh, corners, toModel,
+                                                     newNames[0]);
+            if (newMesh == null)
+            {
+                Finish(false, "Scalpel: the piece could not be built, so no new part was made."
+                       + " Ctrl+Z puts the faces back.");
+                yield break;
+            }
+
             // 1. Capture everything the rebuild would lose. An unreadable canvas refuses BEFORE
             //    anything is torn down.
             snapshot = gameObject.AddComponent<CanvasPixelSnapshot>();
@@ -237,6 +250,7 @@ public class ScalpelSplitController : MonoBehaviour
             // canvas untouched.
             if (!snapshot.Capture(paintEngine, layerManager, resizer.channelLayers, out string why))
             {
+                Destroy(newMesh);
                 Finish(false, "Scalpel: the faces were cut off but could not be made a new part - "
                        + why + " Ctrl+Z puts them back.");
                 yield break;
@@ -275,33 +289,13 @@ public class ScalpelSplitController : MonoBehaviour
             yield return null;
             if (CurrentModel() != model || source == null || source.sharedMesh == null)
             {
+                Destroy(newMesh);
                 Finish(false, "Scalpel: the model changed during the split, so no new part was"
                        + " made.");
                 yield break;
             }
 
-            // 3. Build the new piece from the source mesh, brought into the model root's space;
-            //    then place it under the model root.
-            Matrix4x4 toModel = model.transform.worldToLocalMatrix
-                             * source.transform.localToWorldMatrix;
-            Mesh newMesh = ScalpelPieceBuilder.Build(source.sharedMesh, corners, toModel,
-                                                     newNames[0]);
-            // The canvas is already torn down, so it must be reattached at the captured sizes even
-            // though nothing new was added.
-            if (newMesh == null)
-            {
-                // Rebuild the canvas at the sizes the capture saw.
-                paintEngine.nextCanvasSizes.Clear();
-                // Only the first oldCount sizes are used because the appended duplicates have no
-                // part to go with them on this path.
-                for (int s = 0; s < oldCount && s < snapshot.submeshResolutions.Count; s++)
-                {
-                    paintEngine.nextCanvasSizes.Add(snapshot.submeshResolutions[s]);
-                }
-                paintEngine.AttachToModel(model);
-                Finish(false, "Scalpel: the piece could not be built, so no new part was made.");
-                yield break;
-            }
+            // 3. Place the piece built above under the model root.
             lastPieceTris = ScalpelPieceBuilder.lastTris;
             lastPieceVerts = ScalpelPieceBuilder.lastVerts;
 
