@@ -318,6 +318,8 @@ public class SeedFillController : MonoBehaviour
         {
             HideGradPreview();
             gradDragging = false;
+            // Hidden-layer hard gate: refuse paint and release the press state.
+            if (paintEngine != null && paintEngine.hiddenLayerGate != null && paintEngine.hiddenLayerGate.RefusePaint()) { CancelGradientDrag(); return; }
             bool autoSeamFix = UserPreferences.GetAutoSeamFix(true);
             // The target alpha is clamped to 0..1, and 1 is used when no settings component is
             // assigned.
