@@ -2,8 +2,7 @@ using UnityEngine;
 using XDPaint;
 
 /// <summary>
-/// Lets the brush centre trail the cursor by at most a set on-screen distance, with
-/// optional easing.
+/// Lets the brush centre trail the cursor by at most a set on-screen distance.
 ///
 /// <see cref="followDistance"/> 0 (or the switch off) is a straight hand-through.
 ///
@@ -107,15 +106,15 @@ public class SmoothFollowBrush : MonoBehaviour
 
     /// <summary>
     /// One frame of following, as a pure function of the current position and the
-    /// target: clip the gap to the follow distance, then ease back toward the
-    /// current position.
+    /// target: the brush rests while the gap is within the follow distance and is
+    /// pulled along at that distance once the gap is wider.
     /// </summary>
     Vector2 Advance(Vector2 target)
     {
         float maxDist = Mathf.Clamp(followDistance, MinDistance, MaxDistance);
         if (maxDist <= 0f) return target;   // follow switched off: straight hand-through
 
-        // Clip first, ease second.
+        // Clip the raw gap.
         Vector2 off = target - brushScreen;
         float cut = off.magnitude;
         Vector2 clipped = brushScreen;
@@ -123,13 +122,9 @@ public class SmoothFollowBrush : MonoBehaviour
         // a gap of 500 px and a limit of 200, the brush moves to 200 px behind the target.
         if (cut > maxDist && cut > 1e-4f)
             clipped = target - (off / cut) * maxDist;
-
-        float ease = Mathf.Clamp(followEase, 0f, MaxEase);
-        if (ease <= 0f) return clipped;   // 0 = no ease: hard clip only
-        // The ease is a Lerp back toward the old position, so with an ease of 0.4 the brush covers
-        // 60% of the clipped step each frame; the result can sit closer than the limit, but never
-        // farther.
-        return Vector2.Lerp(clipped, brushScreen, ease);
+        // No ease is applied here: any ease back toward the old position would leave the brush
+        // farther behind than the follow distance.
+        return clipped;
     }
 
     void Update()
