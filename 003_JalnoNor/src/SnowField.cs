@@ -427,7 +427,7 @@ public class SnowField : MonoBehaviour
                 float weight = 1f - MaskGenMath.SmoothStep(rLocal * hard, rLocal, dist);
                 float facing = Facing(nUp[id], angleDeg, softDeg);
                 float amt = weight * facing;
-                if (amt <= 0f)
+                if (!remove && amt <= 0f)
                 {
                     continue;
                 }
