@@ -198,10 +198,14 @@ public class SourceGeometryGuard : MonoBehaviour
                 // leaves the signature unchanged.
                 Matrix4x4 paintWorld = modelImporter.currentModel.transform.worldToLocalMatrix * pm.ObjectForPainting.transform.localToWorldMatrix;
                 builder.Append('@');
-                // Indices 0 to 11 are the first three rows in Unity's column-major order:
-                // rotation, scale and translation without the constant bottom row.
-                for (int m = 0; m < 12; m++)
+                // Indices 0 to 15 are the four columns in Unity's column-major order:
+                // rotation, scale and translation, skipping the constant bottom row.
+                for (int m = 0; m < 16; m++)
                 {
+                    if (m % 4 == 3)
+                    {
+                        continue;
+                    }
                     // Rounding to 1/10000 keeps float noise out of the string. For example,
                     // 0.50003 and 0.50004 both become 5000.
                     builder.Append(Mathf.RoundToInt(paintWorld[m] * 10000f)).Append(',');
