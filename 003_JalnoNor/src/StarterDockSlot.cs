@@ -177,8 +177,9 @@ public class StarterDockSlot : MonoBehaviour
     // unregistered, so restoring them later is a plain display flip.
     public void SetOriginalsHidden(bool hide)
     {
-        // Early return keeps the per-frame call from rewriting styles when nothing changed.
-        if (hide == originalsHidden) return;
+        // Early return keeps the per-frame call from rewriting styles when nothing changed and
+        // nothing is hidden; while hidden, rebuilt buttons must be styled again.
+        if (hide == originalsHidden && !hide) return;
         originalsHidden = hide;
         StyleEnum<DisplayStyle> ds = hide
             ? new StyleEnum<DisplayStyle>(DisplayStyle.None)
