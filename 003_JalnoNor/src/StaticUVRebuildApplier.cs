@@ -114,7 +114,7 @@ public class StaticUVRebuildApplier : MonoBehaviour
                 if (meshColliders[ci] == null) continue;
                 // Colliders are swapped only when a filter was also found; otherwise the assembled
                 // mesh is destroyed below while colliders still point to it.
-                if (meshColliders[ci].sharedMesh == sourceMesh) meshColliders[ci].sharedMesh = assembled;
+                if (objectsTouched > 0 && meshColliders[ci].sharedMesh == sourceMesh) meshColliders[ci].sharedMesh = assembled;
             }
 
             if (objectsTouched == 0)
