@@ -279,7 +279,7 @@ public class StrataTool : MonoBehaviour
         bool outSide;
         if (sel != null && selectedDot >= 0 && PickHandle(pos, out outSide))
         {
-            BeginEdit();
+            if (!placing) BeginEdit();
             dragKind = outSide ? DragHandleOut : DragHandleIn;
             dragMoved = false;
             return true;
@@ -324,7 +324,7 @@ public class StrataTool : MonoBehaviour
             }
 
             // Pick up this dot (selects the shape) and move it.
-            if (placing) FinishPlacing();
+            if (placing) { FinishPlacing(); si = shapes.IndexOf(s); if (si < 0) return true; }
             selected = si;
             selectedDot = di;
             BeginEdit();
@@ -462,7 +462,7 @@ public class StrataTool : MonoBehaviour
         dragKind = DragNone;
         // A new dot's drag is not its own undo step: the whole placing session is committed once
         // by FinishPlacing.
-        if (k == DragNewDot) return;                    // placing commits when the shape is finished
+        if (k == DragNewDot || placing) return;         // placing commits when the shape is finished
         if (dragMoved)
         {
             CommitEdit(k == DragDot ? "Strata move dot" : "Strata bend curve");
