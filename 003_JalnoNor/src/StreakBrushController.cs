@@ -236,7 +236,7 @@ public class StreakBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // Final segment at the release point so FlowDab refreshes lastDabRt/lastDabUv
             // to the LAST touched pixel: runners must sample under the finish,
