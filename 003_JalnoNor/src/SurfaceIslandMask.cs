@@ -289,6 +289,7 @@ public class SurfaceIslandMask : MonoBehaviour
         {
             uvMesh = new Mesh();
             uvMesh.name = "SurfaceIslandUvMesh";
+            uvMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             uvMesh.MarkDynamic();
         }
         uvMesh.Clear();
