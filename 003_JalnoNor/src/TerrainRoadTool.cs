@@ -324,6 +324,8 @@ public class TerrainRoadTool : MonoBehaviour
                     selected.Touch();
                     selectedDot = selected.Count - 1;
                     network.Rebuild(true);
+                    network.CommitEdit();
+                    network.BeginEdit("Road dot");
                     Say("Road: last dot removed.");
                 }
                 else FinishPlacing();
