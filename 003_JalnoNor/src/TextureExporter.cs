@@ -37,9 +37,10 @@ public class TextureExporter : MonoBehaviour
         // Open folder picker
         string folder = ModernFolderPicker.PickFolder("Choose Export Folder", "");
         // A null or empty result means the picker was cancelled; nothing is reported and the
-        // textures are not destroyed.
+        // textures are destroyed.
         if (string.IsNullOrEmpty(folder))
         {
+            CleanupTextures(textures);
             return; // user cancelled
         }
         
