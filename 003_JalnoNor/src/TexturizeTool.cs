@@ -91,6 +91,7 @@ public class TexturizeTool : MonoBehaviour
     private int blurredChoice = -99;
     private int blurredRadius = -1;
     private string blurredPath = "";
+    private int blurredRevision = -1;
 
     /// <summary>Bumped whenever the chosen map changes.</summary>
     public int mapRevision;
@@ -372,6 +373,7 @@ public class TexturizeTool : MonoBehaviour
         // depend on the file.
         if (blurredMap != null && blurredChoice == settings.mapChoice
             && blurredRadius == radius
+            && blurredRevision == mapRevision
             && (settings.mapChoice >= 0 || blurredPath == path))
         {
             return blurredMap;
@@ -382,6 +384,7 @@ public class TexturizeTool : MonoBehaviour
         blurredChoice = settings.mapChoice;
         blurredRadius = radius;
         blurredPath = path;
+        blurredRevision = mapRevision;
         return blurredMap;
     }
 
