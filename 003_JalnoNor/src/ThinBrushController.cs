@@ -151,6 +151,7 @@ public class ThinBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
             if (shiftStroke != null) shiftStroke.BeginStroke(strokePos);
+            if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting) { CommitPaint(); LockCamera(false); }
             return;
         }
 
@@ -391,7 +392,7 @@ public class ThinBrushController : MonoBehaviour, IPaintGateTool
 
         // The smoothing pass needs the distance map bound, so it must run after the distance pass.
         projectMaterial.SetTexture("_DistTex", distMap);
-        Graphics.Blit(distMap, smoothMap, projectMaterial, PassSmooth);
+        Graphics.Blit(snapshot, smoothMap, projectMaterial, PassSmooth);
 
         distMaps[pm] = distMap;
         smoothMaps[pm] = smoothMap;
