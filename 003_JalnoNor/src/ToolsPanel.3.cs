@@ -571,6 +571,7 @@ public partial class ToolsPanel : MonoBehaviour
         if (ghostTool != null) ghostTool.SetActive(false);
         if (textDecalTool != null) textDecalTool.SetActive(false);
         if (decalManager != null) decalManager.SetBrushMode(false);
+        if (regionFillTool != null) regionFillTool.SetActive(false);
         // Every other tool is turned off before the bucket is turned on. The seed fill, gem and
         // connected select tools are turned off after it, which is fine because all three are only
         // ever set inactive here.
