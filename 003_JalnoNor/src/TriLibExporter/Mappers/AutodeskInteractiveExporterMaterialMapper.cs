@@ -27,10 +27,10 @@ namespace TriLibExporter.Mappers
             material.SetColor(GenericMaterialProperty.EmissionColor, unityMaterial.GetColorSafe("_EmissionColor"));
             material.SetTexture(GenericMaterialProperty.DiffuseMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MainTex")));
             material.SetTexture(GenericMaterialProperty.NormalMap, GetNormalTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_BumpMap")));
-            // The glossiness map is the inverted red channel of the metallic-gloss map: 255 minus
+            // The glossiness map is the inverted red channel of the roughness map: 255 minus
             // value, so 200 becomes 55.
-            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 0, true));
-            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_SpecGlossMap")));
+            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_SpecGlossMap"), 0, true));
+            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap")));
             material.SetTexture(GenericMaterialProperty.OcclusionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_OcclusionMap")));
             material.SetTexture(GenericMaterialProperty.EmissionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_EmissionMap")));
             material.SetTexture(GenericMaterialProperty.DisplacementMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_ParallaxMap")));
