@@ -66,11 +66,11 @@ namespace TriLibExporter.Objects
                 for (var j = 0; j < frameCount; j++)
                 {
                     var weight = mesh.GetBlendShapeFrameWeight(i, j);
-                    // Frame buffers must match the mesh's vertex, normal and tangent counts,
-                    // because Unity fills them per vertex.
+                    // Frame buffers must match the mesh's vertex count, because Unity fills them
+                    // per vertex.
                     var keyframeVertices = new Vector3[Vertices.Length];
-                    var keyframeNormals = new Vector3[Normals.Length];
-                    var keyframeTangents = new Vector3[Tangents.Length];
+                    var keyframeNormals = new Vector3[Vertices.Length];
+                    var keyframeTangents = new Vector3[Vertices.Length];
                     mesh.GetBlendShapeFrameVertices(i, j, keyframeVertices, keyframeNormals, keyframeTangents);
                     var blendShapeKey = new BlendShapeKey(weight, keyframeVertices, keyframeNormals, keyframeTangents);
                     blendShape.Keys[j] = blendShapeKey;
