@@ -250,6 +250,8 @@ namespace TriLibExporter.Objects
                 }
                 if (child.GeometryGroup.Tangents?.Length > 0)
                 {
+                    var flipHandedness = !child.GeometryGroup.TangentsFlipped;
+                    child.GeometryGroup.TangentsFlipped = true;
                     for (var i = 0; i < child.GeometryGroup.Tangents.Length; i++)
                     {
                         var tangent = child.GeometryGroup.Tangents[i];
@@ -260,12 +262,10 @@ namespace TriLibExporter.Objects
                         tangent.x = tangent3.x;
                         tangent.y = tangent3.y;
                         tangent.z = tangent3.z;
-                        // Handedness w flips only once per group, so only the first tangent gets
-                        // its sign changed.
-                        if (!child.GeometryGroup.TangentsFlipped)
+                        // Handedness w flips only once per group, for every tangent in it.
+                        if (flipHandedness)
                         {
                             tangent.w = -tangent.w;
-                            child.GeometryGroup.TangentsFlipped = true;
                         }
                         child.GeometryGroup.Tangents[i] = tangent;
                     }
