@@ -152,7 +152,7 @@ public class UVSeamMarkController : MonoBehaviour
         else if (strokeActive)
         {
             // A release in the same frame as the press reaches this check only on a later frame;
-            // until then IsPressed is false and WasReleasedThisFrame ends the stroke.
+            // any frame where the pointer is no longer pressed ends the stroke.
             if (PointerInput.IsPressed())
             {
                 if (navigating) { EndStroke(); return; }
@@ -164,7 +164,7 @@ public class UVSeamMarkController : MonoBehaviour
                     lastStepScreen = screen;
                 }
             }
-            else if (PointerInput.WasReleasedThisFrame()) { EndStroke(); }
+            else { EndStroke(); }
         }
     }
 
@@ -194,6 +194,13 @@ public class UVSeamMarkController : MonoBehaviour
 
         // Face indices off another mesh would mean nothing here, so the marks are
         // cleared when the mesh under the cursor is not the one they were made on.
+        if (!marks.MatchesMesh(mesh, adj.triangleCount))
+        {
+            // Recorded keys are face pairs of the previous mesh, so they go with it.
+            history.Clear();
+            redoStack.Clear();
+            strokeUndo.Clear();
+        }
         if (marks.Retarget(mesh, adj.triangleCount))
             Say("Seams: the mesh changed, so the marked seams were cleared.");
 
