@@ -83,7 +83,7 @@ public class UndoMemoryGuard : MonoBehaviour
         }
         // Without a known memory limit the headroom reading means nothing;
         // never start an episode off it.
-        if (!probe.HasLimit)
+        if (!probe.HasLimit && !trimming)
         {
             return;
         }
@@ -105,7 +105,7 @@ public class UndoMemoryGuard : MonoBehaviour
             return;
         }
         // Stop once headroom is back or nothing droppable is left.
-        bool reached = availMB >= trimUntilMB;
+        bool reached = !probe.HasLimit || availMB >= trimUntilMB;
         bool idle = journal.undoEntries.Count <= keepNewestEntries;
         if (reached || idle)
         {
