@@ -151,6 +151,11 @@ public class UsdzUnpacker : MonoBehaviour
                         return Fail("The USDZ package has an entry that points outside the package ("
                             + name + ").", out error);
                     }
+                    // The cache marker is written only by this class, never taken from the package.
+                    if (string.Equals(destination, System.IO.Path.GetFullPath(marker), StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
 
                     // Declared sizes are summed before each write, so the limit is enforced before
                     // the entry that would exceed it is extracted.
