@@ -434,6 +434,7 @@ public class VinePathBaker : MonoBehaviour
             // The last step always lands on the strand's final sample.
             if (i + stride >= n && i != n - 1)
             {
+                if (i == 0) AddStem(s, 0, ref cur, ref arc, ref prev, ref first);
                 AddStem(s, n - 1, ref cur, ref arc, ref prev, ref first);
                 return;
             }
