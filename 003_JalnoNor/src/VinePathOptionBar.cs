@@ -58,7 +58,7 @@ public class VinePathOptionBar : MonoBehaviour
         if (leafBtn != null) leafBtn.style.backgroundColor = new Color(d.leafColor.r, d.leafColor.g, d.leafColor.b, 1f);
         if (doneBtn != null) doneBtn.style.display = tool.placing ? DisplayStyle.Flex : DisplayStyle.None;
         bool open = optionsPanel != null && optionsPanel.IsOpen();
-        SyncToggle(moreBtn, false);
+        SyncToggle(moreBtn, open);
         if (open) optionsPanel.Refresh();
     }
 
@@ -68,7 +68,7 @@ public class VinePathOptionBar : MonoBehaviour
         if (barRoot == null || barRoot.style.display != DisplayStyle.Flex) return;
         if (chipBar != null) chipBar.Tick(barRoot);
         bool open = optionsPanel != null && optionsPanel.IsOpen();
-        if (moreBtn != null && moreBtn.ClassListContains("accent-fill") != open) SyncToggle(moreBtn, false);
+        if (moreBtn != null && moreBtn.ClassListContains("accent-fill") != open) SyncToggle(moreBtn, open);
     }
 
     // -------- theming ------------------------------------------------------------------------
