@@ -127,7 +127,7 @@ public class WireframeConfirmDialogController : MonoBehaviour
 
         // Focus goes to the confirm button, so the keyboard lands inside the dialog and Enter
         // confirms.
-        confirmBtn.Focus();
+        confirmBtn.schedule.Execute(() => confirmBtn.Focus());
     }
 
     private void Cancel()
