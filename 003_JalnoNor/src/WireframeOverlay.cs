@@ -88,6 +88,7 @@ public class WireframeOverlay : MonoBehaviour
     private bool needsRebuild;
     private Material lineMaterial;
     private Coroutine buildRoutine;
+    private bool buildFinished;
     private bool buildCancelRequested;
     private bool progressShownByUs;
     public bool captureHidden;
@@ -211,6 +212,7 @@ public class WireframeOverlay : MonoBehaviour
 
         if (!on)
         {
+            if (buildRoutine != null) ClearOverlays();
             StopBuild(closeProgress: true);
             if (keepingOld) AbandonKeepOld();
         }
@@ -506,7 +508,9 @@ public class WireframeOverlay : MonoBehaviour
         }
         if (!wireframeOn) return;
         staleWhileHidden = false;
-        buildRoutine = StartCoroutine(BuildRoutine());
+        buildFinished = false;
+        Coroutine started = StartCoroutine(BuildRoutine());
+        if (!buildFinished) buildRoutine = started;
     }
 
     private void StopBuild(bool closeProgress)
@@ -576,6 +580,7 @@ public class WireframeOverlay : MonoBehaviour
         if (jobs.Count == 0)
         {
             buildRoutine = null;
+            buildFinished = true;
             if (keepingOld) SwapOld();
             else ApplyVisibility();
             yield break;
@@ -630,6 +635,7 @@ public class WireframeOverlay : MonoBehaviour
         if (showProgress) progressDialog.Finish(true);
         progressShownByUs = false;
         buildRoutine = null;
+        buildFinished = true;
         if (keepingOld) SwapOld();
         else ApplyVisibility();
     }
