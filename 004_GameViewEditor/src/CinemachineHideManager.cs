@@ -66,6 +66,17 @@ public class CinemachineHideManager : MonoBehaviour
         {
             // Keeps searching every frame until a brain exists.
             brain = Object.FindFirstObjectByType<CinemachineBrain>();
+            if (brain != null)
+            {
+                RefreshHiders();
+                if (Application.isPlaying)
+                {
+                    CinemachineCore.CameraActivatedEvent.RemoveListener(OnCameraActivated);
+                    CinemachineCore.CameraActivatedEvent.AddListener(OnCameraActivated);
+                }
+                UpdateVisibility(brain.ActiveVirtualCamera);
+                lastActive = brain.ActiveVirtualCamera;
+            }
         }
 
         if (!Application.isPlaying && brain != null)
