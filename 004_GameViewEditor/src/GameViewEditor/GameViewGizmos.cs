@@ -673,7 +673,9 @@ namespace GameViewEditor
                 proj = cam.projectionMatrix * cam.worldToCameraMatrix * Camera.current.worldToCameraMatrix.inverse;
             }
             GL.LoadProjectionMatrix(proj);
-            GL.modelview = cam.worldToCameraMatrix;
+            GL.modelview = (Camera.current != null && Camera.current != cam)
+                ? Camera.current.worldToCameraMatrix
+                : cam.worldToCameraMatrix;
 
             for (int i = 0; i < _items.Count; i++)
             {
