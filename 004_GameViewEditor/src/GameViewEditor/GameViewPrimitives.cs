@@ -60,12 +60,14 @@ namespace GameViewEditor
             int sB = seg + 1;
             Tube(sA, sB);
 
-            // The head base ring shares depth with the shaft end but is never tubed to the tip, so
-            // the cone's side is just the tip's cap fan fanned onto a near-zero radius ring.
+            // The head base ring shares depth with the shaft end and is tubed to the near-zero
+            // radius tip ring to form the cone's side.
             Ring(shaft, headR, false);
+            int hA = sB + seg;
             // A radius of 0.001 rather than zero keeps the tip ring from collapsing into
             // degenerate triangles.
             Ring(shaft + head, 0.001f, true);
+            Tube(hA, hA + seg);
 
             m.SetVertices(verts);
             m.SetTriangles(tris, 0);
