@@ -81,6 +81,7 @@ namespace GameViewEditor
             if (_col == null) _col = gameObject.AddComponent<SphereCollider>();
             _col.isTrigger = true;
             _col.radius = pickRadius;
+            _col.enabled = true;
             _col.hideFlags = HideFlags.None;
         }
 
