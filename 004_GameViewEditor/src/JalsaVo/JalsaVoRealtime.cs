@@ -1520,6 +1520,8 @@ namespace JalsaVo
                 !Mathf.Approximately(IPD, lastIPD) ||
                 !Mathf.Approximately(viewTextureSuperSample, lastViewTextureSuperSample))
             {
+                // Compares against the tracking fields, so it runs before they are updated.
+                RebuildRenderTextures();
                 lastFocusDistance = focusDistance;
                 lastFStop = fStop;
                 lastAnamorphic = anamorphicRatio;
@@ -2114,6 +2116,13 @@ namespace JalsaVo
                         {
                             if (IPD != 0) _360Compositor.SetVector("_pivot", new Vector4(0.5f, 1f, 0f, 0f));
                             cam.targetTexture = CameraBufferRT;
+                            Vector3 frontFocalPoint = transform.TransformPoint(new Vector3(0, 0, focusDistance));
+                            if (!float.IsNaN(transform.position.x))
+                            {
+                                transform.Translate(Vector3.Scale(new Vector3(offsetX, offsetY, 0),
+                                    new Vector3(anamorphicRatio, 2f - anamorphicRatio, 1f)), Space.Self);
+                            }
+                            transform.rotation = Quaternion.LookRotation(frontFocalPoint - transform.position, transform.up);
                             // The front face is shifted by half the IPD. This translation is
                             // undone by the SetPositionAndRotation below, before the other faces
                             // are rendered.
@@ -2523,7 +2532,9 @@ namespace JalsaVo
             if (Application.isPlaying)
             {
                 // Play mode uses a fixed seed, so every accumulation uses the same aperture order.
-                // This also reseeds UnityEngine.Random for every later Random call in the frame.
+                // The previous UnityEngine.Random state is restored afterwards, so later Random calls
+                // are unaffected.
+                UnityEngine.Random.State previousRandomState = UnityEngine.Random.state;
                 UnityEngine.Random.InitState(1111);
                 for (int i = 0; i < gPoints.Length; i++)
                 {
@@ -2532,6 +2543,7 @@ namespace JalsaVo
                     gPoints[i] = gPoints[randomIndex];
                     gPoints[randomIndex] = temp;
                 }
+                UnityEngine.Random.state = previousRandomState;
             }
             else
             {
@@ -2708,8 +2720,8 @@ namespace JalsaVo
 
         public float GetDistanceFromCamera(Camera camera, Vector2 normalizedScreenPos)
         {
-            float pixelX = normalizedScreenPos.x * Screen.width;
-            float pixelY = normalizedScreenPos.y * Screen.height;
+            float pixelX = normalizedScreenPos.x * camera.pixelWidth;
+            float pixelY = normalizedScreenPos.y * camera.pixelHeight;
             Vector3 pixelPosition = new Vector3(pixelX, pixelY, 0f);
             Ray ray = camera.ScreenPointToRay(pixelPosition);
             if (Physics.Raycast(ray, out RaycastHit hit))
