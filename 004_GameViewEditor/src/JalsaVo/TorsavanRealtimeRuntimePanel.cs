@@ -378,6 +378,7 @@ namespace JalsaVo
         static float ToggleHeight(float size)
         {
             Texture2D wide = Tex("Toggles/OnSmall");
+            if (wide == s_knob) wide = s_on;
             // The height follows the art's aspect ratio. For example, a 200 by 80 pill at size 64
             // gives a height of 25.6. The 0.40 fallback matches the ratio of the procedural pill.
             if (wide != null && wide.width > 0) return size * (wide.height / (float)wide.width);
@@ -476,6 +477,7 @@ namespace JalsaVo
             // Centre the toggle under its label at the image's natural aspect.
             GUI.Label(new Rect(r.x, r.y, r.width, LabelH), label, s_label);
             Texture2D tex = value ? Tex("Toggles/OnSmall") : Tex("Toggles/OffSmall");
+            if (tex == s_knob) tex = null;
             // When a named asset is missing, the preloaded or procedural pill takes its place.
             if (tex == null) tex = value ? s_on : s_off;
             float drawW = size;
