@@ -286,6 +286,7 @@ namespace JalsaVo
                 // yield the same set of values.
                 if (snap > 0.0001f)
                     actual = ApplyCurvedSnap(actual);
+                actual = Sanitize(actual);
                 Commit(actual, true);
             }
             else
@@ -347,6 +348,7 @@ namespace JalsaVo
             Camera cam = _uiCam;
             Vector2 local;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(knobRect, eventData.position, cam, out local);
+            local -= knobRect.rect.center;
             return Mathf.Atan2(local.y, local.x) * Mathf.Rad2Deg;
         }
 
