@@ -77,6 +77,7 @@ namespace RuntimeCameraTimeline
         private bool _boxAdditive;
         private SelectedKey _draggedKey;
         private float _dragAnchorTime;
+        private Rect _dragRow;
         private Vector2 _boxStart;
         private Vector2 _boxEnd;
         private CameraProperty? _activeTrack;
@@ -1069,6 +1070,7 @@ namespace RuntimeCameraTimeline
             RecordUndo();
             _draggingKey = true;
             _draggedKey = new SelectedKey(prop, index);
+            _dragRow = row;
             // Assumes the animator and the curve exist. The only callers are mouse handlers that
             // drew this key from that curve.
             CameraKeyframe anchor = animator.ActiveClip.GetCurve(prop).keys[index];
@@ -1133,7 +1135,7 @@ namespace RuntimeCameraTimeline
                     // The value range comes from the curve while it is being edited. It can
                     // therefore grow or shrink during the drag, and the mapping from pointer to
                     // value shifts with it.
-                    anchorKey.value = YToValue(mouse.y, vmin, vmax, row);
+                    anchorKey.value = YToValue(mouse.y, vmin, vmax, _dragRow);
                 }
             }
 
