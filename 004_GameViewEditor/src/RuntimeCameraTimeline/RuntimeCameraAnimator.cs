@@ -450,6 +450,7 @@ namespace RuntimeCameraTimeline
             // Advances the continuous euler from the live rotation so that sampled rotation keys
             // stay unwrapped, for example 362 rather than 2.
             SeedEuler();
+            _continuousEuler -= _appliedNoiseEuler;
             euler = _continuousEuler;
             fov = GetCameraFov();
         }
