@@ -32,6 +32,7 @@ public class HairLineUndo : MonoBehaviour
     public int stepsRecorded;
 
     private float lastChange;
+    private bool changedWhileEditing;
     private bool hooked;
     private UndoJournal journalHooked;
 
@@ -77,6 +78,7 @@ public class HairLineUndo : MonoBehaviour
         // new edits.
         if (restoring) return;
         lastChange = Time.unscaledTime;
+        changedWhileEditing = UserEditing();
     }
 
     private void Update()
@@ -87,7 +89,8 @@ public class HairLineUndo : MonoBehaviour
 
         // The set changed while no hair editing tool is current: adopt it now so a later
         // gesture does not capture it as its own before image and undo would eat foreign work.
-        if (!UserEditing()) { Resync(); return; }
+        // An edit made before the tool was switched is still recorded as a step.
+        if (!UserEditing()) { if (changedWhileEditing) { changedWhileEditing = false; RecordPending(); } else Resync(); return; }
 
         // Nothing is recorded while the pointer is held, so a whole drag becomes one step.
         if (PointerInput.HasDevice() && PointerInput.IsPressed()) return; // mid-gesture
