@@ -110,7 +110,7 @@ public class HeavyBakeConfirmDialogController : MonoBehaviour
             onConfirm?.Invoke();
         };
         buttons.Add(confirmBtn);
-        confirmBtn.Focus();
+        confirmBtn.schedule.Execute(() => confirmBtn.Focus());
     }
 
     private void Cancel()
