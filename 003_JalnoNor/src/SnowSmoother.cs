@@ -36,7 +36,7 @@ using UnityEngine;
             if (!rim.Ensure() || rim.valid.Length != shown.Length) { return false; }
 
             Vector3 lo = t.InverseTransformPoint(worldRay.origin);
-            Vector3 ld = t.InverseTransformDirection(worldRay.direction);
+            Vector3 ld = t.InverseTransformVector(worldRay.direction);
             if (ld.sqrMagnitude < 1e-12f) { return false; }
             ld.Normalize();
 
