@@ -17,7 +17,7 @@ public class SandstormSmoother : MonoBehaviour {
         if (!rim.Ensure() || rim.valid.Length != shown.Length) return false;
 
         Vector3 o = tr.InverseTransformPoint(worldRay.origin);
-        Vector3 d = tr.InverseTransformDirection(worldRay.direction);
+        Vector3 d = tr.InverseTransformVector(worldRay.direction);
         if (d.sqrMagnitude < 1e-12f) return false;
         d.Normalize();
         float cell = field.cell;
