@@ -50,12 +50,12 @@ namespace JalnoNor.ModularPbrFactory
         {
             controller = owner;
             host = hostElement;
-            // The host's size can still be zero before its first layout pass; 1000 x 700 is used
+            // The host's size can still be zero or NaN before its first layout pass; 1000 x 700 is used
             // then, so the window does not get a size of zero or less.
             float aw = host.resolvedStyle.width;
-            if (aw < 1f) aw = 1000f;
+            if (float.IsNaN(aw) || aw < 1f) aw = 1000f;
             float ah = host.resolvedStyle.height;
-            if (ah < 1f) ah = 700f;
+            if (float.IsNaN(ah) || ah < 1f) ah = 700f;
             // Keeps a 10 px margin on each side when the host is small. The minimum size is not
             // applied here, so on a very small host the window starts below minWidth/minHeight.
             width = Mathf.Min(width, aw - 20f);
