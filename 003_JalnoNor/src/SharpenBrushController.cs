@@ -149,7 +149,7 @@ public class SharpenBrushController : MonoBehaviour, IPaintGateTool
             lastPaintScreen = effectivePos;
             RenderPainted();
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             PaintSegment(lastPaintScreen, effectivePos);
             lastPaintScreen = effectivePos;
