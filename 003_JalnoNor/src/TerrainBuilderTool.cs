@@ -943,7 +943,7 @@ public class TerrainBuilderTool : MonoBehaviour
                 AfterFrame();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The release frame still dabs up to the final pointer before the stroke is recorded.
             PaintSegment(lastPaintScreen, pointer);
