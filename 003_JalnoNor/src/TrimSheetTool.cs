@@ -411,7 +411,7 @@ public class TrimSheetTool : MonoBehaviour
             }
         }
         // Mouse up
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The last stretch up to the release point is painted, so a fast release still reaches
             // where the pointer let go.
