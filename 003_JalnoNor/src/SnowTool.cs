@@ -286,7 +286,7 @@ public class SnowTool : MonoBehaviour {
 			lastPaintScreen = sweepPos;
 			AfterFrame();
 		}
-		else if (PointerInput.WasReleasedThisFrame() && strokePainting) {
+		if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting) {
 			// A quick click-release still sweeps from the last point; if the pointer did not move
 			// this is a dwell call rather than a new dab.
 			PaintSegment(lastPaintScreen, sweepPos, true); // short strokes still get ~1 dab
