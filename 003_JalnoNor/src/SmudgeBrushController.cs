@@ -183,7 +183,7 @@ public class SmudgeBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The release frame paints its last segment first and then commits, so the final
             // movement is not lost.
