@@ -319,7 +319,7 @@ public class MultiverseBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The release frame paints up to the final pointer position before committing, so the
             // stroke's end is not lost.
