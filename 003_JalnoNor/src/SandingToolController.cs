@@ -283,7 +283,7 @@ public class SandingToolController : MonoBehaviour, IPaintGateTool
             lastPaintScreen = screen;
             RenderPainted();
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // On release the last segment is drawn before the commit, so the final pointer
             // movement is not lost.
