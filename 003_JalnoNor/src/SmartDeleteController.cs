@@ -196,7 +196,7 @@ public class SmartDeleteController : MonoBehaviour
             lastPaintScreen = input;
             if (strokeJobs.Count > 0) LockCamera(true);
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             DabSegment(lastPaintScreen, input);
             EndStroke();
