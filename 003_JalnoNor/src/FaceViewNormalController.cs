@@ -213,7 +213,7 @@ public class FaceViewNormalController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             PaintSegment(lastPaintScreen, input);
             CommitPaint();
