@@ -163,7 +163,7 @@ public class BlurBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The final segment is painted before committing so the release point is included.
             PaintSegment(lastPaintScreen, p);
