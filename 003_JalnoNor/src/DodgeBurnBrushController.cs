@@ -237,7 +237,7 @@ public class DodgeBurnBrushController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (PointerInput.WasReleasedThisFrame() && strokePainting)
+        if (PointerInput.WasReleasedThisFrame() && !PointerInput.IsPressed() && strokePainting)
         {
             // The final segment up to the release point is painted before the commit, so the last
             // movement is not lost.
