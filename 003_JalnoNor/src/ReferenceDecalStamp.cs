@@ -53,8 +53,8 @@ public class ReferenceDecalStamp : MonoBehaviour
             paintInputBlocker.meshGroupExportActive)) { leftDown = false; return; }
         if (!PointerInput.HasDevice()) return;
         Vector2 p = PointerInput.Position();
-        // The press frame only records the start; the stamp fires on release.
-        if (PointerInput.WasPressedThisFrame()) { leftDown = true; leftDragged = false; leftDownPos = p; return; }
+        // The press records the start; the stamp fires on release, even one in the same frame.
+        if (PointerInput.WasPressedThisFrame()) { leftDown = true; leftDragged = false; leftDownPos = p; }
         if (PointerInput.IsPressed() && leftDown)
         {
             // Once past the travel limit the gesture stays a drag even if the pointer returns.
