@@ -217,7 +217,7 @@ public class DirtToolController : MonoBehaviour, IPaintGateTool
                 RenderPainted();
             }
         }
-        else if (release && strokePainting)
+        if (release && !held && strokePainting)
         {
             // Release paints the final segment first, so the last stretch of the drag is not lost
             // before the commit.
