@@ -30,7 +30,8 @@ namespace JalnoNor.Gltf
         {
             if (isRunning)
             {
-                Fail("A GLB export is already running.");
+                Debug.LogError("[GLB] A GLB export is already running.");
+                if (OnFinished != null) OnFinished(false, "A GLB export is already running.");
                 return;
             }
             if (parts == null || parts.Count == 0)
