@@ -130,13 +130,14 @@ public class UVCombineBaker : MonoBehaviour
             }
             if (mesh == null || !mesh.isReadable || mesh.vertexCount == 0) continue;
             Matrix4x4 m = toRoot * r.transform.localToWorldMatrix;
+            Matrix4x4 nm = m.inverse.transpose;
             Vector3[] v = mesh.vertices;
             Vector3[] n = mesh.normals;
             int baseIndex = verts.Count;
             for (int i = 0; i < v.Length; i++)
             {
                 verts.Add(m.MultiplyPoint3x4(v[i]));
-                normals.Add(n != null && n.Length == v.Length ? m.MultiplyVector(n[i]).normalized : Vector3.up);
+                normals.Add(n != null && n.Length == v.Length ? nm.MultiplyVector(n[i]).normalized : Vector3.up);
             }
             for (int s = 0; s < mesh.subMeshCount; s++)
             {
