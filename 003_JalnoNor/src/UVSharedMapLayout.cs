@@ -119,12 +119,13 @@ public class UVSharedMapLayout
             UVSharedMapMember mb = members[m];
             int[] src = sourceOfStacked[m];
             int vs = vertexStart[m];
+            Matrix4x4 normalMatrix = mb.toRootLocal.inverse.transpose;
             for (int i = 0; i < src.Length; i++)
             {
                 positions[vs + i] = mb.toRootLocal.MultiplyPoint3x4(mb.verts[src[i]]);
                 if (normals != null)
                 {
-                    Vector3 nn = mb.toRootLocal.MultiplyVector(mb.normals[src[i]]);
+                    Vector3 nn = normalMatrix.MultiplyVector(mb.normals[src[i]]);
                     float mag = nn.magnitude;
                     // Normals are renormalized because toRootLocal may scale; a zero-length result
                     // falls back to up.
