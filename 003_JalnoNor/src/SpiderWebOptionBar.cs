@@ -52,7 +52,7 @@ public class SpiderWebOptionBar : MonoBehaviour
         // Done follows tool.placing, so it appears only while dots are still being placed.
         if (doneBtn != null) doneBtn.style.display = tool.placing ? DisplayStyle.Flex : DisplayStyle.None;
         bool open = optionsPanel != null && optionsPanel.IsOpen();
-        SyncToggle(moreBtn, false);
+        SyncToggle(moreBtn, open);
         // The sidebar is refreshed only while it is open.
         if (open) optionsPanel.Refresh();
     }
@@ -65,7 +65,7 @@ public class SpiderWebOptionBar : MonoBehaviour
         if (barRoot == null || barRoot.style.display != DisplayStyle.Flex) return;
         if (chipBar != null) chipBar.Tick(barRoot);
         bool open = optionsPanel != null && optionsPanel.IsOpen();
-        if (moreBtn != null && moreBtn.ClassListContains("accent-fill") != open) SyncToggle(moreBtn, false);
+        if (moreBtn != null && moreBtn.ClassListContains("accent-fill") != open) SyncToggle(moreBtn, open);
     }
 
     void SyncToggle(Button b, bool on)
