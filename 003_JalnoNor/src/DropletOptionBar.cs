@@ -45,7 +45,7 @@ public class DropletOptionBar : MonoBehaviour
         if (barRoot == null || tool == null) return;
         if (chipBar != null) chipBar.RefreshValues();
         bool open = optionsPanel != null && optionsPanel.IsOpen();
-        SyncToggle(moreBtn, false);
+        SyncToggle(moreBtn, open);
         if (open) optionsPanel.Refresh();
     }
 
@@ -58,7 +58,7 @@ public class DropletOptionBar : MonoBehaviour
 
         bool panelOpen = optionsPanel != null && optionsPanel.IsOpen();
         if (moreBtn != null && moreBtn.ClassListContains("accent-fill") != panelOpen)
-            SyncToggle(moreBtn, false);
+            SyncToggle(moreBtn, panelOpen);
     }
 
     void SyncToggle(Button b, bool on)
