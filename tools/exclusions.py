@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Rewrites the application's exclusion list: builds 003, 004 and 005 together, leaves out every
+"""Rewrites the application's exclusion list: builds JalnoNor, GameViewEditor and NativeBridges together, leaves out every
 file that reports an error, and builds again until the rest compiles.
 
     python3 tools/exclusions.py            # start from every file
@@ -8,7 +8,7 @@ file that reports an error, and builds again until the rest compiles.
 import os, re, subprocess, sys
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
-PROJ = os.path.join(ROOT, "003_JalnoNor", "Assembly-CSharp.csproj")
+PROJ = os.path.join(ROOT, "JalnoNor", "Assembly-CSharp.csproj")
 PROJ_DIR = os.path.dirname(PROJ)
 ERR = re.compile(r"^(?:\s*\d+>)?(.+?\.cs)\(\d+,\d+\): error (CS\d+)")
 BEGIN = "  <ItemGroup Condition=\"'$(BuildAll)' != 'true'\">\n"
