@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-public class OwnDH2Tests
+public class FbxSourcePolygonTests
 {
     [Fact]
     public void FbxFansBecomeSourcePolygons()

@@ -3,7 +3,7 @@ using System.Text;
 using JalnoNor.Gltf;
 using Xunit;
 
-public class OwnDHTests
+public class GlbContainerTests
 {
     [Fact]
     public void GlbContainerHoldsAlignedJsonAndBinChunks()

@@ -2,7 +2,7 @@ using System.Text;
 using UnityEngine;
 using Xunit;
 
-public class OwnACTests
+public class ImageAndAtlasTests
 {
     // EAN-13 modules for 4006381333931, built from the published L/G/R tables.
     static float[] Ean13Row(string code)

@@ -2,7 +2,7 @@ using JalnoNor.Leaf;
 using UnityEngine;
 using Xunit;
 
-public class OwnFixupTests
+public class LeafDetectionTests
 {
     [Fact]
     public void LeafDetectionOutlinesTheBladeAndFindsItsStem()

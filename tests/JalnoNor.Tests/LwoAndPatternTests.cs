@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class OwnIMTests
+public class LwoAndPatternTests
 {
     [Fact]
     public void LwoParserReadsALayerWrittenByTheLwoWriter()

@@ -5,7 +5,7 @@ using JalnoNor.PBR;
 using UnityEngine;
 using Xunit;
 
-public class OwnNRTests
+public class NamingAndFileFormatTests
 {
     [Fact]
     public void TextureSetNamesReadTheirSlot()

@@ -1,7 +1,7 @@
 using JalnoNor.PBR.Photo;
 using Xunit;
 
-public class OwnPhotoTests
+public class PhotoPipelineTests
 {
     [Fact]
     public void BrightBumpBecomesRaisedHeightWithOutwardNormals()

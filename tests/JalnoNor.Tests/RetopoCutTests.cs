@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class OwnRTests
+public class RetopoCutTests
 {
     [Fact]
     public void RetopoCutSplitsAQuadAndKeepsItsNeighbourWhole()

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class OwnNR2Tests
+public class SliceCapAndPaletteTests
 {
     [Fact]
     public void SliceCapCoversTheRingAroundAHole()

@@ -1,6 +1,6 @@
 using Xunit;
 
-public class OwnTailTests
+public class SmartDeleteTests
 {
     [Fact]
     public void SmartDeleteFillsAHoleInStripesFromTheMatchingStripes()

@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-public class OwnLeftTests
+public class WeaponCatalogTests
 {
     [Fact]
     public void WeaponCatalogListsModelFilesAndDownloaderSaysWhereToPutMissingOnes()
