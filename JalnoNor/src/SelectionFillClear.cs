@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 using XDPaint;
 
 /// <summary>
-/// PAI-125. Shift/Alt+Delete/Backspace fills the current Edit Selection with the
+/// Shift/Alt+Delete/Backspace fills the current Edit Selection with the
 /// brush color. Command/Ctrl+Delete/Backspace fills it with the previous color
 /// from Recent Colors. Delete/Backspace clears the active selection. The forced
 /// masked passes use the global Auto Seam Fix preference.
@@ -20,20 +20,20 @@ public class SelectionFillClear : MonoBehaviour
     public SelectionStore store;
     public PaintEngine paintEngine;
     public LayerManager layerManager;
-    public MaterialBucketFill materialFill; // PAI-129
-    public PlainFillChannels plainFill;                 // PAI-136
-    public ChannelGroupTargeting channelTargeting;      // PAI-138
+    public MaterialBucketFill materialFill;
+    public PlainFillChannels plainFill;
+    public ChannelGroupTargeting channelTargeting;
     public ModelOpacityController modelOpacity;
     public DecalSettings settings;
     public AppManager appManager;
     public Camera viewCamera;
     public UIDocument uiDocument;
     public StatusBarController statusBar;
-    public SelectionBevel bevel;   // PAI-141
+    public SelectionBevel bevel;
     public QuiverHistory quiverHistory;
     public Color lastBackgroundColor = Color.white;
-    public HairBrushTool hairBrush;     // PAI-148
-    public TextPathTool textPath;       // PAI-148
+    public HairBrushTool hairBrush;
+    public TextPathTool textPath;
 
     public bool worksWithAnyTool = true;
 
@@ -85,22 +85,22 @@ public class SelectionFillClear : MonoBehaviour
         if (appManager != null && appManager.currentState != AppManager.AppState.Painting
          && appManager.currentState != AppManager.AppState.Viewing) return false;
 
-        // PAI-125. Works with every tool unless worksWithAnyTool is off.
+        // Works with every tool unless worksWithAnyTool is off.
         if (!worksWithAnyTool && !tool.toolActive) return false;
         if (tool.drawing) return false;                              // mid stroke
         if (tool.menu != null && tool.menu.IsOpen()) return false;   // it has its own Delete
         if (mover != null && mover.dragging) return false;           // transforming
-        if (IsTypingInField()) return false;                        // PAI-125
+        if (IsTypingInField()) return false;
         // Looked up lazily and cached; while neither tool exists the search runs again on each
         // press.
         if (hairBrush == null) hairBrush = FindObjectOfType<HairBrushTool>(true);
         if (textPath == null) textPath = FindObjectOfType<TextPathTool>(true);
-        if (hairBrush != null && hairBrush.active) return false;    // PAI-148
-        if (textPath != null && textPath.active) return false;      // PAI-148
+        if (hairBrush != null && hairBrush.active) return false;
+        if (textPath != null && textPath.active) return false;
         return true;
     }
 
-    /// <summary>PAI-125. Delete pressed while typing in a text field belongs to
+    /// <summary>Delete pressed while typing in a text field belongs to
     /// the field, not to the selection.</summary>
     bool IsTypingInField()
     {
@@ -130,7 +130,7 @@ public class SelectionFillClear : MonoBehaviour
     bool BeginForcedMask()
     {
         if (selectionMask == null) return false;
-        // PAI-129. A moved selection has to land as shape before anything reads
+        // A moved selection has to land as shape before anything reads
         // its bounds.
         if (mover != null && mover.IsFloating) mover.Drop();
 
@@ -169,7 +169,7 @@ public class SelectionFillClear : MonoBehaviour
             : "the selection";
     }
 
-    /// <summary>PAI-136. The Channels chip record riding the brush stroke, so
+    /// <summary>The Channels chip record riding the brush stroke, so
     /// Delete and Fill land on exactly the chips that are on. Null means the
     /// pass touches every channel.</summary>
     ChannelWriteMask WriteMask()
@@ -214,7 +214,7 @@ public class SelectionFillClear : MonoBehaviour
 
         if (paintEngine == null || layerManager == null) return false;
 
-        // PAI-136. What "Delete" wipes is the Channels chips: just Normal in
+        // What "Delete" wipes is the Channels chips: just Normal in
         // means just the normal map comes off the layer from the mask.
         ChannelWriteMask channelWrites = WriteMask();
         // A null write mask means every channel, Color included.
@@ -249,7 +249,7 @@ public class SelectionFillClear : MonoBehaviour
                 lastAlbedoParts = paintEngine.activePaintManagers.Count;
             }
 
-            // PAI-136. The masked clear runs on every channel map the active
+            // The masked clear runs on every channel map the active
             // layer carries - Normal, Metallic, Rough, AO, Height, Emissive.
             List<PaintManager> pms = new List<PaintManager>(paintEngine.activePaintManagers);
             for (int i = 0; i < pms.Count; i++)
@@ -303,7 +303,7 @@ public class SelectionFillClear : MonoBehaviour
         return true;
     }
 
-    // PAI-136. Clears one channel map's active layer to that channel's blank,
+    // Clears one channel map's active layer to that channel's blank,
     // through the tape-guarded seam, then saves its state and renders.
     bool ClearChannelActiveLayer(PaintManager chPm, PaintChannel ch)
     {
@@ -331,7 +331,7 @@ public class SelectionFillClear : MonoBehaviour
         return true;
     }
 
-    // PAI-125. The most recent color in the Recent Colors quiver that differs
+    // The most recent color in the Recent Colors quiver that differs
     // from the one in the hand.
     public Color BackgroundColor()
     {
@@ -433,7 +433,7 @@ public class SelectionFillClear : MonoBehaviour
         Vector3 normal = cam.transform.forward;
         bool seamFix = UserPreferences.GetAutoSeamFix(true);
         float target = settings != null ? Mathf.Clamp01(settings.targetAlpha) : 1f;
-        // PAI-129. The material fill takes over when the material brush applies.
+        // The material fill takes over when the material brush applies.
         bool materialFillPass = materialFill != null && materialFill.Applies();
 
         paintEngine.BeginUndoGroup(true);
@@ -451,13 +451,13 @@ public class SelectionFillClear : MonoBehaviour
             }
             else
             {
-                // PAI-136. With Color unticked the Color target is left alone.
+                // With Color unticked the Color target is left alone.
                 bool skipAlbedo = plainFill != null && plainFill.AlbedoSuppressed();
                 if (!skipAlbedo)
                     lastAlbedoParts = layerManager.FillScreenMask(
                         null, vp, pr, normal, -1f, -normal,
                         paintEngine.brushColor, modelOpacity, target, seamFix, 0.5f, false, false);
-                // PAI-141. Where the bevel owns Normal/Height, those chips are
+                // Where the bevel owns Normal/Height, those chips are
                 // switched off for the plain fan-out and restored afterwards, so
                 // the bevel alone writes them.
                 bool bevelNormal = bevel != null && bevel.OwnsNormal();
@@ -475,7 +475,7 @@ public class SelectionFillClear : MonoBehaviour
                 }
                 try
                 {
-                    // PAI-136. The same Channels chips that ride a brush stroke
+                    // The same Channels chips that ride a brush stroke
                     // decide which channel maps the fill writes.
                     if (plainFill != null && plainFill.Applies())
                         lastChannelWrites = plainFill.FanOutScreen(null, vp, pr, normal, -1f, -normal, 0.5f, false, false, seamFix);

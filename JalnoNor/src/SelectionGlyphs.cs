@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// PAI-12. The selection's verbs drawn as Painter2D paths on a 22 pt box, so
+/// The selection's verbs drawn as Painter2D paths on a 22 pt box, so
 /// they stay sharp at any pixel ratio.
 /// </summary>
 public static class SelectionGlyphs
