@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// MYP-2817: paint bucket tool. A click fills the clicked mesh component with the brush
+/// Paint bucket tool. A click fills the clicked mesh component with the brush
 /// color, the tiling pattern or the active gradient. With a drag-mode gradient enabled, the
 /// gradient line is dragged with a preview overlay and applied on release.
 ///
@@ -83,7 +83,7 @@ public class PaintBucketController : MonoBehaviour
         // the click path below handles it instead.
         bool gesturesAllowed = !(materialFill != null && materialFill.Applies());
 
-        // MYP-2817: gradient drag.
+        // Gradient drag.
         if (gesturesAllowed && gradientManager != null && gradientManager.gradientOn
             && gradientManager.fillMode == GradientFillMode.DRAG)
         {
@@ -186,14 +186,14 @@ public class PaintBucketController : MonoBehaviour
         if (hc == null) return;
         bool seamFix = UserPreferences.GetAutoSeamFix(true);
 
-        // MYP-2817: the material fill, when it applies, handles the whole click.
+        // The material fill, when it applies, handles the whole click.
         if (materialFill != null && materialFill.Applies())
         {
             materialFill.Fill(hc.renderer, hc.mesh, hc.triangleIndicesPerSubmesh, seamFix);
             return;
         }
 
-        // MYP-2817: plain-fill channel branch. With the albedo suppressed only the channels
+        // Plain-fill channel branch. With the albedo suppressed only the channels
         // are filled.
         bool hasChan = plainFill != null && plainFill.Applies();
         bool argb32Color = plainFill != null && plainFill.AlbedoSuppressed();
