@@ -96,7 +96,7 @@ public class BlurGroupSettingsPanel : MonoBehaviour
         streakAmount = UserPreferences.GetStreakAmount(streakBrush != null ? streakBrush.streakAmount : 1f);
         streakFalloff = UserPreferences.GetStreakFalloff(streakBrush != null ? streakBrush.streakFalloff : 0.5f);
         streakMomentum = UserPreferences.GetStreakMomentum(streakBrush != null ? streakBrush.streakMomentum : 1f);
-        PushAllToBrushes();   // every brush already holds its own value before its first use (#20)
+        PushAllToBrushes();   // every brush already holds its own value before its first use
         EnsureBar();
     }
 
@@ -258,7 +258,7 @@ public class BlurGroupSettingsPanel : MonoBehaviour
         lastChipMode = current;
         momentumChip.style.display = current == ModeStreak ? DisplayStyle.Flex : DisplayStyle.None;
         if (edgesDrop != null) edgesDrop.style.display = current == ModeThin ? DisplayStyle.Flex : DisplayStyle.None;
-        // In PaintOver Opacity Mode, Blur Strength is driven by the selected color's alpha - hide the manual dial (#67).
+        // In PaintOver Opacity Mode, Blur Strength is driven by the selected color's alpha - hide the manual dial.
         if (amountChip != null) { bool lockAmount = current == ModeBlur && blurBrush != null && blurBrush.amountFromOpacity; amountChip.style.display = lockAmount ? DisplayStyle.None : DisplayStyle.Flex; }
     }
 

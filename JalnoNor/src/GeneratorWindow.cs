@@ -305,7 +305,7 @@ public class GeneratorWindow : MonoBehaviour
         body.Add(removeButton);
     }
 
-    // Select controls (#2r/#2s): an amount slider for the selected generator's
+    // Select controls: an amount slider for the selected generator's
     // mask, the New/Add/Remove combine of the Select button, and Invert. These
     // belong with Select, not the raw maps.
     private void BuildSelectControls()
@@ -355,7 +355,7 @@ public class GeneratorWindow : MonoBehaviour
         // in the main body column.
         body = prevBody;
 
-        // Invert lives in this card as half of the selection toolset (#2q). It
+        // Invert lives in this card as half of the selection toolset. It
         // inverts whatever the selection is, so it sits on the combine row
         // rather than next to Generate in the footer, where it was read as
         // generating.
@@ -693,7 +693,7 @@ public class GeneratorWindow : MonoBehaviour
     // Accent treatment for a single segmented button: tinted fill + border +
     // vivid text when active, back to the plain segmented look otherwise.
     //
-    // Theme-dynamic (#2u): the active tint is a CLASS ("accent-fill" /
+    // Theme-dynamic: the active tint is a CLASS ("accent-fill" /
     // "accent-border" / "accent-vivid-fg"), plus a one-shot set from the theme
     // so it paints at once. Inactive strips the inline colors again.
     public void ApplySegState(Button b, bool active)
@@ -817,7 +817,7 @@ public class GeneratorWindow : MonoBehaviour
         if (statusBar != null) statusBar.SetStatus("Generating " + name + "...");
 
         // Any input build the cache does here rides the shared bake dialog
-        // with its cancel button (#2q): on a model that was never generated
+        // with its cancel button: on a model that was never generated
         // for, the mesh maps take minutes and the first click felt dead.
         bool building = !cache.IsFresh();
         if (bakeProgress != null)
@@ -884,8 +884,7 @@ public class GeneratorWindow : MonoBehaviour
         RefreshFooter();
         if (statusBar != null) statusBar.SetStatus("Selecting from " + name + "...");
 
-        // Show the cancelable bar only when the generator inputs are missing
-        // (#2f item 4, #2t10).
+        // Show the cancelable bar only when the generator inputs are missing.
         bool buildingInputs = !cache.IsFresh();
         if (buildingInputs && bakeProgress != null)
             bakeProgress.Show("Selecting from " + name, "Building the mesh maps first (curvature, occlusion, thickness rays), then selecting. You can cancel any time.", () => cache.RequestCancel());
@@ -912,7 +911,7 @@ public class GeneratorWindow : MonoBehaviour
         );
     }
 
-    // Inverts whatever the selection is (#2q). Disarms the live loop: the
+    // Inverts whatever the selection is. Disarms the live loop: the
     // inverted result is composite (nothing sensible to redo under it).
     public void InvertSelection()
     {

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 using System.Collections.Generic;
 
 /// <summary>
-/// Smooth Mesh (STRETCH_GOALS.md #12). Brush one to relax the triangles under the cursor.
+/// Smooth Mesh. Brush one to relax the triangles under the cursor.
 ///
 /// Same-surface editing, on purpose: it moves vertices *within* whatever side was clicked, so
 /// textures still fit, there is no opener for a hole it punched, and no paint bleeds across a
@@ -42,16 +42,16 @@ public class MeshSmoothTool : MonoBehaviour {
 	public float maxStrength = 1f;
 	public bool frontOnly = true;
 	public bool pinBorders = true;
-	/// <summary>Refine passes for Relax (STRETCH_GOALS.md #9c).</summary>
+	/// <summary>Refine passes for Relax.</summary>
 	public int relaxPasses = 4;
 	/// <summary>How far past the radius the trim plane borrows normals from. The brush's true
 	/// normal can tilt off a slanted spill, and a borrowed tilt steepens the cut until it scoops
 	/// the surface. Widen it for a square-ish slab.</summary>
 	public float trimNormalReach = 2f;
-	/// <summary>Trim (#9d): the slice of the brush that takes the hard PLANE (0 = all plane).
+	/// <summary>Trim: the slice of the brush that takes the hard PLANE (0 = all plane).
 	/// The rim above it eases along the surface.</summary>
 	public float trimCoreFraction = 0.5f;
-	/// <summary>Trim (#9d): how much the rim eases along the surface toward the plane
+	/// <summary>Trim: how much the rim eases along the surface toward the plane
 	/// (0 = a shelf, 1 = a plane clipped around the shape).</summary>
 	public float trimUnfold = 0.3f;
 	/// <summary>Cursor tint while Trim mode is on - the same orange the SHIELD wires use, so
@@ -79,7 +79,7 @@ public class MeshSmoothTool : MonoBehaviour {
 	/// even out their spacing.
 	/// </summary>
 	public bool relaxMode = false;
-	/// <summary>Trim mode (#9d): SHAVES everything under the brush down to the level it was
+	/// <summary>Trim mode: SHAVES everything under the brush down to the level it was
 	/// pressed on, and nothing else - gunk, dried drips and slag above a clean surface go
 	/// flat, while stick-outs below that surface are left alone. Exclusive with relaxMode.</summary>
 	public bool trimMode = false;
@@ -584,7 +584,7 @@ public class MeshSmoothTool : MonoBehaviour {
 	/// <summary>Trim: capture the plane to flatten down to, and the direction it is flattened
 	/// along - the averaged normal of a wide area around the press, measured off the part's
 	/// OWN triangles. Captured once per stroke from the first dab's surface and then locked.
-	/// When a Depth Pin is ON (#9d), the plane is the pinned level instead and the press's own
+	/// When a Depth Pin is ON, the plane is the pinned level instead and the press's own
 	/// surface is ignored.</summary>
 	public void SetTrimPlane(RaycastHit hit, float r, Vector3 camPos, float maxCam) {
 		trimPlaneSet = true;
@@ -635,7 +635,7 @@ public class MeshSmoothTool : MonoBehaviour {
 		// The edit stays cached even when nothing moved, so its topology can still be reused by
 		// the next stroke.
 		if (edit != null && edit.Valid) {
-			cachedEdit = edit;		/// kept warm for the next stroke on this part (#12)
+			cachedEdit = edit;		/// kept warm for the next stroke on this part
 		}
 
 		// A stroke that moved nothing records no undo step and does not mark the project dirty.
