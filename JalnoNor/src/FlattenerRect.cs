@@ -15,7 +15,7 @@ public class FlattenerRect : MonoBehaviour
 
     public bool shown;
     public Rect screenRect;     // flattener bounds in screen pixels
-    public int direction;       // 0 Left, 1 Right, 2 Down, 3 Up
+    public int direction;       // 0 Left, 1 Right, 2 Up, 3 Down
     public bool pressed;
 
     VisualElement overlay;
@@ -131,11 +131,11 @@ public class FlattenerRect : MonoBehaviour
         {
             case 0: capA = bl; capB = tl; break;   // Left
             case 1: capA = br; capB = tr; break;   // Right
-            // Down lights the top edge and Up the bottom edge, since tl/tr are the corners at
+            // Up lights the top edge and Down the bottom edge, since tl/tr are the corners at
             // yMax.
-            case 2: capA = tl; capB = tr; break;   // Down
-            // Any value outside 0..2 falls here and draws as Up.
-            default: capA = bl; capB = br; break;  // Up
+            case 2: capA = tl; capB = tr; break;   // Up
+            // Any value outside 0..2 falls here and draws as Down.
+            default: capA = bl; capB = br; break;  // Down
         }
 
         p.strokeColor = brightColor;

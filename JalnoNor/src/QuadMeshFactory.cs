@@ -98,8 +98,8 @@ public static class QuadMeshFactory
             Vector3.forward,
             Vector3.forward
         };
-        // Both triangles wind counterclockwise when seen from +Z, so with back-face culling the
-        // front faces -Z.
+        // Both triangles wind clockwise when seen from +Z, so with back-face culling the front
+        // faces +Z, the way the normals point.
         mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
         // Tangents are recalculated after normals and UVs are set, because the tangents are
         // derived from them.
