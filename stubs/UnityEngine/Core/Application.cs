@@ -18,6 +18,7 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
 
         public static event Action quitting;
+
         public static event Action<string> deepLinkActivated;
 
         public static string productName { get; } = "JalnoNor";
