@@ -201,11 +201,10 @@ public partial class LayerManager : MonoBehaviour
 
         // The index is the new layer's top slot, so a layer that already had this name is never
         // returned in place of the new one.
-        int active = added;
-        if (active >= 0) SetActiveLayer(active);
+        if (added >= 0) SetActiveLayer(added);
         RenderAll();
         RaiseChanged();
-        return active;
+        return added;
     }
 
     /// <summary>Adds an image layer to every visible submesh, each add wrapped in its manager's undo grouping
