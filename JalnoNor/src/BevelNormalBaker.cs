@@ -281,7 +281,11 @@ public class BevelNormalBaker : MonoBehaviour
         normalTex.SetPixels32(normals);
         normalTex.Apply(false);
 
-        ApplyNormalMap(pm, normalTex);
+        // A map that no material takes is destroyed here rather than left behind.
+        if (!ApplyNormalMap(pm, normalTex))
+        {
+            Destroy(normalTex);
+        }
 
         return true;
     }
@@ -322,26 +326,24 @@ public class BevelNormalBaker : MonoBehaviour
         return 1024;
     }
 
-    private void ApplyNormalMap(PaintManager pm, Texture2D normalTex)
+    /// <summary>Puts the map on the submesh's material; false when no material takes it.</summary>
+    private bool ApplyNormalMap(PaintManager pm, Texture2D normalTex)
     {
         if (pm.ObjectForPainting == null)
         {
-            Destroy(normalTex);
-            return;
+            return false;
         }
 
         Renderer rend = pm.ObjectForPainting.GetComponent<Renderer>();
         if (rend == null)
         {
-            Destroy(normalTex);
-            return;
+            return false;
         }
 
         Material[] mats = rend.sharedMaterials;
         if (pm.SubMesh < 0 || pm.SubMesh >= mats.Length || mats[pm.SubMesh] == null)
         {
-            Destroy(normalTex);
-            return;
+            return false;
         }
 
         Material src = mats[pm.SubMesh];
@@ -364,11 +366,12 @@ public class BevelNormalBaker : MonoBehaviour
             }
 
             rend.sharedMaterials = mats;
+            return true;
         }
         else
         {
             Debug.LogWarning("[BevelNormalBaker] Material '" + src.name + "' has no _BumpMap; normal map not applied to submesh " + pm.SubMesh + ".");
-            Destroy(normalTex);
+            return false;
         }
     }
 
