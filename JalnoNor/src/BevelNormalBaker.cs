@@ -355,7 +355,7 @@ public class BevelNormalBaker : MonoBehaviour
             Texture2D oldBaked = src.GetTexture("_BumpMap") as Texture2D;
             src.SetTexture("_BumpMap", normalTex);
             bakedTextures.Add(normalTex);
-            if (oldBaked != null && oldBaked != normalTex && bakedTextures.Remove(oldBaked))
+            if (oldBaked != null && bakedTextures.Remove(oldBaked))
             {
                 Destroy(oldBaked);
             }
