@@ -169,9 +169,8 @@ public static class CrashFolders
         for (int i = 1; i < all.Count; i++)
         {
             var r = all[i];
-            // Separators are normalised and compared case-insensitively before the prefix check so
-            // only folders under the Crashes root are deleted.
-            if (!string.IsNullOrEmpty(root) && r.folder.Replace('/', '\\').StartsWith(root.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase) && r.whenUtc < cutoff)
+            // Only folders under the Crashes root are deleted.
+            if (UnderRoot(r.folder, root) && r.whenUtc < cutoff)
             {
                 // A failed delete frees nothing and the record is no longer counted toward the
                 // cap.
@@ -182,18 +181,26 @@ public static class CrashFolders
 
         long total = 0;
         for (int i = 0; i < kept.Count; i++)
-            if (!string.IsNullOrEmpty(root) && kept[i].folder.Replace('/', '\\').StartsWith(root.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase)) total += kept[i].totalBytes;
+            if (UnderRoot(kept[i].folder, root)) total += kept[i].totalBytes;
         // Walks from the oldest kept report back, stopping before index 0 so the newest survives
         // even when it alone exceeds capBytes.
         for (int i = kept.Count - 1; i >= 1 && total > capBytes; i--)
         {
             var r = kept[i];
-            if (!string.IsNullOrEmpty(root) && r.folder.Replace('/', '\\').StartsWith(root.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase))
+            if (UnderRoot(r.folder, root))
             {
                 if (DeleteFolder(r.folder)) { freed += r.totalBytes; total -= r.totalBytes; }
             }
         }
         return freed;
+    }
+
+    /// <summary>Whether the folder lies under root. Separators are normalised and compared
+    /// case-insensitively before the prefix check; an empty root holds nothing.</summary>
+    static bool UnderRoot(string folder, string root)
+    {
+        return !string.IsNullOrEmpty(root)
+            && folder.Replace('/', '\\').StartsWith(root.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase);
     }
 
     static bool DeleteFolder(string dir)
