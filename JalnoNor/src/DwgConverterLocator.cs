@@ -62,6 +62,8 @@ public static class DwgConverterLocator
             }
             else why.Append("DWG converter setting points at a missing file: ").Append(remembered).Append('\n');
         }
+        // The artist's setting, when found, is the only entry so far and stays ahead of the sort.
+        int fromSetting = found.Count;
 
         // 2. Where each OS puts new software.
         bool windows = Path.DirectorySeparatorChar == '\\';
@@ -110,11 +112,7 @@ public static class DwgConverterLocator
         }
 
         // The artist's setting first, then ODA; LibreDWG is the fallback.
-        found.Sort((a, b) =>
-        {
-            int s = (b.foundBy == "your DWG converter setting").CompareTo(a.foundBy == "your DWG converter setting");
-            return s != 0 ? s : a.kind.CompareTo(b.kind);
-        });
+        found.Sort(fromSetting, found.Count - fromSetting, Comparer<Converter>.Create((a, b) => a.kind.CompareTo(b.kind)));
         for (int i = 0; i < found.Count; i++)
             why.Append(found[i].Label).Append(" at ").Append(found[i].exe).Append(" (").Append(found[i].foundBy).Append(")\n");
         if (found.Count == 0) why.Append("No DWG converter found.\n");
