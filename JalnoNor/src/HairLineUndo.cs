@@ -90,7 +90,12 @@ public class HairLineUndo : MonoBehaviour
         // The set changed while no hair editing tool is current: adopt it now so a later
         // gesture does not capture it as its own before image and undo would eat foreign work.
         // An edit made before the tool was switched is still recorded as a step.
-        if (!UserEditing()) { if (changedWhileEditing) { changedWhileEditing = false; RecordPending(); } else Resync(); return; }
+        if (!UserEditing())
+        {
+            if (changedWhileEditing) { changedWhileEditing = false; RecordPending(); }
+            else Resync();
+            return;
+        }
 
         // Nothing is recorded while the pointer is held, so a whole drag becomes one step.
         if (PointerInput.HasDevice() && PointerInput.IsPressed()) return; // mid-gesture
