@@ -47,7 +47,6 @@ namespace JalnoNor.Export
 
         private Vector2[][] memberUVs;
         private int[][] memberIndices;
-        private bool mergeLinear; // true while a data channel (not color) is being merged
 
         public bool CanMerge()
         {
@@ -548,10 +547,8 @@ namespace JalnoNor.Export
             // If no member painted the channel, the result is null rather than a map of
             // all-neutral values. The per-member textures are always destroyed, because the merge
             // copies their pixels.
-            Texture2D merged;
-            mergeLinear = true;
-            try { merged = painted ? Merge(perMember) : null; }
-            finally { mergeLinear = false; }
+            // Data channels are merged into a linear texture, so they are not decoded as color.
+            Texture2D merged = painted ? Merge(perMember, true) : null;
             DestroyAll(perMember);
             cache[ch] = merged;
             return merged;
@@ -609,9 +606,9 @@ namespace JalnoNor.Export
 
         /// <summary>
         /// Merges one set of member textures (one per lastMembers entry, all packed into [0,1]-[0,1]) into a new
-        /// texture. Returns null if nothing could be merged.
+        /// texture. Returns null if nothing could be merged. `linear` is for data maps, which must not be decoded as color.
         /// </summary>
-        public Texture2D Merge(List<Texture2D> perMember)
+        public Texture2D Merge(List<Texture2D> perMember, bool linear = false)
         {
             // Merge needs a BeginMerge first and exactly one texture per member. A null entry in
             // that list is allowed and skipped.
@@ -695,8 +692,8 @@ namespace JalnoNor.Export
             Dilate(pixels, mapped, res, dilationPasses);
 
             // The merged texture is created without mip maps. Clamp wrapping stops border texels
-            // sampling from the opposite edge. Data channels are created linear so they are not decoded as color.
-            var tex = new Texture2D(res, res, TextureFormat.RGBA32, false, mergeLinear);
+            // sampling from the opposite edge.
+            var tex = new Texture2D(res, res, TextureFormat.RGBA32, false, linear);
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.SetPixels32(pixels);
             tex.Apply(false);
