@@ -40,14 +40,18 @@ namespace JalnoNor.Roller
                         Color32 b = src[(y * 2) * w + x * 2 + 1];
                         Color32 c = src[(y * 2 + 1) * w + x * 2];
                         Color32 d = src[(y * 2 + 1) * w + x * 2 + 1];
-                        // Adding 2 before dividing by 4 rounds to nearest rather than down.
-                        // Colours are weighted by alpha, so hidden colours of see-through bits do not count.
+                        // Colours are weighted by alpha, so hidden colours of see-through bits do not
+                        // count; a block with no alpha at all weighs its four bits equally.
                         int sa = a.a + b.a + c.a + d.a;
+                        int wa = sa == 0 ? 1 : a.a, wb = sa == 0 ? 1 : b.a;
+                        int wc = sa == 0 ? 1 : c.a, wd = sa == 0 ? 1 : d.a;
+                        int ws = wa + wb + wc + wd;
+                        // Adding half the divisor before dividing rounds to nearest rather than down.
                         small[y * nw + x] = new Color32(
-                            sa == 0 ? (byte)((a.r + b.r + c.r + d.r + 2) / 4) : (byte)((a.r * a.a + b.r * b.a + c.r * c.a + d.r * d.a + sa / 2) / sa),
-                            sa == 0 ? (byte)((a.g + b.g + c.g + d.g + 2) / 4) : (byte)((a.g * a.a + b.g * b.a + c.g * c.a + d.g * d.a + sa / 2) / sa),
-                            sa == 0 ? (byte)((a.b + b.b + c.b + d.b + 2) / 4) : (byte)((a.b * a.a + b.b * b.a + c.b * c.a + d.b * d.a + sa / 2) / sa),
-                            (byte)((a.a + b.a + c.a + d.a + 2) / 4));
+                            (byte)((a.r * wa + b.r * wb + c.r * wc + d.r * wd + ws / 2) / ws),
+                            (byte)((a.g * wa + b.g * wb + c.g * wc + d.g * wd + ws / 2) / ws),
+                            (byte)((a.b * wa + b.b * wb + c.b * wc + d.b * wd + ws / 2) / ws),
+                            (byte)((sa + 2) / 4));
                     }
                 }
                 src = small; w = nw; h = nh;
