@@ -136,8 +136,11 @@ namespace JalnoNor.SpherePainter
                 paintEngine.SetSmpPbrDisplay(snapSmpPbrDisplay);
             if (paintEngine != null && paintEngine.threeIBL != snapThreeIbl)
                 paintEngine.SetThreeIBL(snapThreeIbl);
-            if (baseMaterialPanel != null) baseMaterialPanel.Refresh();
-            if (baseMaterialPanel != null) baseMaterialPanel.RefreshThreeIblButton();
+            if (baseMaterialPanel != null)
+            {
+                baseMaterialPanel.Refresh();
+                baseMaterialPanel.RefreshThreeIblButton();
+            }
             if (clayPreview != null && clayPreview.mode != snapClayMode)
                 clayPreview.SetMode(snapClayMode);
             if (gradientBackdrop != null && gradientBackdrop.backdropEnabled != snapGradient)
