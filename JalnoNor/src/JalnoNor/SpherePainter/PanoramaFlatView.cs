@@ -181,7 +181,8 @@ namespace JalnoNor.SpherePainter
             snapSmpPbrDisplay = paintEngine != null && paintEngine.useSmpPbrDisplay;
             snapThreeIbl  = paintEngine != null && paintEngine.threeIBL;
             // A missing controller counts as on for these three (and for lighting below), while
-            // PBR mode and Enhanced PBR count as off; Restore skips missing controllers anyway.
+            // PBR mode, PBR display and Enhanced PBR count as off; Restore skips missing controllers
+            // anyway.
             snapGradient  = gradientBackdrop == null || gradientBackdrop.backdropEnabled;
             snapEnvLight  = skyboxBackground == null || skyboxBackground.lightFromEnvironment;
             snapEnvBackground = skyboxBackground == null || skyboxBackground.backgroundVisible;
