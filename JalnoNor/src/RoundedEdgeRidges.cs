@@ -381,8 +381,7 @@ public class RoundedEdgeRidges : MonoBehaviour
         {
             int group = Find(parent, i);
             float m;
-            maximum.TryGetValue(group, out m);
-            if (!maximum.ContainsKey(group) || bands[i].deviation > m) { maximum[group] = bands[i].deviation; }
+            if (!maximum.TryGetValue(group, out m) || bands[i].deviation > m) { maximum[group] = bands[i].deviation; }
         }
 
         // A line is dropped whole when it is shorter than the minimum length, or, with a Feature Size, when it never reaches the coarse angle.
