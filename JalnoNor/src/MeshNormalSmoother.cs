@@ -126,6 +126,14 @@ public class MeshNormalSmoother : MonoBehaviour
             && !mesh.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.BlendIndices);
     }
 
+    /// <summary>True when the mesh's current contents are a split and ghost marks still depend
+    /// on it (MeshGhoster.ForgetMesh), so writing it without its appended vertices would renumber
+    /// the mesh under them.</summary>
+    bool SplitHeldByMarks(Mesh mesh, Snapshot snap)
+    {
+        return snap.dupSource != null && snap.dupSource.Count > 0 && meshGhoster != null && !meshGhoster.ForgetMesh(mesh);
+    }
+
     /// <summary>Re-smooths every mesh under <paramref name="model"/> (static meshes and skinned
     /// character meshes alike), shared-mesh instances processed once.</summary>
     public void SmoothModel(GameObject model)
@@ -165,8 +173,7 @@ public class MeshNormalSmoother : MonoBehaviour
             }
             // A normal-only rewrite drops appended vertices, so a split mesh is kept while marks remain.
             Snapshot prior;
-            if (!split && snapshots.TryGetValue(mesh, out prior) && prior.dupSource != null && prior.dupSource.Count > 0
-                && meshGhoster != null && !meshGhoster.ForgetMesh(mesh)) continue;
+            if (!split && snapshots.TryGetValue(mesh, out prior) && SplitHeldByMarks(mesh, prior)) continue;
             int added;
             if (!SmoothMesh(mesh, split, out added)) continue;
             meshesSmoothed++;
@@ -222,7 +229,7 @@ public class MeshNormalSmoother : MonoBehaviour
             if (!snapshots.TryGetValue(mesh, out snap)) continue;
             // Current contents are a split: restore the authored vertices only if no marks
             // remain, otherwise the ghost overlay would sit on welded-back edges.
-            if (snap.dupSource != null && snap.dupSource.Count > 0 && meshGhoster != null && !meshGhoster.ForgetMesh(mesh)) { meshesSplitBlocked++; continue; }
+            if (SplitHeldByMarks(mesh, snap)) { meshesSplitBlocked++; continue; }
             // Remapping subTris to authored indices before writing lets WriteMesh drop the
             // appended vertices; a layout mismatch discards the stale snapshot instead.
             if (!RefreshSnapshot(mesh, snap)) { snapshots.Remove(mesh); continue; }
