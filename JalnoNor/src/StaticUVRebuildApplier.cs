@@ -109,20 +109,20 @@ public class StaticUVRebuildApplier : MonoBehaviour
                 ClearRebuiltAlbedo(mf.GetComponent<Renderer>(), slots);
             }
 
-            for (int ci = 0; ci < meshColliders.Length; ci++)
-            {
-                if (meshColliders[ci] == null) continue;
-                // Colliders are swapped only when a filter was also found; otherwise the assembled
-                // mesh is destroyed below while colliders still point to it.
-                if (objectsTouched > 0 && meshColliders[ci].sharedMesh == sourceMesh) meshColliders[ci].sharedMesh = assembled;
-            }
-
             if (objectsTouched == 0)
             {
                 Debug.LogWarning("[StaticUVRebuildApplier] No MeshFilter under the model holds '" + sourceMesh.name + "'. Skipped - it keeps its original UVs.");
                 // Destroyed so an unused assembled mesh does not leak.
                 Object.Destroy(assembled);
                 continue;
+            }
+
+            for (int ci = 0; ci < meshColliders.Length; ci++)
+            {
+                if (meshColliders[ci] == null) continue;
+                // Colliders are swapped only after a filter was, so none is left pointing at an
+                // assembled mesh destroyed above.
+                if (meshColliders[ci].sharedMesh == sourceMesh) meshColliders[ci].sharedMesh = assembled;
             }
 
             lastBuiltMeshes.Add(assembled);
