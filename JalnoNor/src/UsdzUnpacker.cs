@@ -115,6 +115,7 @@ public class UsdzUnpacker : MonoBehaviour
             {
                 root += System.IO.Path.DirectorySeparatorChar;
             }
+            string markerPath = System.IO.Path.GetFullPath(marker);
 
             // The long literals keep the multiplication out of int range; 4096 MB gives 4294967296
             // bytes.
@@ -152,7 +153,7 @@ public class UsdzUnpacker : MonoBehaviour
                             + name + ").", out error);
                     }
                     // The cache marker is written only by this class, never taken from the package.
-                    if (string.Equals(destination, System.IO.Path.GetFullPath(marker), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(destination, markerPath, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
