@@ -34,14 +34,25 @@ public class CinemachineHideManager : MonoBehaviour
 
     void Start()
     {
+        FindBrain();
+    }
+
+    /// <summary>
+    /// Looks for the brain; once found, rebuilds the hider lists, listens for camera changes and
+    /// applies the active camera.
+    /// </summary>
+    void FindBrain()
+    {
         brain = Object.FindFirstObjectByType<CinemachineBrain>();
         if (brain != null)
         {
             RefreshHiders();
 
             // The event is used only in play mode. In edit mode, Update polls the brain instead.
+            // Removing first keeps a brain found again from adding the listener twice.
             if (Application.isPlaying)
             {
+                CinemachineCore.CameraActivatedEvent.RemoveListener(OnCameraActivated);
                 CinemachineCore.CameraActivatedEvent.AddListener(OnCameraActivated);
             }
 
@@ -65,18 +76,7 @@ public class CinemachineHideManager : MonoBehaviour
         if (brain == null)
         {
             // Keeps searching every frame until a brain exists.
-            brain = Object.FindFirstObjectByType<CinemachineBrain>();
-            if (brain != null)
-            {
-                RefreshHiders();
-                if (Application.isPlaying)
-                {
-                    CinemachineCore.CameraActivatedEvent.RemoveListener(OnCameraActivated);
-                    CinemachineCore.CameraActivatedEvent.AddListener(OnCameraActivated);
-                }
-                UpdateVisibility(brain.ActiveVirtualCamera);
-                lastActive = brain.ActiveVirtualCamera;
-            }
+            FindBrain();
         }
 
         if (!Application.isPlaying && brain != null)
