@@ -664,6 +664,7 @@ namespace GameViewEditor
 
             // Use the camera's own projection for the overlay pass.
             var proj = cam.projectionMatrix;
+            var view = cam.worldToCameraMatrix;
             // When another camera is rendering, the projection is pre-multiplied so that undoing
             // that camera's view and applying this camera's view lands the overlay where this
             // camera would draw it.
@@ -671,11 +672,10 @@ namespace GameViewEditor
             {
                 // Compensate for a different camera currently rendering.
                 proj = cam.projectionMatrix * cam.worldToCameraMatrix * Camera.current.worldToCameraMatrix.inverse;
+                view = Camera.current.worldToCameraMatrix;
             }
             GL.LoadProjectionMatrix(proj);
-            GL.modelview = (Camera.current != null && Camera.current != cam)
-                ? Camera.current.worldToCameraMatrix
-                : cam.worldToCameraMatrix;
+            GL.modelview = view;
 
             for (int i = 0; i < _items.Count; i++)
             {
