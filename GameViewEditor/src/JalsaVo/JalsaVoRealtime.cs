@@ -2116,13 +2116,7 @@ namespace JalsaVo
                         {
                             if (IPD != 0) _360Compositor.SetVector("_pivot", new Vector4(0.5f, 1f, 0f, 0f));
                             cam.targetTexture = CameraBufferRT;
-                            Vector3 frontFocalPoint = transform.TransformPoint(new Vector3(0, 0, focusDistance));
-                            if (!float.IsNaN(transform.position.x))
-                            {
-                                transform.Translate(Vector3.Scale(new Vector3(offsetX, offsetY, 0),
-                                    new Vector3(anamorphicRatio, 2f - anamorphicRatio, 1f)), Space.Self);
-                            }
-                            transform.rotation = Quaternion.LookRotation(frontFocalPoint - transform.position, transform.up);
+                            OffsetApertureAndRefocus(transform, offsetX, offsetY);
                             // The front face is shifted by half the IPD. This translation is
                             // undone by the SetPositionAndRotation below, before the other faces
                             // are rendered.
@@ -2216,16 +2210,10 @@ namespace JalsaVo
                                 Quaternion faceQuat = Quaternion.Euler(quatRotations[i].x, quatRotations[i].y, quatRotations[i].z);
                                 _360Compositor.SetVector("_CamQuat", new Vector4(faceQuat.x, faceQuat.y, faceQuat.z, faceQuat.w));
 
-                                Vector3 faceFocalPoint = faceCam.transform.TransformPoint(new Vector3(0, 0, focusDistance));
-                                if (!float.IsNaN(transform.position.x))
-                                {
-                                    faceCam.transform.Translate(Vector3.Scale(new Vector3(offsetX, offsetY, 0),
-                                        new Vector3(anamorphicRatio, 2f - anamorphicRatio, 1f)), Space.Self);
-                                }
                                 // The face camera re-aims at its own focal point after the lens
                                 // offset, and the IPD shift is applied afterwards in face-local
                                 // space.
-                                faceCam.transform.rotation = Quaternion.LookRotation(faceFocalPoint - faceCam.transform.position, faceCam.transform.up);
+                                OffsetApertureAndRefocus(faceCam.transform, offsetX, offsetY);
                                 faceCam.transform.Translate(ipdTranslations[i]);
 
                                 faceCam.targetTexture = CameraBufferRT;
@@ -2558,6 +2546,23 @@ namespace JalsaVo
                     System.Array.Reverse(gPoints, 2, gPoints.Length - 2);
                 }
             }
+        }
+
+        /// <summary>
+        /// Shifts a 360 face's camera by the aperture offset and re-aims it at the focal point
+        /// straight ahead of where it stood, so only objects at focusDistance stay sharp.
+        /// </summary>
+        void OffsetApertureAndRefocus(Transform t, float offsetX, float offsetY)
+        {
+            Vector3 focalPoint = t.TransformPoint(new Vector3(0, 0, focusDistance));
+            // The aperture offset is skipped when this camera's position is NaN; a face camera
+            // starts at that same position.
+            if (!float.IsNaN(transform.position.x))
+            {
+                t.Translate(Vector3.Scale(new Vector3(offsetX, offsetY, 0),
+                    new Vector3(anamorphicRatio, 2f - anamorphicRatio, 1f)), Space.Self);
+            }
+            t.rotation = Quaternion.LookRotation(focalPoint - t.position, t.up);
         }
 
         void RenderCamera(Camera cameraToRender)
