@@ -477,9 +477,9 @@ namespace JalsaVo
             // Centre the toggle under its label at the image's natural aspect.
             GUI.Label(new Rect(r.x, r.y, r.width, LabelH), label, s_label);
             Texture2D tex = value ? Tex("Toggles/OnSmall") : Tex("Toggles/OffSmall");
-            if (tex == s_knob) tex = null;
-            // When a named asset is missing, the preloaded or procedural pill takes its place.
-            if (tex == null) tex = value ? s_on : s_off;
+            // When a named asset is missing (Tex hands back the knob), the preloaded or procedural
+            // pill takes its place.
+            if (tex == null || tex == s_knob) tex = value ? s_on : s_off;
             float drawW = size;
             float toggleH = ToggleHeight(size);
             Rect tr = new Rect(r.x + (r.width - drawW) * 0.5f, r.y + LabelH, drawW, toggleH);
