@@ -703,6 +703,10 @@ public class OnlineMaterialPanel : MonoBehaviour
         // be removed.
         if (resDrop != null) resDrop.ClosePopup();   // its choices may belong to a card about to vanish
 
+        // The previous selection is read from the old list, before the list and the index are
+        // replaced. It is matched again by reference as tiles are built, so it survives a refilter
+        // whenever it is still listed.
+        OnlineAsset wasSelected = SelectedAsset();
         shown = catalog != null ? catalog.Search(query, providerFilter) : new List<OnlineAsset>();
 
         if (downloadedOnly)
@@ -714,9 +718,6 @@ public class OnlineMaterialPanel : MonoBehaviour
             shown = onHand;
         }
 
-        // The previous selection is read before the index is reset. It is matched again by
-        // reference as tiles are built, so it survives a refilter whenever it is still listed.
-        OnlineAsset wasSelected = SelectedAsset();
         selectedIndex = -1;
 
         if (shown.Count == 0)
