@@ -188,7 +188,7 @@ public class MeshDrawOverlay : MonoBehaviour
         {
             bool under = pass == 0;
             float w = lineWidth + (under ? outlineExtra : 0f);
-            if (tri.Count >= 2)
+            if (tri.Count > 0)
             {
                 p.strokeColor = under ? outlineColor : planeColor;
                 // The plane's outline, drawn thinner than the path.
@@ -196,7 +196,8 @@ public class MeshDrawOverlay : MonoBehaviour
                 p.BeginPath();
                 p.MoveTo(tri[0]);
                 for (int i = 1; i < tri.Count; i++) p.LineTo(tri[i]);
-                // Only three or more points close into an outline; two give a single segment.
+                // Only three or more points close into an outline; two give a single segment and
+                // one only its dot.
                 if (tri.Count >= 3) p.ClosePath();
                 p.Stroke();
                 for (int i = 0; i < tri.Count; i++)
