@@ -25,7 +25,7 @@ public class LightMeshSettingsPanel : MonoBehaviour
     VisualElement appRoot;          // the overlay the bar sits in
     VisualElement viewportHost;     // the viewport column itself
     VisualElement texturesWindow;   // the picker, open - the mini-bar steps aside
-    VisualElement grassBtn, skyboxBtn; // the environment editors, open - likewise
+    VisualElement grassBar, skyboxWindow; // the environment editors, open - likewise
     VisualElement undoBtn;
     PhotoMeshMiniBar miniBar;
 
@@ -42,8 +42,6 @@ public class LightMeshSettingsPanel : MonoBehaviour
 
         viewportHost = root.Q<VisualElement>("viewport-overlay");
         texturesWindow = root.Q<VisualElement>("textures-window");
-        grassBtn = root.Q<VisualElement>("grass-settings-btn");
-        skyboxBtn = root.Q<VisualElement>("skybox-settings-btn");
         undoBtn = root.Q<VisualElement>("undo-btn");
 
         BuildMiniBar();
@@ -99,8 +97,11 @@ public class LightMeshSettingsPanel : MonoBehaviour
         // A full editor open over the viewport hides the bar.
         bool openOnView = texturesWindow != null
                           && texturesWindow.resolvedStyle.display == DisplayStyle.Flex;
-        bool envOpen = (grassBtn != null && grassBtn.resolvedStyle.display == DisplayStyle.Flex)
-                       || (skyboxBtn != null && skyboxBtn.resolvedStyle.display == DisplayStyle.Flex);
+        // The editors are built after this panel, so they are looked up until they exist.
+        if (grassBar == null) grassBar = appRoot.Q<VisualElement>("grass-settings");
+        if (skyboxWindow == null) skyboxWindow = appRoot.Q<VisualElement>("skybox-settings-window");
+        bool envOpen = (grassBar != null && grassBar.resolvedStyle.display == DisplayStyle.Flex)
+                       || (skyboxWindow != null && skyboxWindow.resolvedStyle.display == DisplayStyle.Flex);
         bool pickerOpen = tool != null && tool.pickerWindow != null && tool.pickerWindow.IsOpen();
         bool wanted = ready && !openOnView && !envOpen && !pickerOpen;
         // Park on the Undo row when it has laid out.

@@ -38,8 +38,8 @@ public class PhotoMeshSettingsPanel : MonoBehaviour
     VisualElement appRoot;
     VisualElement viewportHost;
     VisualElement texturesWindow;
-    VisualElement grassBtn;
-    VisualElement skyboxBtn;
+    VisualElement grassBar;
+    VisualElement skyboxWindow;
     PhotoMeshMiniBar miniBar;
 
     // The last state the Name button was drawn in, so we only repaint on
@@ -61,9 +61,9 @@ public class PhotoMeshSettingsPanel : MonoBehaviour
         if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
         viewportHost = root.Q<VisualElement>("viewport-overlay");
         texturesWindow = root.Q<VisualElement>("textures-window");
-        // The two background pickers. The bar hides while either is open.
-        grassBtn = root.Q<VisualElement>("grass-settings-btn");
-        skyboxBtn = root.Q<VisualElement>("skybox-settings-btn");
+        // The two background editors, built before this panel. The bar hides while either is open.
+        grassBar = root.Q<VisualElement>("grass-settings");
+        skyboxWindow = root.Q<VisualElement>("skybox-settings-window");
 
         BuildMiniBar();
 
@@ -118,13 +118,13 @@ public class PhotoMeshSettingsPanel : MonoBehaviour
 
         // Another surface owns the viewport while one of these is open, so
         // hold back rather than overlap it: the textures window and the two
-        // background pickers.
+        // background editors.
         bool texturesOpen = texturesWindow != null &&
                             texturesWindow.resolvedStyle.display != DisplayStyle.None;
-        bool backgroundOpen = (grassBtn != null &&
-                               grassBtn.resolvedStyle.display != DisplayStyle.None) ||
-                              (skyboxBtn != null &&
-                               skyboxBtn.resolvedStyle.display != DisplayStyle.None);
+        bool backgroundOpen = (grassBar != null &&
+                               grassBar.resolvedStyle.display != DisplayStyle.None) ||
+                              (skyboxWindow != null &&
+                               skyboxWindow.resolvedStyle.display != DisplayStyle.None);
 
         // The bar also yields to the Photo to Mesh window when that is up.
         bool photoMeshOpen = photoMeshWindow != null && photoMeshWindow.IsOpen();
