@@ -383,7 +383,7 @@ public class ColorFavoritesController : MonoBehaviour
                 gradientManager.SetGradientOn(true);
             }
         }
-        else // a plain color swatch: turn off any gradient that is on, then set the color
+        else // a color swatch: turn off any gradient that is on, then set the color and any stamp
         {
             if (gradientManager != null && gradientManager.gradientOn)
             {
@@ -393,6 +393,14 @@ public class ColorFavoritesController : MonoBehaviour
                 else gradientManager.SetGradientOn(false);
             }
             if (paintEngine != null) paintEngine.SetBrushColorFromTool(fav.color);
+            // A swatch saved with a stamp puts that stamp back on the brush, with its saved
+            // preserve-color setting.
+            if (fav.stamp != null && stampManager != null)
+            {
+                if (stampsPanel != null) stampsPanel.ApplyStampSelection(fav.stampIndex);
+                else stampManager.SelectStamp(fav.stampIndex);
+                if (paintEngine != null) paintEngine.SetBrushTexture(stampManager.stampTextures[fav.stampIndex], fav.preserveColor);
+            }
         }
     }
 

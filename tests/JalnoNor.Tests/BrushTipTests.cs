@@ -38,4 +38,22 @@ public class BrushTipTests
         Assert.True(texts.Apply(0));
         Assert.Same(words, decal.texture);
     }
+
+    [Fact]
+    public void AStampSwatchPutsItsStampBackOnTheBrush()
+    {
+        GameObject app = new GameObject("app");
+        DecalSettings decal = app.AddComponent<DecalSettings>();
+        StampManager stamps = app.AddComponent<StampManager>();
+        stamps.decalSettings = decal;
+        ColorFavoritesController favorites = app.AddComponent<ColorFavoritesController>();
+        favorites.stampManager = stamps;
+        Texture2D tip = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+        int index = stamps.AddImageStampFromTexture(tip, "tip", false);
+        stamps.ClearStamp();
+
+        favorites.Apply(new ColorFavoritesController.Favorite { color = Color.red, stampIndex = index, stamp = tip });
+        Assert.Equal(index, stamps.currentStampIndex);
+        Assert.Same(tip, decal.texture);
+    }
 }
