@@ -129,8 +129,8 @@ public class SurfaceConnectivity : MonoBehaviour
                 if ((adj.faceCentroids[nb] - seedLocal).sqrMagnitude > sqrLimit)
                 {
                     lastRejectedByRadius++;
-                    // Rejected triangles are marked visited so each is tested once, and no other
-                    // path reaches them in this solve.
+                    // Out-of-radius triangles are marked visited so each is tested once, and no
+                    // other path reaches them in this solve.
                     visited.Add(nb);
                     continue;
                 }
@@ -140,8 +140,9 @@ public class SurfaceConnectivity : MonoBehaviour
                 // passes step by step; the cone test below caps total drift from the seed.
                 if (Vector3.Dot(curNormal, nbNormal) < creaseCos)
                 {
+                    // Not marked visited: the crease depends on cur, so a smoother edge from
+                    // another accepted triangle may still reach nb.
                     lastRejectedByCrease++;
-                    visited.Add(nb);
                     continue;
                 }
                 if (Vector3.Dot(seedNormal, nbNormal) < maxAngleCos)
