@@ -53,7 +53,8 @@ public class DxfReader
         // Latin-1, which accepts every byte.
         try { text = new UTF8Encoding(false, true).GetString(bytes); }
         catch (System.Exception) { text = Encoding.GetEncoding("iso-8859-1").GetString(bytes); }
-        lines = text.Split('\n');
+        // A UTF-8 byte order mark would stay in front of the first code line and make it unreadable.
+        lines = text.TrimStart('\uFEFF').Split('\n');
     }
 
     public bool Next()

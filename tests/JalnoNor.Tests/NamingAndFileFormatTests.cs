@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using JalnoNor.PBR;
 using UnityEngine;
 using Xunit;
@@ -45,6 +46,15 @@ public class NamingAndFileFormatTests
         Assert.Equal(map, back);
         Assert.Equal("3", RegistrationJson.Parse("{\"n\": 3, \"o\": {\"x\": \"y\"}}")["n"]);
         Assert.Empty(RegistrationJson.Parse("not json"));
+    }
+
+    [Fact]
+    public void DxfSavedAsUtf8WithAByteOrderMarkKeepsItsHeader()
+    {
+        string dxf = "0\nSECTION\n2\nHEADER\n9\n$ACADVER\n1\nAC1015\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n0\nEOF\n";
+        DxfDocument doc = DxfParser.Parse(new System.Text.UTF8Encoding(true).GetPreamble().Concat(System.Text.Encoding.ASCII.GetBytes(dxf)).ToArray());
+        Assert.Equal("AC1015", doc.version);
+        Assert.Equal(4, doc.unitsCode);
     }
 
     [Fact]
