@@ -46,6 +46,31 @@ public class FbxExportTests
         }
     }
 
+    [Fact]
+    public void SpotLightKeepsItsOuterConeAngle()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "fbx-light-" + Path.GetRandomFileName());
+        string path = Path.Combine(folder, "lit.fbx");
+        var exporter = new GameObject("fbx").AddComponent<FbxSceneExporter>();
+        exporter.exportAsAscii = true;
+        exporter.exportLights = true;
+        var root = new GameObject("lit");
+        Light spot = new GameObject("spot").AddComponent<Light>();
+        spot.transform.SetParent(root.transform, false);
+        spot.type = LightType.Spot;
+        spot.spotAngle = 60f;
+        spot.innerSpotAngle = 40f;
+        try
+        {
+            exporter.ExportGameObject(root, path);
+            Assert.Contains("\"OuterAngle\", \"Number\", \"\", \"A\", 60\n", File.ReadAllText(path));
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
     static Texture2D Quadrants()
     {
         var texture = new Texture2D(8, 8, TextureFormat.RGBA32, false);

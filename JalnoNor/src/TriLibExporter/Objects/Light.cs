@@ -9,6 +9,7 @@ namespace TriLibExporter.Objects
         public LightShadows CastShadows;
         public Color Color;
         public float InnerAngle;
+        public float OuterAngle;
         public float Intensity;
         public float Range;
         public LightType Type;
@@ -24,8 +25,9 @@ namespace TriLibExporter.Objects
             Intensity = light.intensity;
             Range = light.range;
             CastShadows = light.shadows;
-            // Copied for every light type, although it only has meaning for spot lights.
+            // Copied for every light type, although they only have meaning for spot lights.
             InnerAngle = light.innerSpotAngle;
+            OuterAngle = light.spotAngle;
         }
     }
 }

@@ -470,7 +470,7 @@ namespace TriLibExporter.Fbx.Writer
                     {
                         properties.Node("P").Property("LightType").Property("enum").Property("").Property("").Property(2);
                         properties.Node("P").Property("InnerAngle").Property("Number").Property("").Property("A").Property((double)parent.Light.InnerAngle);
-                        properties.Node("P").Property("OuterAngle").Property("Number").Property("").Property("A").Property((double)parent.Light.InnerAngle);
+                        properties.Node("P").Property("OuterAngle").Property("Number").Property("").Property("A").Property((double)parent.Light.OuterAngle);
                     }
                     else if (parent.Light.Type == LightType.Directional)
                     {
