@@ -20,7 +20,7 @@ namespace TriLibExporter
         public Dictionary<GameObject, Model> ModelMapping = new Dictionary<GameObject, Model>();
         public List<GeometryGroup> GeometryGroups = new List<GeometryGroup>();
         public Dictionary<UnityEngine.Material, Objects.Material> MaterialMapping = new Dictionary<UnityEngine.Material, Objects.Material>();
-        public Dictionary<UnityEngine.Texture, Objects.Texture> TextureMapping = new Dictionary<UnityEngine.Texture, Objects.Texture>();
+        public Dictionary<(UnityEngine.Texture, string), Objects.Texture> TextureMapping = new Dictionary<(UnityEngine.Texture, string), Objects.Texture>();
         public Dictionary<AnimationClip, Objects.Animation> AnimationMapping = new Dictionary<AnimationClip, Objects.Animation>();
         public Objects.Animation SceneAnimation;
         public int SkeletonCount;

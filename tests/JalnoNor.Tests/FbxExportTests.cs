@@ -71,6 +71,31 @@ public class FbxExportTests
         }
     }
 
+    [Fact]
+    public void OneTextureAsRoughnessAndMetallicWritesBothMaps()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "fbx-maps-" + Path.GetRandomFileName());
+        var exporter = new GameObject("fbx").AddComponent<FbxSceneExporter>();
+        exporter.embedTextures = false;
+        var material = new Material(Shader.Find("Autodesk Interactive"));
+        Texture2D mask = Quadrants();
+        material.SetTexture("_SpecGlossMap", mask);
+        material.SetTexture("_MetallicGlossMap", mask);
+        var parts = new List<FbxExportPart> { FbxExportPart.FromSubmesh("panel", Quad(), 0, Matrix4x4.identity, material) };
+        GameObject root = exporter.BuildTempRoot("masked", parts, new List<Mesh>(), new List<Material>());
+        try
+        {
+            exporter.ExportGameObject(root, Path.Combine(folder, "masked.fbx"));
+            var metallic = new Texture2D(2, 2);
+            metallic.LoadImage(File.ReadAllBytes(Path.Combine(folder, mask.name + ".png")));
+            Assert.Equal(new Color32(0, 0, 255, 255), (Color32)metallic.GetPixel(1, 6));
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
     static Texture2D Quadrants()
     {
         var texture = new Texture2D(8, 8, TextureFormat.RGBA32, false);

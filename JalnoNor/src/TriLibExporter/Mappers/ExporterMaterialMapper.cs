@@ -70,9 +70,9 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            // The cache is keyed by the Unity texture alone, so a later call for the same texture
-            // gets this result whatever conversion it asks for.
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            // The cache is keyed by the Unity texture and the conversion, so another conversion of
+            // the same texture gets its own result.
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, "normal"), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -99,7 +99,7 @@ namespace TriLibExporter.Mappers
                 SaveTexture(assetWriterContext, outputTexture);
             }
             // Add throws if the texture is already mapped, so the lookup above must run first.
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, "normal"), outputTexture);
             return outputTexture;
         }
 
@@ -115,7 +115,7 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, $"{channelIndex}{invertChannel}"), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -147,7 +147,7 @@ namespace TriLibExporter.Mappers
             {
                 SaveTexture(assetWriterContext, outputTexture);
             }
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, $"{channelIndex}{invertChannel}"), outputTexture);
             return outputTexture;
         }
 
@@ -160,7 +160,7 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, ""), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -175,7 +175,7 @@ namespace TriLibExporter.Mappers
             {
                 SaveTexture(assetWriterContext, outputTexture);
             }
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, ""), outputTexture);
             return outputTexture;
         }
         
