@@ -267,10 +267,9 @@ public class SelectionMover : MonoBehaviour
             // exactly the pixels that were captured.
             layerManager.CommitRegionErase(liftPoly, liftVP, liftViewport, liftForward,
                                            0f, -liftForward, 1f, 0f, false, true, mitre);
-            BackToLayer(layerIdx);
         }
-        // The colour paste uses the current view and the destination rect; parts is zero when
-        // nothing under the outline took paint.
+        // The colour paste uses the current view and the destination rect, on the layer a move
+        // was cut from; parts is zero when nothing under the outline took paint.
         int parts = layerManager.FillScreenRegionOverlay(
             poly, vp, cam.pixelRect, cam.transform.forward,
             0f, lifted, dest.center, dest.size, 0f,
@@ -288,6 +287,9 @@ public class SelectionMover : MonoBehaviour
                     liftChannels[c], liftedChannels[c],
                     dest.center, dest.size, mitre);
             }
+        // Back to the user's layer with the layer event, as the pastes rebuilt the layer list
+        // while the lift layer was active.
+        if (layerManager.GetActiveLayerIndex() != layerIdx) layerManager.SetActiveLayer(layerIdx);
 
         if (paintEngine != null) paintEngine.EndUndoCoalesce();
 

@@ -211,4 +211,25 @@ public class StartFieldsTests : System.IDisposable
 
         Assert.True(layers.FindLayerByName("Heightmap") >= 0);
     }
+    [Fact]
+    public void AMovedPaintLandsOnTheLayerItWasLiftedFromAfterTheUserSwitchesLayer()
+    {
+        PaintEngine engine = Start();
+        var layers = Object.FindObjectOfType<LayerManager>();
+        layers.AddLayer();
+        layers.SetActiveLayer(0);
+        layers.FillLayer(0, Color.red, null, 1f);
+        var mover = Object.FindObjectOfType<SelectionMover>();
+        float x = Screen.width / 2f, y = Screen.height / 2f;
+        var d = new SelectionData { kind = 1, screenPoints = { new Vector2(x - 30, y - 30), new Vector2(x + 30, y - 30), new Vector2(x + 30, y + 30), new Vector2(x - 30, y + 30) } };
+        Assert.True(mover.Lift(d));
+        layers.SetActiveLayer(1);
+        RenderTexture other = engine.GetPaintManagerByIndex(0).LayersController.Layers[1].RenderTexture;
+        uint before = other.updateCount;
+        Assert.True(mover.Drop());
+        typeof(PlayerLoopHost).GetProperty("isRunning").SetValue(null, false);
+
+        // The drop writes nothing to the layer the user switched to.
+        Assert.Equal(before, other.updateCount);
+    }
 }
