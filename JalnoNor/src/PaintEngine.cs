@@ -1609,10 +1609,10 @@ public class PaintEngine : MonoBehaviour
         // new texture owned by the caller. Width and height are clamped to at least 1 so a zero or
         // negative request still gives a valid texture.
         RenderTexture rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32);
-        Graphics.Blit(source, rt);
-        // The previously active render target is put back afterwards, so whoever was rendering
-        // before keeps its target.
+        // The previously active render target is read before the blit makes the temporary active,
+        // and put back afterwards, so whoever was rendering before keeps its target.
         RenderTexture previous = RenderTexture.active;
+        Graphics.Blit(source, rt);
         RenderTexture.active = rt;
         var result = new Texture2D(w, h, TextureFormat.ARGB32, false);
         result.ReadPixels(new Rect(0f, 0f, w, h), 0, 0);
