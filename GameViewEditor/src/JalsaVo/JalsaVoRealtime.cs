@@ -600,8 +600,8 @@ namespace JalsaVo
                 case FilmResponseType.KodakD60:   filmResponseTex = Resources.Load("ColorScience/KodakD60_Texture3D", typeof(Texture)) as Texture; break;
                 case FilmResponseType.KodakD65:   filmResponseTex = Resources.Load("ColorScience/KodakD65_Texture3D", typeof(Texture)) as Texture; break;
                 case FilmResponseType.FujiD55:    filmResponseTex = Resources.Load("ColorScience/FujiD55", typeof(Texture)) as Texture; break;
-                case FilmResponseType.FujiD60:    filmResponseTex = Resources.Load("ColorScience/KodakD60_Texture3D", typeof(Texture)) as Texture; break;
-                case FilmResponseType.FujiD65:    filmResponseTex = Resources.Load("ColorScience/KodakD65_Texture3D", typeof(Texture)) as Texture; break;
+                case FilmResponseType.FujiD60:    filmResponseTex = Resources.Load("ColorScience/FujiD60", typeof(Texture)) as Texture; break;
+                case FilmResponseType.FujiD65:    filmResponseTex = Resources.Load("ColorScience/FujiD65", typeof(Texture)) as Texture; break;
                 case FilmResponseType.Canon:      filmResponseTex = Resources.Load("ColorScience/Canon_Texture3D", typeof(Texture)) as Texture; break;
                 case FilmResponseType.AlexaARRILogC:
                     filmResponseTex = Resources.Load("ColorScience/AlexaLogC", typeof(Texture)) as Texture;
