@@ -399,7 +399,7 @@ public class ColorFavoritesController : MonoBehaviour
             {
                 if (stampsPanel != null) stampsPanel.ApplyStampSelection(fav.stampIndex);
                 else stampManager.SelectStamp(fav.stampIndex);
-                if (paintEngine != null) paintEngine.SetBrushTexture(stampManager.stampTextures[fav.stampIndex], fav.preserveColor);
+                if (paintEngine != null) paintEngine.SetBrushTexture(fav.stamp, fav.preserveColor);
             }
         }
     }

@@ -73,7 +73,7 @@ public class TextureLibraryManager : MonoBehaviour
         string defaultPath = ImageDialogFolder.Start();
 
         int loaded = -1;
-        // FilePicker opens the dialog without blocking; the texture is loaded in its callback.
+        // FilePicker runs the dialog and its callback before it returns; the texture is loaded in the callback.
         FilePicker.Open("Load Texture", defaultPath, extensions, false, paths =>
         {
             if (paths.Count > 0) loaded = LoadImageTexture(paths[0]);

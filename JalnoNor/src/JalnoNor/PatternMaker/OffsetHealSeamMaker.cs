@@ -93,7 +93,7 @@ namespace JalnoNor.PatternMaker
         // pixel's original weight.
         Color ApplyHeal(Color current, Color32 cur, Color32 mirror, float w, ref float applied)
         {
-            // Balanced mixes at most halfway to the mirror; otherwise full replacement is allowed.
+            // Blend mixes at most halfway to the mirror; otherwise full replacement is allowed.
             float blend = (mode == SeamHealMode.Blend ? 0.5f : 1f) * w;
             // Scaled by what remains: after a first blend of 0.6, a second one of 1 is cut to 0.4.
             blend = Mathf.Clamp01(blend * (1f - applied));
