@@ -211,6 +211,7 @@ public class StartFieldsTests : System.IDisposable
 
         Assert.True(layers.FindLayerByName("Heightmap") >= 0);
     }
+
     [Fact]
     public void AMovedPaintLandsOnTheLayerItWasLiftedFromAfterTheUserSwitchesLayer()
     {
